@@ -1,0 +1,6 @@
+namespace BriveRel;
+
+/// <summary>
+/// Cron-driven wait node.
+/// </summary>
+public sealed record CronWaitNode(string Expression) : ControlFlowNode;

@@ -1,0 +1,4 @@
+namespace BriveRel;
+
+/// <summary>Empty command.</summary>
+public sealed record NoOpCommand : WorkflowCommand;

@@ -1,0 +1,4 @@
+namespace BriveRel;
+
+/// <summary>Suspend until a named signal arrives.</summary>
+public sealed record SignalWaitNode(string SignalName) : ControlFlowNode;

@@ -1,0 +1,177 @@
+using System.Threading;
+using System.Threading.Tasks;
+using Robotico.Result;
+using Robotico.Result.Errors;
+
+namespace BriveRel.Runtime.Handlers;
+
+/// 开发母语：外部壳层用业务动词，不触碰 history / revision；对齐 architecture §16.5.1；P9。
+internal sealed class WorkflowLifecycleCommands
+{
+    private WorkflowCommandDependencies dependencies;
+
+    /// 开发母语：生命周期命令依赖共享载入与持久化协作者；P9。
+    public WorkflowLifecycleCommands(WorkflowCommandDependencies deps)
+    {
+        dependencies = deps;
+    }
+
+    /// 开发母语：按 pending signal 模型入队投递；终止态与非等待态均硬拒绝。
+    internal async Task<Result> SignalAsync(TenantId tenantId, WorkflowInstanceId instanceId, string signalName, string payloadJson, CancellationToken cancellationToken)
+    {
+        Result<LoadedInstanceContext> loaded = await dependencies.LoadCommandContextAsync(tenantId, instanceId, cancellationToken).ConfigureAwait(false);
+        if (loaded.IsError(out var loadError))
+        {
+            // Load failures are passed on as they are, so callers see the loader's own error code.
+            return Result.Error(loadError);
+        }
+        LoadedInstanceContext context = loaded.GetValue();
+        Result acceptance = AcceptSignal(context.State, signalName);
+        if (acceptance.IsError(out var acceptError))
+        {
+            return acceptance;
+        }
+        // Revision is left at zero here; the append step is handed the loaded stream revision and
+        // does the positioning.
+        SignalReceivedEvent signalEvent = new SignalReceivedEvent
+        {
+            Revision = 0,
+            RecordedAt = dependencies.Context.Clock.UtcNow,
+            SignalName = signalName,
+            PayloadJson = payloadJson,
+        };
+        // The append is checked against the revision seen at load time, and it applies the new
+        // event to the loaded state, so the cursor passed on to the tick reflects the signal.
+        Result<AppliedInstanceCursor> appended = await dependencies.AppendAppliedAsync(tenantId, instanceId, context.StreamRevision, [signalEvent], "Signal", context.Definition, context.State, cancellationToken).ConfigureAwait(false);
+        if (appended.IsError(out var appendedError))
+        {
+            return Result.Error(appendedError);
+        }
+        // The instance continues from the cursor after the appended event, not from the state as
+        // it was loaded.
+        return await dependencies.TickFromAsync(tenantId, instanceId, context.Definition, appended.GetValue(), cancellationToken).ConfigureAwait(false);
+    }
+
+    /// 开发母语：业务入口触发定时器；校验挂起句柄后记录触发事件并继续推进。
+    internal async Task<Result> FireTimerAsync(TenantId tenantId, WorkflowInstanceId instanceId, string timerId, CancellationToken cancellationToken)
+    {
+        Result<LoadedInstanceContext> loaded = await dependencies.LoadCommandContextAsync(tenantId, instanceId, cancellationToken).ConfigureAwait(false);
+        if (loaded.IsError(out var loadError))
+        {
+            return Result.Error(loadError);
+        }
+        LoadedInstanceContext context = loaded.GetValue();
+        Result acceptance = AcceptTimer(context.State, instanceId, timerId);
+        if (acceptance.IsError(out var acceptError))
+        {
+            return acceptance;
+        }
+        TimerFiredEvent timerEvent = new TimerFiredEvent
+        {
+            Revision = 0,
+            RecordedAt = dependencies.Context.Clock.UtcNow,
+            TimerId = timerId
+        };
+        Result<AppliedInstanceCursor> appended = await dependencies.AppendAppliedAsync(tenantId, instanceId, context.StreamRevision, [timerEvent], "FireTimer", context.Definition, context.State, cancellationToken).ConfigureAwait(false);
+        if (appended.IsError(out var appendedError))
+        {
+            return Result.Error(appendedError);
+        }
+        // Raised only after the fired event is stored, so observers never hear of a firing that
+        // failed to persist.
+        dependencies.Context.Observables.RaiseTimerLifecycle(new TimerLifecycle(tenantId, instanceId, "Fired", timerId, null));
+        return await dependencies.TickFromAsync(tenantId, instanceId, context.Definition, appended.GetValue(), cancellationToken).ConfigureAwait(false);
+    }
+
+    /// 开发母语：取消实例并进入终态；已取消实例幂等跳过，其余终止态硬拒绝。
+    internal async Task<Result> CancelAsync(TenantId tenantId, WorkflowInstanceId instanceId, string? reason, CancellationToken cancellationToken)
+    {
+        Result<LoadedInstanceContext> loaded = await dependencies.LoadCommandContextAsync(tenantId, instanceId, cancellationToken).ConfigureAwait(false);
+        if (loaded.IsError(out var loadError))
+        {
+            return Result.Error(loadError);
+        }
+        LoadedInstanceContext context = loaded.GetValue();
+        Result acceptance = AcceptCancel(context.State);
+        if (acceptance.IsError(out var acceptError))
+        {
+            return acceptance;
+        }
+        // AcceptCancel lets an already-cancelled instance through, so this check turns a repeated
+        // cancel into a success without appending a second cancel event or decrementing the active
+        // count again.
+        if (context.State.Status == WorkflowInstanceStatus.Cancelled)
+        {
+            return Result.Success();
+        }
+        WorkflowCanceledEvent cancelEvent = new WorkflowCanceledEvent
+        {
+            Revision = 0,
+            RecordedAt = dependencies.Context.Clock.UtcNow,
+            Reason = reason,
+        };
+        Result<AppliedInstanceCursor> appended = await dependencies.AppendAppliedAsync(tenantId, instanceId, context.StreamRevision, [cancelEvent], "Cancel", context.Definition, context.State, cancellationToken).ConfigureAwait(false);
+        if (appended.IsError(out var appendedError))
+        {
+            return Result.Error(appendedError);
+        }
+        // Reached only after the cancel event is appended, once per instance that moves into the
+        // cancelled state; the atomic decrement keeps concurrent commands from losing updates to
+        // the shared counter.
+        Interlocked.Decrement(ref dependencies.Context.ActiveInstances);
+        return Result.Success();
+    }
+
+    /// 开发母语：Signal 入队前校验实例态与 pending wait；P4,P6。
+    private static Result AcceptSignal(InterpreterState state, string signalName)
+    {
+        // The terminal check comes first, so a finished instance reports the terminal code even if
+        // its stored pending signal name would match.
+        if (WorkflowHistoryMapper.IsTerminalStatus(state.Status))
+        {
+            return Result.Error(new SimpleError("Instance is terminal.", "MWF_TERMINAL_STATE"));
+        }
+        if (state.IsPendingSignal(signalName))
+        {
+            return Result.Success();
+        }
+        // The two messages tell apart an instance with no signal wait at all from one waiting on a
+        // different name; both return the same error code.
+        string reason = state.PendingSignalName == null
+            ? "Instance is not waiting for a signal."
+            : $"Signal '{signalName}' does not match pending '{state.PendingSignalName}'.";
+        return Result.Error(new SimpleError(reason, "MWF_INTERPRETER_INVARIANT"));
+    }
+
+    /// 开发母语：检查终止态与 pending timer 列表；P4,P6。
+    private static Result AcceptTimer(InterpreterState state, WorkflowInstanceId instanceId, string timerId)
+    {
+        if (WorkflowHistoryMapper.IsTerminalStatus(state.Status))
+        {
+            return Result.Error(new SimpleError("Instance is terminal.", "MWF_TERMINAL_STATE"));
+        }
+        if (state.IsPendingTimer(timerId))
+        {
+            return Result.Success();
+        }
+        // Both the timer id and the instance id appear in the message, because a timer that is
+        // unknown and one that has already fired look the same from here.
+        return Result.Error(new SimpleError($"Timer {timerId} is not pending on instance {instanceId}.", "MWF_INTERPRETER_INVARIANT"));
+    }
+
+    /// 开发母语：已取消实例幂等跳过，其余终止态硬拒绝；P4,P6。
+    private static Result AcceptCancel(InterpreterState state)
+    {
+        // Cancelled is checked before the general terminal test so that cancelling twice is
+        // accepted while other terminal states are refused.
+        if (state.Status == WorkflowInstanceStatus.Cancelled)
+        {
+            return Result.Success();
+        }
+        if (WorkflowHistoryMapper.IsTerminalStatus(state.Status))
+        {
+            return Result.Error(new SimpleError("Instance is terminal.", "MWF_TERMINAL_STATE"));
+        }
+        return Result.Success();
+    }
+}

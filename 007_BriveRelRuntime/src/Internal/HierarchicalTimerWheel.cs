@@ -1,0 +1,193 @@
+using System;
+using System.Collections.Generic;
+using System.Threading;
+
+namespace BriveRel.Runtime.Internal;
+
+/// <summary>
+/// Four 256-slot wheels at second, minute, hour and day granularity; timers cascade toward the
+/// second wheel as time advances.
+/// </summary>
+internal sealed class HierarchicalTimerWheel
+{
+    private const int WheelSize = 256;
+    private const long SecondTicks = TimeSpan.TicksPerSecond;
+    private const long MinuteTicks = TimeSpan.TicksPerMinute;
+    private const long HourTicks = TimeSpan.TicksPerHour;
+    private const long DayTicks = TimeSpan.TicksPerDay;
+
+    private readonly List<PendingTimer>[] _secondWheel = CreateWheel();
+    private readonly List<PendingTimer>[] _minuteWheel = CreateWheel();
+    private readonly List<PendingTimer>[] _hourWheel = CreateWheel();
+    private readonly List<PendingTimer>[] _dayWheel = CreateWheel();
+    private readonly Lock _sync = new();
+    private long _baseTicks;
+
+    internal sealed class PendingTimer
+    {
+        internal PendingTimer(
+            TenantId tenantId,
+            WorkflowInstanceId instanceId,
+            string timerId,
+            DateTimeOffset deadline)
+        {
+            TenantId = tenantId;
+            InstanceId = instanceId;
+            TimerId = timerId;
+            Deadline = deadline;
+        }
+
+        internal TenantId TenantId { get; }
+
+        internal WorkflowInstanceId InstanceId { get; }
+
+        internal string TimerId { get; }
+
+        internal DateTimeOffset Deadline { get; }
+
+        internal bool IsDue { get; set; }
+    }
+
+    internal void Arm(PendingTimer timer, DateTimeOffset now)
+    {
+        var deadlineTicks = timer.Deadline.UtcTicks;
+        var nowTicks = now.UtcTicks;
+        var remainingTicks = deadlineTicks - nowTicks;
+        // Timers already due skip the lock and go to second slot 0, flagged so the next sweep of
+        // that slot returns them.
+        if (remainingTicks <= 0)
+        {
+            timer.IsDue = true;
+            _secondWheel[0].Add(timer);
+            return;
+        }
+
+        lock (_sync)
+        {
+            // The first call anchors slot numbering; a zero value means no call has anchored it
+            // yet.
+            if (_baseTicks == 0)
+            {
+                _baseTicks = nowTicks;
+            }
+
+            if (remainingTicks < SecondTicks * WheelSize)
+            {
+                // Slot is the elapsed seconds since base plus seconds remaining, wrapped; e.g. 300
+                // s elapsed and 10 s left gives (300+10)%256 = 54.
+                var slot = (int)(((nowTicks - _baseTicks) / SecondTicks + remainingTicks / SecondTicks) % WheelSize);
+                _secondWheel[slot].Add(timer);
+                return;
+            }
+
+            if (remainingTicks < MinuteTicks * WheelSize)
+            {
+                // Coarser wheels index by remaining time only, not offset from base.
+                var slot = (int)((remainingTicks / MinuteTicks) % WheelSize);
+                _minuteWheel[slot].Add(timer);
+                return;
+            }
+
+            if (remainingTicks < HourTicks * WheelSize)
+            {
+                var slot = (int)((remainingTicks / HourTicks) % WheelSize);
+                _hourWheel[slot].Add(timer);
+                return;
+            }
+
+            // Anything at or beyond 256 hours lands here; beyond 256 days the slot wraps and
+            // shares a bucket with nearer timers.
+            var daySlot = (int)((remainingTicks / DayTicks) % WheelSize);
+            _dayWheel[daySlot].Add(timer);
+        }
+    }
+
+    internal IReadOnlyList<PendingTimer> Advance(DateTimeOffset now)
+    {
+        var due = new List<PendingTimer>();
+        lock (_sync)
+        {
+            var nowTicks = now.UtcTicks;
+            if (_baseTicks == 0)
+            {
+                _baseTicks = nowTicks;
+            }
+
+            // Only the single slot for the current second is swept, so Advance must be called at
+            // least once per second or slots are skipped.
+            var secondIndex = (int)(((nowTicks - _baseTicks) / SecondTicks) % WheelSize);
+            PromoteDue(_secondWheel[secondIndex], due);
+            _secondWheel[secondIndex].Clear();
+
+            // Slot 0 of the second wheel marks a full revolution, so the matching minute bucket is
+            // cascaded down.
+            if (secondIndex == 0)
+            {
+                PromoteWheel(_minuteWheel, _secondWheel, MinuteTicks, nowTicks, due);
+            }
+
+            if (secondIndex == 0 && (nowTicks / MinuteTicks) % WheelSize == 0)
+            {
+                PromoteWheel(_hourWheel, _minuteWheel, HourTicks, nowTicks, due);
+            }
+
+            if (secondIndex == 0 && (nowTicks / HourTicks) % WheelSize == 0)
+            {
+                PromoteWheel(_dayWheel, _hourWheel, DayTicks, nowTicks, due);
+            }
+        }
+
+        return due;
+    }
+
+    private static void PromoteDue(List<PendingTimer> bucket, List<PendingTimer> due)
+    {
+        // Walks backwards so RemoveAt does not shift unvisited entries.
+        for (var i = bucket.Count - 1; i >= 0; i--)
+        {
+            var timer = bucket[i];
+            // Compares against the live clock, not the now passed to Advance.
+            if (timer.IsDue || timer.Deadline <= DateTimeOffset.UtcNow)
+            {
+                due.Add(timer);
+                bucket.RemoveAt(i);
+            }
+        }
+    }
+
+    private static void PromoteWheel(
+        List<PendingTimer>[] source,
+        List<PendingTimer>[] target,
+        long tickSize,
+        long nowTicks,
+        List<PendingTimer> due)
+    {
+        var index = (int)((nowTicks / tickSize) % WheelSize);
+        foreach (var timer in source[index])
+        {
+            if (timer.Deadline <= DateTimeOffset.UtcNow)
+            {
+                due.Add(timer);
+            }
+            else
+            {
+                // Timers not yet due drop into slot 0 of the finer wheel, checked again on its
+                // next revolution.
+                target[0].Add(timer);
+            }
+        }
+
+        source[index].Clear();
+    }
+
+    private static List<PendingTimer>[] CreateWheel()
+    {
+        var wheel = new List<PendingTimer>[WheelSize];
+        for (var i = 0; i < WheelSize; i++)
+        {
+            wheel[i] = new List<PendingTimer>();
+        }
+
+        return wheel;
+    }
+}

@@ -1,0 +1,10 @@
+using System.Collections.Immutable;
+
+namespace ValmeDor;
+
+/// <summary>Canonical introspection shape for a Lorrovex table or record layout (VALMEDOR-TYPE-MAP-v1).</summary>
+public sealed record LorrovexTypeDescriptor(
+    string LogicalTypeName,
+    uint SchemaVersion,
+    ImmutableArray<LorrovexFieldDescriptor> Fields,
+    bool EngineAssignedPrimaryKey = false);

@@ -1,0 +1,13 @@
+namespace ValmeDor;
+
+/// <summary>
+/// Catalog row describing one supported wire layout (VALMEDOR-TYPE-MAP-v1).
+/// </summary>
+public sealed record ValmeDorTypeInfo(
+    ValmeDorType WireType,
+    ushort WireValue,
+    string CanonicalName,
+    string ClrTypeName,
+    int? FixedPayloadBytes,
+    bool SupportsSecondaryIndexKeys,
+    bool OperatorCatalogCandidate);

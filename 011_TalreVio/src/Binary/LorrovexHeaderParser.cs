@@ -1,0 +1,145 @@
+using System.Buffers.Binary;
+using System.Text;
+using TalreVio.Hashing;
+using Robotico.Result;
+using Robotico.Result.Errors;
+
+namespace TalreVio.Binary;
+
+/// <summary>
+/// Checks a 512-byte header against the file's real length and returns its fields. Every failure is
+/// unrecoverable.
+/// </summary>
+internal static class LorrovexHeaderParser
+{
+    internal static Result<LorrovexFileHeader> TryParse(
+        ReadOnlySpan<byte> header512,
+        long actualFileLengthBytes)
+    {
+        if (header512.Length != 512)
+        {
+            return Result.Error<LorrovexFileHeader>(new SimpleError(
+                "Expected 512 header bytes.", "MDB_HEADER_LENGTH", ErrorSeverity.Unrecoverable));
+        }
+
+        var magic = header512.Slice(0, 8);
+        var expectedMagic = Encoding.ASCII.GetBytes("LORROVEX1").AsSpan();
+        if (!magic.SequenceEqual(expectedMagic))
+        {
+            return Result.Error<LorrovexFileHeader>(new SimpleError(
+                "Invalid file magic.", "MDB_MAGIC", ErrorSeverity.Unrecoverable));
+        }
+
+        uint formatId = BinaryPrimitives.ReadUInt32LittleEndian(header512.Slice(8, 4));
+        uint formatRevision = BinaryPrimitives.ReadUInt32LittleEndian(header512.Slice(12, 4));
+        // Both the id and the revision must match exactly. There is no range of accepted
+        // revisions.
+        if (formatId != 0x4D444231u || formatRevision != 5u)
+        {
+            return Result.Error<LorrovexFileHeader>(new SimpleError(
+                $"Unsupported format id/revision: {formatId}/{formatRevision}.",
+                "MDB_FORMAT_VERSION",
+                ErrorSeverity.Unrecoverable));
+        }
+
+        // Read as-is with no check. Files written by the composer carry zero here.
+        ulong createdUnixMs = BinaryPrimitives.ReadUInt64LittleEndian(header512.Slice(16, 8));
+
+        ushort endian = BinaryPrimitives.ReadUInt16LittleEndian(header512.Slice(24, 2));
+        if (endian != 0x0102)
+        {
+            return Result.Error<LorrovexFileHeader>(new SimpleError(
+                "Unsupported endianness tag.", "MDB_ENDIANNESS", ErrorSeverity.Unrecoverable));
+        }
+
+        uint headerFlags = BinaryPrimitives.ReadUInt32LittleEndian(header512.Slice(26, 4));
+        var dataLayoutKind = (LorrovexDataLayoutKind)BinaryPrimitives.ReadUInt16LittleEndian(header512.Slice(30, 2));
+        if (dataLayoutKind != LorrovexDataLayoutKind.SlabV2)
+        {
+            return Result.Error<LorrovexFileHeader>(new SimpleError(
+                "Unsupported data layout kind. Readers accept SlabV2 format_revision 5 only.",
+                "MDB_DATA_LAYOUT",
+                ErrorSeverity.Unrecoverable));
+        }
+
+        ulong schemaOffsetBytes = BinaryPrimitives.ReadUInt64LittleEndian(header512.Slice(32, 8));
+        ulong schemaByteLength = BinaryPrimitives.ReadUInt64LittleEndian(header512.Slice(40, 8));
+        uint schemaCrc32 = BinaryPrimitives.ReadUInt32LittleEndian(header512.Slice(48, 4));
+        // The state, index tree and postings offsets, and the postings length, are read but not
+        // checked against the file length here.
+        ulong stateRegionOffsetBytes = BinaryPrimitives.ReadUInt64LittleEndian(header512.Slice(52, 8));
+        ulong dataRegionOffsetBytes = BinaryPrimitives.ReadUInt64LittleEndian(header512.Slice(60, 8));
+        ulong filePayloadLengthBytes = BinaryPrimitives.ReadUInt64LittleEndian(header512.Slice(68, 8));
+        uint dataRegionCrc32 = BinaryPrimitives.ReadUInt32LittleEndian(header512.Slice(76, 4));
+        ulong indexTreeRegionOffsetBytes = BinaryPrimitives.ReadUInt64LittleEndian(header512.Slice(80, 8));
+        ulong postingsRegionOffsetBytes = BinaryPrimitives.ReadUInt64LittleEndian(header512.Slice(88, 8));
+        var slabCompression = (LorrovexSlabCompressionKind)BinaryPrimitives.ReadUInt16LittleEndian(header512.Slice(100, 2));
+        ulong postingsRegionByteLength = BinaryPrimitives.ReadUInt64LittleEndian(header512.Slice(104, 8));
+        uint headerCrc = BinaryPrimitives.ReadUInt32LittleEndian(header512.Slice(508, 4));
+        // The CRC is checked only after the version and layout checks, so a file with a foreign
+        // format reports a version error rather than a CRC error.
+        uint computedHeaderCrc = LorrovexIeeeCrc32.Compute(header512.Slice(0, 508));
+        if (computedHeaderCrc != headerCrc)
+        {
+            return Result.Error<LorrovexFileHeader>(new SimpleError(
+                "Header CRC32 mismatch.", "MDB_HEADER_CRC", ErrorSeverity.Unrecoverable));
+        }
+
+        // Each operand is checked on its own first, so the sum on the next check cannot wrap past
+        // ulong.MaxValue and slip under the file length.
+        if (schemaOffsetBytes > (ulong)actualFileLengthBytes ||
+            schemaByteLength > (ulong)actualFileLengthBytes)
+        {
+            return Result.Error<LorrovexFileHeader>(new SimpleError(
+                "Schema region out of range.", "MDB_SCHEMA_RANGE", ErrorSeverity.Unrecoverable));
+        }
+
+        if (schemaOffsetBytes + schemaByteLength > (ulong)actualFileLengthBytes)
+        {
+            return Result.Error<LorrovexFileHeader>(new SimpleError(
+                "Schema region extends past file end.", "MDB_SCHEMA_RANGE", ErrorSeverity.Unrecoverable));
+        }
+
+        // Only the data region's start is checked here. Its length and CRC are not checked in this
+        // parser.
+        if (dataRegionOffsetBytes > (ulong)actualFileLengthBytes)
+        {
+            return Result.Error<LorrovexFileHeader>(new SimpleError(
+                "Data region offset out of range.", "MDB_DATA_RANGE", ErrorSeverity.Unrecoverable));
+        }
+
+        // Rejects numeric values outside the known enum members, since the cast from ushort
+        // accepts any value.
+        if (slabCompression != LorrovexSlabCompressionKind.None
+            && slabCompression != LorrovexSlabCompressionKind.BrotliSegment)
+        {
+            return Result.Error<LorrovexFileHeader>(new SimpleError(
+                "Unsupported slab compression kind.", "MDB_DATA_LAYOUT", ErrorSeverity.Unrecoverable));
+        }
+
+        if (slabCompression != LorrovexSlabCompressionKind.None && dataLayoutKind != LorrovexDataLayoutKind.SlabV2)
+        {
+            return Result.Error<LorrovexFileHeader>(new SimpleError(
+                "Slab compression requires SlabV2.", "MDB_DATA_LAYOUT", ErrorSeverity.Unrecoverable));
+        }
+
+        return Result.Success<LorrovexFileHeader>(new LorrovexFileHeader(
+            formatId,
+            formatRevision,
+            createdUnixMs,
+            headerFlags,
+            dataLayoutKind,
+            schemaOffsetBytes,
+            schemaByteLength,
+            schemaCrc32,
+            stateRegionOffsetBytes,
+            dataRegionOffsetBytes,
+            filePayloadLengthBytes,
+            dataRegionCrc32,
+            indexTreeRegionOffsetBytes,
+            postingsRegionOffsetBytes,
+            headerCrc,
+            slabCompression,
+            postingsRegionByteLength));
+    }
+}

@@ -1,0 +1,16 @@
+namespace TalreVio;
+
+/// <summary>
+/// Stored as one byte; None (0) is not a real element kind.
+/// </summary>
+public enum LorrovexNdArrayElementKind : byte
+{
+    None = 0,
+    Double = 1,
+    Single = 2,
+    Half = 3,
+    Complex = 4,
+    Int32 = 5,
+    Int16 = 6,
+    Byte = 7,
+}
