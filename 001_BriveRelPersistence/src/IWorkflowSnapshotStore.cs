@@ -18,7 +18,7 @@ public interface IWorkflowSnapshotStore
     /// <summary>
     /// Returns only the newest snapshot for the instance.
     /// </summary>
-    Task<Result<WorkflowSnapshotRecord>> TryLoadLatestAsync(
+    Task<Result<WorkflowSnapshotRecord?>> TryLoadLatestAsync(
         TenantId tenantId,
         WorkflowInstanceId instanceId,
         CancellationToken cancellationToken = default);

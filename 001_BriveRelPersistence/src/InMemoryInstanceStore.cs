@@ -99,9 +99,9 @@ public sealed class InMemoryInstanceStore : IInstanceStore
                 continue;
             }
 
-            // dueBefore takes no part in the filter; every Running or AwaitingSchedule header of
+            // dueBefore takes no part in the filter; every Running or Waiting header of
             // the tenant is returned.
-            if (header.Status is WorkflowInstanceStatus.Running or WorkflowInstanceStatus.AwaitingSchedule)
+            if (header.Status is WorkflowInstanceStatus.Running or WorkflowInstanceStatus.Waiting)
             {
                 matches.Add(header);
             }

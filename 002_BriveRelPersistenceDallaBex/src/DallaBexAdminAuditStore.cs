@@ -103,10 +103,10 @@ public sealed class DallaBexAdminAuditStore : IAdminAuditStore
         if (value is null)
         {
             return Result.Error<AdminAuditEvent>(
-                new SimpleError($"Missing audit document {documentId}.", WorkflowErrorCodes.UnknownEvent));
+                new SimpleError($"Missing audit document {documentId}.", BriveRelErrors.UnknownEvent));
         }
 
         // Missing and undeserializable documents both report UnknownEvent.
-        return PersistenceJson.TryDeserialize<AdminAuditEvent>(value.Value.GetRawText(), WorkflowErrorCodes.UnknownEvent);
+        return PersistenceJson.TryDeserialize<AdminAuditEvent>(value.Value.GetRawText(), BriveRelErrors.UnknownEvent);
     }
 }

@@ -78,7 +78,7 @@ public sealed class DallaBexDefinitionStore : IWorkflowDefinitionStore
             return Task.FromResult(Result.Error<WorkflowDefinition>(
                 new SimpleError(
                     $"Definition {workflowId}/{version.ToString(CultureInfo.InvariantCulture)} not found for tenant {tenantId}.",
-                    WorkflowErrorCodes.DefinitionNotFound)));
+                    BriveRelErrors.DefinitionNotFound)));
         }
 
         // A missing definitionJson property reports DefinitionNotFound, while an empty or blank
@@ -88,7 +88,7 @@ public sealed class DallaBexDefinitionStore : IWorkflowDefinitionStore
             return Task.FromResult(Result.Error<WorkflowDefinition>(
                 new SimpleError(
                     $"Definition document '{documentId}' is missing definitionJson.",
-                    WorkflowErrorCodes.DefinitionNotFound)));
+                    BriveRelErrors.DefinitionNotFound)));
         }
 
         string? definitionJson = jsonElement.GetString();
@@ -97,7 +97,7 @@ public sealed class DallaBexDefinitionStore : IWorkflowDefinitionStore
             return Task.FromResult(Result.Error<WorkflowDefinition>(
                 new SimpleError(
                     $"Definition document '{documentId}' has null definitionJson.",
-                    WorkflowErrorCodes.InvalidDefinition)));
+                    BriveRelErrors.InvalidDefinition)));
         }
 
         return Task.FromResult(WorkflowJsonSerializer.TryDeserializeDefinition(definitionJson!));

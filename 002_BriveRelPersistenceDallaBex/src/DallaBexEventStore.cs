@@ -75,7 +75,7 @@ public sealed class DallaBexEventStore : IEventStore
             return Task.FromResult(Result.Error(
                 new SimpleError(
                     $"Expected revision {expectedRevision.ToString(CultureInfo.InvariantCulture)} but stream is at {current.ToString(CultureInfo.InvariantCulture)}.",
-                    WorkflowErrorCodes.RevisionConflict)));
+                    BriveRelErrors.RevisionConflict)));
         }
 
         // An empty batch with the right revision succeeds, but it records neither an owner nor a
@@ -161,7 +161,7 @@ public sealed class DallaBexEventStore : IEventStore
                 return Task.FromResult(Result.Error<IReadOnlyList<HistoryEvent>>(
                     new SimpleError(
                         $"Event document '{documentId}' is missing eventJson.",
-                        WorkflowErrorCodes.UnknownEvent)));
+                        BriveRelErrors.UnknownEvent)));
             }
 
             string? eventJson = eventJsonElement.GetString();
@@ -170,7 +170,7 @@ public sealed class DallaBexEventStore : IEventStore
                 return Task.FromResult(Result.Error<IReadOnlyList<HistoryEvent>>(
                     new SimpleError(
                         $"Event document '{documentId}' has null eventJson.",
-                        WorkflowErrorCodes.UnknownEvent)));
+                        BriveRelErrors.UnknownEvent)));
             }
 
             Result<HistoryEvent> deserialized = WorkflowJsonSerializer.TryDeserializeEvent(eventJson);

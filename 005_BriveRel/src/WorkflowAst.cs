@@ -17,9 +17,6 @@ public sealed record ActivityDefinition(ActivityRef Ref);
 
 // ── Control-flow nodes ────────────────────────────────────────────────────────
 
-/// <summary>A node in the control-flow graph.</summary>
-public abstract record ControlFlowNode;
-
 /// <summary>Schedule a named activity with an optional input mapping.</summary>
 public sealed record ActivityNode(string ActivityName) : ControlFlowNode
 {
@@ -46,9 +43,6 @@ public sealed record ChoiceNode(
     ControlFlowNode Default) : ControlFlowNode;
 
 // ── History events ────────────────────────────────────────────────────────────
-
-/// <summary>A point in the workflow execution history.</summary>
-public abstract record HistoryEvent;
 
 /// <summary>An activity was scheduled in the workflow history.</summary>
 public sealed record ActivityScheduledEvent : HistoryEvent

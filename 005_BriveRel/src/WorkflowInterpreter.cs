@@ -178,5 +178,5 @@ public static class WorkflowInterpreter
     public static bool IsTerminal(WorkflowInstanceStatus status) =>
         status is WorkflowInstanceStatus.Completed
             or WorkflowInstanceStatus.Failed
-            or WorkflowInstanceStatus.Cancelled;
+            or WorkflowInstanceStatus.Canceled;
 }

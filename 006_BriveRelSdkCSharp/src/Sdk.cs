@@ -114,7 +114,9 @@ public sealed class WorkflowBuilder
         ActivityRef reference = new(
             activityName,
             inputType.FullName ?? inputType.Name,
-            outputType.FullName ?? outputType.Name);
+            outputType.FullName ?? outputType.Name,
+            null,
+            null);
         _activities[activityName] = new ActivityDefinition(reference);
     }
 }

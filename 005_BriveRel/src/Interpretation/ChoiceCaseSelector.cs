@@ -41,7 +41,7 @@ internal static class ChoiceCaseSelector
                 ? Result.Success<string>("")
                 : Result.Error<string>(new SimpleError(
                     "Choice when-path matched no case and no default branch is defined.",
-                    ErrorCodes.InterpreterInvariant,
+                    BriveRelErrors.InterpreterInvariant,
                     ErrorSeverity.Critical));
         }
 
@@ -69,7 +69,7 @@ internal static class ChoiceCaseSelector
 
         return Result.Error<string>(new SimpleError(
             "Choice selector did not match a case and no default branch is defined.",
-            ErrorCodes.InterpreterInvariant,
+            BriveRelErrors.InterpreterInvariant,
             ErrorSeverity.Critical));
     }
 

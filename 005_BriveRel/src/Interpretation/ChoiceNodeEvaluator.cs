@@ -60,7 +60,7 @@ internal sealed class ChoiceNodeEvaluator : INodeEvaluator
             new FailWorkflowCommand
             {
                 NodeRef = nodeRef,
-                ErrorCode = ErrorCodes.InterpreterInvariant,
+                ErrorCode = BriveRelErrors.InterpreterInvariant,
                 ErrorMessage = message
             }
         };

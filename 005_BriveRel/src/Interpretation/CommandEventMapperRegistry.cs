@@ -57,7 +57,7 @@ internal static class CommandEventMapperRegistry
             return Result.Error<IReadOnlyList<HistoryEvent>>(
                 new SimpleError(
                     $"Unknown workflow command kind '{resolved.GetType().Name}'.",
-                    ErrorCodes.InterpreterInvariant,
+                    BriveRelErrors.InterpreterInvariant,
                     ErrorSeverity.Critical));
         }
 
@@ -95,7 +95,7 @@ internal static class CommandEventMapperRegistry
                 return Result.Error<IReadOnlyList<HistoryEvent>>(
                     new SimpleError(
                         $"Unknown workflow command kind '{resolved.GetType().Name}'.",
-                        ErrorCodes.InterpreterInvariant,
+                        BriveRelErrors.InterpreterInvariant,
                         ErrorSeverity.Critical));
             }
 

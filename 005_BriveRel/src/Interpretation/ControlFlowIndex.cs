@@ -22,7 +22,7 @@ internal static class ControlFlowIndex
             return Result.Error<InterpreterState>(
                 new SimpleError(
                     "Choice selected while the cursor is not a choice.",
-                    ErrorCodes.InterpreterInvariant,
+                    BriveRelErrors.InterpreterInvariant,
                     ErrorSeverity.Critical));
         }
 
@@ -39,7 +39,7 @@ internal static class ControlFlowIndex
             return Result.Error<InterpreterState>(
                 new SimpleError(
                     "Loop iteration recorded while not inside a loop.",
-                    ErrorCodes.InterpreterInvariant,
+                    BriveRelErrors.InterpreterInvariant,
                     ErrorSeverity.Critical));
         }
 
@@ -71,7 +71,7 @@ internal static class ControlFlowIndex
             return Result.Error<InterpreterState>(
                 new SimpleError(
                     "Parallel fork while a fork is already active.",
-                    ErrorCodes.InterpreterInvariant,
+                    BriveRelErrors.InterpreterInvariant,
                     ErrorSeverity.Critical));
         }
 
@@ -82,7 +82,7 @@ internal static class ControlFlowIndex
             return Result.Error<InterpreterState>(
                 new SimpleError(
                     "Parallel fork while the cursor is not a parallel or inclusive node.",
-                    ErrorCodes.InterpreterInvariant,
+                    BriveRelErrors.InterpreterInvariant,
                     ErrorSeverity.Critical));
         }
 
@@ -110,7 +110,7 @@ internal static class ControlFlowIndex
             return Result.Error<InterpreterState>(
                 new SimpleError(
                     "Parallel join does not match the active fork.",
-                    ErrorCodes.InterpreterInvariant,
+                    BriveRelErrors.InterpreterInvariant,
                     ErrorSeverity.Critical));
         }
 
@@ -139,7 +139,7 @@ internal static class ControlFlowIndex
             return Result.Error<InterpreterState>(
                 new SimpleError(
                     "Compensation started while the cursor is not a compensation scope.",
-                    ErrorCodes.InterpreterInvariant,
+                    BriveRelErrors.InterpreterInvariant,
                     ErrorSeverity.Critical));
         }
 

@@ -16,7 +16,7 @@ internal static class CronSchedule
         {
             return Result.Error<TimeSpan>(new Robotico.Result.Errors.SimpleError(
                 "Cron expression must be 5 Unix fields (minute hour day-of-month month day-of-week).",
-                ErrorCodes.InvalidDefinition,
+                BriveRelErrors.InvalidDefinition,
                 Robotico.Result.Errors.ErrorSeverity.Critical));
         }
 
@@ -55,7 +55,7 @@ internal static class CronSchedule
 
         return Result.Error<TimeSpan>(new Robotico.Result.Errors.SimpleError(
             "Cron expression does not fire within a year.",
-            ErrorCodes.InvalidDefinition,
+            BriveRelErrors.InvalidDefinition,
             Robotico.Result.Errors.ErrorSeverity.Critical));
     }
 

@@ -23,7 +23,7 @@ internal sealed class CronWaitNodeEvaluator : INodeEvaluator
                 new FailWorkflowCommand
                 {
                     NodeRef = cron.NodeRef,
-                    ErrorCode = ErrorCodes.InvalidDefinition,
+                    ErrorCode = BriveRelErrors.InvalidDefinition,
                     ErrorMessage = "Cron expression must be 5 Unix fields (minute hour day-of-month month day-of-week)."
                 }
             };

@@ -23,7 +23,7 @@ internal sealed class InclusiveNodeEvaluator : INodeEvaluator
                     new FailWorkflowCommand
                     {
                         NodeRef = inclusive.NodeRef,
-                        ErrorCode = WorkflowErrorCodes.InvalidDefinition,
+                        ErrorCode = BriveRelErrors.InvalidDefinition,
                         ErrorMessage = "Inclusive split matched zero branches."
                     }
                 };

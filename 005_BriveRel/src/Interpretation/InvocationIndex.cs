@@ -20,7 +20,7 @@ internal static class InvocationIndex
         {
             return Result.Error<InterpreterState>(new SimpleError(
                 $"Invocation '{invocationId}' is already pending.",
-                WorkflowErrorCodes.InterpreterInvariant));
+                BriveRelErrors.InterpreterInvariant));
         }
 
         // The duplicate check against records applies only when invocations are tracked.
@@ -28,7 +28,7 @@ internal static class InvocationIndex
         {
             return Result.Error<InterpreterState>(new SimpleError(
                 $"Invocation '{invocationId}' is already recorded.",
-                WorkflowErrorCodes.InterpreterInvariant));
+                BriveRelErrors.InterpreterInvariant));
         }
 
         var pending = state.PendingInvocationIds.ToList();

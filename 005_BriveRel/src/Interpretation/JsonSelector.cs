@@ -50,7 +50,7 @@ internal static class JsonSelector
 
         return Result.Error<string>(new SimpleError(
             $"Unknown activity input mapping '{mapping}'.",
-            WorkflowErrorCodes.InvalidDefinition));
+            BriveRelErrors.InvalidDefinition));
     }
 
     /// <summary>
@@ -84,7 +84,7 @@ internal static class JsonSelector
         {
             return Result.Error<JsonElement>(new SimpleError(
                 "JSON path must start with '$.'.",
-                WorkflowErrorCodes.InvalidDefinition));
+                BriveRelErrors.InvalidDefinition));
         }
 
         try
@@ -100,7 +100,7 @@ internal static class JsonSelector
                 {
                     return Result.Error<JsonElement>(new SimpleError(
                         $"JSON path '{path}' was not found.",
-                        WorkflowErrorCodes.InterpreterInvariant));
+                        BriveRelErrors.InterpreterInvariant));
                 }
             }
 
@@ -110,7 +110,7 @@ internal static class JsonSelector
         {
             return Result.Error<JsonElement>(new SimpleError(
                 "JSON path target is not JSON.",
-                WorkflowErrorCodes.InterpreterInvariant));
+                BriveRelErrors.InterpreterInvariant));
         }
     }
 }

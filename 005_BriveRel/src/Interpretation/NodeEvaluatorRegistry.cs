@@ -35,7 +35,7 @@ internal static class NodeEvaluatorRegistry
                 new FailWorkflowCommand
                 {
                     NodeRef = node.NodeRef,
-                    ErrorCode = WorkflowErrorCodes.InvalidDefinition,
+                    ErrorCode = BriveRelErrors.InvalidDefinition,
                     ErrorMessage = $"Unknown control-flow node kind '{node.GetType().Name}'."
                 }
             };

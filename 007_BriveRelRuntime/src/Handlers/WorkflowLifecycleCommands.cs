@@ -100,7 +100,7 @@ internal sealed class WorkflowLifecycleCommands
         // AcceptCancel lets an already-cancelled instance through, so this check turns a repeated
         // cancel into a success without appending a second cancel event or decrementing the active
         // count again.
-        if (context.State.Status == WorkflowInstanceStatus.Cancelled)
+        if (context.State.Status == WorkflowInstanceStatus.Canceled)
         {
             return Result.Success();
         }
@@ -164,7 +164,7 @@ internal sealed class WorkflowLifecycleCommands
     {
         // Cancelled is checked before the general terminal test so that cancelling twice is
         // accepted while other terminal states are refused.
-        if (state.Status == WorkflowInstanceStatus.Cancelled)
+        if (state.Status == WorkflowInstanceStatus.Canceled)
         {
             return Result.Success();
         }
