@@ -183,6 +183,14 @@ internal sealed class WorkflowEngineContext
 			return Result.Error<AppliedInstanceCursor>(snapshotError);
 		}
 
+		// The header follows the stream: new status, revision and the node of the top frame.
+		string? currentStepRef = after.Frames.Count > 0 ? after.Frames[^1].NodeRef : null;
+		Result headerResult = await InstanceStore.UpsertAsync(new WorkflowInstanceHeader(tenantId, instanceId, definition.Metadata.WorkflowId, definition.Metadata.Version, after.Status, currentStepRef, newRevision), cancellationToken).ConfigureAwait(false);
+		if (headerResult.IsError(out IError headerError)) {
+			return Result.Error<AppliedInstanceCursor>(headerError);
+		}
+
+		Observables.RaiseInstanceStateChanged(instanceId, after.Status, currentStepRef, newRevision);
 		return Result.Success(new AppliedInstanceCursor(after, newRevision));
 	}
 

@@ -49,14 +49,12 @@ public sealed class LorrovexAsyncCollectionSession : ILorrovexAsyncCollection
                 state,
                 _collectionName,
                 documentId,
-                _database.EnrichUtf8ForCommit(state, _collectionName, documentId, utf8JsonObject, includeCreatedAt: true),
-                validateInput: true,
-                reuseCanonicalBytes: true);
+                _database.EnrichUtf8ForCommit(state, _collectionName, documentId, utf8JsonObject, isInsert: true));
         }, new LorrovexWriteOperation(
             LorrovexWriteOperationKind.Upsert,
             _collectionName,
             documentId,
-            documentUtf8: utf8JsonObject), cancellationToken);
+            Utf8Payload: utf8JsonObject), cancellationToken);
     }
 
     private Task InsertUtf8GeneratedAsync(
@@ -78,14 +76,12 @@ public sealed class LorrovexAsyncCollectionSession : ILorrovexAsyncCollection
                 state,
                 _collectionName,
                 documentId,
-                enriched,
-                validateInput: true,
-                reuseCanonicalBytes: true);
+                enriched);
         }, new LorrovexWriteOperation(
             LorrovexWriteOperationKind.Upsert,
             _collectionName,
             documentId,
-            documentUtf8: enriched), cancellationToken);
+            Utf8Payload: enriched), cancellationToken);
     }
 
     /// <summary>
@@ -108,7 +104,7 @@ public sealed class LorrovexAsyncCollectionSession : ILorrovexAsyncCollection
                 LorrovexWriteOperationKind.Upsert,
                 _collectionName,
                 entry.DocumentId,
-                documentUtf8: entry.Utf8JsonObject));
+                Utf8Payload: entry.Utf8JsonObject));
         }
 
         // If every entry already matches what is stored, the whole batch is skipped and nothing
@@ -137,7 +133,7 @@ public sealed class LorrovexAsyncCollectionSession : ILorrovexAsyncCollection
                 state,
                 _collectionName,
                 documentId,
-                _database.EnrichJsonElementForCommit(state, _collectionName, documentId, document, includeCreatedAt: true));
+                _database.EnrichJsonElementForCommit(state, _collectionName, documentId, document, isInsert: true));
         }, new LorrovexWriteOperation(
             LorrovexWriteOperationKind.Upsert,
             _collectionName,
@@ -177,7 +173,7 @@ public sealed class LorrovexAsyncCollectionSession : ILorrovexAsyncCollection
                 state,
                 _collectionName,
                 documentId,
-                _database.EnrichJsonElementForCommit(state, _collectionName, documentId, document, includeCreatedAt: false));
+                _database.EnrichJsonElementForCommit(state, _collectionName, documentId, document, isInsert: false));
         }, new LorrovexWriteOperation(
             LorrovexWriteOperationKind.Upsert,
             _collectionName,
@@ -209,14 +205,12 @@ public sealed class LorrovexAsyncCollectionSession : ILorrovexAsyncCollection
                 state,
                 _collectionName,
                 documentId,
-                _database.EnrichUtf8ForCommit(state, _collectionName, documentId, utf8JsonObject, includeCreatedAt: false),
-                validateInput: true,
-                reuseCanonicalBytes: true);
+                _database.EnrichUtf8ForCommit(state, _collectionName, documentId, utf8JsonObject, isInsert: false));
         }, new LorrovexWriteOperation(
             LorrovexWriteOperationKind.Upsert,
             _collectionName,
             documentId,
-            documentUtf8: utf8JsonObject), cancellationToken);
+            Utf8Payload: utf8JsonObject), cancellationToken);
     }
 
     /// <inheritdoc />
@@ -479,66 +473,66 @@ public sealed class LorrovexAsyncCollectionSession : ILorrovexAsyncCollection
     }
 
     /// <inheritdoc />
-    public IAsyncEnumerable<Query.LorrovexDocumentQueryBatch> EnumerateDocumentIdBatchesAsync(
+    public IAsyncEnumerable<LorrovexDocumentQueryBatch> EnumerateDocumentIdBatchesAsync(
         int maxIdsPerBatch,
         CancellationToken cancellationToken = default)
         => EnumerateDocumentIdBatchesAsync(
-            new Query.LorrovexDocumentQueryStreamOptions(maxIdsPerBatch),
+            new LorrovexDocumentQueryStreamOptions(maxIdsPerBatch),
             cancellationToken);
 
     /// <inheritdoc />
-    public IAsyncEnumerable<Query.LorrovexDocumentQueryBatch> EnumerateDocumentIdBatchesAsync(
-        Query.LorrovexDocumentQueryStreamOptions options,
+    public IAsyncEnumerable<LorrovexDocumentQueryBatch> EnumerateDocumentIdBatchesAsync(
+        LorrovexDocumentQueryStreamOptions options,
         CancellationToken cancellationToken = default)
         => DallaBex.Query.LorrovexCollectionDocumentIdBatchEnumerable.EnumerateAsync(
             _database, _collectionName, options, cancellationToken);
 
     /// <inheritdoc />
-    public IObservable<Query.LorrovexDocumentQueryBatch> ObserveDocumentIdBatches(int maxIdsPerBatch)
-        => ObserveDocumentIdBatches(new Query.LorrovexDocumentQueryStreamOptions(maxIdsPerBatch));
+    public IObservable<LorrovexDocumentQueryBatch> ObserveDocumentIdBatches(int maxIdsPerBatch)
+        => ObserveDocumentIdBatches(new LorrovexDocumentQueryStreamOptions(maxIdsPerBatch));
 
     /// <inheritdoc />
-    public IObservable<Query.LorrovexDocumentQueryBatch> ObserveDocumentIdBatches(
-        Query.LorrovexDocumentQueryStreamOptions options)
+    public IObservable<LorrovexDocumentQueryBatch> ObserveDocumentIdBatches(
+        LorrovexDocumentQueryStreamOptions options)
         => new DallaBex.Query.LorrovexCollectionDocumentIdBatchObservable(
             _database, _collectionName, options);
 
     /// <inheritdoc />
-    public IAsyncEnumerable<Query.LorrovexDocumentQueryBatch> EnumerateSecondaryIndexDocumentIdBatchesAsync(
+    public IAsyncEnumerable<LorrovexDocumentQueryBatch> EnumerateSecondaryIndexDocumentIdBatchesAsync(
         string topLevelJsonPropertyName,
-        Query.LorrovexIndexedFieldQuery query,
+        LorrovexIndexedFieldQuery query,
         int maxIdsPerBatch,
         CancellationToken cancellationToken = default)
         => EnumerateSecondaryIndexDocumentIdBatchesAsync(
             topLevelJsonPropertyName,
             query,
-            new Query.LorrovexDocumentQueryStreamOptions(maxIdsPerBatch),
+            new LorrovexDocumentQueryStreamOptions(maxIdsPerBatch),
             cancellationToken);
 
     /// <inheritdoc />
-    public IAsyncEnumerable<Query.LorrovexDocumentQueryBatch> EnumerateSecondaryIndexDocumentIdBatchesAsync(
+    public IAsyncEnumerable<LorrovexDocumentQueryBatch> EnumerateSecondaryIndexDocumentIdBatchesAsync(
         string topLevelJsonPropertyName,
-        Query.LorrovexIndexedFieldQuery query,
-        Query.LorrovexDocumentQueryStreamOptions options,
+        LorrovexIndexedFieldQuery query,
+        LorrovexDocumentQueryStreamOptions options,
         CancellationToken cancellationToken = default)
         => DallaBex.Query.LorrovexSecondaryIndexDocumentIdBatchEnumerable.EnumerateAsync(
             _database, _collectionName, topLevelJsonPropertyName, query, options, cancellationToken);
 
     /// <inheritdoc />
-    public IObservable<Query.LorrovexDocumentQueryBatch> ObserveSecondaryIndexDocumentIdBatches(
+    public IObservable<LorrovexDocumentQueryBatch> ObserveSecondaryIndexDocumentIdBatches(
         string topLevelJsonPropertyName,
-        Query.LorrovexIndexedFieldQuery query,
+        LorrovexIndexedFieldQuery query,
         int maxIdsPerBatch)
         => ObserveSecondaryIndexDocumentIdBatches(
             topLevelJsonPropertyName,
             query,
-            new Query.LorrovexDocumentQueryStreamOptions(maxIdsPerBatch));
+            new LorrovexDocumentQueryStreamOptions(maxIdsPerBatch));
 
     /// <inheritdoc />
-    public IObservable<Query.LorrovexDocumentQueryBatch> ObserveSecondaryIndexDocumentIdBatches(
+    public IObservable<LorrovexDocumentQueryBatch> ObserveSecondaryIndexDocumentIdBatches(
         string topLevelJsonPropertyName,
-        Query.LorrovexIndexedFieldQuery query,
-        Query.LorrovexDocumentQueryStreamOptions options)
+        LorrovexIndexedFieldQuery query,
+        LorrovexDocumentQueryStreamOptions options)
         => new DallaBex.Query.LorrovexSecondaryIndexDocumentIdBatchObservable(
             _database, _collectionName, topLevelJsonPropertyName, query, options);
 }

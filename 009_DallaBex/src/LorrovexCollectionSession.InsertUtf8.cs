@@ -34,8 +34,8 @@ public sealed partial class LorrovexCollectionSession
                 }
 
                 // Enrichment needs the commit state, so it runs inside the commit callback, and
-                // isCreate is true because the existence check just above has passed.
-                var objBytes = _database.EnrichUtf8ForCommit(state, _collectionName, documentId, utf8JsonObject, isCreate: true);
+                // isInsert is true because the existence check just above has passed.
+                var objBytes = _database.EnrichUtf8ForCommit(state, _collectionName, documentId, utf8JsonObject, isInsert: true);
                 LorrovexDocumentPlaceMutations.UpsertUtf8(state, _collectionName, documentId, objBytes, true, stampOnMutation);
             },
             new LorrovexWriteOperation(

@@ -44,7 +44,7 @@ public sealed partial class LorrovexCollectionSession
                     state,
                     _collectionName,
                     documentId,
-                    _database.EnrichJsonElementForCommit(state, _collectionName, documentId, document, isCreate: true));
+                    _database.EnrichJsonElementForCommit(state, _collectionName, documentId, document, isInsert: true));
             },
             new LorrovexWriteOperation(
                 LorrovexWriteOperationKind.Upsert,
@@ -78,7 +78,7 @@ public sealed partial class LorrovexCollectionSession
         }
         else
         {
-            LorrovexStoredField.ThrowIfAbsent(found: false, documentId);
+            LorrovexStoredField.ThrowIfAbsent(present: false, documentId);
         }
 
         _database.CommitImmediate(
@@ -99,7 +99,7 @@ public sealed partial class LorrovexCollectionSession
                     state,
                     _collectionName,
                     documentId,
-                    _database.EnrichJsonElementForCommit(state, _collectionName, documentId, document, isCreate: false));
+                    _database.EnrichJsonElementForCommit(state, _collectionName, documentId, document, isInsert: false));
             },
             new LorrovexWriteOperation(
                 LorrovexWriteOperationKind.Upsert,
@@ -130,7 +130,7 @@ public sealed partial class LorrovexCollectionSession
         }
         else
         {
-            LorrovexStoredField.ThrowIfAbsent(found: false, documentId);
+            LorrovexStoredField.ThrowIfAbsent(present: false, documentId);
         }
 
         const bool stampOnMutation = true;
@@ -147,7 +147,7 @@ public sealed partial class LorrovexCollectionSession
                         $"Document '{documentId}' not found.");
                 }
 
-                var objBytes = _database.EnrichUtf8ForCommit(state, _collectionName, documentId, utf8JsonObject, isCreate: false);
+                var objBytes = _database.EnrichUtf8ForCommit(state, _collectionName, documentId, utf8JsonObject, isInsert: false);
                 LorrovexDocumentPlaceMutations.UpsertUtf8(state, _collectionName, documentId, objBytes, true, stampOnMutation);
             },
             new LorrovexWriteOperation(

@@ -64,7 +64,7 @@ internal sealed class LorrovexCollectionSortedKeyIndex
         var between = lexicographicSet.GetViewBetween(lo, hi);
         if (maxExclusive is null)
         {
-            return new ArrayStorage<string>(between.ToArray());
+            return between.ToArray();
         }
 
         var result = new List<string>();

@@ -1,4 +1,3 @@
-using Robotico.Immortal.Persistence;
 
 namespace DallaBex;
 

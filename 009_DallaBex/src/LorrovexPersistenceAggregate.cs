@@ -1,6 +1,5 @@
 namespace DallaBex;
 
-using ValmeDor.Transport;
 
 /// <summary>
 /// Instance-scoped persistence context: identity codecs, V3 delta cache, fast-path coalescing,

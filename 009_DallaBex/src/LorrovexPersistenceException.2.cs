@@ -61,6 +61,59 @@ public enum LorrovexPersistenceErrorCode
     EncryptionCryptoFailed = 53,
 
     InternalInvariant = 99,
+
+    /// <summary>Primary file structure: a blob, catalog or footer checksum did not match.</summary>
+    ChecksumMismatch = 100,
+
+    CorruptedPrimaryFile = 101,
+
+    MalformedPrimarySnapshot = 102,
+
+    PrimaryDataFileNotFound = 103,
+
+    UnsupportedFormat = 104,
+
+    UnsupportedFormatVersion = 105,
+
+    InvalidFormat = 106,
+
+    /// <summary>Snapshot and paged-primary decoding.</summary>
+    CorruptSnapshot = 110,
+
+    IncompleteSnapshot = 111,
+
+    SnapshotCorrupted = 112,
+
+    SnapshotTruncated = 113,
+
+    SnapshotIntegrityFailure = 114,
+
+    SnapshotDeserializationFailed = 115,
+
+    /// <summary>Journal replay and journal line decoding.</summary>
+    JournalReplayFailed = 120,
+
+    JournalUnsupportedFormatVersion = 121,
+
+    CorruptJournalChecksum = 122,
+
+    LineIntegrityMismatch = 123,
+
+    PersistenceCorruption = 124,
+
+    PersistenceInvalidJson = 125,
+
+    PersistenceSequenceGap = 126,
+
+    /// <summary>Commit-time primary writes.</summary>
+    WritePrimarySnapshotFailed = 130,
+
+    PackedVolumeInPlaceCommitFailed = 131,
+
+    /// <summary>The live file did not have the length the commit seam expected.</summary>
+    LiveFileSeamUnexpectedFileLength = 132,
+
+    LorrovexTechnicalFailure = 140,
 }
 
 /// <summary>

@@ -1,4 +1,3 @@
-using Robotico.Result.Error;
 
 namespace DallaBex;
 
@@ -17,7 +16,7 @@ internal static class LorrovexPersistenceKernelErrors
             "Journal append failed during commit. Dispose this handle and reopen or restore from backup.",
             innerException,
             new LorrovexPersistenceFailureContext(
-                LorrovexPersistenceStage.JournalAppend,
+                LorrovexPersistenceStage.WriteJournalDuringCommit,
                 databaseFilePath,
                 ExpectedSequence: expectedSequence));
 
@@ -30,7 +29,7 @@ internal static class LorrovexPersistenceKernelErrors
             "Primary snapshot write failed during commit. Dispose this handle and reopen or restore from backup.",
             innerException,
             new LorrovexPersistenceFailureContext(
-                LorrovexPersistenceStage.PrimarySnapshotWrite,
+                LorrovexPersistenceStage.WritePrimarySnapshotDuringCommit,
                 databaseFilePath,
                 ExpectedSequence: expectedSequence));
 }

@@ -1252,7 +1252,7 @@ internal static class LorrovexUtf8JsonFieldAccess
             LorrovexWriteOperationKind.SetInt64Field,
             collection,
             documentId,
-            payload: null,
+            Payload: null,
             LorrovexBinaryJournalPatchPayload.EncodeSetInt64(fieldName, value));
     }
 
@@ -1266,7 +1266,7 @@ internal static class LorrovexUtf8JsonFieldAccess
             LorrovexWriteOperationKind.SetStringField,
             collection,
             documentId,
-            payload: null,
+            Payload: null,
             LorrovexBinaryJournalPatchPayload.EncodeSetString(fieldName, value));
     }
 
@@ -1279,7 +1279,7 @@ internal static class LorrovexUtf8JsonFieldAccess
             LorrovexWriteOperationKind.UnsetField,
             collection,
             documentId,
-            payload: null,
+            Payload: null,
             LorrovexBinaryJournalPatchPayload.EncodeUnset(fieldName));
     }
 
@@ -1763,7 +1763,7 @@ internal static class LorrovexUtf8JsonFieldAccess
             LorrovexWriteOperationKind.IncrementInt64Field,
             collection,
             documentId,
-            payload: null,
+            Payload: null,
             LorrovexBinaryJournalPatchPayload.EncodeIncrement(fieldName, delta));
     }
 
@@ -1777,7 +1777,7 @@ internal static class LorrovexUtf8JsonFieldAccess
             LorrovexWriteOperationKind.SetBoolField,
             collection,
             documentId,
-            payload: null,
+            Payload: null,
             LorrovexBinaryJournalPatchPayload.EncodeSetBool(fieldName, value));
     }
 

@@ -86,12 +86,12 @@ internal sealed class LorrovexV3PrimaryCommitCache
         // identical to the file without rereading it.
         var updated = _lastPrimaryBytes;
         LorrovexPrimaryV3InPlaceCommit.Execute(
-            pathForDiagnostics: string.Empty,
+            path: string.Empty,
             truncateOffset: truncateOffset,
             tail: tail,
             sequence: sequence,
             schemaVersion: schemaVersion,
-            randomWriteInPlace: (offset, data) =>
+            writeAt: (offset, data) =>
             {
                 var o = checked((int)offset);
                 // Writes past the end grow the array. For example, 10 bytes at offset 95 into a
@@ -105,7 +105,7 @@ internal sealed class LorrovexV3PrimaryCommitCache
 
                 data.CopyTo(updated.AsSpan(o));
             },
-            randomSetFileLengthInPlace: len =>
+            setLength: len =>
             {
                 var n = checked((int)len);
                 // Truncates or zero-extends to the exact length, as a file length change would.
@@ -118,8 +118,8 @@ internal sealed class LorrovexV3PrimaryCommitCache
 
                 updated = resized;
             },
-            computeCrc32Tail: () => LorrovexIeeeCrc32.Compute(updated.AsSpan()),
-            getCurrentFileLength: () => updated.Length);
+            computeBodyCrc: () => LorrovexIeeeCrc32.Compute(updated.AsSpan()),
+            getLength: () => updated.Length);
 
         _lastPrimaryBytes = updated;
         _lastParsed = parsed;

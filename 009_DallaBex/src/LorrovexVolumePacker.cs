@@ -242,8 +242,8 @@ namespace DallaBex
                     () => ComputeRangeCrc(read, path, 0, logical),
                     () => logical,
                     hint,
-                    walStream: null,
-                    flushDurable: session.FlushDataDurable,
+                    crcStream: null,
+                    flushWrittenData: session.FlushDataDurable,
                     arenaAppendLength: arenaAppendLength);
 
                 // This clamp stops logical from going below the primary length, so the left slide

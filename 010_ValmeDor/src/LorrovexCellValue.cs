@@ -1,8 +1,6 @@
 using System.Buffers.Binary;
 using System.Numerics;
 using System.Text.Json;
-using ValmeDor.Features;
-using ValmeDor.Internal;
 using Robotico.Result;
 using Robotico.Result.Errors;
 
@@ -23,6 +21,17 @@ namespace ValmeDor;
 /// </remarks>
 public readonly struct LorrovexCellValue : IEquatable<LorrovexCellValue>
 {
+    /// <summary>Largest UTF-8 payload of a string or JSON cell (<see cref="LorrovexSlabV2Limits.MaxUtf8ByteLength"/>).</summary>
+    public const int MaxUtf8PayloadBytes = LorrovexSlabV2Limits.MaxUtf8ByteLength;
+    /// <summary>Largest binary payload (<see cref="LorrovexSlabV2Limits.MaxBinaryByteLength"/>).</summary>
+    public const int MaxBinaryPayloadBytes = LorrovexSlabV2Limits.MaxBinaryByteLength;
+    /// <summary>Largest two's-complement BigInteger payload (<see cref="LorrovexSlabV2Limits.MaxBigIntegerByteLength"/>).</summary>
+    public const int MaxBigIntegerPayloadBytes = LorrovexSlabV2Limits.MaxBigIntegerByteLength;
+    /// <summary>Largest geometry WKB payload (<see cref="LorrovexSlabV2Limits.MaxGeometryWkbByteLength"/>).</summary>
+    public const int MaxGeometryPayloadBytes = LorrovexSlabV2Limits.MaxGeometryWkbByteLength;
+    /// <summary>Largest NdArray body (<see cref="LorrovexSlabV2Limits.MaxNdArrayBodyByteLength"/>).</summary>
+    public const int MaxNdArrayBodyBytes = LorrovexSlabV2Limits.MaxNdArrayBodyByteLength;
+
     private readonly ValmeDorType _wire;
     private readonly bool _null;
     private readonly long _i64;
@@ -302,10 +311,10 @@ public readonly struct LorrovexCellValue : IEquatable<LorrovexCellValue>
     /// Wraps a numeric measurement (value + absolute one-sigma uncertainty).
     /// </summary>
     public static LorrovexCellValue Measurement(double value, double sigma) =>
-        Measurement(new Features.LorrovexMeasurement(value, sigma));
+        Measurement(new LorrovexMeasurement(value, sigma));
 
-    /// <summary>Wraps a pre-validated <see cref="Features.LorrovexMeasurement"/>.</summary>
-    public static LorrovexCellValue Measurement(Features.LorrovexMeasurement measurement)
+    /// <summary>Wraps a pre-validated <see cref="LorrovexMeasurement"/>.</summary>
+    public static LorrovexCellValue Measurement(LorrovexMeasurement measurement)
     {
         long valueBits = BitConverter.DoubleToInt64Bits(measurement.Value);
         long sigmaBits = BitConverter.DoubleToInt64Bits(measurement.Sigma);
@@ -322,10 +331,10 @@ public readonly struct LorrovexCellValue : IEquatable<LorrovexCellValue>
     /// exceeds 256 bytes.
     /// </summary>
     public static LorrovexCellValue Quantity(double value, string unit) =>
-        Quantity(new Features.LorrovexQuantity(value, unit));
+        Quantity(new LorrovexQuantity(value, unit));
 
-    /// <summary>Wraps a pre-validated <see cref="Features.LorrovexQuantity"/>.</summary>
-    public static LorrovexCellValue Quantity(Features.LorrovexQuantity quantity)
+    /// <summary>Wraps a pre-validated <see cref="LorrovexQuantity"/>.</summary>
+    public static LorrovexCellValue Quantity(LorrovexQuantity quantity)
     {
         ArgumentNullException.ThrowIfNull(quantity);
         // The limit counts UTF-8 bytes, not chars, so non-ASCII symbols reach it sooner. For
@@ -722,7 +731,7 @@ public readonly struct LorrovexCellValue : IEquatable<LorrovexCellValue>
     }
 
     /// <summary>Returns the measurement value; throws on null or wrong kind.</summary>
-    public Features.LorrovexMeasurement GetMeasurement()
+    public LorrovexMeasurement GetMeasurement()
     {
         if (_null || _wire != ValmeDorType.Measurement)
             throw new InvalidOperationException("Cell is not a non-null Measurement.");
@@ -730,13 +739,13 @@ public readonly struct LorrovexCellValue : IEquatable<LorrovexCellValue>
         // This reverses the unchecked cast in Measurement, so the sigma bits come back exactly as
         // stored.
         double sigma = BitConverter.Int64BitsToDouble(unchecked((long)_u64));
-        return new Features.LorrovexMeasurement(value, sigma);
+        return new LorrovexMeasurement(value, sigma);
     }
 
     /// <summary>Returns the quantity value; throws on null or wrong kind.</summary>
-    public Features.LorrovexQuantity GetQuantity()
+    public LorrovexQuantity GetQuantity()
     {
-        if (_null || _wire != ValmeDorType.Quantity || _ref is not Features.LorrovexQuantity q)
+        if (_null || _wire != ValmeDorType.Quantity || _ref is not LorrovexQuantity q)
             throw new InvalidOperationException("Cell is not a non-null Quantity.");
         return q;
     }
@@ -840,7 +849,7 @@ public readonly struct LorrovexCellValue : IEquatable<LorrovexCellValue>
             ValmeDorType.Measurement =>
                 _i64 == other._i64 && _u64 == other._u64,
             ValmeDorType.Quantity =>
-                _ref is Features.LorrovexQuantity a && other._ref is Features.LorrovexQuantity b && a.Equals(b),
+                _ref is LorrovexQuantity a && other._ref is LorrovexQuantity b && a.Equals(b),
             ValmeDorType.NdArray =>
                 _ref is LorrovexNdArray a && other._ref is LorrovexNdArray b && a.Equals(b),
             ValmeDorType.SiUnit =>
@@ -922,7 +931,7 @@ public readonly struct LorrovexCellValue : IEquatable<LorrovexCellValue>
             ValmeDorType.BigInteger =>
                 cell._ref is BigInteger big ? (24 + big.GetByteCount(isUnsigned: false)) : 16,
             ValmeDorType.Quantity =>
-                cell._ref is Features.LorrovexQuantity q
+                cell._ref is LorrovexQuantity q
                     ? (24 + System.Text.Encoding.UTF8.GetByteCount(q.Unit))
                     : 16,
             ValmeDorType.NdArray =>

@@ -5,7 +5,7 @@ internal static class LorrovexTypeDescriptorExtensions
 {
     /// <summary>Resolves the single declared primary-key ordinal.</summary>
     internal static bool TryGetPrimaryKeyOrdinal(
-        LorrovexTypeDescriptor type,
+        this LorrovexTypeDescriptor type,
         out ushort pkOrdinal,
         out string error)
     {

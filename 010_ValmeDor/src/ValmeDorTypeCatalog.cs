@@ -13,7 +13,7 @@ public static class ValmeDorTypeCatalog
     private static readonly ImmutableArray<ValmeDorTypeInfo> AllOrdered =
     [
         Entry(ValmeDorType.Int32, "int32", "Int32", 4),
-        Entry(ValmeDorType.String, "string", "String", null),
+        Entry(ValmeDorType.Utf8String, "string", "String", null),
         Entry(ValmeDorType.Boolean, "boolean", "Boolean", 1, supportsIndex: false),
         Entry(ValmeDorType.Byte, "byte", "Byte", 1, supportsIndex: false),
         Entry(ValmeDorType.SByte, "sbyte", "SByte", 1, supportsIndex: false),
@@ -26,7 +26,7 @@ public static class ValmeDorTypeCatalog
         Entry(ValmeDorType.Double, "double", "Double", 8, supportsIndex: false),
         Entry(ValmeDorType.Decimal, "decimal", "Decimal", 16, supportsIndex: false),
         Entry(ValmeDorType.Char, "char", "Char", 2, supportsIndex: false),
-        Entry(ValmeDorType.LorrovexBinary, "binary", "Byte[]", null, supportsIndex: false),
+        Entry(ValmeDorType.Binary, "binary", "Byte[]", null, supportsIndex: false),
         Entry(ValmeDorType.Guid, "guid", "Guid", 16, supportsIndex: false),
         Entry(ValmeDorType.DateTime, "datetime", "DateTime", 8, supportsIndex: false),
         Entry(ValmeDorType.DateTimeOffset, "datetimeoffset", "DateTimeOffset", 10, supportsIndex: false),

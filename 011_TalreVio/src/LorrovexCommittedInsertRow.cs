@@ -42,7 +42,7 @@ internal static class LorrovexCommittedInsertRow
                 dense);
         }
 
-        return new LorrovexVersionedRow(logicalTypeName, cells, txn);
+        return new LorrovexVersionedRow(logicalTypeName, cells, txn, 0);
     }
 
     /// <summary>

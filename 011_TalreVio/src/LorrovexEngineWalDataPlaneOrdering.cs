@@ -31,16 +31,13 @@ internal static class LorrovexEngineWalDataPlaneOrdering
     }
 
     /// <summary>
-    /// Row data frames other than RowReplace are not listed, so outside Strict mode they append
+    /// Row data frames are not listed, so outside Strict mode they append
     /// without flushing.
     /// </summary>
     private static bool IsTransactionControlOrIndexControlFrame(LorrovexWalPayloadKind kind)
     {
         return kind is
             LorrovexWalPayloadKind.CommitTxn or
-            LorrovexWalPayloadKind.AbortTxn or
-            LorrovexWalPayloadKind.RowReplace or
-            LorrovexWalPayloadKind.IndexCreateFindBy or
-            LorrovexWalPayloadKind.IndexDropFindBy;
+            LorrovexWalPayloadKind.AbortTxn;
     }
 }

@@ -50,7 +50,7 @@ internal static class LorrovexIndexSeekBatchQuery
                 out var fastRows))
         {
             return Result.Success<IEnumerable<LorrovexRowBatch>>(
-                LorrovexRowBatching.FromMaterializedRows(table, fastRows, options).ToArray());
+                LorrovexRowBatching.FromMaterializedRows(table, fastRows, options, null).ToArray());
         }
 
         // A declared index matched but the fast path declined, so the query fails rather than
@@ -104,7 +104,7 @@ internal static class LorrovexIndexSeekBatchQuery
         }
 
         return Result.Success<IEnumerable<LorrovexRowBatch>>(
-            LorrovexRowBatching.FromMaterializedRows(table, rows, options).ToArray());
+            LorrovexRowBatching.FromMaterializedRows(table, rows, options, null).ToArray());
     }
 
     /// <summary>

@@ -264,7 +264,7 @@ internal static class LorrovexIndexSeekEvaluation
     }
 
     private static bool IsExtractedJsonKeyWire(ValmeDorType wire)
-        => wire is ValmeDorType.String or ValmeDorType.Int32 or ValmeDorType.Int64 or ValmeDorType.Double or ValmeDorType.Bool;
+        => wire is ValmeDorType.Utf8String or ValmeDorType.Int32 or ValmeDorType.Int64 or ValmeDorType.Double or ValmeDorType.Boolean;
 
     private static LorrovexCellValue ResolveSegment(
         ImmutableArray<LorrovexCellValue> cells,

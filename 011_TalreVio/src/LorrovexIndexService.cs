@@ -40,7 +40,7 @@ internal sealed partial class LorrovexIndexService
                 "MDB_BULK_DELETE_INDEX"));
 
         var seek = new LorrovexIndexSeekSpec(
-            [new LorrovexIndexEqualityBinding(predicate.FieldOrdinal, predicate.Value)]);
+            [new LorrovexIndexEqualityBinding(predicate.FieldOrdinal, predicate.Value)], MaxRows: null);
         var collected = TryCollectVisibleRowIndicesForIndexPrefix(table, predicate.LogicalTypeName, seek, committedSnapshotTxnId);
         if (!collected.IsSuccess(out var capture, out var error))
             return Result.Error<int>(error);
@@ -1179,9 +1179,9 @@ internal sealed partial class LorrovexIndexService
             {
                 case PendingInsertCellsBatch cellsBatch:
                     if (logicalTypeName is not null &&
-                        !string.Equals(logicalTypeName, cellsBatch.LogicalTypeName, StringComparison.Ordinal))
+                        !string.Equals(logicalTypeName, cellsBatch.Type, StringComparison.Ordinal))
                         return false;
-                    logicalTypeName = cellsBatch.LogicalTypeName;
+                    logicalTypeName = cellsBatch.Type;
                     // Only one row batch per transaction qualifies. A second batch, or a
                     // single-row insert, falls back to per-row logging.
                     if (!cellsRows.IsDefaultOrEmpty)
@@ -1191,18 +1191,18 @@ internal sealed partial class LorrovexIndexService
                     break;
                 case PendingInsertRowBatchFromPkTemplates pkTemplates:
                     if (logicalTypeName is not null &&
-                        !string.Equals(logicalTypeName, pkTemplates.LogicalTypeName, StringComparison.Ordinal))
+                        !string.Equals(logicalTypeName, pkTemplates.Type, StringComparison.Ordinal))
                         return false;
-                    logicalTypeName = pkTemplates.LogicalTypeName;
+                    logicalTypeName = pkTemplates.Type;
                     if (!cellsRows.IsDefaultOrEmpty)
                         return false;
                     // The first key is taken from a sample row assembled from the first PK and the
                     // first template's columns 1–3. This assumes a four-column template shape and
                     // that every row in the batch shares those index keys.
-                    var sampleTail = pkTemplates.TemplateRowContents[0];
+                    var sampleTail = pkTemplates.CellRows[0];
                     var sample = ImmutableCollectionsMarshal.AsImmutableArray(
                     [
-                        LorrovexCellValue.Int32(pkTemplates.FirstPk),
+                        LorrovexCellValue.Int32(pkTemplates.FirstReplacementPk),
                         sampleTail[1],
                         sampleTail[2],
                         sampleTail[3],
@@ -2971,6 +2971,21 @@ internal sealed partial class LorrovexIndexService
     {
         if (LorrovexSlabV2Codec.TryEncodePrimaryKey(type, cells).IsSuccess(out var keyBytes, out _))
             map.Set(keyBytes, rowIndex);
+    }
+
+    /// <summary>
+    /// Registers a committed row under its primary key by type name; a 4-byte key is mirrored in the Int32 map as
+    /// <see cref="SetPrimaryKeyRowIndex"/> does. Unknown types and keys that do not encode are skipped, as in the
+    /// map overload.
+    /// </summary>
+    internal void RegisterPrimaryKeyRowIndex(string logicalTypeName, int rowIndex, ImmutableArray<LorrovexCellValue> cells)
+    {
+        var type = _s.FindType(logicalTypeName);
+        if (type is null)
+            return;
+
+        if (LorrovexSlabV2Codec.TryEncodePrimaryKey(type, cells).IsSuccess(out var keyBytes, out _))
+            SetPrimaryKeyRowIndex(logicalTypeName, keyBytes, rowIndex);
     }
 
     internal void AppendSecondaryOrderedRowIndexBatch(

@@ -1,7 +1,6 @@
 using System.Collections.Immutable;
 using Robotico.Result;
 using Robotico.Result.Errors;
-using NTSGeometry = ValmeDor.Geometry;
 
 namespace TalreVio;
 

@@ -322,7 +322,7 @@ public sealed class LorrovexLiveDatabase : IDisposable, ILorrovexEngineWriteSess
                 return _persist.RamPersistenceCoordinatorPolicyPressureBytesUnderCurrentEngineLock(walBytes);
             // The read lock is tried for at most 50 ms. On a miss, the getter falls back to the
             // lock-free estimate instead of blocking the caller.
-            if (!_locks.TryEnterReadLock(ms: 50))
+            if (!_locks.TryEnterReadLock(millisecondsTimeout: 50))
                 return _persist.RamPersistenceCoordinatorPolicyPressureBytesLockFree(walBytes);
             try
             {
@@ -345,7 +345,7 @@ public sealed class LorrovexLiveDatabase : IDisposable, ILorrovexEngineWriteSess
             // be obtained within 50 ms, the result is null, meaning unknown, rather than 0.
             if (_locks.IsWriteLockHeld)
                 return _engineCore.EstimatePendingTxnStagingPayloadBytes();
-            if (!_locks.TryEnterReadLock(ms: 50))
+            if (!_locks.TryEnterReadLock(millisecondsTimeout: 50))
                 return null;
             try
             {
@@ -367,7 +367,7 @@ public sealed class LorrovexLiveDatabase : IDisposable, ILorrovexEngineWriteSess
             // the writer lock, and null means the read lock was not obtained within 50 ms.
             if (_locks.IsWriteLockHeld)
                 return _engineCore.EstimateMvccRetainedPayloadBytes();
-            if (!_locks.TryEnterReadLock(ms: 50))
+            if (!_locks.TryEnterReadLock(millisecondsTimeout: 50))
                 return null;
             try
             {
@@ -994,7 +994,7 @@ public sealed class LorrovexLiveDatabase : IDisposable, ILorrovexEngineWriteSess
         ImmutableArray<LorrovexCellValue> cells)
         => TryUpsertRowByPrimaryKeyUnderWriteLock(txnId, logicalTypeName, cells);
 
-    Result<(int DeletedRows, int InsertedRows)> ILorrovexEngineWriteSession.TryReplaceTelemetrySessionUnderWriteLock(
+    Result<(int RowsDeleted, int RowsInserted)> ILorrovexEngineWriteSession.TryReplaceTelemetrySessionUnderWriteLock(
         ulong txnId,
         int targetSessionId,
         int firstReplacementId,

@@ -197,6 +197,12 @@ internal sealed class LorrovexLiveEngineCore
         _state = rebuilt;
     }
 
+    /// <summary>
+    /// Points deferred row decode at a remapped primary of unchanged content (a checkpoint whose publish failed).
+    /// </summary>
+    internal void RebindMappedDatabaseForDeferredDecode(LorrovexMappedDatabase mapped)
+        => _state.BindMappedDatabaseForDeferredDecode(mapped);
+
     internal Robotico.Result.Result ApplyWalFrame(TalreVio.Wal.LorrovexWalDecodedFrame frame)
         => _state.ApplyWalFrame(frame);
 

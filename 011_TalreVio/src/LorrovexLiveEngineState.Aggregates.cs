@@ -1,9 +1,6 @@
 using System.Collections.Concurrent;
 using System.Collections.Immutable;
-using TalreVio.Ram.Operators;
 using ValmeDor;
-using ValmeDor.Geometry;
-using ValmeDor.Vectors;
 using Robotico.Result;
 
 namespace TalreVio;

@@ -8,7 +8,6 @@ using TalreVio.Buffers;
 using TalreVio.Index;
 using TalreVio.Persistence;
 using Robotico.Result;
-using Robotico.Result.Helpers;
 using ValmeDor;
 
 namespace TalreVio;

@@ -2519,8 +2519,8 @@ internal sealed class LorrovexMutationService
             {
                 for (var batchRowIndex = 0; batchRowIndex < rowCount; batchRowIndex++)
                 {
-                    var cells = LorrovexInt32RowCellMaterializer.ToImmutableCells(flat.AsSpan(batchRowIndex * colCount, colCount));
-                    var enc = LorrovexSlabV2Codec.TryEncodePrimaryKey(type, cells);
+                    var denseCells = LorrovexInt32RowCellMaterializer.ToImmutableCells(flat.AsSpan(batchRowIndex * colCount, colCount));
+                    var enc = LorrovexSlabV2Codec.TryEncodePrimaryKey(type, denseCells);
                     if (enc.IsSuccess(out var pk, out _) && primaryKeyBytes.SequenceEqual(pk))
                     {
                         return true;
@@ -2724,7 +2724,7 @@ internal sealed class LorrovexMutationService
                     if (enc.IsSuccess(out var pk, out _) && primaryKeyBytes.SequenceEqual(pk))
                     {
                         buffer.Inserts.RemoveAt(i);
-                        return Robotico.Result.Result.Success(new LorrovexDeletePrepareOutcome(SkipTombstone: false));
+                        return Robotico.Result.Result.Success(new LorrovexDeletePrepareOutcome(AppendWalFrame: false));
                     }
 
                     break;
@@ -2743,7 +2743,7 @@ internal sealed class LorrovexMutationService
                         if (enc.IsSuccess(out var pk, out _) && primaryKeyBytes.SequenceEqual(pk))
                         {
                             ReplaceCellsBatchInsertWithSplit(buffer, i, lt, rows, rowOffset);
-                            return Robotico.Result.Result.Success(new LorrovexDeletePrepareOutcome(SkipTombstone: false));
+                            return Robotico.Result.Result.Success(new LorrovexDeletePrepareOutcome(AppendWalFrame: false));
                         }
                     }
 
@@ -2759,7 +2759,7 @@ internal sealed class LorrovexMutationService
                         if (enc.IsSuccess(out var pk, out _) && primaryKeyBytes.SequenceEqual(pk))
                         {
                             ReplaceDenseInsertWithSplit(buffer, i, lt, flat, colCount, rowCount, rowOffset);
-                            return Robotico.Result.Result.Success(new LorrovexDeletePrepareOutcome(SkipTombstone: false));
+                            return Robotico.Result.Result.Success(new LorrovexDeletePrepareOutcome(AppendWalFrame: false));
                         }
                     }
 
@@ -2779,7 +2779,7 @@ internal sealed class LorrovexMutationService
                 "MDB_DELETE_NOT_FOUND"));
         }
 
-        return Robotico.Result.Result.Success(new LorrovexDeletePrepareOutcome(SkipTombstone: true));
+        return Robotico.Result.Result.Success(new LorrovexDeletePrepareOutcome(AppendWalFrame: true));
     }
 
     /// <summary>
@@ -2874,7 +2874,7 @@ internal sealed class LorrovexMutationService
         rangeStart = 0;
         rangeCount = 0;
         var seek = new LorrovexIndexSeekSpec(
-            ImmutableCollectionsMarshal.AsImmutableArray([new LorrovexIndexEqualityBinding(fieldOrdinal, firstKey)]));
+            ImmutableCollectionsMarshal.AsImmutableArray([new LorrovexIndexEqualityBinding(fieldOrdinal, firstKey)]), MaxRows: null);
         if (!_s._secondaryOrderedLookupByType.TryGetValue(logicalTypeName, out var lookups)
             || lookups.IsDefaultOrEmpty
             || !LorrovexLiveEngineState.TryResolveMatchingOrderedDescriptor(table, seek, lookups, out var matched))
@@ -3689,7 +3689,7 @@ internal sealed class LorrovexMutationService
         // The replayed batch replaces any batch already staged for the txn.
         buffer.Int32UpdateBatch = new PendingInt32UpdateBatch(
             header.LogicalTypeName,
-            header.Flat,
+            header.FlatCells,
             header.ColCount,
             header.RowCount);
         return Robotico.Result.Result.Success();
@@ -3738,14 +3738,14 @@ internal sealed class LorrovexMutationService
                 "MDB_WAL_ORDER"));
         }
 
-        if (_s.FindType(header.LogicalTypeName) is null)
+        if (_s.FindType(header.LogicallyAssignedTypeName) is null)
         {
             return Robotico.Result.Result.Error(new Robotico.Result.Errors.SimpleError(
                 "Unknown logical type.",
                 "MDB_UNKNOWN_TYPE"));
         }
 
-        buffer.Int32ValColumnDelta = new PendingInt32ValColumnDelta(header.LogicalTypeName, header.Delta);
+        buffer.Int32ValColumnDelta = new PendingInt32ValColumnDelta(header.LogicallyAssignedTypeName, header.Delta);
         return Robotico.Result.Result.Success();
     }
 
@@ -3774,7 +3774,7 @@ internal sealed class LorrovexMutationService
 
         buffer.TelemetryPayloadBatch = new PendingTelemetryPayloadBatch(
             header.LogicalTypeName,
-            header.RangeStart,
+            header.PayloadRangeStart,
             header.Payloads);
         return Robotico.Result.Result.Success();
     }
@@ -3803,7 +3803,7 @@ internal sealed class LorrovexMutationService
                 "MDB_UNKNOWN_TYPE"));
         }
 
-        foreach (var pk in header.KeyFirstCells)
+        foreach (var pk in header.Keys)
         {
             var encoded = LorrovexSlabV2Codec.TryEncodePrimaryKeyValue(type, LorrovexCellValue.Int32(pk));
             // Keys that cannot be encoded are skipped instead of failing the frame.

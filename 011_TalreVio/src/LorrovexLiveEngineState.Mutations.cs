@@ -4,9 +4,7 @@ using TalreVio.Index;
 using TalreVio.Wal;
 using Robotico.Result;
 using Robotico.Result.Errors;
-using Robotico.Result.Helpers;
 using ValmeDor;
-using ValmeDor.Geometry;
 
 namespace TalreVio;
 

@@ -5,9 +5,7 @@ using System.Text.Json;
 using TalreVio.Index;
 using TalreVio.Persistence;
 using ValmeDor;
-using ValmeDor.Geometry;
 using Robotico.Result;
-using Robotico.Result.Helpers;
 
 namespace TalreVio;
 
@@ -144,7 +142,7 @@ internal sealed partial class LorrovexLiveEngineState : ILorrovexCheckpointIndex
     bool ILorrovexCheckpointIndexPostingSource.HasAnySecondaryIndexes() => HasAnySecondaryIndexes();
 
     Result<byte[]> ILorrovexCheckpointIndexPostingSource.TryExportIndexPostingsV1PayloadFromCheckpointSegments(
-        ImmutableArray<(LorrovexTypeDescriptor Type, ImmutableArray<LorrovexRowRecord> Rows)> segmentsInSchemaOrder,
+        ImmutableArray<(LorrovexTypeDescriptor Schema, ImmutableArray<LorrovexRowRecord> Rows)> segmentsInSchemaOrder,
         IReadOnlySet<string>? reuseCatalogTypes,
         int[]? oldTypeCounts,
         int[]? newTypeCounts)

@@ -151,12 +151,12 @@ public static class LorrovexMappedDatabaseFactory
                     keepStreamOpen = false;
                     try
                     {
-                        return TryParseMappedDatabase(unsealed.File, unsealed.FileLengthBytes, bufferPool,
+                        return TryParseMappedDatabase(unsealed.Map, unsealed.Length, bufferPool,
                             validateSlabDataRegionCrcOnOpen);
                     }
                     catch
                     {
-                        unsealed.File.Dispose();
+                        unsealed.Map.Dispose();
                         throw;
                     }
                 }

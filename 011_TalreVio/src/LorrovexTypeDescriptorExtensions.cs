@@ -30,7 +30,7 @@ internal static class LorrovexTypeDescriptorExtensions
     /// Exactly one field may carry the PrimaryKey flag; zero or several fail with a message, and
     /// the ordinal stays 0 on failure.
     /// </summary>
-    internal static bool TryGetPrimaryKeyOrdinal(LorrovexTypeDescriptor type, out ushort pkOrdinal, out string? error)
+    internal static bool TryGetPrimaryKeyOrdinal(this LorrovexTypeDescriptor type, out ushort pkOrdinal, out string? error)
     {
         pkOrdinal = 0;
         error = null;
@@ -60,7 +60,7 @@ internal static class LorrovexTypeDescriptorExtensions
         return true;
     }
 
-    internal static bool TryGetInt32PrimaryKeyFieldOrdinal(LorrovexTypeDescriptor type, out ushort pkOrdinal)
+    internal static bool TryGetInt32PrimaryKeyFieldOrdinal(this LorrovexTypeDescriptor type, out ushort pkOrdinal)
     {
         if (!TryGetPrimaryKeyOrdinal(type, out pkOrdinal, out _))
         {
@@ -72,7 +72,7 @@ internal static class LorrovexTypeDescriptorExtensions
     }
 
     /// <summary>True when rows may be batch-inserted as identical contiguous slab <c>{ Int32 key, Int32 value }</c> layout.</summary>
-    internal static bool IsInt32IdValBatchPatchShape(LorrovexTypeDescriptor type, int colCount)
+    internal static bool IsInt32IdValBatchPatchShape(this LorrovexTypeDescriptor type, int colCount)
     {
         // Both counts must be 2, so a caller passing a column count that differs from the
         // descriptor is rejected.
@@ -88,11 +88,11 @@ internal static class LorrovexTypeDescriptorExtensions
     }
 
     /// <summary>True for a single Int32 primary-key-only table used by compact Int32 batch paths.</summary>
-    internal static bool IsSingleInt32PrimaryKeyColumn(LorrovexTypeDescriptor type)
+    internal static bool IsSingleInt32PrimaryKeyColumn(this LorrovexTypeDescriptor type)
         => type.Fields.Length == 1 && TryGetInt32PrimaryKeyFieldOrdinal(type, out _);
 
     /// <summary>True for the compact Int32 primary-key-only table shape.</summary>
-    internal static bool IsLeadingNonNullableInt32PrimaryKey(LorrovexTypeDescriptor type)
+    internal static bool IsLeadingNonNullableInt32PrimaryKey(this LorrovexTypeDescriptor type)
     {
         if (!TryGetInt32PrimaryKeyFieldOrdinal(type, out var pk) || pk != 0)
         {
@@ -107,6 +107,6 @@ internal static class LorrovexTypeDescriptorExtensions
     /// True when Int32 row ids are exactly contiguous from zero shape (row id represents physical position).
     /// Callers must still verify that the target table is empty.
     /// </summary>
-    internal static bool IsContiguousZeroBasedInt32IdValShape(LorrovexTypeDescriptor type, int rowCount)
+    internal static bool IsContiguousZeroBasedInt32IdValShape(this LorrovexTypeDescriptor type, int rowCount)
         => rowCount > 0 && IsInt32IdValBatchPatchShape(type, colCount: 2);
 }

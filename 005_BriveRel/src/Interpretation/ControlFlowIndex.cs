@@ -124,7 +124,11 @@ internal static class ControlFlowIndex
             CompletedParallelBranches = Array.Empty<int>()
         };
 
-        return Result.Success(GraphNavigator.ExitCurrentNode(cleared, nodeIndex));
+        // Only a fork at the root owns the top frame; one inside a sequence advances that sequence.
+        var top = state.Frames.Count == 0 ? null : nodeIndex.GetValueOrDefault(state.Frames[^1].NodeRef);
+        return Result.Success(top is null or ParallelNode or InclusiveNode
+            ? GraphNavigator.ExitCurrentNode(cleared, nodeIndex)
+            : GraphNavigator.AdvanceAfterChildStep(cleared, nodeIndex));
     }
 
     internal static Result<InterpreterState> RecordCompensationStarted(

@@ -12,8 +12,9 @@ internal sealed class SequenceNodeEvaluator : INodeEvaluator
         {
             return [new CompleteWorkflowCommand { NodeRef = sequence.NodeRef, OutputJson = state.OutputJson ?? "{}" }];
         }
-        // With no frames, the sequence starts at the first child.
-        var index = state.Frames.Count == 0 ? 0 : state.Frames[^1].ChildIndex;
+        // With no frame of its own (no frames, or a loop / try / catch body under its parent's
+        // frame), the sequence starts at the first child.
+        var index = state.Frames.Count == 0 || state.Frames[^1].NodeRef != sequence.NodeRef ? 0 : state.Frames[^1].ChildIndex;
         // An index past the last child means every child has run, so the workflow completes.
         if (index >= sequence.Children.Count)
         {

@@ -27,12 +27,12 @@ internal sealed class WorkflowActivityCommands
         {
             return acceptResult;
         }
-        var historyEvent = new ActivityCompletedEvent();
+        var historyEvent = new ActivityCompletedEvent {
         // Revision is left at 0 here; the value it ends up with is not set in this code.
-        historyEvent.Revision = 0L;
-        historyEvent.RecordedAt = _deps.Context.Clock.UtcNow;
-        historyEvent.InvocationId = invocationId;
-        historyEvent.OutputJson = outputJson;
+            Revision = 0L,
+            RecordedAt = _deps.Context.Clock.UtcNow,
+            InvocationId = invocationId,
+            OutputJson = outputJson };
         var activityCompleted = historyEvent;
         // The append is made against the revision read at load time, so a settlement that landed
         // after the load leads to an append error rather than two recorded outcomes.
@@ -62,12 +62,12 @@ internal sealed class WorkflowActivityCommands
         {
             return acceptResult;
         }
-        var historyEvent = new ActivityFailedEvent();
-        historyEvent.Revision = 0L;
-        historyEvent.RecordedAt = _deps.Context.Clock.UtcNow;
-        historyEvent.InvocationId = invocationId;
-        historyEvent.ErrorCode = errorCode;
-        historyEvent.ErrorMessage = errorMessage;
+        var historyEvent = new ActivityFailedEvent {
+            Revision = 0L,
+            RecordedAt = _deps.Context.Clock.UtcNow,
+            InvocationId = invocationId,
+            ErrorCode = errorCode,
+            ErrorMessage = errorMessage };
         var activityFailed = historyEvent;
         // The failure and any compensation schedule go into one batch, so either both are recorded
         // or neither is.
@@ -254,12 +254,12 @@ internal sealed class WorkflowActivityCommands
         }
         var rearm = acceptResult.GetValue();
         var newInvocationId = Guid.NewGuid().ToString("N");
-        var historyEvent = new ActivityScheduledEvent();
-        historyEvent.Revision = 0L;
-        historyEvent.RecordedAt = _deps.Context.Clock.UtcNow;
-        historyEvent.ActivityName = rearm.ActivityName;
-        historyEvent.InvocationId = newInvocationId;
-        historyEvent.InputJson = rearm.InputJson;
+        var historyEvent = new ActivityScheduledEvent {
+            Revision = 0L,
+            RecordedAt = _deps.Context.Clock.UtcNow,
+            ActivityName = rearm.ActivityName,
+            InvocationId = newInvocationId,
+            InputJson = rearm.InputJson };
         var activityScheduled = historyEvent;
         var appendResult = await _deps.AppendAppliedAsync(tenantId, instanceId, loaded.StreamRevision, [activityScheduled], "RetryActivity", loaded.Definition, loaded.State, cancellationToken).ConfigureAwait(false);
         Robotico.Result.Errors.IError rrError2;
@@ -282,9 +282,9 @@ internal sealed class WorkflowActivityCommands
     private async Task<Robotico.Result.Result<ActivityScheduledEvent>> AcceptRetryAsync(TenantId tenantId, WorkflowInstanceId instanceId, string invocationId, LoadedInstanceContext loaded, CancellationToken cancellationToken)
     {
         var state = loaded.State;
-        // Completed and Compensated are reported as terminal with their own code, separate from
+        // Completed is reported as terminal with its own code, separate from
         // the not-failed case, which uses MWF_INTERPRETER_INVARIANT.
-        if (state.Status is WorkflowInstanceStatus.Completed or WorkflowInstanceStatus.Compensated)
+        if (state.Status is WorkflowInstanceStatus.Completed)
         {
             return Robotico.Result.Result.Error<ActivityScheduledEvent>(new SimpleError("Instance is terminal.", "MWF_TERMINAL_STATE"));
         }
@@ -338,14 +338,14 @@ internal sealed class WorkflowActivityCommands
 
     private ActivityScheduledEvent ToRetrySchedule(InvocationRecord record)
     {
-        var historyEvent = new ActivityScheduledEvent();
-        historyEvent.Revision = 0L;
-        historyEvent.RecordedAt = _deps.Context.Clock.UtcNow;
-        historyEvent.ActivityName = record.ActivityName;
+        var historyEvent = new ActivityScheduledEvent {
+            Revision = 0L,
+            RecordedAt = _deps.Context.Clock.UtcNow,
+            ActivityName = record.ActivityName,
         // This keeps the old invocation id, but RetryAsync reads only the name and input from this
         // event and gives the retry a new id.
-        historyEvent.InvocationId = record.InvocationId;
-        historyEvent.InputJson = record.InputJson;
+            InvocationId = record.InvocationId,
+            InputJson = record.InputJson };
         return historyEvent;
     }
 }

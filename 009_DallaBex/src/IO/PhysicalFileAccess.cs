@@ -688,11 +688,11 @@ public sealed class PhysicalFileAccess : IFileAccessPort, ValmeDor.IO.IFileAcces
                 stream.Write(data);
             },
             setLength: len => stream.SetLength(len),
-            computeStreamCrc: () => LorrovexPrimaryV3InPlaceCommit.ComputeStreamCrc(stream),
-            streamLength: () => stream.Length,
-            crcHint: crcHint,
-            sourceStream: crcHint is { HasMid: true } ? null : stream,
-            syncHead: () => LorrovexOsFileSync.FlushDataDurable(stream),
+            computeBodyCrc: () => LorrovexPrimaryV3InPlaceCommit.ComputeStreamCrc(stream),
+            getLength: () => stream.Length,
+            hint: crcHint,
+            crcStream: crcHint is { HasMid: true } ? null : stream,
+            flushWrittenData: () => LorrovexOsFileSync.FlushDataDurable(stream),
             arenaAppendLength: arenaAppendLength);
     }
 
@@ -733,11 +733,11 @@ public sealed class PhysicalFileAccess : IFileAccessPort, ValmeDor.IO.IFileAcces
                 await stream.WriteAsync(data, ct).ConfigureAwait(false);
             },
             setLength: len => stream.SetLength(len),
-            computeStreamCrc: () => LorrovexPrimaryV3InPlaceCommit.ComputeStreamCrc(stream),
-            streamLength: () => stream.Length,
-            crcHint: crcHint,
-            sourceStream: crcHint is { HasMid: true } ? null : stream,
-            syncHead: _ =>
+            computeBodyCrc: () => LorrovexPrimaryV3InPlaceCommit.ComputeStreamCrc(stream),
+            getLength: () => stream.Length,
+            hint: crcHint,
+            crcStream: crcHint is { HasMid: true } ? null : stream,
+            flushWrittenDataAsync: _ =>
             {
                 LorrovexOsFileSync.FlushDataDurable(stream);
                 return ValueTask.CompletedTask;

@@ -40,11 +40,11 @@ internal sealed partial class AtRestEncryptingFileAccessPort
                 tail,
                 sequence,
                 schemaVersion,
-                composeChunk: (offset, data) => _pages.WriteAt(_inner, _innerRandom, path, _context, offset, data),
+                writeAt: (offset, data) => _pages.WriteAt(_inner, _innerRandom, path, _context, offset, data),
                 setLength: len => _pages.SetLength(len, _context),
-                computeCrc: () => _pages.ComputeClearCrc(_inner, _innerRandom, path, _context),
-                logicalLength: () => _pages.CleartextLength,
-                crcHint: crcHint,
+                computeBodyCrc: () => _pages.ComputeClearCrc(_inner, _innerRandom, path, _context),
+                getLength: () => _pages.CleartextLength,
+                hint: crcHint,
                 arenaAppendLength: arenaAppendLength);
             _pages.Flush(_inner, _innerRandom, _innerWrite, path, _context);
             _cachedPrimaryClear = null;
@@ -72,11 +72,11 @@ internal sealed partial class AtRestEncryptingFileAccessPort
                 tail.Span,
                 sequence,
                 schemaVersion,
-                composeChunk: (offset, data) => _pages.WriteAt(_inner, _innerRandom, path, _context, offset, data),
+                writeAt: (offset, data) => _pages.WriteAt(_inner, _innerRandom, path, _context, offset, data),
                 setLength: len => _pages.SetLength(len, _context),
-                computeCrc: () => _pages.ComputeClearCrc(_inner, _innerRandom, path, _context),
-                logicalLength: () => _pages.CleartextLength,
-                crcHint: crcHint,
+                computeBodyCrc: () => _pages.ComputeClearCrc(_inner, _innerRandom, path, _context),
+                getLength: () => _pages.CleartextLength,
+                hint: crcHint,
                 arenaAppendLength: arenaAppendLength);
             // The snapshot is dropped before the async flush, so readers rebuild from the updated
             // pages.

@@ -286,14 +286,14 @@ internal static class LorrovexIndexPostingsV1WireCodec
                 // matrix types, stored as fixed-width runs of single-precision floats.
                 return TryWriteGeometryIndexKeyPayload(value, destination, written);
 
-            case ValmeDorType.NtsCircularString:
-            case ValmeDorType.NtsCompoundCurve:
-            case ValmeDorType.NtsCurvePolygon:
-            case ValmeDorType.NtsMultiPoint:
-            case ValmeDorType.NtsMultiLineString:
-            case ValmeDorType.NtsMultiPolygon:
-            case ValmeDorType.NtsGeometryCollection:
-            case ValmeDorType.GeoEnvelope:
+            case ValmeDorType.CircularString:
+            case ValmeDorType.CompoundCurve:
+            case ValmeDorType.CurvePolygon:
+            case ValmeDorType.MultiPoint:
+            case ValmeDorType.MultiLineString:
+            case ValmeDorType.MultiPolygon:
+            case ValmeDorType.Geometry:
+            case ValmeDorType.Envelope:
                 // This branch covers NetTopologySuite geometries, which are length-prefixed WKB,
                 // and the envelope, which is four fixed doubles.
                 return TryWriteNtsIndexKeyPayload(value, destination, written);
@@ -452,14 +452,14 @@ internal static class LorrovexIndexPostingsV1WireCodec
                     TryReadGeometryIndexKeyPayload(wire, rest),
                     ref bytesRead);
 
-            case ValmeDorType.NtsCircularString:
-            case ValmeDorType.NtsCompoundCurve:
-            case ValmeDorType.NtsCurvePolygon:
-            case ValmeDorType.NtsMultiPoint:
-            case ValmeDorType.NtsMultiLineString:
-            case ValmeDorType.NtsMultiPolygon:
-            case ValmeDorType.NtsGeometryCollection:
-            case ValmeDorType.GeoEnvelope:
+            case ValmeDorType.CircularString:
+            case ValmeDorType.CompoundCurve:
+            case ValmeDorType.CurvePolygon:
+            case ValmeDorType.MultiPoint:
+            case ValmeDorType.MultiLineString:
+            case ValmeDorType.MultiPolygon:
+            case ValmeDorType.Geometry:
+            case ValmeDorType.Envelope:
                 return FinishIndexKeyPayload(
                     TryReadNtsIndexKeyPayload(wire, rest),
                     ref bytesRead);
@@ -953,7 +953,7 @@ internal static class LorrovexIndexPostingsV1WireCodec
         // The envelope is stored as four raw doubles in the order MinX, MaxX, MinY, MaxY, 32 bytes
         // in total. This matches the Envelope(x1, x2, y1, y2) constructor argument order used when
         // reading.
-        if (value.WireType == ValmeDorType.GeoEnvelope)
+        if (value.WireType == ValmeDorType.Envelope)
         {
             if (destination.Length < written + 32)
             {
@@ -972,7 +972,7 @@ internal static class LorrovexIndexPostingsV1WireCodec
         ValmeDorType wire = value.WireType;
         // Curve types keep their WKB as stored and copy it through unchanged, because they are not
         // rebuilt through the generic geometry path. The 240-byte cap still applies.
-        if (wire is ValmeDorType.NtsCircularString or ValmeDorType.NtsCompoundCurve or ValmeDorType.NtsCurvePolygon)
+        if (wire is ValmeDorType.CircularString or ValmeDorType.CompoundCurve or ValmeDorType.CurvePolygon)
         {
             ReadOnlyMemory<byte> wkbMem = value.GetCurveWkb();
             if (wkbMem.Length > MaxGeometryIndexKeyWkbBytes)
@@ -994,9 +994,9 @@ internal static class LorrovexIndexPostingsV1WireCodec
 
         NetTopologySuite.Geometries.Geometry geom = wire switch
         {
-            ValmeDorType.NtsMultiPoint => LorrovexCellValueGeometry.GetMultiPoint(value),
-            ValmeDorType.NtsMultiLineString => LorrovexCellValueGeometry.GetMultiLineString(value),
-            ValmeDorType.NtsMultiPolygon => LorrovexCellValueGeometry.GetMultiPolygon(value),
+            ValmeDorType.MultiPoint => LorrovexCellValueGeometry.GetMultiPoint(value),
+            ValmeDorType.MultiLineString => LorrovexCellValueGeometry.GetMultiLineString(value),
+            ValmeDorType.MultiPolygon => LorrovexCellValueGeometry.GetMultiPolygon(value),
             _ => LorrovexCellValueGeometry.GetGeometry(value)
         };
 
@@ -1036,7 +1036,7 @@ internal static class LorrovexIndexPostingsV1WireCodec
         ValmeDorType wire,
         ReadOnlySpan<byte> rest)
     {
-        if (wire == ValmeDorType.GeoEnvelope)
+        if (wire == ValmeDorType.Envelope)
         {
             if (rest.Length < 32)
             {
@@ -1071,7 +1071,7 @@ internal static class LorrovexIndexPostingsV1WireCodec
         ReadOnlySpan<byte> wkb = rest.Slice(4, wkbLen);
         // The three curve types are decoded through their own WKB factories, matching the raw-copy
         // path on the write side.
-        if (wire == ValmeDorType.NtsCircularString)
+        if (wire == ValmeDorType.CircularString)
         {
             Result<LorrovexCellValue> cs = LorrovexCellValue.TryCircularStringFromWkb(wkb);
             if (!cs.IsSuccess(out LorrovexCellValue csCell, out IError? csErr))
@@ -1082,7 +1082,7 @@ internal static class LorrovexIndexPostingsV1WireCodec
             return Result.Success((csCell, 4 + wkbLen));
         }
 
-        if (wire == ValmeDorType.NtsCompoundCurve)
+        if (wire == ValmeDorType.CompoundCurve)
         {
             Result<LorrovexCellValue> comp = LorrovexCellValue.TryCompoundCurveFromWkb(wkb);
             if (!comp.IsSuccess(out LorrovexCellValue compCell, out IError? compErr))
@@ -1093,7 +1093,7 @@ internal static class LorrovexIndexPostingsV1WireCodec
             return Result.Success((compCell, 4 + wkbLen));
         }
 
-        if (wire == ValmeDorType.NtsCurvePolygon)
+        if (wire == ValmeDorType.CurvePolygon)
         {
             Result<LorrovexCellValue> cp = LorrovexCellValue.TryCurvePolygonFromWkb(wkb);
             if (!cp.IsSuccess(out LorrovexCellValue cpCell, out IError? cpErr))

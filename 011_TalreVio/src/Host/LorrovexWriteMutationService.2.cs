@@ -50,11 +50,11 @@ internal sealed partial class LorrovexWriteMutationService
             }
         }
 
-        // This is the only path that writes a WriteTxnAbort frame. The append result goes to the
+        // This is the only path that writes an AbortTxn frame. The append result goes to the
         // ordering helper, which decides how the engine abort finishes given whether the frame
         // reached the WAL.
         byte[] abortPayload = LorrovexWalFrameMarshaller.BuildTxnIdPayload(txnId);
-        Result walAppend = _host.AppendWalFrame(LorrovexWalPayloadKind.WriteTxnAbort, abortPayload, 0);
+        Result walAppend = _host.AppendWalFrame(LorrovexWalPayloadKind.AbortTxn, abortPayload, 0);
         Result engineFinish = LorrovexEngineWalTxnControlOrdering.TryFinishAbortAfterAbortWalAppended(_host._engineCore, txnId, walAppend);
         // The per-transaction key counter is dropped only when the abort finishes. On failure it
         // is kept, so later allocations for this txnId cannot restart at 1.
@@ -157,7 +157,7 @@ internal sealed partial class LorrovexWriteMutationService
         }
 
         LorrovexFieldDescriptor pkField = table.Fields[pkOrd];
-        if (pkField.WireType != ValmeDorType.UInt64 || (pkField.Flags & ValmeDorFieldFlags.Nullable) != 0)
+        if (pkField.WireType != ValmeDorType.UInt64 || (pkField.Flags & LorrovexFieldFlags.Nullable) != 0)
         {
             return Result.Error<ImmutableArray<LorrovexCellValue>>(
                 new SimpleError("EngineAssignedPrimaryKey requires a non-null UInt64 primary key field.", "MDB_SCHEMA_PK"));
@@ -427,7 +427,7 @@ internal sealed partial class LorrovexWriteMutationService
         {
             // This is the full frame estimate, including the type name and framing. It is checked
             // against the per-batch cap before any copying happens.
-            int estFrame = LorrovexWalFrameMarshaller.GetInsertInt32RowBatchFrameByteLength(ltn.Length, rc, ncols);
+            long estFrame = LorrovexWalFrameMarshaller.GetInsertInt32RowBatchFrameByteLength(ltn.Length, rc, ncols);
             if (estFrame > capWalFrame)
             {
                 return Result.Error<(int[] W, int C, int R, byte[] L)>(

@@ -6,7 +6,6 @@ using System.Runtime.CompilerServices;
 using Robotico.Result;
 using Robotico.Result.Errors;
 using ValmeDor;
-using ValmeDor.Geometry;
 using TalreVio.Wal;
 
 namespace TalreVio.Host;
@@ -108,7 +107,7 @@ internal sealed partial class LorrovexWriteMutationService
             {
                 var tpDef = _host._walLogicalTypeNameUtf8[td.LogicalTypeName];
                 var payloadDef = LorrovexWalFrameMarshaller.BuildInsertRowBodyPayload(txnId, tpDef, bytes);
-                _host._walStaging.DeferredDataPlaneFrames.Add((LorrovexWalPayloadKind.InsertRowBody, payloadDef));
+                _host._walStaging.DeferredDataPlaneFrames.Add((LorrovexWalPayloadKind.InsertRow, payloadDef));
             }
 
             return Result.Success();
@@ -116,7 +115,7 @@ internal sealed partial class LorrovexWriteMutationService
 
         var tp = _host._walLogicalTypeNameUtf8[td.LogicalTypeName];
         var payload = LorrovexWalFrameMarshaller.BuildInsertRowBodyPayload(txnId, tp, bytes);
-        var wal = _host.AppendWalFrame(LorrovexWalPayloadKind.InsertRowBody, payload, 0, false);
+        var wal = _host.AppendWalFrame(LorrovexWalPayloadKind.InsertRow, payload, 0, false);
         if (wal.IsError(out var e1))
             return Result.Error(e1);
 

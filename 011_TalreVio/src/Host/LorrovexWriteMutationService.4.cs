@@ -48,7 +48,7 @@ internal sealed partial class LorrovexWriteMutationService
             txnId,
             logicalTypeName,
             primaryKeyBytes);
-        if (!prep.IsSuccess(out LorrovexDeletePrepareOutcome? outcome, out IError? prepErr))
+        if (!prep.IsSuccess(out LorrovexDeletePrepareOutcome outcome, out IError? prepErr))
         {
             return Result.Error(prepErr!);
         }
@@ -319,7 +319,7 @@ internal sealed partial class LorrovexWriteMutationService
             return Result.Success();
         }
 
-        int estimatedWalPayloadBytes = int32PkBatch
+        long estimatedWalPayloadBytes = int32PkBatch
             ? LorrovexWalFrameMarshaller.GetDeleteInt32RowBatchFrameByteLength(logicalTypeNameUtf8, preflightCount)
             : LorrovexWalFrameMarshaller.GetDeleteRowByPrimaryKeyBatchFrameByteLength(
                 logicalTypeNameUtf8,
@@ -364,7 +364,7 @@ internal sealed partial class LorrovexWriteMutationService
                 txnId,
                 logicalTypeName,
                 pkBytes);
-            if (!prep.IsSuccess(out LorrovexDeletePrepareOutcome? outcome, out IError? prepErr))
+            if (!prep.IsSuccess(out LorrovexDeletePrepareOutcome outcome, out IError? prepErr))
             {
                 return Result.Error<int>(prepErr!);
             }
@@ -413,7 +413,7 @@ internal sealed partial class LorrovexWriteMutationService
                 txnId,
                 logicalTypeName,
                 pkBytes);
-            if (!prep.IsSuccess(out LorrovexDeletePrepareOutcome? outcome, out IError? prepErr))
+            if (!prep.IsSuccess(out LorrovexDeletePrepareOutcome outcome, out IError? prepErr))
             {
                 return Result.Error<int>(prepErr!);
             }
@@ -433,7 +433,7 @@ internal sealed partial class LorrovexWriteMutationService
                 txnId,
                 logicalTypeNameUtf8,
                 walBatched);
-            Result walBatchResult = _host.AppendWalFrame(LorrovexWalPayloadKind.DeletePrimaryKeyBatch, batchPayload);
+            Result walBatchResult = _host.AppendWalFrame(LorrovexWalPayloadKind.DeleteRowByPrimaryKeyBatch, batchPayload);
             if (walBatchResult.IsError(out IError? walBatchErr))
             {
                 return Result.Error<int>(walBatchErr!);

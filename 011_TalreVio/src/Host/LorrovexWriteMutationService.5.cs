@@ -8,8 +8,6 @@ namespace TalreVio.Host;
 
 internal sealed partial class LorrovexWriteMutationService
 {
-    private readonly LorrovexLiveDatabase _host;
-
     /// <summary>
     /// Replaces a whole row of an all-Int32 type inside the write transaction; the caller must hold
     /// the write lock and supply one cell per field.
@@ -56,7 +54,7 @@ internal sealed partial class LorrovexWriteMutationService
             {
                 var nameUtf8 = _host._walLogicalTypeNameUtf8[type.LogicalTypeName];
                 var payload = LorrovexWalUpdateInt32RowPayloadCodec.Build(txnId, nameUtf8, copy);
-                _host._walStaging.DeferredDataPlaneFrames.Add((LorrovexWalPayloadKind.UpdateInt32Row, payload));
+                _host._walStaging.DeferredDataPlaneFrames.Add((LorrovexWalPayloadKind.UpdateInt32RowInPlace, payload));
             }
 
             return Result.Success();
@@ -64,7 +62,7 @@ internal sealed partial class LorrovexWriteMutationService
 
         var name = _host._walLogicalTypeNameUtf8[type.LogicalTypeName];
         var immediatePayload = LorrovexWalUpdateInt32RowPayloadCodec.Build(txnId, name, copy);
-        return _host.AppendWalFrame(LorrovexWalPayloadKind.UpdateInt32Row, immediatePayload);
+        return _host.AppendWalFrame(LorrovexWalPayloadKind.UpdateInt32RowInPlace, immediatePayload);
     }
 
     internal Result<int> TryUpdateInt32RowsInPlaceUnderWriteLock(
@@ -485,9 +483,9 @@ internal sealed partial class LorrovexWriteMutationService
             {
                 var nameUtf8 = _host._walLogicalTypeNameUtf8[type.LogicalTypeName];
                 // Update frames reuse the insert-row body payload builder and differ only in the
-                // payload kind UpdateRowBody.
+                // payload kind UpdateRowInPlace.
                 var payload = LorrovexWalFrameMarshaller.BuildInsertRowBodyPayload(txnId, nameUtf8, body);
-                _host._walStaging.DeferredDataPlaneFrames.Add((LorrovexWalPayloadKind.UpdateRowBody, payload));
+                _host._walStaging.DeferredDataPlaneFrames.Add((LorrovexWalPayloadKind.UpdateRowInPlace, payload));
             }
 
             return Result.Success();
@@ -495,6 +493,6 @@ internal sealed partial class LorrovexWriteMutationService
 
         var name = _host._walLogicalTypeNameUtf8[type.LogicalTypeName];
         var immediatePayload = LorrovexWalFrameMarshaller.BuildInsertRowBodyPayload(txnId, name, body);
-        return _host.AppendWalFrame(LorrovexWalPayloadKind.UpdateRowBody, immediatePayload);
+        return _host.AppendWalFrame(LorrovexWalPayloadKind.UpdateRowInPlace, immediatePayload);
     }
 }

@@ -214,23 +214,19 @@ internal sealed partial class LorrovexWriteMutationService
                 // CommitBarrier and for disk-acknowledged or disk-queued commits. Null leaves them
                 // unchained.
                 _host._walStaging.DeferredDataPlaneFrames = chainEagerForDurability ? [] : null;
-                // With deferred WAL the transaction overlay probe table cannot be assumed empty.
-                // The eager path below assumes it is.
-                _host.BeginWriteTxnRamModelBCache(assumeEmptyTxnOverlayProbeTable: false);
+                _host.BeginWriteTxnRamModelBCache();
             }
             else
             {
                 _host._walStaging.ActiveWriteTxnDefersDataPlaneWal = false;
                 _host._walStaging.DeferredDataPlaneFrames = null;
-                _host.BeginWriteTxnRamModelBCache(assumeEmptyTxnOverlayProbeTable: true);
+                _host.BeginWriteTxnRamModelBCache();
                 // On the eager path the BeginTxn frame is written before any row frames. Deferred
                 // transactions write no BeginTxn here.
                 var begin = LorrovexWalFrameMarshaller.BuildBeginTxnPayload(txnId);
                 var beginAppended = _host.AppendWalFrame(
                     LorrovexWalPayloadKind.BeginTxn,
-                    begin,
-                    commitVersion: 0,
-                    eagerRedoOnly: false);
+                    begin);
                 // A failed BeginTxn append undoes everything acquired so far and clears the active
                 // transaction id. The engine-side BeginWriteTxn has not run yet, so there is
                 // nothing to roll back there.
@@ -322,7 +318,7 @@ internal sealed partial class LorrovexWriteMutationService
         var txnId = _host._engineCore.AllocateTxnId();
         // No BeginTxn WAL frame is written for an ingest session. The write lock stays held by the
         // returned session.
-        _host.BeginWriteTxnRamModelBCache(assumeEmptyTxnOverlayProbeTable: true);
+        _host.BeginWriteTxnRamModelBCache();
         _host._engineCore.BeginWriteTxn(txnId);
         Interlocked.Increment(ref _host._activeWriteTxnDepth);
         _host._activeWriteTxnId = txnId;
@@ -606,9 +602,7 @@ internal sealed partial class LorrovexWriteMutationService
         // batch.
         var appended = _host.AppendWalFrame(
             LorrovexWalPayloadKind.UpdateTelemetryPayloadBatch,
-            payloadScratch,
-            commitVersion: 0,
-            eagerRedoOnly: false);
+            payloadScratch);
         if (appended.IsError(out var walError))
         {
             return Result.Error<(int, int)>(walError);

@@ -19,6 +19,12 @@ internal sealed partial class LorrovexWriteMutationService
 
     internal const string TelemetryLogicalTypeName = "Telemetry";
 
+    /// <summary>
+    /// Queue accounting for one begin or commit control frame: the 24-byte frame header plus the 8-byte txn id
+    /// payload, counted the same way as data frames in <see cref="LorrovexLiveDatabase.CreateVolatilePipelineQueuedFrame"/>.
+    /// </summary>
+    internal const int ControlFrameAccountedBytes = 24 + sizeof(ulong);
+
     internal TelemetrySessionReplaceCache _telemetrySessionReplaceCache;
 
     internal byte[] _walInsertRowBatchPayloadScratch;
@@ -90,7 +96,7 @@ internal sealed partial class LorrovexWriteMutationService
         for (var i = 0; i < queuedInserts.Count; i++)
         {
             var (kind, payload) = queuedInserts[i];
-            dataFrames[i] = Host.LorrovexLiveDatabase.CreateVolatilePipelineQueuedFrame(
+            dataFrames[i] = LorrovexLiveDatabase.CreateVolatilePipelineQueuedFrame(
                 kind,
                 payload,
                 _host.WalShouldFlush(kind),
@@ -101,7 +107,7 @@ internal sealed partial class LorrovexWriteMutationService
         // Total accounted bytes cover one begin and one commit control frame plus every data
         // frame; checked arithmetic turns an overflow into an exception rather than a wrapped,
         // too-small budget figure.
-        var controlFrameBytes = LorrovexEngineVolatileCommitCoordinator.ControlFrameAccountedBytes;
+        var controlFrameBytes = ControlFrameAccountedBytes;
         var total = checked(controlFrameBytes * 2);
         for (var i = 0; i < dataFrames.Length; i++)
         {
@@ -211,7 +217,7 @@ internal sealed partial class LorrovexWriteMutationService
         }
 
         var frames = staged.ToArray();
-        var controlFrameBytes = LorrovexEngineVolatileCommitCoordinator.ControlFrameAccountedBytes;
+        var controlFrameBytes = ControlFrameAccountedBytes;
         var total = checked(controlFrameBytes * 2);
         for (var i = 0; i < frames.Length; i++)
         {
@@ -299,7 +305,7 @@ internal sealed partial class LorrovexWriteMutationService
         var deferCommitWalFlush = persistenceMode == LorrovexCommitPersistenceMode.DiskAcknowledged;
         _host._engineCore.SetCommitSnapshotHorizon(_host._registry.TryGetMinimumActiveSnapshot());
         var commitWalResult = _host.AppendWalFrame(
-            (LorrovexWalPayloadKind)(ushort)LorrovexWalFormat.CommitTxnPayloadKind,
+            LorrovexWalPayloadKind.CommitTxn,
             commitPayload,
             preCommitNextWalSeq,
             deferCommitWalFlush);
@@ -325,10 +331,10 @@ internal sealed partial class LorrovexWriteMutationService
             {
                 var postingDeltaPayload = LorrovexWalIndexPostingDeltaPayloadCodec.Build(txnId, postingWalOps);
                 var postingWalResult = _host.AppendWalFrame(
-                    (LorrovexWalPayloadKind)(ushort)LorrovexWalFormat.IndexPostingDeltaPayloadKind,
+                    LorrovexWalPayloadKind.IndexPostingDeltaBatch,
                     postingDeltaPayload,
-                    walCommitFrameSequenceHint: 0UL,
-                    deferDurableWalFlush: false);
+                    walCommitPersistenceBarrier: 0UL,
+                    diskAcknowledgedCommit: false);
                 if (postingWalResult.IsError(out var error))
                 {
                     return Result.Error(error);
@@ -342,10 +348,10 @@ internal sealed partial class LorrovexWriteMutationService
                     txnId,
                     cardinalityWalDeltas);
                 var cardinalityWalResult = _host.AppendWalFrame(
-                    (LorrovexWalPayloadKind)(ushort)LorrovexWalFormat.TypeCardinalityDeltaPayloadKind,
+                    LorrovexWalPayloadKind.TypeCardinalityDeltaBatch,
                     cardinalityPayload,
-                    walCommitFrameSequenceHint: 0UL,
-                    deferDurableWalFlush: false);
+                    walCommitPersistenceBarrier: 0UL,
+                    diskAcknowledgedCommit: false);
                 if (cardinalityWalResult.IsError(out var cardinalityError))
                 {
                     return Result.Error(cardinalityError);
@@ -389,7 +395,7 @@ internal sealed partial class LorrovexWriteMutationService
         _host._activeWriteTxnHoldsWriteLock = false;
         _host.NoteWriteLockExit();
         _host._locks.ExitWriteLock();
-        var appendResult = _host._walAppender.AppendFramesBatch(batch, deferDurableFlush: false);
+        var appendResult = _host._walAppender.AppendFramesBatch(batch, flushAfterLast: true);
         if (appendResult.IsSuccess())
         {
             walCommitPersistenceBarrier = _host._walAppender.PeekNextWalFrameSequenceExclusive() - 1UL;
@@ -527,7 +533,7 @@ internal sealed partial class LorrovexWriteMutationService
         }
 
         var walBatch = new LorrovexWalAsyncQueuedFrame[dataFrames.Count + 2];
-        walBatch[0] = Host.LorrovexLiveDatabase.CreateVolatilePipelineQueuedFrame(
+        walBatch[0] = LorrovexLiveDatabase.CreateVolatilePipelineQueuedFrame(
             LorrovexWalPayloadKind.BeginTxn,
             beginPayload,
             _host.WalShouldFlush(LorrovexWalPayloadKind.BeginTxn),
@@ -536,7 +542,7 @@ internal sealed partial class LorrovexWriteMutationService
         for (var i = 0; i < dataFrames.Count; i++)
         {
             var (kind, payload) = dataFrames[i];
-            walBatch[1 + i] = Host.LorrovexLiveDatabase.CreateVolatilePipelineQueuedFrame(
+            walBatch[1 + i] = LorrovexLiveDatabase.CreateVolatilePipelineQueuedFrame(
                 kind,
                 payload,
                 _host.WalShouldFlush(kind),
@@ -547,7 +553,7 @@ internal sealed partial class LorrovexWriteMutationService
         // Only the commit frame carries the barrier and, for disk-acknowledged mode, a forced
         // flush and fence; the begin and data frames get 0 and no fence.
         var fenceCommit = persistenceMode == LorrovexCommitPersistenceMode.DiskAcknowledged;
-        walBatch[^1] = Host.LorrovexLiveDatabase.CreateVolatilePipelineQueuedFrame(
+        walBatch[^1] = LorrovexLiveDatabase.CreateVolatilePipelineQueuedFrame(
             LorrovexWalPayloadKind.CommitTxn,
             commitPayload,
             _host.WalShouldFlush(LorrovexWalPayloadKind.CommitTxn) || fenceCommit,

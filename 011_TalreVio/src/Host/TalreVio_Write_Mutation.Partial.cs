@@ -38,7 +38,7 @@ internal sealed partial class LorrovexWriteMutationService
 
         var deletePredicate = new LorrovexBulkDeletePredicate(
             TelemetryLogicalTypeName,
-            FieldIndex: 1,
+            FieldOrdinal: 1,
             LorrovexCellValue.Int32(targetSessionId));
         // The rows to delete are matched on field 1, the session id, so only rows of
         // targetSessionId are removed.
@@ -106,9 +106,7 @@ internal sealed partial class LorrovexWriteMutationService
         // rows.
         var appendWal = _host.AppendWalFrame(
             LorrovexWalPayloadKind.InsertRowBatch,
-            payload,
-            semanticGroupId: 0,
-            isSemanticGroupCommit: false);
+            payload);
         if (appendWal.IsError(out var ins))
         {
             return Result.Error<(int, int)>(ins);

@@ -33,7 +33,7 @@ internal static class LorrovexIndexKeyResolver
             return true;
         }
 
-        if (rootCell.IsNull || rootCell.WireType != ValmeDorType.JsonObject)
+        if (rootCell.IsNull || rootCell.WireType != ValmeDorType.JsonUtf8)
         {
             return false;
         }

@@ -79,6 +79,47 @@ internal sealed class LorrovexBoundedPageCache : IDisposable
     }
 
     /// <summary>
+    /// Pins <paramref name="pageId"/>, loading <paramref name="page4096"/> into a free or evicted frame on a miss.
+    /// The page is verified (magic, id, length, CRC) before it is cached; each success must be balanced by
+    /// one <see cref="Unpin"/>.
+    /// </summary>
+    internal Result TryPin(uint pageId, ReadOnlySpan<byte> page4096)
+    {
+        using (_lock.EnterScope())
+        {
+            ObjectDisposedException.ThrowIf(_disposed, this);
+            var cached = FindSlotUnsynchronized(pageId);
+            if (cached >= 0)
+            {
+                _pins[cached]++;
+                _referenced[cached] = true;
+                _hits++;
+                return Result.Success();
+            }
+
+            Span<byte> scratch = stackalloc byte[LorrovexChecksummedPage.PayloadByteLength];
+            var decode = LorrovexChecksummedPage.TryDecode(page4096, out var decodedId, scratch, out _);
+            if (decode.IsError(out var decodeError))
+                return Result.Error(decodeError);
+
+            if (decodedId != pageId)
+                return Result.Error(new Robotico.Result.Errors.SimpleError("Page id does not match the requested page.", "MDB_PAGE"));
+
+            var slot = TryAcquireSlotUnsynchronized();
+            if (slot < 0)
+                return Result.Error(new Robotico.Result.Errors.SimpleError("Every page frame is pinned.", "MDB_PAGE"));
+
+            var frame = _frames[slot] ??= new byte[LorrovexChecksummedPage.PageByteLength];
+            page4096[..LorrovexChecksummedPage.PageByteLength].CopyTo(frame);
+            _pageIds[slot] = pageId;
+            _pins[slot] = 1;
+            _referenced[slot] = true;
+            _misses++;
+            return Result.Success();
+        }
+    }
+
+    /// <summary>
     /// The returned memory aliases the cached frame, so callers must read it only while they hold
     /// their pin.
     /// </summary>

@@ -19,7 +19,7 @@ internal sealed class LorrovexCheckpointComposerAdapter : ILorrovexCheckpointCom
         Stream dest,
         LorrovexFileHeader templateHeader,
         ReadOnlySpan<byte> schemaBytes,
-        ImmutableArray<(LorrovexTypeDescriptor Descriptor, ImmutableArray<LorrovexRowRecord> Rows)> segmentsInSchemaOrder,
+        ImmutableArray<(LorrovexTypeDescriptor Schema, ImmutableArray<LorrovexRowRecord> Rows)> segmentsInSchemaOrder,
         ILorrovexCheckpointIndexPostingSource? indexPostingSource = null,
         byte[][]? copiedRawSegments = null,
         IReadOnlySet<string>? reuseCatalogTypes = null,

@@ -16,6 +16,136 @@ internal sealed class LorrovexCheckpointService
 
     internal LorrovexCheckpointService(LorrovexLiveDatabase host) => _host = host;
 
+    /// <summary>
+    /// Stop-the-world checkpoint: under the write lock, with no open read snapshot and no staged write, writes every
+    /// row visible at the last committed transaction into a temp primary image, closes the live map (the publisher
+    /// opens the primary exclusively, which on Linux fails while the map still holds it), publishes the image,
+    /// remaps it, rebinds the engine to the new baseline and truncates the WAL back to its header.
+    /// </summary>
+    internal Result<LorrovexCheckpointReport> TryCheckpoint(LorrovexCheckpointOptions checkpointOptions)
+    {
+        ArgumentNullException.ThrowIfNull(checkpointOptions);
+        ObjectDisposedException.ThrowIf(_host._disposed, _host);
+        bool alreadyHeld = _host._locks.IsWriteLockHeld;
+        if (!TryEnterCheckpointWriteLock(alreadyHeld))
+        {
+            _host._mvpObs.PublishEngine(new LorrovexEngineNotice(
+                "MDB_WRITE_LOCK_TIMEOUT",
+                "Timed out waiting for write lock (checkpoint)."));
+            return Result.Error<LorrovexCheckpointReport>(new SimpleError(
+                "Timed out waiting for write lock (checkpoint).",
+                "MDB_WRITE_LOCK_TIMEOUT",
+                ErrorSeverity.Error));
+        }
+
+        string primaryPath = _host._options.DatabaseFilePath;
+        string tempPath = primaryPath + ".lorrovex.checkpoint.tmp";
+        try
+        {
+            if (_host._registry.TryGetMinimumActiveSnapshot() is not null)
+                return ErrorCheckpointActiveReaders();
+            if (_host._activeWriteTxnDepth > 0 || _host._engineCore.PendingTxnCount > 0)
+                return ErrorCheckpointPendingTransactions();
+
+            // Queued WAL work is drained and flushed first, so the WAL is never cut below frames
+            // still on their way to it.
+            Result walFlush = _host.TryRamPersistenceOsFlush();
+            if (walFlush.IsError(out IError? walFlushErr))
+                return Result.Error<LorrovexCheckpointReport>(walFlushErr);
+
+            ulong watermark = _host._engineCore.LastCommittedTxnId;
+            Result<CheckpointSegmentPlan> planResult = CollectCheckpointSegmentPlan(watermark);
+            if (!planResult.IsSuccess(out CheckpointSegmentPlan plan, out IError? planErr))
+                return Result.Error<LorrovexCheckpointReport>(planErr);
+
+            Result<long> written = TryWriteCheckpointPrimaryImage(
+                tempPath,
+                _host._mapped.CopySchemaBytes(),
+                plan.Segments,
+                plan.CopiedRaw,
+                plan.ReuseCatalogTypes,
+                plan.OldCounts,
+                plan.NewCounts,
+                plan.PreEncodedBodies,
+                plan.LeadingInt32PrimaryKeys,
+                lastCheckpointedTxnId: watermark);
+            if (!written.IsSuccess(out long composedLength, out IError? writeErr))
+                return Result.Error<LorrovexCheckpointReport>(writeErr);
+
+            // The image must be on disk before it replaces the primary and the WAL is cut.
+            using (FileStream durable = new(tempPath, FileMode.Open, FileAccess.Write, FileShare.None))
+            {
+                durable.Flush(flushToDisk: true);
+            }
+
+            LorrovexOpenOptions readOptions = new(
+                primaryPath,
+                _host._options.FilePort,
+                _host._options.AsyncFilePort,
+                _host._options.BufferPool,
+                ValidateSlabDataRegionCrcOnOpen: true,
+                _host._options.EncryptionAtRest);
+
+            _host._mapped.Dispose();
+            Result<long> published;
+            try
+            {
+                published = _host._locks.TryPublishPrimary(
+                    LorrovexCheckpointPublisherAdapter.Instance,
+                    primaryPath,
+                    tempPath,
+                    composedLength,
+                    _host._options.EncryptionAtRest is not null,
+                    checkpointOptions.CompactPrimary);
+            }
+            catch (IOException io)
+            {
+                return CheckpointPrimaryReplaceIOException(io, readOptions);
+            }
+
+            if (!published.IsSuccess(out long primaryLength, out IError? publishErr))
+                return CheckpointPrimaryReplaceIOException(new IOException(publishErr.Message), readOptions);
+
+            Result<LorrovexMappedDatabase> remap = LorrovexMappedDatabaseFactory.TryOpenReadOnly(readOptions);
+            if (!remap.IsSuccess(out LorrovexMappedDatabase? reopened, out IError? remapErr))
+                return CheckpointRemapOpenPrimaryFailed(remapErr);
+
+            _host._mapped = reopened;
+            reopened.EnableRowPageCursor(_host._bufferPool.MaxPinnedBytes);
+            _host._walLogicalTypeNameUtf8 = LorrovexWalTypeNameUtf8Table.FromSchema(reopened.Schema.Types);
+            Result rebind = _host._engineCore.TryRebindFromMappedAfterCheckpoint(
+                reopened,
+                durablePostings: reopened.IndexPostingsPayload is { Length: > 0 },
+                deferredSlabShellsOnly: _host._options.PrimaryHydrationMode == LorrovexPrimaryHydrationMode.Deferred);
+            if (rebind.IsError(out IError? rebindErr))
+                return CheckpointRemapBootstrapFailed(reopened, rebindErr);
+
+            Result truncate = _host._walAppender.TruncateToHeaderOnly();
+            if (truncate.IsError(out IError? truncateErr))
+                return CheckpointWalTruncateFailed(truncateErr);
+
+            _host._checkpointsCompleted++;
+            _host._mvpObs.PublishCheckpoint(new LorrovexCheckpointNotice(
+                _host._checkpointsCompleted,
+                primaryLength,
+                WalTruncatedToHeaderOnly: true));
+            return Result.Success(new LorrovexCheckpointReport(primaryLength, WalTruncatedToHeaderOnly: true));
+        }
+        catch (IOException io)
+        {
+            return CheckpointOuterIOException(io);
+        }
+        finally
+        {
+            TryDeleteCheckpointTempFile(tempPath);
+            if (!alreadyHeld)
+            {
+                _host.NoteWriteLockExit();
+                _host._locks.ExitWriteLock();
+            }
+        }
+    }
+
     [ExcludeFromCodeCoverage]
     internal static Result<LorrovexCheckpointReport> ErrorCheckpointActiveReaders() =>
         Result.Error<LorrovexCheckpointReport>(new SimpleError(
@@ -71,6 +201,9 @@ internal sealed class LorrovexCheckpointService
         }
 
         _host._mapped = reopened!;
+        // The primary was not replaced, so the engine keeps its rows and only its deferred decode
+        // moves to the new mapping.
+        _host._engineCore.RebindMappedDatabaseForDeferredDecode(reopened!);
         // The row page cursor and WAL type-name table are rebuilt from the reopened mapping, since
         // they depend on its schema.
         _host._mapped.EnableRowPageCursor(_host._bufferPool.MaxPinnedBytes);

@@ -688,7 +688,7 @@ internal sealed class LorrovexWalPersistenceService
 
         // The whole buffer goes out as one batch with a forced flush to storage, and it is cleared
         // even if the batch fails, so failed frames are not retried.
-        ResultUnit batch = _host._walAppender.AppendFramesBatch(buf, forceFlushToStorage: true);
+        ResultUnit batch = _host._walAppender.AppendFramesBatch(buf, flushAfterLast: true);
         buf.Clear();
         if (batch.IsSuccess())
         {

@@ -39,12 +39,12 @@ public static class LorrovexPrimaryEncryptionCodec
         Stream destination)
     {
         ArgumentNullException.ThrowIfNull(destination);
-        if (logicalFile.Length < LorrovexBinaryHeaderV1.ByteLength)
+        if (logicalFile.Length < LorrovexFormatConstants.FileHeaderByteLength)
         {
             return Result.Error(new SimpleError("Logical primary shorter than header.", "MDB_FILE_SIZE"));
         }
 
-        var headerImage = logicalFile[..LorrovexBinaryHeaderV1.ByteLength].ToArray();
+        var headerImage = logicalFile[..LorrovexFormatConstants.FileHeaderByteLength].ToArray();
         // Only the copied header image is changed; the caller's logical bytes are never written,
         // so the input stays a valid unencrypted primary.
         BinaryPrimitives.WriteUInt16LittleEndian(headerImage.AsSpan(96, 2), (ushort)LorrovexEncryptionMode.Aes256GcmV1);
@@ -52,7 +52,7 @@ public static class LorrovexPrimaryEncryptionCodec
         // recomputing would leave a header that fails its checksum.
         RecomputeHeaderCrc(headerImage);
 
-        var body = logicalFile[LorrovexBinaryHeaderV1.ByteLength..];
+        var body = logicalFile[LorrovexFormatConstants.FileHeaderByteLength..];
         // The header is not encrypted, so it stays readable to detect the mode; only the body is
         // bound to the fixed AAD label.
         var sealedBody = LorrovexAesGcmSeal.TrySeal(key, body, PrimaryBodyAad);
@@ -78,7 +78,7 @@ public static class LorrovexPrimaryEncryptionCodec
 
         var info = new FileInfo(logicalPrimaryPath);
         // A missing file is reported as too short rather than letting the mapping call throw.
-        if (!info.Exists || info.Length < LorrovexBinaryHeaderV1.ByteLength)
+        if (!info.Exists || info.Length < LorrovexFormatConstants.FileHeaderByteLength)
         {
             return Result.Error(new SimpleError("Logical primary shorter than header.", "MDB_FILE_SIZE"));
         }
@@ -129,7 +129,7 @@ public static class LorrovexPrimaryEncryptionCodec
     {
         // A buffer too short to hold a header is treated as unencrypted rather than failing here;
         // callers check length themselves.
-        if (header512.Length < LorrovexBinaryHeaderV1.ByteLength)
+        if (header512.Length < LorrovexFormatConstants.FileHeaderByteLength)
         {
             return LorrovexEncryptionMode.None;
         }
@@ -145,12 +145,12 @@ public static class LorrovexPrimaryEncryptionCodec
     /// </summary>
     internal static Result<byte[]> TryUnsealPhysicalPrimary(ReadOnlySpan<byte> physicalFile, ReadOnlySpan<byte> key)
     {
-        if (physicalFile.Length < LorrovexBinaryHeaderV1.ByteLength)
+        if (physicalFile.Length < LorrovexFormatConstants.FileHeaderByteLength)
         {
             return Result.Error<byte[]>(new SimpleError("Primary shorter than header.", "MDB_FILE_SIZE"));
         }
 
-        var header = physicalFile[..LorrovexBinaryHeaderV1.ByteLength];
+        var header = physicalFile[..LorrovexFormatConstants.FileHeaderByteLength];
         var mode = ReadEncryptionMode(header);
         // Unencrypted files are copied as they are, header and CRC untouched.
         if (mode == LorrovexEncryptionMode.None)
@@ -163,25 +163,25 @@ public static class LorrovexPrimaryEncryptionCodec
             return Result.Error<byte[]>(new SimpleError($"Unsupported encryption mode {(ushort)mode}.", "MDB_ENCRYPTION_MODE"));
         }
 
-        var sealedBody = physicalFile[LorrovexBinaryHeaderV1.ByteLength..];
+        var sealedBody = physicalFile[LorrovexFormatConstants.FileHeaderByteLength..];
         // A body shorter than the seal overhead cannot hold a valid seal and is reported as
         // tamper, not as a size error.
-        if (sealedBody.Length < LorrovexAesGcmSeal.Overhead)
+        if (sealedBody.Length < LorrovexAesGcmSeal.SealOverheadByteLength)
         {
             return Result.Error<byte[]>(new SimpleError("Sealed payload too short.", "MDB_ENCRYPTION_TAMPER"));
         }
 
         // Example: with a 28-byte overhead, a 1028-byte sealed body yields 1000 cleartext bytes
         // after the 512-byte header, 1512 in all.
-        var logicalBodyLength = sealedBody.Length - LorrovexAesGcmSeal.Overhead;
-        var clear = new byte[LorrovexBinaryHeaderV1.ByteLength + logicalBodyLength];
+        var logicalBodyLength = sealedBody.Length - LorrovexAesGcmSeal.SealOverheadByteLength;
+        var clear = new byte[LorrovexFormatConstants.FileHeaderByteLength + logicalBodyLength];
         header.CopyTo(clear);
         // The returned image must read as logical (mode 0) with a matching CRC, so both are
         // rewritten before the body is decrypted.
         BinaryPrimitives.WriteUInt16LittleEndian(clear.AsSpan(96, 2), (ushort)LorrovexEncryptionMode.None);
-        RecomputeHeaderCrc(clear.AsSpan(0, LorrovexBinaryHeaderV1.ByteLength));
+        RecomputeHeaderCrc(clear.AsSpan(0, LorrovexFormatConstants.FileHeaderByteLength));
 
-        var open = LorrovexAesGcmSeal.TryOpenInto(key, sealedBody, PrimaryBodyAad, clear.AsSpan(LorrovexBinaryHeaderV1.ByteLength));
+        var open = LorrovexAesGcmSeal.TryOpenInto(key, sealedBody, PrimaryBodyAad, clear.AsSpan(LorrovexFormatConstants.FileHeaderByteLength));
         if (open.IsError(out var err))
         {
             return Result.Error<byte[]>(err!);
@@ -198,13 +198,13 @@ public static class LorrovexPrimaryEncryptionCodec
     internal static Result<(global::System.IO.MemoryMappedFiles.MemoryMappedFile Map, long Length)>
         TryUnsealPhysicalPrimaryToAnonymousMap(ReadOnlySpan<byte> physicalFile, ReadOnlySpan<byte> key)
     {
-        if (physicalFile.Length < LorrovexBinaryHeaderV1.ByteLength)
+        if (physicalFile.Length < LorrovexFormatConstants.FileHeaderByteLength)
         {
             return Result.Error<(global::System.IO.MemoryMappedFiles.MemoryMappedFile Map, long Length)>(
                 new SimpleError("Primary shorter than header.", "MDB_FILE_SIZE"));
         }
 
-        var header = physicalFile[..LorrovexBinaryHeaderV1.ByteLength];
+        var header = physicalFile[..LorrovexFormatConstants.FileHeaderByteLength];
         var mode = ReadEncryptionMode(header);
         // Unlike the heap variant, an unencrypted input is an error here rather than a copy.
         if (mode != LorrovexEncryptionMode.Aes256GcmV1)
@@ -213,17 +213,17 @@ public static class LorrovexPrimaryEncryptionCodec
                 new SimpleError($"Unsupported encryption mode {(ushort)mode}.", "MDB_ENCRYPTION_MODE"));
         }
 
-        var sealedBody = physicalFile[LorrovexBinaryHeaderV1.ByteLength..];
-        if (sealedBody.Length < LorrovexAesGcmSeal.Overhead)
+        var sealedBody = physicalFile[LorrovexFormatConstants.FileHeaderByteLength..];
+        if (sealedBody.Length < LorrovexAesGcmSeal.SealOverheadByteLength)
         {
             return Result.Error<(global::System.IO.MemoryMappedFiles.MemoryMappedFile Map, long Length)>(
                 new SimpleError("Sealed payload too short.", "MDB_ENCRYPTION_TAMPER"));
         }
 
-        var logicalBodyLength = sealedBody.Length - LorrovexAesGcmSeal.Overhead;
+        var logicalBodyLength = sealedBody.Length - LorrovexAesGcmSeal.SealOverheadByteLength;
         // Computed as long so the map size is not limited by int, though the write step still
         // narrows it with a checked cast.
-        var totalLength = (long)LorrovexBinaryHeaderV1.ByteLength + logicalBodyLength;
+        var totalLength = (long)LorrovexFormatConstants.FileHeaderByteLength + logicalBodyLength;
 
         global::System.IO.MemoryMappedFiles.MemoryMappedFile map;
         try
@@ -270,12 +270,12 @@ public static class LorrovexPrimaryEncryptionCodec
             // Throws OverflowException for mappings over int.MaxValue bytes instead of truncating
             // the span.
             var total = new Span<byte>(ptr, checked((int)logicalLength));
-            var dest = total[LorrovexBinaryHeaderV1.ByteLength..];
+            var dest = total[LorrovexFormatConstants.FileHeaderByteLength..];
 
-            physicalHeader.CopyTo(total[..LorrovexBinaryHeaderV1.ByteLength]);
+            physicalHeader.CopyTo(total[..LorrovexFormatConstants.FileHeaderByteLength]);
             // Zero is the None mode value, matching the heap variant's cleared header.
             BinaryPrimitives.WriteUInt16LittleEndian(total.Slice(96, 2), 0);
-            RecomputeHeaderCrc(total[..LorrovexBinaryHeaderV1.ByteLength]);
+            RecomputeHeaderCrc(total[..LorrovexFormatConstants.FileHeaderByteLength]);
 
             return LorrovexAesGcmSeal.TryOpenInto(key, sealedBody, PrimaryBodyAad, dest);
         }

@@ -34,9 +34,9 @@ public sealed class LorrovexStaticSecretProvider : ILorrovexSecretProvider, IDis
                 throw new ArgumentNullException(nameof(keys), "Key value cannot be null.");
             }
 
-            if (raw.Length != LorrovexAesGcmSeal.KeyLength)
+            if (raw.Length != LorrovexAesGcmSeal.KeyByteLength)
             {
-                throw new ArgumentException($"Key '{id}' must be {LorrovexAesGcmSeal.KeyLength} bytes.", nameof(keys));
+                throw new ArgumentException($"Key '{id}' must be {LorrovexAesGcmSeal.KeyByteLength} bytes.", nameof(keys));
             }
 
             // Each value is copied, so zeroing on dispose never touches the caller's arrays.

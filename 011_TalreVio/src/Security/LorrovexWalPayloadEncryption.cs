@@ -54,6 +54,6 @@ public static class LorrovexWalPayloadEncryption
     {
         // Zero is accepted so empty payloads pass; any other length below the seal overhead cannot
         // be a sealed payload.
-        return sealedLength == 0 || sealedLength >= LorrovexAesGcmSeal.Overhead;
+        return sealedLength == 0 || sealedLength >= LorrovexAesGcmSeal.SealOverheadByteLength;
     }
 }

@@ -40,6 +40,46 @@ internal sealed class LorrovexRamWalPersistencePipeline : IDisposable
     private long _lastSuccessfulOsFlushToStorageWallTicks;
     private long _lastFailedOsFlushToStorageWallTicks;
 
+    /// <summary>
+    /// Starts the background writer at once. A null <paramref name="flushToStorage"/> flushes through the appender;
+    /// a null fault or notice callback is simply not called.
+    /// </summary>
+    public LorrovexRamWalPersistencePipeline(
+        LorrovexWalAppender appender,
+        bool supportsDeferredWalFrames,
+        long budgetBytes,
+        Action<string, string>? onWriterFault,
+        TimeSpan? shutdownSlowDrainNoticeAfter,
+        Action? onShutdownSlowDrainNoticeOnce,
+        TimeSpan? shutdownHardTimeoutAfter,
+        Action? onShutdownHardTimeoutOnce,
+        bool abandonPendingAfterHardTimeout,
+        Action? onShutdownFatalAbandonOnce,
+        Func<Result>? flushToStorage,
+        Action? beforeAppendHookForTests)
+    {
+        ArgumentNullException.ThrowIfNull(appender);
+        _appender = appender;
+        _supportsDeferredWalFrames = supportsDeferredWalFrames;
+        _budgetBytes = budgetBytes;
+        _onWriterFault = onWriterFault!;
+        _shutdownSlowDrainNoticeAfter = shutdownSlowDrainNoticeAfter;
+        _onShutdownSlowDrainNoticeOnce = onShutdownSlowDrainNoticeOnce;
+        _shutdownHardTimeoutAfter = shutdownHardTimeoutAfter;
+        _onShutdownHardTimeoutOnce = onShutdownHardTimeoutOnce;
+        _abandonPendingAfterHardTimeout = abandonPendingAfterHardTimeout;
+        _onShutdownFatalAbandonOnce = onShutdownFatalAbandonOnce;
+        _flushToStorage = flushToStorage ?? appender.FlushToStorage;
+        _beforeAppendHookForTests = beforeAppendHookForTests;
+        _queue = new BlockingCollection<LorrovexRamWalPersistenceWork>(new ConcurrentQueue<LorrovexRamWalPersistenceWork>());
+        _thread = new Thread(WorkerLoop)
+        {
+            IsBackground = true,
+            Name = "TalreVio RAM WAL writer",
+        };
+        _thread.Start();
+    }
+
     /// <summary>Whether <see cref="TryEnqueue"/> may be used.</summary>
     public bool SupportsDeferredWalFrames => _supportsDeferredWalFrames;
 
@@ -192,7 +232,7 @@ internal sealed class LorrovexRamWalPersistencePipeline : IDisposable
             walCommitPersistenceBarrier,
             advanceOsFlushedSequenceOnFlush,
             payload.Length,
-            PoolRecyclesPayloadBuffer: payload.Length > 0);
+            returnPayloadToPool: payload.Length > 0);
         var item = LorrovexRamWalPersistenceWork.FromFrame(frame);
 
         // A failed Add means CompleteAdding already ran; the rented payload and the reserved bytes

@@ -18,6 +18,23 @@ public static class LorrovexWalFrameMarshaller
     /// </summary>
     private const uint WalFrameMagic = 0x3244464Du;
 
+    /// <summary>WAL file header: magic (8) + revision u32 + encryption flags u32 = 16 bytes.</summary>
+    internal const int WalFileHeaderByteLength = LorrovexWalFormatConstants.FileHeaderByteLength;
+
+    /// <summary>ASCII <see cref="LorrovexWalMagicConstants.FileMagicAscii"/> at offset 0 of the WAL file header.</summary>
+    internal static ReadOnlySpan<byte> MagicBytes => "MISHIWAL"u8;
+
+    internal const int MagicByteLength = 8;
+
+    /// <summary>Revision 1: data frames are written unencrypted and one row per insert frame.</summary>
+    internal const uint WalFileRevisionUnencryptedDataFramesOnly = LorrovexWalFormatConstants.CurrentWalFormatRevision;
+
+    /// <summary>Revision 2: the file may also hold batch-insert frames.</summary>
+    internal const uint WalFileRevisionWithBatchInsertFrames = LorrovexWalFormatConstants.MaxSupportedWalFormatRevision;
+
+    /// <summary>Header flag: frame payloads are sealed with the WAL key.</summary>
+    internal const uint WalFileEncryptionFlagPayloadEncrypted = LorrovexWalFormatConstants.FileHeaderEncryptionFlagAes256GcmV1;
+
     /// <summary>
     /// Writes header and payload into destination and returns the bytes written, for example 24 + 8
     /// = 32 for a begin-transaction payload; a destination shorter than that throws before anything

@@ -2,7 +2,6 @@ using System.Buffers.Binary;
 using System.Collections.Immutable;
 using Robotico.Result;
 using Robotico.Result.Errors;
-using Robotico.Result.Extensions;
 
 namespace TalreVio.Wal;
 

@@ -4,7 +4,6 @@ using System.Collections.Immutable;
 using System.Text;
 using Robotico.Result;
 using Robotico.Result.Errors;
-using Robotico.Result.Extensions;
 
 namespace TalreVio.Wal;
 

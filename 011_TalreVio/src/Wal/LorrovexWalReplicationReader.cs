@@ -4,7 +4,6 @@ using System.Collections.Generic;
 using System.IO;
 using Robotico.Result;
 using Robotico.Result.Errors;
-using Robotico.Result.Extensions;
 
 namespace TalreVio.Wal;
 

@@ -3,7 +3,6 @@ using System.Buffers.Binary;
 using System.IO;
 using Robotico.Result;
 using Robotico.Result.Errors;
-using Robotico.Result.Extensions;
 
 namespace TalreVio.Wal;
 

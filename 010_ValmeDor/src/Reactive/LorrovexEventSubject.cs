@@ -1,10 +1,10 @@
-namespace TalreVio.Internal;
+namespace ValmeDor.Reactive;
 
 /// <summary>
 /// Copy-on-write observer list: writers swap in a new array under the lock, and callbacks run
 /// outside the lock so observers can subscribe or unsubscribe during a callback without deadlock.
 /// </summary>
-sealed class LorrovexEventSubject<T> : IObservable<T>
+public sealed class LorrovexEventSubject<T> : IObservable<T>
 {
     private readonly Lock _sync = new();
     private IObserver<T>[] _observers = [];
@@ -32,6 +32,9 @@ sealed class LorrovexEventSubject<T> : IObservable<T>
             return new Subscription(this, observer);
         }
     }
+
+    /// <summary>True while at least one observer is subscribed (lock-free read of the current list).</summary>
+    public bool HasObservers => System.Threading.Volatile.Read(ref _observers).Length != 0;
 
     public void OnNext(T value)
     {
