@@ -3,7 +3,7 @@ namespace BriveRel.Persistence.DallaBex;
 using System.Globalization;
 using System.IO;
 using System.Text.Json;
-using DallaBex;
+using global::DallaBex;
 using BriveRel;
 using Robotico.Result;
 using Robotico.Result.Errors;

@@ -4,7 +4,7 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 using System.Text.Json;
-using DallaBex;
+using global::DallaBex;
 using BriveRel;
 using Robotico.Result;
 using Robotico.Result.Errors;

@@ -84,7 +84,7 @@ public sealed class TalreVioAdminAuditStore : IAdminAuditStore
             var events = new List<AdminAuditEvent>();
             foreach (var row in rows)
             {
-                var decodeResult = PersistenceJson.TryDeserialize<AdminAuditEvent>(row.Cells[1].GetUtf8String());
+                var decodeResult = PersistenceJson.TryDeserialize<AdminAuditEvent>(row.Cells[1].GetUtf8String(), "MWF_UNKNOWN_EVENT");
                 if (decodeResult.IsError(out var decodeError))
                 {
                     // One undecodable row fails the whole listing, even when it belongs to another

@@ -180,8 +180,8 @@ public sealed class TalreVioEventStore : IEventStore
         using var snapshot = snapshotResult.GetValue();
         // Field 1 is the stream key column, so only this tenant's rows for the instance come back,
         // one page of up to 1024 rows or 4 MiB at a time.
-        var filter = new LorrovexRowFilterSpec(fieldId: 1, LorrovexCellValue.Utf8String(streamKey));
-        var options = new LorrovexRowStreamOptions(pageRowCount: 1024, pageByteBudget: 4 * 1024 * 1024);
+        var filter = new LorrovexRowFilterSpec(FieldOrdinal: 1, LorrovexCellValue.Utf8String(streamKey));
+        var options = new LorrovexRowStreamOptions(maxRowsPerBatch: 1024, maxBytesPerBatch: 4 * 1024 * 1024);
         var streamResult = snapshot.TryEnumerateRowBatches("MwfEvent", options, filter);
         if (streamResult.IsError(out var streamError))
         {

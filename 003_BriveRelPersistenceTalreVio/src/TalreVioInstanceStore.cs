@@ -221,9 +221,9 @@ public sealed class TalreVioInstanceStore : IInstanceStore
                 continue;
             }
 
-            // Every sleeping or event-waiting header of the tenant is returned; dueBefore is not
+            // Every waiting header of the tenant is returned; dueBefore is not
             // consulted.
-            if (header.Status is WorkflowInstanceStatus.Sleeping or WorkflowInstanceStatus.WaitingForEvent)
+            if (header.Status is WorkflowInstanceStatus.Waiting)
             {
                 due.Add(header);
             }
@@ -298,7 +298,7 @@ public sealed class TalreVioInstanceStore : IInstanceStore
         // Batches are capped at 1024 rows or 4 MiB, whichever comes first.
         var batchesResult = snapshot.TryEnumerateRowBatches(
             InstanceTable,
-            new LorrovexRowStreamOptions(MaxBatchRows: 1024, MaxBatchBytes: 4 * 1024 * 1024));
+            new LorrovexRowStreamOptions(maxRowsPerBatch: 1024, maxBytesPerBatch: 4 * 1024 * 1024));
         if (batchesResult.IsError(out var batchesError))
         {
             return Result.Error<IReadOnlyList<WorkflowInstanceHeader>>(batchesError);

@@ -23,7 +23,7 @@ public static class TalreVioPersistenceFactory
         // Normalizing here means "wf" and "wf.lorrovex" both name the same file "wf.lorrovex"; the
         // suffix check ignores case.
         var normalizedPath = NormalizePath(path);
-        var options = new LorrovexCreateLiveOptions(normalizedPath, TalreVioSchema.CreateSchemaTypes());
+        var options = new LorrovexCreateLiveOptions(normalizedPath, TalreVioSchema.CreateSchemaTypes(), LorrovexDataLayoutKind.SlabV2);
         var open = LorrovexLiveDatabaseFactory.TryCreateLive(options);
         if (open.IsError(out var error))
         {

@@ -1,5 +1,6 @@
 using TalreVio;
 using ValmeDor;
+using LorrovexTypeDescriptor = TalreVio.LorrovexTypeDescriptor;
 using System.Collections.Immutable;
 using System.Runtime.InteropServices;
 
@@ -35,9 +36,9 @@ public static class TalreVioSchema
         // else keeps a reference to the array.
         var eventFields = ImmutableCollectionsMarshal.AsImmutableArray(new[]
         {
-            new LorrovexFieldDescriptor("EventId", ValmeDorType.UInt64, LorrovexFieldFlags.PrimaryKey, 0),
+            new LorrovexFieldDescriptor("EventId", ValmeDorType.Int64, LorrovexFieldFlags.PrimaryKey, 0),
             new LorrovexFieldDescriptor("StreamKey", ValmeDorType.Utf8String, LorrovexFieldFlags.None, 1),
-            new LorrovexFieldDescriptor("Revision", ValmeDorType.UInt64, LorrovexFieldFlags.None, 2),
+            new LorrovexFieldDescriptor("Revision", ValmeDorType.Int64, LorrovexFieldFlags.None, 2),
             new LorrovexFieldDescriptor("PayloadJson", ValmeDorType.Utf8String, LorrovexFieldFlags.None, 3)
         });
         // Each StreamKey has one head row; CurrentRevision is meant to track the latest Revision
@@ -45,7 +46,7 @@ public static class TalreVioSchema
         var headFields = ImmutableCollectionsMarshal.AsImmutableArray(new[]
         {
             new LorrovexFieldDescriptor("StreamKey", ValmeDorType.Utf8String, LorrovexFieldFlags.PrimaryKey, 0),
-            new LorrovexFieldDescriptor("CurrentRevision", ValmeDorType.UInt64, LorrovexFieldFlags.None, 1),
+            new LorrovexFieldDescriptor("CurrentRevision", ValmeDorType.Int64, LorrovexFieldFlags.None, 1),
             new LorrovexFieldDescriptor("TenantId", ValmeDorType.Utf8String, LorrovexFieldFlags.None, 2),
             new LorrovexFieldDescriptor("InstanceId", ValmeDorType.Utf8String, LorrovexFieldFlags.None, 3),
             new LorrovexFieldDescriptor("WorkflowId", ValmeDorType.Utf8String, LorrovexFieldFlags.None, 4)
@@ -79,7 +80,7 @@ public static class TalreVioSchema
         });
         var auditFields = ImmutableCollectionsMarshal.AsImmutableArray(new[]
         {
-            new LorrovexFieldDescriptor("AuditId", ValmeDorType.UInt64, LorrovexFieldFlags.PrimaryKey, 0),
+            new LorrovexFieldDescriptor("AuditId", ValmeDorType.Int64, LorrovexFieldFlags.PrimaryKey, 0),
             new LorrovexFieldDescriptor("PayloadJson", ValmeDorType.Utf8String, LorrovexFieldFlags.None, 1)
         });
 

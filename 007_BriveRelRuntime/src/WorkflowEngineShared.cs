@@ -171,6 +171,15 @@ internal sealed class WorkflowEngineContext
 		Observables.RaiseEngineHealth(ActiveInstances, Clock.UtcNow);
 
 		InterpreterState after = appliedResult.GetValue();
+		// The header follows the stream: new status, revision and the node of the top frame.
+		string? currentStepRef = after.Frames.Count > 0 ? after.Frames[^1].NodeRef : null;
+		Result headerResult = await InstanceStore.UpsertAsync(new WorkflowInstanceHeader(tenantId, instanceId, definition.Metadata.WorkflowId, definition.Metadata.Version, after.Status, currentStepRef, newRevision), cancellationToken).ConfigureAwait(false);
+		if (headerResult.IsError(out IError headerError)) {
+			return Result.Error<AppliedInstanceCursor>(headerError);
+		}
+
+		Observables.RaiseInstanceStateChanged(instanceId, after.Status, currentStepRef, newRevision);
+
 		// The snapshot is taken at the new revision from the state already applied, so it agrees
 		// with the appended events.
 		Result snapshotResult = await SnapshotWriter.TryWriteSnapshotAsync(
@@ -183,14 +192,6 @@ internal sealed class WorkflowEngineContext
 			return Result.Error<AppliedInstanceCursor>(snapshotError);
 		}
 
-		// The header follows the stream: new status, revision and the node of the top frame.
-		string? currentStepRef = after.Frames.Count > 0 ? after.Frames[^1].NodeRef : null;
-		Result headerResult = await InstanceStore.UpsertAsync(new WorkflowInstanceHeader(tenantId, instanceId, definition.Metadata.WorkflowId, definition.Metadata.Version, after.Status, currentStepRef, newRevision), cancellationToken).ConfigureAwait(false);
-		if (headerResult.IsError(out IError headerError)) {
-			return Result.Error<AppliedInstanceCursor>(headerError);
-		}
-
-		Observables.RaiseInstanceStateChanged(instanceId, after.Status, currentStepRef, newRevision);
 		return Result.Success(new AppliedInstanceCursor(after, newRevision));
 	}
 

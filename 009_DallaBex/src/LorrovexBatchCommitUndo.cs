@@ -93,9 +93,9 @@ internal static class LorrovexBatchCommitUndo
         }
 
         byte[] priorUtf8 = before.Utf8Payload;
-        // Restoring the prior bytes bumps the revision and refreshes indexes, but keeps the
-        // document's TTL.
-        undo.Add(st => LorrovexDocumentPlaceMutations.UpsertUtf8(st, collection, id, priorUtf8, bumpRevision: true, updateIndexes: true, clearTtlForDocument: false));
+        // Restoring the prior bytes refreshes indexes; the bytes carry their own revision and
+        // TTL.
+        undo.Add(st => LorrovexDocumentPlaceMutations.UpsertUtf8(st, collection, id, priorUtf8, updateSecondaryIndexes: true));
     }
 
     private static void PushUndoUpsert(
@@ -115,7 +115,7 @@ internal static class LorrovexBatchCommitUndo
         }
 
         byte[] priorUtf8 = before.Utf8Payload;
-        undo.Add(st => LorrovexDocumentPlaceMutations.UpsertUtf8(st, collection, id, priorUtf8, bumpRevision: true, updateIndexes: true, clearTtlForDocument: false));
+        undo.Add(st => LorrovexDocumentPlaceMutations.UpsertUtf8(st, collection, id, priorUtf8, updateSecondaryIndexes: true));
     }
 
     private static void PushUndoDelete(
@@ -134,7 +134,7 @@ internal static class LorrovexBatchCommitUndo
         }
 
         byte[] priorUtf8 = before.Utf8Payload;
-        undo.Add(st => LorrovexDocumentPlaceMutations.UpsertUtf8(st, collection, id, priorUtf8, bumpRevision: true, updateIndexes: true, clearTtlForDocument: false));
+        undo.Add(st => LorrovexDocumentPlaceMutations.UpsertUtf8(st, collection, id, priorUtf8, updateSecondaryIndexes: true));
     }
 
     private static void PushUndoRegisterSecondaryIndex(

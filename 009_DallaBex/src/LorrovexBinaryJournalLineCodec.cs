@@ -489,7 +489,5 @@ internal static class LorrovexBinaryJournalLineCodec
             Stage: LorrovexPersistenceStage.JournalReplay,
             DatabaseFilePath: databaseFilePath,
             JournalLineNumber: journalLineNumber,
-            JournalCommitSequence: null,
-            SnapshotGeneration: null,
-            OpIndex: opIndex);
+            JournalOperationIndex: opIndex);
 }

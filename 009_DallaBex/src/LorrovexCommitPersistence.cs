@@ -322,6 +322,84 @@ internal static class LorrovexCommitPersistence
     }
 
     /// <summary>
+    /// Fast journal-first commit for a coalesced group, the many-slot form of
+    /// <see cref="FlushFastJournalFirst"/>: every prepared line is appended in sequence order and
+    /// only the last append carries the durable flush, then all mutators are applied under one
+    /// write lock (each setting its own sequence), then a due checkpoint runs once. Each slot's
+    /// telemetry reports the group's elapsed time; the checkpoint bytes go to the last slot.
+    /// </summary>
+    internal static void FlushFastJournalFirstMany(
+        LorrovexVolumeSession volume,
+        LorrovexLiveStore live,
+        LorrovexFastJournalCheckpointTracker fastJournal,
+        LorrovexFastJournalGroupCommitCoordinator? groupCommit,
+        Action<TimeSpan> notifyCheckpointCompleted,
+        PreparedFastUnaryCommit[] prepared,
+        LorrovexCommitTelemetry[] telemetries,
+        LorrovexPrimaryCodecContext context)
+    {
+        ArgumentNullException.ThrowIfNull(volume);
+        ArgumentNullException.ThrowIfNull(live);
+        ArgumentNullException.ThrowIfNull(fastJournal);
+        ArgumentNullException.ThrowIfNull(prepared);
+        ArgumentNullException.ThrowIfNull(telemetries);
+        if (prepared.Length == 0)
+        {
+            return;
+        }
+
+        string path = volume.Path;
+        string journalPath = volume.JournalPath;
+        IFileAccessPort files = volume.Files;
+        LorrovexInMemoryDatabaseState liveState = live.State;
+        long t0 = Stopwatch.GetTimestamp();
+        bool durableFlush = LorrovexCommitProtocol.FastJournalRequiresDurableFlush(groupCommit);
+        int journalBytes = 0;
+        for (int i = 0; i < prepared.Length; i++)
+        {
+            AppendJournalLineOrThrow(path, files, journalPath, prepared[i].JournalLine, prepared[i].Sequence, groupCommit,
+                durableFlush && i == prepared.Length - 1);
+            journalBytes += prepared[i].JournalLine.Length;
+        }
+
+        LorrovexPrimaryCommitResult? planned =
+            LorrovexCommitProtocol.ApplyUnderWriteLockThenMaybeCheckpoint(
+                live,
+                () =>
+                {
+                    foreach (PreparedFastUnaryCommit slot in prepared)
+                    {
+                        slot.ApplyMutationAfterJournalDurable(liveState);
+                        liveState.LastCommittedSequence = slot.Sequence;
+                    }
+                },
+                fastJournal,
+                journalBytes,
+                CancellationToken.None,
+                files);
+
+        ulong lastSeq = prepared[^1].Sequence;
+        int checkpointBytes = 0;
+        if (planned.HasValue)
+        {
+            checkpointBytes = WriteFastCheckpointDiskOrThrow(
+                path, files, journalPath, notifyCheckpointCompleted, liveState, lastSeq, planned.Value, groupCommit);
+        }
+
+        TimeSpan elapsed = Stopwatch.GetElapsedTime(t0);
+        for (int i = 0; i < prepared.Length && i < telemetries.Length; i++)
+        {
+            telemetries[i] = new LorrovexCommitTelemetry(
+                prepared[i].Sequence,
+                1,
+                elapsed,
+                prepared[i].JournalLine.Length,
+                i == prepared.Length - 1 ? checkpointBytes : 0,
+                0);
+        }
+    }
+
+    /// <summary>
     /// Executes the Secure journal-first commit phase against a synchronous file port.
     /// Callers supply the journal operations, the serialized journal line, and the
     /// pre-selected v3 primary cache.

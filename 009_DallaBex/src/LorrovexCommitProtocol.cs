@@ -308,7 +308,7 @@ internal static class LorrovexCommitProtocol
         }
 
         // Index sidecars are written before the directory sidecar.
-        LorrovexIndexCatalogSidecar.TryPersistIndexes(files, path, state, replaceFullCatalog: true);
+        LorrovexIndexCatalogSidecar.TryPersistIndexes(files, path, state, durable: true);
         ApplyDirectoryAfterCommit(state, commit);
         LorrovexDirectorySidecarPersistence.TryPersist(
             files,
@@ -329,7 +329,7 @@ internal static class LorrovexCommitProtocol
         ArgumentNullException.ThrowIfNull(files);
         ArgumentNullException.ThrowIfNull(state);
 
-        LorrovexIndexCatalogSidecar.TryPersistIndexes(files, path, state, replaceFullCatalog: true);
+        LorrovexIndexCatalogSidecar.TryPersistIndexes(files, path, state, durable: true);
         var catalog = TryParseV3Catalog(checkpointBytes, path, context);
         LorrovexDirectorySidecarPersistence.TryPersist(
             files,

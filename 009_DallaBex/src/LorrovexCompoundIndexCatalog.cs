@@ -285,7 +285,7 @@ internal sealed class LorrovexCompoundIndexCatalog
             sortKey,
             documentId,
             canons,
-            replaceDocumentCoordinates: !documentIsNew);
+            removePrevious: !documentIsNew);
     }
 
     private static List<string> ExtractEqCanons(List<(string Canon, long Sort)> entries)
@@ -439,7 +439,7 @@ internal sealed class LorrovexCompoundIndexCatalog
                     sortKey,
                     documentId,
                     eqCanons,
-                    replaceDocumentCoordinates: !documentIsNew);
+                    removePrevious: !documentIsNew);
                 continue;
             }
 
@@ -553,7 +553,7 @@ internal sealed class LorrovexCompoundIndexCatalog
                 newSortKey,
                 documentId,
                 ExtractEqCanons(updated),
-                replaceDocumentCoordinates: true);
+                removePrevious: true);
         }
 
         return true;

@@ -609,7 +609,7 @@ public sealed partial class LorrovexDatabase : ILorrovexAsyncDatabase, ILorrovex
         ThrowIfDisposed();
         // Expiry is judged against the injected TimeProvider, so tests can control the clock. The
         // full-scan fallback finds expired documents the TTL index has missed.
-        var writes = LorrovexTtlExpiredCollector.Collect(_engine.Live, _timeProvider.GetUtcNow(), fullScanFallback: true);
+        var writes = LorrovexTtlExpiredCollector.Collect(_engine.Live, _timeProvider.GetUtcNow(), scanUnindexedBodies: true);
         if (writes.Count == 0)
         {
             return 0;
@@ -624,7 +624,7 @@ public sealed partial class LorrovexDatabase : ILorrovexAsyncDatabase, ILorrovex
     internal int TryVacuumExpiredFromTtlIndex()
     {
         ThrowIfDisposed();
-        var writes = LorrovexTtlExpiredCollector.Collect(_engine.Live, _timeProvider.GetUtcNow(), fullScanFallback: false);
+        var writes = LorrovexTtlExpiredCollector.Collect(_engine.Live, _timeProvider.GetUtcNow(), scanUnindexedBodies: false);
         if (writes.Count == 0)
         {
             return 0;

@@ -454,7 +454,7 @@ internal static class LorrovexDatabaseOpenPipeline
 
             // The catalog revision is bumped because the on-disk documents changed under any
             // previously saved indexes.
-            LorrovexIndexCatalogSidecar.TryPersistIndexes(files, path, loaded, bumpCatalogRevision: true);
+            LorrovexIndexCatalogSidecar.TryPersistIndexes(files, path, loaded, durable: true);
         }
 
         // Deleted when nothing was replayed or the primary was rewritten; a journal whose entries
@@ -495,7 +495,7 @@ internal static class LorrovexDatabaseOpenPipeline
                     loaded = LoadPrimary(filePort, path, codecContext, documentPager);
                 }
 
-                LorrovexIndexCatalogSidecar.TryPersistIndexes(filePort, path, loaded, bumpCatalogRevision: true);
+                LorrovexIndexCatalogSidecar.TryPersistIndexes(filePort, path, loaded, durable: true);
             }
         }
 

@@ -76,7 +76,7 @@ internal static class LorrovexDirectorySidecarPersistence
             // Rebinding runs only after a full rewrite.
             if (files is IRandomAccessFilePort bindPort)
             {
-                state.Directory.BindFile(bindPort, dirPath);
+                state.Directory.BindFile(bindPort, dirPath, LorrovexPagedBPlusTree.DefaultMaxResidentPages);
             }
         }
         catch (System.Exception)

@@ -77,7 +77,7 @@ internal sealed partial class LorrovexDocumentDirectory
         if (batch.Count >= 1024 && batch.Count >= _tree.LiveKeyCount)
             _tree.RebuildWithOverlay(batch);
         else
-            _tree.UpsertManyUtf8(batch, requireSortedOrder: true);
+            _tree.UpsertManyUtf8(batch, alreadySorted: true);
     }
 
     /// <summary>Abort immutable-B+-tree batch without mutating existing directory keys.</summary>
@@ -161,6 +161,83 @@ internal sealed partial class LorrovexDocumentDirectory
         RadixIndexKeys(src, aux, count, start, pos, 0, src.Length, 0);
         for (int i = 0; i < src.Length; i++)
             rows[i] = src[i];
+    }
+
+    /// <summary>
+    /// Stable MSD radix sort of src[lo..hi) on the key bytes from <paramref name="depth"/> on, one
+    /// counting pass per byte position. The count, start and pos spans are shared by every level,
+    /// so each level reads its bucket runs back from the sorted slice before recursing. Keys that
+    /// end at this depth (bucket 0) are equal and keep their insertion order.
+    /// </summary>
+    private static void RadixIndexKeys(
+        (byte[] Key, byte[] Value)[] src,
+        (byte[] Key, byte[] Value)[] aux,
+        Span<int> count,
+        Span<int> start,
+        Span<int> pos,
+        int lo,
+        int hi,
+        int depth)
+    {
+        while (hi - lo > 1)
+        {
+            if (hi - lo <= 16)
+            {
+                InsertionSortIndexKeys(src, lo, hi, depth);
+                return;
+            }
+
+            count.Clear();
+            for (int i = lo; i < hi; i++)
+                count[KeyBucket(src[i].Key, depth)]++;
+
+            // Every key in one bucket: nothing moves at this depth.
+            int first = KeyBucket(src[lo].Key, depth);
+            if (count[first] == hi - lo)
+            {
+                if (first == 0)
+                    return;
+                depth++;
+                continue;
+            }
+
+            start[0] = lo;
+            for (int b = 1; b < 257; b++)
+                start[b] = start[b - 1] + count[b - 1];
+            start.CopyTo(pos);
+            for (int i = lo; i < hi; i++)
+                aux[pos[KeyBucket(src[i].Key, depth)]++] = src[i];
+            Array.Copy(aux, lo, src, lo, hi - lo);
+
+            int run = lo + count[0];
+            while (run < hi)
+            {
+                int bucket = KeyBucket(src[run].Key, depth);
+                int end = run + 1;
+                while (end < hi && KeyBucket(src[end].Key, depth) == bucket)
+                    end++;
+                RadixIndexKeys(src, aux, count, start, pos, run, end, depth + 1);
+                run = end;
+            }
+
+            return;
+        }
+    }
+
+    /// <summary>Stable insertion sort for small runs; the keys share their first depth bytes.</summary>
+    private static void InsertionSortIndexKeys((byte[] Key, byte[] Value)[] src, int lo, int hi, int depth)
+    {
+        for (int i = lo + 1; i < hi; i++)
+        {
+            var item = src[i];
+            int j = i - 1;
+            while (j >= lo && src[j].Key.AsSpan(depth).SequenceCompareTo(item.Key.AsSpan(depth)) > 0)
+            {
+                src[j + 1] = src[j];
+                j--;
+            }
+            src[j + 1] = item;
+        }
     }
 
     /// <summary>

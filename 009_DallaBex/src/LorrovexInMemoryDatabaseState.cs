@@ -349,7 +349,7 @@ internal sealed class LorrovexInMemoryDatabaseState
         }
 
         // Promote into its page (copied if shared/pinned) — the ADR 0076 warms-on-mutation ladder.
-        Pages.Put(collectionName, documentId, cold, Directory, bumpDirectorySequence: false);
+        Pages.Put(collectionName, documentId, cold, Directory, knownNew: false);
         return cold;
     }
 
@@ -597,7 +597,7 @@ internal sealed class LorrovexInMemoryDatabaseState
                         doc.Key,
                         LorrovexStoredDocument.FromPersisted(doc.Value),
                         state.Directory,
-                        bumpDirectorySequence: false);
+                        knownNew: false);
                 }
             }
         }

@@ -774,7 +774,7 @@ internal sealed class LorrovexIndexKernel
 			// Every index is rebuilt, not just the empty ones, and the result is then persisted.
 			// The flush is skipped, so durability depends on a later flush.
 			_live.State.RebuildAllIndexes();
-			LorrovexIndexCatalogSidecar.TryPersistIndexes(files, path, _live.State, skipFlush: true);
+			LorrovexIndexCatalogSidecar.TryPersistIndexes(files, path, _live.State, durable: false);
 		}
 		finally
 		{

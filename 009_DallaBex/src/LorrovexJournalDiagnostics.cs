@@ -187,8 +187,8 @@ public static class LorrovexJournalDiagnostics
             expectedSequence,
             foundSequence,
             null,
-            journalLineUtf8Preview: LorrovexJournalLinePreview.FromUtf8Line(lineUtf8.Span, 160),
-            journalLineHexPrefix: LorrovexJournalLineHexPrefix.Format(lineUtf8.Span, 48));
+            JournalLineUtf8Preview: LorrovexJournalLinePreview.FromUtf8Line(lineUtf8.Span, 160),
+            JournalLineHexPrefix: LorrovexJournalLineHexPrefix.Format(lineUtf8.Span, 48));
 
     private static LorrovexPersistenceException WithJournalLinePreview(
         LorrovexPersistenceException ex,

@@ -128,10 +128,10 @@ internal sealed class LorrovexJournalEnrichmentKernel
             return;
         }
 
-        var payload = LorrovexDocumentMetadataEnricher.StampUpdatedAtUtf8(stored.Utf8Payload.Span, _timeProvider.GetUtcNow());
-        // The page is updated in memory only, with persist false, and secondary indexes are then
+        var payload = LorrovexDocumentMetadataEnricher.StampUpdatedAtUtf8(stored.Utf8Payload, _timeProvider.GetUtcNow());
+        // The page is updated in memory only, and secondary indexes are then
         // rebuilt for this document so they match the new payload.
-        state.Pages.Put(collectionName, documentId, stored.WithUtf8Payload(payload), state.Directory, persist: false);
+        state.Pages.Put(collectionName, documentId, stored.WithUtf8Payload(payload), state.Directory);
         LorrovexSecondaryIndexReindexer.ApplyForDocument(state, collectionName, documentId, false);
     }
 

@@ -311,13 +311,13 @@ internal static class LorrovexJournalRecovery
         ulong? foundSequence = null) =>
         new(
             LorrovexPersistenceStage.JournalReplay,
-            databaseFilePath: databaseFilePath,
-            journalLineNumber: journalLineNumber,
-            expectedSequence: expectedSequence,
-            foundSequence: foundSequence,
-            journalOperationIndex: journalOperationIndex,
-            journalLineUtf8Preview: LorrovexJournalLinePreview.FromUtf8Line(lineUtf8.Span, 160),
-            journalLineHexPrefix: LorrovexJournalLineHexPrefix.Format(lineUtf8.Span, 48));
+            DatabaseFilePath: databaseFilePath,
+            JournalLineNumber: journalLineNumber,
+            ExpectedSequence: expectedSequence,
+            FoundSequence: foundSequence,
+            JournalOperationIndex: journalOperationIndex,
+            JournalLineUtf8Preview: LorrovexJournalLinePreview.FromUtf8Line(lineUtf8.Span, 160),
+            JournalLineHexPrefix: LorrovexJournalLineHexPrefix.Format(lineUtf8.Span, 48));
 
     /// <summary>
     /// Adds the UTF-8 preview and hex prefix to an exception's failure context when either is

@@ -44,7 +44,7 @@ internal sealed class LorrovexPagedBPlusTree
 
     internal LorrovexPagedBPlusTree()
     {
-        var page = LorrovexBtreePageCodec.CreateLeaf(nextLeaf: -1, includeInIndex: true);
+        var page = LorrovexBtreePageCodec.CreateLeaf(next: -1);
         _heap.Add(page);
         _pageCount = 1;
         _root = 0;
@@ -483,7 +483,7 @@ internal sealed class LorrovexPagedBPlusTree
         // page to start from.
         if (sorted.Count == 0)
         {
-            _heap.Add(LorrovexBtreePageCodec.CreateLeaf(nextLeaf: -1, includeInIndex: true));
+            _heap.Add(LorrovexBtreePageCodec.CreateLeaf(next: -1));
             _pageCount = 1;
             _root = 0;
             _generation++;
@@ -998,7 +998,7 @@ internal sealed class LorrovexPagedBPlusTree
         var oldNext = LorrovexBtreePageCodec.NextLeaf(GetPageUnlocked(pageId));
         // The new right leaf takes over the old next pointer and the left leaf points to it, so an
         // ascending chain walk still sees every key exactly once.
-        var rightId = Alloc(LorrovexBtreePageCodec.CreateLeaf(nextLeaf: oldNext, includeInIndex: true));
+        var rightId = Alloc(LorrovexBtreePageCodec.CreateLeaf(next: oldNext));
         WriteLeaf(pageId, left, rightId);
         WriteLeaf(rightId, right, oldNext);
         // The right half's first key becomes the separator. Keys equal to it are routed right by
@@ -1012,7 +1012,7 @@ internal sealed class LorrovexPagedBPlusTree
         var left = slots.GetRange(0, cut);
         var right = slots.GetRange(cut, slots.Count - cut);
         var oldNext = LorrovexBtreePageCodec.NextLeaf(GetPageUnlocked(pageId));
-        var rightId = Alloc(LorrovexBtreePageCodec.CreateLeaf(nextLeaf: oldNext, includeInIndex: true));
+        var rightId = Alloc(LorrovexBtreePageCodec.CreateLeaf(next: oldNext));
         WriteLeaf(pageId, left, rightId);
         WriteLeaf(rightId, right, oldNext);
         return new Split(rightId, right[0].Key);

@@ -300,7 +300,7 @@ internal static class LorrovexPrimaryPersistence
         LorrovexCommitTouchSet touch,
         LorrovexPrimaryCodecContext context)
     {
-        (byte[] bytes, _) = LorrovexPrimaryV3AppendCodec.SerializeCompactCopyForward(state, context);
+        (byte[] bytes, _, _) = LorrovexPrimaryV3AppendCodec.SerializeCompactCopyForward(state, context);
         LorrovexPrimaryV3Codec.ParsedFile parsed = LorrovexPrimaryV3AppendCodec.ParseAppend(bytes, primaryPath, context);
         return new LorrovexPrimaryCommitResult
         {
@@ -384,6 +384,6 @@ internal static class LorrovexPrimaryPersistence
         ArgumentNullException.ThrowIfNull(state);
         // Also used when nothing is to be written in place: the result is a complete compact V3
         // file with no append tail.
-        return LorrovexPrimaryV3AppendCodec.SerializeCompactCopyForward(state, context).Bytes;
+        return LorrovexPrimaryV3AppendCodec.SerializeCompactCopyForward(state, context).fileBytes;
     }
 }

@@ -133,7 +133,7 @@ internal static class LorrovexSecondaryIndexReindexer
                     harvestHotColumns ? state.HotColumns : null,
                     harvestHotColumns ? collectionName : null,
                     harvestHotColumns ? documentId : null,
-                    collapseDuplicates: !documentIsNew))
+                    clearAbsentExpires: !documentIsNew))
             {
                 // Int64 values found during extraction are written to hot columns even when
                 // harvestHotColumns is false.

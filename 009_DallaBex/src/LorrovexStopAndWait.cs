@@ -13,6 +13,9 @@ internal static class LorrovexBtreePageCodec
     internal const int LeafPayloadStart = 16;
     internal const int InternalPayloadStart = 16;
 
+    /// <summary>Size of that page header; payload of either page kind starts here.</summary>
+    internal const int HeaderSize = 16;
+
     /// <summary>
     /// Pass sealCrc false when the caller will fill the page and stamp the CRC once at the end, as
     /// CreateLeafFrom does.

@@ -260,7 +260,7 @@ internal static class LorrovexStorageCompactionPersistence
         {
             // The write is forced and blocks until durable, because these paths end without a
             // primary rewrite that would persist it later.
-            LorrovexDirectorySidecarPersistence.TryPersist(files, path, state, journalForNotify: null, force: true, blockUntilDurable: true);
+            LorrovexDirectorySidecarPersistence.TryPersist(files, path, state, null, compactLivePages: true, durableSidecar: true);
             publishReadSnapshot?.Invoke();
         }
         finally { live.ExitWrite(); }
@@ -492,7 +492,7 @@ internal static class LorrovexStorageCompactionPersistence
         // Directory persistence here does not block until durable, unlike the directory-only
         // paths.
         LorrovexIndexCatalogSidecar.TryPersistIndexes(files, path, state, false);
-        LorrovexDirectorySidecarPersistence.TryPersist(files, path, state, journalForNotify: null, force: true, blockUntilDurable: false);
+        LorrovexDirectorySidecarPersistence.TryPersist(files, path, state, null, compactLivePages: true, durableSidecar: false);
         RefreshParsedAfterCompact(state, catalog, defsEnd, streamed, primaryBytes);
         publishReadSnapshot?.Invoke();
     }

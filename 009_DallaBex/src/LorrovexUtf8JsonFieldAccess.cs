@@ -1090,6 +1090,30 @@ internal static class LorrovexUtf8JsonFieldAccess
         return SpliceUtf8Token(utf8Object, valueStart, valueLength, token[..tokenLength]);
     }
 
+    /// <summary>
+    /// Overwrites a top-level int64 field with <paramref name="value"/> by splicing the number
+    /// token; the field must already exist as an int64, as for <see cref="PatchInt64Field(ReadOnlySpan{byte}, string, long)"/>.
+    /// </summary>
+    public static byte[] PatchSetInt64Field(ReadOnlySpan<byte> utf8Object, string fieldName, long value)
+    {
+        if (!TryLocateInt64Token(utf8Object, fieldName, out _, out var valueStart, out var valueLength))
+        {
+            throw new LorrovexPersistenceException(
+                LorrovexPersistenceErrorCode.InvalidArgument,
+                $"Field '{fieldName}' must exist as an int64.");
+        }
+
+        Span<byte> token = stackalloc byte[20];
+        if (!Utf8Formatter.TryFormat(value, token, out var tokenLength))
+        {
+            throw new LorrovexPersistenceException(
+                LorrovexPersistenceErrorCode.InvalidArgument,
+                $"Field '{fieldName}' int64 format failed.");
+        }
+
+        return SpliceUtf8Token(utf8Object, valueStart, valueLength, token[..tokenLength]);
+    }
+
     public static byte[] PatchBoolField(ReadOnlySpan<byte> utf8Object, string fieldName, bool value)
     {
         // When the value already matches, the result is a fresh copy rather than the caller's

@@ -6,7 +6,7 @@ internal static class LorrovexVolumeLifecycle
     internal static void Pack(LorrovexVolumeSession volume)
     {
         ArgumentNullException.ThrowIfNull(volume);
-        LorrovexVolumePacker.Pack(volume.Files, volume.Path, compact: true);
+        LorrovexVolumePacker.Pack(volume.Files, volume.Path, deleteBtreeSidecar: true);
     }
 
     internal static void PackLiveAfterCompact(LorrovexVolumeSession volume, LorrovexInMemoryDatabaseState state)
@@ -30,8 +30,7 @@ internal static class LorrovexVolumeLifecycle
                 volume.Files,
                 volume.Path,
                 state,
-                state.OpenPrimaryParsed?.Catalog,
-                restoreJournalBeforeWrite: true);
+                state.OpenPrimaryParsed?.Catalog);
         }
         catch (Exception)
         {

@@ -99,13 +99,13 @@ namespace DallaBex
             {
                 state.Directory.CompactSidecarIsCurrent = false;
                 if (!files.FileExists(LorrovexIndexCatalogSidecar.GetSidecarPath(primaryPath)))
-                    LorrovexIndexCatalogSidecar.TryPersistIndexes(files, primaryPath, state, liveAfterCompact: true);
+                    LorrovexIndexCatalogSidecar.TryPersistIndexes(files, primaryPath, state, durable: true);
             }
             else
             {
                 // Otherwise the index and directory sidecars are written fresh from memory so Pack
                 // merges the live state.
-                LorrovexIndexCatalogSidecar.TryPersistIndexes(files, primaryPath, state, liveAfterCompact: true);
+                LorrovexIndexCatalogSidecar.TryPersistIndexes(files, primaryPath, state, durable: true);
                 LorrovexDirectorySidecarPersistence.TryPersist(files, primaryPath, state, null, true, true);
             }
 

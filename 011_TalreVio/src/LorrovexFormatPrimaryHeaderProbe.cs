@@ -63,7 +63,7 @@ public static class LorrovexFormatPrimaryHeaderProbe
             var magic = Encoding.ASCII.GetBytes(HeaderMagic);
             // The first 8 bytes must match the ASCII magic exactly; comparison is byte-wise and
             // case-sensitive.
-            if (!headerPage[..8].SequenceEqual(magic))
+            if (!headerPage[..8].SequenceEqual(magic.AsSpan(0, 8)))
             {
                 return Result<uint>.Error(new SimpleError(
                     "Not a TalreVio primary file.",

@@ -232,14 +232,14 @@ public static class LorrovexLiveDatabaseFactory
     {
         // The sidecar WAL is kept on open because it still holds frames that have not been
         // replayed.
-        return LorrovexFormatMigrationPipeline.TryMigrateToCurrent(options, migrationsOverride: null, deleteSidecarWal: false);
+        return LorrovexFormatMigrationPipeline.TryMigrateToCurrent(options, steps: null);
     }
 
     public static Result TryMigratePrimaryFormat(LorrovexLiveOpenOptions options)
     {
-        // The explicit migration deletes the sidecar WAL, so any frames not yet checkpointed in it
-        // are lost.
-        return LorrovexFormatMigrationPipeline.TryMigrateToCurrent(options, migrationsOverride: null, deleteSidecarWal: true);
+        // No migration step is registered, so only a primary already at the current revision
+        // passes and nothing is rewritten; the sidecar WAL is left in place.
+        return LorrovexFormatMigrationPipeline.TryMigrateToCurrent(options, steps: null);
     }
 
     /// <summary>
@@ -505,7 +505,7 @@ public static class LorrovexLiveDatabaseFactory
         var durablePostings = mapped.IndexPostingsPayload is { Length: > 0 };
         // In eager mode, secondary maintenance is always deferred until after WAL replay. Deferred
         // mode only registers shells.
-        var engineInit = LorrovexLiveDatabaseBootstrap.TryBuildInitialState(
+        var engineInit = LorrovexLiveEngineCore.TryCreateFromMapped(
             mapped,
             options.PrimaryHydrationMode != LorrovexPrimaryHydrationMode.Deferred,
             durablePostings,
@@ -517,10 +517,8 @@ public static class LorrovexLiveDatabaseFactory
         }
 
         var walPath = options.ResolveWalPath();
-        // The WAL is treated as possibly torn when fsynced work went beyond the last checkpoint.
-        var walPipelineRan = LorrovexWalOpenAutorecovery.TryTruncateWalTailAfterLastCommitted(
-            walPath,
-            walPipelineWasActiveBeforeCrash: mapped.Header.LastCheckpointedTxnId < mapped.Header.LastFsyncedTxnId);
+        // A torn tail and an uncommitted last transaction are cut from the WAL before it is attached.
+        var walPipelineRan = LorrovexWalOpenAutorecovery.TryTruncateWalTailAfterLastCommitted(walPath);
         // A corrupt-WAL error is tolerated here. Any other truncation error aborts the open and
         // releases the mapping.
         if (!walPipelineRan.IsSuccess(out var _, out var walPipelineError) && !walPipelineError.Is("MDB_WAL_CORRUPT"))
@@ -530,7 +528,7 @@ public static class LorrovexLiveDatabaseFactory
         }
 
         // A tail exists only when the WAL has bytes past its file header.
-        var walTailPresent = File.Exists(walPath) && new FileInfo(walPath).Length > LorrovexFileLayout.WalFileHeaderByteCount;
+        var walTailPresent = File.Exists(walPath) && new FileInfo(walPath).Length > LorrovexWalFormatConstants.FileHeaderByteLength;
         // Without encryption, a zeroed 32-byte buffer is passed as the encryption context. A key
         // that cannot be resolved throws instead of returning an error.
         var encKey = options.EncryptionAtRest is null
@@ -552,7 +550,16 @@ public static class LorrovexLiveDatabaseFactory
         }
 
         // `LorrovexWalAppender.ctor` takes ownership of this stream; `DisposeResources` disposes `Appender` along with the WAL handle (preserving `FileStream` for later `Position`/`Seek` on `WalStream`).
-        var appender = new LorrovexWalAppender(walFile, syncFileFlushesDataAndMeta: options.DurableWalCommitFsync);
+        var appender = new LorrovexWalAppender(walFile, encryptionKey: options.EncryptionAtRest is null ? null : encKey);
+        // Reads the header the bootstrap wrote or validated and continues the frame sequence after the last frame.
+        var walHeader = appender.WriteFileHeaderIfEmpty();
+        if (walHeader.IsError(out var walHeaderError))
+        {
+            appender.Dispose();
+            mapped.Dispose();
+            return Result.Error<LiveOpenAttach>(walHeaderError);
+        }
+
         return Result.Success(new LiveOpenAttach
         {
             Mapped = mapped,
@@ -638,7 +645,7 @@ public static class LorrovexLiveDatabaseFactory
             && threshold > 0
             && attach.WalStream.Length > threshold)
         {
-            var cp = live.TryCheckpoint(new LorrovexCheckpointOptions(prepareBulkRebuild: false));
+            var cp = live.TryCheckpoint(new LorrovexCheckpointOptions());
             if (cp.IsError(out var cpError))
             {
                 live.Dispose();

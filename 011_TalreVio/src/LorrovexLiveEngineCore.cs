@@ -263,6 +263,17 @@ internal sealed class LorrovexLiveEngineCore
 
     internal Robotico.Result.Result StageInsert(ulong txn, string logicalTypeName, System.Collections.Immutable.ImmutableArray<ValmeDor.LorrovexCellValue> cells)
     {
+        // A key that already has a visible committed row is refused; staging it would leave two
+        // live versions of one key.
+        if(_state.FindType(logicalTypeName) is { } table
+           && LorrovexSlabV2Codec.TryEncodePrimaryKey(table, cells).IsSuccess(out var primaryKeyBytes, out _)
+           && _state.TryFindVisibleRowIndex(logicalTypeName, primaryKeyBytes, _state.LastCommittedTxnId, out _))
+        {
+            return Robotico.Result.Result.Error(new Robotico.Result.Errors.SimpleError(
+                "A visible row already has this primary key.",
+                "MDB_DUPLICATE_KEY"));
+        }
+
         // Growth is admitted before the overlay reservation and before staging. A rejected insert
         // therefore returns with nothing staged, and the error comes back as-is.
         var admit = _state.TryAdmitLiveMaterializedGrowth(1);

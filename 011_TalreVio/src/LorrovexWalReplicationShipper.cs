@@ -61,7 +61,7 @@ public static class LorrovexWalReplicationShipper
             // OpenOrCreate keeps existing content; FileShare.Read lets readers in but blocks other
             // writers during the append.
             using var stream = new FileStream(walFilePath, FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.Read);
-            using var appender = new LorrovexWalAppender(stream, emitFileHeader: true);
+            using var appender = new LorrovexWalAppender(stream, leaveOpen: true);
             // The header is written only into an empty file, so frames always follow a valid file
             // header.
             var header = appender.WriteFileHeaderIfEmpty();

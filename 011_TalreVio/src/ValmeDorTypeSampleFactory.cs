@@ -104,8 +104,8 @@ public static class ValmeDorTypeSampleFactory
             ValmeDorType.Matrix3x2 => LorrovexCellValue.Matrix3x2(new System.Numerics.Matrix3x2(1f, 0f, 0f, 1f, rowIndex, 0f)),
             ValmeDorType.Matrix4x4 => LorrovexCellValue.Matrix4x4(Matrix4x4.CreateTranslation(rowIndex, 0f, 0f)),
             ValmeDorType.Quaternion => LorrovexCellValue.Quaternion(System.Numerics.Quaternion.CreateFromAxisAngle(System.Numerics.Vector3.UnitY, rowIndex * 0.01f)),
-            ValmeDorType.Geometry => LorrovexCellValue.Geometry(NtsGeometryServices.Instance.CreateGeometryFactory(srid: 4326).CreatePoint(new Coordinate(rowIndex, rowIndex * 0.5))),
-            ValmeDorType.Envelope => LorrovexCellValue.Envelope(new Envelope(rowIndex, rowIndex + 1, 0, 1)),
+            ValmeDorType.Geometry => LorrovexCellValueGeometry.Geometry(NtsGeometryServices.Instance.CreateGeometryFactory(srid: 4326).CreatePoint(new Coordinate(rowIndex, rowIndex * 0.5))),
+            ValmeDorType.Envelope => LorrovexCellValueGeometry.Envelope(new Envelope(rowIndex, rowIndex + 1, 0, 1)),
             ValmeDorType.MultiPoint => BuildMultiPoint(rowIndex),
             ValmeDorType.MultiLineString => BuildMultiLineString(rowIndex),
             ValmeDorType.MultiPolygon => BuildMultiPolygon(),
@@ -144,7 +144,7 @@ public static class ValmeDorTypeSampleFactory
             ValmeDorType.Measurement => EncodeMeasurement(cell.GetMeasurement()),
             ValmeDorType.Quantity => Encoding.UTF8.GetBytes(string.Create(CultureInfo.InvariantCulture, $"{cell.GetQuantity().Value}|{cell.GetQuantity().Unit}")),
             ValmeDorType.NdArray => cell.GetNdArray().Data.ToArray(),
-            ValmeDorType.Envelope => EncodeEnvelope(cell.GetEnvelope()),
+            ValmeDorType.Envelope => EncodeEnvelope(cell.GetNtsEnvelope()),
             ValmeDorType.CircularString or ValmeDorType.CompoundCurve or ValmeDorType.CurvePolygon => cell.GetCurveWkb().ToArray(),
             ValmeDorType.Geometry or ValmeDorType.MultiPoint or ValmeDorType.MultiLineString or ValmeDorType.MultiPolygon => EncodeGeometryWkb(cell),
             _ => throw new ArgumentOutOfRangeException(nameof(wire), wire, "Unhandled BLOB peer wire."),
@@ -218,7 +218,7 @@ public static class ValmeDorTypeSampleFactory
     {
         var factory = NtsGeometryServices.Instance.CreateGeometryFactory(srid: 4326);
         var mp = factory.CreateMultiPoint([factory.CreatePoint(new Coordinate(rowIndex, 0))]);
-        return LorrovexCellValue.MultiPoint(mp);
+        return LorrovexCellValueGeometry.MultiPoint(mp);
     }
 
     private static LorrovexCellValue BuildMultiLineString(int rowIndex)
@@ -226,7 +226,7 @@ public static class ValmeDorTypeSampleFactory
         var factory = NtsGeometryServices.Instance.CreateGeometryFactory(srid: 4326);
         var ls = factory.CreateLineString([new Coordinate(0, 0), new Coordinate(rowIndex, 1)]);
         var m = factory.CreateMultiLineString([ls]);
-        return LorrovexCellValue.MultiLineString(m);
+        return LorrovexCellValueGeometry.MultiLineString(m);
     }
 
     private static LorrovexCellValue BuildMultiPolygon()
@@ -241,7 +241,7 @@ public static class ValmeDorTypeSampleFactory
         ]);
         var poly = factory.CreatePolygon(ring);
         var mp = factory.CreateMultiPolygon([poly]);
-        return LorrovexCellValue.MultiPolygon(mp);
+        return LorrovexCellValueGeometry.MultiPolygon(mp);
     }
 
     private static LorrovexCellValue BuildCompoundCurve(int rowIndex)
@@ -281,7 +281,7 @@ public static class ValmeDorTypeSampleFactory
         if (!ring.IsSuccess(out var ringBytes, out _))
             throw new InvalidOperationException("Sample ring build failed.");
 
-        var curvePolygon = LorrovexCellValue.TryCurvePolygon(ringBytes);
+        var curvePolygon = LorrovexCellValue.TryCurvePolygon([ringBytes]);
         return curvePolygon.IsSuccess(out var cell, out var error)
             ? cell
             : throw new InvalidOperationException(error?.Message ?? "CurvePolygon sample failed.");

@@ -13,6 +13,7 @@ public enum ErrorSeverity
     Unrecoverable,
     Critical,
     Fatal,
+    Hard,
 }
 
 public interface IError

@@ -12,8 +12,8 @@ namespace BriveRel.Runtime.Tests;
 /// <summary>One test per runtime job, each through <see cref="WorkflowEngine"/> on the in-memory stores.</summary>
 public class RuntimeJobTests
 {
-    private static WorkflowDefinition TwoActivities(int version = 1) =>
-        Workflow.Define("order", version).Sequence(s => s.Activity<Charge>().Activity<Ship>()).Build();
+    private static WorkflowDefinition TwoActivities() =>
+        Workflow.Define("order", 1).Sequence(s => s.Activity<Charge>().Activity<Ship>()).Build();
 
     [Fact]
     public async Task Start_schedules_the_first_activity_and_writes_a_dispatch_request()

@@ -119,6 +119,25 @@ public class InterpreterTests
     }
 
     [Fact]
+    public void A_second_choice_and_a_second_loop_decide_afresh()
+    {
+        var run = new Run(Workflow.Define("twice", 1).Sequence(s => s
+            .Choice(c => c.Case<Ship>("ship", "$.ship").Case<Pickup>("pickup", "$.pickup"))
+            .Loop(1, b => b.Activity<Poll>())
+            .Choice(c => c.Case<Ship>("ship", "$.ship").Case<Pickup>("pickup", "$.pickup"))
+            .Loop(1, b => b.Activity<Poll>())).Build(), "{\"ship\":true}");
+
+        run.Step();
+        run.Complete(run.Schedules("Ship"), "{\"pickup\":true}");
+        run.Complete(run.Schedules("Poll"), "{\"ship\":false,\"pickup\":true}");
+        Assert.False(Assert.IsType<RecordLoopIterationCommand>(Assert.Single(run.Step())).Continue);
+        Assert.Equal("pickup", Assert.IsType<SelectChoiceCommand>(Assert.Single(run.Step())).CaseName);
+        run.Complete(run.Schedules("Pickup"));
+
+        run.Schedules("Poll");
+    }
+
+    [Fact]
     public void A_failure_inside_try_runs_the_catch_and_one_outside_fails_the_instance()
     {
         var run = new Run(Workflow.Define("t", 1).Sequence(s => s

@@ -75,10 +75,13 @@ internal static class GraphNavigator
                 if (nextChild < sequence.Children.Count)
                 {
                     frames[^1] = frame with { ChildIndex = nextChild };
+                    // The next child starts afresh: a choice or loop passed earlier keeps no selection or count.
                     return state with
                     {
                         Frames = frames,
-                        OutputJson = outputJson ?? state.OutputJson
+                        OutputJson = outputJson ?? state.OutputJson,
+                        SelectedChoiceCase = null,
+                        LoopIteration = 0
                     };
                 }
 

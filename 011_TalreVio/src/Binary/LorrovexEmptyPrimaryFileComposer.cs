@@ -83,7 +83,7 @@ internal static class LorrovexEmptyPrimaryFileComposer
     {
 
         var data = new byte[512];
-        Encoding.ASCII.GetBytes("LORROVEX1").CopyTo(data.AsSpan(0, 8));
+        Encoding.ASCII.GetBytes("LORROVEX1").AsSpan(0, 8).CopyTo(data.AsSpan(0, 8));
         // Format id, which the parser checks against this exact constant.
         BinaryPrimitives.WriteUInt32LittleEndian(data.AsSpan(8, 4), 0x4D444231u);
         BinaryPrimitives.WriteUInt32LittleEndian(data.AsSpan(12, 4), formatRevision);

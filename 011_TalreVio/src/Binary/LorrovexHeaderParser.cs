@@ -23,7 +23,7 @@ internal static class LorrovexHeaderParser
         }
 
         var magic = header512.Slice(0, 8);
-        var expectedMagic = Encoding.ASCII.GetBytes("LORROVEX1").AsSpan();
+        var expectedMagic = Encoding.ASCII.GetBytes("LORROVEX1").AsSpan(0, 8);
         if (!magic.SequenceEqual(expectedMagic))
         {
             return Result.Error<LorrovexFileHeader>(new SimpleError(

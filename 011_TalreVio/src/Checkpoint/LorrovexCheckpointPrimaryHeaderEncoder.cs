@@ -25,7 +25,7 @@ internal static class LorrovexCheckpointPrimaryHeaderEncoder
         ulong lastCheckpointedTxnId = 0)
     {
         var buf = new byte[512];
-        Encoding.ASCII.GetBytes("LORROVEX1").CopyTo(buf.AsSpan(0, 8));
+        Encoding.ASCII.GetBytes("LORROVEX1").AsSpan(0, 8).CopyTo(buf.AsSpan(0, 8));
 
         // Fixed format constants written at their offsets: magic word, format version 5, and the
         // fields at 24 and 30.

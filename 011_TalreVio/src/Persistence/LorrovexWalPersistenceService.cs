@@ -357,8 +357,8 @@ internal sealed class LorrovexWalPersistenceService
         TalreVio.Buffers.LorrovexBufferPoolStats bufWal = _host._bufferPool.GetStats();
         TalreVio.Buffers.LorrovexBufferPoolStats bufRow = _host._mapped.GetRowPageCacheStats();
 
-        ulong pinnedCombined = bufWal.PinnedBytesApprox + bufRow.PinnedBytesApprox;
-        long activePinCombined = bufWal.ActivePins + bufRow.ActivePins;
+        long pinnedCombined = bufWal.PinnedBytesApprox + bufRow.PinnedBytesApprox;
+        int activePinCombined = bufWal.ActivePins + bufRow.ActivePins;
         long hitCombined = bufWal.HitCount + bufRow.HitCount;
         long missCombined = bufWal.MissCount + bufRow.MissCount;
         long evCombined = bufWal.EvictionCount + bufRow.EvictionCount;
@@ -503,7 +503,7 @@ internal sealed class LorrovexWalPersistenceService
 
             Result<LorrovexStorageHealthSnapshot> healthResult = TryGetStorageHealth();
             // Failed snapshots, such as read lock timeouts, skip this tick without publishing.
-            if (!healthResult.IsSuccess(out LorrovexStorageHealthSnapshot? health, out _))
+            if (!healthResult.IsSuccess(out LorrovexStorageHealthSnapshot health, out _))
             {
                 return;
             }

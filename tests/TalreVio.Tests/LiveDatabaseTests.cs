@@ -1,0 +1,257 @@
+using System.Collections.Immutable;
+using TalreVio;
+using ValmeDor;
+
+namespace TalreVio.Tests;
+
+/// <summary>
+/// A table store on a temporary file, driven through <see cref="LorrovexLiveDatabaseFactory"/> the way the
+/// persistence adapter uses it.
+/// </summary>
+public sealed class LiveDatabaseTests : IDisposable
+{
+    private const string Item = "Item";
+    private readonly string _dir = Directory.CreateTempSubdirectory("talrevio-tests-").FullName;
+
+    private string PrimaryPath => Path.Combine(_dir, "store.mdb");
+
+    private string WalPath => PrimaryPath + ".lorrovex.wal";
+
+    public void Dispose() => Directory.Delete(_dir, recursive: true);
+
+    private static ImmutableArray<LorrovexTypeDescriptor> Schema() =>
+    [
+        new LorrovexTypeDescriptor(
+            Item,
+            1,
+            [
+                new LorrovexFieldDescriptor("Id", ValmeDorType.Utf8String, LorrovexFieldFlags.PrimaryKey, 0),
+                new LorrovexFieldDescriptor("Group", ValmeDorType.Utf8String, LorrovexFieldFlags.None, 1),
+                new LorrovexFieldDescriptor("Qty", ValmeDorType.UInt64, LorrovexFieldFlags.None, 2),
+            ],
+            ImmutableArray<LorrovexIndexDescriptor>.Empty,
+            false),
+    ];
+
+    private static ImmutableArray<LorrovexCellValue> Row(string id, string group, ulong qty) =>
+        [LorrovexCellValue.Utf8String(id), LorrovexCellValue.Utf8String(group), LorrovexCellValue.UInt64(qty)];
+
+    private LorrovexLiveDatabase Create(
+        LorrovexPrimaryHydrationMode hydration = LorrovexPrimaryHydrationMode.Deferred,
+        LorrovexSlabCompressionKind compression = LorrovexSlabCompressionKind.None)
+    {
+        var created = LorrovexLiveDatabaseFactory.TryCreateLive(new LorrovexCreateLiveOptions(
+            PrimaryPath,
+            Schema(),
+            LorrovexDataLayoutKind.SlabV2,
+            SlabCompression: compression,
+            PrimaryHydrationMode: hydration));
+        Assert.False(created.IsError(out var error), error?.ToString());
+        return created.GetValue();
+    }
+
+    private LorrovexLiveDatabase Open(LorrovexPrimaryHydrationMode hydration = LorrovexPrimaryHydrationMode.Deferred)
+    {
+        var opened = LorrovexLiveDatabaseFactory.TryOpenLive(
+            new LorrovexLiveOpenOptions(PrimaryPath, PrimaryHydrationMode: hydration));
+        Assert.False(opened.IsError(out var error), error?.ToString());
+        return opened.GetValue();
+    }
+
+    private static void Commit(LorrovexLiveDatabase db, params ImmutableArray<LorrovexCellValue>[] rows)
+    {
+        using var tx = db.TryBeginWriteTransaction().GetValue();
+        foreach (var row in rows)
+            Assert.False(tx.TryInsertRow(Item, row).IsError(out var error), error?.ToString());
+        Assert.False(tx.Commit().IsError(out var commitError), commitError?.ToString());
+    }
+
+    private static SortedDictionary<string, (string Group, ulong Qty)> ReadAll(LorrovexLiveDatabase db)
+    {
+        using var snapshot = db.TryBeginReadSnapshot().GetValue();
+        var all = new SortedDictionary<string, (string, ulong)>(StringComparer.Ordinal);
+        foreach (var row in snapshot.MaterializeRows(Item))
+            all.Add(row.Cells[0].GetUtf8String(), (row.Cells[1].GetUtf8String(), row.Cells[2].GetUInt64()));
+        return all;
+    }
+
+    private static string? ErrorCode<T>(Robotico.Result.Result<T> result) =>
+        result.IsError(out var error) ? error.Code : null;
+
+    [Fact]
+    public void Create_insert_update_delete_commit_then_read_by_primary_key()
+    {
+        using var db = Create();
+        Commit(db, Row("a", "g1", 1), Row("b", "g1", 2), Row("c", "g2", 3));
+
+        using (var tx = db.TryBeginWriteTransaction().GetValue())
+        {
+            Assert.True(tx.TryUpdateRowInPlace(Item, Row("a", "g2", 10)).IsSuccess());
+            Assert.True(tx.TryDeleteRow(Item, LorrovexCellValue.Utf8String("b")).IsSuccess());
+            Assert.True(tx.Commit().IsSuccess());
+        }
+
+        using var snapshot = db.TryBeginReadSnapshot().GetValue();
+        var a = snapshot.TryReadRowByPrimaryKey(Item, LorrovexCellValue.Utf8String("a")).GetValue();
+        Assert.Equal("g2", a.Cells[1].GetUtf8String());
+        Assert.Equal(10UL, a.Cells[2].GetUInt64());
+        Assert.Equal("MDB_ROW_NOT_FOUND", ErrorCode(snapshot.TryReadRowByPrimaryKey(Item, LorrovexCellValue.Utf8String("b"))));
+        Assert.Equal("MDB_ROW_NOT_FOUND", ErrorCode(snapshot.TryReadRowByPrimaryKey(Item, LorrovexCellValue.Utf8String("zz"))));
+        Assert.Equal(["a", "c"], snapshot.MaterializeRows(Item).Select(r => r.Cells[0].GetUtf8String()).Order());
+    }
+
+    [Fact]
+    public void Row_batches_keep_only_filter_matches_and_respect_the_batch_size()
+    {
+        using var db = Create();
+        Commit(db, Row("a", "g1", 1), Row("b", "g2", 2), Row("c", "g1", 3), Row("d", "g1", 4), Row("e", "g2", 5));
+
+        using var snapshot = db.TryBeginReadSnapshot().GetValue();
+        var batches = snapshot.TryEnumerateRowBatches(
+            Item,
+            new LorrovexRowStreamOptions(maxRowsPerBatch: 2),
+            new LorrovexRowFilterSpec(1, LorrovexCellValue.Utf8String("g1"))).GetValue().ToList();
+
+        Assert.Equal([2, 1], batches.Select(b => b.Rows.Length));
+        Assert.Equal(["a", "c", "d"], batches.SelectMany(b => b.Rows).Select(r => r.Cells[0].GetUtf8String()).Order());
+        Assert.Equal(5, snapshot.TryEnumerateRowBatches(Item, new LorrovexRowStreamOptions()).GetValue().Sum(b => b.Rows.Length));
+        // A filter whose value kind does not match its field is refused instead of matching nothing.
+        Assert.Equal("MDB_PREDICATE_WIRE", ErrorCode(snapshot.TryEnumerateRowBatches(
+            Item, new LorrovexRowStreamOptions(), new LorrovexRowFilterSpec(2, LorrovexCellValue.Utf8String("g1")))));
+    }
+
+    [Fact]
+    public void A_snapshot_keeps_reading_the_state_it_began_with()
+    {
+        using var db = Create();
+        Commit(db, Row("a", "g1", 1));
+        using var before = db.TryBeginReadSnapshot().GetValue();
+        Commit(db, Row("b", "g1", 2));
+
+        Assert.Single(before.MaterializeRows(Item));
+        Assert.Equal("MDB_ROW_NOT_FOUND", ErrorCode(before.TryReadRowByPrimaryKey(Item, LorrovexCellValue.Utf8String("b"))));
+        Assert.Equal(2, ReadAll(db).Count);
+    }
+
+    [Fact]
+    public void Reopen_replays_committed_wal_frames()
+    {
+        using (var db = Create())
+        {
+            Commit(db, Row("a", "g1", 1), Row("b", "g2", 2));
+            using var tx = db.TryBeginWriteTransaction().GetValue();
+            Assert.True(tx.TryUpdateRowInPlace(Item, Row("b", "g2", 20)).IsSuccess());
+            Assert.True(tx.Commit().IsSuccess());
+        }
+
+        using var reopened = Open();
+        var rows = ReadAll(reopened);
+        Assert.Equal(["a", "b"], rows.Keys);
+        Assert.Equal(20UL, rows["b"].Qty);
+    }
+
+    [Fact]
+    public void A_torn_wal_tail_is_cut_at_open_and_later_commits_survive()
+    {
+        using (var db = Create())
+            Commit(db, Row("a", "g1", 1));
+
+        // A crash mid-append leaves a partial frame after the last committed one.
+        var frames = File.ReadAllBytes(WalPath);
+        using (var wal = new FileStream(WalPath, FileMode.Append))
+            wal.Write(frames.AsSpan(16, Math.Min(24, frames.Length - 16)));
+
+        using (var db = Open())
+        {
+            Assert.Equal(["a"], ReadAll(db).Keys);
+            Commit(db, Row("b", "g1", 2));
+        }
+
+        using var reopened = Open();
+        Assert.Equal(["a", "b"], ReadAll(reopened).Keys);
+    }
+
+    [Theory]
+    [InlineData(LorrovexPrimaryHydrationMode.Deferred, LorrovexSlabCompressionKind.None)]
+    [InlineData(LorrovexPrimaryHydrationMode.Eager, LorrovexSlabCompressionKind.None)]
+    [InlineData(LorrovexPrimaryHydrationMode.Deferred, LorrovexSlabCompressionKind.BrotliSegment)]
+    public void Checkpoint_moves_rows_into_the_primary_and_reopen_reads_them(
+        LorrovexPrimaryHydrationMode hydration,
+        LorrovexSlabCompressionKind compression)
+    {
+        using (var db = Create(hydration, compression))
+        {
+            Commit(db, Row("a", "g1", 1), Row("b", "g2", 2), Row("c", "g1", 3));
+            using (db.TryBeginReadSnapshot().GetValue())
+            {
+                Assert.Equal("MDB_CHECKPOINT_ACTIVE_READERS", ErrorCode(db.TryCheckpoint(new LorrovexCheckpointOptions())));
+            }
+
+            Assert.True(db.TryCheckpoint(new LorrovexCheckpointOptions()).IsSuccess());
+            Assert.Equal(16, new FileInfo(WalPath).Length);
+            Assert.Equal(["a", "b", "c"], ReadAll(db).Keys);
+
+            using var tx = db.TryBeginWriteTransaction().GetValue();
+            Assert.True(tx.TryDeleteRow(Item, LorrovexCellValue.Utf8String("a")).IsSuccess());
+            Assert.True(tx.TryUpdateRowInPlace(Item, Row("c", "g3", 30)).IsSuccess());
+            Assert.True(tx.TryInsertRow(Item, Row("d", "g1", 4)).IsSuccess());
+            Assert.True(tx.Commit().IsSuccess());
+        }
+
+        using var reopened = Open(hydration);
+        var rows = ReadAll(reopened);
+        Assert.Equal(["b", "c", "d"], rows.Keys);
+        Assert.Equal(("g3", 30UL), rows["c"]);
+        using var snapshot = reopened.TryBeginReadSnapshot().GetValue();
+        Assert.Equal("g2", snapshot.TryReadRowByPrimaryKey(Item, LorrovexCellValue.Utf8String("b")).GetValue().Cells[1].GetUtf8String());
+    }
+
+    [Fact]
+    public void Inserting_a_key_that_has_a_visible_row_fails_so_upserts_fall_back_to_update()
+    {
+        using var db = Create();
+        Commit(db, Row("a", "g1", 1));
+
+        using (var tx = db.TryBeginWriteTransaction().GetValue())
+        {
+            Assert.False(tx.TryInsertRow(Item, Row("a", "g1", 2)).IsSuccess());
+            Assert.True(tx.TryUpdateRowInPlace(Item, Row("a", "g1", 2)).IsSuccess());
+            Assert.True(tx.Commit().IsSuccess());
+        }
+
+        Assert.Equal(2UL, Assert.Single(ReadAll(db)).Value.Qty);
+
+        // Once the row is deleted the key is free again.
+        using (var tx = db.TryBeginWriteTransaction().GetValue())
+        {
+            Assert.True(tx.TryDeleteRow(Item, LorrovexCellValue.Utf8String("a")).IsSuccess());
+            Assert.True(tx.Commit().IsSuccess());
+        }
+
+        Commit(db, Row("a", "g9", 9));
+        Assert.Equal(("g9", 9UL), Assert.Single(ReadAll(db)).Value);
+    }
+
+    [Fact]
+    public void An_aborted_transaction_leaves_nothing_behind_even_after_reopen()
+    {
+        using (var db = Create())
+        {
+            Commit(db, Row("a", "g1", 1));
+            using (var tx = db.TryBeginWriteTransaction().GetValue())
+            {
+                Assert.True(tx.TryInsertRow(Item, Row("b", "g1", 2)).IsSuccess());
+                Assert.True(tx.TryUpdateRowInPlace(Item, Row("a", "g1", 100)).IsSuccess());
+                Assert.True(tx.Abort().IsSuccess());
+            }
+
+            using (var tx = db.TryBeginWriteTransaction().GetValue())
+                Assert.True(tx.TryInsertRow(Item, Row("c", "g1", 3)).IsSuccess());
+
+            Assert.Equal([("a", 1UL)], ReadAll(db).Select(kv => (kv.Key, kv.Value.Qty)));
+        }
+
+        using var reopened = Open();
+        Assert.Equal([("a", 1UL)], ReadAll(reopened).Select(kv => (kv.Key, kv.Value.Qty)));
+    }
+}
