@@ -9,7 +9,7 @@ namespace TalreVio.Tests;
 
 /// <summary>
 /// The sidecar WAL at open, through <see cref="LorrovexLiveDatabaseFactory"/>: crash recovery of an open transaction,
-/// the async replay path, sealed (encrypted) frames, and the RAM persistence writer and scheduler.
+/// the async replay path, sealed (encrypted) frames, and the RAM persistence writer and its Quartz scheduler.
 /// </summary>
 public sealed class WalTests : IDisposable
 {
@@ -148,6 +148,8 @@ public sealed class WalTests : IDisposable
             Commit(db, Row("a", 1), Row("b", 2));
             Commit(db, Row("c", 3));
             Assert.Equal(["a", "b", "c"], Keys(db));
+            // The Quartz poll trigger starts at once and hands each fire time to the coordinator.
+            Assert.True(SpinWait.SpinUntil(() => db.RamPersistenceCoordinatorEvaluationTickCount > 0, TimeSpan.FromSeconds(10)));
         }
 
         using var reopened = Ok(LorrovexLiveDatabaseFactory.TryOpenLive(new LorrovexLiveOpenOptions(PrimaryPath)));

@@ -1,0 +1,308 @@
+using System.Diagnostics.Metrics;
+using System.Text;
+using System.Text.Json;
+using DallaBex;
+
+namespace DallaBex.Tests;
+
+/// <summary>The engine's own public surface that the new code serves, each on a temporary file.</summary>
+public sealed class EngineTests : IDisposable
+{
+    private readonly string _dir = Directory.CreateTempSubdirectory("dallabex-engine-").FullName;
+    private readonly List<ILorrovexDatabase> _open = [];
+
+    private string DbPath => Path.Combine(_dir, "e.lorrovex");
+
+    public void Dispose()
+    {
+        foreach (var db in _open)
+        {
+            db.Dispose();
+        }
+
+        Directory.Delete(_dir, recursive: true);
+    }
+
+    private ILorrovexDatabase Open(
+        LorrovexWriteDurability durability = LorrovexWriteDurability.Secure,
+        Meter? meter = null,
+        IReadOnlyList<ILorrovexMigration>? migrations = null,
+        int? latencyRing = null)
+    {
+        var db = LorrovexDatabaseFactory.OpenOrCreate(new LorrovexOpenOptions
+        {
+            DatabaseFilePath = DbPath,
+            CreateIfNotExists = true,
+            WriteDurability = durability,
+            EngineMetricsMeter = meter,
+            Migrations = migrations,
+            CommitLatencyRingCapacity = latencyRing,
+        });
+        _open.Add(db);
+        return db;
+    }
+
+    /// <summary>Disposes <paramref name="db"/>, or with <paramref name="crash"/> leaves it undisposed as a killed process would.</summary>
+    private ILorrovexDatabase Reopen(ILorrovexDatabase db, bool crash = false, LorrovexWriteDurability durability = LorrovexWriteDurability.Secure)
+    {
+        _open.Remove(db);
+        if (!crash)
+        {
+            db.Dispose();
+        }
+
+        return Open(durability);
+    }
+
+    private static byte[] Doc(string json) => Encoding.UTF8.GetBytes(json);
+
+    private static long N(ILorrovexCollection c, string id, string field = "n") =>
+        c.TryGetById(id)!.Value.GetProperty(field).GetInt64();
+
+    [Fact]
+    public void InsertMany_keeps_the_last_entry_of_a_repeated_id()
+    {
+        var db = Open();
+        var c = db.GetCollection("c");
+        c.InsertUtf8("k07", Doc("{\"n\":-1}"));
+        // 40 entries over 20 ids in a scrambled order, each id written twice: the radix sort of the
+        // index batch must keep insertion order among equal keys for the second write to win.
+        var entries = new List<LorrovexCollectionUtf8Entry>();
+        for (var round = 0; round < 2; round++)
+        {
+            for (var i = 0; i < 20; i++)
+            {
+                var k = (i * 7) % 20;
+                entries.Add(new LorrovexCollectionUtf8Entry($"k{k:D2}", Doc($"{{\"n\":{round * 100 + k}}}")));
+            }
+        }
+
+        c.InsertMany(entries);
+
+        c = Reopen(db).GetCollection("c");
+        Assert.Equal(Enumerable.Range(0, 20).Select(k => $"k{k:D2}"), c.EnumerateDocumentIds());
+        Assert.All(Enumerable.Range(0, 20), k => Assert.Equal(100 + k, N(c, $"k{k:D2}")));
+    }
+
+    [Fact]
+    public void Prefix_enumeration_returns_only_ids_under_the_prefix_in_order()
+    {
+        var db = Open();
+        var c = db.GetCollection("ev");
+        foreach (var id in new[] { "a|2", "ab|1", "a|10", "b|1", "a|1", "a" })
+        {
+            c.InsertUtf8(id, Doc("{}"));
+        }
+
+        c = Reopen(db, crash: true).GetCollection("ev");
+        Assert.Equal(["a|1", "a|10", "a|2"], c.EnumerateDocumentIdsWithPrefix("a|"));
+        Assert.Empty(c.EnumerateDocumentIdsWithPrefix("c"));
+    }
+
+    [Fact]
+    public void Read_epoch_keeps_its_view_while_later_commits_land()
+    {
+        var db = Open();
+        var c = db.GetCollection("c");
+        c.InsertUtf8("x", Doc("{\"n\":1}"));
+
+        var epoch = db.BeginReadEpoch();
+        c.ReplaceUtf8("x", Doc("{\"n\":2}"));
+        c.InsertUtf8("y", Doc("{\"n\":3}"));
+
+        var view = epoch.GetCollection("c");
+        Assert.Equal(LorrovexIsolationLevel.MvccPageSnapshot, epoch.Isolation);
+        Assert.Equal(1, view.TryGetById("x")!.Value.GetProperty("n").GetInt64());
+        Assert.Null(view.TryGetById("y"));
+        Assert.Equal(["x"], view.EnumerateDocumentIds());
+        using (var fresh = db.BeginReadEpoch())
+        {
+            Assert.Equal(["x", "y"], fresh.GetCollection("c").EnumerateDocumentIds());
+            Assert.True(fresh.Generation > epoch.Generation);
+        }
+
+        epoch.Dispose();
+        epoch.Dispose();
+        Assert.Throws<ObjectDisposedException>(() => epoch.GetCollection("c"));
+        Assert.Equal(2, N(c, "x"));
+    }
+
+    [Fact]
+    public void Write_batch_and_transaction_commit_as_one_or_not_at_all()
+    {
+        var db = Open();
+        db.GetCollection("a").InsertUtf8("gone", Doc("{}"));
+
+        using (var batch = db.BeginWriteBatch())
+        {
+            batch.UpsertUtf8("a", "1", Doc("{\"n\":1}"));
+            batch.UpsertUtf8("b", "2", Doc("{\"n\":2}"));
+            batch.Delete("a", "gone");
+            batch.IncrementField("a", "1", "n", 5);
+            batch.Commit();
+        }
+
+        using (var dropped = db.BeginWriteBatch())
+        {
+            dropped.UpsertUtf8("a", "never", Doc("{}"));
+        }
+
+        using (var tx = db.BeginTransaction())
+        {
+            Assert.Throws<LorrovexPersistenceException>(() => db.BeginTransaction());
+            Assert.Equal(6, tx.TryGet("a", "1")!.Value.GetProperty("n").GetInt64());
+            tx.UpsertUtf8("b", "3", Doc("{\"n\":3}"));
+            tx.Commit();
+            Assert.True(tx.IsCommitted);
+        }
+
+        using (var rolledBack = db.BeginTransaction())
+        {
+            rolledBack.UpsertUtf8("b", "4", Doc("{}"));
+            rolledBack.Rollback();
+        }
+
+        db = Reopen(db);
+        Assert.Equal(["1"], db.GetCollection("a").EnumerateDocumentIds());
+        Assert.Equal(6, N(db.GetCollection("a"), "1"));
+        Assert.Equal(["2", "3"], db.GetCollection("b").EnumerateDocumentIds());
+    }
+
+    [Fact]
+    public async Task Fast_durability_journals_concurrent_writes_and_replays_them_after_a_crash()
+    {
+        var db = Open(LorrovexWriteDurability.Fast);
+        var c = db.GetCollection("c");
+        // Concurrent single writes are coalesced into groups that share one journal flush.
+        await Task.WhenAll(Enumerable.Range(0, 8).Select(t => Task.Run(() =>
+        {
+            for (var i = 0; i < 25; i++)
+            {
+                c.InsertUtf8($"t{t}-{i:D2}", Doc($"{{\"n\":{t * 100 + i}}}"));
+            }
+        })));
+        c.SetInt64Field("t0-00", "n", 77);
+        Assert.True(((LorrovexDatabase)db).GetJournalSidecarLengthBytes() > 0);
+
+        c = Reopen(db, crash: true).GetCollection("c");
+        Assert.Equal(200, c.EnumerateDocumentIds().Count);
+        Assert.Equal(724, N(c, "t7-24"));
+        Assert.Equal(77, N(c, "t0-00"));
+    }
+
+    [Fact]
+    public void SetInt64Field_overwrites_an_existing_int64_and_refuses_other_fields()
+    {
+        var db = Open();
+        var c = db.GetCollection("c");
+        c.InsertUtf8("x", Doc("{\"n\": 5, \"s\":\"t\", \"m\":-3}"));
+        c.SetInt64Field("x", "n", -1234567890123);
+        c.SetInt64Field("x", "m", 9);
+
+        Assert.Throws<LorrovexPersistenceException>(() => c.SetInt64Field("x", "s", 1));
+        Assert.Throws<LorrovexPersistenceException>(() => c.SetInt64Field("x", "absent", 1));
+        c = Reopen(db).GetCollection("c");
+        var doc = c.TryGetById("x")!.Value;
+        Assert.Equal((-1234567890123L, 9L, "t"), (doc.GetProperty("n").GetInt64(), doc.GetProperty("m").GetInt64(), doc.GetProperty("s").GetString()));
+    }
+
+    [Fact]
+    public void Prometheus_text_reports_the_file_footprint_and_commit_latencies()
+    {
+        var db = Open(latencyRing: 8);
+        var c = db.GetCollection("c");
+        for (var i = 0; i < 3; i++)
+        {
+            c.InsertUtf8($"d{i}", Doc("{}"));
+        }
+
+        var text = ((LorrovexDatabase)db).FormatPrometheusMetrics();
+        var lines = text.Split('\n');
+        Assert.Contains("# TYPE lorrovex_primary_file_bytes gauge", lines);
+        Assert.Contains($"lorrovex_primary_file_bytes {new FileInfo(DbPath).Length}", lines);
+        Assert.Contains("lorrovex_live_committed_sequence 3", lines);
+        Assert.Contains("lorrovex_recent_commit_duration_seconds_count 3", lines);
+        Assert.All(lines.Where(l => l.Length > 0 && l[0] != '#'), l => Assert.Matches(@"^lorrovex_[a-z_]+(\{quantile=""[0-9.]+""\})? [0-9.E+-]+$", l));
+    }
+
+    [Fact]
+    public void Engine_meter_reports_the_journal_chain_and_sequence_lag_until_compaction()
+    {
+        using var meter = new Meter("dallabex-test-" + Guid.NewGuid().ToString("N"));
+        var seen = new Dictionary<string, long>();
+        using var listener = new MeterListener();
+        listener.InstrumentPublished = (instrument, l) =>
+        {
+            if (instrument.Meter == meter)
+            {
+                l.EnableMeasurementEvents(instrument);
+            }
+        };
+        listener.SetMeasurementEventCallback<long>((instrument, value, _, _) => seen[instrument.Name] = value);
+        listener.Start();
+
+        var db = Open(LorrovexWriteDurability.Fast, meter);
+        db.GetCollection("c").InsertUtf8("a", Doc("{}"));
+        db.GetCollection("c").InsertUtf8("b", Doc("{}"));
+        listener.RecordObservableInstruments();
+        Assert.True(seen["lorrovex.fs.journal_chain_footprint_bytes"] > 0);
+        Assert.Equal(2, seen["lorrovex.fs.live_sequence_lag"]);
+
+        ((LorrovexDatabase)db).CompactStorage();
+        listener.RecordObservableInstruments();
+        Assert.Equal(0, seen["lorrovex.fs.journal_chain_footprint_bytes"]);
+        Assert.Equal(0, seen["lorrovex.fs.live_sequence_lag"]);
+
+        _open.Remove(db);
+        db.Dispose();
+        seen.Clear();
+        listener.RecordObservableInstruments();
+        Assert.False(seen.ContainsKey("lorrovex.fs.live_sequence_lag"));
+    }
+
+    [Fact]
+    public void Secondary_index_query_follows_writes_and_reopen()
+    {
+        var db = Open();
+        db.RegisterSecondaryIndex("c", "status", new LorrovexSecondaryIndexOptions());
+        var c = db.GetCollection("c");
+        c.InsertUtf8("1", Doc("{\"status\":\"open\"}"));
+        c.InsertUtf8("2", Doc("{\"status\":\"done\"}"));
+        c.InsertUtf8("3", Doc("{\"status\":\"open\"}"));
+        c.ReplaceUtf8("3", Doc("{\"status\":\"done\"}"));
+
+        db = Reopen(db);
+        Assert.Equal(["1"], db.FindDocuments("c", "status", LorrovexIndexedFieldQuery.EqualToJsonString("open")));
+        Assert.Equal(["2", "3"], db.FindDocuments("c", "status", LorrovexIndexedFieldQuery.EqualToJsonString("done")).Order());
+    }
+
+    private sealed class Step(uint from, uint to, List<string> log) : ILorrovexMigration
+    {
+        public uint FromVersion => from;
+
+        public uint ToVersion => to;
+
+        public void Apply(ILorrovexDatabase database)
+        {
+            log.Add($"{from}->{to}");
+            database.GetCollection("meta").InsertUtf8($"m{to}", Doc("{}"));
+        }
+    }
+
+    [Fact]
+    public void Migrations_run_once_in_version_order_on_open()
+    {
+        var log = new List<string>();
+        IReadOnlyList<ILorrovexMigration> ladder = [new Step(1, 2, log), new Step(5, 6, log), new Step(0, 1, log)];
+        var db = Open(migrations: ladder);
+        Assert.Equal(2u, db.SchemaVersion);
+        Assert.Equal(["0->1", "1->2"], log);
+
+        _open.Remove(db);
+        db.Dispose();
+        db = Open(migrations: ladder);
+        Assert.Equal(2u, db.SchemaVersion);
+        Assert.Equal(["0->1", "1->2"], log);
+        Assert.Equal(["m1", "m2"], db.GetCollection("meta").EnumerateDocumentIds());
+    }
+}
