@@ -230,9 +230,10 @@ internal static class LorrovexBinaryJournalLineCodec
         }
 
         var payloadLen = span.Length;
-        // Only one trailing '\n' is removed, so lines written with or without it verify the same
-        // way.
-        if (span[^1] == (byte)'\n')
+        // One trailing '\n' is removed, so lines written with or without it verify the same way;
+        // it counts as a newline only when the line measures complete without it, because the
+        // CRC's last byte can itself be 0x0A.
+        if (span[^1] == (byte)'\n' && TryMeasureLine(span[..^1], out var measured) && measured == span.Length - 1)
         {
             payloadLen--;
         }
