@@ -36,7 +36,7 @@ public static class TalreVioSchema
         // else keeps a reference to the array.
         var eventFields = ImmutableCollectionsMarshal.AsImmutableArray(new[]
         {
-            new LorrovexFieldDescriptor("EventId", ValmeDorType.UInt64, LorrovexFieldFlags.PrimaryKey, 0),
+            new LorrovexFieldDescriptor("EventId", ValmeDorType.Int64, LorrovexFieldFlags.PrimaryKey, 0),
             new LorrovexFieldDescriptor("StreamKey", ValmeDorType.Utf8String, LorrovexFieldFlags.None, 1),
             new LorrovexFieldDescriptor("Revision", ValmeDorType.Int64, LorrovexFieldFlags.None, 2),
             new LorrovexFieldDescriptor("PayloadJson", ValmeDorType.Utf8String, LorrovexFieldFlags.None, 3)

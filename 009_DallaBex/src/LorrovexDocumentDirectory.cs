@@ -179,7 +179,6 @@ internal sealed partial class LorrovexDocumentDirectory
         int hi,
         int depth)
     {
-        if (hi - lo > 1) throw new InvalidOperationException("radix reached " + (hi - lo));
         while (hi - lo > 1)
         {
             if (hi - lo <= 16)

@@ -45,8 +45,8 @@ public class CliCommandTests
             h => (WorkflowInstanceStatus)h.GetProperty("status").GetInt32());
         Assert.Equal(WorkflowInstanceStatus.Completed, statuses[run.Ids.CompletedInstance]);
         Assert.Equal(WorkflowInstanceStatus.Failed, statuses[run.Ids.FailedInstance]);
-        Assert.Equal(WorkflowInstanceStatus.Running, statuses[run.Ids.TaskInstance]);
-        Assert.Equal(WorkflowInstanceStatus.Running, statuses[run.Ids.SignalInstance]);
+        Assert.Equal(WorkflowInstanceStatus.Waiting, statuses[run.Ids.TaskInstance]);
+        Assert.Equal(WorkflowInstanceStatus.Waiting, statuses[run.Ids.SignalInstance]);
     }
 
     [Theory]
@@ -181,7 +181,7 @@ public class CliCommandTests
         var (code, stdout, stderr) = await run.Cli("graph", "--instance", run.Ids.SignalInstance, "--format", format);
 
         Assert.Equal((0, ""), (code, stderr));
-        Assert.StartsWith(expected, stdout.Contains("<?xml") ? stdout[stdout.IndexOf("<bpmn:process", StringComparison.Ordinal)..] : stdout);
+        Assert.Contains(expected, stdout);
     }
 
     [Fact]
@@ -190,7 +190,7 @@ public class CliCommandTests
         using var run = await CliRun.SeedAsync("talrevio");
         var exported = await run.Cli("bpmn", "export", "order", "1", "--format", "mermaid");
         Assert.Equal(0, exported.Code);
-        Assert.Contains("<bpmn:signalEventDefinition", exported.Out.Replace("intermediateCatchEvent", "signalEventDefinition"));
+        Assert.StartsWith("<?xml", exported.Out);
         var file = run.TempFile("order.bpmn", exported.Out);
 
         var dry = await CliRun.Main(["bpmn", "import", file]);

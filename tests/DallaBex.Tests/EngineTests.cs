@@ -65,8 +65,8 @@ public sealed class EngineTests : IDisposable
         var db = Open();
         var c = db.GetCollection("c");
         c.InsertUtf8("k07", Doc("{\"n\":-1}"));
-        // 40 entries over 20 ids in a scrambled order, each id written twice: the radix sort of the
-        // index batch must keep insertion order among equal keys for the second write to win.
+        // 40 entries over 20 ids in a scrambled order, each id written twice; the index batch is
+        // sorted and collapsed to one row per key before it reaches the tree.
         var entries = new List<LorrovexCollectionUtf8Entry>();
         for (var round = 0; round < 2; round++)
         {
