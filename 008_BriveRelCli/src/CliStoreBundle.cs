@@ -83,9 +83,7 @@ internal sealed class CliStoreBundle : IAsyncDisposable
             return Result.Error<CliStoreBundle>(err);
         }
 
-        // The last two tuple items are discarded, so this engine gets no task or snapshot store,
-        // unlike the DallaBex path.
-        var (database, eventStore, definitionStore, instanceStore, _, _) = tuple;
+        var (database, eventStore, definitionStore, instanceStore, taskStore, snapshotStore) = tuple;
         // The channel's reader is not kept anywhere, so dispatch requests written by the engine
         // are not consumed by this bundle.
         var chan = WorkflowChannelFactory.CreateBounded<ActivityDispatchRequest>();
@@ -94,7 +92,9 @@ internal sealed class CliStoreBundle : IAsyncDisposable
             definitionStore,
             instanceStore,
             new SystemClockPort(),
-            chan.Writer
+            chan.Writer,
+            taskStore,
+            snapshotStore
         );
         var auditStore = new TalreVioAdminAuditStore(database);
         return Result.Success(new CliStoreBundle(database, eventStore, definitionStore, instanceStore, auditStore, engine));

@@ -10,7 +10,10 @@ public interface ILorrovexReadEpoch : IDisposable
     /// <summary>The state generation the epoch was taken at.</summary>
     ulong Generation { get; }
 
-    /// <summary><see langword="true"/> while no commit has published since the epoch began.</summary>
+    /// <summary>
+    /// <see langword="true"/> while the epoch can still be read as taken: the lock-based epoch turns
+    /// false once a later commit publishes or on dispose, the pinned MVCC epoch only on dispose.
+    /// </summary>
     bool IsCurrent { get; }
 
     ILorrovexReadEpochCollection GetCollection(string collectionName);

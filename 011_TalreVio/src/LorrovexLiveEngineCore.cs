@@ -267,7 +267,8 @@ internal sealed class LorrovexLiveEngineCore
         // live versions of one key.
         if(_state.FindType(logicalTypeName) is { } table
            && LorrovexSlabV2Codec.TryEncodePrimaryKey(table, cells).IsSuccess(out var primaryKeyBytes, out _)
-           && _state.TryFindVisibleRowIndex(logicalTypeName, primaryKeyBytes, _state.LastCommittedTxnId, out _))
+           && _state.TryGetPrimaryKeyRowIndex(logicalTypeName, primaryKeyBytes, out var existingRow)
+           && LorrovexLiveEngineState.IsVisibleAtSnapshot(_state.GetVersionedRow(existingRow), _state.LastCommittedTxnId))
         {
             return Robotico.Result.Result.Error(new Robotico.Result.Errors.SimpleError(
                 "A visible row already has this primary key.",

@@ -1,4 +1,5 @@
 using System.Text.Json;
+using BriveRel.Persistence;
 
 namespace BriveRel.Cli.Tests;
 
@@ -128,6 +129,7 @@ public class CliCommandTests
         Assert.Equal((0, ""), (code, stderr));
         Assert.Equal($"Completed task {run.Ids.TaskId} on {run.Ids.TaskInstance}", stdout.Trim());
         Assert.Equal(["humanTaskCompleted", "signalWaitStarted"], (await HistoryKindsAsync(run, run.Ids.TaskInstance))[^2..]);
+        Assert.Equal(WorkflowTaskStatus.Completed, await run.TaskRowStatusAsync());
         var again = await run.Cli("task", "complete", run.Ids.TaskInstance, run.Ids.TaskId);
         Assert.Equal(5, again.Code);
         Assert.Contains("already completed", again.Err);

@@ -1,5 +1,8 @@
 using BriveRel.Cli;
 using BriveRel.Examples;
+using BriveRel.Persistence;
+using BriveRel.Persistence.DallaBex;
+using BriveRel.Persistence.TalreVio;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
@@ -48,6 +51,28 @@ public sealed class CliRun : IDisposable
         {
             Console.SetOut(oldOut);
             Console.SetError(oldErr);
+        }
+    }
+
+    /// <summary>The seeded human task's row in the store's task store, read as a host would after the CLI ran.</summary>
+    public async Task<WorkflowTaskStatus> TaskRowStatusAsync()
+    {
+        IDisposable database;
+        ITaskStore tasks;
+        if (Provider == "talrevio")
+        {
+            var t = TalreVioPersistenceFactory.TryOpen(Store).GetValue();
+            (database, tasks) = (t.Database, t.TaskStore);
+        }
+        else
+        {
+            var d = DallaBexPersistenceFactory.OpenOrCreate(Store);
+            (database, tasks) = (d.Database, d.TaskStore);
+        }
+
+        using (database)
+        {
+            return (await tasks.GetAsync(TenantId.Default, new WorkflowInstanceId(Ids.TaskInstance), Ids.TaskId)).GetValue().Status;
         }
     }
 

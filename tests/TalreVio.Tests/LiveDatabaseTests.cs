@@ -209,27 +209,36 @@ public sealed class LiveDatabaseTests : IDisposable
     [Fact]
     public void Inserting_a_key_that_has_a_visible_row_fails_so_upserts_fall_back_to_update()
     {
-        using var db = Create();
-        Commit(db, Row("a", "g1", 1));
-
-        using (var tx = db.TryBeginWriteTransaction().GetValue())
+        using (var db = Create())
         {
-            Assert.False(tx.TryInsertRow(Item, Row("a", "g1", 2)).IsSuccess());
-            Assert.True(tx.TryUpdateRowInPlace(Item, Row("a", "g1", 2)).IsSuccess());
-            Assert.True(tx.Commit().IsSuccess());
+            Commit(db, Row("a", "g1", 1));
+
+            using (var tx = db.TryBeginWriteTransaction().GetValue())
+            {
+                Assert.False(tx.TryInsertRow(Item, Row("a", "g1", 2)).IsSuccess());
+                Assert.True(tx.TryUpdateRowInPlace(Item, Row("a", "g1", 2)).IsSuccess());
+                Assert.True(tx.Commit().IsSuccess());
+            }
+
+            Assert.Equal(2UL, Assert.Single(ReadAll(db)).Value.Qty);
+
+            // Once the row is deleted the key is free again.
+            using (var tx = db.TryBeginWriteTransaction().GetValue())
+            {
+                Assert.True(tx.TryDeleteRow(Item, LorrovexCellValue.Utf8String("a")).IsSuccess());
+                Assert.True(tx.Commit().IsSuccess());
+            }
+
+            Commit(db, Row("a", "g9", 9));
+            Assert.Equal(("g9", 9UL), Assert.Single(ReadAll(db)).Value);
+            Assert.True(db.TryCheckpoint(new LorrovexCheckpointOptions()).IsSuccess());
         }
 
-        Assert.Equal(2UL, Assert.Single(ReadAll(db)).Value.Qty);
-
-        // Once the row is deleted the key is free again.
-        using (var tx = db.TryBeginWriteTransaction().GetValue())
-        {
-            Assert.True(tx.TryDeleteRow(Item, LorrovexCellValue.Utf8String("a")).IsSuccess());
-            Assert.True(tx.Commit().IsSuccess());
-        }
-
-        Commit(db, Row("a", "g9", 9));
-        Assert.Equal(("g9", 9UL), Assert.Single(ReadAll(db)).Value);
+        // Rows that come back from the primary file, not yet decoded, still hold their keys.
+        using var reopened = Open();
+        using (var tx = reopened.TryBeginWriteTransaction().GetValue())
+            Assert.False(tx.TryInsertRow(Item, Row("a", "g0", 0)).IsSuccess());
+        Assert.Equal(("g9", 9UL), Assert.Single(ReadAll(reopened)).Value);
     }
 
     [Fact]
