@@ -22,8 +22,8 @@ public sealed class DallaBexAdminAuditStore : IAdminAuditStore
     private readonly ILorrovexDatabase _database;
     private readonly Lock _writeLock = new();
     /// <summary>
-    /// Ids are counted per store instance from 1, so ids from an earlier instance on the same
-    /// database can collide with new inserts.
+    /// Ids continue after the highest id already stored, so a new store instance on the same
+    /// database does not reuse the ids of an earlier one.
     /// </summary>
     private long _nextAuditId = 1;
 
@@ -31,6 +31,10 @@ public sealed class DallaBexAdminAuditStore : IAdminAuditStore
     {
         ArgumentNullException.ThrowIfNull(database);
         _database = database;
+        foreach (string documentId in database.GetCollection(AuditCollectionName).EnumerateDocumentIds())
+        {
+            _nextAuditId = Math.Max(_nextAuditId, long.Parse(documentId, CultureInfo.InvariantCulture) + 1);
+        }
     }
 
     public Task<Result> AppendAsync(

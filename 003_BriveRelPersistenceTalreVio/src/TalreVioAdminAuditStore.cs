@@ -17,8 +17,8 @@ public sealed class TalreVioAdminAuditStore : IAdminAuditStore
     private readonly LorrovexLiveDatabase _database;
     private readonly Lock _writeLock = new();
     /// <summary>
-    /// Ids start at 1 on each new instance and are not read back from the table, so a fresh
-    /// instance over an existing database hands out ids that begin at 1 again.
+    /// Ids continue after the highest id already in the table, so a fresh instance over an
+    /// existing database does not hand out ids that are taken.
     /// </summary>
     private long _nextAuditId = 1;
 
@@ -26,6 +26,16 @@ public sealed class TalreVioAdminAuditStore : IAdminAuditStore
     {
         ArgumentNullException.ThrowIfNull(database);
         _database = database;
+        if (database.TryBeginReadSnapshot().IsSuccess(out var snapshot, out _))
+        {
+            using (snapshot)
+            {
+                foreach (var row in snapshot.MaterializeRows("MwfAdminAudit"))
+                {
+                    _nextAuditId = Math.Max(_nextAuditId, row.Cells[0].GetInt64() + 1);
+                }
+            }
+        }
     }
 
     public Task<Result> AppendAsync(AdminAuditEvent auditEvent, CancellationToken cancellationToken = default)
