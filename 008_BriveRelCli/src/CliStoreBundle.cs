@@ -102,8 +102,19 @@ internal sealed class CliStoreBundle : IAsyncDisposable
 
     private static Result<CliStoreBundle> OpenDallaBex(string storePath)
     {
-        var (db, eventStore, definitionStore, instanceStore, taskStore, snapshotStore) =
-            DallaBexPersistenceFactory.OpenOrCreate(storePath);
+        // The DallaBex factory reports open failures as exceptions; they become error results
+        // here, like the TalreVio path's, so the caller prints them and exits with code 5.
+        (global::DallaBex.ILorrovexDatabase, DallaBexEventStore, DallaBexDefinitionStore, DallaBexInstanceStore, DallaBexTaskStore, DallaBexWorkflowSnapshotStore) opened;
+        try
+        {
+            opened = DallaBexPersistenceFactory.OpenOrCreate(storePath);
+        }
+        catch (global::DallaBex.LorrovexPersistenceException ex)
+        {
+            return Result.Error<CliStoreBundle>(new SimpleError(ex.Message, $"MWF_STORE_OPEN_{ex.ErrorCode}"));
+        }
+
+        var (db, eventStore, definitionStore, instanceStore, taskStore, snapshotStore) = opened;
         var chan = WorkflowChannelFactory.CreateBounded<ActivityDispatchRequest>();
         var engine = new WorkflowEngine(
             eventStore,

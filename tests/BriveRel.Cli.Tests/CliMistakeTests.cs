@@ -42,6 +42,17 @@ public class CliMistakeTests
     }
 
     [Fact]
+    public async Task A_store_of_the_other_kind_is_reported_not_thrown()
+    {
+        using var run = await CliRun.SeedAsync("talrevio");
+
+        var (code, stdout, stderr) = await CliRun.Main(["instances", "list", "--store", run.Store + ".lorrovex", "--provider", "dallabex"]);
+
+        Assert.Equal((5, ""), (code, stdout));
+        Assert.StartsWith("Failed to parse database file.", stderr);
+    }
+
+    [Fact]
     public async Task Missing_bpmn_file_is_reported()
     {
         var (code, stdout, stderr) = await CliRun.Main(["bpmn", "import", "no-such-file.bpmn"]);

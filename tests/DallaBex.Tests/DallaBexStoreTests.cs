@@ -161,8 +161,10 @@ public sealed class DallaBexStoreTests : IDisposable
         }
 
         audit = new DallaBexAdminAuditStore(Reopen().Database);
+        // A new store instance over the same file continues the ids instead of reusing them.
+        Ok(await audit.AppendAsync(new AdminAuditEvent(A, "cancel", "ops", "i", "{}", t0.AddMinutes(5))));
         var rows = Ok(await audit.ListAsync(A, limit: 2));
-        Assert.Equal([t0.AddMinutes(3), t0.AddMinutes(2)], rows.Select(r => r.RecordedAt));
+        Assert.Equal([t0.AddMinutes(5), t0.AddMinutes(3)], rows.Select(r => r.RecordedAt));
     }
 
     [Fact]
