@@ -82,7 +82,7 @@ public sealed record InterpreterState
     public bool InCatch { get; init; }
 
     /// <summary>
-    /// True after a while-loop body invocation completed and the runtime must synthesize
+    /// True after the last step of a loop body completed and the runtime must synthesize
     /// <see cref="InvocationOutcome.IterationCompleted"/> without replaying the body payload.
     /// </summary>
     public bool LoopAwaitingIterationRecord { get; init; }

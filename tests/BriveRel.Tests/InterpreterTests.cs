@@ -137,6 +137,55 @@ public class InterpreterTests
         run.Schedules("Poll");
     }
 
+    public static TheoryData<string, string, string> NestedBodies => new()
+    {
+        { "loop of three steps", "", "Poll, timer, signal, iter1+, Poll, timer, signal, iter2-, Ship, done" },
+        { "choice in loop", "", "Poll, a, Pack, iter1+, b, Gift, iter2-, Ship, done" },
+        { "loop false at start", "", "Poll, iter0-, Ship, done" },
+        { "try of two steps", "", "Risky, Label, Ship, done" },
+        { "try of two steps", "Label", "Risky, Label, Fallback, Alert, Ship, done" },
+        { "second try after a catch", "Risky", "Risky, Fallback, Label, Ship, done" },
+    };
+
+    /// <summary>Every step of a loop, try or catch body runs before the sequence moves on; each iteration chooses afresh.</summary>
+    [Theory]
+    [MemberData(nameof(NestedBodies))]
+    public void Loop_try_and_catch_bodies_run_every_step(string kind, string fails, string expected)
+    {
+        var run = new Run(Workflow.Define("n", 1).Sequence(s => (kind switch
+        {
+            "loop of three steps" => s.Loop(2, b => b.Activity<Poll>().Timer(TimeSpan.FromSeconds(1)).Signal("go")),
+            "choice in loop" => s.Activity<Poll>().Loop(2, b => b.Choice(c => c.Case<Pack>("a", "$.a").Case<Gift>("b", "$.b"))),
+            "loop false at start" => s.Activity<Poll>().Loop(2, "$.more", b => b.Activity<Pack>()),
+            "try of two steps" => s.TryCatch(t => t.Activity<Risky>().Activity<Label>(), c => c.Activity<Fallback>().Activity<Alert>()),
+            _ => s.TryCatch(t => t.Activity<Risky>(), c => c.Activity<Fallback>()).TryCatch(t => t.Activity<Label>(), c => c.Activity<Alert>()),
+        }).Activity<Ship>()).Build());
+
+        var trace = new List<string>();
+        while (run.State.Status != WorkflowInstanceStatus.Completed && trace.Count < 20)
+        {
+            var command = run.Step()[0];
+            trace.Add(command switch
+            {
+                ScheduleActivityCommand a => a.ActivityName,
+                RecordLoopIterationCommand l => $"iter{l.Iteration}{(l.Continue ? "+" : "-")}",
+                SelectChoiceCommand c => c.CaseName,
+                StartTimerCommand => "timer",
+                WaitForSignalCommand => "signal",
+                _ => command.NodeRef,
+            });
+            switch (command)
+            {
+                case ScheduleActivityCommand a when a.ActivityName == fails: run.Fail(a); break;
+                case ScheduleActivityCommand a: run.Complete(a, a.ActivityName switch { "Poll" => "{\"a\":true}", "Pack" => "{\"b\":true}", _ => "{}" }); break;
+                case StartTimerCommand t: run.Add(new TimerFiredEvent { Revision = 0, RecordedAt = At, TimerId = t.TimerId }); break;
+                case WaitForSignalCommand w: run.Add(new SignalReceivedEvent { Revision = 0, RecordedAt = At, SignalName = w.SignalName, PayloadJson = "{}" }); break;
+            }
+        }
+
+        Assert.Equal(expected, string.Join(", ", trace));
+    }
+
     [Fact]
     public void A_failure_inside_try_runs_the_catch_and_one_outside_fails_the_instance()
     {

@@ -16,6 +16,7 @@ internal static class ControlFlowIndex
     {
         // Events are checked against the current cursor, so replay fails if history and definition
         // disagree.
+        state = GraphNavigator.EnterBodies(state, nodeIndex);
         var node = GraphNavigator.ResolveCurrentNode(definition.Root, nodeIndex, state);
         if (node is not ChoiceNode)
         {
@@ -46,6 +47,7 @@ internal static class ControlFlowIndex
         // Clears the awaiting flag so the loop may evaluate its next iteration.
         var iterated = state with
         {
+            SelectedChoiceCase = null, // each iteration decides its choices afresh
             LoopIteration = loop.Iteration,
             LoopAwaitingIterationRecord = false
         };
@@ -75,6 +77,7 @@ internal static class ControlFlowIndex
                     ErrorSeverity.Critical));
         }
 
+        state = GraphNavigator.EnterBodies(state, nodeIndex);
         var node = GraphNavigator.ResolveCurrentNode(definition.Root, nodeIndex, state);
         // Inclusive nodes share the fork bookkeeping used by parallel nodes.
         if (node is not ParallelNode and not InclusiveNode)
@@ -137,6 +140,7 @@ internal static class ControlFlowIndex
         IReadOnlyDictionary<string, ControlFlowNode> nodeIndex,
         CompensationStartedEvent started)
     {
+        state = GraphNavigator.EnterBodies(state, nodeIndex);
         var node = GraphNavigator.ResolveCurrentNode(definition.Root, nodeIndex, state);
         if (node is not CompensationScopeNode)
         {

@@ -44,13 +44,6 @@ internal static class EventAppliers
             return Result.Success(next with { CompletedForkInvocationIds = forkDone, OutputJson = typed.OutputJson });
         }
 
-        // Inside a loop, the step does not advance. It only flags that a LoopIteration record is
-        // expected next, so the loop applier decides between repeating and exiting.
-        if (GraphNavigator.IsInsideLoop(next, nodeIndex) && next.ActiveForkId is null)
-        {
-            return Result.Success(next with { OutputJson = typed.OutputJson, LoopAwaitingIterationRecord = true });
-        }
-
         // The output is stored on the state and is also passed as the value for navigation to
         // evaluate.
         return Result.Success(GraphNavigator.AdvanceAfterChildStep(next with { OutputJson = typed.OutputJson }, nodeIndex, typed.OutputJson));
@@ -69,7 +62,7 @@ internal static class EventAppliers
         // Outside a try, the whole instance fails, and no later step applies.
         if (GraphNavigator.IsInsideTry(next, nodeIndex))
         {
-            return Result.Success(next with { InCatch = true, Status = WorkflowInstanceStatus.Running });
+            return Result.Success(GraphNavigator.EnterCatch(next, nodeIndex));
         }
 
         return Result.Success(next with { Status = WorkflowInstanceStatus.Failed });

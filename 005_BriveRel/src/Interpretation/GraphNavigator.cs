@@ -52,7 +52,8 @@ internal static class GraphNavigator
     internal static InterpreterState AdvanceAfterChildStep(
         InterpreterState state,
         IReadOnlyDictionary<string, ControlFlowNode> nodeIndex,
-        string? outputJson = null)
+        string? outputJson = null,
+        bool leaveLoop = false)
     {
         // With no frames there is nothing to advance, so only the output is updated.
         if (state.Frames.Count == 0)
@@ -60,7 +61,7 @@ internal static class GraphNavigator
             return outputJson is null ? state : state with { OutputJson = outputJson };
         }
 
-        var frames = state.Frames.ToList();
+        var frames = leaveLoop ? state.Frames.ToList() : EnterBodies(state, nodeIndex).Frames.ToList();
         // Pops finished composites from the top until one has a next child or branch; each pop
         // continues with the parent frame.
         while (frames.Count > 0)
@@ -71,17 +72,25 @@ internal static class GraphNavigator
 
             if (node is SequenceNode sequence)
             {
+                var passed = frame.ChildIndex < sequence.Children.Count ? sequence.Children[frame.ChildIndex] : null;
+                // A loop's body has run once: the loop evaluator decides whether it runs again.
+                if (!leaveLoop && passed is LoopNode)
+                    return state with { Frames = frames, OutputJson = outputJson ?? state.OutputJson, LoopAwaitingIterationRecord = true };
+                leaveLoop = false;
+                // A try / catch passed here is done, so a later one starts in its try body again.
+                if (passed is TryCatchNode)
+                    state = state with { InCatch = false };
                 var nextChild = frame.ChildIndex + 1;
                 if (nextChild < sequence.Children.Count)
                 {
                     frames[^1] = frame with { ChildIndex = nextChild };
-                    // The next child starts afresh: a choice or loop passed earlier keeps no selection or count.
+                    // The next child starts afresh: a choice passed earlier keeps no selection, a loop passed no count.
                     return state with
                     {
                         Frames = frames,
                         OutputJson = outputJson ?? state.OutputJson,
                         SelectedChoiceCase = null,
-                        LoopIteration = 0
+                        LoopIteration = passed is LoopNode ? 0 : state.LoopIteration
                     };
                 }
 
@@ -195,7 +204,29 @@ internal static class GraphNavigator
             return state with { Frames = Array.Empty<InterpreterFrame>() };
         }
 
-        return AdvanceAfterChildStep(state with { Frames = frames, ActiveForkId = null }, nodeIndex);
+        return AdvanceAfterChildStep(state with { Frames = frames, ActiveForkId = null }, nodeIndex, leaveLoop: true);
+    }
+
+    /// <summary>
+    /// Gives the loop or try / catch body under the top frame a frame of its own at child 0, as a
+    /// compensation body has, so its later steps run before the loop or try / catch is passed.
+    /// </summary>
+    internal static InterpreterState EnterBodies(InterpreterState state, IReadOnlyDictionary<string, ControlFlowNode> nodeIndex)
+    {
+        var frames = state.Frames.ToList();
+        while (frames.Count > 0 && nodeIndex.GetValueOrDefault(frames[^1].NodeRef) is SequenceNode outer && frames[^1].ChildIndex < outer.Children.Count
+               && outer.Children[frames[^1].ChildIndex] switch { LoopNode l => l.Body, TryCatchNode t => state.InCatch ? t.Catch : t.Try, _ => null } is SequenceNode body)
+            frames.Add(new InterpreterFrame(body.NodeRef, 0, null, -1));
+        return state with { Frames = frames };
+    }
+
+    /// <summary>Drops the frames above the innermost try / catch, so its catch starts afresh.</summary>
+    internal static InterpreterState EnterCatch(InterpreterState state, IReadOnlyDictionary<string, ControlFlowNode> nodeIndex)
+    {
+        var frames = state.Frames.ToList();
+        while (frames.Count > 1 && !(nodeIndex.GetValueOrDefault(frames[^1].NodeRef) is SequenceNode s && frames[^1].ChildIndex < s.Children.Count && s.Children[frames[^1].ChildIndex] is TryCatchNode))
+            frames.RemoveAt(frames.Count - 1);
+        return state with { Frames = frames, InCatch = true, Status = WorkflowInstanceStatus.Running };
     }
 
     /// <summary>
@@ -251,7 +282,7 @@ internal static class GraphNavigator
         if (nodeIndex.TryGetValue(frame.NodeRef, out var node) && node is LoopNode)
             return ExitCurrentNode(state, nodeIndex);
 
-        return AdvanceAfterChildStep(state, nodeIndex);
+        return AdvanceAfterChildStep(state, nodeIndex, leaveLoop: true);
     }
 
     internal static bool IsInsideTry(InterpreterState state, IReadOnlyDictionary<string, ControlFlowNode> nodeIndex)

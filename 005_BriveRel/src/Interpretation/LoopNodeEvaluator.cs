@@ -18,7 +18,7 @@ internal sealed class LoopNodeEvaluator : INodeEvaluator
             !JsonSelector.IsTruthy(state, loop.WhilePath))
         {
             // A loop at the root completes the workflow instead of recording an iteration.
-            if (state.Frames.Count <= 1)
+            if (definition.Root.NodeRef == loop.NodeRef)
             {
                 return new[]
                 {
@@ -63,7 +63,7 @@ internal sealed class LoopNodeEvaluator : INodeEvaluator
         // When the cap has been reached, the loop ends the same way as a false condition.
         if (state.LoopIteration >= loop.MaxIterations)
         {
-            if (state.Frames.Count <= 1)
+            if (definition.Root.NodeRef == loop.NodeRef)
             {
                 return new[]
                 {
