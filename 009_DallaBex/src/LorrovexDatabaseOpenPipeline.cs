@@ -452,7 +452,7 @@ internal static class LorrovexDatabaseOpenPipeline
                 loaded = LoadPrimary(files, path, codecContext, documentPager);
             }
 
-            // The catalog revision is bumped because the on-disk documents changed under any
+            // The index sidecar is rewritten durably because the on-disk documents changed under any
             // previously saved indexes.
             LorrovexIndexCatalogSidecar.TryPersistIndexes(files, path, loaded, durable: true);
         }

@@ -59,6 +59,4 @@ public sealed class SimpleError : IError
     public IReadOnlyDictionary<string, object?>? Metadata { get; }
 
     public bool Is(string code) => string.Equals(Code, code, StringComparison.Ordinal);
-
-    public override string ToString() => $"{Code}: {Message}";
 }

@@ -28,8 +28,6 @@ public sealed class Result
         error = _error;
         return error is not null;
     }
-
-    public override string ToString() => _error is null ? "Success" : $"Error({_error.Code}: {_error.Message})";
 }
 
 public sealed class Result<T>
@@ -78,6 +76,4 @@ public sealed class Result<T>
 
     public T UnwrapOrThrow(string code, string message) =>
         _error is null ? _value : throw new InvalidOperationException($"{code}: {message} ({_error.Code}: {_error.Message})");
-
-    public override string ToString() => _error is null ? $"Success({_value})" : $"Error({_error.Code}: {_error.Message})";
 }

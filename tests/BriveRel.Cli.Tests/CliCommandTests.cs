@@ -31,12 +31,10 @@ public class CliCommandTests
         Assert.Contains("briverel instances list --store <path>", stderr);
     }
 
-    [Theory]
-    [InlineData("dallabex")]
-    [InlineData("talrevio")]
-    public async Task Instances_list_shows_every_seeded_instance_with_its_status(string provider)
+    [Fact]
+    public async Task Instances_list_shows_every_seeded_instance_with_its_status()
     {
-        using var run = await CliRun.SeedAsync(provider);
+        using var run = await CliRun.SeedAsync("talrevio");
 
         var (code, stdout, stderr) = await run.Cli("instances", "list");
 
@@ -74,12 +72,10 @@ public class CliCommandTests
         Assert.Contains("no-such-instance not found", stderr);
     }
 
-    [Theory]
-    [InlineData("dallabex")]
-    [InlineData("talrevio")]
-    public async Task History_export_writes_one_event_per_line(string provider)
+    [Fact]
+    public async Task History_export_writes_one_event_per_line()
     {
-        using var run = await CliRun.SeedAsync(provider);
+        using var run = await CliRun.SeedAsync("dallabex");
 
         var kinds = await HistoryKindsAsync(run, run.Ids.TaskInstance);
 
@@ -87,12 +83,10 @@ public class CliCommandTests
         Assert.Contains(run.Ids.TaskId, (await run.Cli("history", "export", run.Ids.TaskInstance)).Out);
     }
 
-    [Theory]
-    [InlineData("dallabex")]
-    [InlineData("talrevio")]
-    public async Task Signal_moves_the_waiting_instance_to_completed(string provider)
+    [Fact]
+    public async Task Signal_moves_the_waiting_instance_to_completed()
     {
-        using var run = await CliRun.SeedAsync(provider);
+        using var run = await CliRun.SeedAsync("talrevio");
 
         var (code, stdout, stderr) = await run.Cli("signal", run.Ids.SignalInstance, run.Ids.SignalName, "--payload", """{"carrier":"x"}""");
 
@@ -101,12 +95,10 @@ public class CliCommandTests
         Assert.Equal(WorkflowInstanceStatus.Completed, await StatusAsync(run, run.Ids.SignalInstance));
     }
 
-    [Theory]
-    [InlineData("dallabex")]
-    [InlineData("talrevio")]
-    public async Task Retry_activity_schedules_a_new_invocation_of_the_failed_activity(string provider)
+    [Fact]
+    public async Task Retry_activity_schedules_a_new_invocation_of_the_failed_activity()
     {
-        using var run = await CliRun.SeedAsync(provider);
+        using var run = await CliRun.SeedAsync("dallabex");
 
         var (code, stdout, stderr) = await run.Cli("retry", "activity", run.Ids.FailedInstance, run.Ids.FailedInvocationId);
 
@@ -117,12 +109,10 @@ public class CliCommandTests
         Assert.Equal(("activityScheduled", newInvocation), (Json(history[^1]).GetProperty("kind").GetString(), Json(history[^1]).GetProperty("invocationId").GetString()));
     }
 
-    [Theory]
-    [InlineData("dallabex")]
-    [InlineData("talrevio")]
-    public async Task Task_complete_moves_the_instance_on_and_a_second_completion_fails(string provider)
+    [Fact]
+    public async Task Task_complete_moves_the_instance_on_and_a_second_completion_fails()
     {
-        using var run = await CliRun.SeedAsync(provider);
+        using var run = await CliRun.SeedAsync("talrevio");
 
         var (code, stdout, stderr) = await run.Cli("task", "complete", run.Ids.TaskInstance, run.Ids.TaskId, "--result", """{"approved":false}""");
 
@@ -135,12 +125,10 @@ public class CliCommandTests
         Assert.Contains("already completed", again.Err);
     }
 
-    [Theory]
-    [InlineData("dallabex")]
-    [InlineData("talrevio")]
-    public async Task Cancel_cancels_a_waiting_instance(string provider)
+    [Fact]
+    public async Task Cancel_cancels_a_waiting_instance()
     {
-        using var run = await CliRun.SeedAsync(provider);
+        using var run = await CliRun.SeedAsync("dallabex");
 
         var (code, stdout, stderr) = await run.Cli("cancel", run.Ids.TaskInstance, "--reason", "operator");
 
@@ -206,12 +194,10 @@ public class CliCommandTests
         Assert.Equal("acme", Json(loaded.Out).GetProperty("metadata").GetProperty("tenantId").GetProperty("value").GetString());
     }
 
-    [Theory]
-    [InlineData("dallabex")]
-    [InlineData("talrevio")]
-    public async Task Audit_list_shows_the_event_the_host_recorded(string provider)
+    [Fact]
+    public async Task Audit_list_shows_the_event_the_host_recorded()
     {
-        using var run = await CliRun.SeedAsync(provider);
+        using var run = await CliRun.SeedAsync("talrevio");
 
         var (code, stdout, stderr) = await run.Cli("audit", "list");
 

@@ -50,7 +50,7 @@ public class SdkTests
         var xml = Bpmn20WorkflowExporter.Export(def).GetValue();
         var imported = Bpmn20WorkflowImporter.Import(xml);
 
-        Assert.True(imported.IsSuccess(), imported.ToString());
+        Assert.True(imported.IsSuccess());
         Assert.Equal(RootJson(def), RootJson(imported.GetValue()));
         Assert.Contains("Refund", imported.GetValue().Activities.Keys);
     }

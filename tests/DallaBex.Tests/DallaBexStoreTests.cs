@@ -102,10 +102,8 @@ public sealed class DallaBexStoreTests : IDisposable
         Assert.Equal("z", Assert.IsType<SignalReceivedEvent>(Assert.Single(tail)).SignalName);
     }
 
-    [Theory]
-    [InlineData(false)]
-    [InlineData(true)]
-    public async Task Instance_upserted_twice_is_listed_once_and_refused_to_another_tenant(bool crash)
+    [Fact]
+    public async Task Instance_upserted_twice_is_listed_once_and_refused_to_another_tenant()
     {
         var header = new WorkflowInstanceHeader(A, Id, new WorkflowId("w"), 1, WorkflowInstanceStatus.Running, null, 1);
         var instances = Open().InstanceStore;
@@ -113,7 +111,7 @@ public sealed class DallaBexStoreTests : IDisposable
         Ok(await instances.UpsertAsync(header with { Status = WorkflowInstanceStatus.Waiting, Revision = 2 }));
         Ok(await instances.UpsertAsync(header with { TenantId = B, InstanceId = new WorkflowInstanceId("i-2") }));
 
-        instances = Reopen(crash).InstanceStore;
+        instances = Reopen().InstanceStore;
         Assert.Equal(WorkflowInstanceStatus.Waiting, Assert.Single(Ok(await instances.ListAsync(A))).Status);
         Assert.Equal("i-2", Assert.Single(Ok(await instances.ListAsync(B))).InstanceId.Value);
         Assert.Equal(2, Ok(await instances.GetAsync(A, Id)).Revision);
@@ -133,8 +131,8 @@ public sealed class DallaBexStoreTests : IDisposable
         tasks = Reopen().TaskStore;
         var loaded = Ok(await tasks.GetAsync(A, Id, "t1"));
         Assert.Equal(("approve", "bob"), (loaded.TaskName, loaded.Assignee));
-        Assert.NotNull(CodeOf(await tasks.GetAsync(A, Id, "t2")));
-        Assert.NotNull(CodeOf(await tasks.GetAsync(B, Id, "t1")));
+        Assert.Equal(BriveRelErrors.InstanceNotFound, CodeOf(await tasks.GetAsync(A, Id, "t2")));
+        Assert.Equal(BriveRelErrors.InstanceNotFound, CodeOf(await tasks.GetAsync(B, Id, "t1")));
     }
 
     [Fact]

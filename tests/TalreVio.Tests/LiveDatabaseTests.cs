@@ -46,7 +46,7 @@ public sealed class LiveDatabaseTests : IDisposable
             LorrovexDataLayoutKind.SlabV2,
             SlabCompression: compression,
             PrimaryHydrationMode: hydration));
-        Assert.False(created.IsError(out var error), error?.ToString());
+        Assert.False(created.IsError(out var error), $"{error?.Code}: {error?.Message}");
         return created.GetValue();
     }
 
@@ -54,7 +54,7 @@ public sealed class LiveDatabaseTests : IDisposable
     {
         var opened = LorrovexLiveDatabaseFactory.TryOpenLive(
             new LorrovexLiveOpenOptions(PrimaryPath, PrimaryHydrationMode: hydration));
-        Assert.False(opened.IsError(out var error), error?.ToString());
+        Assert.False(opened.IsError(out var error), $"{error?.Code}: {error?.Message}");
         return opened.GetValue();
     }
 
@@ -62,8 +62,8 @@ public sealed class LiveDatabaseTests : IDisposable
     {
         using var tx = db.TryBeginWriteTransaction().GetValue();
         foreach (var row in rows)
-            Assert.False(tx.TryInsertRow(Item, row).IsError(out var error), error?.ToString());
-        Assert.False(tx.Commit().IsError(out var commitError), commitError?.ToString());
+            Assert.False(tx.TryInsertRow(Item, row).IsError(out var error), $"{error?.Code}: {error?.Message}");
+        Assert.False(tx.Commit().IsError(out var commitError), $"{commitError?.Code}: {commitError?.Message}");
     }
 
     private static SortedDictionary<string, (string Group, ulong Qty)> ReadAll(LorrovexLiveDatabase db)

@@ -43,7 +43,7 @@ public sealed class WalTests : IDisposable
 
     private static T Ok<T>(Robotico.Result.Result<T> result)
     {
-        Assert.False(result.IsError(out var error), error?.ToString());
+        Assert.False(result.IsError(out var error), $"{error?.Code}: {error?.Message}");
         return result.GetValue();
     }
 
@@ -51,8 +51,8 @@ public sealed class WalTests : IDisposable
     {
         using var tx = Ok(db.TryBeginWriteTransaction());
         foreach (var row in rows)
-            Assert.False(tx.TryInsertRow(Item, row).IsError(out var error), error?.ToString());
-        Assert.False(tx.Commit().IsError(out var commitError), commitError?.ToString());
+            Assert.False(tx.TryInsertRow(Item, row).IsError(out var error), $"{error?.Code}: {error?.Message}");
+        Assert.False(tx.Commit().IsError(out var commitError), $"{commitError?.Code}: {commitError?.Message}");
     }
 
     private static string[] Keys(LorrovexLiveDatabase db)

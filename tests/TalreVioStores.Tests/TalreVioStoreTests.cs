@@ -67,7 +67,7 @@ public sealed class TalreVioStoreTests : IDisposable
         Assert.Equal("MWF_STORE_NOT_FOUND", CodeOf(TalreVioPersistenceFactory.TryOpen(StorePath)));
         Create();
         Assert.True(File.Exists(StorePath + ".lorrovex"));
-        Assert.NotNull(CodeOf(TalreVioPersistenceFactory.TryCreate(StorePath)));
+        Assert.Equal("MDB_FILE_EXISTS", CodeOf(TalreVioPersistenceFactory.TryCreate(StorePath)));
     }
 
     [Fact]

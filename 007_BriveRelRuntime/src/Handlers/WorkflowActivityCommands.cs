@@ -27,12 +27,14 @@ internal sealed class WorkflowActivityCommands
         {
             return acceptResult;
         }
-        var historyEvent = new ActivityCompletedEvent {
-        // Revision is left at 0 here; the value it ends up with is not set in this code.
+        var historyEvent = new ActivityCompletedEvent
+        {
+            // Revision is left at 0 here; the value it ends up with is not set in this code.
             Revision = 0L,
             RecordedAt = _deps.Context.Clock.UtcNow,
             InvocationId = invocationId,
-            OutputJson = outputJson };
+            OutputJson = outputJson,
+        };
         var activityCompleted = historyEvent;
         // The append is made against the revision read at load time, so a settlement that landed
         // after the load leads to an append error rather than two recorded outcomes.
@@ -62,12 +64,14 @@ internal sealed class WorkflowActivityCommands
         {
             return acceptResult;
         }
-        var historyEvent = new ActivityFailedEvent {
+        var historyEvent = new ActivityFailedEvent
+        {
             Revision = 0L,
             RecordedAt = _deps.Context.Clock.UtcNow,
             InvocationId = invocationId,
             ErrorCode = errorCode,
-            ErrorMessage = errorMessage };
+            ErrorMessage = errorMessage,
+        };
         var activityFailed = historyEvent;
         // The failure and any compensation schedule go into one batch, so either both are recorded
         // or neither is.
@@ -254,12 +258,14 @@ internal sealed class WorkflowActivityCommands
         }
         var rearm = acceptResult.GetValue();
         var newInvocationId = Guid.NewGuid().ToString("N");
-        var historyEvent = new ActivityScheduledEvent {
+        var historyEvent = new ActivityScheduledEvent
+        {
             Revision = 0L,
             RecordedAt = _deps.Context.Clock.UtcNow,
             ActivityName = rearm.ActivityName,
             InvocationId = newInvocationId,
-            InputJson = rearm.InputJson };
+            InputJson = rearm.InputJson,
+        };
         var activityScheduled = historyEvent;
         var appendResult = await _deps.AppendAppliedAsync(tenantId, instanceId, loaded.StreamRevision, [activityScheduled], "RetryActivity", loaded.Definition, loaded.State, cancellationToken).ConfigureAwait(false);
         Robotico.Result.Errors.IError rrError2;
@@ -338,14 +344,16 @@ internal sealed class WorkflowActivityCommands
 
     private ActivityScheduledEvent ToRetrySchedule(InvocationRecord record)
     {
-        var historyEvent = new ActivityScheduledEvent {
+        var historyEvent = new ActivityScheduledEvent
+        {
             Revision = 0L,
             RecordedAt = _deps.Context.Clock.UtcNow,
             ActivityName = record.ActivityName,
-        // This keeps the old invocation id, but RetryAsync reads only the name and input from this
-        // event and gives the retry a new id.
+            // This keeps the old invocation id, but RetryAsync reads only the name and input from this
+            // event and gives the retry a new id.
             InvocationId = record.InvocationId,
-            InputJson = record.InputJson };
+            InputJson = record.InputJson,
+        };
         return historyEvent;
     }
 }
