@@ -18,12 +18,12 @@ internal sealed class RuntimeHost
     internal Channel<ActivityDispatchRequest> Dispatch { get; } = WorkflowChannelFactory.CreateBounded<ActivityDispatchRequest>();
     internal WorkflowEngine Engine { get; private set; }
 
-    internal RuntimeHost(int snapshotInterval = 256, IInstanceExecutionLock? executionLock = null, string? lockOwnerId = null)
-        => Engine = Build(snapshotInterval, executionLock, lockOwnerId);
+    internal RuntimeHost(int snapshotInterval = 256, IInstanceExecutionLock? executionLock = null, string? lockOwnerId = null, IClockPort? clock = null)
+        => Engine = Build(snapshotInterval, executionLock, lockOwnerId, clock);
 
     /// <summary>A second engine over the same stores, as after a host restart.</summary>
-    internal WorkflowEngine Build(int snapshotInterval = 256, IInstanceExecutionLock? executionLock = null, string? lockOwnerId = null)
-        => Engine = new WorkflowEngine(Events, Definitions, Instances, new SystemClockPort(), Dispatch.Writer, Tasks, Snapshots,
+    internal WorkflowEngine Build(int snapshotInterval = 256, IInstanceExecutionLock? executionLock = null, string? lockOwnerId = null, IClockPort? clock = null)
+        => Engine = new WorkflowEngine(Events, Definitions, Instances, clock ?? new SystemClockPort(), Dispatch.Writer, Tasks, Snapshots,
             snapshotInterval, executionLock, lockOwnerId: lockOwnerId);
 
     internal async Task<WorkflowInstanceId> StartAsync(WorkflowDefinition definition)

@@ -100,16 +100,20 @@ public class RuntimeJobTests
     [Fact]
     public async Task The_sla_service_escalates_a_human_task_whose_deadline_passed()
     {
-        var host = new RuntimeHost();
-        using var sla = new HumanTaskSlaEscalationService(host.Engine, host.Instances, host.Definitions, new SystemClockPort());
+        var clock = new MovedClock();
+        var host = new RuntimeHost(clock: clock);
+        using var sla = new HumanTaskSlaEscalationService(host.Engine, host.Instances, host.Definitions, clock);
         var id = await host.StartAsync(Workflow.Define("approval", 1).Sequence(s => s.HumanTask("approve", sla: TimeSpan.FromMinutes(5))).Build());
+        var task = Assert.IsType<HumanTaskCreatedEvent>((await host.HistoryAsync(id))[^1]);
 
-        Ok(await sla.ProcessDueEscalationsAsync(Tenant, DateTimeOffset.UtcNow));
+        clock.UtcNow += TimeSpan.FromMinutes(4);
+        Ok(await sla.ProcessDueEscalationsAsync(Tenant, clock.UtcNow));
         Assert.DoesNotContain(await host.HistoryAsync(id), e => e is HumanTaskEscalatedEvent);
-        Ok(await sla.ProcessDueEscalationsAsync(Tenant, DateTimeOffset.UtcNow.AddMinutes(6)));
+        clock.UtcNow += TimeSpan.FromMinutes(1);
+        Ok(await sla.ProcessDueEscalationsAsync(Tenant, clock.UtcNow));
 
         var escalated = Assert.IsType<HumanTaskEscalatedEvent>((await host.HistoryAsync(id))[^1]);
-        Assert.Equal("SLA_BREACH", escalated.ReasonCode);
+        Assert.Equal((task.TaskId, "SLA_BREACH", clock.UtcNow), (escalated.TaskId, escalated.ReasonCode, escalated.RecordedAt));
     }
 
     [Fact]
@@ -256,6 +260,12 @@ public class RuntimeJobTests
         Ok(await host.Engine.CompleteActivityAsync(Tenant, id, invocation, "{}"));
 
         Fails(await host.Engine.CompleteActivityAsync(Tenant, id, invocation, "{}"), "MWF_REVISION_CONFLICT");
+    }
+
+    /// <summary>A clock the test moves.</summary>
+    private sealed class MovedClock : IClockPort
+    {
+        public DateTimeOffset UtcNow { get; set; } = DateTimeOffset.UnixEpoch;
     }
 
     /// <summary>The host's idempotency store: each key can be claimed once.</summary>
