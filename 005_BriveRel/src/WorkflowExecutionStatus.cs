@@ -4,4 +4,4 @@ public enum InvocationOutcome { Pending, Completed, Failed }
 /// <summary>
 /// Pending means not yet started. VersionIndex accepts a start only from this status.
 /// </summary>
-public enum WorkflowInstanceStatus { Pending, Running, Waiting, Completed, Failed, Canceled, Compensating }
+public enum WorkflowInstanceStatus { Pending, Running, Waiting, Completed, Failed, Canceled, Compensating, Compensated }

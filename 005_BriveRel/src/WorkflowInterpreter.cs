@@ -174,9 +174,10 @@ public static class WorkflowInterpreter
     /// Determines whether a workflow status represents a terminal execution outcome.
     /// </summary>
     /// <param name="status">The workflow status to evaluate.</param>
-    /// <returns>True when the status is Completed, Failed, or Cancelled; otherwise false.</returns>
+    /// <returns>True when the status is Completed, Failed, Cancelled, or Compensated; otherwise false.</returns>
     public static bool IsTerminal(WorkflowInstanceStatus status) =>
         status is WorkflowInstanceStatus.Completed
             or WorkflowInstanceStatus.Failed
-            or WorkflowInstanceStatus.Canceled;
+            or WorkflowInstanceStatus.Canceled
+            or WorkflowInstanceStatus.Compensated;
 }

@@ -66,3 +66,4 @@ internal sealed class RuntimeHost
 internal sealed class Charge;
 internal sealed class Ship;
 internal sealed class Refund;
+internal sealed class Audit;

@@ -65,19 +65,23 @@ public class RuntimeJobTests
     }
 
     [Fact]
-    public async Task A_failure_inside_a_compensation_scope_dispatches_the_undo_activity()
+    public async Task A_failure_inside_a_compensation_scope_runs_the_undo_and_ends_the_instance_compensated()
     {
         var host = new RuntimeHost();
         var id = await host.StartAsync(Workflow.Define("saga", 1)
-            .Sequence(s => s.Compensation(body => body.Activity<Charge>().Activity<Ship>(), nameof(Refund))).Build());
+            .Sequence(s => s.Compensation(body => body.Activity<Charge>().Activity<Ship>(), nameof(Refund)).Activity<Audit>()).Build());
         Ok(await host.Engine.CompleteActivityAsync(Tenant, id, host.NextDispatch().InvocationId, "{}"));
+        var ship = host.NextDispatch().InvocationId;
 
-        Ok(await host.Engine.FailActivityAsync(Tenant, id, host.NextDispatch().InvocationId, "E_SHIP", "lost"));
+        Ok(await host.Engine.FailActivityAsync(Tenant, id, ship, "E_SHIP", "lost"));
 
         var undo = host.NextDispatch();
         Assert.Equal("Refund", undo.ActivityName);
-        var history = await host.HistoryAsync(id);
-        Assert.Contains(history, e => e is ActivityScheduledEvent s && s.InvocationId == undo.InvocationId);
+        Ok(await host.Engine.CompleteActivityAsync(Tenant, id, undo.InvocationId, "{}"));
+        Assert.False(host.Dispatch.Reader.TryRead(out _), "a step after the undo was dispatched");
+        Assert.Equal(WorkflowInstanceStatus.Compensated, (await host.HeaderAsync(id)).Status);
+        Assert.True((await host.Engine.RetryActivityAsync(Tenant, id, ship)).IsError(out var retryError));
+        Assert.Equal("MWF_TERMINAL_STATE", retryError!.Code);
     }
 
     [Fact]

@@ -13,7 +13,17 @@ internal static class EventAppliers
     internal static Result<InterpreterState> ActivityScheduled(InterpreterState state, WorkflowDefinition definition, IReadOnlyDictionary<string, ControlFlowNode> nodeIndex, HistoryEvent historyEvent)
     {
         ActivityScheduledEvent typed = (ActivityScheduledEvent)historyEvent;
-        return InvocationIndex.RecordScheduled(state, typed.InvocationId, typed.ActivityName, typed.InputJson);
+        Result<InterpreterState> scheduled = InvocationIndex.RecordScheduled(state, typed.InvocationId, typed.ActivityName, typed.InputJson);
+        // Scheduled on a step that failed inside a compensation scope, an activity other than that
+        // step (whose own schedule is a retry) is its undo: the instance compensates and leaves the
+        // forward path.
+        if (scheduled.IsSuccess(out InterpreterState next) && state is { Status: WorkflowInstanceStatus.Failed, ActiveSagaScopeId: not null }
+            && GraphNavigator.ResolveCurrentNode(definition.Root, nodeIndex, state) is ActivityNode step && step.ActivityName != typed.ActivityName)
+        {
+            return Result.Success(next with { Status = WorkflowInstanceStatus.Compensating });
+        }
+
+        return scheduled;
     }
 
     internal static Result<InterpreterState> ActivityCompleted(InterpreterState state, WorkflowDefinition definition, IReadOnlyDictionary<string, ControlFlowNode> nodeIndex, HistoryEvent historyEvent)
@@ -29,6 +39,12 @@ internal static class EventAppliers
         // The id is cleared from the pending lists before its outcome is recorded, so the recorded
         // outcome sees the post-clear pending set.
         InterpreterState next = InvocationIndex.RecordOutcome(ClearInvocation(state, typed.InvocationId), typed.InvocationId, InvocationOutcome.Completed);
+        // The undo's completion ends a compensating instance; no later step runs.
+        if (state.Status == WorkflowInstanceStatus.Compensating)
+        {
+            return Result.Success(next with { Status = WorkflowInstanceStatus.Compensated, OutputJson = typed.OutputJson });
+        }
+
         // This checks the fork flag on the state as it was before the clear. Inside a fork, the
         // completion is only collected, and navigation waits for the ParallelJoin event.
         if (state.ActiveForkId is not null)

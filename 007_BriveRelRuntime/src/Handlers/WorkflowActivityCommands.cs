@@ -45,6 +45,12 @@ internal sealed class WorkflowActivityCommands
         // The lifecycle notification is raised only after the event is durably appended, so
         // observers never see a completion that history does not hold.
         _deps.Context.Observables.RaiseActivityLifecycle(new ActivityLifecycle(instanceId, "Completed", string.Empty, invocationId));
+        // An undo's completion leaves the instance Compensated without a tick event, so the
+        // active-instance count drops here.
+        if (WorkflowInterpreter.IsTerminal(appendResult.GetValue().State.Status))
+        {
+            Interlocked.Decrement(ref _deps.Context.ActiveInstances);
+        }
         return await _deps.TickFromAsync(tenantId, instanceId, loaded.Definition, appendResult.GetValue(), cancellationToken).ConfigureAwait(false);
     }
 
@@ -96,8 +102,8 @@ internal sealed class WorkflowActivityCommands
         // drops here.
         if (WorkflowInterpreter.IsTerminal(cursor.State.Status))
         {
-            // This decrement belongs only to the terminal branch; the completion and retry paths
-            // leave the counter to the tick.
+            // This decrement belongs only to the terminal branch; the retry path leaves the counter
+            // to the tick.
             Interlocked.Decrement(ref _deps.Context.ActiveInstances);
             return Robotico.Result.Result.Success();
         }
@@ -282,9 +288,9 @@ internal sealed class WorkflowActivityCommands
     private async Task<Robotico.Result.Result<ActivityScheduledEvent>> AcceptRetryAsync(TenantId tenantId, WorkflowInstanceId instanceId, string invocationId, LoadedInstanceContext loaded, CancellationToken cancellationToken)
     {
         var state = loaded.State;
-        // Completed is reported as terminal with its own code, separate from
+        // Completed and Compensated are reported as terminal with their own code, separate from
         // the not-failed case, which uses MWF_INTERPRETER_INVARIANT.
-        if (state.Status is WorkflowInstanceStatus.Completed)
+        if (state.Status is WorkflowInstanceStatus.Completed or WorkflowInstanceStatus.Compensated)
         {
             return Robotico.Result.Result.Error<ActivityScheduledEvent>(new SimpleError("Instance is terminal.", "MWF_TERMINAL_STATE"));
         }
