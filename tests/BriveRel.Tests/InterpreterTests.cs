@@ -145,9 +145,12 @@ public class InterpreterTests
         { "try of two steps", "", "Risky, Label, Ship, done" },
         { "try of two steps", "Label", "Risky, Label, Fallback, Alert, Ship, done" },
         { "second try after a catch", "Risky", "Risky, Fallback, Label, Ship, done" },
+        { "parallel in try", "Pack", "fork, Label, Pack, Fallback, Ship, done" },
+        { "try first in loop", "Risky", "Risky, Fallback, Label, iter1+, Risky, Fallback, Label, iter2-, Ship, done" },
+        { "loop after a catch that left a loop", "Gift", "Poll, a, Pack, iter1+, b, Gift, Fallback, Label, iter1+, Label, iter2-, Ship, done" },
     };
 
-    /// <summary>Every step of a loop, try or catch body runs before the sequence moves on; each iteration chooses afresh.</summary>
+    /// <summary>Every step of a loop, try or catch body runs before the sequence moves on; each iteration chooses afresh; a catch leaves the fork or loop its try was in.</summary>
     [Theory]
     [MemberData(nameof(NestedBodies))]
     public void Loop_try_and_catch_bodies_run_every_step(string kind, string fails, string expected)
@@ -158,18 +161,22 @@ public class InterpreterTests
             "choice in loop" => s.Activity<Poll>().Loop(2, b => b.Choice(c => c.Case<Pack>("a", "$.a").Case<Gift>("b", "$.b"))),
             "loop false at start" => s.Activity<Poll>().Loop(2, "$.more", b => b.Activity<Pack>()),
             "try of two steps" => s.TryCatch(t => t.Activity<Risky>().Activity<Label>(), c => c.Activity<Fallback>().Activity<Alert>()),
+            "parallel in try" => s.TryCatch(t => t.Parallel(p => p.Activity<Label>().Activity<Pack>()), c => c.Activity<Fallback>()),
+            "try first in loop" => s.Loop(2, b => b.TryCatch(t => t.Activity<Risky>(), c => c.Activity<Fallback>()).Activity<Label>()),
+            "loop after a catch that left a loop" => s.Activity<Poll>().TryCatch(t => t.Loop(2, b => b.Choice(c => c.Case<Pack>("a", "$.a").Case<Gift>("b", "$.b"))), c => c.Activity<Fallback>()).Loop(2, b => b.Activity<Label>()),
             _ => s.TryCatch(t => t.Activity<Risky>(), c => c.Activity<Fallback>()).TryCatch(t => t.Activity<Label>(), c => c.Activity<Alert>()),
         }).Activity<Ship>()).Build());
 
         var trace = new List<string>();
-        while (run.State.Status != WorkflowInstanceStatus.Completed && trace.Count < 20)
+        // Steps until the instance completes, at most 20 times; a fork's branches are handled in turn.
+        foreach (var command in Enumerable.Range(0, 20).TakeWhile(_ => run.State.Status != WorkflowInstanceStatus.Completed).SelectMany(_ => run.Step()))
         {
-            var command = run.Step()[0];
             trace.Add(command switch
             {
                 ScheduleActivityCommand a => a.ActivityName,
                 RecordLoopIterationCommand l => $"iter{l.Iteration}{(l.Continue ? "+" : "-")}",
                 SelectChoiceCommand c => c.CaseName,
+                ForkParallelCommand => "fork",
                 StartTimerCommand => "timer",
                 WaitForSignalCommand => "signal",
                 _ => command.NodeRef,

@@ -220,13 +220,25 @@ internal static class GraphNavigator
         return state with { Frames = frames };
     }
 
-    /// <summary>Drops the frames above the innermost try / catch, so its catch starts afresh.</summary>
+    /// <summary>
+    /// Drops the frames above the innermost try / catch, so its catch starts afresh: a fork in the try
+    /// is dropped with its pending branch invocations, and a loop left counts no iterations.
+    /// </summary>
     internal static InterpreterState EnterCatch(InterpreterState state, IReadOnlyDictionary<string, ControlFlowNode> nodeIndex)
     {
-        var frames = state.Frames.ToList();
+        var frames = EnterBodies(state, nodeIndex).Frames.ToList();
         while (frames.Count > 1 && !(nodeIndex.GetValueOrDefault(frames[^1].NodeRef) is SequenceNode s && frames[^1].ChildIndex < s.Children.Count && s.Children[frames[^1].ChildIndex] is TryCatchNode))
             frames.RemoveAt(frames.Count - 1);
-        return state with { Frames = frames, InCatch = true, Status = WorkflowInstanceStatus.Running };
+        return state with
+        {
+            Frames = frames,
+            InCatch = true,
+            Status = WorkflowInstanceStatus.Running,
+            ActiveForkId = null,
+            PendingInvocationId = null,
+            PendingInvocationIds = Array.Empty<string>(),
+            LoopIteration = IsInsideLoop(state with { Frames = frames }, nodeIndex) ? state.LoopIteration : 0
+        };
     }
 
     /// <summary>
@@ -291,7 +303,8 @@ internal static class GraphNavigator
         if (state.InCatch)
             return false;
 
-        foreach (var frame in state.Frames)
+        // A loop or try body that has not got its frame yet counts too.
+        foreach (var frame in EnterBodies(state, nodeIndex).Frames)
         {
             if (!nodeIndex.TryGetValue(frame.NodeRef, out var node))
                 continue;
