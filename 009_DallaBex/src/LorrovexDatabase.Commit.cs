@@ -30,6 +30,7 @@ public sealed partial class LorrovexDatabase
         }
 
         ThrowIfDisposed();
+        ThrowIfBackupQuiesced();
         // Async paths need the async file ports. This check fails before the exclusive persist
         // lock is awaited.
         _engine.Volume.RequireAsyncFiles();
@@ -95,9 +96,9 @@ public sealed partial class LorrovexDatabase
     {
         ArgumentNullException.ThrowIfNull(mutator);
         ThrowIfDisposed();
+        ThrowIfBackupQuiesced();
         _engine.Volume.RequireAsyncFiles();
 
-        // Unlike the sync CommitImmediate, neither async path checks the backup quiesce flag.
         if (_engine.Persist.WriteDurability == LorrovexWriteDurability.Fast)
         {
             await _engine.Persist.FastUnary.SubmitAsync(
@@ -134,6 +135,7 @@ public sealed partial class LorrovexDatabase
         }
 
         ThrowIfDisposed();
+        ThrowIfBackupQuiesced();
         _engine.Volume.RequireAsyncFiles();
         await _engine.Persist.EnterExclusiveAsync(cancellationToken).ConfigureAwait(false);
         try
@@ -301,7 +303,7 @@ public sealed partial class LorrovexDatabase
     }
 
     /// <summary>
-    /// Sync UTF-8 upsert batch. Unlike CommitBatch, it does not check backup quiesce.
+    /// Sync UTF-8 upsert batch. Like CommitBatch, it checks backup quiesce.
     /// </summary>
     internal void CommitBatchWithUtf8Upserts(
         string collectionName,
@@ -316,6 +318,7 @@ public sealed partial class LorrovexDatabase
         }
 
         ThrowIfDisposed();
+        ThrowIfBackupQuiesced();
         _engine.Persist.EnterExclusive();
         try
         {

@@ -36,7 +36,7 @@ public sealed partial class LorrovexDatabase
             return Array.Empty<LorrovexChangeRecord>();
         }
 
-        var fromJournal = TryReadJournalCommits(cursor.LastSeenSequence, maxEntries);
+        var fromJournal = TryReadJournalCommits(cursor.LastSeenSequence + 1, maxEntries);
         var records = new List<LorrovexChangeRecord>();
         foreach (var line in fromJournal)
         {

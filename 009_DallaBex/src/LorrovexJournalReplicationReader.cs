@@ -114,9 +114,7 @@ internal static class LorrovexJournalReplicationReader
                 sequence = record.Sequence;
             }
 
-            // Despite the parameter name, a line whose sequence equals fromSequenceInclusive is
-            // excluded; with 10 passed, reading starts at 11.
-            if (sequence <= fromSequenceInclusive)
+            if (sequence < fromSequenceInclusive)
             {
                 continue;
             }

@@ -2,6 +2,7 @@ using System.Diagnostics.Metrics;
 using System.Text;
 using System.Text.Json;
 using DallaBex;
+using DallaBex.Security;
 
 namespace DallaBex.Tests;
 
@@ -27,7 +28,9 @@ public sealed class EngineTests : IDisposable
         LorrovexWriteDurability durability = LorrovexWriteDurability.Secure,
         Meter? meter = null,
         IReadOnlyList<ILorrovexMigration>? migrations = null,
-        int? latencyRing = null)
+        int? latencyRing = null,
+        TimeProvider? clock = null,
+        LorrovexEncryptionAtRestOptions? encryption = null)
     {
         var db = LorrovexDatabaseFactory.OpenOrCreate(new LorrovexOpenOptions
         {
@@ -37,6 +40,8 @@ public sealed class EngineTests : IDisposable
             EngineMetricsMeter = meter,
             Migrations = migrations,
             CommitLatencyRingCapacity = latencyRing,
+            TimeProvider = clock,
+            EncryptionAtRest = encryption,
         });
         _open.Add(db);
         return db;
@@ -304,5 +309,208 @@ public sealed class EngineTests : IDisposable
         Assert.Equal(2u, db.SchemaVersion);
         Assert.Equal(["0->1", "1->2"], log);
         Assert.Equal(["m1", "m2"], db.GetCollection("meta").EnumerateDocumentIds());
+    }
+
+    private sealed class Clock : TimeProvider
+    {
+        public DateTimeOffset Now { get; set; }
+
+        public override DateTimeOffset GetUtcNow() => Now;
+    }
+
+    private static LorrovexEncryptionAtRestOptions Key(byte fill) =>
+        new() { KeyId = "k", SecretProvider = new LorrovexStaticSecretProvider().Register("k", Enumerable.Repeat(fill, 32).ToArray()) };
+
+    [Fact]
+    public void PackToSingleFile_leaves_one_file_that_reads_back()
+    {
+        var db = Open(LorrovexWriteDurability.Fast);
+        var c = db.GetCollection("c");
+        for (var i = 0; i < 5; i++)
+        {
+            c.InsertUtf8($"d{i}", Doc($"{{\"n\":{i}}}"));
+        }
+
+        c.Delete("d1");
+        ((LorrovexDatabase)db).PackToSingleFile();
+
+        Assert.Equal([DbPath], Directory.GetFiles(_dir));
+        c = Reopen(db, crash: true).GetCollection("c");
+        Assert.Equal(["d0", "d2", "d3", "d4"], c.EnumerateDocumentIds());
+        Assert.Equal(4, N(c, "d4"));
+    }
+
+    [Fact]
+    public void Ttl_vacuum_deletes_only_documents_expired_by_the_clock()
+    {
+        var clock = new Clock { Now = new DateTimeOffset(2030, 1, 1, 0, 0, 0, TimeSpan.Zero) };
+        var db = (LorrovexDatabase)Open(clock: clock);
+        var c = db.GetCollection("c");
+        c.InsertUtf8("past", Doc("{\"_lorrovex_expiresAtUtc\":\"2029-12-31T23:00:00Z\"}"));
+        c.InsertUtf8("soon", Doc("{\"_lorrovex_expiresAtUtc\":\"2030-01-01T00:30:00Z\"}"));
+        c.InsertUtf8("keep", Doc("{\"n\":1}"));
+
+        Assert.Equal(1, db.TryVacuumExpiredDocuments());
+        Assert.Equal(["keep", "soon"], c.EnumerateDocumentIds());
+        clock.Now = clock.Now.AddHours(1);
+        Assert.Equal(1, db.TryVacuumExpiredDocuments());
+        Assert.Equal(0, db.TryVacuumExpiredDocuments());
+        Assert.Equal(["keep"], Reopen(db).GetCollection("c").EnumerateDocumentIds());
+    }
+
+    [Fact]
+    public async Task Backup_quiesce_refuses_writes_until_resume()
+    {
+        var db = (LorrovexDatabase)Open();
+        var c = db.GetCollection("c");
+        var asyncC = db.GetAsyncCollection("c");
+        c.InsertUtf8("a", Doc("{}"));
+        c.InsertUtf8("b", Doc("{}"));
+
+        Assert.True(db.TryQuiesceForBackup(out var snapshot));
+        Assert.False(db.TryQuiesceForBackup(out _));
+        Assert.Equal((2ul, new FileInfo(DbPath).Length), (snapshot.LastCommittedSequence, snapshot.PrimaryFileLengthBytes));
+        Assert.Throws<LorrovexPersistenceException>(() => c.InsertUtf8("c", Doc("{}")));
+        Assert.Throws<LorrovexPersistenceException>(() => c.Delete("a"));
+        Assert.Throws<LorrovexPersistenceException>(() => c.InsertMany([new("d", Doc("{}"))]));
+        await Assert.ThrowsAsync<LorrovexPersistenceException>(() => asyncC.InsertUtf8Async("e", Doc("{}")));
+        await Assert.ThrowsAsync<LorrovexPersistenceException>(() => asyncC.InsertManyAsync([new("f", Doc("{}"))]));
+        using (var batch = db.BeginAsyncWriteBatch())
+        {
+            batch.UpsertUtf8("c", "g", Doc("{}"));
+            await Assert.ThrowsAsync<LorrovexPersistenceException>(() => batch.CommitAsync());
+        }
+
+        Assert.True(db.TryResumeAfterBackup());
+        Assert.False(db.TryResumeAfterBackup());
+        c.InsertUtf8("c", Doc("{}"));
+        Assert.Equal(["a", "b", "c"], Reopen(db).GetCollection("c").EnumerateDocumentIds());
+    }
+
+    [Fact]
+    public void ReadChanges_returns_the_writes_after_the_cursor_before_and_after_reopen()
+    {
+        var db = (LorrovexDatabase)Open(LorrovexWriteDurability.Fast);
+        var c = db.GetCollection("c");
+        c.InsertUtf8("a", Doc("{}"));
+        c.InsertUtf8("b", Doc("{}"));
+        c.Delete("a");
+        db.GetCollection("d").InsertUtf8("x", Doc("{}"));
+
+        var all = db.ReadChanges(new LorrovexChangeCursor(0));
+        Assert.Equal(
+            [("c", "a", LorrovexWriteOperationKind.Upsert), ("c", "b", LorrovexWriteOperationKind.Upsert), ("c", "a", LorrovexWriteOperationKind.Delete), ("d", "x", LorrovexWriteOperationKind.Upsert)],
+            all.Select(r => (r.CollectionName, r.DocumentId, r.Kind)));
+        Assert.Equal(all.Select(r => r.Sequence).Skip(2), db.TryReadJournalCommits(all[2].Sequence, 10).Select(l => l.Sequence));
+        Assert.Equal(["a", "x"], db.ReadChanges(new LorrovexChangeCursor(all[1].Sequence)).Select(r => r.DocumentId));
+
+        db = (LorrovexDatabase)Reopen(db);
+        Assert.Empty(db.TryReadJournalCommits(0, 10));
+        Assert.Equal(["a", "x"], db.ReadChanges(new LorrovexChangeCursor(all[1].Sequence)).Select(r => r.DocumentId));
+        Assert.Equal(["b"], db.ReadChanges(new LorrovexChangeCursor(all[0].Sequence), maxEntries: 1).Select(r => r.DocumentId));
+    }
+
+    [Fact]
+    public void Query_selects_ids_by_field_and_by_key()
+    {
+        var db = Open();
+        db.RegisterSecondaryIndex("c", "s", new LorrovexSecondaryIndexOptions());
+        var c = db.GetCollection("c");
+        foreach (var (id, s) in new[] { ("b1", "x"), ("a2", "y"), ("a1", "x"), ("c1", "y"), ("b2", "x") })
+        {
+            c.InsertUtf8(id, Doc($"{{\"s\":\"{s}\"}}"));
+        }
+
+        Assert.Equal(["a1", "b1", "b2"], db.Query("c").WhereEq("s", "x").ToIds());
+        Assert.Equal(["b1", "b2"], db.Query("c").WhereEq("s", "x").WhereKeyStartsWith("b").ToIds());
+        Assert.Equal(["a2", "b1"], db.Query("c").WhereKeyBetween("a2", "b2").ToIds());
+        Assert.Equal(["b1"], db.Query("c").WhereIn("s", "x").Skip(1).Limit(1).ToIds());
+        Assert.Equal(["a1", "a2"], db.Query("c").WhereKeyStartsWith("a").ToIds());
+    }
+
+    [Fact]
+    public void Key_value_collection_puts_scans_and_deletes()
+    {
+        var db = Open();
+        var kv = (ILorrovexKeyValueCollection)db.GetCollection("kv");
+        foreach (var k in new[] { "u:2", "v:1", "u:1", "u:3" })
+        {
+            kv.Put(k, JsonSerializer.SerializeToElement(new { k }));
+        }
+
+        kv.Put("u:1", JsonSerializer.SerializeToElement(new { k = "again" }));
+        kv.Delete("u:3");
+
+        kv = (ILorrovexKeyValueCollection)Reopen(db).GetCollection("kv");
+        Assert.Equal(["u:1", "u:2"], kv.PrefixScan("u:"));
+        Assert.Equal(["u:2", "v:1"], kv.Scan("u:2", "w"));
+        Assert.Equal("again", kv.Get("u:1")!.Value.GetProperty("k").GetString());
+        Assert.Null(kv.Get("u:3"));
+    }
+
+    [Fact]
+    public void Vector_index_finds_the_nearest_neighbours()
+    {
+        var db = (LorrovexDatabase)Open();
+        var c = db.GetCollection("v");
+        c.InsertUtf8("east", Doc("{\"e\":[1,0]}"));
+        c.InsertUtf8("west", Doc("{\"e\":[-1,0]}"));
+        db.RegisterVectorIndex("v", "e", 2);
+        c.InsertUtf8("north", Doc("{\"e\":[0,1]}"));
+        c.InsertUtf8("northeast", Doc("{\"e\":[1,1]}"));
+
+        db = (LorrovexDatabase)Reopen(db);
+        Assert.Equal(["east", "northeast"], db.FindNearestVectors("v", "e", [1f, 0.2f], 2).Select(m => m.DocumentId));
+        Assert.Equal(["north", "northeast", "east"], db.FindNearestVectors("v", "e", [0f, 1f], 3).Select(m => m.DocumentId));
+    }
+
+    [Fact]
+    public void Spatial_index_finds_the_boxes_that_intersect()
+    {
+        var db = (LorrovexDatabase)Open();
+        var c = db.GetCollection("s");
+        c.InsertUtf8("a", Doc("{\"minX\":0,\"minY\":0,\"maxX\":2,\"maxY\":2}"));
+        db.RegisterSpatialIndex("s");
+        c.InsertUtf8("b", Doc("{\"minX\":5,\"minY\":5,\"maxX\":6,\"maxY\":6}"));
+        db = (LorrovexDatabase)Reopen(db);
+        c = db.GetCollection("s");
+        c.InsertUtf8("c", Doc("{\"minX\":1,\"minY\":1,\"maxX\":3,\"maxY\":3}"));
+        c.InsertUtf8("none", Doc("{\"minX\":1}"));
+
+        Assert.Equal(["a", "c"], db.FindSpatialIntersects("s", new LorrovexBoundingBox(1.5, 1.5, 1.8, 1.8)).Order());
+        Assert.Equal(["b", "c"], db.FindSpatialIntersects("s", new LorrovexBoundingBox(2.5, 2.5, 5.5, 5.5)).Order());
+    }
+
+    [Fact]
+    public async Task Async_collection_session_writes_read_back_after_reopen()
+    {
+        var db = (LorrovexDatabase)Open();
+        var c = db.GetAsyncCollection("c");
+        await c.InsertUtf8Async("a", Doc("{\"n\":1}"));
+        await c.InsertManyAsync([new("b", Doc("{\"n\":2}")), new("c", Doc("{\"n\":3}"))]);
+        await c.ReplaceUtf8Async("a", Doc("{\"n\":10}"));
+        await c.IncrementFieldAsync("b", "n", 5);
+        await c.DeleteAsync("c");
+        await Assert.ThrowsAsync<LorrovexPersistenceException>(() => c.InsertUtf8Async("a", Doc("{}")));
+
+        var sync = Reopen(db).GetCollection("c");
+        Assert.Equal(["a", "b"], sync.EnumerateDocumentIds());
+        Assert.Equal((10L, 7L), (N(sync, "a"), N(sync, "b")));
+    }
+
+    [Fact]
+    public void Encrypted_files_hold_no_plaintext_and_open_only_with_the_right_key()
+    {
+        var db = Open(encryption: Key(1));
+        var c = db.GetCollection("c");
+        c.InsertUtf8("a", Doc("{\"s\":\"plaintext-marker-a\"}"));
+        c.InsertUtf8("b", Doc("{\"s\":\"plaintext-marker-b\"}"));
+        _open.Remove(db);
+        db.Dispose();
+
+        Assert.All(Directory.GetFiles(_dir), f => Assert.DoesNotContain("plaintext-marker", Encoding.Latin1.GetString(File.ReadAllBytes(f))));
+        Assert.Throws<LorrovexPersistenceException>(() => Open(encryption: Key(2)));
+        Assert.Throws<LorrovexPersistenceException>(() => Open());
+        Assert.Equal("plaintext-marker-b", Open(encryption: Key(1)).GetCollection("c").TryGetById("b")!.Value.GetProperty("s").GetString());
     }
 }
