@@ -2802,21 +2802,6 @@ internal sealed partial class LorrovexIndexService
         if (loInclusive >= hiExclusive)
             return Result.Success(0);
 
-        // This fast path assumes that a contiguous zero-based id shape puts every key between lo
-        // and hi-1 in rows of equal visibility once both endpoints are visible.
-        if (table.IsContiguousZeroBasedInt32IdValShape(hiExclusive) &&
-            _s.TryGetPrimaryKeyRowIndexFromInt32(logicalTypeName, loInclusive, out var firstRowIndex) &&
-            _s.TryGetPrimaryKeyRowIndexFromInt32(logicalTypeName, hiExclusive - 1, out var lastRowIndex) &&
-            _s.TryGetVersionedRowIfAddressable(firstRowIndex, out var firstHead) &&
-            _s.TryGetVersionedRowIfAddressable(lastRowIndex, out var lastHead) &&
-            LorrovexLiveEngineState.IsVisibleAtSnapshot(in firstHead, readSnapshotTxnId) &&
-            LorrovexLiveEngineState.IsVisibleAtSnapshot(in lastHead, readSnapshotTxnId) &&
-            firstHead.Xmax == 0 &&
-            lastHead.Xmax == 0)
-        {
-            return Result.Success(hiExclusive - loInclusive);
-        }
-
         var visible = 0;
         for (var pk = loInclusive; pk < hiExclusive; pk++)
         {

@@ -780,7 +780,8 @@ internal sealed class LorrovexMutationService
             {
                 _s.ApplyBulkIndexPrefixPurgeOnCommit(txn, purge);
             }
-            else if (buffer.Int32PrimaryKeyHalfOpenDeletes is { Count: > 0 })
+
+            if (buffer.Int32PrimaryKeyHalfOpenDeletes is { Count: > 0 })
             {
                 ApplyAllPendingInt32PrimaryKeyHalfOpenDeletesOnCommit(txn, buffer);
             }

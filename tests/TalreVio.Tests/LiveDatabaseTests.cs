@@ -1,5 +1,7 @@
 using System.Collections.Immutable;
 using TalreVio;
+using TalreVio.Ram;
+using TalreVio.Security;
 using ValmeDor;
 
 namespace TalreVio.Tests;
@@ -11,6 +13,8 @@ namespace TalreVio.Tests;
 public sealed class LiveDatabaseTests : IDisposable
 {
     private const string Item = "Item";
+    private const string Indexed = "Indexed";
+    private const string Nums = "Nums";
     private readonly string _dir = Directory.CreateTempSubdirectory("talrevio-tests-").FullName;
 
     private string PrimaryPath => Path.Combine(_dir, "store.mdb");
@@ -31,6 +35,22 @@ public sealed class LiveDatabaseTests : IDisposable
             ],
             ImmutableArray<LorrovexIndexDescriptor>.Empty,
             false),
+        new LorrovexTypeDescriptor(
+            Indexed,
+            1,
+            [
+                new LorrovexFieldDescriptor("Id", ValmeDorType.Utf8String, LorrovexFieldFlags.PrimaryKey, 0),
+                new LorrovexFieldDescriptor("Group", ValmeDorType.Utf8String, LorrovexFieldFlags.None, 1),
+                new LorrovexFieldDescriptor("Qty", ValmeDorType.UInt64, LorrovexFieldFlags.None, 2),
+            ],
+            [new LorrovexIndexDescriptor(false, [new LorrovexIndexSortField(1, LorrovexIndexSortDirection.Ascending)])]),
+        new LorrovexTypeDescriptor(
+            Nums,
+            1,
+            [
+                new LorrovexFieldDescriptor("Id", ValmeDorType.Int32, LorrovexFieldFlags.PrimaryKey, 0),
+                new LorrovexFieldDescriptor("Val", ValmeDorType.Int32, LorrovexFieldFlags.None, 1),
+            ]),
     ];
 
     private static ImmutableArray<LorrovexCellValue> Row(string id, string group, ulong qty) =>
@@ -38,12 +58,17 @@ public sealed class LiveDatabaseTests : IDisposable
 
     private LorrovexLiveDatabase Create(
         LorrovexPrimaryHydrationMode hydration = LorrovexPrimaryHydrationMode.Deferred,
-        LorrovexSlabCompressionKind compression = LorrovexSlabCompressionKind.None)
+        LorrovexSlabCompressionKind compression = LorrovexSlabCompressionKind.None,
+        LorrovexEncryptionAtRestOptions? encryption = null,
+        LorrovexRamPersistencePlan? ram = null)
     {
         var created = LorrovexLiveDatabaseFactory.TryCreateLive(new LorrovexCreateLiveOptions(
             PrimaryPath,
             Schema(),
             LorrovexDataLayoutKind.SlabV2,
+            WalDurability: ram is null ? LorrovexWalDurabilityMode.Strict : LorrovexWalDurabilityMode.Throughput,
+            RamPersistence: ram,
+            EncryptionAtRest: encryption,
             SlabCompression: compression,
             PrimaryHydrationMode: hydration));
         Assert.False(created.IsError(out var error), error?.ToString());
@@ -58,19 +83,22 @@ public sealed class LiveDatabaseTests : IDisposable
         return opened.GetValue();
     }
 
-    private static void Commit(LorrovexLiveDatabase db, params ImmutableArray<LorrovexCellValue>[] rows)
+    private static void Commit(LorrovexLiveDatabase db, params ImmutableArray<LorrovexCellValue>[] rows) =>
+        Commit(db, Item, rows);
+
+    private static void Commit(LorrovexLiveDatabase db, string type, params ImmutableArray<LorrovexCellValue>[] rows)
     {
         using var tx = db.TryBeginWriteTransaction().GetValue();
         foreach (var row in rows)
-            Assert.False(tx.TryInsertRow(Item, row).IsError(out var error), error?.ToString());
+            Assert.False(tx.TryInsertRow(type, row).IsError(out var error), error?.ToString());
         Assert.False(tx.Commit().IsError(out var commitError), commitError?.ToString());
     }
 
-    private static SortedDictionary<string, (string Group, ulong Qty)> ReadAll(LorrovexLiveDatabase db)
+    private static SortedDictionary<string, (string Group, ulong Qty)> ReadAll(LorrovexLiveDatabase db, string type = Item)
     {
         using var snapshot = db.TryBeginReadSnapshot().GetValue();
         var all = new SortedDictionary<string, (string, ulong)>(StringComparer.Ordinal);
-        foreach (var row in snapshot.MaterializeRows(Item))
+        foreach (var row in snapshot.MaterializeRows(type))
             all.Add(row.Cells[0].GetUtf8String(), (row.Cells[1].GetUtf8String(), row.Cells[2].GetUInt64()));
         return all;
     }
@@ -262,5 +290,127 @@ public sealed class LiveDatabaseTests : IDisposable
 
         using var reopened = Open();
         Assert.Equal([("a", 1UL)], ReadAll(reopened).Select(kv => (kv.Key, kv.Value.Qty)));
+    }
+
+    [Fact]
+    public void Index_seek_finds_a_group_and_bulk_delete_by_index_prefix_or_scan_removes_it_for_good()
+    {
+        using (var db = Create())
+        {
+            Commit(db, Indexed, Row("a", "g1", 1), Row("b", "g2", 2), Row("c", "g1", 3), Row("d", "g3", 4));
+            Commit(db, Row("a", "g1", 1), Row("b", "g2", 2), Row("c", "g1", 3));
+            var inGroup = LorrovexCellValue.Utf8String("g1");
+            var g1 = new LorrovexIndexSeekSpec([new LorrovexIndexEqualityBinding(1, inGroup)], null);
+            using (var snapshot = db.TryBeginReadSnapshot().GetValue())
+            {
+                var found = ((ILorrovexEngineReadSession)db).TryEnumerateRowBatchesForSnapshotWithIndexSeek(
+                    snapshot.SnapshotTxnId, Indexed, g1, new LorrovexRowStreamOptions()).GetValue();
+                Assert.Equal(["a", "c"], found.SelectMany(b => b.Rows).Select(r => r.Cells[0].GetUtf8String()).Order());
+            }
+
+            using var tx = db.TryBeginWriteTransaction().GetValue();
+            Assert.Equal(2, tx.TryBulkDeleteRowsWhere(new LorrovexBulkDeletePredicate(Indexed, 1, inGroup)).GetValue());
+            // Without an index the rows are found by a scan and deleted by key, in the same transaction.
+            Assert.Equal(2, tx.TryBulkDeleteRowsWhere(new LorrovexBulkDeletePredicate(Item, 1, inGroup)).GetValue());
+            Assert.True(tx.Commit().IsSuccess());
+        }
+
+        using var reopened = Open();
+        Assert.Equal(["b", "d"], ReadAll(reopened, Indexed).Keys);
+        Assert.Equal(["b"], ReadAll(reopened).Keys);
+    }
+
+    [Fact]
+    public void Int32_batches_insert_update_and_delete_and_the_int32_sums_and_counts_follow_them()
+    {
+        using (var db = Create(ram: LorrovexRamPersistencePlan.CreateDefaultForDevelopment()))
+        {
+            using (var ingest = db.TryBeginVolatileIngestSession(Nums).GetValue())
+            {
+                var capped = new LorrovexBulkInsertOptions(MaxWalBytesPerBatchInsert: 4096);
+                Assert.Equal(3, ingest.TryAppendInt32Rows([[1, 10], [2, 20], [3, 30]], capped).GetValue());
+                Assert.True(ingest.CommitVolatile().IsSuccess());
+            }
+
+            using (var tx = db.TryBeginWriteTransaction().GetValue())
+            {
+                Assert.Equal(2, tx.TryInsertInt32Rows(Nums, [[4, 40], [5, 50]]).GetValue());
+                Assert.True(tx.Commit().IsSuccess());
+            }
+
+            using (var tx = db.TryBeginWriteTransaction().GetValue())
+            {
+                Assert.Equal(2, tx.TryUpdateInt32RowsInPlace(Nums, [[1, 11], [3, 33]]).GetValue());
+                Assert.True(tx.TryUpdateInt32RowInPlace(Nums, (ReadOnlySpan<int>)[4, 44]).IsSuccess());
+                Assert.Equal(1, tx.TryDeleteInt32RowsByFirstCellBatch(Nums, [2]).GetValue());
+                var capped = new LorrovexBulkDeleteOptions(MaxWalBytesPerBulkDelete: 4096);
+                Assert.Equal(1, tx.TryBulkDeleteRowsWhere(new LorrovexBulkDeletePredicate(Nums, 1, LorrovexCellValue.Int32(50)), capped).GetValue());
+                Assert.True(tx.Commit().IsSuccess());
+            }
+        }
+
+        // Reopen replays the frames; rows left: (1, 11), (3, 33), (4, 44).
+        using var reopened = Open();
+        Assert.Equal(1 * 11 + 3 * 33 + 4 * 44, reopened.TrySumVisibleInt32ColumnProduct(Nums, 0, 1).GetValue());
+        Assert.Equal(1, reopened.TryCountVisibleInt32WhereEqualsAndLessThanLatestCommitted(Nums, 1, 33, 0, 9).GetValue());
+        Assert.Equal(2, reopened.TryCountVisibleInt32PrimaryKeyHalfOpenRangeWhereInt32LessThanLatestCommitted(Nums, 1, 9, 1, 40).GetValue());
+        using var snapshot = reopened.TryBeginReadSnapshot().GetValue();
+        ILorrovexEngineReadSession session = reopened;
+        Assert.Equal(2, session.TryCountVisibleInt32PrimaryKeyHalfOpenRangeUnderReadLock(Nums, 1, 4, snapshot.SnapshotTxnId).GetValue());
+    }
+
+    [Fact]
+    public void A_read_committed_snapshot_sees_a_later_commit_and_a_snapshot_isolation_one_does_not()
+    {
+        using var db = Create();
+        Commit(db, Row("a", "g1", 1));
+        using var readCommitted = db.TryBeginReadSnapshot(new(LorrovexReadIsolationLevel.ReadCommitted)).GetValue();
+        using var snapshot = db.TryBeginReadSnapshot(new(LorrovexReadIsolationLevel.Snapshot)).GetValue();
+        Commit(db, Row("b", "g1", 2));
+
+        Assert.Equal(2UL, readCommitted.TryReadRowByPrimaryKey(Item, LorrovexCellValue.Utf8String("b")).GetValue().Cells[2].GetUInt64());
+        Assert.Equal(2, readCommitted.MaterializeRows(Item).Length);
+        Assert.Equal("MDB_ROW_NOT_FOUND", ErrorCode(snapshot.TryReadRowByPrimaryKey(Item, LorrovexCellValue.Utf8String("b"))));
+        Assert.Single(snapshot.MaterializeRows(Item));
+    }
+
+    [Fact]
+    public void Wal_frames_read_from_a_primary_and_shipped_open_a_secondary_with_the_same_rows()
+    {
+        using var primary = Create();
+        Commit(primary, Row("a", "g1", 1), Row("b", "g2", 2), Row("c", "g1", 3));
+        using (var tx = primary.TryBeginWriteTransaction().GetValue())
+        {
+            Assert.True(tx.TryUpdateRowInPlace(Item, Row("b", "g3", 20)).IsSuccess());
+            Assert.True(tx.TryDeleteRow(Item, LorrovexCellValue.Utf8String("a")).IsSuccess());
+            Assert.True(tx.Commit().IsSuccess());
+        }
+
+        var frames = primary.TryReadReplicationFrames(0, 1 << 20).GetValue();
+        var shipped = LorrovexWalReplicationShipper.TryOpenSecondaryWithShippedFrames(
+            new LorrovexCreateLiveOptions(Path.Combine(_dir, "secondary.mdb"), Schema(), LorrovexDataLayoutKind.SlabV2),
+            frames.EncodedFrames);
+        Assert.False(shipped.IsError(out var error), error?.ToString());
+        using var secondary = shipped.GetValue();
+        Assert.Equal(["b", "c"], ReadAll(secondary).Keys);
+        Assert.Equal(ReadAll(primary), ReadAll(secondary));
+    }
+
+    [Fact]
+    public void An_encrypted_primary_holds_no_plaintext_after_checkpoint_and_opens_only_with_its_key()
+    {
+        static LorrovexEncryptionAtRestOptions Key(byte fill) =>
+            new("k", new LorrovexStaticSecretProvider(new Dictionary<string, byte[]> { ["k"] = Enumerable.Repeat(fill, 32).ToArray() }));
+
+        using (var db = Create(encryption: Key(1)))
+        {
+            Commit(db, Row("plain-id-1", "plain-group", 1), Row("plain-id-2", "plain-group", 2));
+            Assert.True(db.TryCheckpoint(new LorrovexCheckpointOptions()).IsSuccess());
+        }
+
+        Assert.Equal(-1, File.ReadAllBytes(PrimaryPath).AsSpan().IndexOf("plain-"u8));
+        Assert.Equal("MDB_ENCRYPTION_TAMPER", ErrorCode(LorrovexLiveDatabaseFactory.TryOpenLive(new(PrimaryPath, EncryptionAtRest: Key(2)))));
+        using var reopened = LorrovexLiveDatabaseFactory.TryOpenLive(new(PrimaryPath, EncryptionAtRest: Key(1))).GetValue();
+        Assert.Equal(["plain-id-1", "plain-id-2"], ReadAll(reopened).Keys);
     }
 }
