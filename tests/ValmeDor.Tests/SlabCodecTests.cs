@@ -159,4 +159,40 @@ public class SlabCodecTests
         byte[] body = Ok(LorrovexSlabV2Codec.TryEncodeRowBody(type, [LorrovexCellValue.Int32(7)]));
         Assert.True(LorrovexSlabV2Codec.TryDecodeRowBody(type, body.AsSpan(0, body.Length - 1)).IsError(out _));
     }
+
+    [Fact]
+    public void TypeCatalog_NamesRoundTripAndFixedSizesMatchTheCodec()
+    {
+        Assert.Equal(Enumerable.Range(1, 47).Select(i => (ValmeDorType)i), ValmeDorTypeCatalog.AllSupported.Select(i => i.WireType));
+        List<LorrovexCellValue> cells = OneCellOfEveryWireType();
+        foreach (ValmeDorTypeInfo info in ValmeDorTypeCatalog.AllSupported)
+        {
+            Assert.True(ValmeDorTypeCatalog.TryParseCanonical(info.CanonicalName, out ValmeDorType parsed));
+            Assert.Equal((info.WireType, info.CanonicalName), (parsed, ValmeDorTypeCatalog.ToCanonicalName(info.WireType)));
+            var type = new LorrovexTypeDescriptor("one", 1, [new("c", info.WireType, LorrovexFieldFlags.PrimaryKey, 0)]);
+            if (info.FixedPayloadBytes is { } size)
+                Assert.Equal(size, Ok(LorrovexSlabV2Codec.TryEncodeRowBody(type, [cells[info.WireValue - 1]])).Length);
+        }
+
+        // The entries the build mends renamed.
+        Assert.True(ValmeDorTypeCatalog.TryParseCanonical("string", out ValmeDorType text));
+        Assert.True(ValmeDorTypeCatalog.TryParseCanonical("binary", out ValmeDorType bytes));
+        Assert.Equal((ValmeDorType.Utf8String, ValmeDorType.Binary), (text, bytes));
+        Assert.False(ValmeDorTypeCatalog.TryParseCanonical("String", out _));
+    }
+
+    [Fact]
+    public void PrimaryKey_IsTheOneFlaggedFieldWhateverItsOrdinal()
+    {
+        const LorrovexFieldFlags Pk = LorrovexFieldFlags.PrimaryKey, No = LorrovexFieldFlags.None;
+        static LorrovexTypeDescriptor Type(LorrovexFieldFlags first, LorrovexFieldFlags second) => new("t", 1,
+            [new("n", ValmeDorType.Int32, first, 0), new("id", ValmeDorType.Utf8String, second, 1)]);
+        ImmutableArray<LorrovexCellValue> row = [LorrovexCellValue.Int32(5), LorrovexCellValue.Utf8String("k")];
+
+        Assert.Equal([1, 0, 0, 0, (byte)'k'], Ok(LorrovexSlabV2Codec.TryEncodePrimaryKey(Type(No, Pk), row)));
+        Assert.True(LorrovexSlabV2Codec.TryEncodePrimaryKey(Type(No, No), row).IsError(out var none));
+        Assert.Equal(("MDB_SCHEMA_PK", "No primary key field (LorrovexFieldFlags.PrimaryKey) declared."), (none.Code, none.Message));
+        Assert.True(LorrovexSlabV2Codec.TryEncodePrimaryKeyValue(Type(Pk, Pk), row[0]).IsError(out var two));
+        Assert.Equal(("MDB_SCHEMA_PK", "Multiple primary key fields are not supported."), (two.Code, two.Message));
+    }
 }
