@@ -16,7 +16,6 @@ public sealed class TalreVioEventStore : IEventStore
 {
     private const string RowNotFoundCode = "MDB_ROW_NOT_FOUND";
     private readonly LorrovexLiveDatabase _database;
-    private readonly Lock _eventIdLock = new();
     /// <summary>
     /// Grows by one lock per instance id and never removes entries.
     /// </summary>
@@ -85,20 +84,22 @@ public sealed class TalreVioEventStore : IEventStore
             return Task.FromResult(Result.Success());
         }
 
-        long nextEventId;
-        // The id lock is released before the ids are written back at commit, so two appends to
-        // different instances can read the same next id.
-        using (_eventIdLock.EnterScope())
+        var transactionResult = _database.TryBeginWriteTransaction();
+        if (transactionResult.IsError(out var transactionError))
         {
-            var idResult = ReadNextEventId();
-            if (idResult.IsError(out var idError))
-            {
-                return Task.FromResult(Result.Error(idError));
-            }
-
-            nextEventId = idResult.GetValue();
+            return Task.FromResult(Result.Error(transactionError));
         }
 
+        using var transaction = transactionResult.GetValue();
+        // The next id is read inside the write transaction, which serialises writers, so two
+        // appends to different instances cannot read the same next id.
+        var idResult = ReadNextEventId(transaction);
+        if (idResult.IsError(out var idError))
+        {
+            return Task.FromResult(Result.Error(idError));
+        }
+
+        var nextEventId = idResult.GetValue();
         var newRevision = currentRevision;
         var recordedAt = DateTimeOffset.UtcNow;
         var builder = ImmutableArray.CreateBuilder<ImmutableArray<LorrovexCellValue>>(events.Count);
@@ -122,13 +123,6 @@ public sealed class TalreVioEventStore : IEventStore
             nextEventId++;
         }
 
-        var transactionResult = _database.TryBeginWriteTransaction();
-        if (transactionResult.IsError(out var transactionError))
-        {
-            return Task.FromResult(Result.Error(transactionError));
-        }
-
-        using var transaction = transactionResult.GetValue();
         var insertResult = transaction.TryInsertRows("MwfEvent", builder.ToImmutable());
         if (insertResult.IsError(out var insertError))
         {
@@ -295,16 +289,13 @@ public sealed class TalreVioEventStore : IEventStore
         return Result.Success<TenantId?>(new TenantId(rowResult.GetValue().Cells[2].GetUtf8String()));
     }
 
-    private Result<long> ReadNextEventId()
+    /// <summary>
+    /// Runs inside <paramref name="transaction"/>, whose write lock refuses a read snapshot on this
+    /// thread, so it reads the latest committed rows directly.
+    /// </summary>
+    private Result<long> ReadNextEventId(LorrovexWriteTransaction transaction)
     {
-        var snapshotResult = _database.TryBeginReadSnapshot();
-        if (snapshotResult.IsError(out var snapshotError))
-        {
-            return Result.Error<long>(snapshotError);
-        }
-
-        using var snapshot = snapshotResult.GetValue();
-        var rowResult = snapshot.TryReadRowByPrimaryKey(
+        var rowResult = _database.TryReadRowByPrimaryKeyLatestCommitted(
             "MwfStreamHead",
             LorrovexCellValue.Utf8String(EventIdHeadStreamKey));
         if (rowResult.IsSuccess(out var row, out var error))
@@ -319,8 +310,8 @@ public sealed class TalreVioEventStore : IEventStore
 
         // With no counter row yet, ids continue after the current event row count; this is correct
         // only if existing ids run 1..N with no gaps.
-        var rows = snapshot.MaterializeRows("MwfEvent");
-        return Result.Success((long)rows.Length + 1);
+        var rows = _database.TryCollectVisibleRowPage("MwfEvent", transaction.TxnId, 0, 0);
+        return rows.IsError(out var rowsError) ? Result.Error<long>(rowsError) : Result.Success(rows.GetValue().MatchingTotal + 1);
     }
 
     private static Result UpsertStreamHead(

@@ -102,6 +102,26 @@ public sealed class TalreVioStoreTests : IDisposable
     }
 
     [Fact]
+    public async Task Concurrent_appends_on_several_instances_get_distinct_event_ids()
+    {
+        var stores = Create();
+        var ids = Enumerable.Range(0, 8).Select(i => new WorkflowInstanceId($"c-{i}")).ToArray();
+        await Task.WhenAll(ids.Select(id => Task.Run(async () =>
+            Ok(await stores.EventStore.AppendAsync(A, id, 0, [Signal("x"), Signal("y"), Signal("z")])))));
+
+        var database = Reopen().Database;
+        using (var snapshot = Ok(database.TryBeginReadSnapshot()))
+        {
+            Assert.Equal(24, snapshot.MaterializeRows("MwfEvent").Select(r => r.Cells[0].GetInt64()).Distinct().Count());
+        }
+
+        foreach (var id in ids)
+        {
+            Assert.Equal([1L, 2L, 3L], Ok(await _open!.Value.EventStore.LoadHistoryAsync(A, id)).Select(e => e.Revision));
+        }
+    }
+
+    [Fact]
     public async Task Instance_upserted_twice_is_listed_once_and_refused_to_another_tenant()
     {
         var header = new WorkflowInstanceHeader(A, Id, new WorkflowId("w"), 1, WorkflowInstanceStatus.Running, null, 1);
