@@ -108,7 +108,7 @@ internal static class LorrovexCommitProtocol
         LorrovexPrimaryCommitResult commit)
     {
         ArgumentNullException.ThrowIfNull(state);
-        ApplyDirectoryCatalog(state, commit.V3Parsed?.Catalog, commit.TouchSet);
+        ApplyDirectoryCatalog(state, commit.V3Parsed?.Catalog, commit.TouchSet, commit.FullReplaceBytes is not null);
         RebindPagerToParsed(state, commit.V3Parsed);
         EvictPersistedOverlayBodies(state);
     }
@@ -116,7 +116,8 @@ internal static class LorrovexCommitProtocol
     internal static void ApplyDirectoryCatalog(
         LorrovexInMemoryDatabaseState state,
         Dictionary<string, Dictionary<string, BlobRef>>? catalog,
-        LorrovexCommitTouchSet? touch)
+        LorrovexCommitTouchSet? touch,
+        bool fullRewrite)
     {
         ArgumentNullException.ThrowIfNull(state);
         // With no directory or no catalog this does nothing, and the directory sequence also stays
@@ -127,6 +128,13 @@ internal static class LorrovexCommitProtocol
         }
 
         state.Directory.ApplyTouchedBlobs(catalog, touch);
+        // A full rewrite moves every document, not only the touched ones, so the whole catalog is
+        // applied after the touched documents (and with them the deletions) are.
+        if (fullRewrite)
+        {
+            state.Directory.ApplyCatalogBlobs(catalog);
+        }
+
         // Ties the directory to the sequence already committed in state, so that must be set
         // before this is called.
         state.Directory.Sequence = state.LastCommittedSequence;

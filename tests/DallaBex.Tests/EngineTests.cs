@@ -276,6 +276,27 @@ public sealed class EngineTests : IDisposable
         Assert.Equal(["2", "3"], db.FindDocuments("c", "status", LorrovexIndexedFieldQuery.EqualToJsonString("done")).Order());
     }
 
+    [Fact]
+    public void Index_registered_after_writes_keeps_every_document_readable()
+    {
+        var db = Open();
+        var c = db.GetCollection("c");
+        for (var i = 0; i < 20; i++)
+        {
+            c.InsertUtf8($"d{i:D2}", Doc($"{{\"n\":{i}}}"));
+        }
+
+        c.ReplaceUtf8("d03", Doc("{\"n\":103}"));
+        c.Delete("d07");
+        // Registering an index rewrites the whole primary file, moving documents the commit did not touch.
+        db.RegisterSecondaryIndex("c", "n", new LorrovexSecondaryIndexOptions());
+
+        var expected = Enumerable.Range(0, 20).Where(i => i != 7).Select(i => i == 3 ? 103L : i).ToArray();
+        Assert.Equal(expected, c.EnumerateDocumentIds().Select(id => N(c, id)));
+        c = Reopen(db, crash: true).GetCollection("c");
+        Assert.Equal(expected, c.EnumerateDocumentIds().Select(id => N(c, id)));
+    }
+
     private sealed class Step(uint from, uint to, List<string> log) : ILorrovexMigration
     {
         public uint FromVersion => from;
