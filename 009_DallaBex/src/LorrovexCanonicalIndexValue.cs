@@ -72,6 +72,15 @@ public static class LorrovexCanonicalIndexValue
         return "n:i:" + value.ToString(CultureInfo.InvariantCulture);
     }
 
+    /// <summary>
+    /// Orders two canonical values by number when both are integers, so "n:i:5" comes before
+    /// "n:i:15", and ordinally otherwise.
+    /// </summary>
+    internal static int Compare(string left, string right) =>
+        left.StartsWith("n:i:", StringComparison.Ordinal) && right.StartsWith("n:i:", StringComparison.Ordinal)
+            ? long.Parse(left.AsSpan(4), CultureInfo.InvariantCulture).CompareTo(long.Parse(right.AsSpan(4), CultureInfo.InvariantCulture))
+            : string.CompareOrdinal(left, right);
+
     public static string FormatString(string value)
     {
         // A null value gives the same key as an empty string, "s:".

@@ -63,6 +63,16 @@ internal static class LorrovexDirectoryIndexScan
         var hi = maxExclusive is null
             ? LorrovexDocumentDirectory.SuccessorPrefix(prefix)
             : prefix + maxExclusive;
+        // Integers compare by number, which key order does not follow ("n:i:5" sorts after
+        // "n:i:15"), so two integer bounds read the field's whole integer lane and check each value.
+        var integers = minInclusive?.StartsWith("n:i:", StringComparison.Ordinal) == true
+            && maxExclusive?.StartsWith("n:i:", StringComparison.Ordinal) == true;
+        if (integers)
+        {
+            lo = prefix + "n:i:";
+            hi = LorrovexDocumentDirectory.SuccessorPrefix(lo);
+        }
+
         var idSet = new HashSet<string>(StringComparer.Ordinal);
         foreach (var key in rangeKeys(lo, hi))
         {
@@ -71,6 +81,9 @@ internal static class LorrovexDirectoryIndexScan
             // The id is the text after the last separator, so ids must not contain U+001F. Keys
             // with an empty id are dropped.
             var lastSep = key.LastIndexOf('\u001F');
+            if (integers && (LorrovexCanonicalIndexValue.Compare(key[prefix.Length..lastSep], minInclusive!) < 0
+                || LorrovexCanonicalIndexValue.Compare(key[prefix.Length..lastSep], maxExclusive!) >= 0))
+                continue;
             if (lastSep > prefix.Length - 1 && lastSep < key.Length - 1)
                 idSet.Add(key[(lastSep + 1)..]);
         }

@@ -35,11 +35,14 @@ public sealed class LorrovexDocumentQuery
         return this;
     }
 
-    /// <summary>Adds an inclusive integer range clause.</summary>
+    /// <summary>
+    /// Adds an inclusive integer range clause. The range query takes an exclusive maximum, so it gets
+    /// max + 1; at long.MaxValue it keeps long.MaxValue, as LessThanOrEqualInt64 does.
+    /// </summary>
     public LorrovexDocumentQuery WhereInt64Range(string fieldName, long minInclusive, long maxInclusive)
     {
         ArgumentException.ThrowIfNullOrWhiteSpace(fieldName);
-        _clauses.Add((fieldName, LorrovexIndexedFieldQuery.RangeInt64(minInclusive, maxInclusive)));
+        _clauses.Add((fieldName, LorrovexIndexedFieldQuery.RangeInt64(minInclusive, maxInclusive == long.MaxValue ? maxInclusive : maxInclusive + 1L)));
         return this;
     }
 

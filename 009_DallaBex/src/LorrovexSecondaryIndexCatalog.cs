@@ -703,17 +703,16 @@ internal sealed class LorrovexSecondaryIndexCatalog
         HashSet<string> matches = new(StringComparer.Ordinal);
         foreach (KeyValuePair<string, HashSet<string>> pair in map)
         {
-            // Keys are visited in ordinal order, so keys below the minimum are skipped one by one.
-            if (minInclusive is not null && string.CompareOrdinal(pair.Key, minInclusive) < 0)
+            // Integers compare by number, which the ordinal key order does not follow, so keys
+            // outside either bound are skipped one by one. A null bound leaves that side open.
+            if (minInclusive is not null && LorrovexCanonicalIndexValue.Compare(pair.Key, minInclusive) < 0)
             {
                 continue;
             }
 
-            // Because ByCanonicalValue is sorted ordinally, the first key at or past the exclusive
-            // maximum ends the scan. A null bound leaves that side open.
-            if (maxExclusive is not null && string.CompareOrdinal(pair.Key, maxExclusive) >= 0)
+            if (maxExclusive is not null && LorrovexCanonicalIndexValue.Compare(pair.Key, maxExclusive) >= 0)
             {
-                break;
+                continue;
             }
 
             foreach (string documentId in pair.Value)

@@ -1522,8 +1522,8 @@ internal static class LorrovexUtf8JsonFieldAccess
             _ when !extracted => false,
             LorrovexIndexedFieldEqualsValueQuery eq => string.Equals(canonical, eq.Value, StringComparison.Ordinal),
             LorrovexIndexedFieldRangeQuery range =>
-                (range.MinInclusive == null || string.CompareOrdinal(canonical, range.MinInclusive) >= 0) &&
-                (range.MaxExclusive == null || string.CompareOrdinal(canonical, range.MaxExclusive) < 0),
+                (range.MinInclusive == null || LorrovexCanonicalIndexValue.Compare(canonical, range.MinInclusive) >= 0) &&
+                (range.MaxExclusive == null || LorrovexCanonicalIndexValue.Compare(canonical, range.MaxExclusive) < 0),
             LorrovexIndexedFieldInValuesQuery membership => ContainsCanonical(membership.Values, canonical),
             LorrovexIndexedFieldRegexQuery regex =>
                 canonical.StartsWith("s:", StringComparison.Ordinal) &&

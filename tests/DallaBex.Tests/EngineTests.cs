@@ -297,6 +297,28 @@ public sealed class EngineTests : IDisposable
         Assert.Equal(expected, c.EnumerateDocumentIds().Select(id => N(c, id)));
     }
 
+    [Theory]
+    [InlineData(true)]
+    [InlineData(false)]
+    public void Integer_range_queries_compare_numbers_with_and_without_an_index(bool indexed)
+    {
+        var db = LorrovexDatabaseFactory.OpenOrCreate(new LorrovexOpenOptions { DatabaseFilePath = DbPath, CreateIfNotExists = true, AllowUnindexedQuery = true });
+        _open.Add(db);
+        if (indexed)
+        {
+            db.RegisterSecondaryIndex("c", "amount", new LorrovexSecondaryIndexOptions());
+        }
+
+        foreach (var (id, amount) in new[] { ("a", 5), ("b", 7), ("c", 12), ("d", 20), ("e", 99) })
+        {
+            db.GetCollection("c").InsertUtf8(id, Doc($"{{\"amount\":{amount}}}"));
+        }
+
+        Assert.Equal(["d", "e"], db.Query("c").WhereGt("amount", 15).ToIds().Order());
+        Assert.Equal(["a", "b", "c"], db.Query("c").WhereLt("amount", 15).ToIds().Order());
+        Assert.Equal(["b", "c"], db.Query("c").WhereInt64Range("amount", 7, 12).ToIds().Order());
+    }
+
     private sealed class Step(uint from, uint to, List<string> log) : ILorrovexMigration
     {
         public uint FromVersion => from;
