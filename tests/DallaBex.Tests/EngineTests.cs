@@ -281,6 +281,49 @@ public sealed class EngineTests : IDisposable
         Assert.Equal(["2", "3"], db.FindDocuments("c", "status", LorrovexIndexedFieldQuery.EqualToJsonString("done")).Order());
     }
 
+    [Fact]
+    public void Index_registered_after_writes_keeps_every_document_readable()
+    {
+        var db = Open();
+        var c = db.GetCollection("c");
+        for (var i = 0; i < 20; i++)
+        {
+            c.InsertUtf8($"d{i:D2}", Doc($"{{\"n\":{i}}}"));
+        }
+
+        c.ReplaceUtf8("d03", Doc("{\"n\":103}"));
+        c.Delete("d07");
+        // Registering an index rewrites the whole primary file, moving documents the commit did not touch.
+        db.RegisterSecondaryIndex("c", "n", new LorrovexSecondaryIndexOptions());
+
+        var expected = Enumerable.Range(0, 20).Where(i => i != 7).Select(i => i == 3 ? 103L : i).ToArray();
+        Assert.Equal(expected, c.EnumerateDocumentIds().Select(id => N(c, id)));
+        c = Reopen(db, crash: true).GetCollection("c");
+        Assert.Equal(expected, c.EnumerateDocumentIds().Select(id => N(c, id)));
+    }
+
+    [Theory]
+    [InlineData(true)]
+    [InlineData(false)]
+    public void Integer_range_queries_compare_numbers_with_and_without_an_index(bool indexed)
+    {
+        var db = LorrovexDatabaseFactory.OpenOrCreate(new LorrovexOpenOptions { DatabaseFilePath = DbPath, CreateIfNotExists = true, AllowUnindexedQuery = true });
+        _open.Add(db);
+        if (indexed)
+        {
+            db.RegisterSecondaryIndex("c", "amount", new LorrovexSecondaryIndexOptions());
+        }
+
+        foreach (var (id, amount) in new[] { ("a", 5), ("b", 7), ("c", 12), ("d", 20), ("e", 99) })
+        {
+            db.GetCollection("c").InsertUtf8(id, Doc($"{{\"amount\":{amount}}}"));
+        }
+
+        Assert.Equal(["d", "e"], db.Query("c").WhereGt("amount", 15).ToIds().Order());
+        Assert.Equal(["a", "b", "c"], db.Query("c").WhereLt("amount", 15).ToIds().Order());
+        Assert.Equal(["b", "c"], db.Query("c").WhereInt64Range("amount", 7, 12).ToIds().Order());
+    }
+
     private sealed class Step(uint from, uint to, List<string> log) : ILorrovexMigration
     {
         public uint FromVersion => from;
