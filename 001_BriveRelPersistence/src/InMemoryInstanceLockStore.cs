@@ -41,6 +41,7 @@ public sealed class InMemoryInstanceLockStore : IInstanceLockStore
                 // Another owner has to wait until ExpiresAtUtc is at or before now.
                 if (existing.ExpiresAtUtc > now && !string.Equals(existing.OwnerId, ownerId, StringComparison.Ordinal))
                 {
+                    acquired = null;
                     return existing;
                 }
 
@@ -78,7 +79,7 @@ public sealed class InMemoryInstanceLockStore : IInstanceLockStore
             && current.LeaseToken == leaseToken
             && string.Equals(current.OwnerId, ownerId, StringComparison.Ordinal))
         {
-            _leases.TryRemove(key, out _);
+            _leases.TryRemove(new KeyValuePair<string, LeaseRow>(key, current));
         }
 
         return Task.FromResult(Result.Success());
