@@ -71,13 +71,18 @@ public sealed class InMemoryTaskStore : ITaskStore
         }
 
         // A claim moves Pending to Claimed and bumps the version, so a second claim with the same
-        // expectedVersion fails on the version check.
-        _tasks[key] = current with
+        // expectedVersion fails on the version check or on the compare-and-swap below.
+        if (!_tasks.TryUpdate(key, current with
         {
             Assignee = assignee,
             Status = WorkflowTaskStatus.Claimed,
             Version = current.Version + 1
-        };
+        }, current))
+        {
+            return Task.FromResult(Result.Error(new SimpleError(
+                $"Task {taskId} revision conflict: expected {expectedVersion}.",
+                "MWF_REVISION_CONFLICT")));
+        }
         return Task.FromResult(Result.Success());
     }
 
