@@ -71,7 +71,10 @@ public sealed class DallaBexEventStore : IEventStore
         {
             // On a conflict the cached head is dropped, so the next attempt reads the persisted
             // head again.
-            _streamHeadRevisions.Remove(streamKey);
+            lock (_streamHeadRevisions)
+            {
+                _streamHeadRevisions.Remove(streamKey);
+            }
             return Task.FromResult(Result.Error(
                 new SimpleError(
                     $"Expected revision {expectedRevision.ToString(CultureInfo.InvariantCulture)} but stream is at {current.ToString(CultureInfo.InvariantCulture)}.",
@@ -115,7 +118,10 @@ public sealed class DallaBexEventStore : IEventStore
         PersistOwner(instanceId, tenantId);
         // The cache is updated only after the persisted writes, so a failed insert leaves the
         // cache at the old revision.
-        _streamHeadRevisions[streamKey] = nextRevision;
+        lock (_streamHeadRevisions)
+        {
+            _streamHeadRevisions[streamKey] = nextRevision;
+        }
 
         return Task.FromResult(Result.Success());
     }
@@ -257,9 +263,12 @@ public sealed class DallaBexEventStore : IEventStore
     {
         // Cached heads are trusted without reading the database. Writes from another process to
         // the same database are not seen until a conflict clears the cache.
-        if (_streamHeadRevisions.TryGetValue(streamKey, out long cached))
+        lock (_streamHeadRevisions)
         {
-            return cached;
+            if (_streamHeadRevisions.TryGetValue(streamKey, out long cached))
+            {
+                return cached;
+            }
         }
 
         ILorrovexCollection headCollection = _database.GetCollection(StreamHeadsCollectionName);
@@ -269,7 +278,10 @@ public sealed class DallaBexEventStore : IEventStore
             headDocument.Value.TryGetProperty("revision", out JsonElement revisionElement))
         {
             long persisted = revisionElement.GetInt64();
-            _streamHeadRevisions[streamKey] = persisted;
+            lock (_streamHeadRevisions)
+            {
+                _streamHeadRevisions[streamKey] = persisted;
+            }
             return persisted;
         }
 
@@ -285,7 +297,10 @@ public sealed class DallaBexEventStore : IEventStore
         }
 
         PersistStreamHead(streamKey, revision);
-        _streamHeadRevisions[streamKey] = revision;
+        lock (_streamHeadRevisions)
+        {
+            _streamHeadRevisions[streamKey] = revision;
+        }
         return revision;
     }
 
