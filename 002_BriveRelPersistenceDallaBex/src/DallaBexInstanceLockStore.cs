@@ -8,8 +8,8 @@ namespace BriveRel.Persistence.DallaBex;
 
 /// <summary>
 /// Grants one time-limited lease per tenant-scoped instance. Holders are identified by owner id
-/// plus a lease token from a counter held only in memory, so token values start again at 1 in each
-/// new instance of this class.
+/// plus a lease token from a counter held in memory, which is moved past any token already stored
+/// for the instance before a new one is issued.
 /// </summary>
 public sealed class DallaBexInstanceLockStore : IInstanceLockStore
 {
@@ -53,6 +53,8 @@ public sealed class DallaBexInstanceLockStore : IInstanceLockStore
                     return Task.FromResult(Result.Error<long>(parseErr));
 
                 var lease = parsed.GetValue();
+                if (_nextLeaseToken <= lease.LeaseToken)
+                    _nextLeaseToken = lease.LeaseToken + 1;
                 var notExpired = lease.ExpiresAtUtc > now;
                 // An expired lease is simply taken over. A lease that is still live can be
                 // re-acquired by its own owner, which replaces the expiry and the token.
