@@ -90,11 +90,16 @@ public sealed class TalreVioInstanceStore : IInstanceStore
         var rowResult = snapshot.TryReadRowByPrimaryKey(
             InstanceTable,
             LorrovexCellValue.Utf8String(id));
-        // Any read error, not only a missing row, is reported through the tenant-isolation helper.
+        // A missing row is reported through the tenant-isolation helper; other read errors are returned.
         // The owner lookup decides between a forbidden answer when another tenant owns the
         // instance and not-found; a failed owner lookup counts as unknown.
         if (rowResult.IsError(out var rowError))
         {
+            if (rowError.Code != "MDB_ROW_NOT_FOUND")
+            {
+                return Task.FromResult(Result.Error<WorkflowInstanceHeader>(rowError));
+            }
+
             // The snapshot is released before the owner lookup opens its own. The later
             // using-dispose will then run a second time on the same object.
             snapshot.Dispose();
