@@ -219,8 +219,9 @@ public static class LorrovexSqlMmCurveDensify
         bool includeStart)
     {
         // Collinear or coincident points have no circle, so the arc degrades to straight lines
-        // through the middle and end points.
-        if (!TryCircumcircle(p0, p1, p2, out double cx, out double cy, out double r))
+        // through the middle and end points. A triple that ends where it starts is a full circle.
+        if (!TryCircumcircle(p0, p1, p2, out double cx, out double cy, out double r)
+            && !TryFullCircle(p0, p1, p2, out cx, out cy, out r))
         {
             if (includeStart)
             {
@@ -320,6 +321,17 @@ public static class LorrovexSqlMmCurveDensify
         r = Math.Sqrt((dx * dx) + (dy * dy));
         // A zero radius also counts as no circle.
         return r > 0;
+    }
+
+    private static bool TryFullCircle(Coordinate a, Coordinate b, Coordinate c, out double cx, out double cy, out double r)
+    {
+        // With the end equal to the start, the start and middle points are the ends of a diameter.
+        cx = (a.X + b.X) / 2;
+        cy = (a.Y + b.Y) / 2;
+        double dx = a.X - cx;
+        double dy = a.Y - cy;
+        r = Math.Sqrt((dx * dx) + (dy * dy));
+        return a.X == c.X && a.Y == c.Y && r > 0;
     }
 
     private static void AppendPath(List<Coordinate> dest, Coordinate[] path, bool skipFirst)
