@@ -154,10 +154,9 @@ public static class Bpmn20WorkflowExporter
             host.Add(new XElement(Bpmn20.EndEvent, new XAttribute("id", end)));
             FlowInto(host, previous, end);
             _process.Add(host);
-            // Composite nodes return the raw NodeRef as entry and exit, while the subprocess id is
-            // XmlId(NodeRef); the two match only when NodeRef needs no encoding and starts with a
-            // letter or underscore.
-            return new FlowSpan(sequence.NodeRef, sequence.NodeRef);
+            // Composite nodes return the subprocess id, XmlId(NodeRef), as entry and exit, so
+            // flows and boundary attachments reference the emitted element.
+            return new FlowSpan(XmlId(sequence.NodeRef), XmlId(sequence.NodeRef));
         }
 
         private FlowSpan EmitParallel(ParallelNode parallel)
@@ -181,7 +180,7 @@ public static class Bpmn20WorkflowExporter
 
             FlowInto(host, join, end);
             _process.Add(host);
-            return new FlowSpan(parallel.NodeRef, parallel.NodeRef);
+            return new FlowSpan(XmlId(parallel.NodeRef), XmlId(parallel.NodeRef));
         }
 
         private FlowSpan Leaf(
@@ -309,7 +308,7 @@ public static class Bpmn20WorkflowExporter
 
             FlowInto(host, join, end);
             _process.Add(host);
-            return new FlowSpan(inclusive.NodeRef, inclusive.NodeRef);
+            return new FlowSpan(XmlId(inclusive.NodeRef), XmlId(inclusive.NodeRef));
         }
 
         private FlowSpan EmitChoice(ChoiceNode choice)
@@ -342,7 +341,7 @@ public static class Bpmn20WorkflowExporter
 
             FlowInto(host, join, end);
             _process.Add(host);
-            return new FlowSpan(choice.NodeRef, choice.NodeRef);
+            return new FlowSpan(XmlId(choice.NodeRef), XmlId(choice.NodeRef));
         }
 
         private FlowSpan EmitLoop(LoopNode loop)
@@ -366,7 +365,7 @@ public static class Bpmn20WorkflowExporter
             FlowInto(host, start, body.Entry);
             FlowInto(host, body.Exit, end);
             _process.Add(host);
-            return new FlowSpan(loop.NodeRef, loop.NodeRef);
+            return new FlowSpan(XmlId(loop.NodeRef), XmlId(loop.NodeRef));
         }
 
         private FlowSpan EmitTryCatch(TryCatchNode tryCatch)
@@ -394,7 +393,7 @@ public static class Bpmn20WorkflowExporter
             FlowInto(host, catchSpan.Exit, join);
             FlowInto(host, join, end);
             _process.Add(host);
-            return new FlowSpan(tryCatch.NodeRef, tryCatch.NodeRef);
+            return new FlowSpan(XmlId(tryCatch.NodeRef), XmlId(tryCatch.NodeRef));
         }
 
         private FlowSpan EmitCompensation(CompensationScopeNode scope)
@@ -422,7 +421,7 @@ public static class Bpmn20WorkflowExporter
             FlowInto(host, start, body.Entry);
             FlowInto(host, body.Exit, end);
             _process.Add(host);
-            return new FlowSpan(scope.NodeRef, scope.NodeRef);
+            return new FlowSpan(XmlId(scope.NodeRef), XmlId(scope.NodeRef));
         }
 
         private FlowSpan EmitTimer(TimerWaitNode timer)
