@@ -168,7 +168,7 @@ public static class Bpmn20WorkflowImporter
         {
             "activity" => Result.Success<ControlFlowNode>(
                 new ActivityNode(Bpmn20.NameOr(ext, "activityName", element)) { NodeRef = id, InputMapping = EmptyToNull(Bpmn20.Ext(ext, "inputMapping")) }),
-            "humanTask" => Result.Success<ControlFlowNode>(ImportHumanTask(element, ext, id)),
+            "humanTask" => ImportHumanTaskResult(element, ext, id),
             "timerWait" => ImportTimer(element, ext, id),
             "cronWait" => ImportCron(element, ext, id),
             "signalWait" => Result.Success<ControlFlowNode>(
@@ -189,7 +189,7 @@ public static class Bpmn20WorkflowImporter
     {
         var slaText = Bpmn20.Ext(ext, "sla");
         // The SLA is an xs:duration such as "PT30M"; an invalid value throws a FormatException
-        // here instead of returning a failed result.
+        // here, which the caller turns into a failed result.
         TimeSpan? sla = string.IsNullOrWhiteSpace(slaText) ? null : XmlConvert.ToTimeSpan(slaText);
 
         var groupsText = Bpmn20.Ext(ext, "candidateGroups");
@@ -206,6 +206,18 @@ public static class Bpmn20WorkflowImporter
         }
 
         return new HumanTaskNode(Bpmn20.NameOr(ext, "taskName", element), assignee, groups, sla) { NodeRef = id };
+    }
+
+    private static Result<ControlFlowNode> ImportHumanTaskResult(XElement element, XElement ext, string id)
+    {
+        try
+        {
+            return Result.Success<ControlFlowNode>(ImportHumanTask(element, ext, id));
+        }
+        catch (FormatException)
+        {
+            return Bpmn20.FailOf<ControlFlowNode>("Human task SLA is not ISO 8601.");
+        }
     }
 
     private static string? EmptyToNull(string? value)
