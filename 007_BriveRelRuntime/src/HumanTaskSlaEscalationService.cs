@@ -105,6 +105,7 @@ public sealed class HumanTaskSlaEscalationService : IHostedService, IDisposable 
             }
         }
 
+        IError? firstRecordError = null;
         foreach (var pending in due) {
             Result record = await _runtime.RecordHumanTaskEscalationAsync(
                 pending.TenantId,
@@ -113,14 +114,14 @@ public sealed class HumanTaskSlaEscalationService : IHostedService, IDisposable 
                 "SLA_BREACH",
                 cancellationToken).ConfigureAwait(false);
 
-            // Stops at the first failure; the remaining due entries are already removed and are
-            // dropped without escalation.
-            if (record.IsError(out IError _)) {
-                return record;
+            // Keeps going after a failure so the remaining due entries are still escalated; the
+            // first failure is returned.
+            if (record.IsError(out IError recordError)) {
+                firstRecordError ??= recordError;
             }
         }
 
-        return Result.Success();
+        return firstRecordError is null ? Result.Success() : Result.Error(firstRecordError);
     }
 
     public Task StartAsync(CancellationToken cancellationToken) {
