@@ -52,9 +52,9 @@ public sealed class IdempotentActivityCompletion {
             return complete;
         }
 
-        // The runtime's revision conflict is read as an earlier accepted completion and reported
-        // as success, so retries stay idempotent.
-        if (IsAlreadyAccepted(complete)) {
+        // When the key was already claimed, the runtime's revision conflict is read as an earlier
+        // accepted completion and reported as success, so retries stay idempotent.
+        if (claim.IsError(out _) && IsAlreadyAccepted(complete)) {
             return Result.Success();
         }
 
