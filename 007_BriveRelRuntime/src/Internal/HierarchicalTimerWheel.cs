@@ -53,22 +53,22 @@ internal sealed class HierarchicalTimerWheel
         var deadlineTicks = timer.Deadline.UtcTicks;
         var nowTicks = now.UtcTicks;
         var remainingTicks = deadlineTicks - nowTicks;
-        // Timers already due skip the lock and go to second slot 0, flagged so the next sweep of
-        // that slot returns them.
-        if (remainingTicks <= 0)
-        {
-            timer.IsDue = true;
-            _secondWheel[0].Add(timer);
-            return;
-        }
-
         lock (_sync)
         {
-            // The first call anchors slot numbering; a zero value means no call has anchored it
-            // yet.
+            // The first call anchors slot numbering on a whole revolution of the second wheel; a
+            // zero value means no call has anchored it yet.
             if (_baseTicks == 0)
             {
-                _baseTicks = nowTicks;
+                _baseTicks = nowTicks - nowTicks % (SecondTicks * WheelSize);
+            }
+
+            // Timers already due go to the next second slot, flagged so the next sweep of that
+            // slot returns them.
+            if (remainingTicks <= 0)
+            {
+                timer.IsDue = true;
+                _secondWheel[(int)(((nowTicks - _baseTicks) / SecondTicks + 1) % WheelSize)].Add(timer);
+                return;
             }
 
             if (remainingTicks < SecondTicks * WheelSize)
@@ -82,22 +82,22 @@ internal sealed class HierarchicalTimerWheel
 
             if (remainingTicks < MinuteTicks * WheelSize)
             {
-                // Coarser wheels index by remaining time only, not offset from base.
-                var slot = (int)((remainingTicks / MinuteTicks) % WheelSize);
+                // Coarser wheels index by the absolute deadline, matching the cascade in Advance.
+                var slot = (int)((deadlineTicks / MinuteTicks) % WheelSize);
                 _minuteWheel[slot].Add(timer);
                 return;
             }
 
             if (remainingTicks < HourTicks * WheelSize)
             {
-                var slot = (int)((remainingTicks / HourTicks) % WheelSize);
+                var slot = (int)((deadlineTicks / HourTicks) % WheelSize);
                 _hourWheel[slot].Add(timer);
                 return;
             }
 
             // Anything at or beyond 256 hours lands here; beyond 256 days the slot wraps and
             // shares a bucket with nearer timers.
-            var daySlot = (int)((remainingTicks / DayTicks) % WheelSize);
+            var daySlot = (int)((deadlineTicks / DayTicks) % WheelSize);
             _dayWheel[daySlot].Add(timer);
         }
     }
@@ -110,31 +110,22 @@ internal sealed class HierarchicalTimerWheel
             var nowTicks = now.UtcTicks;
             if (_baseTicks == 0)
             {
-                _baseTicks = nowTicks;
+                _baseTicks = nowTicks - nowTicks % (SecondTicks * WheelSize);
             }
+
+            // The buckets for the current day, hour and minute are cascaded down on every call,
+            // coarsest first, so timers reach the second wheel before its slot is swept.
+            PromoteWheel(_dayWheel, _hourWheel, DayTicks, nowTicks, due);
+            PromoteWheel(_hourWheel, _minuteWheel, HourTicks, nowTicks, due);
+            PromoteWheel(_minuteWheel, _secondWheel, MinuteTicks, nowTicks, due);
 
             // Only the single slot for the current second is swept, so Advance must be called at
             // least once per second or slots are skipped.
             var secondIndex = (int)(((nowTicks - _baseTicks) / SecondTicks) % WheelSize);
             PromoteDue(_secondWheel[secondIndex], due);
+            // Timers in this slot not yet due move on to the next second's slot.
+            _secondWheel[(secondIndex + 1) % WheelSize].AddRange(_secondWheel[secondIndex]);
             _secondWheel[secondIndex].Clear();
-
-            // Slot 0 of the second wheel marks a full revolution, so the matching minute bucket is
-            // cascaded down.
-            if (secondIndex == 0)
-            {
-                PromoteWheel(_minuteWheel, _secondWheel, MinuteTicks, nowTicks, due);
-            }
-
-            if (secondIndex == 0 && (nowTicks / MinuteTicks) % WheelSize == 0)
-            {
-                PromoteWheel(_hourWheel, _minuteWheel, HourTicks, nowTicks, due);
-            }
-
-            if (secondIndex == 0 && (nowTicks / HourTicks) % WheelSize == 0)
-            {
-                PromoteWheel(_dayWheel, _hourWheel, DayTicks, nowTicks, due);
-            }
         }
 
         return due;
@@ -163,6 +154,7 @@ internal sealed class HierarchicalTimerWheel
         List<PendingTimer> due)
     {
         var index = (int)((nowTicks / tickSize) % WheelSize);
+        var targetTicks = tickSize == DayTicks ? HourTicks : tickSize == HourTicks ? MinuteTicks : SecondTicks;
         foreach (var timer in source[index])
         {
             if (timer.Deadline <= DateTimeOffset.UtcNow)
@@ -171,9 +163,8 @@ internal sealed class HierarchicalTimerWheel
             }
             else
             {
-                // Timers not yet due drop into slot 0 of the finer wheel, checked again on its
-                // next revolution.
-                target[0].Add(timer);
+                // Timers not yet due drop into the slot of their deadline on the finer wheel.
+                target[(int)((timer.Deadline.UtcTicks / targetTicks) % WheelSize)].Add(timer);
             }
         }
 
