@@ -23,6 +23,15 @@ public sealed class PhysicalFileAccess : IFileAccessPort, ValmeDor.IO.IFileAcces
     [DllImport("libc", EntryPoint = "fallocate", SetLastError = true)]
     private static extern int Fallocate(int fd, int mode, long offset, long len);
 
+    [DllImport("libc", EntryPoint = "open", SetLastError = true)]
+    private static extern int OpenNative(string path, int flags);
+
+    [DllImport("libc", EntryPoint = "fsync", SetLastError = true)]
+    private static extern int FsyncNative(int fd);
+
+    [DllImport("libc", EntryPoint = "close", SetLastError = true)]
+    private static extern int CloseNative(int fd);
+
     /// <inheritdoc />
     public Task<long> GetFileLengthBytesAsync(string path, CancellationToken cancellationToken = default)
     {
@@ -457,15 +466,17 @@ public sealed class PhysicalFileAccess : IFileAccessPort, ValmeDor.IO.IFileAcces
         try
         {
             // A directory can only be opened as a read handle, and the fsync runs on that handle.
-            using var handle = File.OpenHandle(
-                directory,
-                FileMode.Open,
-                FileAccess.Read,
-                FileShare.ReadWrite,
-                FileOptions.None,
-                0);
-            using var stream = new FileStream(handle, FileAccess.Read);
-            LorrovexOsFileSync.FlushDataDurable(stream);
+            var fd = OpenNative(directory, 0);
+            if (fd < 0)
+                return;
+            try
+            {
+                FsyncNative(fd);
+            }
+            finally
+            {
+                CloseNative(fd);
+            }
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or NotSupportedException)
         {
