@@ -1,5 +1,7 @@
 using System.Collections.Concurrent;
+using System.Text;
 using System.Text.Json;
+using System.Text.Json.Nodes;
 
 namespace DallaBex;
 
@@ -338,6 +340,16 @@ public sealed class LorrovexAsyncCollectionSession : ILorrovexAsyncCollection
 
         RequireField(documentId, fieldName,
             span => LorrovexUtf8JsonFieldAccess.TryLocateStringToken(span, fieldName, out _, out _, out _), "a string");
+
+        // A field patch holds at most 65535 value bytes, so a longer value is written as a
+        // whole-document replace; the stored updatedAt is dropped so the replace stamps a new one.
+        if (Encoding.UTF8.GetByteCount(value) > ushort.MaxValue && TryGetUtf8ById(documentId, out var storedUtf8))
+        {
+            var replacement = JsonNode.Parse(storedUtf8.Span)!.AsObject();
+            replacement[fieldName] = value;
+            replacement.Remove("_lorrovex_updatedAtUtc");
+            return ReplaceUtf8Async(documentId, JsonSerializer.SerializeToUtf8Bytes(replacement), cancellationToken);
+        }
 
         var op = LorrovexUtf8JsonFieldAccess.BuildSetStringOperation(_collectionName, documentId, fieldName, value);
         return _database.CommitImmediateAsync(

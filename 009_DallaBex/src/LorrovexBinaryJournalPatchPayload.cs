@@ -84,6 +84,10 @@ internal static class LorrovexBinaryJournalPatchPayload
     {
         var fieldBytes = Encoding.UTF8.GetBytes(fieldName);
         var valueBytes = Encoding.UTF8.GetBytes(value);
+        if (valueBytes.Length > ushort.MaxValue)
+        {
+            throw new ArgumentOutOfRangeException(nameof(value), "SetString value exceeds 65535 UTF-8 bytes.");
+        }
         // Layout is the name length and name, then a value length and the value. Example: "a" and
         // "bc" give 2 + 1 + 2 + 2 = 7 bytes.
         var payload = new byte[2 + fieldBytes.Length + 2 + valueBytes.Length];

@@ -1,4 +1,6 @@
+using System.Text;
 using System.Text.Json;
+using System.Text.Json.Nodes;
 
 namespace DallaBex;
 
@@ -134,6 +136,17 @@ public sealed partial class LorrovexCollectionSession
             fieldName,
             span => LorrovexUtf8JsonFieldAccess.TryLocateStringToken(span, fieldName, out _, out _, out _),
             "a string");
+
+        // A field patch holds at most 65535 value bytes, so a longer value is written as a
+        // whole-document replace; the stored updatedAt is dropped so the replace stamps a new one.
+        if (Encoding.UTF8.GetByteCount(value) > ushort.MaxValue && TryGetUtf8ById(documentId, out var storedUtf8))
+        {
+            var replacement = JsonNode.Parse(storedUtf8.Span)!.AsObject();
+            replacement[fieldName] = value;
+            replacement.Remove("_lorrovex_updatedAtUtc");
+            ReplaceUtf8(documentId, JsonSerializer.SerializeToUtf8Bytes(replacement));
+            return;
+        }
 
         var operation = LorrovexUtf8JsonFieldAccess.BuildSetStringOperation(
             _collectionName,
