@@ -63,11 +63,11 @@ internal sealed class LorrovexChangeFeedRing
             // skipped, so a reader must never stop partway through one sequence.
             if (entry.Sequence <= lastSeenSequence)
                 continue;
-            entries.Add(entry);
-            // The check runs after the add, so a maxEntries of 0 or less still returns one record
-            // when there is one.
-            if (entries.Count >= maxEntries)
+            // The check runs only between sequences, so a commit is returned whole, and a maxEntries
+            // of 0 or less still returns the first commit when there is one.
+            if (entries.Count >= maxEntries && entries.Count > 0 && entries[^1].Sequence != entry.Sequence)
                 break;
+            entries.Add(entry);
         }
 
         return entries;
