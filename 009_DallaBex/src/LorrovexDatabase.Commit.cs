@@ -167,6 +167,7 @@ public sealed partial class LorrovexDatabase
             PrepareJournalOperationBeforeAsyncCommit);
 
         var secureAsyncOps = new[] { preparedJournalOp };
+        _changeFeedPending = [preparedJournalOp];
         await FlushSecureAsyncJournalFirstLiveStateAsync(
                 WrapMutationWithGenerationBump(mutator),
                 secureAsyncOps,
