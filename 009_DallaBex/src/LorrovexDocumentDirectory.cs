@@ -25,6 +25,7 @@ internal sealed partial class LorrovexDocumentDirectory
     private readonly HashSet<string> _batchKeys = new(StringComparer.Ordinal);
     private HashSet<string>? _batchExistingDocs;
     private int _fileBackedAtBatch;
+    private readonly List<string> _batchMarkedCollections = new();
 
     internal LorrovexDocumentDirectory(LorrovexPagedBPlusTree? tree = null)
     {
@@ -66,6 +67,7 @@ internal sealed partial class LorrovexDocumentDirectory
         // the directory out of batch mode.
         _indexBatch = null;
         _batchKeys.Clear();
+        _batchMarkedCollections.Clear();
         _batchExistingDocs = null;
         if (batch is null || batch.Count == 0)
             return;
@@ -86,6 +88,11 @@ internal sealed partial class LorrovexDocumentDirectory
         if (_indexBatch != null)
         {
             FileBackedDocumentCount = _fileBackedAtBatch;
+            foreach (string marked in _batchMarkedCollections)
+            {
+                _markedCollections.Remove(marked);
+            }
+            _batchMarkedCollections.Clear();
         }
         _indexBatch = null;
         _batchKeys.Clear();
@@ -417,6 +424,7 @@ internal sealed partial class LorrovexDocumentDirectory
             if (_indexBatch is not null)
             {
                 _indexBatch.Add((CollectionKeyUtf8(collection), []));
+                _batchMarkedCollections.Add(collection);
             }
             else
             {
@@ -893,6 +901,10 @@ internal sealed partial class LorrovexDocumentDirectory
     {
         // The reverse key stores the last canonical value, so the old forward entry can be found
         // and dropped before the new one is written.
+        if (removePrevious)
+        {
+            DropQueuedEquality(collection, field, id);
+        }
         if (removePrevious
             && _tree.TryGet(ReverseEqualityKey(collection, field, id), out var oldRaw)
             && oldRaw is { Length: > 0 })
@@ -904,6 +916,28 @@ internal sealed partial class LorrovexDocumentDirectory
         }
         PutIndexKey(EqualityKeyUtf8(collection, field, canonical, id), []);
         PutIndexKey(ReverseEqualityKeyUtf8(collection, field, id), Encoding.UTF8.GetBytes(canonical));
+    }
+
+    /// <summary>Removes the queued forward equality row named by the latest queued reverse row.</summary>
+    private void DropQueuedEquality(string collection, string field, string id)
+    {
+        if (_indexBatch == null)
+        {
+            return;
+        }
+        byte[] revKey = ReverseEqualityKeyUtf8(collection, field, id);
+        for (int i = _indexBatch.Count - 1; i >= 0; i--)
+        {
+            if (_indexBatch[i].Key.AsSpan().SequenceEqual(revKey))
+            {
+                if (_indexBatch[i].Value is { Length: > 0 } queued)
+                {
+                    byte[] fwd = EqualityKeyUtf8(collection, field, Encoding.UTF8.GetString(queued), id);
+                    _indexBatch.RemoveAll(r => r.Key.AsSpan().SequenceEqual(fwd));
+                }
+                return;
+            }
+        }
     }
 
     internal void UnindexEquality(string collection, string field, string id)
