@@ -90,6 +90,7 @@ internal static class LorrovexDocumentFieldMutations
         byte[] patched = LorrovexUtf8JsonFieldAccess.PatchSetStringField(current.Utf8Payload, fieldName, value);
         LorrovexStoredDocument updated = current.WithUtf8Payload(patched);
         state.Pages.Put(collectionName, documentId, updated, state.Directory);
+        state.HotColumns.RemoveField(collectionName, documentId, fieldName);
         PatchSecondaryIndexesAfterFieldWrite(state, collectionName, documentId, updated, fieldName);
     }
 
