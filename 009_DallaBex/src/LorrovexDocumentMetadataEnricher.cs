@@ -41,9 +41,9 @@ internal static class LorrovexDocumentMetadataEnricher
         }
 
         string nowCanonical = FormatUtcInstant(nowUtc);
-        // An incoming createdAt always wins. On update without one, the value comes from the
+        // An incoming non-null createdAt always wins. On update without one, the value comes from the
         // existing document, and stays null if that has none or is not a string.
-        string createdToWrite = hasCreatedAt
+        string createdToWrite = hasCreatedAt && incomingCreated.ValueKind != JsonValueKind.Null
             ? incomingCreated.GetString()!
             : isInsert ? nowCanonical : existingCreatedAt!;
 
