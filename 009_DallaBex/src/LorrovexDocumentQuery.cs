@@ -351,7 +351,9 @@ public sealed class LorrovexDocumentQuery
             }
         }
 
-        // The union comes from a HashSet, so its order is not tied to any clause order.
-        return [.. union];
+        // The union comes from a HashSet, so it is sorted ordinally to keep a stable order.
+        List<string> ordered = [.. union];
+        ordered.Sort(StringComparer.Ordinal);
+        return ordered;
     }
 }
