@@ -26,8 +26,8 @@ internal sealed class LorrovexFastUnaryCommitCoalescer
         lock (_gate)
         {
             ObjectDisposedException.ThrowIf(_disposed, this);
-            // Counted before waiting so new submitters and the leader stop taking batches while
-            // this caller drains out.
+            // Counted before waiting so new submitters stop queuing slots while the leader drains
+            // the queue.
             _exclusiveWaiters++;
             // Returns only after the running leader has handed off and no slot is queued, so the
             // caller holds off all batch work until ExitExclusive.
@@ -123,14 +123,15 @@ internal sealed class LorrovexFastUnaryCommitCoalescer
         lock (_gate)
         {
             ObjectDisposedException.ThrowIf(_disposed, this);
-            _waiters.Enqueue(slot);
-            // The slot is already queued, so an exclusive caller waiting on an empty queue also
-            // waits for it.
+            // The slot is queued only once no exclusive caller remains, so an exclusive caller
+            // waiting for an empty queue is not held up by it.
             while (_exclusiveWaiters > 0)
             {
                 System.Threading.Monitor.Wait(_gate);
                 ObjectDisposedException.ThrowIf(_disposed, this);
             }
+
+            _waiters.Enqueue(slot);
 
             if (_leaderRunning)
             {
@@ -151,9 +152,9 @@ internal sealed class LorrovexFastUnaryCommitCoalescer
                 List<Slot> batch;
                 lock (_gate)
                 {
-                    // The leader steps down when the queue is empty or an exclusive caller is
-                    // waiting, and wakes EnterExclusive waiters.
-                    if (_disposed || _waiters.Count == 0 || _exclusiveWaiters > 0)
+                    // The leader steps down when the queue is empty, and wakes EnterExclusive
+                    // waiters.
+                    if (_disposed || _waiters.Count == 0)
                     {
                         _leaderRunning = false;
                         Monitor.PulseAll(_gate);
