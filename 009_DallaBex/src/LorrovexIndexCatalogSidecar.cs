@@ -244,13 +244,13 @@ internal static class LorrovexIndexCatalogSidecar
 
         foreach (LorrovexSecondaryIndexDefinitionWire def in state.SecondaryIndexDefinitions)
         {
-            if (DirectoryHasLane(state.Directory, def))
+            if (!DirectoryHasLane(state.Directory, def))
             {
-                return true;
+                return false;
             }
         }
 
-        return false;
+        return true;
     }
 
     private static bool DirectoryHasLane(
