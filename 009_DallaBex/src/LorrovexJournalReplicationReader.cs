@@ -78,7 +78,7 @@ internal static class LorrovexJournalReplicationReader
 
             var jsonLine = line;
             // Handles journals whose individual lines are encrypted. The decrypted text is used
-            // only to read the sequence, while the raw line is what gets stored below.
+            // to read the sequence and is what gets stored below.
             if (encryption is not null &&
                 LorrovexAtRestEncryptionCodec.IsEncryptedJournalLine(line.Span))
             {
@@ -119,9 +119,9 @@ internal static class LorrovexJournalReplicationReader
                 continue;
             }
 
-            // Stores the line as read from disk, which stays encrypted for per-line encrypted
-            // journals but is plaintext when the whole journal was framed.
-            results.Add(new LorrovexJournalCommitRecord(sequence, isBinaryMjbl, line.ToArray()));
+            // Stores the plaintext line, decrypted for per-line encrypted journals and already
+            // plaintext when the whole journal was framed.
+            results.Add(new LorrovexJournalCommitRecord(sequence, isBinaryMjbl, jsonLine.ToArray()));
             if (results.Count >= maxEntries)
             {
                 break;
