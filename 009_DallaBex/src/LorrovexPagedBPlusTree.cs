@@ -574,10 +574,19 @@ internal sealed class LorrovexPagedBPlusTree
             return pairs;
         }
 
-        var leaf = LeftmostLeaf(_root);
-        while (leaf >= 0)
+        var seen = new HashSet<int>();
+        var order = new List<int>();
+        // Leaves are taken from the tree itself in key order, because copied leaves are not
+        // relinked in the next-leaf chain.
+        CollectReachable(_root, seen, order);
+        foreach (var leaf in order)
         {
             var page = GetPageUnlocked(leaf);
+            if (!LorrovexBtreePageCodec.IsLeaf(page))
+            {
+                continue;
+            }
+
             var count = LorrovexBtreePageCodec.LeafCount(page);
             var offset = LorrovexBtreePageCodec.HeaderSize;
             for (var i = 0; i < count; i++)
@@ -585,8 +594,6 @@ internal sealed class LorrovexPagedBPlusTree
                 LorrovexBtreePageCodec.ReadSlot(page, ref offset, out var key, out var value);
                 pairs.Add((key, value));
             }
-
-            leaf = LorrovexBtreePageCodec.NextLeaf(page);
         }
 
         return pairs;
@@ -1358,7 +1365,9 @@ internal sealed class LorrovexPagedBPlusTree
                 && priorVersion >= 1
                 && priorVersion <= 2)
             {
-                if (priorPages > _pageCount)
+                // Pages on disk are a prefix of this tree only up to _immutableBelow; after a bulk
+                // load they hold another tree, so nothing is appended.
+                if (priorPages > _pageCount || priorPages > _immutableBelow)
                 {
                     return false;
                 }
@@ -1390,6 +1399,9 @@ internal sealed class LorrovexPagedBPlusTree
             }
         }
 
+        // Pages copied into the plan are treated as persisted from here on, so writers before the
+        // commit copy them rather than change them in place.
+        _immutableBelow = _pageCount;
         plan = new AppendPlan
         {
             Packed = packed,
@@ -1397,7 +1409,8 @@ internal sealed class LorrovexPagedBPlusTree
             Header = BuildHeaderUnlocked(previousRoot),
             PrevRoot = previousRoot,
             BoundHere = boundHere,
-            PageCount = _pageCount
+            PageCount = _pageCount,
+            Root = _root
         };
         return true;
     }
@@ -1406,7 +1419,7 @@ internal sealed class LorrovexPagedBPlusTree
     {
         using var _ = _gate.EnterScope();
         _headerPrevRoot = plan.PrevRoot;
-        _persistedRoot = _root;
+        _persistedRoot = plan.Root;
         // Pages now on disk become immutable, so later writes copy them instead of changing the
         // persisted image.
         _immutableBelow = plan.PageCount;
@@ -1414,10 +1427,11 @@ internal sealed class LorrovexPagedBPlusTree
         {
             _filePageCount = plan.PageCount;
         }
-        else
+        else if (_pageCount == plan.PageCount)
         {
             // After the first append to an unbound path, the tree binds to that file and drops its
-            // in-memory pages, which are read back lazily.
+            // in-memory pages, which are read back lazily. It stays unbound while pages added after
+            // the plan exist only in memory.
             BindFileUnlocked(read, path, _maxResidentPages);
         }
     }
@@ -2331,10 +2345,11 @@ internal sealed class LorrovexPagedBPlusTree
                     continue;
                 }
 
-                // A new key is inserted in place only when it is below the head's upper bound, so
-                // it cannot belong to a later leaf.
+                // A new key is inserted in place only when it is below the head's upper bound and
+                // the root routes it to the head, so it cannot belong to another leaf.
                 if (upper is not null
                     && LorrovexBtreePageCodec.Compare(upper, key) > 0
+                    && DescendLeaf(_root, key) == head
                     && LorrovexBtreePageCodec.TryInsertLeafSlot(headPage, key, value, sealCrc: false))
                 {
                     MarkPageDirty(head);
@@ -2446,6 +2461,8 @@ internal sealed class LorrovexPagedBPlusTree
         internal bool BoundHere { get; init; }
 
         internal int PageCount { get; init; }
+
+        internal int Root { get; init; }
     }
 
     private static readonly UTF8Encoding Utf8 = new(false);
