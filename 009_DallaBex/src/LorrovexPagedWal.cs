@@ -93,7 +93,7 @@ internal static class LorrovexPagedWal
             if (!span.StartsWith(Magic))
                 break;
             var recordLength = BinaryPrimitives.ReadInt32LittleEndian(span[8..]);
-            if (recordLength < 0 || offset + HeaderSize + recordLength > raw.Length)
+            if (recordLength < 0 || recordLength > raw.Length - offset - HeaderSize)
                 break;
             var crc = BinaryPrimitives.ReadUInt32LittleEndian(span[4..]);
             if (LorrovexIeeeCrc32.Compute(span.Slice(8, 4 + recordLength)) != crc)
