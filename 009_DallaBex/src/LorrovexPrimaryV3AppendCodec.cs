@@ -198,7 +198,7 @@ internal static class LorrovexPrimaryV3AppendCodec
                     catch (LorrovexPersistenceException)
                     {
                         blobChunk[i] = default;
-                        omitted[j] = true;
+                        throw;
                     }
                 });
             }
@@ -217,9 +217,8 @@ internal static class LorrovexPrimaryV3AppendCodec
 
             for (int i = 0; i < chunkCount; i++)
             {
-                // A job whose document raised a persistence error during resolution is left out of
-                // the arena. WriteJobCatalog later skips it, and its collection's count shrinks to
-                // match.
+                // A job marked as omitted is left out of the arena. WriteJobCatalog later skips it,
+                // and its collection's count shrinks to match.
                 if (omitted[resolveJobs[resolved + i]])
                 {
                     blobChunk[i] = default;
