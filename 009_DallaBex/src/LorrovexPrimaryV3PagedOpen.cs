@@ -106,9 +106,18 @@ internal static class LorrovexPrimaryV3PagedOpen
         };
         if (defsJson.Length > 0)
         {
-            var defs = JsonSerializer.Deserialize<List<LorrovexSecondaryIndexDefinitionWire>>(
-                defsJson,
-                LorrovexJsonPersistenceFormatter.EnvelopeWireOptions);
+            List<LorrovexSecondaryIndexDefinitionWire>? defs;
+            try
+            {
+                defs = JsonSerializer.Deserialize<List<LorrovexSecondaryIndexDefinitionWire>>(
+                    defsJson,
+                    LorrovexJsonPersistenceFormatter.EnvelopeWireOptions);
+            }
+            catch (JsonException)
+            {
+                state = null;
+                return false;
+            }
             if (defs != null)
             {
                 foreach (var def in defs)
