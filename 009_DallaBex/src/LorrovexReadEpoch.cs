@@ -12,15 +12,26 @@ internal sealed class LorrovexReadEpochCollection : ILorrovexReadEpochCollection
     private readonly LorrovexReadKernel _reads;
     private readonly string _collectionName;
 
+    internal Func<bool>? IsEpochDisposed { private get; init; }
+
     internal LorrovexReadEpochCollection(LorrovexReadKernel reads, string collectionName)
     {
         _reads = reads;
         _collectionName = collectionName;
     }
 
+    private void ThrowIfEpochDisposed()
+    {
+        if (IsEpochDisposed?.Invoke() == true)
+        {
+            throw new ObjectDisposedException(nameof(LorrovexReadEpoch));
+        }
+    }
+
     public bool TryGetUtf8ById(string documentId, out ReadOnlyMemory<byte> utf8JsonObject)
     {
         ArgumentNullException.ThrowIfNull(documentId);
+        ThrowIfEpochDisposed();
         // Valid only while the owning epoch is undisposed, since this read assumes the read lock
         // is held.
         return _reads.TryGetUtf8AssumingReadLockHeld(_collectionName, documentId, out utf8JsonObject);
@@ -29,13 +40,17 @@ internal sealed class LorrovexReadEpochCollection : ILorrovexReadEpochCollection
     public System.Text.Json.JsonElement? TryGetById(string documentId)
     {
         ArgumentNullException.ThrowIfNull(documentId);
+        ThrowIfEpochDisposed();
         return LorrovexUtf8JsonDocuments.TryParseObject(
             _reads.TryGetUtf8AssumingReadLockHeld(_collectionName, documentId, out ReadOnlyMemory<byte> utf8),
             utf8);
     }
 
-    public IReadOnlyList<string> EnumerateDocumentIds() =>
-        _reads.EnumerateIdsAssumingReadLockHeld(_collectionName);
+    public IReadOnlyList<string> EnumerateDocumentIds()
+    {
+        ThrowIfEpochDisposed();
+        return _reads.EnumerateIdsAssumingReadLockHeld(_collectionName);
+    }
 }
 /// <summary>
 /// Read-only view of the committed state at the generation current when it was opened.
@@ -74,7 +89,7 @@ internal sealed class LorrovexReadEpoch : ILorrovexReadEpoch
     {
         ObjectDisposedException.ThrowIf(_disposed, this);
         LorrovexCollectionName.Validate(collectionName);
-        return new LorrovexReadEpochCollection(_reads, collectionName);
+        return new LorrovexReadEpochCollection(_reads, collectionName) { IsEpochDisposed = () => _disposed };
     }
 
     public void Dispose()
