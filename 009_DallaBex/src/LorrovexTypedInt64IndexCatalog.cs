@@ -114,9 +114,9 @@ internal sealed class LorrovexTypedInt64IndexCatalog
             if (directory is not null)
             {
                 directory.UnindexTyped(collectionName, def.FieldName, documentId);
-                // Only TryReadInt64 is tried here, unlike in Materialize, which also tries the
-                // nested reader.
-                if (LorrovexUtf8JsonFieldAccess.TryReadInt64(utf8.Span, def.FieldName, out var value))
+                // TryReadInt64 and the nested reader are both tried here, as in Materialize.
+                if (LorrovexUtf8JsonFieldAccess.TryReadInt64(utf8.Span, def.FieldName, out var value) ||
+                    LorrovexUtf8JsonFieldAccess.TryReadNestedInt64(utf8.Span, def.FieldName, out value))
                     directory.IndexTyped(collectionName, def.FieldName, value, documentId);
                 continue;
             }
@@ -128,7 +128,8 @@ internal sealed class LorrovexTypedInt64IndexCatalog
             // dropped from the lane.
             RemoveDocumentFromRun(run, documentId);
 
-            if (LorrovexUtf8JsonFieldAccess.TryReadInt64(utf8.Span, def.FieldName, out var val))
+            if (LorrovexUtf8JsonFieldAccess.TryReadInt64(utf8.Span, def.FieldName, out var val) ||
+                LorrovexUtf8JsonFieldAccess.TryReadNestedInt64(utf8.Span, def.FieldName, out val))
                 AddValueToRun(run, documentId, val);
         }
     }
