@@ -284,10 +284,10 @@ internal static class LorrovexUtf8JsonFieldAccess
                     continue;
                 }
 
-                // An EndObject shallower than the last entered object means that object closed
-                // without the next segment, so the path is absent. While objectDepth is 0, nothing
-                // is shallower, so the scan runs to the end.
-                if (reader.TokenType != JsonTokenType.EndObject || reader.CurrentDepth >= objectDepth)
+                // An EndObject at or above the depth of the last entered object means that object
+                // closed without the next segment, so the path is absent. While objectDepth is 0,
+                // only the root's closing brace ends the scan.
+                if (reader.TokenType != JsonTokenType.EndObject || reader.CurrentDepth > objectDepth)
                 {
                     continue;
                 }
@@ -621,10 +621,16 @@ internal static class LorrovexUtf8JsonFieldAccess
                     continue;
                 }
 
-                // A nested object under any property, wanted or not, fails the whole extraction on
-                // this path. The non-harvesting path skips unwanted objects instead.
+                // A nested object under a wanted property fails the whole extraction, as on the
+                // non-harvesting path. Unwanted objects are skipped.
                 if (reader.TokenType == JsonTokenType.StartObject)
                 {
+                    if (wantedIndex < 0)
+                    {
+                        reader.Skip();
+                        continue;
+                    }
+
                     return false;
                 }
 
