@@ -93,12 +93,26 @@ internal sealed class LorrovexVectorIndexCatalog
 
             directory?.IndexVector(collectionName, fieldName, documentId, vector);
 
+            var graphWasEmpty = lane.Neighbors.Count == 0;
             lane.ById[documentId] = vector;
             LinkNsw(lane, documentId, vector);
             // Neighbours are persisted only once the graph exists, which is only after the lane
             // has grown past NswThreshold.
             if (directory is not null && lane.Neighbors.Count > 0)
-                PersistDocumentNeighbors(directory, collectionName, fieldName, lane, documentId);
+            {
+                if (graphWasEmpty)
+                {
+                    foreach (var id in lane.Neighbors.Keys)
+                        PersistDocumentNeighbors(directory, collectionName, fieldName, lane, id);
+                }
+                else
+                {
+                    PersistDocumentNeighbors(directory, collectionName, fieldName, lane, documentId);
+                    if (lane.Neighbors.TryGetValue(documentId, out var linked))
+                        foreach (var nbr in linked)
+                            PersistDocumentNeighbors(directory, collectionName, fieldName, lane, nbr);
+                }
+            }
         }
     }
 
