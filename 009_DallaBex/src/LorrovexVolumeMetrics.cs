@@ -106,7 +106,7 @@ internal static class LorrovexVolumeMetrics
         }
         catch (JsonException)
         {
-            return true;
+            return false;
         }
 
         ulong? journal;
