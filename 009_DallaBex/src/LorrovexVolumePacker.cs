@@ -246,11 +246,8 @@ namespace DallaBex
                     flushWrittenData: session.FlushDataDurable,
                     arenaAppendLength: arenaAppendLength);
 
-                // This clamp stops logical from going below the primary length, so the left slide
-                // below never runs and the primary does not shrink.
-                if (logical < layout.PrimaryLength)
-                    logical = layout.PrimaryLength;
-
+                // A primary that shrank has its trailing segments slid left so they stay directly
+                // after it.
                 if (logical < layout.PrimaryLength)
                 {
                     SlideTailLeft(read, write, path, in layout, layout.PrimaryLength - logical);
@@ -327,8 +324,9 @@ namespace DallaBex
             var indexesPath = LorrovexIndexCatalogSidecar.GetSidecarPath(primaryPath);
             var btreePath = LorrovexDocumentDirectory.SidecarPath(primaryPath);
 
-            var alreadyPacked = files is IRandomAccessFilePort probe &&
-                LooksPacked(files, probe, primaryPath);
+            var alreadyPacked = files is IRandomAccessFilePort probe
+                ? LooksPacked(files, probe, primaryPath)
+                : IsPacked(files.ReadAllBytes(primaryPath));
 
             var needsSidecarMerge = files.FileExists(journalPath) ||
                 files.FileExists(indexesPath) ||
