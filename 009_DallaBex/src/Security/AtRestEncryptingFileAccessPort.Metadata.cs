@@ -203,7 +203,7 @@ internal sealed partial class AtRestEncryptingFileAccessPort
                 if (_inner.FileExists(path))
                 {
                     // Negative lengths are clamped to 0 and the prefix capped at 256 bytes.
-                    var prefix = new byte[Math.Min(256, (int)Math.Max(0, _inner.GetFileLengthBytes(path)))];
+                    var prefix = new byte[(int)Math.Min(256L, Math.Max(0L, _inner.GetFileLengthBytes(path)))];
                     if (prefix.Length != 0)
                     {
                         if (_innerRandom is not null)
