@@ -82,6 +82,18 @@ internal sealed partial class AtRestEncryptingFileAccessPort
 
         if (IsIndexSidecar(path) || IsBtreeSidecar(path))
         {
+            bool paged;
+            lock (_clearCacheLock)
+            {
+                paged = TryUsePagedSidecarUnlocked(path);
+            }
+
+            if (!paged)
+            {
+                ReadAt(path, offset, destination.Span);
+                return;
+            }
+
             if (_innerRandom is not null)
             {
                 var cache = SidecarPages(path);
