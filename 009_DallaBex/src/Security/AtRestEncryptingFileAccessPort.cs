@@ -64,14 +64,13 @@ internal sealed partial class AtRestEncryptingFileAccessPort : IFileAccessPort, 
             if (_innerRandom is not null)
             {
                 // Decryption runs outside the lock; a concurrent reader may materialize too, and
-                // the first result stored wins.
+                // a write may land meanwhile, so the result is not stored as the snapshot.
                 var opened = await _pages.MaterializeAsync(_inner, _innerRandom, path, _context, cancellationToken).ConfigureAwait(false);
                 lock (_clearCacheLock)
                 {
-                    // Keep an earlier snapshot if one appeared while awaiting, so all readers see
-                    // the same array.
-                    _cachedPrimaryClear ??= opened;
-                    return _cachedPrimaryClear;
+                    // Prefer a snapshot that appeared while awaiting, as it reflects the latest
+                    // stored state.
+                    return _cachedPrimaryClear ?? opened;
                 }
             }
 
