@@ -283,9 +283,12 @@ internal static class LorrovexAtRestEncryptionCodec
         {
             if (line.Length == 0)
                 continue;
-            // Each non-empty line becomes its own length-prefixed frame, and line breaks are not
-            // kept.
-            sealed0.AddRange(AppendEncryptedJournalFrame(line.Span, context));
+            // Each non-empty line becomes its own length-prefixed frame, and its line break is
+            // kept inside the frame.
+            byte[] lineWithBreak = new byte[line.Length + 1];
+            line.Span.CopyTo(lineWithBreak);
+            lineWithBreak[^1] = (byte)'\n';
+            sealed0.AddRange(AppendEncryptedJournalFrame(lineWithBreak, context));
         }
 
         return sealed0.ToArray();
