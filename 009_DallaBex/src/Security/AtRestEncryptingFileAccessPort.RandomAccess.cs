@@ -179,7 +179,7 @@ internal sealed partial class AtRestEncryptingFileAccessPort
             {
                 _cachedPrimaryClear = null;
                 // Changes only the cached length; it reaches disk on the next flush.
-                _pages.SetLength(length, _context);
+                _pages.SetLength(_inner, _innerRandom, path, _context, length);
             }
 
             return;
@@ -190,7 +190,7 @@ internal sealed partial class AtRestEncryptingFileAccessPort
             lock (_clearCacheLock)
             {
                 AssignSidecarClearUnlocked(path, null);
-                SidecarPages(path).SetLength(length, _context);
+                SidecarPages(path).SetLength(_inner, _innerRandom, path, _context, length);
             }
 
             return;

@@ -29,6 +29,12 @@ internal sealed class LorrovexEncryptedPrimaryPageCache
     private LorrovexAtRestPagedPrimary.Header? _header;
     private long _length;
 
+    /// <summary>
+    /// True while the file on disk still has the v1 whole-file layout; the next flush must then
+    /// rewrite the whole file.
+    /// </summary>
+    private bool _legacyLayout;
+
     internal long CleartextLength => _length;
 
     internal bool TryGetV2Header(out LorrovexAtRestPagedPrimary.Header header)
@@ -49,6 +55,7 @@ internal sealed class LorrovexEncryptedPrimaryPageCache
         _dirty.Clear();
         _header = null;
         _length = 0;
+        _legacyLayout = false;
     }
 
     internal void MarkClean() => _dirty.Clear();
@@ -123,7 +130,7 @@ internal sealed class LorrovexEncryptedPrimaryPageCache
         // page size cover the new range.
         if (end > _length)
         {
-            SetLength(end, context);
+            SetLength(inner, innerRandom, path, context, end);
         }
 
         var header = _header!.Value;
@@ -157,14 +164,11 @@ internal sealed class LorrovexEncryptedPrimaryPageCache
     /// Changes the logical length only; pages beyond the new end are dropped from memory and from
     /// the dirty set, and the last resident page is truncated or zero-extended.
     /// </summary>
-    internal void SetLength(long length, LorrovexAtRestEncryptionContext context)
+    internal void SetLength(IFileAccessPort inner, IRandomAccessFilePort? innerRandom, string path, LorrovexAtRestEncryptionContext context, long length)
     {
-        // With no header yet, starts from an empty file so the page size and header byte length
-        // are defined.
-        if (_header is null)
-        {
-            ResetFromCleartext(ReadOnlySpan<byte>.Empty, context);
-        }
+        // With no header yet, the file is probed first (an absent file starts empty) so the page
+        // size and header byte length are defined.
+        EnsureHeader(inner, innerRandom, path, context);
 
         _length = length;
         var pageSize = _header!.Value.PageSize;
@@ -207,8 +211,9 @@ internal sealed class LorrovexEncryptedPrimaryPageCache
     }
 
     /// <summary>
-    /// Writes only when pages are dirty. With a random-access write port, rewrites the header and
-    /// dirty sealed pages in place; otherwise reseals the whole cleartext and writes atomically.
+    /// Writes only when pages are dirty. With a random-access write port and a paged file on disk,
+    /// rewrites the header and dirty sealed pages in place; otherwise reseals the whole cleartext
+    /// and writes atomically.
     /// </summary>
     internal void Flush(
         IFileAccessPort inner,
@@ -228,7 +233,7 @@ internal sealed class LorrovexEncryptedPrimaryPageCache
             return;
         }
 
-        if (innerWrite is not null)
+        if (innerWrite is not null && !_legacyLayout)
         {
             // Seal dirty pages first (may GetPage from disk), then write random-access.
             var sealedPages = SealDirtyPages(inner, innerRandom, path, context, dirty);
@@ -259,12 +264,13 @@ internal sealed class LorrovexEncryptedPrimaryPageCache
         var final = LorrovexAtRestPagedPrimary.Seal(cleartext, context, header.PageSize);
         inner.WriteAllBytesAtomic(path, final);
         _dirty.Clear();
+        _legacyLayout = false;
     }
 
     /// <summary>
     /// Native async flush — dirty encrypted pages only (no full materialize / seal).
-    /// When <paramref name="innerWrite"/> is available, writes via one async RA session;
-    /// otherwise falls back to atomic full-file write.
+    /// When <paramref name="innerWrite"/> is available and the file on disk is paged, writes via
+    /// one async RA session; otherwise falls back to atomic full-file write.
     /// </summary>
     internal async Task FlushAsync(
         IFileAccessPort inner,
@@ -294,7 +300,7 @@ internal sealed class LorrovexEncryptedPrimaryPageCache
             return;
         }
 
-        if (innerWrite is not null)
+        if (innerWrite is not null && !_legacyLayout)
         {
             byte[][] sealedPages;
             // Parallel sealing only pays off from four dirty pages upward and needs async random
@@ -358,6 +364,7 @@ internal sealed class LorrovexEncryptedPrimaryPageCache
         }
 
         _dirty.Clear();
+        _legacyLayout = false;
     }
 
     private void EnsureHeader(IFileAccessPort inner, IRandomAccessFilePort? innerRandom, string path, LorrovexAtRestEncryptionContext context)
@@ -394,8 +401,10 @@ internal sealed class LorrovexEncryptedPrimaryPageCache
         var clear = LorrovexAtRestEncryptionCodec.OpenPrimary(bytes, context);
         ResetFromCleartext(clear, context);
         // ResetFromCleartext marks every page dirty; clearing here avoids a rewrite on the next
-        // flush unless something changes, which keeps the v1 layout on disk until then.
+        // flush unless something changes, which keeps the v1 layout on disk until then; the
+        // first flush after a change rewrites the whole file.
         _dirty.Clear();
+        _legacyLayout = true;
     }
 
     /// <summary>
