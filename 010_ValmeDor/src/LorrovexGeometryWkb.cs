@@ -10,7 +10,7 @@ public static class LorrovexGeometryWkb
     internal const uint TypeMultiLineString = 5;
     internal const uint TypeMultiPolygon = 6;
 
-    /// <summary>Validates first-byte order mark, geometry object type (low byte), and presence of bytes.</summary>
+    /// <summary>Validates first-byte order mark, geometry object type (base type), and presence of bytes.</summary>
     public static Result TryValidateWkb(ValmeDorType wire, ReadOnlySpan<byte> wkb)
     {
         var supported = wire is ValmeDorType.Geometry or ValmeDorType.MultiPoint or
@@ -50,9 +50,9 @@ public static class LorrovexGeometryWkb
         // little-endian.
         var wkbObjectType = wkb[0] == 1 ? BinaryPrimitives.ReadUInt32LittleEndian(wkb.Slice(1)) : BinaryPrimitives.ReadUInt32BigEndian(wkb.Slice(1));
 
-        // Only the low byte is compared, so a type word of 1004 (0x3EC) keeps 0xEC rather than 4,
-        // while 4 itself passes.
-        wkbObjectType &= 0x0000_00FF;
+        // High flag bits are dropped and the ISO Z/M/ZM offsets (1000, 2000, 3000) removed, so a
+        // type word of 1004 yields 4, while 4 itself passes.
+        wkbObjectType = (wkbObjectType & 0x0FFF_FFFF) % 1000;
 
         var ok = wire switch
         {
