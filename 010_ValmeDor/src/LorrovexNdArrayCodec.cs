@@ -256,7 +256,7 @@ public static class LorrovexNdArrayCodec
         var payloadLen = (int)payloadBytes;
         // The bytes are checked to be present before slicing. Trailing bytes beyond totalBody are
         // allowed and left to the caller.
-        if (body.Length < 4 + dimBytes + payloadLen)
+        if (body.Length < 4L + dimBytes + payloadLen)
         {
             return Result.Error<(LorrovexNdArray, int)>(
                 new SimpleError("NdArray payload truncated.", "MDB_ROW_PARSE", ErrorSeverity.Invalid));
