@@ -319,9 +319,9 @@ public static class LorrovexSqlMmCurveWkb
                 metadata: null));
         }
 
-        // checked throws OverflowException for counts above int.MaxValue instead of returning an
-        // error result.
-        var pointCount = checked((int)BinaryPrimitives.ReadUInt32LittleEndian(wkb.Slice(offset)));
+        // Counts above int.MaxValue wrap to a negative value and are refused by the range check
+        // below.
+        var pointCount = unchecked((int)BinaryPrimitives.ReadUInt32LittleEndian(wkb.Slice(offset)));
         if (pointCount < 3 || (pointCount % 2) == 0)
         {
             return Result.Error<int>(new SimpleError(
@@ -361,7 +361,7 @@ public static class LorrovexSqlMmCurveWkb
                 metadata: null));
         }
 
-        var pointCount = checked((int)BinaryPrimitives.ReadUInt32LittleEndian(wkb.Slice(offset)));
+        var pointCount = unchecked((int)BinaryPrimitives.ReadUInt32LittleEndian(wkb.Slice(offset)));
         // A LineString needs at least two points to have a segment; odd and even counts are both
         // allowed.
         if (pointCount < 2)
@@ -403,7 +403,7 @@ public static class LorrovexSqlMmCurveWkb
                 metadata: null));
         }
 
-        var elementCount = checked((int)BinaryPrimitives.ReadUInt32LittleEndian(wkb.Slice(offset)));
+        var elementCount = unchecked((int)BinaryPrimitives.ReadUInt32LittleEndian(wkb.Slice(offset)));
         if (elementCount < 1)
         {
             return Result.Error<int>(new SimpleError(
@@ -473,7 +473,7 @@ public static class LorrovexSqlMmCurveWkb
                 metadata: null));
         }
 
-        var ringCount = checked((int)BinaryPrimitives.ReadUInt32LittleEndian(wkb.Slice(offset)));
+        var ringCount = unchecked((int)BinaryPrimitives.ReadUInt32LittleEndian(wkb.Slice(offset)));
         if (ringCount < 1)
         {
             return Result.Error<int>(new SimpleError(
