@@ -65,9 +65,9 @@ internal static class LorrovexSlabPageCrcV1WireCodec
 			return Result.Error<uint[]>(new SimpleError("Unsupported slab page CRC section version.", "MDB_SLAB_CRC"));
 		}
 
-		// A length above int.MaxValue throws OverflowException here instead of becoming a negative
-		// slice length.
-		int length = checked((int)BinaryPrimitives.ReadUInt32LittleEndian(sectionBytes[12..]));
+		// A length above int.MaxValue is kept as a long, so it fails the size check below instead
+		// of becoming a negative slice length.
+		long length = BinaryPrimitives.ReadUInt32LittleEndian(sectionBytes[12..]);
 		uint innerCrc = BinaryPrimitives.ReadUInt32LittleEndian(sectionBytes[16..]);
 		// Trailing bytes after the payload are rejected as well as short input, so the section
 		// must be exactly sized.
@@ -76,7 +76,7 @@ internal static class LorrovexSlabPageCrcV1WireCodec
 			return Result.Error<uint[]>(new SimpleError("Slab page CRC section length mismatch.", "MDB_SLAB_CRC"));
 		}
 
-		ReadOnlySpan<byte> info = sectionBytes.Slice(minHeader, length);
+		ReadOnlySpan<byte> info = sectionBytes.Slice(minHeader, (int)length);
 		if (LorrovexIeeeCrc32.Compute(info) != innerCrc)
 		{
 			return Result.Error<uint[]>(new SimpleError("Slab page CRC section CRC mismatch.", "MDB_SLAB_CRC"));
@@ -88,20 +88,22 @@ internal static class LorrovexSlabPageCrcV1WireCodec
 			return Result.Error<uint[]>(new SimpleError("Slab page CRC payload empty.", "MDB_SLAB_CRC"));
 		}
 
-		int windowBytes = checked((int)BinaryPrimitives.ReadUInt32LittleEndian(info[..4]));
+		uint windowBytes = BinaryPrimitives.ReadUInt32LittleEndian(info[..4]);
 		// Stored CRCs cover windows of exactly this size, so a table built with another size is
 		// unusable and is rejected.
-		if (windowBytes != WindowByteLength)
+		if (windowBytes != (uint)WindowByteLength)
 		{
 			return Result.Error<uint[]>(new SimpleError("Slab page CRC window size mismatch.", "MDB_SLAB_CRC"));
 		}
 
-		int windowCount = checked((int)BinaryPrimitives.ReadUInt32LittleEndian(info[4..]));
+		uint storedCount = BinaryPrimitives.ReadUInt32LittleEndian(info[4..]);
 		// A count too large for the payload is caught here before the array is allocated.
-		if (info.Length != 8 + windowCount * 4)
+		if (info.Length != 8 + (long)storedCount * 4)
 		{
 			return Result.Error<uint[]>(new SimpleError("Slab page CRC table length mismatch.", "MDB_SLAB_CRC"));
 		}
+
+		int windowCount = (int)storedCount;
 
 		uint[] crcs = new uint[windowCount];
 
