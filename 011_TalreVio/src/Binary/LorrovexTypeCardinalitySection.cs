@@ -73,13 +73,13 @@ internal static class LorrovexTypeCardinalityV1WireCodec
                 ErrorSeverity.Recoverable));
         }
 
-        // checked turns a length above int.MaxValue into an OverflowException rather than an error
-        // result.
-        var payloadByteLength = checked((int)BinaryPrimitives.ReadUInt32LittleEndian(sectionBytes[12..]));
+        // The length is compared as a 64-bit value, so a length above int.MaxValue is reported as a
+        // length mismatch error result.
+        var payloadByteLength = BinaryPrimitives.ReadUInt32LittleEndian(sectionBytes[12..]);
         var sectionCrc = BinaryPrimitives.ReadUInt32LittleEndian(sectionBytes[16..]);
         // The section must have exactly the stated length, so trailing bytes are rejected as well
         // as truncation.
-        if (sectionBytes.Length != LorrovexTypeCardinalitySectionConstants.SectionHeaderByteLength + payloadByteLength)
+        if ((long)sectionBytes.Length != (long)LorrovexTypeCardinalitySectionConstants.SectionHeaderByteLength + payloadByteLength)
         {
             return Result.Error<ReadOnlyMemory<ulong>>(new SimpleError(
                 "Type cardinality section length mismatch.",
@@ -89,7 +89,7 @@ internal static class LorrovexTypeCardinalityV1WireCodec
 
         var payload = sectionBytes.Slice(
             LorrovexTypeCardinalitySectionConstants.SectionHeaderByteLength,
-            payloadByteLength);
+            (int)payloadByteLength);
 
         // Payload length is checked against the expected type count before the CRC is computed, so
         // a count disagreement is reported as a length error.
