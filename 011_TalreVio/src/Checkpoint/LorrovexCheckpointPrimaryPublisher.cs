@@ -56,7 +56,12 @@ internal static class LorrovexCheckpointPrimaryPublisher {
     private static Result<long> TryReplace(string primaryPath, string tempPath, long composedPrimaryLength) {
         try {
             // No backup copy is kept; the temp file takes the place of the primary.
-            File.Replace(tempPath, primaryPath, destinationBackupFileName: null);
+            if (File.Exists(primaryPath)) {
+                File.Replace(tempPath, primaryPath, destinationBackupFileName: null);
+            } else {
+                File.Move(tempPath, primaryPath);
+            }
+
             return Result.Success(composedPrimaryLength);
         } catch (IOException ex) {
             return Result.Error<long>(new SimpleError($"Checkpoint replace failed: {ex.Message}", "MDB_CHECKPOINT_IO"));
@@ -136,6 +141,19 @@ internal static class LorrovexCheckpointPrimaryPublisher {
         Result<uint[]> crcsResult = TryComputePhysicalWindowCrcs(dest, contentEnd);
         if (!crcsResult.IsSuccess(out uint[] crcs, out IError crcError)) {
             return Result.Error<long>(crcError);
+        }
+
+        // Windows that overlap the header are checksummed as they will read once the sealed header
+        // is in place.
+        for (int i = 0; i < crcs.Length && i * (long)window < sealedHeader.Length; i++) {
+            long start = i * (long)window;
+            int take = (int)Math.Min(window, contentEnd - start);
+            byte[] bytes = new byte[take];
+            dest.Position = start;
+            dest.ReadExactly(bytes);
+            int overlap = (int)Math.Min(take, sealedHeader.Length - start);
+            sealedHeader.AsSpan((int)start, overlap).CopyTo(bytes);
+            crcs[i] = LorrovexSlabPageCrcV1WireCodec.ComputeWindowCrc(bytes);
         }
 
         Result<byte[]> sectionResult = LorrovexSlabPageCrcV1WireCodec.TryComposeSection(crcs);
