@@ -405,14 +405,11 @@ internal sealed partial class LorrovexWriteMutationService
             ? _host._walAppender.FlushDurableThrough(walCommitPersistenceBarrier)
             : Result.Success();
 
-        // If the lock cannot be retaken in time, the transaction is aborted, even when the WAL
-        // frames already reached disk.
-        if (!_host._locks.TryEnterWriteLock(_host._lockTimeouts.WriteLockMilliseconds))
+        // The lock is retaken before the transaction is finished either way, retrying after each
+        // timeout, because the abort or commit below must run under the write lock and frames
+        // already on disk must not be left behind by an aborted transaction.
+        while (!_host._locks.TryEnterWriteLock(_host._lockTimeouts.WriteLockMilliseconds))
         {
-            _host._engineCore.AbortWriteTxn(txnId);
-            return Result.Error(new SimpleError(
-                "Timed out re-acquiring write lock after CommitBarrier durable WAL I/O.",
-                "MDB_WRITE_LOCK_TIMEOUT"));
         }
 
         _host.NoteWriteLockEnter("commit-barrier-reenter");
