@@ -14,6 +14,7 @@ internal sealed class LorrovexBoundedDecodedRowCache
     private readonly int _capacity;
     private int _cleanCount;
     private readonly System.Collections.Generic.Queue<int> _cleanOrder = new();
+    private readonly System.Collections.Generic.Dictionary<int, int> _queuedCounts = new();
     private readonly System.Threading.Lock _orderGate = new();
 
     internal LorrovexBoundedDecodedRowCache(int capacity = DefaultCapacity)
@@ -97,6 +98,7 @@ internal sealed class LorrovexBoundedDecodedRowCache
         lock (_orderGate)
         {
             _cleanOrder.Clear();
+            _queuedCounts.Clear();
             System.Threading.Volatile.Write(ref _cleanCount, 0);
         }
     }
@@ -120,6 +122,7 @@ internal sealed class LorrovexBoundedDecodedRowCache
         lock (_orderGate)
         {
             _cleanOrder.Clear();
+            _queuedCounts.Clear();
             System.Threading.Volatile.Write(ref _cleanCount, 0);
         }
 
@@ -172,7 +175,10 @@ internal sealed class LorrovexBoundedDecodedRowCache
         lock (_orderGate)
         {
             _cleanOrder.Enqueue(rowIndex);
+            _queuedCounts[rowIndex] = _queuedCounts.GetValueOrDefault(rowIndex) + 1;
             System.Threading.Interlocked.Increment(ref _cleanCount);
+            if (_cleanOrder.Count - _cleanCount > _capacity)
+                CompactCleanOrder();
             EvictCleanOverflow();
         }
     }
@@ -243,6 +249,15 @@ internal sealed class LorrovexBoundedDecodedRowCache
         while (_cleanCount > _capacity && _cleanOrder.Count > 0)
         {
             var victim = _cleanOrder.Dequeue();
+            var remaining = _queuedCounts.GetValueOrDefault(victim) - 1;
+            if (remaining > 0)
+            {
+                // A later queue entry stands for the current clean load of this index.
+                _queuedCounts[victim] = remaining;
+                continue;
+            }
+
+            _queuedCounts.Remove(victim);
             var stripe = StripeFor(victim);
             lock (stripe.Gate)
             {
@@ -254,6 +269,36 @@ internal sealed class LorrovexBoundedDecodedRowCache
                 if (stripe.Clean.Remove(victim))
                     System.Threading.Interlocked.Decrement(ref _cleanCount);
             }
+        }
+    }
+
+    private void CompactCleanOrder()
+    {
+        // Keeps only the newest queue entry of each index that is still clean, in FIFO order.
+        var entries = _cleanOrder.ToArray();
+        _cleanOrder.Clear();
+        _queuedCounts.Clear();
+        var seen = new System.Collections.Generic.HashSet<int>();
+        var kept = new System.Collections.Generic.List<int>();
+        for (var i = entries.Length - 1; i >= 0; i--)
+        {
+            var index = entries[i];
+            if (!seen.Add(index))
+                continue;
+            var stripe = StripeFor(index);
+            lock (stripe.Gate)
+            {
+                if (!stripe.Clean.ContainsKey(index))
+                    continue;
+            }
+
+            kept.Add(index);
+        }
+
+        for (var i = kept.Count - 1; i >= 0; i--)
+        {
+            _cleanOrder.Enqueue(kept[i]);
+            _queuedCounts[kept[i]] = 1;
         }
     }
 }
