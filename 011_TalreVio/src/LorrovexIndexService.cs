@@ -177,6 +177,9 @@ internal sealed partial class LorrovexIndexService
             for (var i = 0; i < purge.RowCount; i++)
             {
                 var rowIndex = purge.GetRowIndex(i);
+                // Rows already carrying an Xmax were deleted by another commit and are not counted again.
+                if (_s.TryGetVersionedRowIfAddressable(rowIndex, out var current) && current.Xmax != 0)
+                    continue;
                 if (!TrySupersedeRowByGlobalIndex(txn, rowIndex, purge.StagingSnapshotTxnId))
                     continue;
 
@@ -535,6 +538,7 @@ internal sealed partial class LorrovexIndexService
         var orderedDescriptorsByType = new Dictionary<string, ImmutableArray<LorrovexLiveEngineState.SecondaryOrderedLookupDescriptor>>(
             StringComparer.Ordinal);
         var rowBuilder = ImmutableArray.CreateBuilder<LorrovexRowRecord>();
+        var flatOffsetByType = new Dictionary<string, int>(StringComparer.Ordinal);
         var rowIndex = 0;
         var typeOrdinal = 0;
         // oldPrefix[t] is the starting global row index of type t in the previous layout. For
@@ -554,6 +558,7 @@ internal sealed partial class LorrovexIndexService
             // never re-sorted from cells below.
             if (!reuseCatalog)
             {
+                flatOffsetByType[type.LogicalTypeName] = rowIndex - rowBuilder.Count;
                 foreach (var row in rows)
                     rowBuilder.Add(row);
             }
@@ -651,13 +656,14 @@ internal sealed partial class LorrovexIndexService
                     var mutableRows = bucket.EnsureMutableList().MutableIndicesList();
                     if (mutableRows.Count > 1)
                     {
-                        // The comparer indexes flat by absolute row index. This lines up only when
-                        // every type before this one also contributed its rows to flat.
+                        // The comparer maps an absolute row index into flat by subtracting the
+                        // type's flat offset, since catalog-reused types add no rows to flat.
+                        var flatOffset = flatOffsetByType.GetValueOrDefault(byIndex.Key);
                         mutableRows.Sort(Comparer<int>.Create((a, b) =>
                             LorrovexLiveEngineState.CompareCellsBySortSegments(
                                 descriptor.SortSegments,
-                                flat[a].Cells,
-                                flat[b].Cells)));
+                                flat[a - flatOffset].Cells,
+                                flat[b - flatOffset].Cells)));
                     }
 
                     if (LorrovexIndexPostingBucket.TryDetectContiguousAscending(
@@ -712,9 +718,9 @@ internal sealed partial class LorrovexIndexService
                 BinaryPrimitives.WriteUInt32LittleEndian(countSpan, (uint)buckets.Count);
                 ms.Write(countSpan);
 
-                // Keys longer than this 256-byte buffer make TryWriteIndexKey fail, and the export
-                // fails with that error.
-                var keyBuf = new byte[256];
+                // The buffer matches the largest key size live indexing encodes, so any indexed key
+                // fits. An encoding failure still fails the export with that error.
+                var keyBuf = new byte[65536];
                 foreach (var bucketEntry in buckets)
                 {
                     var keyResult = LorrovexIndexPostingsV1WireCodec.TryWriteIndexKey(bucketEntry.Key, keyBuf);
@@ -832,7 +838,7 @@ internal sealed partial class LorrovexIndexService
         var bucketCount = 0;
         var writtenKeys = new HashSet<byte[]>(LorrovexByteArraySequenceComparer.Instance);
         var writtenKeyLookup = writtenKeys.GetAlternateLookup<ReadOnlySpan<byte>>();
-        var keyBuf = new byte[256];
+        var keyBuf = new byte[65536];
 
         if (overlayBuckets is not null)
         {
@@ -1221,6 +1227,8 @@ internal sealed partial class LorrovexIndexService
         // Any mismatch returns false so the caller logs per row.
         if (logicalTypeName is null || cellsRowCount != capturedRows || cellsRows.IsDefaultOrEmpty)
             return false;
+        if (cellsRows.Length > 1 && !BatchRowsShareIndexKeys(logicalTypeName, cellsRows))
+            return false;
 
         RecordIndexPostingWalAddsForContiguousRowBatch(logicalTypeName, firstNewRowIndex, capturedRows, cellsRows[0]);
         return true;
@@ -1239,9 +1247,9 @@ internal sealed partial class LorrovexIndexService
         {
             if (descriptor.FirstFieldCellIndex < 0 || descriptor.FirstFieldCellIndex >= sampleRowCells.Length)
                 continue;
-            // The raw cell is used as the key with no JSON-path resolution, unlike
-            // TryResolveOrderedFirstKey.
-            var firstKey = sampleRowCells[descriptor.FirstFieldCellIndex];
+            // The key is resolved as TryResolveOrderedFirstKey does, including JSON paths.
+            if (!TryResolveOrderedFirstKey(in descriptor, sampleRowCells, out var firstKey))
+                continue;
             _s._lastCommitIndexPostingWalOps.Add(new LorrovexIndexPostingWalOp(
                 LorrovexIndexPostingWalOpKind.AddContiguousRange,
                 logicalTypeName,
@@ -1250,6 +1258,28 @@ internal sealed partial class LorrovexIndexService
                 baseRowIndex,
                 rowCount));
         }
+    }
+
+    private bool BatchRowsShareIndexKeys(
+        string logicalTypeName,
+        ImmutableArray<ImmutableArray<LorrovexCellValue>> rows)
+    {
+        if (!_s._secondaryOrderedLookupByType.TryGetValue(logicalTypeName, out var orderedDescriptors))
+            return true;
+
+        foreach (var descriptor in orderedDescriptors)
+        {
+            var hasFirst = TryResolveOrderedFirstKey(in descriptor, rows[0], out var firstKey);
+            for (var i = 1; i < rows.Length; i++)
+            {
+                var has = TryResolveOrderedFirstKey(in descriptor, rows[i], out var key);
+                if (has != hasFirst ||
+                    (has && !LorrovexCellValueStructuralComparer.Instance.Equals(key, firstKey)))
+                    return false;
+            }
+        }
+
+        return true;
     }
 
     internal void RecordIndexPostingWalAddForRow(int rowIndex)
@@ -1874,18 +1904,24 @@ internal sealed partial class LorrovexIndexService
                 (uint)firstRow < (uint)_s.LiveMutationCount &&
                 (uint)lastRow < (uint)_s.LiveMutationCount)
             {
+                var allVisible = true;
                 for (var rowIndex = firstRow; rowIndex <= lastRow; rowIndex++)
                 {
-                    if (_s.LiveMutationStore.TryGetInt32Cell(rowIndex, lessThanCellIndex, out var cellValue, out var xmin, out var xmax) &&
-                        xmin <= readSnapshotTxnId &&
-                        (xmax == 0 || readSnapshotTxnId < xmax) &&
-                        cellValue < lessThanExclusive)
+                    if (!_s.LiveMutationStore.TryGetInt32Cell(rowIndex, lessThanCellIndex, out var cellValue, out var xmin, out var xmax) ||
+                        xmin > readSnapshotTxnId ||
+                        (xmax != 0 && readSnapshotTxnId >= xmax))
                     {
-                        count++;
+                        allVisible = false;
+                        break;
                     }
+
+                    if (cellValue < lessThanExclusive)
+                        count++;
                 }
 
-                return Result.Success(count);
+                if (allVisible)
+                    return Result.Success(count);
+                count = 0;
             }
 
             for (var pk = loInclusive; pk < hiExclusive; pk++)
@@ -2494,7 +2530,7 @@ internal sealed partial class LorrovexIndexService
         {
             if (bucket.TryGetContiguousRange(out var rangeStart, out var rangeCount) && rangeCount > 0)
             {
-                var scan = limit.HasValue ? Math.Min(rangeCount, limit.Value) : rangeCount;
+                var scan = rangeCount;
                 for (var i = 0; i < scan; i++)
                 {
                     var rowIndex = rangeStart + i;
@@ -2743,7 +2779,7 @@ internal sealed partial class LorrovexIndexService
     {
         var scan = Math.Min(cap, rangeCount);
         rows = new List<LorrovexRowRecord>(scan);
-        for (var i = 0; i < scan; i++)
+        for (var i = 0; i < rangeCount && rows.Count < cap; i++)
         {
             var rowIndex = rangeStart + i;
             if (_s.TryGetVersionedRowIfAddressable(rowIndex, out var head) &&
@@ -2753,7 +2789,7 @@ internal sealed partial class LorrovexIndexService
             }
         }
 
-        // Returns false when the capped prefix held no visible row. The caller then falls back to
+        // Returns false when the range held no visible row. The caller then falls back to
         // the full bucket scan.
         return rows.Count > 0 || scan == 0;
     }
