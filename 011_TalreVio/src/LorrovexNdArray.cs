@@ -341,7 +341,7 @@ internal static class LorrovexNdArrayCodec
         int payload = (int)payloadLong;
         // The body may carry trailing bytes. Only shapeBytes + payload is consumed and reported
         // back, so the caller can continue reading after it.
-        if (body.Length < shapeBytes + payload)
+        if (body.Length < (long)shapeBytes + payload)
         {
             return ErrorBodyParse("NdArray payload truncated.");
         }
