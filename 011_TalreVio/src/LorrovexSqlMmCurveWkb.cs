@@ -382,10 +382,10 @@ internal static class LorrovexSqlMmCurveWkb
                 Robotico.Result.Errors.ErrorSeverity.Error));
         }
 
-        // The count is an untrusted uint. Casting it to int under checked throws OverflowException
-        // for values above int.MaxValue, and that exception is not turned into an error Result
-        // here. The end is computed in long so n * 16 cannot wrap.
-        var n = checked((int)System.Buffers.Binary.BinaryPrimitives.ReadUInt32LittleEndian(wkb[offset..]));
+        // The count is an untrusted uint. Casting it to int unchecked turns values above
+        // int.MaxValue into negatives, which the range check below rejects as an error Result.
+        // The end is computed in long so n * 16 cannot wrap.
+        var n = unchecked((int)System.Buffers.Binary.BinaryPrimitives.ReadUInt32LittleEndian(wkb[offset..]));
         if (n < 3 || n % 2 == 0)
         {
             return Robotico.Result.Result.Error<int>(new Robotico.Result.Errors.SimpleError(
@@ -418,7 +418,7 @@ internal static class LorrovexSqlMmCurveWkb
                 Robotico.Result.Errors.ErrorSeverity.Error));
         }
 
-        var n = checked((int)System.Buffers.Binary.BinaryPrimitives.ReadUInt32LittleEndian(wkb[offset..]));
+        var n = unchecked((int)System.Buffers.Binary.BinaryPrimitives.ReadUInt32LittleEndian(wkb[offset..]));
         if (n < 2)
         {
             return Robotico.Result.Result.Error<int>(new Robotico.Result.Errors.SimpleError(
@@ -449,7 +449,7 @@ internal static class LorrovexSqlMmCurveWkb
                 Robotico.Result.Errors.ErrorSeverity.Error));
         }
 
-        var n = checked((int)System.Buffers.Binary.BinaryPrimitives.ReadUInt32LittleEndian(wkb[offset..]));
+        var n = unchecked((int)System.Buffers.Binary.BinaryPrimitives.ReadUInt32LittleEndian(wkb[offset..]));
         if (n < 1)
         {
             return Robotico.Result.Result.Error<int>(new Robotico.Result.Errors.SimpleError(
@@ -515,7 +515,7 @@ internal static class LorrovexSqlMmCurveWkb
                 Robotico.Result.Errors.ErrorSeverity.Error));
         }
 
-        var n = checked((int)System.Buffers.Binary.BinaryPrimitives.ReadUInt32LittleEndian(wkb[offset..]));
+        var n = unchecked((int)System.Buffers.Binary.BinaryPrimitives.ReadUInt32LittleEndian(wkb[offset..]));
         if (n < 1)
         {
             return Robotico.Result.Result.Error<int>(new Robotico.Result.Errors.SimpleError(
