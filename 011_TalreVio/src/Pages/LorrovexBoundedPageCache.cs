@@ -185,7 +185,8 @@ internal sealed class LorrovexBoundedPageCache : IDisposable
         var capacity = _frames.Length;
         for (var sweep = 0; sweep < capacity * 2; sweep++)
         {
-            var index = _clock++ % capacity;
+            var index = _clock;
+            _clock = (_clock + 1) % capacity;
             if (_pins[index] > 0)
                 continue;
 
