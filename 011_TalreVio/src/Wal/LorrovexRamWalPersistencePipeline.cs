@@ -373,7 +373,7 @@ internal sealed class LorrovexRamWalPersistencePipeline : IDisposable
     /// <summary>
     /// The callback always runs exactly once when the item is processed or abandoned, or it is
     /// rejected here with MDB_DISPOSED. A flush still queued when a writer fault discards the queue
-    /// never gets its callback.
+    /// gets an error result through its callback.
     /// </summary>
     public void EnqueueOsFlush(Action<Result> onFlushComplete)
     {
@@ -392,6 +392,12 @@ internal sealed class LorrovexRamWalPersistencePipeline : IDisposable
         catch (InvalidOperationException)
         {
             onFlushComplete(Result.Error(new SimpleError("RAM WAL persistence pipeline is shut down.", "MDB_DISPOSED")));
+            return;
+        }
+
+        if (Volatile.Read(ref _fatalWriter) != 0)
+        {
+            DiscardQueuedOrphans();
         }
     }
 
@@ -420,8 +426,15 @@ internal sealed class LorrovexRamWalPersistencePipeline : IDisposable
             return Result.Error(new SimpleError("RAM WAL persistence pipeline is shut down.", "MDB_DISPOSED"));
         }
 
+        // A writer that has failed no longer consumes the queue, so the item is completed here with
+        // an error instead.
+        if (Volatile.Read(ref _fatalWriter) != 0)
+        {
+            DiscardQueuedOrphans();
+        }
+
         // Blocks until the worker completes this item. That happens after every item queued before
-        // it, or with an error once abandon is requested.
+        // it, or with an error once abandon is requested or the writer has failed.
         return tcs.Task.GetAwaiter().GetResult();
     }
 
@@ -462,6 +475,13 @@ internal sealed class LorrovexRamWalPersistencePipeline : IDisposable
         // still run before CompleteAdding.
         while (Interlocked.Read(ref _queuedAccountedBytes) > 0 || _queue.Count > 0)
         {
+            // A failed writer consumes nothing more, so anything queued after the fault is
+            // discarded here.
+            if (Volatile.Read(ref _fatalWriter) != 0)
+            {
+                DiscardQueuedOrphans();
+            }
+
             // The hard-timeout path fires at most once. It only asks the worker to abandon work,
             // and the loop keeps waiting until the worker has released every remaining byte.
             if (_onShutdownHardTimeoutOnce is not null && _shutdownHardTimeoutAfter.HasValue &&
@@ -510,9 +530,18 @@ internal sealed class LorrovexRamWalPersistencePipeline : IDisposable
     {
         while (_queue.TryTake(out var it))
         {
-            // A flush item left here is dropped without its callback being invoked.
+            // A flush item left here gets an error result through its callback.
             if (it.IsOsFlush)
             {
+                try
+                {
+                    it.FlushComplete!(Result.Error(new SimpleError("WAL async writer failed.", "MDB_WAL_ASYNC_FATAL")));
+                }
+                catch
+                {
+                    // Completion callback is fire-and-forget; keep discarding the remaining items.
+                }
+
                 continue;
             }
 
@@ -770,7 +799,23 @@ internal sealed class LorrovexRamWalPersistencePipeline : IDisposable
                         }
 
                         _beforeAppendHookForTests?.Invoke();
-                        var volRes = _appender.AppendFrame(vf.Kind, vf.Payload, vf.Flush, vf.AdvanceOsFlushedSequenceOnFlush);
+                        Result volRes;
+                        try
+                        {
+                            volRes = _appender.AppendFrame(vf.Kind, vf.Payload, vf.Flush, vf.AdvanceOsFlushedSequenceOnFlush);
+                        }
+                        catch
+                        {
+                            // Frames from vi onward were never released, so their bytes are
+                            // released before the exception is handled.
+                            for (var vj = vi; vj < volFrames.Length; vj++)
+                            {
+                                Interlocked.Add(ref _queuedAccountedBytes, -volFrames[vj].AccountedBytes);
+                            }
+
+                            throw;
+                        }
+
                         if (volRes.IsError(out var volErr))
                         {
                             Interlocked.Add(ref _queuedAccountedBytes, -vf.AccountedBytes);
@@ -795,7 +840,18 @@ internal sealed class LorrovexRamWalPersistencePipeline : IDisposable
                     continue;
                 }
 
-                var res = _appender.AppendFrame(v.Kind, v.PayloadSpan, v.Flush, v.AdvanceOsFlushedSequenceOnFlush);
+                Result res;
+                try
+                {
+                    res = _appender.AppendFrame(v.Kind, v.PayloadSpan, v.Flush, v.AdvanceOsFlushedSequenceOnFlush);
+                }
+                catch
+                {
+                    v.ReleasePayload();
+                    Interlocked.Add(ref _queuedAccountedBytes, -v.AccountedBytes);
+                    throw;
+                }
+
                 // The pooled buffer is returned whether or not the append succeeded, and before
                 // the error path runs, so the orphan discard never releases it twice.
                 v.ReleasePayload();
@@ -817,6 +873,15 @@ internal sealed class LorrovexRamWalPersistencePipeline : IDisposable
             DiscardQueuedOrphans();
             Interlocked.Exchange(ref _fatalWriter, 1);
             _onWriterFault?.Invoke("MDB_WAL_ASYNC", ex.Message);
+        }
+        finally
+        {
+            // Items added after the fault-time discard have no consumer, so they are retired once
+            // more after the fatal flag is set.
+            if (Volatile.Read(ref _fatalWriter) != 0)
+            {
+                DiscardQueuedOrphans();
+            }
         }
     }
 
