@@ -74,7 +74,7 @@ internal static class LorrovexWalDeletePrimaryKeyBatchPayloadCodec
         int pos = 12;
         // The name length is compared before the cast to int so a huge u32 cannot turn negative;
         // the extra 4 bytes reserve room for the key count.
-        if (nameLen > int.MaxValue || payload.Length < pos + (int)nameLen + 4)
+        if (nameLen > int.MaxValue || payload.Length - pos - 4 < (int)nameLen)
         {
             return Robotico.Result.Result.Error<(ulong, string, List<byte[]>)>(new SimpleError(
                 "DeleteRowByPrimaryKeyBatch payload truncated.", "MDB_WAL_PAYLOAD"));
@@ -97,7 +97,7 @@ internal static class LorrovexWalDeletePrimaryKeyBatchPayloadCodec
 
             var klen = System.Buffers.Binary.BinaryPrimitives.ReadUInt32LittleEndian(payload[pos..]);
             pos += 4;
-            if (klen > int.MaxValue || payload.Length < pos + (int)klen)
+            if (klen > int.MaxValue || payload.Length - pos < (int)klen)
             {
                 return Robotico.Result.Result.Error<(ulong, string, List<byte[]>)>(new SimpleError(
                     "DeleteRowByPrimaryKeyBatch key bytes truncated.", "MDB_WAL_PAYLOAD"));
