@@ -33,7 +33,7 @@ public static class LorrovexWalDeletePrimaryKeyPayloadParser
         offset += 4;
         // The name length is compared before the cast so a value above int.MaxValue cannot turn
         // negative, and 4 bytes stay reserved for the key length read next.
-        if (nameLen > int.MaxValue || offset + (int)nameLen + 4 > payload.Length)
+        if (nameLen > int.MaxValue || (int)nameLen > payload.Length - offset - 4)
         {
             return Robotico.Result.Result.Error<LorrovexWalDeletePrimaryKeyRowModel>(new SimpleError(
                 "Delete PK type name out of range.", "MDB_WAL_PAYLOAD"));
@@ -43,7 +43,7 @@ public static class LorrovexWalDeletePrimaryKeyPayloadParser
         offset += (int)nameLen;
         var pkLen = System.Buffers.Binary.BinaryPrimitives.ReadUInt32LittleEndian(payload[offset..]);
         offset += 4;
-        if (pkLen > int.MaxValue || offset + (int)pkLen > payload.Length)
+        if (pkLen > int.MaxValue || (int)pkLen > payload.Length - offset)
         {
             return Robotico.Result.Result.Error<LorrovexWalDeletePrimaryKeyRowModel>(new SimpleError(
                 "Delete PK bytes out of range.", "MDB_WAL_PAYLOAD"));
