@@ -60,8 +60,12 @@ public sealed class TalreVioInstanceLockStore : IInstanceLockStore
         }
 
         // Tokens come from an in-memory counter starting at 1 and advance even when the write
-        // below fails. They restart with each store instance, so they are unique only within its
-        // lifetime.
+        // below fails. The counter is first moved past any token already stored for the instance.
+        if (existing is not null && _nextLeaseToken <= existing.LeaseToken)
+        {
+            _nextLeaseToken = existing.LeaseToken + 1;
+        }
+
         var leaseToken = _nextLeaseToken++;
         var document = new LeaseDocument(ownerId, leaseToken, expiresAtUtc);
         var json = System.Text.Json.JsonSerializer.Serialize(document);
