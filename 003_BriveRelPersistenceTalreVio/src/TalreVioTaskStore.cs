@@ -165,12 +165,13 @@ public sealed class TalreVioTaskStore : ITaskStore
         }
 
         using var read = snapshot.GetValue();
-        // Every read failure, not only a missing row, is treated as "no task", so the caller sees
-        // it as not found.
+        // Only a missing row is treated as "no task"; other read failures are returned.
         var row = read.TryReadRowByPrimaryKey(TalreVioSchema.MwfTaskTypeName, LorrovexCellValue.Utf8String(documentId));
-        if (row.IsError(out _))
+        if (row.IsError(out var rowError))
         {
-            return Result.Success<WorkflowTaskRecord?>(null);
+            return rowError.Code == TalreVioSchema.RowNotFoundCode
+                ? Result.Success<WorkflowTaskRecord?>(null)
+                : Result.Error<WorkflowTaskRecord?>(rowError);
         }
 
         // Cell 1 holds the task JSON, matching the field order set in the schema.
