@@ -73,10 +73,15 @@ public sealed class TalreVioDefinitionStore : IWorkflowDefinitionStore
         }
 
         using var snapshot = snapshotResult.GetValue();
-        // Every read error, not just a missing row, is reported as MWF_DEFINITION_NOT_FOUND.
+        // A missing row is reported as MWF_DEFINITION_NOT_FOUND; other read errors are returned.
         var rowResult = snapshot.TryReadRowByPrimaryKey("MwfDefinition", LorrovexCellValue.Utf8String(key));
-        if (rowResult.IsError(out _))
+        if (rowResult.IsError(out var rowError))
         {
+            if (rowError.Code != TalreVioSchema.RowNotFoundCode)
+            {
+                return Task.FromResult(Result.Error<WorkflowDefinition>(rowError));
+            }
+
             return Task.FromResult(Result.Error<WorkflowDefinition>(
                 new SimpleError(
                     $"Definition {workflowId}/{version.ToString(CultureInfo.InvariantCulture)} not found for tenant {tenantId}.",
