@@ -121,6 +121,21 @@ public class RuntimeJobTests
     }
 
     [Fact]
+    public async Task A_failed_escalation_does_not_drop_the_others_due_on_the_same_tick()
+    {
+        var clock = new MovedClock();
+        var host = new RuntimeHost(clock: clock);
+        using var sla = new HumanTaskSlaEscalationService(host.Engine, host.Instances, host.Definitions, clock);
+        var id = await host.StartAsync(Workflow.Define("approval", 1).Sequence(s => s.HumanTask("approve", sla: TimeSpan.FromMinutes(5))).Build());
+        sla.ArmSla(Tenant, WorkflowInstanceId.New(), "gone", TimeSpan.FromMinutes(5));
+
+        clock.UtcNow += TimeSpan.FromMinutes(5);
+        Fails(await sla.ProcessDueEscalationsAsync(Tenant, clock.UtcNow), "MWF_INSTANCE_NOT_FOUND");
+
+        Assert.IsType<HumanTaskEscalatedEvent>((await host.HistoryAsync(id))[^1]);
+    }
+
+    [Fact]
     public async Task A_signal_releases_the_wait_and_the_next_activity_is_scheduled()
     {
         var host = new RuntimeHost();
@@ -213,6 +228,23 @@ public class RuntimeJobTests
         Ok(await completion.CompleteActivityAsync(Tenant, id, invocation, "{}"));
         Ok(await completion.CompleteActivityAsync(Tenant, id, invocation, "{}"));
 
+        Assert.Single(await host.HistoryAsync(id), e => e is ActivityCompletedEvent);
+    }
+
+    [Fact]
+    public async Task Idempotent_completion_refused_by_the_runtime_is_not_reported_as_accepted()
+    {
+        var leases = new InMemoryInstanceLockStore();
+        var host = new RuntimeHost(executionLock: new DistributedInstanceExecutionLock(leases), lockOwnerId: "host-a");
+        var id = await host.StartAsync(TwoActivities());
+        var completion = new IdempotentActivityCompletion(host.Engine, new ClaimOnceStore());
+        var invocation = host.NextDispatch().InvocationId;
+        var token = Ok(await leases.TryAcquireLeaseAsync(Tenant, id, "host-b", DateTimeOffset.UtcNow.AddMinutes(1)));
+
+        Fails(await completion.CompleteActivityAsync(Tenant, id, invocation, "{}"), "MWF_REVISION_CONFLICT");
+        Ok(await leases.ReleaseLeaseAsync(Tenant, id, "host-b", token));
+
+        Ok(await completion.CompleteActivityAsync(Tenant, id, invocation, "{}"));
         Assert.Single(await host.HistoryAsync(id), e => e is ActivityCompletedEvent);
     }
 

@@ -55,12 +55,26 @@ public class SdkTests
         Assert.Contains("Refund", imported.GetValue().Activities.Keys);
     }
 
+    [Fact]
+    public void Bpmn_export_links_flows_to_a_composite_whose_ref_starts_with_a_digit()
+    {
+        var def = Workflow.Define("w", 1).Sequence(s => s.Parallel(p => p.Activity<Pack>().Activity<Label>()).Activity<Ship>()).Build();
+        var root = (SequenceNode)def.Root;
+        def = def with { Root = root with { Children = [root.Children[0] with { NodeRef = "1p" }, root.Children[1]] } };
+
+        var imported = Bpmn20WorkflowImporter.Import(Bpmn20WorkflowExporter.Export(def).GetValue());
+
+        Assert.True(imported.IsSuccess());
+        Assert.Equal(new[] { typeof(ParallelNode), typeof(ActivityNode) }, ((SequenceNode)imported.GetValue().Root).Children.Select(c => c.GetType()));
+    }
+
     [Theory]
     [InlineData("<bpmn:process id=\"p\" isExecutable=\"true\"><bpmn:inclusiveGateway id=\"g\"/></bpmn:process>", "inclusiveGateway")]
     [InlineData("<bpmn:process id=\"p\"><bpmn:extensionElements><mw:node kind=\"process\" version=\"v2\"/></bpmn:extensionElements></bpmn:process>", "version")]
     [InlineData("<bpmn:process id=\"p\"><bpmn:startEvent id=\"s\"/><bpmn:intermediateCatchEvent id=\"t\"><bpmn:timerEventDefinition/></bpmn:intermediateCatchEvent><bpmn:sequenceFlow id=\"f\" sourceRef=\"s\" targetRef=\"t\"/></bpmn:process>", "duration")]
     [InlineData("<bpmn:process id=\"p\"><bpmn:startEvent id=\"s\"/><bpmn:subProcess id=\"l\"><bpmn:standardLoopCharacteristics loopMaximum=\"0\"/></bpmn:subProcess><bpmn:sequenceFlow id=\"f\" sourceRef=\"s\" targetRef=\"l\"/></bpmn:process>", "maxIterations")]
     [InlineData("<bpmn:process id=\"p\"", "corrupt")]
+    [InlineData("<bpmn:process id=\"p\"><bpmn:startEvent id=\"s\"/><bpmn:userTask id=\"u\"><bpmn:extensionElements><mw:node kind=\"humanTask\" sla=\"soon\"/></bpmn:extensionElements></bpmn:userTask><bpmn:sequenceFlow id=\"f\" sourceRef=\"s\" targetRef=\"u\"/></bpmn:process>", "SLA")]
     public void Bpmn_import_refuses_what_it_cannot_execute(string process, string hint)
     {
         var xml = "<bpmn:definitions xmlns:bpmn=\"http://www.omg.org/spec/BPMN/20100524/MODEL\" xmlns:mw=\"https://robotico.dev/briverel/bpmn\">"

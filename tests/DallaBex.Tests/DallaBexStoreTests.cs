@@ -180,4 +180,16 @@ public sealed class DallaBexStoreTests : IDisposable
         Ok(await locks.ReleaseLeaseAsync(A, Id, "w1", token));
         Ok(await locks.TryAcquireLeaseAsync(A, Id, "w2", later));
     }
+
+    [Fact]
+    public async Task A_release_with_a_token_from_before_reopen_leaves_the_renewed_lease()
+    {
+        var later = DateTimeOffset.UtcNow.AddMinutes(5);
+        var token = Ok(await new DallaBexInstanceLockStore(Open().Database).TryAcquireLeaseAsync(A, Id, "w1", later));
+
+        var locks = new DallaBexInstanceLockStore(Reopen().Database);
+        Ok(await locks.TryAcquireLeaseAsync(A, Id, "w1", later));
+        Ok(await locks.ReleaseLeaseAsync(A, Id, "w1", token));
+        Assert.Equal(BriveRelErrors.RevisionConflict, CodeOf(await locks.TryAcquireLeaseAsync(A, Id, "w2", later)));
+    }
 }
