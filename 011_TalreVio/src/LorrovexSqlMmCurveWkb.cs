@@ -761,8 +761,10 @@ internal static class LorrovexSqlMmCurveWkb
         bool includeStart)
     {
         // Collinear or coincident control points have no circumcircle. The arc is then kept as the
-        // straight polyline p1, p2, with p0 added first when includeStart is set.
-        if (!TryCircumcircle(p0, p1, p2, out var cx, out var cy, out var r))
+        // straight polyline p1, p2, with p0 added first when includeStart is set. A triple that
+        // ends where it starts is a full circle.
+        if (!TryCircumcircle(p0, p1, p2, out var cx, out var cy, out var r)
+            && !TryFullCircle(p0, p1, p2, out cx, out cy, out r))
         {
             if (includeStart)
             {
@@ -867,6 +869,23 @@ internal static class LorrovexSqlMmCurveWkb
         // A zero radius would make every arc angle undefined, so it is reported as having no
         // circle.
         return r > 0;
+    }
+
+    private static bool TryFullCircle(
+        NetTopologySuite.Geometries.Coordinate a,
+        NetTopologySuite.Geometries.Coordinate b,
+        NetTopologySuite.Geometries.Coordinate c,
+        out double cx,
+        out double cy,
+        out double r)
+    {
+        // With the end equal to the start, the start and middle points are the ends of a diameter.
+        cx = (a.X + b.X) / 2;
+        cy = (a.Y + b.Y) / 2;
+        var dx = a.X - cx;
+        var dy = a.Y - cy;
+        r = Math.Sqrt(dx * dx + dy * dy);
+        return a.X == c.X && a.Y == c.Y && r > 0;
     }
 
     private static void AppendPath(
