@@ -1,3 +1,4 @@
+using System.Buffers.Binary;
 using NetTopologySuite.Geometries;
 using Robotico.Result;
 using ValmeDor;
@@ -72,5 +73,33 @@ public class GeometryTests
 
         // A circular string with an even number of points is refused.
         Assert.True(LorrovexSqlMmCurveWkb.TryBuildCircularString([(0, 0), (1, 1), (2, 0), (3, 1)]).IsError(out _));
+    }
+
+    [Fact]
+    public void SqlMmCurve_FullCircleRing_DensifiesToTheDisc()
+    {
+        // An arc that ends where it starts is a full circle; (2, 0) is the far end of its diameter.
+        byte[] circle = Ok(LorrovexSqlMmCurveWkb.TryBuildCircularString([(0, 0), (2, 0), (0, 0)]));
+        LorrovexCellValue polygon = Ok(LorrovexCellValue.TryCurvePolygon([circle]));
+
+        Geometry dense = Ok(polygon.TryDensifyCurve(segmentsPerArc: 32));
+        Assert.True(Math.Abs(dense.Area - Math.PI) < 0.05);
+    }
+
+    [Fact]
+    public void IsoWkbWithZ_IsAcceptedForItsMultiWire()
+    {
+        // ISO MultiPoint Z (type 1004) holding one Point Z (type 1001).
+        var wkb = new byte[38];
+        wkb[0] = 1;
+        BinaryPrimitives.WriteUInt32LittleEndian(wkb.AsSpan(1), 1004);
+        BinaryPrimitives.WriteUInt32LittleEndian(wkb.AsSpan(5), 1);
+        wkb[9] = 1;
+        BinaryPrimitives.WriteUInt32LittleEndian(wkb.AsSpan(10), 1001);
+        BinaryPrimitives.WriteDoubleLittleEndian(wkb.AsSpan(14), 1);
+        BinaryPrimitives.WriteDoubleLittleEndian(wkb.AsSpan(22), 2);
+        BinaryPrimitives.WriteDoubleLittleEndian(wkb.AsSpan(30), 3);
+
+        Ok(LorrovexCellValue.TryGeometryFromWkb(ValmeDorType.MultiPoint, wkb));
     }
 }
