@@ -118,7 +118,7 @@ internal static class LorrovexBinaryJournalLineCodec
         offset += 4;
         // A 32-bit length of 2^31 or more becomes negative after the cast, and that is rejected
         // here.
-        if (len < 0 || offset + len > body.Length)
+        if (len < 0 || len > body.Length - offset)
         {
             return false;
         }
