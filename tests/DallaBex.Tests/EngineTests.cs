@@ -556,4 +556,49 @@ public sealed class EngineTests : IDisposable
         Assert.Throws<LorrovexPersistenceException>(() => Open());
         Assert.Equal("plaintext-marker-b", Open(encryption: Key(1)).GetCollection("c").TryGetById("b")!.Value.GetProperty("s").GetString());
     }
+
+    [Fact]
+    public void Large_InsertMany_after_a_delete_keeps_every_document_and_the_delete()
+    {
+        var db = Open();
+        var c = db.GetCollection("c");
+        c.InsertMany(Enumerable.Range(0, 400).Select(i => new LorrovexCollectionUtf8Entry($"a{i:D3}", Doc("{}"))).ToList());
+        c.Delete("a300");
+        // A batch of 1024 rows or more, and larger than the directory tree, rebuilds that tree.
+        c.InsertMany(Enumerable.Range(0, 1100).Select(i => new LorrovexCollectionUtf8Entry($"b{i:D4}", Doc("{}"))).ToList());
+
+        Assert.Equal(1499, c.EnumerateDocumentIds().Count);
+        Assert.DoesNotContain("a300", c.EnumerateDocumentIds());
+        Assert.Equal(1499, Reopen(db).GetCollection("c").EnumerateDocumentIds().Count);
+    }
+
+    [Fact]
+    public void Delete_after_PackToSingleFile_shrinks_the_packed_primary_and_reopens()
+    {
+        var db = Open();
+        var c = db.GetCollection("c");
+        for (var i = 0; i < 5; i++)
+        {
+            c.InsertUtf8($"d{i}", Doc($"{{\"n\":{i}}}"));
+        }
+
+        ((LorrovexDatabase)db).PackToSingleFile();
+        c.Delete("d1");
+
+        c = Reopen(db).GetCollection("c");
+        Assert.Equal(["d0", "d2", "d3", "d4"], c.EnumerateDocumentIds());
+        Assert.Equal(4, N(c, "d4"));
+    }
+
+    [Fact]
+    public void Dotted_index_field_ignores_a_later_top_level_property_of_the_same_name()
+    {
+        var db = Open();
+        db.RegisterSecondaryIndex("c", "a.b", new LorrovexSecondaryIndexOptions());
+        var c = db.GetCollection("c");
+        c.InsertUtf8("x", Doc("{\"a\":{\"z\":1},\"b\":7}"));
+        c.InsertUtf8("y", Doc("{\"a\":{\"b\":7}}"));
+
+        Assert.Equal(["y"], db.FindDocuments("c", "a.b", LorrovexIndexedFieldQuery.EqualToInt64(7)));
+    }
 }
