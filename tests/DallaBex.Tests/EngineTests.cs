@@ -601,4 +601,30 @@ public sealed class EngineTests : IDisposable
 
         Assert.Equal(["y"], db.FindDocuments("c", "a.b", LorrovexIndexedFieldQuery.EqualToInt64(7)));
     }
+
+    [Fact]
+    public void Whole_file_encrypted_primary_stays_readable_after_a_write()
+    {
+        LorrovexOpenOptions Options(LorrovexEncryptionAtRestOptions? encryption) =>
+            new() { DatabaseFilePath = DbPath, CreateIfNotExists = true, SingleFileVolume = false, EncryptionAtRest = encryption };
+        using (var plain = LorrovexDatabaseFactory.OpenOrCreate(Options(null)))
+        {
+            for (var i = 0; i < 4; i++)
+            {
+                plain.GetCollection("c").InsertUtf8($"d{i}", Doc($"{{\"s\":\"{new string((char)('a' + i), 40_000)}\"}}"));
+            }
+        }
+
+        // Version 1 layout: magic, version, key id, then the whole primary as one AES-GCM seal.
+        var key = Enumerable.Repeat((byte)1, 32).ToArray();
+        File.WriteAllBytes(DbPath, [.. "MENC"u8, 1, 0, 0, 0, 1, 0, (byte)'k', .. LorrovexAesGcmSeal.Seal(key, File.ReadAllBytes(DbPath), "DALLABEX-PRIMARY-V1k"u8)]);
+        using (var db = LorrovexDatabaseFactory.OpenOrCreate(Options(Key(1))))
+        {
+            db.GetCollection("c").InsertUtf8("e", Doc("{\"s\":\"x\"}"));
+        }
+
+        using var reopened = LorrovexDatabaseFactory.OpenOrCreate(Options(Key(1)));
+        Assert.Equal(["d0", "d1", "d2", "d3", "e"], reopened.GetCollection("c").EnumerateDocumentIds());
+        Assert.All(Enumerable.Range(0, 4), i => Assert.Equal(new string((char)('a' + i), 40_000), reopened.GetCollection("c").TryGetById($"d{i}")!.Value.GetProperty("s").GetString()));
+    }
 }
