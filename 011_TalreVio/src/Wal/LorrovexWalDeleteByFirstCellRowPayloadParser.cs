@@ -30,7 +30,7 @@ public static class LorrovexWalDeleteByFirstCellRowPayloadParser
         o += 4;
         // The uint is checked against int.MaxValue before casting, so a huge length cannot become
         // negative and pass the bounds test.
-        if (nameByteLen > int.MaxValue || o + (int)nameByteLen + 4 > payload.Length)
+        if (nameByteLen > int.MaxValue || (int)nameByteLen > payload.Length - o - 4)
         {
             return Result.Error<LorrovexWalDeleteByFirstCellRowModel>(new SimpleError(
                 "Delete type name out of range.",
