@@ -26,8 +26,8 @@ internal static class LorrovexWalIndexPostingDeltaPayloadCodec
         BinaryPrimitives.WriteUInt32LittleEndian(u32, (uint)ops.Count);
         ms.Write(u32);
 
-        // Index keys are encoded into this fixed 512-byte buffer, so a key whose encoding does not
-        // fit fails in TryWriteIndexKey and Build throws.
+        // Index keys are encoded into this 512-byte buffer; a longer key is encoded into a buffer
+        // as large as live indexing accepts, and only a key that still does not fit makes Build throw.
         Span<byte> keyScratch = stackalloc byte[512];
 
         foreach (LorrovexIndexPostingWalOp op in ops)
@@ -37,6 +37,12 @@ internal static class LorrovexWalIndexPostingDeltaPayloadCodec
             WriteUtf8(ms, op.IndexSignature);
 
             Result<int> keyLenRes = LorrovexIndexPostingsV1WireCodec.TryWriteIndexKey(op.FirstKey, keyScratch);
+            if (keyLenRes.IsError(out _) && keyScratch.Length < 65536)
+            {
+                keyScratch = new byte[65536];
+                keyLenRes = LorrovexIndexPostingsV1WireCodec.TryWriteIndexKey(op.FirstKey, keyScratch);
+            }
+
             if (!keyLenRes.IsSuccess(out int keyLen, out IError? keyErr))
             {
                 throw new InvalidOperationException(keyErr?.Message ?? "Index key encode failed for WAL index delta.");
