@@ -18,9 +18,8 @@ internal static class LorrovexWalBulkDeleteByIndexPrefixPayloadCodec
     /// </summary>
     internal static int GetPayloadByteLength(string logicalTypeName, LorrovexCellValue firstKey)
     {
-        // Keys are encoded into a fixed 256-byte stack buffer, so a key longer than that fails to
-        // encode.
-        Span<byte> scratch = stackalloc byte[256];
+        // Keys are encoded into a buffer as large as live indexing accepts, the same as in Build.
+        Span<byte> scratch = new byte[65536];
         Result<int> keyRes = LorrovexIndexPostingsV1WireCodec.TryWriteIndexKey(firstKey, scratch);
         int keyLen = keyRes.IsSuccess(out int kl, out _) ? kl : 0;
         // For example, type name "Ab" and a 5-byte key give 8 + 4 + 2 + 2 + 4 + 5 = 25 bytes.
@@ -29,7 +28,7 @@ internal static class LorrovexWalBulkDeleteByIndexPrefixPayloadCodec
 
     internal static byte[] Build(ulong txnId, string logicalTypeName, ushort fieldOrdinal, LorrovexCellValue firstKey)
     {
-        Span<byte> scratch = stackalloc byte[256];
+        Span<byte> scratch = new byte[65536];
         Result<int> keyRes = LorrovexIndexPostingsV1WireCodec.TryWriteIndexKey(firstKey, scratch);
         // An unencodable key throws rather than journaling a record that TryParse would reject.
         if (!keyRes.IsSuccess(out int keyLen, out Robotico.Result.Errors.IError? err))
