@@ -127,10 +127,10 @@ internal static class LorrovexIndexPostingsV1WireCodec
                 new SimpleError("Unsupported index postings section version.", "MDB_INDEX_POSTINGS"));
         }
 
-        // The length field is unsigned on disk, so a value above int.MaxValue makes the checked
-        // cast throw OverflowException rather than return an error result. The exact-length
-        // comparison below then rejects both trailing bytes and a short section.
-        int payloadLength = checked((int)BinaryPrimitives.ReadUInt32LittleEndian(sectionBytes[12..]));
+        // The length field is unsigned on disk and is kept as a long, so a value above
+        // int.MaxValue fails the exact-length comparison below, which also rejects both trailing
+        // bytes and a short section.
+        long payloadLength = BinaryPrimitives.ReadUInt32LittleEndian(sectionBytes[12..]);
         uint storedCrc = BinaryPrimitives.ReadUInt32LittleEndian(sectionBytes[16..]);
         if (sectionBytes.Length != 20 + payloadLength)
         {
@@ -138,7 +138,7 @@ internal static class LorrovexIndexPostingsV1WireCodec
                 new SimpleError("Index postings section length mismatch.", "MDB_INDEX_POSTINGS"));
         }
 
-        ReadOnlySpan<byte> payload = sectionBytes.Slice(20, payloadLength);
+        ReadOnlySpan<byte> payload = sectionBytes.Slice(20, (int)payloadLength);
         // The CRC covers only the payload, not the header. A damaged version or length field is
         // caught by the checks above instead.
         if (LorrovexIeeeCrc32.Compute(payload) != storedCrc)
