@@ -112,9 +112,9 @@ internal static class LorrovexLeadingInt32PrimaryKeyMapsV1WireCodec
                     ErrorSeverity.Fatal));
         }
 
-        // A declared length above int.MaxValue throws OverflowException instead of returning an
-        // error.
-        var payloadLength = checked((int)BinaryPrimitives.ReadUInt32LittleEndian(sectionBytes[12..]));
+        // The declared length is kept as a long, so a length above int.MaxValue fails the length
+        // check below as an error.
+        long payloadLength = BinaryPrimitives.ReadUInt32LittleEndian(sectionBytes[12..]);
         var declaredCrc = BinaryPrimitives.ReadUInt32LittleEndian(sectionBytes[16..]);
         // The span must be exactly header plus payload. Trailing bytes after the payload are
         // rejected, not ignored, so callers must slice the section precisely.
@@ -127,7 +127,7 @@ internal static class LorrovexLeadingInt32PrimaryKeyMapsV1WireCodec
                     ErrorSeverity.Fatal));
         }
 
-        var payload = sectionBytes.Slice(LorrovexLeadingInt32PrimaryKeyMapsSectionConstants.SectionHeaderByteLength, payloadLength);
+        var payload = sectionBytes.Slice(LorrovexLeadingInt32PrimaryKeyMapsSectionConstants.SectionHeaderByteLength, (int)payloadLength);
         // The CRC covers only the payload, matching WrapSection; header fields are protected only
         // by the magic, version and length checks.
         if (LorrovexIeeeCrc32.Compute(payload) != declaredCrc)
