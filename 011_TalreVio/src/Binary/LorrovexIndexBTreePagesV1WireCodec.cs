@@ -100,9 +100,9 @@ internal static class LorrovexIndexBTreePagesV1WireCodec
                 "Unsupported index B+tree page section version.", "MDB_INDEX_BTREE", ErrorSeverity.Unrecoverable));
         }
 
-        // checked makes a length above int.MaxValue throw OverflowException instead of turning
-        // negative.
-        int payloadLength = checked((int)BinaryPrimitives.ReadUInt32LittleEndian(section.Slice(12, 4)));
+        // The length is kept as a long, so a length above int.MaxValue fails the length check
+        // below instead of turning negative.
+        long payloadLength = BinaryPrimitives.ReadUInt32LittleEndian(section.Slice(12, 4));
         uint crc = BinaryPrimitives.ReadUInt32LittleEndian(section.Slice(16, 4));
         // Requires an exact length match, so trailing bytes after the payload count as an error,
         // not padding.
@@ -116,7 +116,7 @@ internal static class LorrovexIndexBTreePagesV1WireCodec
         // the CRC over a span of those same bytes rather than copying them out.
         ReadOnlyMemory<byte> payloadMemory = sectionBytes.Slice(
             LorrovexIndexBTreePagesSectionConstants.SectionHeaderByteLength,
-            payloadLength);
+            (int)payloadLength);
         if (LorrovexIeeeCrc32.Compute(payloadMemory.Span) != crc)
         {
             return Result.Error<Dictionary<string, Dictionary<string, Index.LorrovexIndexBPlusTree>>>(new SimpleError(
