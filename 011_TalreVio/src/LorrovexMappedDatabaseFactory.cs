@@ -397,10 +397,10 @@ public static class LorrovexMappedDatabaseFactory
 
         var headerBytes = new byte[headerLen];
         accessor.ReadArray(sectionStart, headerBytes, 0, headerLen);
-        var wireSectionByteLength =
-            checked((int)BinaryPrimitives.ReadUInt32LittleEndian(headerBytes.AsSpan(12)));
+        long wireSectionByteLength = BinaryPrimitives.ReadUInt32LittleEndian(headerBytes.AsSpan(12));
         // Example: a payload length of 80 gives a total of 100 bytes, header included, which must
-        // end within FilePayloadLengthBytes.
+        // end within FilePayloadLengthBytes. The sum is a long, so a length above int.MaxValue
+        // fails this check.
         var totalLength = headerLen + wireSectionByteLength;
         if (sectionStart + totalLength > (long)header.FilePayloadLengthBytes)
         {
@@ -412,7 +412,7 @@ public static class LorrovexMappedDatabaseFactory
         headerBytes.CopyTo(fullSection.AsSpan(0, headerLen));
         if (wireSectionByteLength > 0)
         {
-            accessor.ReadArray(sectionStart + headerLen, fullSection, headerLen, wireSectionByteLength);
+            accessor.ReadArray(sectionStart + headerLen, fullSection, headerLen, (int)wireSectionByteLength);
         }
 
         var tcResult = LorrovexTypeCardinalityV1WireCodec.TryValidateAndExtractCounts(
@@ -420,7 +420,7 @@ public static class LorrovexMappedDatabaseFactory
         if (!tcResult.IsSuccess(out ReadOnlyMemory<ulong> counts, out IError? tcErr))
             return Result.Error<(ReadOnlyMemory<ulong>, int)>(tcErr);
 
-        return Result.Success((counts, totalLength));
+        return Result.Success((counts, (int)totalLength));
     }
 
     /// <summary>
@@ -447,8 +447,9 @@ public static class LorrovexMappedDatabaseFactory
         // must be at most 20 bytes.
         if (!prefix.AsSpan()[..magic.Length].SequenceEqual(magic)) return false;
 
-        var payloadLen = checked((int)BinaryPrimitives.ReadUInt32LittleEndian(prefix.AsSpan(12)));
-        var totalLen = 20 + payloadLen;
+        // The sum is a long, so a length above int.MaxValue overruns below and the section is
+        // skipped.
+        var totalLen = 20L + BinaryPrimitives.ReadUInt32LittleEndian(prefix.AsSpan(12));
         // Checked against both the declared payload and the mapped length, since either one can be
         // the smaller.
         if (sectionStart + totalLen > (long)header.FilePayloadLengthBytes ||
@@ -458,9 +459,9 @@ public static class LorrovexMappedDatabaseFactory
         }
 
         var full = new byte[totalLen];
-        accessor.ReadArray(sectionStart, full, 0, totalLen);
+        accessor.ReadArray(sectionStart, full, 0, (int)totalLen);
         sectionBytes = full;
-        nextStart = sectionStart + totalLen;
+        nextStart = sectionStart + (int)totalLen;
         return true;
     }
 }
