@@ -320,6 +320,25 @@ public sealed class LiveDatabaseTests : IDisposable
         Assert.Equal(["b"], ReadAll(reopened).Keys);
     }
 
+    [Theory]
+    [InlineData(300)]
+    [InlineData(600)]
+    public void A_long_indexed_value_commits_checkpoints_and_is_bulk_deleted_by_its_index(int length)
+    {
+        var group = LorrovexCellValue.Utf8String(new string('g', length));
+        using (var db = Create())
+        {
+            Commit(db, Indexed, [LorrovexCellValue.Utf8String("a"), group, LorrovexCellValue.UInt64(1)], Row("b", "g2", 2));
+            Assert.True(db.TryCheckpoint(new LorrovexCheckpointOptions()).IsSuccess());
+            using var tx = db.TryBeginWriteTransaction().GetValue();
+            Assert.Equal(1, tx.TryBulkDeleteRowsWhere(new LorrovexBulkDeletePredicate(Indexed, 1, group)).GetValue());
+            Assert.True(tx.Commit().IsSuccess());
+        }
+
+        using var reopened = Open();
+        Assert.Equal(["b"], ReadAll(reopened, Indexed).Keys);
+    }
+
     [Fact]
     public void Int32_batches_insert_update_and_delete_and_the_int32_sums_and_counts_follow_them()
     {
