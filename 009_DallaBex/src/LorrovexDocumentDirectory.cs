@@ -942,6 +942,12 @@ internal sealed partial class LorrovexDocumentDirectory
 
     internal void UnindexEquality(string collection, string field, string id)
     {
+        if (_indexBatch != null)
+        {
+            DropQueuedEquality(collection, field, id);
+            byte[] revKey = ReverseEqualityKeyUtf8(collection, field, id);
+            _indexBatch.RemoveAll(r => r.Key.AsSpan().SequenceEqual(revKey));
+        }
         if (_tree.TryGet(ReverseEqualityKey(collection, field, id), out var raw)
             && raw is { Length: > 0 })
         {
@@ -1190,7 +1196,36 @@ internal sealed partial class LorrovexDocumentDirectory
         string id)
     {
         string revKey = ReverseCompoundKey(collection, eqField, sortField, descending, id);
-        if (_tree.TryGet(revKey, out var raw) && raw is { Length: > 0 })
+        if (_indexBatch != null)
+        {
+            // Rows queued earlier in the open batch are not in the tree yet, so they are dropped
+            // from the batch by the latest queued reverse row.
+            byte[] revUtf8 = Encoding.UTF8.GetBytes(revKey);
+            int last = _indexBatch.FindLastIndex(r => r.Key.AsSpan().SequenceEqual(revUtf8));
+            if (last >= 0)
+            {
+                foreach (string key in CompoundKeysFromReverse(_indexBatch[last].Value, collection, eqField, descending, id))
+                {
+                    byte[] fwd = Encoding.UTF8.GetBytes(key);
+                    _indexBatch.RemoveAll(r => r.Key.AsSpan().SequenceEqual(fwd));
+                }
+                _indexBatch.RemoveAll(r => r.Key.AsSpan().SequenceEqual(revUtf8));
+            }
+        }
+        if (_tree.TryGet(revKey, out var raw))
+        {
+            foreach (string key in CompoundKeysFromReverse(raw, collection, eqField, descending, id))
+            {
+                _tree.Remove(key);
+            }
+        }
+        _tree.Remove(revKey);
+    }
+
+    private static List<string> CompoundKeysFromReverse(byte[]? raw, string collection, string eqField, bool descending, string id)
+    {
+        var keys = new List<string>();
+        if (raw is { Length: > 0 })
         {
             string text = Encoding.UTF8.GetString(raw);
             int sep = text.LastIndexOf('\n');
@@ -1200,11 +1235,11 @@ internal sealed partial class LorrovexDocumentDirectory
             {
                 foreach (string canon in text[..sep].Split('\x1E'))
                 {
-                    _tree.Remove(CompoundKey(collection, eqField, canon, descending, sort, id));
+                    keys.Add(CompoundKey(collection, eqField, canon, descending, sort, id));
                 }
             }
         }
-        _tree.Remove(revKey);
+        return keys;
     }
 
     internal List<string> FindCompoundWindow(
