@@ -627,4 +627,101 @@ public sealed class EngineTests : IDisposable
         Assert.Equal(["d0", "d1", "d2", "d3", "e"], reopened.GetCollection("c").EnumerateDocumentIds());
         Assert.All(Enumerable.Range(0, 4), i => Assert.Equal(new string((char)('a' + i), 40_000), reopened.GetCollection("c").TryGetById($"d{i}")!.Value.GetProperty("s").GetString()));
     }
+
+    [Fact]
+    public async Task Change_feed_returns_whole_commits_and_keeps_async_secure_writes()
+    {
+        var db = (LorrovexDatabase)Open();
+        await db.GetAsyncCollection("c").InsertUtf8Async("a", Doc("{}"));
+        using (var batch = db.BeginWriteBatch())
+        {
+            batch.UpsertUtf8("c", "b", Doc("{}"));
+            batch.UpsertUtf8("c", "c", Doc("{}"));
+            batch.Commit();
+        }
+
+        db.GetCollection("c").InsertUtf8("d", Doc("{}"));
+        var first = db.ReadChanges(new LorrovexChangeCursor(0), maxEntries: 2);
+        Assert.Equal(["a", "b", "c"], first.Select(r => r.DocumentId));
+        Assert.Equal(["d"], db.ReadChanges(new LorrovexChangeCursor(first[^1].Sequence), maxEntries: 1).Select(r => r.DocumentId));
+    }
+
+    [Fact]
+    public void InsertMany_with_a_repeated_id_leaves_no_stale_index_rows_and_a_failed_one_no_lost_collection()
+    {
+        var db = (LorrovexDatabase)Open();
+        db.RegisterSecondaryIndex("c", "s", new LorrovexSecondaryIndexOptions());
+        db.RegisterCompoundIndex("c", "k", "n");
+        var c = db.GetCollection("c");
+        c.InsertMany([new("a", Doc("{\"s\":\"x\",\"k\":\"x\",\"n\":1}")), new("a", Doc("{\"s\":\"y\",\"k\":\"y\",\"n\":2}"))]);
+        c.InsertMany([new("b", Doc("{\"s\":\"x\",\"k\":\"x\",\"n\":1}")), new("b", Doc("{}"))]);
+        var n = db.GetCollection("n");
+        Assert.Throws<LorrovexPersistenceException>(() => n.InsertMany([new("a", Doc("{}")), new("b", Doc("[1]"))]));
+        n.InsertUtf8("c", Doc("{}"));
+
+        db = (LorrovexDatabase)Reopen(db);
+        Assert.Empty(db.Query("c").WhereEq("s", "x").ToIds());
+        Assert.Equal(["a"], db.Query("c").WhereEq("s", "y").ToIds());
+        Assert.Empty(db.FindSecondaryIndexIdsOrderedByInt64Field("c", "k", LorrovexIndexedFieldQuery.EqualToJsonString("x"), "n", false, 0, 10));
+        Assert.Equal(["c", "n"], db.EnumerateCollectionNames());
+    }
+
+    [Fact]
+    public void Query_with_an_or_clause_pages_in_ordinal_order()
+    {
+        var db = Open();
+        db.RegisterSecondaryIndex("c", "s", new LorrovexSecondaryIndexOptions());
+        db.GetCollection("c").InsertUtf8("a", Doc("{\"s\":\"y\"}"));
+        db.GetCollection("c").InsertUtf8("b", Doc("{\"s\":\"x\"}"));
+
+        Assert.Equal(["a"], db.Query("c").Where("{\"$or\":[{\"s\":\"x\"},{\"s\":\"y\"}]}"u8).Limit(1).ToIds());
+    }
+
+    [Theory]
+    [InlineData(false)]
+    [InlineData(true)]
+    public async Task SetStringField_keeps_a_value_over_65535_bytes_through_a_crash(bool viaAsync)
+    {
+        var db = (LorrovexDatabase)Open(LorrovexWriteDurability.Fast);
+        db.GetCollection("c").InsertUtf8("a", Doc("{\"s\":\"t\",\"n\":1}"));
+        var big = new string('q', 70000);
+        if (viaAsync)
+        {
+            await db.GetAsyncCollection("c").SetStringFieldAsync("a", "s", big);
+        }
+        else
+        {
+            db.GetCollection("c").SetStringField("a", "s", big);
+        }
+
+        var c = Reopen(db, crash: true).GetCollection("c");
+        Assert.Equal(big, c.TryGetById("a")!.Value.GetProperty("s").GetString());
+        Assert.Equal(1, N(c, "a"));
+    }
+
+    [Fact]
+    public async Task Fast_batches_among_concurrent_single_writes_do_not_deadlock()
+    {
+        var db = Open(LorrovexWriteDurability.Fast);
+        // Disposed here rather than by the fixture, which would hang on a deadlocked database.
+        _open.Remove(db);
+        var c = db.GetCollection("c");
+        await Task.WhenAll(Enumerable.Range(0, 4).Select(t => Task.Run(() =>
+        {
+            for (var i = 0; i < 100; i++)
+            {
+                if (i % 10 == 0)
+                {
+                    c.InsertMany([new($"m{t}-{i:D2}", Doc("{}"))]);
+                }
+                else
+                {
+                    c.InsertUtf8($"t{t}-{i:D2}", Doc("{}"));
+                }
+            }
+        }))).WaitAsync(TimeSpan.FromSeconds(30));
+
+        Assert.Equal(400, c.EnumerateDocumentIds().Count);
+        db.Dispose();
+    }
 }
