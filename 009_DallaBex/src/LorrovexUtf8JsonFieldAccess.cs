@@ -158,6 +158,7 @@ internal static class LorrovexUtf8JsonFieldAccess
                     continue;
                 }
 
+                hot.RemoveField(collectionName, documentId, name);
                 reader.Skip();
             }
         }
