@@ -5,18 +5,18 @@ using Robotico.Result.Errors;
 
 namespace BriveRel.Runtime.Handlers;
 
-/// 开发母语：外部壳层用业务动词，不触碰 history / revision；对齐 architecture §16.5.1；P9。
+/// <summary>Outer-shell lifecycle commands named by business verbs; callers never deal with history or revisions.</summary>
 internal sealed class WorkflowLifecycleCommands
 {
     private WorkflowCommandDependencies dependencies;
 
-    /// 开发母语：生命周期命令依赖共享载入与持久化协作者；P9。
+    /// <summary>Lifecycle commands rely on the shared loading and persistence collaborators.</summary>
     public WorkflowLifecycleCommands(WorkflowCommandDependencies deps)
     {
         dependencies = deps;
     }
 
-    /// 开发母语：按 pending signal 模型入队投递；终止态与非等待态均硬拒绝。
+    /// <summary>Delivers a signal under the pending-signal model; terminal instances and instances not waiting for it are refused.</summary>
     internal async Task<Result> SignalAsync(TenantId tenantId, WorkflowInstanceId instanceId, string signalName, string payloadJson, CancellationToken cancellationToken)
     {
         Result<LoadedInstanceContext> loaded = await dependencies.LoadCommandContextAsync(tenantId, instanceId, cancellationToken).ConfigureAwait(false);
@@ -52,7 +52,7 @@ internal sealed class WorkflowLifecycleCommands
         return await dependencies.TickFromAsync(tenantId, instanceId, context.Definition, appended.GetValue(), cancellationToken).ConfigureAwait(false);
     }
 
-    /// 开发母语：业务入口触发定时器；校验挂起句柄后记录触发事件并继续推进。
+    /// <summary>Business entry point that fires a timer; after checking the timer is pending, records the fired event and advances the instance.</summary>
     internal async Task<Result> FireTimerAsync(TenantId tenantId, WorkflowInstanceId instanceId, string timerId, CancellationToken cancellationToken)
     {
         Result<LoadedInstanceContext> loaded = await dependencies.LoadCommandContextAsync(tenantId, instanceId, cancellationToken).ConfigureAwait(false);
@@ -83,7 +83,7 @@ internal sealed class WorkflowLifecycleCommands
         return await dependencies.TickFromAsync(tenantId, instanceId, context.Definition, appended.GetValue(), cancellationToken).ConfigureAwait(false);
     }
 
-    /// 开发母语：取消实例并进入终态；已取消实例幂等跳过，其余终止态硬拒绝。
+    /// <summary>Cancels the instance into its terminal state; an already-cancelled instance is skipped idempotently, other terminal states are refused.</summary>
     internal async Task<Result> CancelAsync(TenantId tenantId, WorkflowInstanceId instanceId, string? reason, CancellationToken cancellationToken)
     {
         Result<LoadedInstanceContext> loaded = await dependencies.LoadCommandContextAsync(tenantId, instanceId, cancellationToken).ConfigureAwait(false);
@@ -122,7 +122,7 @@ internal sealed class WorkflowLifecycleCommands
         return Result.Success();
     }
 
-    /// 开发母语：Signal 入队前校验实例态与 pending wait；P4,P6。
+    /// <summary>Checks the instance status and pending signal wait before a signal is accepted.</summary>
     private static Result AcceptSignal(InterpreterState state, string signalName)
     {
         // The terminal check comes first, so a finished instance reports the terminal code even if
@@ -143,7 +143,7 @@ internal sealed class WorkflowLifecycleCommands
         return Result.Error(new SimpleError(reason, "MWF_INTERPRETER_INVARIANT"));
     }
 
-    /// 开发母语：检查终止态与 pending timer 列表；P4,P6。
+    /// <summary>Checks for a terminal status and for the timer in the pending timer list.</summary>
     private static Result AcceptTimer(InterpreterState state, WorkflowInstanceId instanceId, string timerId)
     {
         if (WorkflowHistoryMapper.IsTerminalStatus(state.Status))
@@ -159,7 +159,7 @@ internal sealed class WorkflowLifecycleCommands
         return Result.Error(new SimpleError($"Timer {timerId} is not pending on instance {instanceId}.", "MWF_INTERPRETER_INVARIANT"));
     }
 
-    /// 开发母语：已取消实例幂等跳过，其余终止态硬拒绝；P4,P6。
+    /// <summary>Accepts an already-cancelled instance idempotently; refuses other terminal states.</summary>
     private static Result AcceptCancel(InterpreterState state)
     {
         // Cancelled is checked before the general terminal test so that cancelling twice is
