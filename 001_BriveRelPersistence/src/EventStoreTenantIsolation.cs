@@ -5,7 +5,7 @@ namespace BriveRel.Persistence;
 
 /// <summary>
 /// Shared helpers so every event store provider rejects cross-tenant reuse of an instance id
-/// with the same error code and message as the in-memory reference implementation (MWF-T76).
+/// with the same error code and message as the in-memory reference implementation.
 /// </summary>
 public static class EventStoreTenantIsolation
 {
