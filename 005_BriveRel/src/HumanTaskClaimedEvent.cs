@@ -13,8 +13,7 @@ public sealed record HumanTaskClaimedEvent : HistoryEvent
 
     /// <summary>
     /// Identity that claimed the task. Recording or comparing this value is
-    /// deliberately separate from authorization policy (INV-014,
-    /// task-producer § 1.4).
+    /// deliberately separate from authorization policy.
     /// </summary>
     public required string Assignee { get; init; }
 }

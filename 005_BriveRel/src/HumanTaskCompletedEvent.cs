@@ -14,7 +14,7 @@ public sealed record HumanTaskCompletedEvent : HistoryEvent
 
     /// <summary>
     /// JSON encoding of the submission matching the reserved completion result
-    /// contract for the task (INV-015, task-producer § 2.2). Carried as a
+    /// contract for the task. Carried as a
     /// string so the base set stays free of host-defined result types.
     /// </summary>
     public required string ResultJson { get; init; }

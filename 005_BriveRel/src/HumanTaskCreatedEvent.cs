@@ -3,7 +3,7 @@ namespace BriveRel;
 /// <summary>
 /// Records that a pending user task came into existence, suspending the
 /// workflow instance until a typed completion is submitted through the client
-/// surface (INV-013, task-producer § 1.1).
+/// surface.
 /// </summary>
 public sealed record HumanTaskCreatedEvent : HistoryEvent
 {

@@ -1,10 +1,11 @@
 namespace BriveRel;
 
 /// <summary>
-/// Pending application-level action declared in a workflow definition
-/// (task-producer § 1). Completion arrives via the command lane, a missed SLA
+/// Pending application-level action declared in a workflow definition.
+/// Completion arrives via the command lane, a missed SLA
 /// produces an escalation event on the timer-sourced lane, and the
-/// continuation resumes only on an INV-015-conformant completion.
+/// continuation resumes only on a completion that matches the task's
+/// completion result contract.
 /// </summary>
 /// <param name="TaskName">Name of the task.</param>
 /// <param name="Assignee">Optional static or host-resolved assignee.</param>

@@ -3,9 +3,9 @@ namespace BriveRel;
 /// <summary>
 /// Inclusive gateway node that executes the subset of its branches for which the
 /// named variable-path predicate holds and merges the surviving branches back
-/// into a single downstream continuation (control-flow § 2.9). Sits alongside
-/// <see cref="ExclusiveGatewayNode"/>, <see cref="ParallelSplitNode"/>, and
-/// <see cref="JoinNode"/> on the existing shared-state parallel family.
+/// into a single downstream continuation. Sits alongside
+/// <see cref="ChoiceNode"/> and <see cref="ParallelNode"/> on the existing
+/// shared-state parallel family.
 /// </summary>
 /// <param name="Branches">Branch subtrees paired with their gating predicates.</param>
 public sealed record InclusiveNode(IReadOnlyList<InclusiveBranch> Branches) : ControlFlowNode;

@@ -1,9 +1,8 @@
 namespace BriveRel;
 
 /// <summary>
-/// A single frame on the interpreter resume stack. The tuple order matches
-/// INV-123, INV-124, and INV-308 in
-/// docs/requirements/retained/definition-graph.md § 5.
+/// A single frame on the interpreter resume stack. The tuple order is a
+/// fixed requirement of the definition graph.
 /// </summary>
 /// <param name="NodeRef">Identifier of the current node within its definition.</param>
 /// <param name="ChildIndex">Index of the active child edge being executed.</param>
