@@ -83,7 +83,7 @@ public sealed record InterpreterState
 
     /// <summary>
     /// True after the last step of a loop body completed and the runtime must synthesize
-    /// <see cref="InvocationOutcome.IterationCompleted"/> without replaying the body payload.
+    /// <see cref="LoopIterationEvent"/> without replaying the body payload.
     /// </summary>
     public bool LoopAwaitingIterationRecord { get; init; }
 
@@ -108,7 +108,7 @@ public sealed record InterpreterState
 
     public string? PendingTaskId { get; init; }
 
-    /// <summary>TaskIds whose <see cref="TaskCompletedEvent"/> already applied (idempotent resume).</summary>
+    /// <summary>TaskIds whose <see cref="HumanTaskCompletedEvent"/> already applied (idempotent resume).</summary>
     public IReadOnlyList<string> CompletedTaskIds { get; init; } = Array.Empty<string>();
 
     public bool IsPendingTask(string taskId)
@@ -147,7 +147,7 @@ public sealed record InterpreterState
     /// <summary>1-based iteration number after <see cref="LoopIterationEvent"/>.</summary>
     public int LoopIteration { get; init; }
 
-    /// <summary>Serialized output produced by <see cref="WorkflowActivity.Done"/> or <see cref="WorkflowActivity.Return"/>.</summary>
+    /// <summary>Serialized output of the latest completed step, and the workflow output once <see cref="WorkflowCompletedEvent"/> applies.</summary>
     public string? OutputJson { get; init; }
 
     /// <summary>

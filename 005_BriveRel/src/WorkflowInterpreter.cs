@@ -15,7 +15,7 @@ public static class WorkflowInterpreter
     /// Rehydrates instance state by deterministically folding durable workflow history.
     /// </summary>
     /// <param name="definition">Immutable workflow definition used during replay.</param>
-    /// <param name="history">Ordered History_Events for a single WorkflowInstance.</param>
+    /// <param name="history">Ordered history events of a single workflow instance.</param>
     /// <param name="nodeIndex">Optional pre-built node index for repeated replay.</param>
     /// <returns>Rehydrated interpreter state suitable for command evaluation.</returns>
     public static InterpreterState Replay(
@@ -37,7 +37,7 @@ public static class WorkflowInterpreter
     /// Rehydrates instance state and returns typed replay failures without exceptions.
     /// </summary>
     /// <param name="definition">Immutable workflow definition used during replay.</param>
-    /// <param name="history">Ordered History_Events for a single WorkflowInstance.</param>
+    /// <param name="history">Ordered history events of a single workflow instance.</param>
     /// <param name="nodeIndex">Optional pre-built node index for repeated replay.</param>
     /// <returns>Successful state or a typed replay error.</returns>
     public static Result<InterpreterState> TryReplay(
