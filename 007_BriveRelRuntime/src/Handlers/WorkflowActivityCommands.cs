@@ -16,10 +16,10 @@ internal sealed class WorkflowActivityCommands
     internal async Task<Robotico.Result.Result> CompleteAsync(TenantId tenantId, WorkflowInstanceId instanceId, string invocationId, string outputJson, CancellationToken cancellationToken)
     {
         var loadResult = await _deps.LoadCommandContextAsync(tenantId, instanceId, cancellationToken).ConfigureAwait(false);
-        Robotico.Result.Errors.IError rrError;
-        if (loadResult.IsError(out rrError))
+        Robotico.Result.Errors.IError loadError;
+        if (loadResult.IsError(out loadError))
         {
-            return Robotico.Result.Result.Error(rrError);
+            return Robotico.Result.Result.Error(loadError);
         }
         var loaded = loadResult.GetValue();
         var acceptResult = await AcceptPendingInvocationAsync(tenantId, instanceId, invocationId, loaded, InvocationOutcome.Completed, cancellationToken).ConfigureAwait(false);
@@ -39,10 +39,10 @@ internal sealed class WorkflowActivityCommands
         // The append is made against the revision read at load time, so a settlement that landed
         // after the load leads to an append error rather than two recorded outcomes.
         var appendResult = await _deps.AppendAppliedAsync(tenantId, instanceId, loaded.StreamRevision, [activityCompleted], "CompleteActivity", loaded.Definition, loaded.State, cancellationToken).ConfigureAwait(false);
-        Robotico.Result.Errors.IError rrError1;
-        if (appendResult.IsError(out rrError1))
+        Robotico.Result.Errors.IError appendError;
+        if (appendResult.IsError(out appendError))
         {
-            return Robotico.Result.Result.Error(rrError1);
+            return Robotico.Result.Result.Error(appendError);
         }
         // The lifecycle notification is raised only after the event is durably appended, so
         // observers never see a completion that history does not hold.
@@ -59,10 +59,10 @@ internal sealed class WorkflowActivityCommands
     internal async Task<Robotico.Result.Result> FailAsync(TenantId tenantId, WorkflowInstanceId instanceId, string invocationId, string errorCode, string errorMessage, CancellationToken cancellationToken)
     {
         var loadResult = await _deps.LoadCommandContextAsync(tenantId, instanceId, cancellationToken).ConfigureAwait(false);
-        Robotico.Result.Errors.IError rrError;
-        if (loadResult.IsError(out rrError))
+        Robotico.Result.Errors.IError loadError;
+        if (loadResult.IsError(out loadError))
         {
-            return Robotico.Result.Result.Error(rrError);
+            return Robotico.Result.Result.Error(loadError);
         }
         var loaded = loadResult.GetValue();
         var acceptResult = await AcceptPendingInvocationAsync(tenantId, instanceId, invocationId, loaded, InvocationOutcome.Failed, cancellationToken).ConfigureAwait(false);
@@ -82,17 +82,17 @@ internal sealed class WorkflowActivityCommands
         // The failure and any compensation schedule go into one batch, so either both are recorded
         // or neither is.
         var batchResult = await BuildFailBatchAsync(tenantId, instanceId, loaded, activityFailed, cancellationToken).ConfigureAwait(false);
-        Robotico.Result.Errors.IError rrError1;
-        if (batchResult.IsError(out rrError1))
+        Robotico.Result.Errors.IError batchError;
+        if (batchResult.IsError(out batchError))
         {
-            return Robotico.Result.Result.Error(rrError1);
+            return Robotico.Result.Result.Error(batchError);
         }
         var eventsToAppend = batchResult.GetValue();
         var appendResult = await _deps.AppendAppliedAsync(tenantId, instanceId, loaded.StreamRevision, eventsToAppend, "FailActivity", loaded.Definition, loaded.State, cancellationToken).ConfigureAwait(false);
-        Robotico.Result.Errors.IError rrError2;
-        if (appendResult.IsError(out rrError2))
+        Robotico.Result.Errors.IError appendError;
+        if (appendResult.IsError(out appendError))
         {
-            return Robotico.Result.Result.Error(rrError2);
+            return Robotico.Result.Result.Error(appendError);
         }
         // The events are dispatched only after the append succeeds; if dispatch fails, the events
         // are already in history and the workflow is not ticked.
@@ -132,10 +132,10 @@ internal sealed class WorkflowActivityCommands
         // Without tracked invocations the full history is scanned, which costs a load that grows
         // with the instance's age.
         var historyResult = await _deps.Context.ResolveFullEventHistoryAsync(tenantId, instanceId, loaded, cancellationToken).ConfigureAwait(false);
-        Robotico.Result.Errors.IError rrError;
-        if (historyResult.IsError(out rrError))
+        Robotico.Result.Errors.IError historyError;
+        if (historyResult.IsError(out historyError))
         {
-            return Robotico.Result.Result.Error(rrError);
+            return Robotico.Result.Result.Error(historyError);
         }
         foreach (var historyEvent in historyResult.GetValue())
         {
@@ -188,10 +188,10 @@ internal sealed class WorkflowActivityCommands
         // after the failure in the same append.
         var batch = new List<HistoryEvent>(1) { failed };
         var cmdResult = await ResolveCompensationAsync(tenantId, instanceId, loaded, failed, cancellationToken).ConfigureAwait(false);
-        Robotico.Result.Errors.IError rrError;
-        if (cmdResult.IsError(out rrError))
+        Robotico.Result.Errors.IError compensationError;
+        if (cmdResult.IsError(out compensationError))
         {
-            return Robotico.Result.Result.Error<IReadOnlyList<HistoryEvent>>(rrError);
+            return Robotico.Result.Result.Error<IReadOnlyList<HistoryEvent>>(compensationError);
         }
         var cmd = cmdResult.GetValue();
         // A null command means no compensation is needed, and the batch holds only the failure.
@@ -200,10 +200,10 @@ internal sealed class WorkflowActivityCommands
             return Robotico.Result.Result.Success<IReadOnlyList<HistoryEvent>>(batch);
         }
         var toEvents = WorkflowHistoryMapper.CommandToEvents(cmd, _deps.Context.Clock.UtcNow);
-        Robotico.Result.Errors.IError rrError1;
-        if (toEvents.IsError(out rrError1))
+        Robotico.Result.Errors.IError eventsError;
+        if (toEvents.IsError(out eventsError))
         {
-            return Robotico.Result.Result.Error<IReadOnlyList<HistoryEvent>>(rrError1);
+            return Robotico.Result.Result.Error<IReadOnlyList<HistoryEvent>>(eventsError);
         }
         batch.AddRange(toEvents.GetValue());
         return Robotico.Result.Result.Success<IReadOnlyList<HistoryEvent>>(batch);
@@ -218,18 +218,18 @@ internal sealed class WorkflowActivityCommands
                 return Robotico.Result.Result.Success<ScheduleActivityCommand>(null);
             }
             var compInv = _deps.CompensationRunner.BuildCompensationCommand(loaded.Definition, loaded.State, failed.InvocationId);
-            Robotico.Result.Errors.IError rrError1;
-            if (compInv.IsError(out rrError1))
+            Robotico.Result.Errors.IError stateBuildError;
+            if (compInv.IsError(out stateBuildError))
             {
-                return Robotico.Result.Result.Error<ScheduleActivityCommand>(rrError1);
+                return Robotico.Result.Result.Error<ScheduleActivityCommand>(stateBuildError);
             }
             return Robotico.Result.Result.Success(compInv.GetValue());
         }
         var historyResult = await _deps.Context.ResolveFullEventHistoryAsync(tenantId, instanceId, loaded, cancellationToken).ConfigureAwait(false);
-        Robotico.Result.Errors.IError rrError;
-        if (historyResult.IsError(out rrError))
+        Robotico.Result.Errors.IError historyError;
+        if (historyResult.IsError(out historyError))
         {
-            return Robotico.Result.Result.Error<ScheduleActivityCommand>(rrError);
+            return Robotico.Result.Result.Error<ScheduleActivityCommand>(historyError);
         }
         var history = historyResult.GetValue();
         // The failure has not been appended yet, so it is added to the end of the history copy;
@@ -239,10 +239,10 @@ internal sealed class WorkflowActivityCommands
             return Robotico.Result.Result.Success<ScheduleActivityCommand>(null);
         }
         var comp = _deps.CompensationRunner.BuildCompensationCommand(loaded.Definition, [.. history, failed], failed);
-        Robotico.Result.Errors.IError rrError2;
-        if (comp.IsError(out rrError2))
+        Robotico.Result.Errors.IError historyBuildError;
+        if (comp.IsError(out historyBuildError))
         {
-            return Robotico.Result.Result.Error<ScheduleActivityCommand>(rrError2);
+            return Robotico.Result.Result.Error<ScheduleActivityCommand>(historyBuildError);
         }
         return Robotico.Result.Result.Success(comp.GetValue());
     }
@@ -250,17 +250,17 @@ internal sealed class WorkflowActivityCommands
     internal async Task<Robotico.Result.Result<string>> RetryAsync(TenantId tenantId, WorkflowInstanceId instanceId, string invocationId, CancellationToken cancellationToken)
     {
         var loadResult = await _deps.LoadCommandContextAsync(tenantId, instanceId, cancellationToken).ConfigureAwait(false);
-        Robotico.Result.Errors.IError rrError;
-        if (loadResult.IsError(out rrError))
+        Robotico.Result.Errors.IError loadError;
+        if (loadResult.IsError(out loadError))
         {
-            return Robotico.Result.Result.Error<string>(rrError);
+            return Robotico.Result.Result.Error<string>(loadError);
         }
         var loaded = loadResult.GetValue();
         var acceptResult = await AcceptRetryAsync(tenantId, instanceId, invocationId, loaded, cancellationToken).ConfigureAwait(false);
-        Robotico.Result.Errors.IError rrError1;
-        if (acceptResult.IsError(out rrError1))
+        Robotico.Result.Errors.IError acceptError;
+        if (acceptResult.IsError(out acceptError))
         {
-            return Robotico.Result.Result.Error<string>(rrError1);
+            return Robotico.Result.Result.Error<string>(acceptError);
         }
         var rearm = acceptResult.GetValue();
         var newInvocationId = Guid.NewGuid().ToString("N");
@@ -274,21 +274,21 @@ internal sealed class WorkflowActivityCommands
         };
         var activityScheduled = historyEvent;
         var appendResult = await _deps.AppendAppliedAsync(tenantId, instanceId, loaded.StreamRevision, [activityScheduled], "RetryActivity", loaded.Definition, loaded.State, cancellationToken).ConfigureAwait(false);
-        Robotico.Result.Errors.IError rrError2;
-        if (appendResult.IsError(out rrError2))
+        Robotico.Result.Errors.IError appendError;
+        if (appendResult.IsError(out appendError))
         {
-            return Robotico.Result.Result.Error<string>(rrError2);
+            return Robotico.Result.Result.Error<string>(appendError);
         }
         var dispatchResult = await _deps.DispatchAllAsync(tenantId, instanceId, [activityScheduled], cancellationToken).ConfigureAwait(false);
-        Robotico.Result.Errors.IError rrError3;
-        if (dispatchResult.IsError(out rrError3))
+        Robotico.Result.Errors.IError dispatchError;
+        if (dispatchResult.IsError(out dispatchError))
         {
-            return Robotico.Result.Result.Error<string>(rrError3);
+            return Robotico.Result.Result.Error<string>(dispatchError);
         }
         var tickResult = await _deps.TickFromAsync(tenantId, instanceId, loaded.Definition, appendResult.GetValue(), cancellationToken).ConfigureAwait(false);
         // The caller gets the new invocation id only after the tick succeeds; any tick error
         // replaces it, even though the schedule event is already appended and dispatched by then.
-        return tickResult.IsError(out var rrError4) ? Robotico.Result.Result.Error<string>(rrError4) : Robotico.Result.Result.Success(newInvocationId);
+        return tickResult.IsError(out var tickError) ? Robotico.Result.Result.Error<string>(tickError) : Robotico.Result.Result.Success(newInvocationId);
     }
 
     private async Task<Robotico.Result.Result<ActivityScheduledEvent>> AcceptRetryAsync(TenantId tenantId, WorkflowInstanceId instanceId, string invocationId, LoadedInstanceContext loaded, CancellationToken cancellationToken)
@@ -316,10 +316,10 @@ internal sealed class WorkflowActivityCommands
             return Robotico.Result.Result.Success(ToRetrySchedule(failedRecord));
         }
         var historyResult = await _deps.Context.ResolveFullEventHistoryAsync(tenantId, instanceId, loaded, cancellationToken).ConfigureAwait(false);
-        Robotico.Result.Errors.IError rrError;
-        if (historyResult.IsError(out rrError))
+        Robotico.Result.Errors.IError historyError;
+        if (historyResult.IsError(out historyError))
         {
-            return Robotico.Result.Result.Error<ActivityScheduledEvent>(rrError);
+            return Robotico.Result.Result.Error<ActivityScheduledEvent>(historyError);
         }
         var history = historyResult.GetValue();
         ActivityScheduledEvent scheduled = null;
