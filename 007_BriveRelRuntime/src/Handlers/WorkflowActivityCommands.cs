@@ -27,7 +27,7 @@ internal sealed class WorkflowActivityCommands
         {
             return acceptResult;
         }
-        var historyEvent = new ActivityCompletedEvent
+        var activityCompleted = new ActivityCompletedEvent
         {
             // Revision is left at 0 here; the value it ends up with is not set in this code.
             Revision = 0L,
@@ -35,7 +35,6 @@ internal sealed class WorkflowActivityCommands
             InvocationId = invocationId,
             OutputJson = outputJson,
         };
-        var activityCompleted = historyEvent;
         // The append is made against the revision read at load time, so a settlement that landed
         // after the load leads to an append error rather than two recorded outcomes.
         var appendResult = await _deps.AppendAppliedAsync(tenantId, instanceId, loaded.StreamRevision, [activityCompleted], "CompleteActivity", loaded.Definition, loaded.State, cancellationToken).ConfigureAwait(false);
@@ -70,7 +69,7 @@ internal sealed class WorkflowActivityCommands
         {
             return acceptResult;
         }
-        var historyEvent = new ActivityFailedEvent
+        var activityFailed = new ActivityFailedEvent
         {
             Revision = 0L,
             RecordedAt = _deps.Context.Clock.UtcNow,
@@ -78,7 +77,6 @@ internal sealed class WorkflowActivityCommands
             ErrorCode = errorCode,
             ErrorMessage = errorMessage,
         };
-        var activityFailed = historyEvent;
         // The failure and any compensation schedule go into one batch, so either both are recorded
         // or neither is.
         var batchResult = await BuildFailBatchAsync(tenantId, instanceId, loaded, activityFailed, cancellationToken).ConfigureAwait(false);
@@ -264,7 +262,7 @@ internal sealed class WorkflowActivityCommands
         }
         var rearm = acceptResult.GetValue();
         var newInvocationId = Guid.NewGuid().ToString("N");
-        var historyEvent = new ActivityScheduledEvent
+        var activityScheduled = new ActivityScheduledEvent
         {
             Revision = 0L,
             RecordedAt = _deps.Context.Clock.UtcNow,
@@ -272,7 +270,6 @@ internal sealed class WorkflowActivityCommands
             InvocationId = newInvocationId,
             InputJson = rearm.InputJson,
         };
-        var activityScheduled = historyEvent;
         var appendResult = await _deps.AppendAppliedAsync(tenantId, instanceId, loaded.StreamRevision, [activityScheduled], "RetryActivity", loaded.Definition, loaded.State, cancellationToken).ConfigureAwait(false);
         Robotico.Result.Errors.IError appendError;
         if (appendResult.IsError(out appendError))
@@ -350,7 +347,7 @@ internal sealed class WorkflowActivityCommands
 
     private ActivityScheduledEvent ToRetrySchedule(InvocationRecord record)
     {
-        var historyEvent = new ActivityScheduledEvent
+        return new ActivityScheduledEvent
         {
             Revision = 0L,
             RecordedAt = _deps.Context.Clock.UtcNow,
@@ -360,6 +357,5 @@ internal sealed class WorkflowActivityCommands
             InvocationId = record.InvocationId,
             InputJson = record.InputJson,
         };
-        return historyEvent;
     }
 }
