@@ -10,17 +10,17 @@ namespace BriveRel.Runtime.Handlers;
 /// </summary>
 internal sealed class WorkflowHumanTaskCommands
 {
-    private WorkflowCommandDependencies di;
+    private WorkflowCommandDependencies _deps;
 
-    public WorkflowHumanTaskCommands(WorkflowCommandDependencies deps) { di = deps; }
+    public WorkflowHumanTaskCommands(WorkflowCommandDependencies deps) { _deps = deps; }
 
     internal async Task<Result> ClaimAsync(TenantId tenantId, WorkflowInstanceId instanceId, string taskId,
         string assignee, long expectedTaskVersion, CancellationToken cancellationToken)
     {
         // Claiming needs the task store to enforce the version check, so without one the command
         // fails before any state is loaded.
-        if (di.TaskStore == null) return Result.Error(new SimpleError("Task store is not configured.", "MWF_INTERPRETER_INVARIANT", ErrorSeverity.Error, null, null));
-        var contextResult = await di.LoadCommandContextAsync(tenantId, instanceId, cancellationToken).ConfigureAwait(false);
+        if (_deps.TaskStore == null) return Result.Error(new SimpleError("Task store is not configured.", "MWF_INTERPRETER_INVARIANT", ErrorSeverity.Error, null, null));
+        var contextResult = await _deps.LoadCommandContextAsync(tenantId, instanceId, cancellationToken).ConfigureAwait(false);
         if (contextResult.IsError(out IError error)) return Result.Error(error);
         var loaded = contextResult.GetValue();
         // The task store is only asked to claim after the process state confirms the task is
@@ -28,53 +28,53 @@ internal sealed class WorkflowHumanTaskCommands
         var accept = AcceptTask(loaded.State, taskId); if (accept.IsError(out var acceptError)) return accept;
         // The store claim runs before the event append; if the append then fails, the store keeps
         // the claim while the history does not record it.
-        var claim = await di.TaskStore.ClaimAsync(tenantId, instanceId, taskId, assignee, expectedTaskVersion, cancellationToken).ConfigureAwait(false);
+        var claim = await _deps.TaskStore.ClaimAsync(tenantId, instanceId, taskId, assignee, expectedTaskVersion, cancellationToken).ConfigureAwait(false);
         if (claim.IsError(out var claimError)) return claim;
         // Revision is left at zero here; the appended event takes its place from the stream
         // revision passed to the append.
-        var evt = new HumanTaskClaimedEvent { Revision = 0, RecordedAt = di.Context.Clock.UtcNow, TaskId = taskId, Assignee = assignee };
+        var evt = new HumanTaskClaimedEvent { Revision = 0, RecordedAt = _deps.Context.Clock.UtcNow, TaskId = taskId, Assignee = assignee };
         // Appending at the loaded stream revision makes a concurrent command on the same instance
         // fail here instead of both being applied.
-        var append = await di.AppendAppliedAsync(tenantId, instanceId, loaded.StreamRevision, new[] { evt }, "ClaimHumanTask", loaded.Definition, loaded.State, cancellationToken).ConfigureAwait(false);
+        var append = await _deps.AppendAppliedAsync(tenantId, instanceId, loaded.StreamRevision, new[] { evt }, "ClaimHumanTask", loaded.Definition, loaded.State, cancellationToken).ConfigureAwait(false);
         if (append.IsError(out var appendError)) return Result.Error(appendError);
-        di.Context.Observables.RaiseHumanTaskLifecycle(new HumanTaskLifecycle(instanceId, "Claimed", taskId));
-        return await di.TickFromAsync(tenantId, instanceId, loaded.Definition, append.GetValue(), cancellationToken).ConfigureAwait(false);
+        _deps.Context.Observables.RaiseHumanTaskLifecycle(new HumanTaskLifecycle(instanceId, "Claimed", taskId));
+        return await _deps.TickFromAsync(tenantId, instanceId, loaded.Definition, append.GetValue(), cancellationToken).ConfigureAwait(false);
     }
 
     internal async Task<Result> CompleteAsync(TenantId tenantId, WorkflowInstanceId instanceId, string taskId,
         string resultJson, CancellationToken cancellationToken)
     {
-        var contextResult = await di.LoadCommandContextAsync(tenantId, instanceId, cancellationToken).ConfigureAwait(false);
+        var contextResult = await _deps.LoadCommandContextAsync(tenantId, instanceId, cancellationToken).ConfigureAwait(false);
         if (contextResult.IsError(out IError error)) return Result.Error(error);
         var loaded = contextResult.GetValue();
         var accept = AcceptTask(loaded.State, taskId); if (accept.IsError(out var acceptError)) return accept;
-        var evt = new HumanTaskCompletedEvent { Revision = 0, RecordedAt = di.Context.Clock.UtcNow, TaskId = taskId, ResultJson = resultJson };
-        var append = await di.AppendAppliedAsync(tenantId, instanceId, loaded.StreamRevision, new[] { evt }, "CompleteHumanTask", loaded.Definition, loaded.State, cancellationToken).ConfigureAwait(false);
+        var evt = new HumanTaskCompletedEvent { Revision = 0, RecordedAt = _deps.Context.Clock.UtcNow, TaskId = taskId, ResultJson = resultJson };
+        var append = await _deps.AppendAppliedAsync(tenantId, instanceId, loaded.StreamRevision, new[] { evt }, "CompleteHumanTask", loaded.Definition, loaded.State, cancellationToken).ConfigureAwait(false);
         if (append.IsError(out var appendError)) return Result.Error(appendError);
-        di.Context.Observables.RaiseHumanTaskLifecycle(new HumanTaskLifecycle(instanceId, "Completed", taskId));
+        _deps.Context.Observables.RaiseHumanTaskLifecycle(new HumanTaskLifecycle(instanceId, "Completed", taskId));
         // The task store is optional when completing; the history event alone marks the task done.
-        if (di.TaskStore != null)
+        if (_deps.TaskStore != null)
         {
-            var task = await di.TaskStore.GetAsync(tenantId, instanceId, taskId, cancellationToken).ConfigureAwait(false);
+            var task = await _deps.TaskStore.GetAsync(tenantId, instanceId, taskId, cancellationToken).ConfigureAwait(false);
             // A failed lookup is ignored, so a missing task record does not stop the process from
             // resuming.
-            if (task.IsSuccess(out var record, out var _)) await di.TaskStore.UpsertAsync(record with { Status = WorkflowTaskStatus.Completed }, cancellationToken).ConfigureAwait(false);
+            if (task.IsSuccess(out var record, out var _)) await _deps.TaskStore.UpsertAsync(record with { Status = WorkflowTaskStatus.Completed }, cancellationToken).ConfigureAwait(false);
         }
-        return await di.TickFromAsync(tenantId, instanceId, loaded.Definition, append.GetValue(), cancellationToken).ConfigureAwait(false);
+        return await _deps.TickFromAsync(tenantId, instanceId, loaded.Definition, append.GetValue(), cancellationToken).ConfigureAwait(false);
     }
 
     internal async Task<Result> RecordEscalationAsync(TenantId tenantId, WorkflowInstanceId instanceId, string taskId,
         string reasonCode, CancellationToken cancellationToken)
     {
-        var contextResult = await di.LoadCommandContextAsync(tenantId, instanceId, cancellationToken).ConfigureAwait(false);
+        var contextResult = await _deps.LoadCommandContextAsync(tenantId, instanceId, cancellationToken).ConfigureAwait(false);
         if (contextResult.IsError(out IError error)) return Result.Error(error);
         var loaded = contextResult.GetValue();
         var accept = AcceptTask(loaded.State, taskId); if (accept.IsError(out var acceptError)) return accept;
-        var evt = new HumanTaskEscalatedEvent { Revision = 0, RecordedAt = di.Context.Clock.UtcNow, TaskId = taskId, ReasonCode = reasonCode };
-        var append = await di.AppendAppliedAsync(tenantId, instanceId, loaded.StreamRevision, new[] { evt }, "EscalateHumanTask", loaded.Definition, loaded.State, cancellationToken).ConfigureAwait(false);
+        var evt = new HumanTaskEscalatedEvent { Revision = 0, RecordedAt = _deps.Context.Clock.UtcNow, TaskId = taskId, ReasonCode = reasonCode };
+        var append = await _deps.AppendAppliedAsync(tenantId, instanceId, loaded.StreamRevision, new[] { evt }, "EscalateHumanTask", loaded.Definition, loaded.State, cancellationToken).ConfigureAwait(false);
         if (append.IsError(out var appendError)) return Result.Error(appendError);
-        di.Context.Observables.RaiseHumanTaskLifecycle(new HumanTaskLifecycle(instanceId, "Escalated", taskId));
-        return await di.TickFromAsync(tenantId, instanceId, loaded.Definition, append.GetValue(), cancellationToken).ConfigureAwait(false);
+        _deps.Context.Observables.RaiseHumanTaskLifecycle(new HumanTaskLifecycle(instanceId, "Escalated", taskId));
+        return await _deps.TickFromAsync(tenantId, instanceId, loaded.Definition, append.GetValue(), cancellationToken).ConfigureAwait(false);
     }
 
     /// <summary>
