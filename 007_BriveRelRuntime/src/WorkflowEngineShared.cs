@@ -241,13 +241,13 @@ internal sealed class WorkflowEngineContext
 		IReadOnlyDictionary<string, BriveRel.ControlFlowNode> nodeIndex = nodeIndexFactory is not null
 			? nodeIndexFactory(definition)
 			: WorkflowInterpreter.BuildNodeIndex(definition.Root);
-		Result<(HistoryEvent[] ReplayHistory, int ReplayStartIndex, long PersistedRevision)> replayWindowResult =
+		Result<(HistoryEvent[] ReplayHistory, int StoreLoadedEventCount, long PersistedRevision)> replayWindowResult =
 			await LoadReplayWindowAsync(tenantId, instanceId, snapshotStore, cancellationToken).ConfigureAwait(false);
 		if (replayWindowResult.IsError(out IError replayWindowError)) {
 			return Result.Error<LoadedInstanceContext>(replayWindowError);
 		}
 
-		(HistoryEvent[] replayHistory, int replayStartIndex, long persistedRevision) = replayWindowResult.GetValue();
+		(HistoryEvent[] replayHistory, int storeLoadedEventCount, long persistedRevision) = replayWindowResult.GetValue();
 		// Revision zero means no events and no usable snapshot; this is reported as a not-found
 		// instance rather than replaying an empty history.
 		if (persistedRevision == 0L) {
@@ -266,7 +266,7 @@ internal sealed class WorkflowEngineContext
 			persistedRevision,
 			replayResult.GetValue(),
 			replayHistory,
-			replayStartIndex));
+			storeLoadedEventCount));
 	}
 
 	internal Task<Result<WorkflowInstanceBinding>> ResolveBindingAsync(
@@ -291,7 +291,7 @@ internal sealed class WorkflowEngineContext
 		return EventStore.LoadHistoryAsync(tenantId, instanceId, 0L, cancellationToken);
 	}
 
-	private async Task<Result<(HistoryEvent[] ReplayHistory, int ReplayStartIndex, long PersistedRevision)>> LoadReplayWindowAsync(
+	private async Task<Result<(HistoryEvent[] ReplayHistory, int StoreLoadedEventCount, long PersistedRevision)>> LoadReplayWindowAsync(
 		TenantId tenantId,
 		WorkflowInstanceId instanceId,
 		IWorkflowSnapshotStore? snapshotStore,
@@ -301,7 +301,7 @@ internal sealed class WorkflowEngineContext
 			Result<IReadOnlyList<HistoryEvent>> historyResult =
 				await EventStore.LoadHistoryAsync(tenantId, instanceId, 0L, cancellationToken).ConfigureAwait(false);
 			if (historyResult.IsError(out IError historyError)) {
-				return Result.Error<(HistoryEvent[] ReplayHistory, int ReplayStartIndex, long PersistedRevision)>(historyError);
+				return Result.Error<(HistoryEvent[] ReplayHistory, int StoreLoadedEventCount, long PersistedRevision)>(historyError);
 			}
 
 			IReadOnlyList<HistoryEvent> history = historyResult.GetValue();
@@ -311,14 +311,14 @@ internal sealed class WorkflowEngineContext
 			// events yields revision zero.
 			return Result.Success((
 				ReplayHistory: replayHistory,
-				ReplayStartIndex: replayHistory.Length,
+				StoreLoadedEventCount: replayHistory.Length,
 				PersistedRevision: (long)replayHistory.Length));
 		}
 
 		Result<WorkflowSnapshotRecord?> snapshotResult =
 			await snapshotStore.TryLoadLatestAsync(tenantId, instanceId, cancellationToken).ConfigureAwait(false);
 		if (snapshotResult.IsError(out IError snapshotError)) {
-			return Result.Error<(HistoryEvent[] ReplayHistory, int ReplayStartIndex, long PersistedRevision)>(snapshotError);
+			return Result.Error<(HistoryEvent[] ReplayHistory, int StoreLoadedEventCount, long PersistedRevision)>(snapshotError);
 		}
 
 		WorkflowSnapshotRecord? snapshot = snapshotResult.GetValue();
@@ -328,14 +328,14 @@ internal sealed class WorkflowEngineContext
 			Result<IReadOnlyList<HistoryEvent>> historyResult =
 				await EventStore.LoadHistoryAsync(tenantId, instanceId, 0L, cancellationToken).ConfigureAwait(false);
 			if (historyResult.IsError(out IError historyError)) {
-				return Result.Error<(HistoryEvent[] ReplayHistory, int ReplayStartIndex, long PersistedRevision)>(historyError);
+				return Result.Error<(HistoryEvent[] ReplayHistory, int StoreLoadedEventCount, long PersistedRevision)>(historyError);
 			}
 
 			IReadOnlyList<HistoryEvent> history = historyResult.GetValue();
 			HistoryEvent[] replayHistory = history as HistoryEvent[] ?? history.ToArray();
 			return Result.Success((
 				ReplayHistory: replayHistory,
-				ReplayStartIndex: replayHistory.Length,
+				StoreLoadedEventCount: replayHistory.Length,
 				PersistedRevision: (long)replayHistory.Length));
 		}
 
@@ -347,7 +347,7 @@ internal sealed class WorkflowEngineContext
 			snapshot.Revision,
 			cancellationToken).ConfigureAwait(false);
 		if (tailResult.IsError(out IError tailError)) {
-			return Result.Error<(HistoryEvent[] ReplayHistory, int ReplayStartIndex, long PersistedRevision)>(tailError);
+			return Result.Error<(HistoryEvent[] ReplayHistory, int StoreLoadedEventCount, long PersistedRevision)>(tailError);
 		}
 
 		IReadOnlyList<HistoryEvent> tail = tailResult.GetValue();
@@ -369,7 +369,7 @@ internal sealed class WorkflowEngineContext
 		long persistedRevision = snapshot.Revision + tail.Count;
 		return Result.Success((
 			ReplayHistory: window,
-			ReplayStartIndex: tail.Count,
+			StoreLoadedEventCount: tail.Count,
 			PersistedRevision: persistedRevision));
 	}
 }
