@@ -12,7 +12,7 @@ public sealed class InMemoryEventStore : IEventStore
     /// Streams are keyed per tenant. The owner map is keyed by instance id alone, which is what
     /// lets a write for the same instance id under another tenant be detected.
     /// </summary>
-    private readonly ConcurrentDictionary<(string Tenant, string Workflow), List<HistoryEvent>> _streams = new();
+    private readonly ConcurrentDictionary<(string Tenant, string Instance), List<HistoryEvent>> _streams = new();
     private readonly ConcurrentDictionary<string, TenantId> _owners =
         new(StringComparer.Ordinal);
 
@@ -37,7 +37,7 @@ public sealed class InMemoryEventStore : IEventStore
             }
         }
 
-        (string Tenant, string Workflow) key = StreamKey(tenantId, instanceId);
+        (string Tenant, string Instance) key = StreamKey(tenantId, instanceId);
         List<HistoryEvent> stream = _streams.GetOrAdd(key, static _ => new List<HistoryEvent>());
 
         lock (stream)
@@ -89,7 +89,7 @@ public sealed class InMemoryEventStore : IEventStore
         long fromRevision = 0,
         CancellationToken cancellationToken = default)
     {
-        (string Tenant, string Workflow) key = StreamKey(tenantId, instanceId);
+        (string Tenant, string Instance) key = StreamKey(tenantId, instanceId);
         // With no stream for this tenant, the instance may still belong to another tenant. In that
         // case the read is forbidden rather than empty.
         if (!_streams.TryGetValue(key, out List<HistoryEvent>? stream))
@@ -126,6 +126,6 @@ public sealed class InMemoryEventStore : IEventStore
         return tail;
     }
 
-    private static (string Tenant, string Workflow) StreamKey(TenantId tenantId, WorkflowInstanceId instanceId) =>
+    private static (string Tenant, string Instance) StreamKey(TenantId tenantId, WorkflowInstanceId instanceId) =>
         (tenantId.Value, instanceId.Value);
 }
