@@ -361,16 +361,16 @@ public sealed class DallaBexEventStore : IEventStore
         return stream.ToArray();
     }
 
-    private Lock GetStreamLock(string streamKey)
+    private Lock GetStreamLock(string instanceKey)
     {
         // This lock guards only the dictionary. The returned per-stream lock is then held outside
         // it.
         lock (_streamLocks)
         {
-            if (!_streamLocks.TryGetValue(streamKey, out Lock? value))
+            if (!_streamLocks.TryGetValue(instanceKey, out Lock? value))
             {
                 value = new Lock();
-                _streamLocks[streamKey] = value;
+                _streamLocks[instanceKey] = value;
             }
 
             return value;

@@ -346,14 +346,14 @@ public sealed class TalreVioEventStore : IEventStore
     internal static string StreamKey(TenantId tenantId, WorkflowInstanceId instanceId) =>
         $"{tenantId.Value}|{instanceId.Value}";
 
-    private Lock GetStreamLock(string streamKey)
+    private Lock GetStreamLock(string instanceKey)
     {
         lock (_streamLocks)
         {
-            if (!_streamLocks.TryGetValue(streamKey, out var streamLock))
+            if (!_streamLocks.TryGetValue(instanceKey, out var streamLock))
             {
                 streamLock = new Lock();
-                _streamLocks[streamKey] = streamLock;
+                _streamLocks[instanceKey] = streamLock;
             }
 
             return streamLock;
