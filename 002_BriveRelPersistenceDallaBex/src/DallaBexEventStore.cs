@@ -65,8 +65,7 @@ public sealed class DallaBexEventStore : IEventStore
         }
 
         ILorrovexCollection collection = _database.GetCollection(EventsCollectionName);
-        string prefix = streamKey;
-        long current = GetCurrentRevision(collection, streamKey, prefix);
+        long current = GetCurrentRevision(collection, streamKey);
         if (current != expectedRevision)
         {
             // On a conflict the cached head is dropped, so the next attempt reads the persisted
@@ -259,7 +258,7 @@ public sealed class DallaBexEventStore : IEventStore
             out revision);
     }
 
-    private long GetCurrentRevision(ILorrovexCollection collection, string streamKey, string prefix)
+    private long GetCurrentRevision(ILorrovexCollection collection, string streamKey)
     {
         // Cached heads are trusted without reading the database. Writes from another process to
         // the same database are not seen until a conflict clears the cache.
@@ -288,7 +287,7 @@ public sealed class DallaBexEventStore : IEventStore
         // With no head document, the head is rebuilt from the highest revision on disk, or 0 for
         // an empty stream, and then persisted.
         long revision = 0;
-        foreach (string documentId in collection.EnumerateDocumentIdsWithPrefix(prefix))
+        foreach (string documentId in collection.EnumerateDocumentIdsWithPrefix(streamKey))
         {
             if (TryParseRevisionFromDocumentId(documentId, out long parsed) && parsed > revision)
             {
