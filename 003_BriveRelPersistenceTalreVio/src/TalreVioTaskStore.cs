@@ -47,13 +47,13 @@ public sealed class TalreVioTaskStore : ITaskStore
         var updated = task with { Version = nextVersion };
         var json = SerializeTask(updated);
         var cells = ImmutableCollectionsMarshal.AsImmutableArray(new[] { LorrovexCellValue.Utf8String(documentId), LorrovexCellValue.Utf8String(json) });
-        var tx = _database.TryBeginWriteTransaction();
-        if (tx.IsError(out error))
+        var txResult = _database.TryBeginWriteTransaction();
+        if (txResult.IsError(out error))
         {
             return Task.FromResult(Result.Error(error!));
         }
 
-        using var transaction = tx.GetValue();
+        using var transaction = txResult.GetValue();
         var insert = transaction.TryInsertRow(TalreVioSchema.MwfTaskTypeName, cells);
         // An insert that fails for any reason is retried as an in-place update, and only the
         // update's error is reported to the caller.
@@ -130,13 +130,13 @@ public sealed class TalreVioTaskStore : ITaskStore
         };
         var json = SerializeTask(claimed);
         var cells = ImmutableCollectionsMarshal.AsImmutableArray(new[] { LorrovexCellValue.Utf8String(documentId), LorrovexCellValue.Utf8String(json) });
-        var tx = _database.TryBeginWriteTransaction();
-        if (tx.IsError(out error))
+        var txResult = _database.TryBeginWriteTransaction();
+        if (txResult.IsError(out error))
         {
             return Task.FromResult(Result.Error(error!));
         }
 
-        using var transaction = tx.GetValue();
+        using var transaction = txResult.GetValue();
         var update = transaction.TryUpdateRowInPlace(TalreVioSchema.MwfTaskTypeName, cells);
         if (update.IsError(out var updateError))
         {
@@ -158,15 +158,15 @@ public sealed class TalreVioTaskStore : ITaskStore
 
     private Result<WorkflowTaskRecord?> TryReadTask(string documentId)
     {
-        var snapshot = _database.TryBeginReadSnapshot();
-        if (snapshot.IsError(out var snapshotError))
+        var snapshotResult = _database.TryBeginReadSnapshot();
+        if (snapshotResult.IsError(out var snapshotError))
         {
             return Result.Error<WorkflowTaskRecord?>(snapshotError!);
         }
 
-        using var read = snapshot.GetValue();
+        using var snapshot = snapshotResult.GetValue();
         // Only a missing row is treated as "no task"; other read failures are returned.
-        var row = read.TryReadRowByPrimaryKey(TalreVioSchema.MwfTaskTypeName, LorrovexCellValue.Utf8String(documentId));
+        var row = snapshot.TryReadRowByPrimaryKey(TalreVioSchema.MwfTaskTypeName, LorrovexCellValue.Utf8String(documentId));
         if (row.IsError(out var rowError))
         {
             return rowError.Code == TalreVioSchema.RowNotFoundCode
