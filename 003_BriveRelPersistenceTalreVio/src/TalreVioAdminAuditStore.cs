@@ -30,7 +30,7 @@ public sealed class TalreVioAdminAuditStore : IAdminAuditStore
         {
             using (snapshot)
             {
-                foreach (var row in snapshot.MaterializeRows("MwfAdminAudit"))
+                foreach (var row in snapshot.MaterializeRows(TalreVioSchema.MwfAdminAuditTypeName))
                 {
                     _nextAuditId = Math.Max(_nextAuditId, row.Cells[0].GetInt64() + 1);
                 }
@@ -56,7 +56,7 @@ public sealed class TalreVioAdminAuditStore : IAdminAuditStore
             }
 
             using var transaction = transactionResult.GetValue();
-            var insertResult = transaction.TryInsertRow("MwfAdminAudit", cells);
+            var insertResult = transaction.TryInsertRow(TalreVioSchema.MwfAdminAuditTypeName, cells);
             if (insertResult.IsError(out var error))
             {
                 return Task.FromResult(Result.Error(error));
@@ -90,7 +90,7 @@ public sealed class TalreVioAdminAuditStore : IAdminAuditStore
             using var snapshot = snapshotResult.GetValue();
             // Every audit row for every tenant is loaded and decoded, so the cost grows with the
             // whole table, not with the limit.
-            var rows = snapshot.MaterializeRows("MwfAdminAudit");
+            var rows = snapshot.MaterializeRows(TalreVioSchema.MwfAdminAuditTypeName);
             var events = new List<AdminAuditEvent>();
             foreach (var row in rows)
             {

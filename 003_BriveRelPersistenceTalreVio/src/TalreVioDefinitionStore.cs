@@ -42,12 +42,12 @@ public sealed class TalreVioDefinitionStore : IWorkflowDefinitionStore
             }
 
             using var transaction = transactionResult.GetValue();
-            var insertResult = transaction.TryInsertRow("MwfDefinition", cells);
+            var insertResult = transaction.TryInsertRow(TalreVioSchema.MwfDefinitionTypeName, cells);
             // Any insert error is treated as an existing key and retried as an update; if the
             // insert failed for another reason, the update's error is the one returned.
             if (insertResult.IsError(out _))
             {
-                var updateResult = transaction.TryUpdateRowInPlace("MwfDefinition", cells);
+                var updateResult = transaction.TryUpdateRowInPlace(TalreVioSchema.MwfDefinitionTypeName, cells);
                 if (updateResult.IsError(out var error))
                 {
                     return Task.FromResult(Result.Error(error));
@@ -74,7 +74,7 @@ public sealed class TalreVioDefinitionStore : IWorkflowDefinitionStore
 
         using var snapshot = snapshotResult.GetValue();
         // A missing row is reported as MWF_DEFINITION_NOT_FOUND; other read errors are returned.
-        var rowResult = snapshot.TryReadRowByPrimaryKey("MwfDefinition", LorrovexCellValue.Utf8String(key));
+        var rowResult = snapshot.TryReadRowByPrimaryKey(TalreVioSchema.MwfDefinitionTypeName, LorrovexCellValue.Utf8String(key));
         if (rowResult.IsError(out var rowError))
         {
             if (rowError.Code != TalreVioSchema.RowNotFoundCode)

@@ -14,7 +14,6 @@ namespace BriveRel.Persistence.TalreVio;
 /// </summary>
 public sealed class TalreVioEventStore : IEventStore
 {
-    private const string RowNotFoundCode = "MDB_ROW_NOT_FOUND";
     private readonly LorrovexLiveDatabase _database;
     /// <summary>
     /// Grows by one lock per instance id and never removes entries.
@@ -123,7 +122,7 @@ public sealed class TalreVioEventStore : IEventStore
             nextEventId++;
         }
 
-        var insertResult = transaction.TryInsertRows("MwfEvent", builder.ToImmutable());
+        var insertResult = transaction.TryInsertRows(TalreVioSchema.MwfEventTypeName, builder.ToImmutable());
         if (insertResult.IsError(out var insertError))
         {
             return Task.FromResult(Result.Error(insertError));
@@ -176,7 +175,7 @@ public sealed class TalreVioEventStore : IEventStore
         // one page of up to 1024 rows or 4 MiB at a time.
         var filter = new LorrovexRowFilterSpec(FieldOrdinal: 1, LorrovexCellValue.Utf8String(streamKey));
         var options = new LorrovexRowStreamOptions(maxRowsPerBatch: 1024, maxBytesPerBatch: 4 * 1024 * 1024);
-        var streamResult = snapshot.TryEnumerateRowBatches("MwfEvent", options, filter);
+        var streamResult = snapshot.TryEnumerateRowBatches(TalreVioSchema.MwfEventTypeName, options, filter);
         if (streamResult.IsError(out var streamError))
         {
             return Task.FromResult(Result.Error<IReadOnlyList<HistoryEvent>>(streamError));
@@ -257,12 +256,12 @@ public sealed class TalreVioEventStore : IEventStore
         }
 
         using var snapshot = snapshotResult.GetValue();
-        var rowResult = snapshot.TryReadRowByPrimaryKey("MwfStreamHead", LorrovexCellValue.Utf8String(streamKey));
+        var rowResult = snapshot.TryReadRowByPrimaryKey(TalreVioSchema.MwfStreamHeadTypeName, LorrovexCellValue.Utf8String(streamKey));
         if (rowResult.IsError(out var error))
         {
             // A missing head row means a stream that has never been written, so it counts as
             // revision 0.
-            return error.Code == RowNotFoundCode ? Result.Success(0L) : Result.Error<long>(error);
+            return error.Code == TalreVioSchema.RowNotFoundCode ? Result.Success(0L) : Result.Error<long>(error);
         }
 
         return Result.Success(rowResult.GetValue().Cells[1].GetInt64());
@@ -278,11 +277,11 @@ public sealed class TalreVioEventStore : IEventStore
 
         using var snapshot = snapshotResult.GetValue();
         var rowResult = snapshot.TryReadRowByPrimaryKey(
-            "MwfStreamHead",
+            TalreVioSchema.MwfStreamHeadTypeName,
             LorrovexCellValue.Utf8String(OwnerStreamKey(instanceId)));
         if (rowResult.IsError(out var error))
         {
-            return error.Code == RowNotFoundCode ? Result.Success<TenantId?>(null) : Result.Error<TenantId?>(error);
+            return error.Code == TalreVioSchema.RowNotFoundCode ? Result.Success<TenantId?>(null) : Result.Error<TenantId?>(error);
         }
 
         // Cell 2 holds the tenant that UpsertStreamHead wrote for the owner row.
@@ -296,21 +295,21 @@ public sealed class TalreVioEventStore : IEventStore
     private Result<long> ReadNextEventId(LorrovexWriteTransaction transaction)
     {
         var rowResult = _database.TryReadRowByPrimaryKeyLatestCommitted(
-            "MwfStreamHead",
+            TalreVioSchema.MwfStreamHeadTypeName,
             LorrovexCellValue.Utf8String(EventIdHeadStreamKey));
         if (rowResult.IsSuccess(out var row, out var error))
         {
             return Result.Success(row.Cells[1].GetInt64() + 1);
         }
 
-        if (error.Code != RowNotFoundCode)
+        if (error.Code != TalreVioSchema.RowNotFoundCode)
         {
             return Result.Error<long>(error);
         }
 
         // With no counter row yet, ids continue after the current event row count; this is correct
         // only if existing ids run 1..N with no gaps.
-        var rows = _database.TryCollectVisibleRowPage("MwfEvent", transaction.TxnId, 0, 0);
+        var rows = _database.TryCollectVisibleRowPage(TalreVioSchema.MwfEventTypeName, transaction.TxnId, 0, 0);
         return rows.IsError(out var rowsError) ? Result.Error<long>(rowsError) : Result.Success(rows.GetValue().MatchingTotal + 1);
     }
 
@@ -329,14 +328,14 @@ public sealed class TalreVioEventStore : IEventStore
             LorrovexCellValue.Utf8String(tenantId.Value),
             LorrovexCellValue.Utf8String(instanceId.Value),
             LorrovexCellValue.Utf8String(string.Empty));
-        var insertResult = transaction.TryInsertRow("MwfStreamHead", cells);
+        var insertResult = transaction.TryInsertRow(TalreVioSchema.MwfStreamHeadTypeName, cells);
         if (insertResult.IsSuccess())
         {
             return insertResult;
         }
 
         // Any insert failure is treated as an existing key and retried as an in-place update.
-        return transaction.TryUpdateRowInPlace("MwfStreamHead", cells);
+        return transaction.TryUpdateRowInPlace(TalreVioSchema.MwfStreamHeadTypeName, cells);
     }
 
     /// <summary>

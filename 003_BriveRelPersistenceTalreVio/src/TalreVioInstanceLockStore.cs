@@ -10,8 +10,6 @@ namespace BriveRel.Persistence.TalreVio;
 /// </summary>
 public sealed class TalreVioInstanceLockStore : IInstanceLockStore
 {
-    private const string InstanceLockTable = "MwfInstanceLock";
-
     private readonly LorrovexLiveDatabase _database;
     private readonly Lock _writeLock = new();
     private long _nextLeaseToken = 1;
@@ -83,13 +81,13 @@ public sealed class TalreVioInstanceLockStore : IInstanceLockStore
         }
 
         using var tx = txResult.GetValue();
-        var insertResult = tx.TryInsertRow(InstanceLockTable, cells);
+        var insertResult = tx.TryInsertRow(TalreVioSchema.MwfInstanceLockTypeName, cells);
         // A failed insert is taken to mean the key already exists, and the row is replaced
         // instead. If the update also fails, the update error is returned and the insert error is
         // dropped.
         if (insertResult.IsError(out var _))
         {
-            var updateResult = tx.TryUpdateRowInPlace(InstanceLockTable, cells);
+            var updateResult = tx.TryUpdateRowInPlace(TalreVioSchema.MwfInstanceLockTypeName, cells);
             if (updateResult.IsError(out var updateError))
             {
                 return Task.FromResult(Result.Error<long>(updateError));
@@ -138,7 +136,7 @@ public sealed class TalreVioInstanceLockStore : IInstanceLockStore
         }
 
         using var tx = txResult.GetValue();
-        var deleteResult = tx.TryDeleteRow(InstanceLockTable, LorrovexCellValue.Utf8String(lockKey));
+        var deleteResult = tx.TryDeleteRow(TalreVioSchema.MwfInstanceLockTypeName, LorrovexCellValue.Utf8String(lockKey));
         if (deleteResult.IsError(out var deleteError))
         {
             return Task.FromResult(Result.Error(deleteError));
@@ -159,7 +157,7 @@ public sealed class TalreVioInstanceLockStore : IInstanceLockStore
         using var snapshot = snapshotResult.GetValue();
         // Rows are scanned linearly and matched on the first cell, and the first match wins. Rows
         // with fewer than two cells are skipped.
-        foreach (var record in snapshot.MaterializeRows(InstanceLockTable))
+        foreach (var record in snapshot.MaterializeRows(TalreVioSchema.MwfInstanceLockTypeName))
         {
             if (record.Cells.Length < 2)
             {

@@ -11,8 +11,6 @@ namespace BriveRel.Persistence.TalreVio;
 /// </summary>
 public sealed class TalreVioInstanceStore : IInstanceStore
 {
-    private const string InstanceTable = "MwfInstance";
-
     private readonly LorrovexLiveDatabase _database;
     private readonly Lock _writeLock = new();
 
@@ -48,12 +46,12 @@ public sealed class TalreVioInstanceStore : IInstanceStore
         }
 
         using var tx = txResult.GetValue();
-        var insertResult = tx.TryInsertRow(InstanceTable, cells);
+        var insertResult = tx.TryInsertRow(TalreVioSchema.MwfInstanceTypeName, cells);
         // Insert-then-update makes this an upsert. Any insert failure, not only a duplicate key,
         // falls through to the update attempt.
         if (insertResult.IsError(out var _))
         {
-            var updateResult = tx.TryUpdateRowInPlace(InstanceTable, cells);
+            var updateResult = tx.TryUpdateRowInPlace(TalreVioSchema.MwfInstanceTypeName, cells);
             if (updateResult.IsError(out var updateError))
             {
                 return Task.FromResult(Result.Error(updateError));
@@ -88,14 +86,14 @@ public sealed class TalreVioInstanceStore : IInstanceStore
 
         using var snapshot = snapshotResult.GetValue();
         var rowResult = snapshot.TryReadRowByPrimaryKey(
-            InstanceTable,
+            TalreVioSchema.MwfInstanceTypeName,
             LorrovexCellValue.Utf8String(id));
         // A missing row is reported through the tenant-isolation helper; other read errors are returned.
         // The owner lookup decides between a forbidden answer when another tenant owns the
         // instance and not-found; a failed owner lookup counts as unknown.
         if (rowResult.IsError(out var rowError))
         {
-            if (rowError.Code != "MDB_ROW_NOT_FOUND")
+            if (rowError.Code != TalreVioSchema.RowNotFoundCode)
             {
                 return Task.FromResult(Result.Error<WorkflowInstanceHeader>(rowError));
             }
@@ -251,13 +249,13 @@ public sealed class TalreVioInstanceStore : IInstanceStore
                 LorrovexCellValue.Utf8String(InstanceOwnerKeys.TalreVioDocumentId(instanceId)),
                 LorrovexCellValue.Utf8String(tenantId.Value),
             });
-        var insert = transaction.TryInsertRow(InstanceTable, cells);
+        var insert = transaction.TryInsertRow(TalreVioSchema.MwfInstanceTypeName, cells);
         if (insert.IsSuccess())
         {
             return insert;
         }
 
-        return transaction.TryUpdateRowInPlace(InstanceTable, cells);
+        return transaction.TryUpdateRowInPlace(TalreVioSchema.MwfInstanceTypeName, cells);
     }
 
     private Result<TenantId?> ReadOwner(WorkflowInstanceId instanceId)
@@ -270,13 +268,13 @@ public sealed class TalreVioInstanceStore : IInstanceStore
 
         using var snapshot = snapshotResult.GetValue();
         var rowResult = snapshot.TryReadRowByPrimaryKey(
-            InstanceTable,
+            TalreVioSchema.MwfInstanceTypeName,
             LorrovexCellValue.Utf8String(InstanceOwnerKeys.TalreVioDocumentId(instanceId)));
         if (rowResult.IsError(out var rowError))
         {
             // Only the storage engine's not-found code means "no owner"; every other error is
             // passed to the caller.
-            if (rowError.Code == "MDB_ROW_NOT_FOUND")
+            if (rowError.Code == TalreVioSchema.RowNotFoundCode)
             {
                 return Result.Success<TenantId?>(null);
             }
@@ -302,7 +300,7 @@ public sealed class TalreVioInstanceStore : IInstanceStore
         using var snapshot = snapshotResult.GetValue();
         // Batches are capped at 1024 rows or 4 MiB, whichever comes first.
         var batchesResult = snapshot.TryEnumerateRowBatches(
-            InstanceTable,
+            TalreVioSchema.MwfInstanceTypeName,
             new LorrovexRowStreamOptions(maxRowsPerBatch: 1024, maxBytesPerBatch: 4 * 1024 * 1024));
         if (batchesResult.IsError(out var batchesError))
         {

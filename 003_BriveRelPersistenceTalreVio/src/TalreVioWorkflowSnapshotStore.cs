@@ -43,10 +43,10 @@ public sealed class TalreVioWorkflowSnapshotStore : IWorkflowSnapshotStore
         using LorrovexWriteTransaction tx = transaction.GetValue();
         // Insert is tried first; any insert error, not only a duplicate key, falls through to an
         // in-place update of the same row, so one call both creates and overwrites the record.
-        Result inserted = tx.TryInsertRow("MwfSnapshot", row);
+        Result inserted = tx.TryInsertRow(TalreVioSchema.MwfSnapshotTypeName, row);
         if (inserted.IsError(out _))
         {
-            Result updated = tx.TryUpdateRowInPlace("MwfSnapshot", row);
+            Result updated = tx.TryUpdateRowInPlace(TalreVioSchema.MwfSnapshotTypeName, row);
             if (updated.IsError(out IError? updateError))
             {
                 return Task.FromResult(Result.Error(updateError));
@@ -69,7 +69,7 @@ public sealed class TalreVioWorkflowSnapshotStore : IWorkflowSnapshotStore
         }
 
         using LorrovexReadSnapshot snapshot = snapshotResult.GetValue();
-        Result<LorrovexRowRecord> row = snapshot.TryReadRowByPrimaryKey("MwfSnapshot", LorrovexCellValue.Utf8String(documentId));
+        Result<LorrovexRowRecord> row = snapshot.TryReadRowByPrimaryKey(TalreVioSchema.MwfSnapshotTypeName, LorrovexCellValue.Utf8String(documentId));
         // Any read error is treated as "no record" and yields a successful null, so a missing
         // snapshot is not an error to callers.
         if (row.IsError(out _))
