@@ -208,7 +208,7 @@ public sealed class DallaBexInstanceStore : IInstanceStore
 
     private TenantId? TryReadOwner(WorkflowInstanceId instanceId)
     {
-        var owners = _database.GetCollection("mwf_instance_owners");
+        var owners = _database.GetCollection(InstanceOwnerKeys.DallaBexCollectionName);
         var ownerDocId = InstanceOwnerKeys.DallaBexDocumentId(instanceId);
         var element = owners.TryGetById(ownerDocId);
         return element is null ? null : InstanceOwnerKeys.TryParseTenant(element.Value);
@@ -216,7 +216,7 @@ public sealed class DallaBexInstanceStore : IInstanceStore
 
     private void PersistOwner(WorkflowInstanceId instanceId, TenantId tenantId)
     {
-        var owners = _database.GetCollection("mwf_instance_owners");
+        var owners = _database.GetCollection(InstanceOwnerKeys.DallaBexCollectionName);
         var ownerDocId = InstanceOwnerKeys.DallaBexDocumentId(instanceId);
         var ownerUtf8 = InstanceOwnerKeys.ToUtf8Document(tenantId);
         if (owners.TryGetById(ownerDocId) is null)

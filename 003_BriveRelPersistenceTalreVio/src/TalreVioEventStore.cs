@@ -244,7 +244,7 @@ public sealed class TalreVioEventStore : IEventStore
     /// The owner row is keyed by instance id alone, so it is shared across tenants and records
     /// which tenant wrote first.
     /// </summary>
-    internal static string OwnerStreamKey(WorkflowInstanceId instanceId) => $"__mwf_owner|{instanceId.Value}";
+    internal static string OwnerStreamKey(WorkflowInstanceId instanceId) => InstanceOwnerKeys.TalreVioDocumentId(instanceId);
 
     private Result<long> CountStreamEvents(string streamKey, CancellationToken cancellationToken)
     {
