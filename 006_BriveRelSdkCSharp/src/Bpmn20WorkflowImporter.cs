@@ -94,7 +94,7 @@ public static class Bpmn20WorkflowImporter
         if (string.IsNullOrWhiteSpace(schema))
         {
             // Documents without a schema extension are treated as schema "1.0.0".
-            schema = "1.0.0";
+            schema = WorkflowDefinition.CurrentSchemaVersion;
         }
 
         var activities = new Dictionary<string, ActivityDefinition>(StringComparer.Ordinal);

@@ -92,7 +92,7 @@ public sealed class WorkflowBuilder
 
         // The activity dictionary is passed as is, not copied. Steps added through builders kept
         // after Build can still change what the definition sees.
-        return new WorkflowDefinition("1.0.0", metadata, _activities, _root);
+        return new WorkflowDefinition(WorkflowDefinition.CurrentSchemaVersion, metadata, _activities, _root);
     }
 
     /// <summary>
