@@ -15,11 +15,6 @@ internal static class Bpmn20
     internal static readonly XNamespace Dc = "http://www.omg.org/spec/DD/20100524/DC";
     internal static readonly XNamespace Di = "http://www.omg.org/spec/DD/20100524/DI";
     internal static readonly XNamespace Mw = "https://robotico.dev/briverel/bpmn";
-    internal const string ModelNamespace = "http://www.omg.org/spec/BPMN/20100524/MODEL";
-    internal const string DiNamespace = "http://www.omg.org/spec/BPMN/20100524/DI";
-    internal const string DcNamespace = "http://www.omg.org/spec/DD/20100524/DC";
-    internal const string DdNamespace = "http://www.omg.org/spec/DD/20100524/DI";
-    internal const string LorrovexNamespace = "https://robotico.dev/briverel/bpmn";
 
     internal static readonly XName Process = Bpmn + "process";
     internal static readonly XName StartEvent = Bpmn + "startEvent";
