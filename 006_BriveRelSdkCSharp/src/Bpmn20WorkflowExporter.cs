@@ -134,7 +134,7 @@ public static class Bpmn20WorkflowExporter
             // single throw event with the same entry and exit.
             if (sequence.Children.Count is 0)
             {
-                return Leaf(Bpmn20.Bpmn + "intermediateThrowEvent", sequence.NodeRef, "sequence", "sequence");
+                return Leaf(Bpmn20.IntermediateThrowEvent, sequence.NodeRef, "sequence", "sequence");
             }
 
             var host = SubProcess(sequence.NodeRef, "sequence", "sequence");
