@@ -31,7 +31,7 @@ public static class Bpmn20WorkflowExporter
     {
         private readonly WorkflowDefinition _definition;
         private readonly XElement _process;
-        private int _flow;
+        private int _flowCount;
 
         internal BpmnExportWriter(WorkflowDefinition definition)
         {
@@ -241,10 +241,10 @@ public static class Bpmn20WorkflowExporter
             // Flow ids come from one counter shared across the whole document, so they stay unique
             // even though flows are spread across nested subprocesses; the numbers depend on
             // emission order.
-            _flow++;
+            _flowCount++;
             var element = new XElement(
                 Bpmn20.SequenceFlow,
-                new XAttribute("id", "sf_" + _flow.ToString(System.Globalization.CultureInfo.InvariantCulture)),
+                new XAttribute("id", "sf_" + _flowCount.ToString(System.Globalization.CultureInfo.InvariantCulture)),
                 new XAttribute("sourceRef", from),
                 new XAttribute("targetRef", to));
             // Whitespace-only names count as no name.
