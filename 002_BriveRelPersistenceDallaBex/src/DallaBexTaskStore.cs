@@ -193,14 +193,10 @@ public sealed class DallaBexTaskStore : ITaskStore
     {
         try
         {
-            var tenantObj = document.GetProperty("tenantId");
-            var tenant = new TenantId(tenantObj.GetString() ?? string.Empty);
-            var instObj = document.GetProperty("instanceId");
-            var instance = new WorkflowInstanceId(instObj.GetString() ?? string.Empty);
-            var taskIdObj = document.GetProperty("taskId");
-            var taskId = taskIdObj.GetString() ?? string.Empty;
-            var nameObj = document.GetProperty("taskName");
-            var taskName = nameObj.GetString() ?? string.Empty;
+            var tenant = new TenantId(document.GetProperty("tenantId").GetString() ?? string.Empty);
+            var instance = new WorkflowInstanceId(document.GetProperty("instanceId").GetString() ?? string.Empty);
+            var taskId = document.GetProperty("taskId").GetString() ?? string.Empty;
+            var taskName = document.GetProperty("taskName").GetString() ?? string.Empty;
             var assignee = document.TryGetProperty("assignee", out var assignObj) ? assignObj.GetString() : null;
             var statusObj = document.GetProperty("status");
             // A null status string falls back to Pending; an unknown name throws
