@@ -108,8 +108,7 @@ internal sealed class Bpmn20Graph
             }
         }
 
-        var chosen = named ?? (fallbackDegree >= 1 ? fallback : null);
-        return chosen;
+        return named ?? (fallbackDegree >= 1 ? fallback : null);
     }
 
     /// <summary>

@@ -22,7 +22,7 @@ internal static class GraphNavigator
         // Composite nodes are resolved one level down to the child that is actually running; while
         // a fork is active the parallel or inclusive node itself stays current so its evaluator
         // can join the branches.
-        node = node switch
+        return node switch
         {
             SequenceNode sequence when frame.ChildIndex < sequence.Children.Count =>
                 sequence.Children[frame.ChildIndex],
@@ -44,8 +44,6 @@ internal static class GraphNavigator
             TryCatchNode tryCatch => state.InCatch ? tryCatch.Catch : tryCatch.Try,
             _ => node
         };
-
-        return node;
     }
 
     /// <summary>Moves past a completed child node without scheduling the next child.</summary>
