@@ -63,10 +63,10 @@ internal sealed class CliStoreBundle : IAsyncDisposable
         {
             // The original path goes to TalreVio, not the normalized one. If the file exists but
             // TalreVio cannot open it, the error is dropped and DallaBex is tried instead.
-            var byDb = OpenTalreVio(storePath);
-            if (byDb.IsSuccess())
+            var talreVio = OpenTalreVio(storePath);
+            if (talreVio.IsSuccess())
             {
-                return byDb;
+                return talreVio;
             }
         }
 
