@@ -76,12 +76,12 @@ internal static class LorrovexStorageCompactionPersistence
 
         cancellationToken.ThrowIfCancellationRequested();
 
-        var pJ = LorrovexJournalPaths.GetJournalPath(fullPath);
+        var journalPath = LorrovexJournalPaths.GetJournalPath(fullPath);
         await LorrovexJournalPrimaryIoKernel.WritePrimarySnapshotAndRemoveJournalAsync(
             ioAsync,
             fullPath,
             bytes,
-            pJ,
+            journalPath,
             fullPath,
             seq,
             cancellationToken,
@@ -173,12 +173,12 @@ internal static class LorrovexStorageCompactionPersistence
 
         cancellationToken.ThrowIfCancellationRequested();
 
-        var pJ = LorrovexJournalPaths.GetJournalPath(fullPath);
+        var journalPath = LorrovexJournalPaths.GetJournalPath(fullPath);
         LorrovexJournalPrimaryIoKernel.WritePrimarySnapshotAndRemoveJournalSync(
             files,
             fullPath,
             bytes,
-            pJ,
+            journalPath,
             fullPath,
             seq,
             groupCommit);
@@ -355,7 +355,7 @@ internal static class LorrovexStorageCompactionPersistence
         // Flushes the copy before Commit, so the committed file is complete.
         replace.Stream.Flush();
 
-        var myPj = LorrovexJournalPaths.GetJournalPath(path);
+        var journalPath = LorrovexJournalPaths.GetJournalPath(path);
         var seq = state.LastCommittedSequence;
 
         // Contract: do not remove `path` before Commit — copy-forward may read existing blobs.
@@ -384,8 +384,8 @@ internal static class LorrovexStorageCompactionPersistence
             // The journal is deleted only after the write lock is released and Commit has
             // succeeded; if Commit throws, the journal stays and still holds the committed
             // records.
-            files.DeleteFileIfExists(myPj);
-            LorrovexJournalPrimaryIoKernel.NotifyJournalSidecarRemoved(files as IJournalGroupCommitFileAccess, myPj, groupCommit);
+            files.DeleteFileIfExists(journalPath);
+            LorrovexJournalPrimaryIoKernel.NotifyJournalSidecarRemoved(files as IJournalGroupCommitFileAccess, journalPath, groupCommit);
         }
         catch (Exception ex) when (ex is not LorrovexPersistenceException and not OperationCanceledException)
         {
