@@ -396,7 +396,7 @@ internal static class LorrovexStorageCompactionPersistence
         return (new LorrovexStorageCompactionNotice(seq, result.FileLength), checkpointWatch.Elapsed);
     }
 
-    private static (byte[] Primary, Dictionary<string, Dictionary<string, LorrovexPrimaryV3Codec.BlobRef>> Catalog, int DefsEnd, ulong Seq, long SnaplenBytes) SerializeThenPublishForReaders(
+    private static (byte[] Primary, Dictionary<string, Dictionary<string, LorrovexPrimaryV3Codec.BlobRef>> Catalog, int DefsEnd, ulong Seq, long SnapshotLengthBytes) SerializeThenPublishForReaders(
         LorrovexLiveStore live,
         LorrovexInMemoryDatabaseState state,
         LorrovexPrimaryCodecContext? context)
@@ -414,9 +414,9 @@ internal static class LorrovexStorageCompactionPersistence
                 defsEnd);
 
             var seqForFile = state.LastCommittedSequence;
-            var snaplenBytes = primaryBytes.LongLength;
+            var snapshotLengthBytes = primaryBytes.LongLength;
 
-            return (primaryBytes, catalog, defsEnd, seqForFile, snaplenBytes);
+            return (primaryBytes, catalog, defsEnd, seqForFile, snapshotLengthBytes);
         }
         finally { live.ExitWrite(); }
     }
