@@ -91,8 +91,8 @@ internal static class AtRestEncryptingJournalIo
     {
         // The frame is built whole before the call, so the length prefix and sealed line reach the
         // inner port in one append.
-        byte[] sealed0 = LorrovexAtRestEncryptionCodec.AppendEncryptedJournalFrame(cleartextLine, context);
-        append(path, sealed0);
+        byte[] sealedBytes = LorrovexAtRestEncryptionCodec.AppendEncryptedJournalFrame(cleartextLine, context);
+        append(path, sealedBytes);
     }
 
     internal static Task AppendSealedLineAsync(
@@ -102,7 +102,7 @@ internal static class AtRestEncryptingJournalIo
         ReadOnlyMemory<byte> cleartextLine,
         CancellationToken cancellationToken)
     {
-        byte[] sealed0 = LorrovexAtRestEncryptionCodec.AppendEncryptedJournalFrame(cleartextLine.Span, context);
-        return appendAsync(path, sealed0, cancellationToken);
+        byte[] sealedBytes = LorrovexAtRestEncryptionCodec.AppendEncryptedJournalFrame(cleartextLine.Span, context);
+        return appendAsync(path, sealedBytes, cancellationToken);
     }
 }

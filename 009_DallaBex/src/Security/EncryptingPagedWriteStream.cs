@@ -144,8 +144,8 @@ internal sealed class EncryptingPagedWriteStream : Stream
 
     private void WriteSealedPage(ReadOnlySpan<byte> clear, int pageIndex)
     {
-        byte[] sealed0 = LorrovexAtRestPagedPrimary.SealPage(clear, _context, pageIndex);
-        _maxSealedWrite = Math.Max(_maxSealedWrite, sealed0.Length);
-        _dest.Write(sealed0);
+        byte[] sealedBytes = LorrovexAtRestPagedPrimary.SealPage(clear, _context, pageIndex);
+        _maxSealedWrite = Math.Max(_maxSealedWrite, sealedBytes.Length);
+        _dest.Write(sealedBytes);
     }
 }

@@ -20,9 +20,9 @@ public static class LorrovexAesGcmSeal
         ReadOnlySpan<byte> associatedData)
     {
         if (!ValmeDor.Security.LorrovexAesGcmSeal.TrySeal(key, plaintext, associatedData)
-                .IsSuccess(out byte[]? sealed0, out IError? err))
+                .IsSuccess(out byte[]? sealedBytes, out IError? err))
             throw Map(err);
-        return sealed0;
+        return sealedBytes;
     }
 
     public static byte[] Open(ReadOnlySpan<byte> key, ReadOnlySpan<byte> sealedBytes,

@@ -37,7 +37,7 @@ internal static class LorrovexAtRestEncryptionCodec
     /// </summary>
     internal static byte[] SealPrimary(ReadOnlySpan<byte> cleartextPrimary, LorrovexAtRestEncryptionContext context)
     {
-        byte[] sealed0 = LorrovexAesGcmSeal.Seal(context.KeyBytes, cleartextPrimary, BuildPrimaryAad(context.KeyId));
+        byte[] sealedBytes = LorrovexAesGcmSeal.Seal(context.KeyBytes, cleartextPrimary, BuildPrimaryAad(context.KeyId));
         using MemoryStream ms = new();
         ms.Write("MENC"u8);
         Span<byte> version = stackalloc byte[4];
@@ -53,7 +53,7 @@ internal static class LorrovexAtRestEncryptionCodec
         BinaryPrimitives.WriteInt16LittleEndian(keyLen, (short)keyIdUtf8.Length);
         ms.Write(keyLen);
         ms.Write(keyIdUtf8);
-        ms.Write(sealed0);
+        ms.Write(sealedBytes);
         return ms.ToArray();
     }
 
@@ -118,10 +118,10 @@ internal static class LorrovexAtRestEncryptionCodec
     internal static byte[] SealJournalLine(ReadOnlySpan<byte> cleartextLine,
         LorrovexAtRestEncryptionContext context)
     {
-        byte[] sealed0 = LorrovexAesGcmSeal.Seal(context.KeyBytes, cleartextLine, JournalAad);
-        byte[] framed = new byte[4 + sealed0.Length];
+        byte[] sealedBytes = LorrovexAesGcmSeal.Seal(context.KeyBytes, cleartextLine, JournalAad);
+        byte[] framed = new byte[4 + sealedBytes.Length];
         "MJEN"u8.CopyTo(framed);
-        sealed0.CopyTo(framed.AsSpan(4));
+        sealedBytes.CopyTo(framed.AsSpan(4));
         return framed;
     }
 
@@ -277,7 +277,7 @@ internal static class LorrovexAtRestEncryptionCodec
         if (IsFramedEncryptedJournal(cleartextJournal) || JournalFileAlreadyEncrypted(cleartextJournal))
             return cleartextJournal.ToArray();
 
-        List<byte> sealed0 = [];
+        List<byte> sealedBytes = [];
         foreach (ReadOnlyMemory<byte> line in LorrovexJournalSidecarMetrics
                      .SplitUtf8LinesToList(cleartextJournal.ToArray()))
         {
@@ -288,10 +288,10 @@ internal static class LorrovexAtRestEncryptionCodec
             byte[] lineWithBreak = new byte[line.Length + 1];
             line.Span.CopyTo(lineWithBreak);
             lineWithBreak[^1] = (byte)'\n';
-            sealed0.AddRange(AppendEncryptedJournalFrame(lineWithBreak, context));
+            sealedBytes.AddRange(AppendEncryptedJournalFrame(lineWithBreak, context));
         }
 
-        return sealed0.ToArray();
+        return sealedBytes.ToArray();
     }
 
     /// <summary>
