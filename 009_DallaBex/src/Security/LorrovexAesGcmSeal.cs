@@ -14,7 +14,7 @@ public static class LorrovexAesGcmSeal
     /// <summary>
     /// Nonce plus tag: 12 + 16 = 28 bytes added to each sealed payload.
     /// </summary>
-    public const int SealOverheadByteLength = 28;
+    public const int SealOverheadByteLength = NonceByteLength + TagByteLength;
 
     public static byte[] Seal(ReadOnlySpan<byte> key, ReadOnlySpan<byte> plaintext,
         ReadOnlySpan<byte> associatedData)

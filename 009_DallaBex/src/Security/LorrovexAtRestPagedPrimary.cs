@@ -66,10 +66,10 @@ internal static class LorrovexAtRestPagedPrimary
         /// Each sealed page is its plaintext plus 28 bytes of overhead from LorrovexAesGcmSeal; a
         /// 100-byte tail page occupies 128 bytes on disk.
         /// </summary>
-        internal int SealedPlaintextPageBytes(int pageIndex) => PlaintextLength(pageIndex) + 28;
+        internal int SealedPlaintextPageBytes(int pageIndex) => PlaintextLength(pageIndex) + LorrovexAesGcmSeal.SealOverheadByteLength;
     }
 
-    internal static int SealedFullPageSize(int pageSize) => pageSize + 28;
+    internal static int SealedFullPageSize(int pageSize) => pageSize + LorrovexAesGcmSeal.SealOverheadByteLength;
 
     internal static bool TryReadHeader(ReadOnlySpan<byte> prefix, out Header header)
     {
@@ -270,7 +270,7 @@ internal static class LorrovexAtRestPagedPrimary
         // available bytes before any page is opened, which rejects truncated files early.
         long pages = header.CleartextLength / header.PageSize
             + (header.CleartextLength % header.PageSize != 0 ? 1 : 0);
-        return header.CleartextLength + pages * 28L;
+        return header.CleartextLength + pages * LorrovexAesGcmSeal.SealOverheadByteLength;
     }
 
     internal static byte[] OpenPage(
@@ -286,7 +286,7 @@ internal static class LorrovexAtRestPagedPrimary
         }
 
         long offset = header.SealedPageOffset(pageIndex);
-        int sealedLength = plainLength + 28;
+        int sealedLength = plainLength + LorrovexAesGcmSeal.SealOverheadByteLength;
         if (offset < 0 || offset + sealedLength > onDisk.Length)
         {
             throw new LorrovexPersistenceException(

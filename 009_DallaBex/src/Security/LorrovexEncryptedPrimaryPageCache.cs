@@ -429,7 +429,7 @@ internal sealed class LorrovexEncryptedPrimaryPageCache
         var sealedLen = header.SealedPlaintextPageBytes(pageIndex);
         // Slots whose sealed size is at most 28 bytes carry no cleartext and are treated as
         // absent; the length check stops reads beyond the end of the file.
-        return sealedLen > 28 && offset + sealedLen <= inner.GetFileLengthBytes(path);
+        return sealedLen > LorrovexAesGcmSeal.SealOverheadByteLength && offset + sealedLen <= inner.GetFileLengthBytes(path);
     }
 
     /// <summary>
@@ -527,7 +527,7 @@ internal sealed class LorrovexEncryptedPrimaryPageCache
         var sealedLen = header.SealedPlaintextPageBytes(pageIndex);
         // A sealed slot of 28 bytes or less holds no cleartext, so an empty page is installed
         // without reading the file.
-        if (sealedLen <= 28)
+        if (sealedLen <= LorrovexAesGcmSeal.SealOverheadByteLength)
         {
             return InstallPage(pageIndex, Array.Empty<byte>());
         }
@@ -656,7 +656,7 @@ internal sealed class LorrovexEncryptedPrimaryPageCache
         }
 
         var sealedLen = header.SealedPlaintextPageBytes(pageIndex);
-        if (sealedLen <= 28)
+        if (sealedLen <= LorrovexAesGcmSeal.SealOverheadByteLength)
         {
             return InstallPage(pageIndex, Array.Empty<byte>());
         }
