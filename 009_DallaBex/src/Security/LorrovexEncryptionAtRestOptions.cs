@@ -19,9 +19,9 @@ public sealed class LorrovexEncryptionAtRestOptions
         }
 
         // AES-256 key length; shorter or longer registered keys are rejected here.
-        if (key.Length != 32)
+        if (key.Length != LorrovexAesGcmSeal.KeyByteLength)
         {
-            throw new LorrovexPersistenceException(LorrovexPersistenceErrorCode.EncryptionKeyInvalid, $"Data encryption key for '{KeyId}' must be {32} bytes.");
+            throw new LorrovexPersistenceException(LorrovexPersistenceErrorCode.EncryptionKeyInvalid, $"Data encryption key for '{KeyId}' must be {LorrovexAesGcmSeal.KeyByteLength} bytes.");
         }
 
         return key.ToArray();

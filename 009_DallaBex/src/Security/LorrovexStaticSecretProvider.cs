@@ -10,9 +10,9 @@ public sealed class LorrovexStaticSecretProvider : ILorrovexSecretProvider
     public LorrovexStaticSecretProvider Register(string keyId, ReadOnlySpan<byte> keyBytes)
     {
         ArgumentException.ThrowIfNullOrWhiteSpace(keyId);
-        if (keyBytes.Length != 32)
+        if (keyBytes.Length != LorrovexAesGcmSeal.KeyByteLength)
         {
-            throw new ArgumentException($"Key must be {32} bytes.", nameof(keyBytes));
+            throw new ArgumentException($"Key must be {LorrovexAesGcmSeal.KeyByteLength} bytes.", nameof(keyBytes));
         }
 
         // Stores a copy; registering an existing id replaces its key.
