@@ -12,7 +12,7 @@ internal static class LorrovexCorpusLayout
         var primary = System.IO.File.ReadAllBytes(primaryPath);
         // 40-byte footer: primary length as int32 at 0, CRC-32 of the primary at 16, and the
         // 8-byte tag at 24. Bytes 4–15 and 32–39 stay zero.
-        var footer = new byte[40];
+        var footer = new byte[LorrovexVolumeLayout.FooterV1];
         System.Buffers.Binary.BinaryPrimitives.WriteInt32LittleEndian(footer, primary.Length);
         System.Buffers.Binary.BinaryPrimitives.WriteUInt32LittleEndian(
             footer.AsSpan(16),

@@ -412,12 +412,11 @@ namespace DallaBex
             if (delta <= 0)
                 return;
 
-            const int footerSize = 48;
             var oldPayload = layout.PayloadLength;
             var newPrimary = layout.PrimaryLength + delta;
             var newPayload = oldPayload + delta;
             // The file is grown first so the writes past the old end land inside it.
-            write.SetFileLength(path, newPayload + footerSize);
+            write.SetFileLength(path, newPayload + LorrovexVolumeLayout.FooterV2);
 
             var chunk = ArrayPool<byte>.Shared.Rent(CopyChunk);
             try
@@ -457,7 +456,6 @@ namespace DallaBex
             if (delta <= 0)
                 return;
 
-            const int footerSize = 48;
             var newPrimary = layout.PrimaryLength - delta;
             var oldPayload = layout.PayloadLength;
             var newPayload = oldPayload - delta;
@@ -483,7 +481,7 @@ namespace DallaBex
                 ArrayPool<byte>.Shared.Return(chunk);
             }
 
-            write.SetFileLength(path, newPayload + footerSize);
+            write.SetFileLength(path, newPayload + LorrovexVolumeLayout.FooterV2);
             RewritePackedFooter(read, write, path, newPrimary, layout.JournalLength, layout.IndexesLength, layout.BtreeLength);
         }
 
@@ -502,7 +500,7 @@ namespace DallaBex
         {
             var payloadLen = primaryLen + journalLen + indexesLen + btreeLen;
             var crc = ComputeRangeCrc(read, path, 0, payloadLen);
-            write.SetFileLength(path, payloadLen + 48);
+            write.SetFileLength(path, payloadLen + LorrovexVolumeLayout.FooterV2);
             write.WriteAt(
                 path,
                 payloadLen,
@@ -712,8 +710,7 @@ namespace DallaBex
             var indexes = indexesLen == 0 ? Array.Empty<byte>() : files.ReadAllBytes(indexesPath);
             var btree = btreeLen == 0 ? Array.Empty<byte>() : files.ReadAllBytes(btreePath);
 
-            const int footerSize = 48;
-            var combined = new byte[checked((int)(primaryLen + journalLen + indexesLen + btreeLen + footerSize))];
+            var combined = new byte[checked((int)(primaryLen + journalLen + indexesLen + btreeLen + LorrovexVolumeLayout.FooterV2))];
             int offset = 0;
             primary.CopyTo(combined, offset);
             offset += primary.Length;
@@ -724,14 +721,14 @@ namespace DallaBex
             btree.CopyTo(combined, offset);
 
             // The CRC covers only the payload, never the footer's own 48 bytes.
-            var payloadCrc = LorrovexIeeeCrc32.Compute(combined.AsSpan(0, combined.Length - footerSize));
+            var payloadCrc = LorrovexIeeeCrc32.Compute(combined.AsSpan(0, combined.Length - LorrovexVolumeLayout.FooterV2));
             LorrovexVolumeLayout.BuildV2(
                     checked((long)primary.Length),
                     checked((long)journal.Length),
                     checked((long)indexes.Length),
                     checked((long)btree.Length),
                     payloadCrc)
-                .CopyTo(combined.AsSpan(combined.Length - footerSize));
+                .CopyTo(combined.AsSpan(combined.Length - LorrovexVolumeLayout.FooterV2));
 
             files.WriteAllBytesAtomic(primaryPath, combined);
         }
