@@ -187,7 +187,7 @@ public static class LorrovexJournalDiagnostics
             expectedSequence,
             foundSequence,
             null,
-            JournalLineUtf8Preview: LorrovexJournalLinePreview.FromUtf8Line(lineUtf8.Span, 160),
+            JournalLineUtf8Preview: LorrovexJournalLinePreview.FromUtf8Line(lineUtf8.Span, LorrovexJournalLinePreview.DefaultMaxChars),
             JournalLineHexPrefix: LorrovexJournalLineHexPrefix.Format(lineUtf8.Span, 48));
 
     private static LorrovexPersistenceException WithJournalLinePreview(

@@ -316,7 +316,7 @@ internal static class LorrovexJournalRecovery
             ExpectedSequence: expectedSequence,
             FoundSequence: foundSequence,
             JournalOperationIndex: journalOperationIndex,
-            JournalLineUtf8Preview: LorrovexJournalLinePreview.FromUtf8Line(lineUtf8.Span, 160),
+            JournalLineUtf8Preview: LorrovexJournalLinePreview.FromUtf8Line(lineUtf8.Span, LorrovexJournalLinePreview.DefaultMaxChars),
             JournalLineHexPrefix: LorrovexJournalLineHexPrefix.Format(lineUtf8.Span, 48));
 
     /// <summary>
