@@ -155,8 +155,7 @@ internal sealed class LorrovexSecondaryIndexCatalog
         if (LorrovexUtf8JsonFieldAccess.TryReadCanonicalField(utf8, def.FieldName, out string canonical) ||
             LorrovexUtf8JsonFieldAccess.TryReadNestedCanonicalField(utf8, def.FieldName, out canonical))
         {
-            List<string> single = [canonical];
-            return single;
+            return [canonical];
         }
 
         return [];
@@ -191,8 +190,7 @@ internal sealed class LorrovexSecondaryIndexCatalog
             return keys;
         }
 
-        List<string> single = [LorrovexCanonicalIndexValue.Format(prop)];
-        return single;
+        return [LorrovexCanonicalIndexValue.Format(prop)];
     }
 
     private static void AddDocumentToRunUtf8(
