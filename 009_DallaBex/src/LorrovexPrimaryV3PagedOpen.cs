@@ -47,10 +47,9 @@ internal static class LorrovexPrimaryV3PagedOpen
             return false;
         }
 
-        var fileCapacity = fileLen;
         // Reads at most 64 bytes, so short files get a shorter probe instead of a read past the
         // end.
-        var headerProbe = ReadRange(files, path, 0, (int)Math.Min(fileCapacity, 64L));
+        var headerProbe = ReadRange(files, path, 0, (int)Math.Min(fileLen, 64L));
         if (!LorrovexPrimaryV3Codec.IsV3Primary(headerProbe))
         {
             return false;
@@ -60,13 +59,13 @@ internal static class LorrovexPrimaryV3PagedOpen
         {
             // This reads the whole file, so it costs time in proportion to file size; it is
             // skipped unless the caller asks for it.
-            VerifyStreamingFileCrc(files, path, fileCapacity);
+            VerifyStreamingFileCrc(files, path, fileLen);
         }
 
         if (!TryLocateAppendCatalogGrowing(
                 files,
                 path,
-                fileCapacity,
+                fileLen,
                 out var catalogFilePos,
                 out var catalogBytes,
                 out var catalogCompressed,
@@ -75,7 +74,7 @@ internal static class LorrovexPrimaryV3PagedOpen
             return false;
         }
 
-        if (!TryReadHeader(files, path, fileCapacity, out var defsEnd, out var sequence, out var schemaVersion, out var defsJson, out var formatVersion))
+        if (!TryReadHeader(files, path, fileLen, out var defsEnd, out var sequence, out var schemaVersion, out var defsJson, out var formatVersion))
         {
             return false;
         }
@@ -169,9 +168,8 @@ internal static class LorrovexPrimaryV3PagedOpen
             return false;
         }
 
-        var prefix = headerProbe;
-        var crcPrefix8 = prefix.Length >= 8
-            ? LorrovexIeeeCrc32.Compute(prefix.AsSpan(0, 8))
+        var crcPrefix8 = headerProbe.Length >= 8
+            ? LorrovexIeeeCrc32.Compute(headerProbe.AsSpan(0, 8))
             : 0u;
 
         uint crcMid = 0;
@@ -179,7 +177,7 @@ internal static class LorrovexPrimaryV3PagedOpen
         // Layout after the catalog row: magic(4) + length(4) + payload + catalog CRC(4). Then an
         // optional 12-byte mid-CRC record, then the 4-byte file CRC.
         var crcBase = catalogFilePos + CatalogMagic.Length + 4 + catalogBytes.Length + 4;
-        var crcEnd = fileCapacity - 4;
+        var crcEnd = fileLen - 4;
         // The mid-CRC record is read only when exactly 12 bytes sit between the catalog CRC and
         // the file CRC; otherwise both mid values stay 0.
         if (crcBase + 12 == crcEnd)
