@@ -7,10 +7,10 @@ namespace DallaBex;
 /// <remarks>Populated and persisted by <see cref="InMemoryDocumentDatabase"/> as the single source of truth.</remarks>
 internal sealed class LorrovexInMemoryDatabaseState
 {
-    /// <summary>Paged corpus slot table (ADR 0076). Canonical RAM tier — same instance as <see cref="Pages"/>.</summary>
+    /// <summary>Paged corpus slot table. Canonical RAM tier — same instance as <see cref="Pages"/>.</summary>
     public Dictionary<string, Dictionary<string, LorrovexStoredDocument>> Collections => Pages.Slots;
 
-    /// <summary>Page/Frame/Slot corpus (ADR 0076); canonical RAM tier for the hydration ladder.</summary>
+    /// <summary>Page/Frame/Slot corpus; canonical RAM tier for the hydration ladder.</summary>
     internal LorrovexPageCorpus Pages { get; } = new LorrovexPageCorpus();
 
     /// <summary>Declared indexes (kind + field) derived from user filter shapes, persisted in envelope.</summary>
@@ -32,7 +32,7 @@ internal sealed class LorrovexInMemoryDatabaseState
     /// <summary>First-class ANN lanes with native nearest candidate keys.</summary>
     public LorrovexVectorIndexCatalog VectorIndexes { get; } = new LorrovexVectorIndexCatalog();
 
-    /// <summary>Built-in native columns/covering payloads for the hot lane (ADR 0069).</summary>
+    /// <summary>Built-in native columns/covering payloads for the hot lane.</summary>
     public LorrovexHotColumnCatalog HotColumns { get; } = new LorrovexHotColumnCatalog();
 
     /// <summary>Durable write sequence after the last successful <c>SaveChanges</c>/save flush.</summary>
@@ -55,7 +55,7 @@ internal sealed class LorrovexInMemoryDatabaseState
     /// into the same tree after <see cref="FromEnvelope"/>.</summary>
     internal LorrovexDocumentDirectory? Directory { get; set; }
 
-    /// <summary>Demand pager for ADR 0063 lazy arena reads.</summary>
+    /// <summary>Demand pager for lazy arena reads.</summary>
     internal LorrovexDocumentPager? Pager { get; set; }
 
     /// <summary>
@@ -89,7 +89,7 @@ internal sealed class LorrovexInMemoryDatabaseState
     /// <summary>Live opened v3 file when demand-backed — O(1) stats and directory metadata without stream round-trips.</summary>
     internal LorrovexPrimaryV3Codec.ParsedFile? OpenPrimaryParsed { get; set; }
 
-    /// <summary>Cached sum of live arena blob bytes (ADR 0072) — slot-index summary, O(1) stats.</summary>
+    /// <summary>Cached sum of live arena blob bytes — slot-index summary, O(1) stats.</summary>
     internal long CachedLivePackedBytes { get; set; }
 
     internal bool LivePackedBytesValid { get; set; }
@@ -129,7 +129,7 @@ internal sealed class LorrovexInMemoryDatabaseState
         LivePackedBytesValid = true;
     }
 
-    /// <summary>After atomic copy-forward reclaims arena file space (ADR 0072), cached packed bytes follow the new tail growth only — clear index-driven garbage credits.</summary>
+    /// <summary>After atomic copy-forward reclaims arena file space, cached packed bytes follow the new tail growth only — clear index-driven garbage credits.</summary>
     internal void MarkPackedAfterCopyForward(long packed)
     {
         SetLivePackedBytes(packed);
@@ -151,7 +151,7 @@ internal sealed class LorrovexInMemoryDatabaseState
     internal Dictionary<string, LorrovexStoredDocument> WritableCollectionBucket(string collectionName)
     {
         // Pinned pages are shared with the directory-warmed tier (and possibly a published committed
-        // snapshot): they may not be patched in place. A private page is copied first (ADR 0076 §CoW).
+        // snapshot): they may not be patched in place. A private page is copied first (copy-on-write).
         return Pages.WritableBucket(collectionName);
     }
 
@@ -253,7 +253,7 @@ internal sealed class LorrovexInMemoryDatabaseState
             OpenPrimaryParsed = OpenPrimaryParsed,
         };
         // Page rows are reference-shared; the copy's bucket dicts are private (a later write copies the
-        // affected page first or rebinds the bucket — ADR 0076), so the staged writer's slot mutations
+        // affected page first or rebinds the bucket), so the staged writer's slot mutations
         // never bleed back into this generation.
         copy.Pages.CopyFrom(Pages);
         // Each slot is replaced with its own cell copy so the staged generation never shares a
@@ -300,7 +300,7 @@ internal sealed class LorrovexInMemoryDatabaseState
         return copy;
     }
 
-    /// <summary>Slot index first, directory locator second (ADR 0076).</summary>
+    /// <summary>Slot index first, directory locator second.</summary>
     internal bool ContainsDocument(string collectionName, string documentId) =>
         Pages.ContainsSlot(collectionName, documentId)
         || (Directory != null && Directory.Contains(collectionName, documentId));
@@ -348,7 +348,7 @@ internal sealed class LorrovexInMemoryDatabaseState
             return null;
         }
 
-        // Promote into its page (copied if shared/pinned) — the ADR 0076 warms-on-mutation ladder.
+        // Promote into its page (copied if shared/pinned) — the warms-on-mutation ladder.
         Pages.Put(collectionName, documentId, cold, Directory, knownNew: false);
         return cold;
     }

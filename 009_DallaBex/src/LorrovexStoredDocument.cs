@@ -4,7 +4,7 @@ using System.Text.Json;
 namespace DallaBex;
 
 /// <summary>
-/// One in-memory document row: compact UTF-8 JSON (ADR 0068) or arena-locator paged (ADR 0063),
+/// One in-memory document row: compact UTF-8 JSON or arena-locator paged,
 /// exposed as a <see cref="JsonElement"/> on demand.
 /// </summary>
 internal sealed class LorrovexStoredDocument
@@ -70,7 +70,7 @@ internal sealed class LorrovexStoredDocument
                 ? _blob.Length
                 : Utf8Payload.Length;
 
-    /// <summary>True when this cell still references an arena locator without a resident UTF-8 copy (ADR 0076).</summary>
+    /// <summary>True when this cell still references an arena locator without a resident UTF-8 copy.</summary>
     [System.Diagnostics.CodeAnalysis.ExcludeFromCodeCoverage]
     internal bool IsPagedLocator => _pager != null && _utf8Payload == null;
 
