@@ -220,7 +220,7 @@ internal sealed class LorrovexCompoundIndexCatalog
         run.DocumentToEntries[documentId] = new List<(string, long)> { (canon, sortKey) };
     }
 
-    /// <summary>Publish one compound coordinate directly to the canonical B-tree (§15.2). Array eq → multi-element.</summary>
+    /// <summary>Publish one compound coordinate directly to the canonical B-tree. Array eq → multi-element.</summary>
     private static void PublishCompoundElementToDirectory(
         LorrovexDocumentDirectory directory,
         string collectionName,
@@ -348,7 +348,7 @@ internal sealed class LorrovexCompoundIndexCatalog
         }
     }
 
-    /// <summary>Prefer single-pass UTF-8 field extract; DOM fallback (§15.11).</summary>
+    /// <summary>Prefer single-pass UTF-8 field extract; DOM fallback.</summary>
     internal void OnUpsertUtf8(
         string collectionName,
         string documentId,
@@ -386,7 +386,7 @@ internal sealed class LorrovexCompoundIndexCatalog
         OnUpsert(collectionName, documentId, doc.RootElement, defs, directory);
     }
 
-    /// <summary>Upsert path: compound coordinates from extracted UTF-8 fields — O(fields), no DOM (§15.11).</summary>
+    /// <summary>Upsert path: compound coordinates from extracted UTF-8 fields — O(fields), no DOM.</summary>
     internal void OnUpsertCanons(
         string collectionName,
         string documentId,
