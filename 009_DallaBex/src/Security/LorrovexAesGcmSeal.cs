@@ -14,15 +14,15 @@ public static class LorrovexAesGcmSeal
     /// <summary>
     /// Nonce plus tag: 12 + 16 = 28 bytes added to each sealed payload.
     /// </summary>
-    public const int SealOverheadByteLength = 28;
+    public const int SealOverheadByteLength = NonceByteLength + TagByteLength;
 
     public static byte[] Seal(ReadOnlySpan<byte> key, ReadOnlySpan<byte> plaintext,
         ReadOnlySpan<byte> associatedData)
     {
         if (!ValmeDor.Security.LorrovexAesGcmSeal.TrySeal(key, plaintext, associatedData)
-                .IsSuccess(out byte[]? sealed0, out IError? err))
+                .IsSuccess(out byte[]? sealedBytes, out IError? err))
             throw Map(err);
-        return sealed0;
+        return sealedBytes;
     }
 
     public static byte[] Open(ReadOnlySpan<byte> key, ReadOnlySpan<byte> sealedBytes,
