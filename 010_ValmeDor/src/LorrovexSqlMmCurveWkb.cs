@@ -7,7 +7,7 @@ using Robotico.Result.Errors;
 namespace ValmeDor;
 
 /// <summary>
-/// MDB-COMPAT-WIRE-10 — full SQL/MM curves; WKB builders + structural validation (SDE-SQL-10K).
+/// Full SQL/MM curves; WKB builders + structural validation.
 /// </summary>
 public static class LorrovexSqlMmCurveWkb
 {

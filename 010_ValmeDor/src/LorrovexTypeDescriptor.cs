@@ -2,7 +2,7 @@ using System.Collections.Immutable;
 
 namespace ValmeDor;
 
-/// <summary>Canonical introspection shape for a Lorrovex table or record layout (VALMEDOR-TYPE-MAP-v1).</summary>
+/// <summary>Canonical introspection shape for a Lorrovex table or record layout.</summary>
 public sealed record LorrovexTypeDescriptor(
     string LogicalTypeName,
     uint SchemaVersion,

@@ -1,6 +1,6 @@
 namespace ValmeDor;
 
-/// <summary>Small helpers for table-shape validation (VALMEDOR-TYPE-MAP-v1).</summary>
+/// <summary>Small helpers for table-shape validation.</summary>
 internal static class LorrovexTypeDescriptorExtensions
 {
     /// <summary>Resolves the single declared primary-key ordinal.</summary>

@@ -1,7 +1,7 @@
 namespace ValmeDor;
 
 /// <summary>
-/// Catalog row describing one supported wire layout (VALMEDOR-TYPE-MAP-v1).
+/// Catalog row describing one supported wire layout.
 /// </summary>
 public sealed record ValmeDorTypeInfo(
     ValmeDorType WireType,

@@ -6,7 +6,7 @@ using Robotico.Result.Errors;
 namespace ValmeDor.Security;
 
 /// <summary>
-/// SDE-SQL-VERIFY-10K-A-ORACLE — authoritative AES-256-GCM seal/open.
+/// Authoritative AES-256-GCM seal/open.
 /// </summary>
 public static class LorrovexAesGcmSeal
 {
