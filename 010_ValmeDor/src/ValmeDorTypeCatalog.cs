@@ -83,10 +83,9 @@ public static class ValmeDorTypeCatalog
         AllOrdered.Where(i => i.OperatorCatalogCandidate);
 
     /// <summary>
-    /// Known standard-layout and native numeric primitives shaped the same as Eng.07 v1.1
-    /// structured layout kinds.
+    /// Known standard-layout and native numeric primitives, wire values 23 through 29 inclusive.
     /// </summary>
-    public static IEnumerable<ValmeDorTypeInfo> Eng07V11Types =>
+    public static IEnumerable<ValmeDorTypeInfo> ExtendedScalarTypes =>
         AllOrdered.Where(i => i.WireValue >= 23 && i.WireValue <= 29);
 
     /// <summary>
