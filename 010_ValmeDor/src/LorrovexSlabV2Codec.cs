@@ -62,7 +62,7 @@ public static class LorrovexSlabV2Codec
                 or ValmeDorType.CompoundCurve or ValmeDorType.CurvePolygon => 4 + LorrovexCellValue.MaxGeometryPayloadBytes,
             ValmeDorType.Quantity => 12 + 256,
             ValmeDorType.NdArray => 4 + LorrovexCellValue.MaxNdArrayBodyBytes,
-            ValmeDorType.SiUnit => 36,
+            ValmeDorType.SiUnit => LorrovexSiUnit.CellByteLength,
             _ => throw new System.ArgumentOutOfRangeException(nameof(field)),
         };
 
@@ -250,7 +250,7 @@ public static class LorrovexSlabV2Codec
                 return TryMeasureSqlMmCurve(cell);
             case ValmeDorType.SiUnit:
                 return cell.RefBits is LorrovexSiUnit
-                    ? Result.Success(36)
+                    ? Result.Success(LorrovexSiUnit.CellByteLength)
                     : Result.Error<int>(new SimpleError("SiUnit cell invalid.", "MDB_ENCODE"));
             case ValmeDorType.DateTimeOffset:
                 // Eight bytes of ticks followed by two bytes of offset minutes.
@@ -1553,13 +1553,13 @@ public static class LorrovexSlabV2Codec
 
     private static Result<int> TryEncodeSiUnit(LorrovexCellValue cell, Span<byte> d)
     {
-        if (d.Length < 36 || cell.RefBits is not LorrovexSiUnit q)
+        if (d.Length < LorrovexSiUnit.CellByteLength || cell.RefBits is not LorrovexSiUnit q)
         {
             return Result.Error<int>(new SimpleError("SiUnit cell invalid.", "MDB_ENCODE"));
         }
 
         WriteSiUnit(q, d);
-        return Result.Success(36);
+        return Result.Success(LorrovexSiUnit.CellByteLength);
     }
 
     /// <summary>
@@ -1584,7 +1584,7 @@ public static class LorrovexSlabV2Codec
 
     private static Result<(LorrovexCellValue Cell, int Consumed)> TryDecodeSiUnit(ReadOnlySpan<byte> source)
     {
-        if (source.Length < 36)
+        if (source.Length < LorrovexSiUnit.CellByteLength)
         {
             return ErrorTruncated();
         }
@@ -1606,7 +1606,7 @@ public static class LorrovexSlabV2Codec
                 new SimpleError("SiUnit value is not finite.", "MDB_ROW_PARSE"));
         }
 
-        return Result.Success((LorrovexCellValue.SiUnit(value, s, m, kg, @as, k, mol, cd), 36));
+        return Result.Success((LorrovexCellValue.SiUnit(value, s, m, kg, @as, k, mol, cd), LorrovexSiUnit.CellByteLength));
     }
 
     private static float ReadPower(ReadOnlySpan<byte> source) =>

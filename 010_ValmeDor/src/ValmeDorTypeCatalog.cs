@@ -58,7 +58,7 @@ public static class ValmeDorTypeCatalog
         Entry(ValmeDorType.Measurement, "measurement", "Measurement", 16),
         Entry(ValmeDorType.Quantity, "quantity", "Quantity", null),
         Entry(ValmeDorType.NdArray, "ndarray", "NdArray", null, supportsIndex: false),
-        Entry(ValmeDorType.SiUnit, "siunit", "SiUnit", 36)
+        Entry(ValmeDorType.SiUnit, "siunit", "SiUnit", LorrovexSiUnit.CellByteLength)
     ];
 
     /// <summary>
