@@ -17,9 +17,9 @@ public static class LorrovexNtsGeometryWkb
             // cell preserves it.
             var writer = new WKBWriter { Strict = false, HandleSRID = true };
             byte[] bytes = writer.Write(geometry);
-            // 16777216 bytes is 16 MiB; the limit is checked after encoding, so an oversized shape
-            // is fully written before being rejected.
-            if (bytes.Length > 16777216)
+            // The 16 MiB limit is checked after encoding, so an oversized shape is fully written
+            // before being rejected.
+            if (bytes.Length > LorrovexSlabV2Limits.MaxGeometryWkbByteLength)
             {
                 return Result.Error<byte[]>(new SimpleError(
                     "Geometry WKB payload too large.",

@@ -60,7 +60,7 @@ public static class LorrovexNdArrayCodec
         // The body is a 4-byte header, then 4 bytes per dimension, then the payload. The 16 MiB
         // cap matches what TryReadBody enforces, so anything created here can be read back.
         var bodyLength = 4 + (shape.Length * 4) + data.Length;
-        if (bodyLength > 16777216L)
+        if (bodyLength > LorrovexSlabV2Limits.MaxNdArrayBodyByteLength)
         {
             return Result.Error<LorrovexNdArray>(
                 new SimpleError("NdArray body too large.", "MDB_ROW_SIZE", ErrorSeverity.Invalid));
@@ -106,7 +106,7 @@ public static class LorrovexNdArrayCodec
         }
 
         var bodyLength = 4 + (array.Rank * 4) + array.Data.Length;
-        if (bodyLength > 16777216L)
+        if (bodyLength > LorrovexSlabV2Limits.MaxNdArrayBodyByteLength)
         {
             return Result.Error(
                 new SimpleError("NdArray body too large.", "MDB_ROW_SIZE", ErrorSeverity.Invalid));
@@ -264,7 +264,7 @@ public static class LorrovexNdArrayCodec
 
         // totalBody is returned as the consumed count, so the caller can locate the next field.
         var totalBody = 4 + dimBytes + payloadLen;
-        if (totalBody > 16777216)
+        if (totalBody > LorrovexSlabV2Limits.MaxNdArrayBodyByteLength)
         {
             return Result.Error<(LorrovexNdArray, int)>(
                 new SimpleError("NdArray body too large.", "MDB_ROW_SIZE", ErrorSeverity.Invalid));

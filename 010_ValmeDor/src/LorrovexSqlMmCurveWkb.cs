@@ -105,9 +105,9 @@ public static class LorrovexSqlMmCurveWkb
             totalLength += el.Length;
         }
 
-        // 16777216 is 16 MiB, the same cap TryValidateWkb applies, so built output always stays
+        // The 16 MiB cap is the same one TryValidateWkb applies, so built output always stays
         // within what validation accepts.
-        if (totalLength > 16777216L)
+        if (totalLength > LorrovexSlabV2Limits.MaxGeometryWkbByteLength)
         {
             return Result.Error<byte[]>(new SimpleError(
                 "CompoundCurve WKB too large.",
@@ -170,7 +170,7 @@ public static class LorrovexSqlMmCurveWkb
             totalLength += ring.Length;
         }
 
-        if (totalLength > 16777216L)
+        if (totalLength > LorrovexSlabV2Limits.MaxGeometryWkbByteLength)
         {
             return Result.Error<byte[]>(new SimpleError(
                 "CurvePolygon WKB too large.",
@@ -211,7 +211,7 @@ public static class LorrovexSqlMmCurveWkb
         }
 
         // Checked first so oversized input is refused without parsing it.
-        if (wkb.Length > 16777216)
+        if (wkb.Length > LorrovexSlabV2Limits.MaxGeometryWkbByteLength)
         {
             return Result.Error(new SimpleError(
                 "Curve WKB too large.",
