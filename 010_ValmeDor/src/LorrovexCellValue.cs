@@ -340,10 +340,10 @@ public readonly struct LorrovexCellValue : IEquatable<LorrovexCellValue>
         // The limit counts UTF-8 bytes, not chars, so non-ASCII symbols reach it sooner. For
         // example, a unit of 100 three-byte characters encodes to 300 bytes and is rejected.
         int unitByteCount = System.Text.Encoding.UTF8.GetByteCount(quantity.Unit);
-        if (unitByteCount > 256)
+        if (unitByteCount > LorrovexSlabV2Limits.MaxQuantityUnitUtf8ByteLength)
         {
             throw new ArgumentException(
-                $"Unit UTF-8 length {unitByteCount} exceeds max {256}.",
+                $"Unit UTF-8 length {unitByteCount} exceeds max {LorrovexSlabV2Limits.MaxQuantityUnitUtf8ByteLength}.",
                 nameof(quantity));
         }
         // The quantity object is held by reference and is not copied.

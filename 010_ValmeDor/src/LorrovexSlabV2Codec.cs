@@ -60,7 +60,7 @@ public static class LorrovexSlabV2Codec
             ValmeDorType.Geometry or ValmeDorType.MultiPoint or ValmeDorType.MultiLineString
                 or ValmeDorType.MultiPolygon or ValmeDorType.CircularString
                 or ValmeDorType.CompoundCurve or ValmeDorType.CurvePolygon => 4 + LorrovexCellValue.MaxGeometryPayloadBytes,
-            ValmeDorType.Quantity => 12 + 256,
+            ValmeDorType.Quantity => 12 + LorrovexSlabV2Limits.MaxQuantityUnitUtf8ByteLength,
             ValmeDorType.NdArray => 4 + LorrovexCellValue.MaxNdArrayBodyBytes,
             ValmeDorType.SiUnit => LorrovexSiUnit.CellByteLength,
             _ => throw new System.ArgumentOutOfRangeException(nameof(field)),
@@ -1440,7 +1440,7 @@ public static class LorrovexSlabV2Codec
 
         var unitBytes = System.Text.Encoding.UTF8.GetByteCount(q.Unit);
         // An empty unit is rejected, and so is one over 256 UTF-8 bytes, not chars.
-        if (unitBytes == 0 || unitBytes > 256)
+        if (unitBytes == 0 || unitBytes > LorrovexSlabV2Limits.MaxQuantityUnitUtf8ByteLength)
         {
             return Result.Error<int>(new SimpleError("Quantity unit length invalid.", "MDB_ENCODE"));
         }
@@ -1506,7 +1506,7 @@ public static class LorrovexSlabV2Codec
         }
 
         var unitBytes = System.Text.Encoding.UTF8.GetByteCount(q.Unit);
-        if (unitBytes == 0 || unitBytes > 256)
+        if (unitBytes == 0 || unitBytes > LorrovexSlabV2Limits.MaxQuantityUnitUtf8ByteLength)
         {
             return Result.Error<int>(new SimpleError("Quantity unit length invalid.", "MDB_ENCODE"));
         }
@@ -1640,7 +1640,7 @@ public static class LorrovexSlabV2Codec
         // The checked cast throws for lengths above int.MaxValue before the range check below
         // runs.
         var unitBytes = checked((int)BinaryPrimitives.ReadUInt32LittleEndian(source[8..]));
-        if (unitBytes == 0 || unitBytes > 256)
+        if (unitBytes == 0 || unitBytes > LorrovexSlabV2Limits.MaxQuantityUnitUtf8ByteLength)
         {
             return Result.Error<(LorrovexCellValue, int)>(new SimpleError("Quantity unit length invalid.", "MDB_ROW_PARSE"));
         }
