@@ -182,11 +182,11 @@ public static class LorrovexNdArrayCodec
                 new SimpleError("NdArray reserved flags must be zero.", "MDB_ROW_PARSE", ErrorSeverity.Invalid));
         }
 
-        if (rank is < 1 or > 4)
+        if (rank is < 1 or > LorrovexSlabV2Limits.MaxNdArrayRank)
         {
             return Result.Error<(LorrovexNdArray, int)>(
                 new SimpleError(
-                    $"NdArray rank must be 1..{4}.",
+                    $"NdArray rank must be 1..{LorrovexSlabV2Limits.MaxNdArrayRank}.",
                     "MDB_ROW_PARSE",
                     ErrorSeverity.Invalid));
         }
@@ -280,11 +280,11 @@ public static class LorrovexNdArrayCodec
     private static Result TryValidateShape(ReadOnlySpan<int> shape)
     {
         // Ranks 1..4 only. The reader enforces the same range.
-        if (shape.Length is < 1 or > 4)
+        if (shape.Length is < 1 or > LorrovexSlabV2Limits.MaxNdArrayRank)
         {
             return Result.Error(
                 new SimpleError(
-                    $"NdArray rank must be 1..{4}.",
+                    $"NdArray rank must be 1..{LorrovexSlabV2Limits.MaxNdArrayRank}.",
                     "MDB_ARG",
                     ErrorSeverity.Invalid));
         }
