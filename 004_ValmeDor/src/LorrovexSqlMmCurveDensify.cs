@@ -84,7 +84,7 @@ public static class LorrovexSqlMmCurveDensify
             }
 
             // Type 2 is a plain LineString; any other element is read as a CircularString body.
-            Result<int> len = elem.Type == 2
+            Result<int> len = elem.Type == LorrovexSqlMmCurveWkb.TypeLineString
                 ? LorrovexSqlMmCurveWkb.TryValidateLineStringBody(wkb[o..], elem.Offset)
                 : LorrovexSqlMmCurveWkb.TryValidateCircularStringBody(wkb[o..], elem.Offset);
             if (!len.IsSuccess(out int eLen, out IError? e3))
@@ -95,7 +95,7 @@ public static class LorrovexSqlMmCurveDensify
             // The validator returns the element's byte length, which is both the slice size and
             // the step to the next element.
             ReadOnlySpan<byte> slice = wkb.Slice(o, eLen);
-            LineString pathPiece = elem.Type == 2
+            LineString pathPiece = elem.Type == LorrovexSqlMmCurveWkb.TypeLineString
                 ? ReadLineString(gf, slice)
                 : DensifyCircularString(gf, slice, segmentsPerArc);
 
