@@ -60,9 +60,9 @@ public static class LorrovexSlabV2Codec
             ValmeDorType.Geometry or ValmeDorType.MultiPoint or ValmeDorType.MultiLineString
                 or ValmeDorType.MultiPolygon or ValmeDorType.CircularString
                 or ValmeDorType.CompoundCurve or ValmeDorType.CurvePolygon => 4 + LorrovexCellValue.MaxGeometryPayloadBytes,
-            ValmeDorType.Quantity => 12 + 256,
+            ValmeDorType.Quantity => 12 + LorrovexSlabV2Limits.MaxQuantityUnitUtf8ByteLength,
             ValmeDorType.NdArray => 4 + LorrovexCellValue.MaxNdArrayBodyBytes,
-            ValmeDorType.SiUnit => 36,
+            ValmeDorType.SiUnit => LorrovexSiUnit.CellByteLength,
             _ => throw new System.ArgumentOutOfRangeException(nameof(field)),
         };
 
@@ -250,7 +250,7 @@ public static class LorrovexSlabV2Codec
                 return TryMeasureSqlMmCurve(cell);
             case ValmeDorType.SiUnit:
                 return cell.RefBits is LorrovexSiUnit
-                    ? Result.Success(36)
+                    ? Result.Success(LorrovexSiUnit.CellByteLength)
                     : Result.Error<int>(new SimpleError("SiUnit cell invalid.", "MDB_ENCODE"));
             case ValmeDorType.DateTimeOffset:
                 // Eight bytes of ticks followed by two bytes of offset minutes.
@@ -1440,7 +1440,7 @@ public static class LorrovexSlabV2Codec
 
         var unitBytes = System.Text.Encoding.UTF8.GetByteCount(q.Unit);
         // An empty unit is rejected, and so is one over 256 UTF-8 bytes, not chars.
-        if (unitBytes == 0 || unitBytes > 256)
+        if (unitBytes == 0 || unitBytes > LorrovexSlabV2Limits.MaxQuantityUnitUtf8ByteLength)
         {
             return Result.Error<int>(new SimpleError("Quantity unit length invalid.", "MDB_ENCODE"));
         }
@@ -1506,7 +1506,7 @@ public static class LorrovexSlabV2Codec
         }
 
         var unitBytes = System.Text.Encoding.UTF8.GetByteCount(q.Unit);
-        if (unitBytes == 0 || unitBytes > 256)
+        if (unitBytes == 0 || unitBytes > LorrovexSlabV2Limits.MaxQuantityUnitUtf8ByteLength)
         {
             return Result.Error<int>(new SimpleError("Quantity unit length invalid.", "MDB_ENCODE"));
         }
@@ -1553,13 +1553,13 @@ public static class LorrovexSlabV2Codec
 
     private static Result<int> TryEncodeSiUnit(LorrovexCellValue cell, Span<byte> d)
     {
-        if (d.Length < 36 || cell.RefBits is not LorrovexSiUnit q)
+        if (d.Length < LorrovexSiUnit.CellByteLength || cell.RefBits is not LorrovexSiUnit q)
         {
             return Result.Error<int>(new SimpleError("SiUnit cell invalid.", "MDB_ENCODE"));
         }
 
         WriteSiUnit(q, d);
-        return Result.Success(36);
+        return Result.Success(LorrovexSiUnit.CellByteLength);
     }
 
     /// <summary>
@@ -1584,7 +1584,7 @@ public static class LorrovexSlabV2Codec
 
     private static Result<(LorrovexCellValue Cell, int Consumed)> TryDecodeSiUnit(ReadOnlySpan<byte> source)
     {
-        if (source.Length < 36)
+        if (source.Length < LorrovexSiUnit.CellByteLength)
         {
             return ErrorTruncated();
         }
@@ -1606,7 +1606,7 @@ public static class LorrovexSlabV2Codec
                 new SimpleError("SiUnit value is not finite.", "MDB_ROW_PARSE"));
         }
 
-        return Result.Success((LorrovexCellValue.SiUnit(value, s, m, kg, @as, k, mol, cd), 36));
+        return Result.Success((LorrovexCellValue.SiUnit(value, s, m, kg, @as, k, mol, cd), LorrovexSiUnit.CellByteLength));
     }
 
     private static float ReadPower(ReadOnlySpan<byte> source) =>
@@ -1640,7 +1640,7 @@ public static class LorrovexSlabV2Codec
         // The checked cast throws for lengths above int.MaxValue before the range check below
         // runs.
         var unitBytes = checked((int)BinaryPrimitives.ReadUInt32LittleEndian(source[8..]));
-        if (unitBytes == 0 || unitBytes > 256)
+        if (unitBytes == 0 || unitBytes > LorrovexSlabV2Limits.MaxQuantityUnitUtf8ByteLength)
         {
             return Result.Error<(LorrovexCellValue, int)>(new SimpleError("Quantity unit length invalid.", "MDB_ROW_PARSE"));
         }

@@ -58,7 +58,7 @@ public static class ValmeDorTypeCatalog
         Entry(ValmeDorType.Measurement, "measurement", "Measurement", 16),
         Entry(ValmeDorType.Quantity, "quantity", "Quantity", null),
         Entry(ValmeDorType.NdArray, "ndarray", "NdArray", null, supportsIndex: false),
-        Entry(ValmeDorType.SiUnit, "siunit", "SiUnit", 36)
+        Entry(ValmeDorType.SiUnit, "siunit", "SiUnit", LorrovexSiUnit.CellByteLength)
     ];
 
     /// <summary>
@@ -83,10 +83,9 @@ public static class ValmeDorTypeCatalog
         AllOrdered.Where(i => i.OperatorCatalogCandidate);
 
     /// <summary>
-    /// Known standard-layout and native numeric primitives shaped the same as Eng.07 v1.1
-    /// structured layout kinds.
+    /// Known standard-layout and native numeric primitives, wire values 23 through 29 inclusive.
     /// </summary>
-    public static IEnumerable<ValmeDorTypeInfo> Eng07V11Types =>
+    public static IEnumerable<ValmeDorTypeInfo> ExtendedScalarTypes =>
         AllOrdered.Where(i => i.WireValue >= 23 && i.WireValue <= 29);
 
     /// <summary>
