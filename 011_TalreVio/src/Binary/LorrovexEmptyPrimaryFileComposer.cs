@@ -87,7 +87,7 @@ internal static class LorrovexEmptyPrimaryFileComposer
         // Format id, which the parser checks against this exact constant.
         BinaryPrimitives.WriteUInt32LittleEndian(data.AsSpan(8, 4), 0x4D444231u);
         BinaryPrimitives.WriteUInt32LittleEndian(data.AsSpan(12, 4), formatRevision);
-        // Created-time field. It is written as zero, so empty files made from the same inputs come
+        // Engine build id. It is written as zero, so empty files made from the same inputs come
         // out byte-identical.
         BinaryPrimitives.WriteUInt64LittleEndian(data.AsSpan(16, 8), 0UL);
         // Endianness tag. The parser rejects any value other than 0x0102.
@@ -97,7 +97,7 @@ internal static class LorrovexEmptyPrimaryFileComposer
         BinaryPrimitives.WriteUInt64LittleEndian(data.AsSpan(32, 8), schemaOffsetBytes);
         BinaryPrimitives.WriteUInt64LittleEndian(data.AsSpan(40, 8), schemaByteLength);
         BinaryPrimitives.WriteUInt32LittleEndian(data.AsSpan(48, 4), schemaCrc32);
-        // State region offset, which is left at zero here.
+        // Schema xxHash64, which is left at zero here.
         BinaryPrimitives.WriteUInt64LittleEndian(data.AsSpan(52, 8), 0UL);
         BinaryPrimitives.WriteUInt64LittleEndian(data.AsSpan(60, 8), dataRegionOffsetBytes);
         BinaryPrimitives.WriteUInt64LittleEndian(data.AsSpan(68, 8), filePayloadLengthBytes);

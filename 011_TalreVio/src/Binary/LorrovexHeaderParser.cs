@@ -43,7 +43,7 @@ internal static class LorrovexHeaderParser
         }
 
         // Read as-is with no check. Files written by the composer carry zero here.
-        ulong createdUnixMs = BinaryPrimitives.ReadUInt64LittleEndian(header512.Slice(16, 8));
+        ulong engineBuildId = BinaryPrimitives.ReadUInt64LittleEndian(header512.Slice(16, 8));
 
         ushort endian = BinaryPrimitives.ReadUInt16LittleEndian(header512.Slice(24, 2));
         if (endian != 0x0102)
@@ -52,7 +52,7 @@ internal static class LorrovexHeaderParser
                 "Unsupported endianness tag.", "MDB_ENDIANNESS", ErrorSeverity.Unrecoverable));
         }
 
-        uint headerFlags = BinaryPrimitives.ReadUInt32LittleEndian(header512.Slice(26, 4));
+        uint pageSizeBytes = BinaryPrimitives.ReadUInt32LittleEndian(header512.Slice(26, 4));
         var dataLayoutKind = (LorrovexDataLayoutKind)BinaryPrimitives.ReadUInt16LittleEndian(header512.Slice(30, 2));
         if (dataLayoutKind != LorrovexDataLayoutKind.SlabV2)
         {
@@ -65,16 +65,16 @@ internal static class LorrovexHeaderParser
         ulong schemaOffsetBytes = BinaryPrimitives.ReadUInt64LittleEndian(header512.Slice(32, 8));
         ulong schemaByteLength = BinaryPrimitives.ReadUInt64LittleEndian(header512.Slice(40, 8));
         uint schemaCrc32 = BinaryPrimitives.ReadUInt32LittleEndian(header512.Slice(48, 4));
-        // The state, index tree and postings offsets, and the postings length, are read but not
-        // checked against the file length here.
-        ulong stateRegionOffsetBytes = BinaryPrimitives.ReadUInt64LittleEndian(header512.Slice(52, 8));
+        // The schema hash, the index postings and type cardinality offsets, and the last
+        // checkpointed txn id are read but not checked against the file length here.
+        ulong schemaXxHash64 = BinaryPrimitives.ReadUInt64LittleEndian(header512.Slice(52, 8));
         ulong dataRegionOffsetBytes = BinaryPrimitives.ReadUInt64LittleEndian(header512.Slice(60, 8));
         ulong filePayloadLengthBytes = BinaryPrimitives.ReadUInt64LittleEndian(header512.Slice(68, 8));
         uint dataRegionCrc32 = BinaryPrimitives.ReadUInt32LittleEndian(header512.Slice(76, 4));
-        ulong indexTreeRegionOffsetBytes = BinaryPrimitives.ReadUInt64LittleEndian(header512.Slice(80, 8));
-        ulong postingsRegionOffsetBytes = BinaryPrimitives.ReadUInt64LittleEndian(header512.Slice(88, 8));
+        ulong indexPostingsOffsetBytes = BinaryPrimitives.ReadUInt64LittleEndian(header512.Slice(80, 8));
+        ulong typeCardinalityOffsetBytes = BinaryPrimitives.ReadUInt64LittleEndian(header512.Slice(88, 8));
         var slabCompression = (LorrovexSlabCompressionKind)BinaryPrimitives.ReadUInt16LittleEndian(header512.Slice(100, 2));
-        ulong postingsRegionByteLength = BinaryPrimitives.ReadUInt64LittleEndian(header512.Slice(104, 8));
+        ulong lastCheckpointedTxnId = BinaryPrimitives.ReadUInt64LittleEndian(header512.Slice(104, 8));
         uint headerCrc = BinaryPrimitives.ReadUInt32LittleEndian(header512.Slice(508, 4));
         // The CRC is checked only after the version and layout checks, so a file with a foreign
         // format reports a version error rather than a CRC error.
@@ -126,20 +126,20 @@ internal static class LorrovexHeaderParser
         return Result.Success<LorrovexFileHeader>(new LorrovexFileHeader(
             formatId,
             formatRevision,
-            createdUnixMs,
-            headerFlags,
+            engineBuildId,
+            pageSizeBytes,
             dataLayoutKind,
             schemaOffsetBytes,
             schemaByteLength,
             schemaCrc32,
-            stateRegionOffsetBytes,
+            schemaXxHash64,
             dataRegionOffsetBytes,
             filePayloadLengthBytes,
             dataRegionCrc32,
-            indexTreeRegionOffsetBytes,
-            postingsRegionOffsetBytes,
+            indexPostingsOffsetBytes,
+            typeCardinalityOffsetBytes,
             headerCrc,
             slabCompression,
-            postingsRegionByteLength));
+            lastCheckpointedTxnId));
     }
 }
