@@ -36,7 +36,7 @@ internal static class LorrovexEmptyPrimaryFileComposer
         uint formatRevision = 5u;
         // The schema starts right after the 512-byte header, and the data region starts right
         // after the schema with no padding.
-        ulong schemaOffset = 512UL;
+        ulong schemaOffset = LorrovexFormatConstants.FileHeaderByteLength;
         ulong schemaByteLength = (ulong)schemaBlob.Length;
         ulong dataRegionOffset = schemaOffset + schemaByteLength;
 
@@ -82,35 +82,35 @@ internal static class LorrovexEmptyPrimaryFileComposer
         LorrovexSlabCompressionKind slabCompression = LorrovexSlabCompressionKind.None)
     {
 
-        var data = new byte[512];
-        Encoding.ASCII.GetBytes("LORROVEX1").AsSpan(0, 8).CopyTo(data.AsSpan(0, 8));
+        var data = new byte[LorrovexFormatConstants.FileHeaderByteLength];
+        Encoding.ASCII.GetBytes(LorrovexFormatConstants.FileMagicAscii).AsSpan(0, LorrovexHeaderBinaryLayout.MagicLength).CopyTo(data.AsSpan(LorrovexHeaderBinaryLayout.MagicOffset, LorrovexHeaderBinaryLayout.MagicLength));
         // Format id, which the parser checks against this exact constant.
-        BinaryPrimitives.WriteUInt32LittleEndian(data.AsSpan(8, 4), 0x4D444231u);
-        BinaryPrimitives.WriteUInt32LittleEndian(data.AsSpan(12, 4), formatRevision);
+        BinaryPrimitives.WriteUInt32LittleEndian(data.AsSpan(LorrovexHeaderBinaryLayout.FormatIdOffset, 4), LorrovexFormatIds.TalreVioPrimary);
+        BinaryPrimitives.WriteUInt32LittleEndian(data.AsSpan(LorrovexHeaderBinaryLayout.FormatRevisionOffset, 4), formatRevision);
         // Engine build id. It is written as zero, so empty files made from the same inputs come
         // out byte-identical.
-        BinaryPrimitives.WriteUInt64LittleEndian(data.AsSpan(16, 8), 0UL);
+        BinaryPrimitives.WriteUInt64LittleEndian(data.AsSpan(LorrovexHeaderBinaryLayout.EngineBuildIdOffset, 8), 0UL);
         // Endianness tag. The parser rejects any value other than 0x0102.
-        BinaryPrimitives.WriteUInt16LittleEndian(data.AsSpan(24, 2), (ushort)0x0102);
-        BinaryPrimitives.WriteUInt32LittleEndian(data.AsSpan(26, 4), 0);
-        BinaryPrimitives.WriteUInt16LittleEndian(data.AsSpan(30, 2), (ushort)dataLayoutKind);
-        BinaryPrimitives.WriteUInt64LittleEndian(data.AsSpan(32, 8), schemaOffsetBytes);
-        BinaryPrimitives.WriteUInt64LittleEndian(data.AsSpan(40, 8), schemaByteLength);
-        BinaryPrimitives.WriteUInt32LittleEndian(data.AsSpan(48, 4), schemaCrc32);
+        BinaryPrimitives.WriteUInt16LittleEndian(data.AsSpan(LorrovexHeaderBinaryLayout.EndiannessTagOffset, 2), LorrovexEndianness.LittleEndianPayload);
+        BinaryPrimitives.WriteUInt32LittleEndian(data.AsSpan(LorrovexHeaderBinaryLayout.PageSizeBytesOffset, 4), 0);
+        BinaryPrimitives.WriteUInt16LittleEndian(data.AsSpan(LorrovexHeaderBinaryLayout.DataLayoutKindOffset, 2), (ushort)dataLayoutKind);
+        BinaryPrimitives.WriteUInt64LittleEndian(data.AsSpan(LorrovexHeaderBinaryLayout.SchemaOffsetBytesOffset, 8), schemaOffsetBytes);
+        BinaryPrimitives.WriteUInt64LittleEndian(data.AsSpan(LorrovexHeaderBinaryLayout.SchemaByteLengthOffset, 8), schemaByteLength);
+        BinaryPrimitives.WriteUInt32LittleEndian(data.AsSpan(LorrovexHeaderBinaryLayout.SchemaCrc32Offset, 4), schemaCrc32);
         // Schema xxHash64, which is left at zero here.
-        BinaryPrimitives.WriteUInt64LittleEndian(data.AsSpan(52, 8), 0UL);
-        BinaryPrimitives.WriteUInt64LittleEndian(data.AsSpan(60, 8), dataRegionOffsetBytes);
-        BinaryPrimitives.WriteUInt64LittleEndian(data.AsSpan(68, 8), filePayloadLengthBytes);
+        BinaryPrimitives.WriteUInt64LittleEndian(data.AsSpan(LorrovexHeaderBinaryLayout.SchemaXxHash64Offset, 8), 0UL);
+        BinaryPrimitives.WriteUInt64LittleEndian(data.AsSpan(LorrovexHeaderBinaryLayout.DataRegionOffsetBytesOffset, 8), dataRegionOffsetBytes);
+        BinaryPrimitives.WriteUInt64LittleEndian(data.AsSpan(LorrovexHeaderBinaryLayout.FilePayloadLengthBytesOffset, 8), filePayloadLengthBytes);
         // This is always true for revision 5, so the data region CRC is always written.
         if (formatRevision >= 2)
-            BinaryPrimitives.WriteUInt32LittleEndian(data.AsSpan(76, 4), dataRegionCrc32);
-        BinaryPrimitives.WriteUInt16LittleEndian(data.AsSpan(100, 2), (ushort)slabCompression);
+            BinaryPrimitives.WriteUInt32LittleEndian(data.AsSpan(LorrovexHeaderBinaryLayout.DataRegionCrc32Offset, 4), dataRegionCrc32);
+        BinaryPrimitives.WriteUInt16LittleEndian(data.AsSpan(LorrovexHeaderBinaryLayout.SlabCompressionKindOffset, 2), (ushort)slabCompression);
         // Header CRC at bytes 508..511 over bytes 0..507.
         {
             // The CRC must be computed after every other field is written, because any later write
             // to bytes 0..507 would make it stale.
-            uint crc = LorrovexIeeeCrc32.Compute(data.AsSpan(0, 508));
-            BinaryPrimitives.WriteUInt32LittleEndian(data.AsSpan(508, 4), crc);
+            uint crc = LorrovexIeeeCrc32.Compute(data.AsSpan(0, LorrovexHeaderBinaryLayout.HeaderCrcCoverageLength));
+            BinaryPrimitives.WriteUInt32LittleEndian(data.AsSpan(LorrovexHeaderBinaryLayout.HeaderCrc32Offset, 4), crc);
         }
         return data;
     }

@@ -16,25 +16,25 @@ internal static class LorrovexHeaderParser
         ReadOnlySpan<byte> header512,
         long actualFileLengthBytes)
     {
-        if (header512.Length != 512)
+        if (header512.Length != LorrovexFormatConstants.FileHeaderByteLength)
         {
             return Result.Error<LorrovexFileHeader>(new SimpleError(
                 "Expected 512 header bytes.", "MDB_HEADER_LENGTH", ErrorSeverity.Unrecoverable));
         }
 
-        var magic = header512.Slice(0, 8);
-        var expectedMagic = Encoding.ASCII.GetBytes("LORROVEX1").AsSpan(0, 8);
+        var magic = header512.Slice(LorrovexHeaderBinaryLayout.MagicOffset, LorrovexHeaderBinaryLayout.MagicLength);
+        var expectedMagic = Encoding.ASCII.GetBytes(LorrovexFormatConstants.FileMagicAscii).AsSpan(0, LorrovexHeaderBinaryLayout.MagicLength);
         if (!magic.SequenceEqual(expectedMagic))
         {
             return Result.Error<LorrovexFileHeader>(new SimpleError(
                 "Invalid file magic.", "MDB_MAGIC", ErrorSeverity.Unrecoverable));
         }
 
-        uint formatId = BinaryPrimitives.ReadUInt32LittleEndian(header512.Slice(8, 4));
-        uint formatRevision = BinaryPrimitives.ReadUInt32LittleEndian(header512.Slice(12, 4));
+        uint formatId = BinaryPrimitives.ReadUInt32LittleEndian(header512.Slice(LorrovexHeaderBinaryLayout.FormatIdOffset, 4));
+        uint formatRevision = BinaryPrimitives.ReadUInt32LittleEndian(header512.Slice(LorrovexHeaderBinaryLayout.FormatRevisionOffset, 4));
         // Both the id and the revision must match exactly. There is no range of accepted
         // revisions.
-        if (formatId != 0x4D444231u || formatRevision != 5u)
+        if (formatId != LorrovexFormatIds.TalreVioPrimary || formatRevision != 5u)
         {
             return Result.Error<LorrovexFileHeader>(new SimpleError(
                 $"Unsupported format id/revision: {formatId}/{formatRevision}.",
@@ -43,17 +43,17 @@ internal static class LorrovexHeaderParser
         }
 
         // Read as-is with no check. Files written by the composer carry zero here.
-        ulong engineBuildId = BinaryPrimitives.ReadUInt64LittleEndian(header512.Slice(16, 8));
+        ulong engineBuildId = BinaryPrimitives.ReadUInt64LittleEndian(header512.Slice(LorrovexHeaderBinaryLayout.EngineBuildIdOffset, 8));
 
-        ushort endian = BinaryPrimitives.ReadUInt16LittleEndian(header512.Slice(24, 2));
-        if (endian != 0x0102)
+        ushort endian = BinaryPrimitives.ReadUInt16LittleEndian(header512.Slice(LorrovexHeaderBinaryLayout.EndiannessTagOffset, 2));
+        if (endian != LorrovexEndianness.LittleEndianPayload)
         {
             return Result.Error<LorrovexFileHeader>(new SimpleError(
                 "Unsupported endianness tag.", "MDB_ENDIANNESS", ErrorSeverity.Unrecoverable));
         }
 
-        uint pageSizeBytes = BinaryPrimitives.ReadUInt32LittleEndian(header512.Slice(26, 4));
-        var dataLayoutKind = (LorrovexDataLayoutKind)BinaryPrimitives.ReadUInt16LittleEndian(header512.Slice(30, 2));
+        uint pageSizeBytes = BinaryPrimitives.ReadUInt32LittleEndian(header512.Slice(LorrovexHeaderBinaryLayout.PageSizeBytesOffset, 4));
+        var dataLayoutKind = (LorrovexDataLayoutKind)BinaryPrimitives.ReadUInt16LittleEndian(header512.Slice(LorrovexHeaderBinaryLayout.DataLayoutKindOffset, 2));
         if (dataLayoutKind != LorrovexDataLayoutKind.SlabV2)
         {
             return Result.Error<LorrovexFileHeader>(new SimpleError(
@@ -62,23 +62,23 @@ internal static class LorrovexHeaderParser
                 ErrorSeverity.Unrecoverable));
         }
 
-        ulong schemaOffsetBytes = BinaryPrimitives.ReadUInt64LittleEndian(header512.Slice(32, 8));
-        ulong schemaByteLength = BinaryPrimitives.ReadUInt64LittleEndian(header512.Slice(40, 8));
-        uint schemaCrc32 = BinaryPrimitives.ReadUInt32LittleEndian(header512.Slice(48, 4));
+        ulong schemaOffsetBytes = BinaryPrimitives.ReadUInt64LittleEndian(header512.Slice(LorrovexHeaderBinaryLayout.SchemaOffsetBytesOffset, 8));
+        ulong schemaByteLength = BinaryPrimitives.ReadUInt64LittleEndian(header512.Slice(LorrovexHeaderBinaryLayout.SchemaByteLengthOffset, 8));
+        uint schemaCrc32 = BinaryPrimitives.ReadUInt32LittleEndian(header512.Slice(LorrovexHeaderBinaryLayout.SchemaCrc32Offset, 4));
         // The schema hash, the index postings and type cardinality offsets, and the last
         // checkpointed txn id are read but not checked against the file length here.
-        ulong schemaXxHash64 = BinaryPrimitives.ReadUInt64LittleEndian(header512.Slice(52, 8));
-        ulong dataRegionOffsetBytes = BinaryPrimitives.ReadUInt64LittleEndian(header512.Slice(60, 8));
-        ulong filePayloadLengthBytes = BinaryPrimitives.ReadUInt64LittleEndian(header512.Slice(68, 8));
-        uint dataRegionCrc32 = BinaryPrimitives.ReadUInt32LittleEndian(header512.Slice(76, 4));
-        ulong indexPostingsOffsetBytes = BinaryPrimitives.ReadUInt64LittleEndian(header512.Slice(80, 8));
-        ulong typeCardinalityOffsetBytes = BinaryPrimitives.ReadUInt64LittleEndian(header512.Slice(88, 8));
-        var slabCompression = (LorrovexSlabCompressionKind)BinaryPrimitives.ReadUInt16LittleEndian(header512.Slice(100, 2));
-        ulong lastCheckpointedTxnId = BinaryPrimitives.ReadUInt64LittleEndian(header512.Slice(104, 8));
-        uint headerCrc = BinaryPrimitives.ReadUInt32LittleEndian(header512.Slice(508, 4));
+        ulong schemaXxHash64 = BinaryPrimitives.ReadUInt64LittleEndian(header512.Slice(LorrovexHeaderBinaryLayout.SchemaXxHash64Offset, 8));
+        ulong dataRegionOffsetBytes = BinaryPrimitives.ReadUInt64LittleEndian(header512.Slice(LorrovexHeaderBinaryLayout.DataRegionOffsetBytesOffset, 8));
+        ulong filePayloadLengthBytes = BinaryPrimitives.ReadUInt64LittleEndian(header512.Slice(LorrovexHeaderBinaryLayout.FilePayloadLengthBytesOffset, 8));
+        uint dataRegionCrc32 = BinaryPrimitives.ReadUInt32LittleEndian(header512.Slice(LorrovexHeaderBinaryLayout.DataRegionCrc32Offset, 4));
+        ulong indexPostingsOffsetBytes = BinaryPrimitives.ReadUInt64LittleEndian(header512.Slice(LorrovexHeaderBinaryLayout.IndexPostingsOffsetBytesOffset, 8));
+        ulong typeCardinalityOffsetBytes = BinaryPrimitives.ReadUInt64LittleEndian(header512.Slice(LorrovexHeaderBinaryLayout.TypeCardinalityOffsetBytesOffset, 8));
+        var slabCompression = (LorrovexSlabCompressionKind)BinaryPrimitives.ReadUInt16LittleEndian(header512.Slice(LorrovexHeaderBinaryLayout.SlabCompressionKindOffset, 2));
+        ulong lastCheckpointedTxnId = BinaryPrimitives.ReadUInt64LittleEndian(header512.Slice(LorrovexHeaderBinaryLayout.LastCheckpointedTxnIdOffset, 8));
+        uint headerCrc = BinaryPrimitives.ReadUInt32LittleEndian(header512.Slice(LorrovexHeaderBinaryLayout.HeaderCrc32Offset, 4));
         // The CRC is checked only after the version and layout checks, so a file with a foreign
         // format reports a version error rather than a CRC error.
-        uint computedHeaderCrc = LorrovexIeeeCrc32.Compute(header512.Slice(0, 508));
+        uint computedHeaderCrc = LorrovexIeeeCrc32.Compute(header512.Slice(0, LorrovexHeaderBinaryLayout.HeaderCrcCoverageLength));
         if (computedHeaderCrc != headerCrc)
         {
             return Result.Error<LorrovexFileHeader>(new SimpleError(

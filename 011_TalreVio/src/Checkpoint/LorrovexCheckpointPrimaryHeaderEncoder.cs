@@ -1,5 +1,6 @@
 using System.Buffers.Binary;
 using System.Text;
+using TalreVio.Binary;
 using TalreVio.Hashing;
 using TalreVio.Persistence;
 
@@ -24,37 +25,37 @@ internal static class LorrovexCheckpointPrimaryHeaderEncoder
         LorrovexSlabCompressionKind slabCompressionKind = LorrovexSlabCompressionKind.None,
         ulong lastCheckpointedTxnId = 0)
     {
-        var buf = new byte[512];
-        Encoding.ASCII.GetBytes("LORROVEX1").AsSpan(0, 8).CopyTo(buf.AsSpan(0, 8));
+        var buf = new byte[LorrovexFormatConstants.FileHeaderByteLength];
+        Encoding.ASCII.GetBytes(LorrovexFormatConstants.FileMagicAscii).AsSpan(0, LorrovexHeaderBinaryLayout.MagicLength).CopyTo(buf.AsSpan(LorrovexHeaderBinaryLayout.MagicOffset, LorrovexHeaderBinaryLayout.MagicLength));
 
-        // Fixed format constants written at their offsets: magic word, format version 5, and the
-        // fields at 24 and 30.
-        BinaryPrimitives.WriteUInt32LittleEndian(buf.AsSpan(8, 4), 1296319025u);
-        BinaryPrimitives.WriteUInt32LittleEndian(buf.AsSpan(12, 4), 5u);
+        // Fixed format constants written at their offsets: format id, format revision 5, and the
+        // endianness tag and SlabV2 data layout kind at 24 and 30.
+        BinaryPrimitives.WriteUInt32LittleEndian(buf.AsSpan(LorrovexHeaderBinaryLayout.FormatIdOffset, 4), LorrovexFormatIds.TalreVioPrimary);
+        BinaryPrimitives.WriteUInt32LittleEndian(buf.AsSpan(LorrovexHeaderBinaryLayout.FormatRevisionOffset, 4), LorrovexFormatConstants.CheckpointPrimaryFormatRevision);
 
-        BinaryPrimitives.WriteUInt64LittleEndian(buf.AsSpan(16, 8), engineBuildId);
-        BinaryPrimitives.WriteUInt16LittleEndian(buf.AsSpan(24, 2), 258);
-        BinaryPrimitives.WriteUInt32LittleEndian(buf.AsSpan(26, 4), 0);
-        BinaryPrimitives.WriteUInt16LittleEndian(buf.AsSpan(30, 2), 2);
-        BinaryPrimitives.WriteUInt64LittleEndian(buf.AsSpan(32, 8), schemaOffsetBytes);
-        BinaryPrimitives.WriteUInt64LittleEndian(buf.AsSpan(40, 8), schemaByteLength);
-        BinaryPrimitives.WriteUInt32LittleEndian(buf.AsSpan(48, 4), schemaCrc32);
-        BinaryPrimitives.WriteUInt64LittleEndian(buf.AsSpan(52, 8), schemaXxHash64);
+        BinaryPrimitives.WriteUInt64LittleEndian(buf.AsSpan(LorrovexHeaderBinaryLayout.EngineBuildIdOffset, 8), engineBuildId);
+        BinaryPrimitives.WriteUInt16LittleEndian(buf.AsSpan(LorrovexHeaderBinaryLayout.EndiannessTagOffset, 2), LorrovexEndianness.LittleEndianPayload);
+        BinaryPrimitives.WriteUInt32LittleEndian(buf.AsSpan(LorrovexHeaderBinaryLayout.PageSizeBytesOffset, 4), 0);
+        BinaryPrimitives.WriteUInt16LittleEndian(buf.AsSpan(LorrovexHeaderBinaryLayout.DataLayoutKindOffset, 2), (ushort)LorrovexDataLayoutKind.SlabV2);
+        BinaryPrimitives.WriteUInt64LittleEndian(buf.AsSpan(LorrovexHeaderBinaryLayout.SchemaOffsetBytesOffset, 8), schemaOffsetBytes);
+        BinaryPrimitives.WriteUInt64LittleEndian(buf.AsSpan(LorrovexHeaderBinaryLayout.SchemaByteLengthOffset, 8), schemaByteLength);
+        BinaryPrimitives.WriteUInt32LittleEndian(buf.AsSpan(LorrovexHeaderBinaryLayout.SchemaCrc32Offset, 4), schemaCrc32);
+        BinaryPrimitives.WriteUInt64LittleEndian(buf.AsSpan(LorrovexHeaderBinaryLayout.SchemaXxHash64Offset, 8), schemaXxHash64);
 
-        BinaryPrimitives.WriteUInt64LittleEndian(buf.AsSpan(60, 8), dataRegionOffsetBytes);
-        BinaryPrimitives.WriteUInt64LittleEndian(buf.AsSpan(68, 8), filePayloadLengthBytes);
-        BinaryPrimitives.WriteUInt32LittleEndian(buf.AsSpan(76, 4), dataRegionCrc32);
+        BinaryPrimitives.WriteUInt64LittleEndian(buf.AsSpan(LorrovexHeaderBinaryLayout.DataRegionOffsetBytesOffset, 8), dataRegionOffsetBytes);
+        BinaryPrimitives.WriteUInt64LittleEndian(buf.AsSpan(LorrovexHeaderBinaryLayout.FilePayloadLengthBytesOffset, 8), filePayloadLengthBytes);
+        BinaryPrimitives.WriteUInt32LittleEndian(buf.AsSpan(LorrovexHeaderBinaryLayout.DataRegionCrc32Offset, 4), dataRegionCrc32);
 
-        BinaryPrimitives.WriteUInt64LittleEndian(buf.AsSpan(80, 8), indexPostingsOffsetBytes);
-        BinaryPrimitives.WriteUInt64LittleEndian(buf.AsSpan(88, 8), typeCardinalityOffsetBytes);
+        BinaryPrimitives.WriteUInt64LittleEndian(buf.AsSpan(LorrovexHeaderBinaryLayout.IndexPostingsOffsetBytesOffset, 8), indexPostingsOffsetBytes);
+        BinaryPrimitives.WriteUInt64LittleEndian(buf.AsSpan(LorrovexHeaderBinaryLayout.TypeCardinalityOffsetBytesOffset, 8), typeCardinalityOffsetBytes);
         // Bytes 96–99 and 102–103 stay zero.
-        BinaryPrimitives.WriteUInt16LittleEndian(buf.AsSpan(100, 2), (ushort)slabCompressionKind);
-        BinaryPrimitives.WriteUInt64LittleEndian(buf.AsSpan(104, 8), lastCheckpointedTxnId);
+        BinaryPrimitives.WriteUInt16LittleEndian(buf.AsSpan(LorrovexHeaderBinaryLayout.SlabCompressionKindOffset, 2), (ushort)slabCompressionKind);
+        BinaryPrimitives.WriteUInt64LittleEndian(buf.AsSpan(LorrovexHeaderBinaryLayout.LastCheckpointedTxnIdOffset, 8), lastCheckpointedTxnId);
 
         // The CRC covers bytes 0–507 and is stored in the last four bytes, so any field change
         // must happen before this point.
-        var crc = LorrovexIeeeCrc32.Compute(buf.AsSpan(0, 508));
-        BinaryPrimitives.WriteUInt32LittleEndian(buf.AsSpan(508, 4), crc);
+        var crc = LorrovexIeeeCrc32.Compute(buf.AsSpan(0, LorrovexHeaderBinaryLayout.HeaderCrcCoverageLength));
+        BinaryPrimitives.WriteUInt32LittleEndian(buf.AsSpan(LorrovexHeaderBinaryLayout.HeaderCrc32Offset, 4), crc);
         return buf;
     }
 }
