@@ -17,7 +17,7 @@ internal static class LorrovexSlabPageCrcSectionConstants
     internal const uint SectionVersion = 1u;
 
     /// <summary>
-    /// Magic (8) + schemaCrc LE (4) + version LE (4) + slotCount LE (4).
+    /// Magic (8) + version LE (4) + payload length LE (4) + payload CRC LE (4).
     /// </summary>
     internal const int SectionHeaderByteLength = 20;
 }

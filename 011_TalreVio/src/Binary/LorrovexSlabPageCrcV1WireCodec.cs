@@ -35,12 +35,12 @@ internal static class LorrovexSlabPageCrcV1WireCodec
 		// reading any entry.
 		uint innerCrc = LorrovexIeeeCrc32.Compute(zipped);
 		// Twenty header bytes precede the payload; a 20-byte payload yields a 40-byte section.
-		byte[] section = new byte[20 + zipped.Length];
-		LorrovexSlabPageCrcSectionConstants.MagicAscii.CopyTo(section.AsSpan(0, 8));
-		BinaryPrimitives.WriteUInt32LittleEndian(section.AsSpan(8), 1u);
+		byte[] section = new byte[LorrovexSlabPageCrcSectionConstants.SectionHeaderByteLength + zipped.Length];
+		LorrovexSlabPageCrcSectionConstants.MagicAscii.CopyTo(section.AsSpan(0, LorrovexSlabPageCrcSectionConstants.MagicLength));
+		BinaryPrimitives.WriteUInt32LittleEndian(section.AsSpan(8), LorrovexSlabPageCrcSectionConstants.SectionVersion);
 		BinaryPrimitives.WriteUInt32LittleEndian(section.AsSpan(12), (uint)zipped.Length);
 		BinaryPrimitives.WriteUInt32LittleEndian(section.AsSpan(16), innerCrc);
-		zipped.CopyTo(section.AsSpan(20));
+		zipped.CopyTo(section.AsSpan(LorrovexSlabPageCrcSectionConstants.SectionHeaderByteLength));
 		return Result.Success(section);
 	}
 
@@ -50,8 +50,7 @@ internal static class LorrovexSlabPageCrcV1WireCodec
 	/// </summary>
 	internal static Result<uint[]> TryLoad(ReadOnlySpan<byte> sectionBytes)
 	{
-		const int minHeader = 20;
-		if (sectionBytes.Length < minHeader)
+		if (sectionBytes.Length < LorrovexSlabPageCrcSectionConstants.SectionHeaderByteLength)
 		{
 			return Result.Error<uint[]>(
 				new SimpleError("Slab page CRC section header too small.", "MDB_SLAB_CRC"));
@@ -60,7 +59,7 @@ internal static class LorrovexSlabPageCrcV1WireCodec
 		{
 			return Result.Error<uint[]>(new SimpleError("Slab page CRC section magic mismatch.", "MDB_SLAB_CRC"));
 		}
-		if (BinaryPrimitives.ReadUInt32LittleEndian(sectionBytes[8..]) != 1u)
+		if (BinaryPrimitives.ReadUInt32LittleEndian(sectionBytes[8..]) != LorrovexSlabPageCrcSectionConstants.SectionVersion)
 		{
 			return Result.Error<uint[]>(new SimpleError("Unsupported slab page CRC section version.", "MDB_SLAB_CRC"));
 		}
@@ -71,12 +70,12 @@ internal static class LorrovexSlabPageCrcV1WireCodec
 		uint innerCrc = BinaryPrimitives.ReadUInt32LittleEndian(sectionBytes[16..]);
 		// Trailing bytes after the payload are rejected as well as short input, so the section
 		// must be exactly sized.
-		if (sectionBytes.Length != minHeader + length)
+		if (sectionBytes.Length != LorrovexSlabPageCrcSectionConstants.SectionHeaderByteLength + length)
 		{
 			return Result.Error<uint[]>(new SimpleError("Slab page CRC section length mismatch.", "MDB_SLAB_CRC"));
 		}
 
-		ReadOnlySpan<byte> info = sectionBytes.Slice(minHeader, (int)length);
+		ReadOnlySpan<byte> info = sectionBytes.Slice(LorrovexSlabPageCrcSectionConstants.SectionHeaderByteLength, (int)length);
 		if (LorrovexIeeeCrc32.Compute(info) != innerCrc)
 		{
 			return Result.Error<uint[]>(new SimpleError("Slab page CRC section CRC mismatch.", "MDB_SLAB_CRC"));
@@ -135,8 +134,8 @@ internal static class LorrovexSlabPageCrcV1WireCodec
 
 	internal static bool LooksLikeSection(ReadOnlySpan<byte> leadingBytes)
 	{
-		return leadingBytes.Length >= 8
-			&& leadingBytes[..8]
+		return leadingBytes.Length >= LorrovexSlabPageCrcSectionConstants.MagicLength
+			&& leadingBytes[..LorrovexSlabPageCrcSectionConstants.MagicLength]
 				.SequenceEqual(LorrovexSlabPageCrcSectionConstants.MagicAscii);
 	}
 
