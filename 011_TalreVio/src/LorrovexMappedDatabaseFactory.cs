@@ -388,7 +388,7 @@ public static class LorrovexMappedDatabaseFactory
         var sectionStart = checked((int)header.TypeCardinalityOffsetBytes);
         // 20-byte section header; its little-endian uint32 at offset 12 gives the payload length
         // that follows.
-        const int headerLen = 20;
+        const int headerLen = LorrovexTypeCardinalitySectionConstants.SectionHeaderByteLength;
         if (sectionStart + headerLen > fileLengthBytes)
         {
             return Result.Error<(ReadOnlyMemory<ulong>, int)>(new SimpleError("Type cardinality section truncated.",
