@@ -62,16 +62,16 @@ internal static class LorrovexSchemaBlobFormatter
                 var sorted = SortFieldsByOrdinal(typeDescriptor.Fields);
                 for (var i = 0; i < sorted.Length; i++)
                 {
-                    var face = sorted[i];
-                    if (face.Ordinal != i)
+                    var field = sorted[i];
+                    if (field.Ordinal != i)
                     {
                         return Result.Error<byte[]>(new SimpleError(
-                            $"Field ordinals must be contiguous starting at 0; expected {i}, got {face.Ordinal}.",
+                            $"Field ordinals must be contiguous starting at 0; expected {i}, got {field.Ordinal}.",
                             "MDB_SCHEMA_PARSE",
                             ErrorSeverity.Fatal));
                     }
 
-                    if (string.IsNullOrEmpty(face.NameUtf8))
+                    if (string.IsNullOrEmpty(field.NameUtf8))
                     {
                         return Result.Error<byte[]>(new SimpleError(
                             "Field name must not be empty.",
@@ -79,9 +79,9 @@ internal static class LorrovexSchemaBlobFormatter
                             ErrorSeverity.Fatal));
                     }
 
-                    WriteUtf8Prefixed(stream, face.NameUtf8);
-                    WriteLeUInt16(stream, (ushort)face.WireType);
-                    WriteLeUInt32(stream, (uint)face.Flags);
+                    WriteUtf8Prefixed(stream, field.NameUtf8);
+                    WriteLeUInt16(stream, (ushort)field.WireType);
+                    WriteLeUInt32(stream, (uint)field.Flags);
                 }
 
                 // Section types written here: 2 holds secondary indexes, 3 is a one-byte
