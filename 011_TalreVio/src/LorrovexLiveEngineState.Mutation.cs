@@ -3138,19 +3138,19 @@ internal sealed class LorrovexMutationService
         ReadOnlySpan<byte> primaryKeyBytes,
         ulong snapshotTxnId)
     {
-        var int32TypeTake = _s.FindType(logicalTypeName);
-        if (int32TypeTake is not null
-            && LorrovexTypeDescriptorExtensions.IsLeadingNonNullableInt32PrimaryKey(int32TypeTake)
+        var typeDescriptor = _s.FindType(logicalTypeName);
+        if (typeDescriptor is not null
+            && LorrovexTypeDescriptorExtensions.IsLeadingNonNullableInt32PrimaryKey(typeDescriptor)
             && primaryKeyBytes.Length == 4
             && _s.TryGetPrimaryKeyRowIndex(logicalTypeName, primaryKeyBytes, out var directInt32Row)
             && LorrovexLiveEngineState.IsVisibleAtSnapshot(_s.GetVersionedRow(directInt32Row), snapshotTxnId))
         {
             // A single-column Int32 table's only cell is its key, so it is rebuilt from the key
             // bytes without reading the row.
-            if (int32TypeTake.Fields.Length == 1)
+            if (typeDescriptor.Fields.Length == 1)
             {
-                var rawTake = LorrovexInt32PrimaryKeyBytes.Read(primaryKeyBytes);
-                var cells = ImmutableCollectionsMarshal.AsImmutableArray<LorrovexCellValue>([LorrovexCellValue.Int32(rawTake)]);
+                var primaryKey = LorrovexInt32PrimaryKeyBytes.Read(primaryKeyBytes);
+                var cells = ImmutableCollectionsMarshal.AsImmutableArray<LorrovexCellValue>([LorrovexCellValue.Int32(primaryKey)]);
                 return Robotico.Result.Result.Success(new LorrovexRowRecord(logicalTypeName, cells));
             }
 
