@@ -272,10 +272,9 @@ internal sealed class LorrovexMutationService
                 {
                     _s.Indexes.RecordIndexPostingWalRemovesForSupersededRow(supersededRowIndex, oldCells);
                 }
-                var cells2 = cells;
                 var newIx = _s.NextGlobalRowIndex();
-                _s.LiveMutationStore.Add(LorrovexCommittedInsertRow.FromCells(batch.LogicalTypeName, txn, cells2));
-                _s.RegisterCommittedRowIndex(batch.LogicalTypeName, newIx, cells2);
+                _s.LiveMutationStore.Add(LorrovexCommittedInsertRow.FromCells(batch.LogicalTypeName, txn, cells));
+                _s.RegisterCommittedRowIndex(batch.LogicalTypeName, newIx, cells);
                 if (isIndexed)
                 {
                     _s.Indexes.RecordIndexPostingWalAddForRow(newIx);
