@@ -103,7 +103,7 @@ internal sealed class LorrovexMutationService
                 {
                     if (update.NewInt32Dense is { } dense)
                     {
-                        // P4.7 – reuse the existing dense buffer in place when its
+                        // Reuse the existing dense buffer in place when its
                         // width matches the update width; otherwise adopt the update's buffer.
                         int[] denseTarget;
                         if (existing.Int32DenseCells is { Length: > 0 } reuseCand
@@ -320,7 +320,7 @@ internal sealed class LorrovexMutationService
                 && existingRow.Xmax == 0
                     )
             {
-                // P4.7 – overwrite the existing dense buffer in place when its
+                // Overwrite the existing dense buffer in place when its
                 // width matches; otherwise allocate a fresh one.
                 int[] denseTargetInt32;
                 var existingDense = existingRow.Int32DenseCells;
@@ -469,7 +469,7 @@ internal sealed class LorrovexMutationService
     {
         if (existing.HasInt32DenseCells)
         {
-            // Mutate the existing 2-cell dense buffer in place (P4.3 zero-allocation
+            // Mutate the existing 2-cell dense buffer in place (zero-allocation
             // update).
             if (existing.Int32DenseCells is { Length: 2 } dense)
             {
@@ -484,7 +484,7 @@ internal sealed class LorrovexMutationService
             }
         }
 
-        // P4.4 – zero-alloc path. Store the new val in the row's inline
+        // Zero-alloc path. Store the new val in the row's inline
         // overlay instead of rebuilding its cells.
         if (!existing.IsDeferredSlabShell
             && !existing.Cells.IsDefault
