@@ -411,8 +411,8 @@ internal sealed partial class LorrovexWriteMutationService
             // The WAL payload is built from the raw Int32 cells before staging. It is enqueued
             // only after the commit succeeds.
             var insertPayload = LorrovexWalFrameMarshaller.BuildInsertInt32RowPayload(txnId, typeUtf8, cells.AsSpan());
-            var impInt32Immutable = LorrovexInt32RowCellMaterializer.ToImmutableCells(cells.AsSpan());
-            var staged = _host._engineCore.StageInsert(txnId, logicalTypeName, impInt32Immutable);
+            var immutableCells = LorrovexInt32RowCellMaterializer.ToImmutableCells(cells.AsSpan());
+            var staged = _host._engineCore.StageInsert(txnId, logicalTypeName, immutableCells);
             if (staged.IsError(out var stageErr))
             {
                 return Result.Error<LorrovexDeferredInsertReceipt>(stageErr);
