@@ -76,10 +76,10 @@ internal sealed partial class LorrovexWriteMutationService
 
         // The revision check comes before any frame is written, so an older WAL revision never
         // receives a batch-insert frame.
-        var ensurePub = _host.TryEnsureWalRevisionSupportsBatchInsert(out var batchRevisionWalChunkRoll);
-        if (ensurePub.IsError(out var pubErr))
+        var revisionCheck = _host.TryEnsureWalRevisionSupportsBatchInsert(out var batchRevisionWalChunkRoll);
+        if (revisionCheck.IsError(out var revisionErr))
         {
-            return Result.Error<(int, int)>(pubErr);
+            return Result.Error<(int, int)>(revisionErr);
         }
 
         // When the revision check rolled the WAL chunk, the host is told that the stream is fully
