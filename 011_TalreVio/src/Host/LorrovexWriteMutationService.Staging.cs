@@ -262,10 +262,10 @@ internal sealed partial class LorrovexWriteMutationService
             return Result.Error(new SimpleError("TryAppendInt32Row requires Int32 columns only.", "MDB_WIRE_UNSUPPORTED"));
         }
 
-        ReadOnlySpan<byte> ltn = _host._walLogicalTypeNameUtf8[table.LogicalTypeName];
+        ReadOnlySpan<byte> typeNameUtf8 = _host._walLogicalTypeNameUtf8[table.LogicalTypeName];
         // The payload is built before staging, but it is added to sink only after the engine
         // accepts the row. A rejected row therefore leaves no frame behind.
-        byte[] payload = LorrovexWalFrameMarshaller.BuildInsertInt32RowPayload(txnId, ltn, cells.AsSpan());
+        byte[] payload = LorrovexWalFrameMarshaller.BuildInsertInt32RowPayload(txnId, typeNameUtf8, cells.AsSpan());
         ImmutableArray<LorrovexCellValue> shadow = LorrovexInt32RowCellMaterializer.ToImmutableCells(cells.AsSpan());
         Result engineApply = _host._engineCore.StageInsert(txnId, logicalTypeName, shadow);
         if (engineApply.IsError(out IError? err))
@@ -324,24 +324,24 @@ internal sealed partial class LorrovexWriteMutationService
         List<(LorrovexWalPayloadKind Kind, byte[] Payload)> sink)
     {
         LorrovexLiveDatabase h = _host;
-        Result<(int[] Wire, int Ncols, int Rc, byte[] Ltn)> prep = TryPrepareVolatileInt32Batch(txnId, logicalTypeName, rows, options);
-        if (!prep.IsSuccess(out (int[] Wire, int Ncols, int Rc, byte[] Ltn) p, out IError? e0))
+        Result<(int[] Wire, int ColCount, int RowCount, byte[] TypeNameUtf8)> prep = TryPrepareVolatileInt32Batch(txnId, logicalTypeName, rows, options);
+        if (!prep.IsSuccess(out (int[] Wire, int ColCount, int RowCount, byte[] TypeNameUtf8) p, out IError? e0))
         {
             return Result.Error<int>(e0!);
         }
 
-        byte[] payload = LorrovexWalFrameMarshaller.BuildInsertInt32RowBatchPayload(txnId, p.Ltn, (ushort)p.Ncols, p.Rc, p.Wire);
+        byte[] payload = LorrovexWalFrameMarshaller.BuildInsertInt32RowBatchPayload(txnId, p.TypeNameUtf8, (ushort)p.ColCount, p.RowCount, p.Wire);
         sink.Add((LorrovexWalPayloadKind.InsertInt32RowBatch, payload));
         // This capacity request comes right before the dense batch is staged in the engine.
         h._engineCore.EnsurePendingInsertCapacity(txnId, 1);
-        Result engineApply = h._engineCore.StageInt32DenseInsert(txnId, logicalTypeName, p.Wire, p.Ncols, p.Rc);
+        Result engineApply = h._engineCore.StageInt32DenseInsert(txnId, logicalTypeName, p.Wire, p.ColCount, p.RowCount);
 
         if (engineApply.IsError(out IError? e))
         {
             return Result.Error<int>(e!);
         }
 
-        return Result.Success(p.Rc);
+        return Result.Success(p.RowCount);
     }
 
     internal Result<int> TryVolatileStageInsertInt32RowBatchUnderWriteLock(
@@ -349,17 +349,17 @@ internal sealed partial class LorrovexWriteMutationService
         List<LorrovexVolatileStagedFrame> sink)
     {
         LorrovexLiveDatabase h = _host;
-        Result<(int[] Wire, int Ncols, int Rc, byte[] Ltn)> prep = TryPrepareVolatileInt32Batch(txnId, logicalTypeName, rows, options);
-        if (!prep.IsSuccess(out (int[] Wire, int Ncols, int Rc, byte[] Ltn) p, out IError? err))
+        Result<(int[] Wire, int ColCount, int RowCount, byte[] TypeNameUtf8)> prep = TryPrepareVolatileInt32Batch(txnId, logicalTypeName, rows, options);
+        if (!prep.IsSuccess(out (int[] Wire, int ColCount, int RowCount, byte[] TypeNameUtf8) p, out IError? err))
         {
             return Result.Error<int>(err!);
         }
 
         // As with single rows, only the size is computed now, and the flattened cells travel with
         // the frame.
-        int payloadLen = LorrovexWalFrameMarshaller.GetInsertInt32RowBatchPayloadByteLength(p.Ltn.Length, p.Rc, p.Ncols);
+        int payloadLen = LorrovexWalFrameMarshaller.GetInsertInt32RowBatchPayloadByteLength(p.TypeNameUtf8.Length, p.RowCount, p.ColCount);
         h._engineCore.EnsurePendingInsertCapacity(txnId, 1);
-        Result engineApply = h._engineCore.StageInt32DenseInsert(txnId, logicalTypeName, p.Wire, p.Ncols, p.Rc);
+        Result engineApply = h._engineCore.StageInt32DenseInsert(txnId, logicalTypeName, p.Wire, p.ColCount, p.RowCount);
 
         if (engineApply.IsError(out IError? e))
         {
@@ -367,11 +367,11 @@ internal sealed partial class LorrovexWriteMutationService
         }
 
         bool batchWalFlushEager = h.WalShouldFlush(LorrovexWalPayloadKind.InsertInt32RowBatch);
-        sink.Add(LorrovexVolatileStagedFrame.Int32Batch(p.Wire, (ushort)p.Ncols, p.Rc, payloadLen, batchWalFlushEager));
-        return Result.Success(p.Rc);
+        sink.Add(LorrovexVolatileStagedFrame.Int32Batch(p.Wire, (ushort)p.ColCount, p.RowCount, payloadLen, batchWalFlushEager));
+        return Result.Success(p.RowCount);
     }
 
-    internal Result<(int[] Wire, int Ncols, int Rc, byte[] Ltn)> TryPrepareVolatileInt32Batch(
+    internal Result<(int[] Wire, int ColCount, int RowCount, byte[] TypeNameUtf8)> TryPrepareVolatileInt32Batch(
         ulong txnId, string logicalTypeName, ImmutableArray<ImmutableArray<int>> rows, LorrovexBulkInsertOptions options)
     {
         if (!_host._locks.IsWriteLockHeld)
@@ -407,27 +407,27 @@ internal sealed partial class LorrovexWriteMutationService
             return Result.Error<(int[] W, int C, int R, byte[] L)>(new SimpleError("Unknown logical type.", "MDB_UNKNOWN_TYPE"));
         }
 
-        int ncols = table.Fields.Length;
+        int colCount = table.Fields.Length;
         if (!table.IsAllInt32WireColumns())
         {
             return Result.Error<(int[] W, int C, int R, byte[] L)>(new SimpleError("TryInsertInt32Rows requires Int32 columns only.", "MDB_WIRE_UNSUPPORTED"));
         }
 
-        int rc = rows.Length;
+        int rowCount = rows.Length;
         // This estimate counts raw cell bytes only, at 4 bytes per Int32. For example, 1000 rows
         // by 3 columns is 12000 bytes. The long arithmetic keeps the product from overflowing int
         // before the comparison.
-        if ((long)rc * ncols * 4L > maxWalBytes)
+        if ((long)rowCount * colCount * 4L > maxWalBytes)
         {
             return Result.Error<(int[] W, int C, int R, byte[] L)>(new SimpleError("Batch insert encoded row bytes exceed limit.", "MDB_BATCH_INSERT_BYTES"));
         }
 
-        byte[] ltn = _host._walLogicalTypeNameUtf8[table.LogicalTypeName];
+        byte[] typeNameUtf8 = _host._walLogicalTypeNameUtf8[table.LogicalTypeName];
         if (maxPerBatchWalBytes is { } capWalFrame)
         {
             // This is the full frame estimate, including the type name and framing. It is checked
             // against the per-batch cap before any copying happens.
-            long estFrame = LorrovexWalFrameMarshaller.GetInsertInt32RowBatchFrameByteLength(ltn.Length, rc, ncols);
+            long estFrame = LorrovexWalFrameMarshaller.GetInsertInt32RowBatchFrameByteLength(typeNameUtf8.Length, rowCount, colCount);
             if (estFrame > capWalFrame)
             {
                 return Result.Error<(int[] W, int C, int R, byte[] L)>(
@@ -435,21 +435,21 @@ internal sealed partial class LorrovexWriteMutationService
             }
         }
 
-        // All rows are flattened row-major into one array. Cell c of row r sits at r * ncols + c.
-        int[] flatWire = new int[rc * ncols];
+        // All rows are flattened row-major into one array. Cell c of row r sits at r * colCount + c.
+        int[] flatWire = new int[rowCount * colCount];
         int writeIdx = 0;
-        for (int r = 0; r < rc; r++)
+        for (int r = 0; r < rowCount; r++)
         {
             ImmutableArray<int> cells = rows[r];
             // Every row must match the column count. A mismatch in any row rejects the whole
             // batch, and the partly filled array is discarded.
-            if (cells.Length != ncols)
+            if (cells.Length != colCount)
             {
                 return Result.Error<(int[] W, int C, int R, byte[] L)>(new SimpleError("Cell count mismatch.", "MDB_ROW_SHAPE"));
             }
 
-            cells.AsSpan().CopyTo(flatWire.AsSpan(writeIdx, ncols));
-            writeIdx += ncols;
+            cells.AsSpan().CopyTo(flatWire.AsSpan(writeIdx, colCount));
+            writeIdx += colCount;
         }
 
         // The WAL revision is checked, and upgraded if needed, only after all argument and shape
@@ -466,7 +466,7 @@ internal sealed partial class LorrovexWriteMutationService
             _host.NotifyWalStreamFullyFlushed();
         }
 
-        return Result.Success((flatWire, ncols, rc, ltn));
+        return Result.Success((flatWire, colCount, rowCount, typeNameUtf8));
     }
 
     internal Result TryVolatileStageInsertRowUnderWriteLock(ulong txnId, string logicalTypeName, ImmutableArray<LorrovexCellValue> cells,
@@ -499,8 +499,8 @@ internal sealed partial class LorrovexWriteMutationService
             return Result.Error(bodyErr!);
         }
 
-        ReadOnlySpan<byte> ltn = _host._walLogicalTypeNameUtf8[table.LogicalTypeName];
-        byte[] payload = LorrovexWalFrameMarshaller.BuildInsertRowBodyPayload(txnId, ltn, body);
+        ReadOnlySpan<byte> typeNameUtf8 = _host._walLogicalTypeNameUtf8[table.LogicalTypeName];
+        byte[] payload = LorrovexWalFrameMarshaller.BuildInsertRowBodyPayload(txnId, typeNameUtf8, body);
         Result engineApply = _host._engineCore.StageInsert(txnId, logicalTypeName, rowCells);
         if (engineApply.IsError(out IError? err))
         {
