@@ -323,7 +323,6 @@ internal sealed partial class LorrovexWriteMutationService
         ulong txnId, string logicalTypeName, ImmutableArray<ImmutableArray<int>> rows, LorrovexBulkInsertOptions options,
         List<(LorrovexWalPayloadKind Kind, byte[] Payload)> sink)
     {
-        LorrovexLiveDatabase h = _host;
         Result<(int[] Wire, int ColCount, int RowCount, byte[] TypeNameUtf8)> prep = TryPrepareVolatileInt32Batch(txnId, logicalTypeName, rows, options);
         if (!prep.IsSuccess(out (int[] Wire, int ColCount, int RowCount, byte[] TypeNameUtf8) p, out IError? e0))
         {
@@ -333,8 +332,8 @@ internal sealed partial class LorrovexWriteMutationService
         byte[] payload = LorrovexWalFrameMarshaller.BuildInsertInt32RowBatchPayload(txnId, p.TypeNameUtf8, (ushort)p.ColCount, p.RowCount, p.Wire);
         sink.Add((LorrovexWalPayloadKind.InsertInt32RowBatch, payload));
         // This capacity request comes right before the dense batch is staged in the engine.
-        h._engineCore.EnsurePendingInsertCapacity(txnId, 1);
-        Result engineApply = h._engineCore.StageInt32DenseInsert(txnId, logicalTypeName, p.Wire, p.ColCount, p.RowCount);
+        _host._engineCore.EnsurePendingInsertCapacity(txnId, 1);
+        Result engineApply = _host._engineCore.StageInt32DenseInsert(txnId, logicalTypeName, p.Wire, p.ColCount, p.RowCount);
 
         if (engineApply.IsError(out IError? e))
         {
@@ -348,7 +347,6 @@ internal sealed partial class LorrovexWriteMutationService
         ulong txnId, string logicalTypeName, ImmutableArray<ImmutableArray<int>> rows, LorrovexBulkInsertOptions options,
         List<LorrovexVolatileStagedFrame> sink)
     {
-        LorrovexLiveDatabase h = _host;
         Result<(int[] Wire, int ColCount, int RowCount, byte[] TypeNameUtf8)> prep = TryPrepareVolatileInt32Batch(txnId, logicalTypeName, rows, options);
         if (!prep.IsSuccess(out (int[] Wire, int ColCount, int RowCount, byte[] TypeNameUtf8) p, out IError? err))
         {
@@ -358,15 +356,15 @@ internal sealed partial class LorrovexWriteMutationService
         // As with single rows, only the size is computed now, and the flattened cells travel with
         // the frame.
         int payloadLen = LorrovexWalFrameMarshaller.GetInsertInt32RowBatchPayloadByteLength(p.TypeNameUtf8.Length, p.RowCount, p.ColCount);
-        h._engineCore.EnsurePendingInsertCapacity(txnId, 1);
-        Result engineApply = h._engineCore.StageInt32DenseInsert(txnId, logicalTypeName, p.Wire, p.ColCount, p.RowCount);
+        _host._engineCore.EnsurePendingInsertCapacity(txnId, 1);
+        Result engineApply = _host._engineCore.StageInt32DenseInsert(txnId, logicalTypeName, p.Wire, p.ColCount, p.RowCount);
 
         if (engineApply.IsError(out IError? e))
         {
             return Result.Error<int>(e!);
         }
 
-        bool batchWalFlushEager = h.WalShouldFlush(LorrovexWalPayloadKind.InsertInt32RowBatch);
+        bool batchWalFlushEager = _host.WalShouldFlush(LorrovexWalPayloadKind.InsertInt32RowBatch);
         sink.Add(LorrovexVolatileStagedFrame.Int32Batch(p.Wire, (ushort)p.ColCount, p.RowCount, payloadLen, batchWalFlushEager));
         return Result.Success(p.RowCount);
     }
