@@ -40,8 +40,8 @@ internal sealed partial class LorrovexWriteMutationService
         // memory and not on the WAL. Discarding them takes the place of writing an abort frame.
         if (_host._options.WalDurability == LorrovexWalDurabilityMode.CommitBarrier)
         {
-            List<(LorrovexWalPayloadKind Kind, byte[] Payload)>? cb0 = _host._walStaging.CommitBarrierBuffer;
-            if (cb0 is { Count: > 0 })
+            List<(LorrovexWalPayloadKind Kind, byte[] Payload)>? barrierBuffer = _host._walStaging.CommitBarrierBuffer;
+            if (barrierBuffer is { Count: > 0 })
             {
                 _host.DiscardCommitBarrierWalBuffer();
                 _host._engineCore.AbortWriteTxn(txnId);
