@@ -206,8 +206,8 @@ internal sealed partial class LorrovexWriteMutationService
             // On the deferred path staging runs after the deferred frame is queued, so a staging
             // error can leave a queued frame for rows that were never staged.
             var stagedDef = _host._engineCore.StageInsertRowBatch(txnId, logicalTypeName, rowsArr);
-            if (stagedDef.IsError(out var e0Def))
-                return Result.Error<int>(e0Def);
+            if (stagedDef.IsError(out var stageErr))
+                return Result.Error<int>(stageErr);
 
             return Result.Success(rows.Length);
         }
@@ -388,8 +388,8 @@ internal sealed partial class LorrovexWriteMutationService
                 streamDef,
                 colCount,
                 rowCount);
-            if (stagedDef.IsError(out var e0Def))
-                return Result.Error<int>(e0Def);
+            if (stagedDef.IsError(out var stageErr))
+                return Result.Error<int>(stageErr);
 
             return Result.Success(rowCount);
         }
