@@ -466,9 +466,9 @@ internal sealed partial class LorrovexWriteMutationService
         // The primary key comes from the same cells, so staging updates the row whose key those
         // cells encode.
         var pkResult = LorrovexSlabV2Codec.TryEncodePrimaryKey(type, cells);
-        if (!pkResult.IsSuccess(out var pk, out var pkErr1))
+        if (!pkResult.IsSuccess(out var pk, out var pkErr))
         {
-            return Result.Error(pkErr1);
+            return Result.Error(pkErr);
         }
 
         var stage = _host._engineCore.TryStageUpdateForTxn(txnId, logicalTypeName, pk, cells);
