@@ -461,11 +461,10 @@ internal sealed partial class LorrovexWriteMutationService
 
         if (_host._options.WalDurability == LorrovexWalDurabilityMode.CommitBarrier)
         {
-            var barrierCommit = this.TryCommitCommitBarrierDeferredUnderWriteLock(
+            return this.TryCommitCommitBarrierDeferredUnderWriteLock(
                 txnId,
                 dataFrames,
                 out walCommitPersistenceBarrier);
-            return barrierCommit;
         }
 
         var pipeline = _host._ramWalPipeline;
