@@ -106,18 +106,18 @@ internal static class LorrovexWalIndexPostingDeltaPayloadCodec
 
             var kind = (LorrovexIndexPostingWalOpKind)kindRaw;
 
-            Result<(string Text, int Next)> utf8A = ReadUtf8(payload, o);
-            if (!utf8A.IsSuccess(out (string Text, int Next) namePack, out IError? utf8AError))
+            Result<(string Text, int Next)> typeNameRes = ReadUtf8(payload, o);
+            if (!typeNameRes.IsSuccess(out (string Text, int Next) namePack, out IError? typeNameErr))
             {
-                return Result.Error<IReadOnlyList<LorrovexIndexPostingWalOp>>(utf8AError!);
+                return Result.Error<IReadOnlyList<LorrovexIndexPostingWalOp>>(typeNameErr!);
             }
 
             o = namePack.Next;
 
-            Result<(string Text, int Next)> utf8B = ReadUtf8(payload, o);
-            if (!utf8B.IsSuccess(out (string Text, int Next) sigPack, out IError? utf8BError))
+            Result<(string Text, int Next)> signatureRes = ReadUtf8(payload, o);
+            if (!signatureRes.IsSuccess(out (string Text, int Next) sigPack, out IError? signatureErr))
             {
-                return Result.Error<IReadOnlyList<LorrovexIndexPostingWalOp>>(utf8BError!);
+                return Result.Error<IReadOnlyList<LorrovexIndexPostingWalOp>>(signatureErr!);
             }
 
             o = sigPack.Next;
