@@ -29,7 +29,7 @@ public readonly record struct LorrovexEngineStateTick(
             || ingestWalLag > 0L;
         // The sum saturates at long.MaxValue instead of wrapping, so the RAM figure never turns
         // negative on overflow.
-        var ram = SafeSum3(
+        var ram = SaturatingSum(
             health.MvccRetainedPayloadBytesEstimate,
             health.PendingTxnStagingPayloadBytesEstimate,
             health.WalAsyncPersistencePendingBytes);
@@ -59,7 +59,7 @@ public readonly record struct LorrovexEngineStateTick(
         return gap > long.MaxValue ? long.MaxValue : (long)gap;
     }
 
-    private static long SafeSum3(long a, long b, long c)
+    private static long SaturatingSum(long a, long b, long c)
     {
         try
         {
