@@ -214,8 +214,7 @@ internal sealed partial class LorrovexLiveEngineState
     /// </summary>
     internal ulong AllocateTxnId()
     {
-        ulong id = _nextTxnId++;
-        return id;
+        return _nextTxnId++;
     }
 
     internal void TrackTxnIdSeen(ulong txn)
