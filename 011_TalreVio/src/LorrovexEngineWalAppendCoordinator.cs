@@ -5,7 +5,7 @@ namespace TalreVio;
 
 /// <summary>
 /// Composes deferred-backlog drain, RAM admission, and physical WAL append through <see cref="ILorrovexEngineWalAppendSink"/>.
-/// KO-1311 test hooks should wrap <see cref="TryAppend"/> or the sink implementation rather than bypassing this entry for local facades.
+/// Test hooks should wrap <see cref="TryAppend"/> or the sink implementation rather than bypassing this entry for local facades.
 /// </summary>
 internal static class LorrovexEngineWalAppendCoordinator
 {

@@ -3,7 +3,7 @@ using TalreVio.Wal;
 namespace TalreVio;
 
 /// <summary>
-/// Single synchronous entry for WAL append paths used by <see cref="LorrovexEngine"/> data-plane orchestration (KO-1311).
+/// Single synchronous entry for WAL append paths used by <see cref="LorrovexEngine"/> data-plane orchestration.
 /// Production callers route through <see cref="LorrovexEngineWalAppendCoordinator.TryAppend"/>; tests may wrap or assert
 /// ordering around the same sequence:
 /// <list type="number">

@@ -3,7 +3,7 @@ using TalreVio.Buffers;
 namespace TalreVio;
 
 /// <summary>
-/// Resolves the effective buffer pool for live open options (DPG §10.4). Centralized so open policy remains unit-testable without parsing I/O paths.
+/// Resolves the effective buffer pool for live open options. Centralized so open policy remains unit-testable without parsing I/O paths.
 /// </summary>
 internal static class LorrovexLiveDatabaseBufferPoolResolver
 {

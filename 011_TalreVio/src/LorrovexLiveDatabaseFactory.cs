@@ -14,7 +14,7 @@ using System.IO;
 namespace TalreVio;
 
 /// <summary>
-/// Opens an existing database with sidecar WAL attachment, hydration, and global reader-writer policy (DPG §10.4).
+/// Opens an existing database with sidecar WAL attachment, hydration, and global reader-writer policy.
 /// </summary>
 public static class LorrovexLiveDatabaseFactory
 {

@@ -255,7 +255,7 @@ internal sealed partial class LorrovexLiveEngineState
     /// <summary>
     /// Approximates MVCC payload bytes retained in committed row version arrays and tail stores.
     /// Primary execution uses this with <see cref="EstimatePendingTxnStagingPayloadBytes"/> when
-    /// post-commit materialized admission detects cap regressions without automatic checkpoint (§14.10).
+    /// post-commit materialized admission detects cap regressions without automatic checkpoint.
     /// </summary>
     internal long EstimateMvccRetainedPayloadBytes()
     {

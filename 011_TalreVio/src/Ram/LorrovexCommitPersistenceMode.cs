@@ -1,7 +1,7 @@
 namespace TalreVio.Ram;
 
 /// <summary>
-/// Phase A (<c>LorrovexRAM.md</c>): when non-zero barriers are used, the commit may return before checkpoint/fsync acknowledgment.
+/// When non-zero barriers are used, the commit may return before checkpoint/fsync acknowledgment.
 /// Use <see cref="LorrovexCommitPersistenceMode.DiskAcknowledged"/> for synchronous OS flush of WAL through the commit barrier
 /// before waiting for default flushable-RAM coordinates; when the committing transaction is an internal RAM overflow spill,
 /// disk acknowledgment is skipped so physical flush does not run while the engine write lock is held.

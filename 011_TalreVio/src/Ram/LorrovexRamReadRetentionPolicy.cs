@@ -2,8 +2,8 @@ namespace TalreVio.Ram;
 
 /// <summary>
 /// How raw row bytes behave when they leave memory under <see cref="LorrovexRamPressurePolicyKind.LocalSpillover"/>.
-/// TalreVio borrow + j6 constraint set: strict LIFO archive plus mmap for durability; the production on-demand path for
-/// consumers is read+evict against that archive rather than disk-only reads alone (see TALREVIO.md §2.4.2 borrow + j6).
+/// Strict LIFO archive plus mmap for durability; the production on-demand path for
+/// consumers is read+evict against that archive rather than disk-only reads alone.
 /// </summary>
 public enum LorrovexRamReadRetentionPolicy
 {
