@@ -18,7 +18,7 @@ public static class LorrovexMappedDatabaseFactory
     /// <summary>
     /// Opens the file and validates headers, SchemaBlob CRC, optional index postings section, and mapping layout.
     /// </summary>
-    /// <param name="options">Path and hooks; <see cref="LorrovexOpenOptions.BufferPool" /> may use a managed byte pool in later milestones.</param>
+    /// <param name="options">Path and hooks.</param>
     /// <returns>Opened database or error.</returns>
     public static Result<LorrovexMappedDatabase> TryOpenReadOnly(LorrovexOpenOptions options)
     {
@@ -43,7 +43,7 @@ public static class LorrovexMappedDatabaseFactory
     /// Opens the file via <see cref="ILorrovexAsyncReadOnlyFilePort" /> when the options supply one;
     /// otherwise uses synchronous <see cref="LorrovexOpenOptions.FilePort" /> after a single cancellation check.
     /// </summary>
-    /// <param name="options">Path and hooks; <see cref="LorrovexOpenOptions.BufferPool" /> may use a managed byte pool in later milestones.</param>
+    /// <param name="options">Path and hooks.</param>
     /// <param name="cancellationToken">Propagated to the async file port when provided.</param>
     public static async Task<Result<LorrovexMappedDatabase>> TryOpenReadOnlyAsync(LorrovexOpenOptions options,
         CancellationToken cancellationToken = default)

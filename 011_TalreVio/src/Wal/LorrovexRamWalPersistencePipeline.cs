@@ -129,7 +129,7 @@ internal sealed class LorrovexRamWalPersistencePipeline : IDisposable
     /// <summary>Whether the worker faulted (durability contract failed).</summary>
     public bool IsWriterFaulted => Volatile.Read(ref _fatalWriter) != 0;
 
-    /// <summary>True when shutdown hit the hard timeout while work remained and VS-RAM WAL semantics forced abandoning pending appends + flush.</summary>
+    /// <summary>True when shutdown hit the hard timeout while work remained and RAM WAL semantics forced abandoning pending appends + flush.</summary>
     public bool ShutdownAbandonedIncompletePersistence => Volatile.Read(ref _shutdownFatalAbandonNoticeFired) != 0;
 
     /// <summary>Bounded wait until all accounted WAL bytes have cleared the async queue.</summary>
@@ -314,7 +314,7 @@ internal sealed class LorrovexRamWalPersistencePipeline : IDisposable
         return Result.Success();
     }
 
-    /// <summary>VS-RAM transactional WAL frames for one commit (single queue work item; marshals on worker).</summary>
+    /// <summary>Transactional WAL frames for one commit (single queue work item; marshals on worker).</summary>
     public Result TryEnqueueVolatileTxn(LorrovexVolatileTxnPipelineBatch batch)
     {
         ArgumentNullException.ThrowIfNull(batch);

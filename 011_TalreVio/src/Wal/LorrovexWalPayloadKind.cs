@@ -36,7 +36,7 @@ public enum LorrovexWalPayloadKind : ushort
     /// <summary>MVP single-writer auto-commit: physical tombstone for one row keyed by persisted primary key.</summary>
     DeleteRowByPrimaryKey = 7,
 
-    /// <summary>Phase 2 deferred WAL: batch insert for JSON rows under the engine single-writer lock.</summary>
+    /// <summary>Deferred WAL: batch insert for JSON rows under the engine single-writer lock.</summary>
     InsertRowBatch = 8,
 
     /// <summary>Batch insert of Int32 slab rows.</summary>
