@@ -1,8 +1,8 @@
 namespace TalreVio;
 
 /// <summary>
-/// Point-in-time storage health read for file-backed volatile ingest sampling, Stage 10 acknowledgment floor,
-/// Stage 7 WAL mirroring and Stage 8 coordinator policy pressure correlation, and buffer-pool approximations.
+/// Point-in-time storage health read for file-backed volatile ingest sampling, the WAL acknowledgment floor,
+/// WAL mirroring and coordinator policy pressure correlation, and buffer-pool approximations.
 /// </summary>
 /// <param name="LastCommittedTxnId">Last committed transaction id visible through MVCC.</param>
 /// <param name="LiveRowCount">Live persisted row count (committed versions with positive end bounds).</param>
@@ -11,9 +11,9 @@ namespace TalreVio;
 /// <param name="CheckpointsCompleted">Completed checkpoint publications.</param>
 /// <param name="MvccRetainedPayloadBytesEstimate">Aggregate retained committed version payload estimate.</param>
 /// <param name="PendingTxnStagingPayloadBytesEstimate">Aggregate prepared-transaction staging payload estimate.</param>
-/// <param name="WalVolatileCommitFrameHighWaterInclusive">Stage 10 high-water of WAL frame codes enqueued before volatile ingest row-materialization durability ticks.</param>
-/// <param name="WalDurableOsFlushedFrameInclusive">Stage 10 high-water borrowed from persistence metrics (<see cref="LorrovexRamWalPersistencePipelineMetricsSnapshot.LastSuccessfulPipelineFlushFrameCode"/>).</param>
-/// <param name="WalPersistenceUnpersistedWalFrameCount">Stage 7 WAL enqueue-to-OS-flush-complete lag vs acknowledgment floor (copied from WAL pipeline sync metrics).</param>
+/// <param name="WalVolatileCommitFrameHighWaterInclusive">High-water of WAL frame codes enqueued before volatile ingest row-materialization durability ticks.</param>
+/// <param name="WalDurableOsFlushedFrameInclusive">High-water borrowed from persistence metrics (<see cref="LorrovexRamWalPersistencePipelineMetricsSnapshot.LastSuccessfulPipelineFlushFrameCode"/>).</param>
+/// <param name="WalPersistenceUnpersistedWalFrameCount">WAL enqueue-to-OS-flush-complete lag vs acknowledgment floor (copied from WAL pipeline sync metrics).</param>
 /// <param name="WalPersistenceUnpersistedWalFrameHeaderByteFloor"></param>
 /// <param name="RamPersistenceCoordinatorPolicyPressureBytes">Coordinator composite pressure scoring (<see cref="LorrovexRamPersistenceCoordinatorSnapshot.PolicyExpectedPressureBytes"/>).</param>
 /// <param name="WalAsyncPersistencePendingBytes">WAL pipeline backlog sample for correlating pipeline vs ingest pressure copies.</param>
@@ -25,7 +25,7 @@ namespace TalreVio;
 /// <param name="RamWalPipelineOsFlushSuccessCount"></param>
 /// <param name="RamWalPipelineOsFlushErrorCount"></param>
 /// <param name="VolatileIngestCommitSequenceHighWaterInclusive">Internal in-memory volatile commit cohort high-water across the composite (not WAL frame offsets).</param>
-/// <param name="VolatileIngestWalBatchEnqueueThroughSequenceInclusive">Cohort through which the Stage 10 composite has enqueued WAL frames prior to this sample.</param>
+/// <param name="VolatileIngestWalBatchEnqueueThroughSequenceInclusive">Cohort through which the composite has enqueued WAL frames prior to this sample.</param>
 /// <param name="BufferPoolPinnedBytesApprox">
 /// Best-effort upper-bound pinned buffer capacity across all slab buffer pools.
 /// Byte-accurate when <c>(Rent + ReturnPinned) == PinnedBufferCount</c> in imbalance telemetry;
