@@ -6,7 +6,7 @@ using Robotico.Result.Errors;
 
 namespace TalreVio;
 
-/// <summary>Live engine facade over the mapped database file and its WAL (MVP).</summary>
+/// <summary>Live engine facade over the mapped database file and its WAL.</summary>
 public sealed class LorrovexLiveDatabase : IDisposable, ILorrovexEngineWriteSession, ILorrovexEngineReadSession,
     ILorrovexEngineAnalyticalScan, ILorrovexEngineVolatileIngest, ILorrovexVolatileIngestHost,
     ILorrovexReplicationLog
@@ -37,7 +37,7 @@ public sealed class LorrovexLiveDatabase : IDisposable, ILorrovexEngineWriteSess
     internal readonly LorrovexReaderWriterLockTimeouts _lockTimeouts;
     internal readonly LorrovexLiveOpenOptions _options;
     internal readonly TalreVio.Internal.LorrovexMvpObservableHub _mvpObs;
-    /// <summary>MVP: fixed-rate engine state samples (<see cref="LorrovexLiveOpenOptions.EngineStateSampleInterval"/>).</summary>
+    /// <summary>Fixed-rate engine state samples (<see cref="LorrovexLiveOpenOptions.EngineStateSampleInterval"/>).</summary>
     private readonly Timer? _engineStateSampleTimer;
     /// <summary>
     /// Nonzero while a sample tick runs. Dispose reads it with Volatile.Read to wait for that tick.
@@ -257,10 +257,10 @@ public sealed class LorrovexLiveDatabase : IDisposable, ILorrovexEngineWriteSess
     /// <summary>Observable stream of operational notices (slow readers/writers, lock timeouts, etc.).</summary>
     public IObservable<LorrovexEngineNotice> EngineNotices => _mvpObs.EngineNotices;
 
-    /// <summary>Observable stream of write/WAL persistence snapshots (MVP observability).</summary>
+    /// <summary>Observable stream of write/WAL persistence snapshots.</summary>
     public IObservable<LorrovexPersistenceState> WritePersistenceActivity => _mvpObs.WritePersistenceActivity;
 
-    /// <summary>Observable stream of fixed-rate engine state samples (MVP observability).</summary>
+    /// <summary>Observable stream of fixed-rate engine state samples.</summary>
     public IObservable<LorrovexEngineStateTick> EngineStateSampled => _mvpObs.EngineStateSampled;
 
     /// <summary>Async WAL pipeline failures; see <see cref="LorrovexAsyncPersistenceFailure.IsCatastrophic"/>.</summary>

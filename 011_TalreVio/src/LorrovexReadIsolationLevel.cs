@@ -5,7 +5,7 @@ namespace TalreVio;
 /// </summary>
 public enum LorrovexReadIsolationLevel : byte
 {
-    /// <summary>Point-in-time snapshot captured at transaction begin (MVP default).</summary>
+    /// <summary>Point-in-time snapshot captured at transaction begin (default).</summary>
     Snapshot = 0,
 
     /// <summary>

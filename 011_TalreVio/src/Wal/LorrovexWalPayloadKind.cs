@@ -27,13 +27,13 @@ public enum LorrovexWalPayloadKind : ushort
 
     AbortTxn = 4,
 
-    /// <summary>MVP single-writer auto-commit: physical tombstone for one JSON-mapped row keyed by first cell (<see cref="int"/>).</summary>
+    /// <summary>Single-writer auto-commit: physical tombstone for one JSON-mapped row keyed by first cell (<see cref="int"/>).</summary>
     DeleteInt32RowByFirstCell = 5,
 
-    /// <summary>MVP single-writer auto-commit: one JSON-mapped row staged for the same commit/checkpoint path as <see cref="InsertInt32Row"/>; includes CLR type name in the payload.</summary>
+    /// <summary>Single-writer auto-commit: one JSON-mapped row staged for the same commit/checkpoint path as <see cref="InsertInt32Row"/>; includes CLR type name in the payload.</summary>
     InsertRow = 6,
 
-    /// <summary>MVP single-writer auto-commit: physical tombstone for one row keyed by persisted primary key.</summary>
+    /// <summary>Single-writer auto-commit: physical tombstone for one row keyed by persisted primary key.</summary>
     DeleteRowByPrimaryKey = 7,
 
     /// <summary>Deferred WAL: batch insert for JSON rows under the engine single-writer lock.</summary>
@@ -43,7 +43,7 @@ public enum LorrovexWalPayloadKind : ushort
     InsertInt32RowBatch = 9,
 
     /// <summary>
-    /// One frame carrying zero or more <see cref="Index.LorrovexIndexPostingsWalOp"/> entries for the MVP single-key
+    /// One frame carrying zero or more <see cref="Index.LorrovexIndexPostingsWalOp"/> entries for the single-key
     /// secondary posting index (full-key buckets, <see cref="LorrovexIndexDeclaration.UseTypeIdentityIndex"/>, hydrated v1, or slab posting v2).
     /// Empty batches are a supported logical recovery step after verifying checkpoint parity when posting replay cannot reconstruct authored index metadata.
     /// Replay applies ops in iteration order against the existing hydrated index.
@@ -109,7 +109,7 @@ public enum LorrovexWalPayloadKind : ushort
     UpdateTelemetryPayloadBatch = 18,
 
     /// <summary>
-    /// Half-open MVP row/value invariant interval on the decoded single-witness <c>[Int32] PK, [Int32] value</c> proof
+    /// Half-open row/value invariant interval on the decoded single-witness <c>[Int32] PK, [Int32] value</c> proof
     /// (see Closed row/value invariant). Replay removes every physical tombstoned row whose primary key
     /// lies in <c>[Loaded lower bound, Loaded upper bound)</c>.
     /// </summary>
