@@ -36,7 +36,7 @@ public sealed class LorrovexLiveDatabase : IDisposable, ILorrovexEngineWriteSess
     internal readonly TalreVio.Buffers.ILorrovexBufferPool _bufferPool;
     internal readonly LorrovexReaderWriterLockTimeouts _lockTimeouts;
     internal readonly LorrovexLiveOpenOptions _options;
-    internal readonly TalreVio.Internal.LorrovexMvpObservableHub _mvpObs;
+    internal readonly TalreVio.Internal.LorrovexObservableHub _observableHub;
     /// <summary>Fixed-rate engine state samples (<see cref="LorrovexLiveOpenOptions.EngineStateSampleInterval"/>).</summary>
     private readonly Timer? _engineStateSampleTimer;
     /// <summary>
@@ -166,7 +166,7 @@ public sealed class LorrovexLiveDatabase : IDisposable, ILorrovexEngineWriteSess
         TalreVio.Buffers.ILorrovexBufferPool bufferPool,
         LorrovexReaderWriterLockTimeouts lockTimeouts,
         LorrovexLiveOpenOptions options,
-        TalreVio.Internal.LorrovexMvpObservableHub mvpObservableHub)
+        TalreVio.Internal.LorrovexObservableHub observableHub)
     {
         _mapped = mapped;
         // Page cache sized to the same pinned-byte cap that governs materialized-row pinning.
@@ -177,7 +177,7 @@ public sealed class LorrovexLiveDatabase : IDisposable, ILorrovexEngineWriteSess
         _bufferPool = bufferPool;
         _lockTimeouts = lockTimeouts;
         _options = options;
-        _mvpObs = mvpObservableHub;
+        _observableHub = observableHub;
         // Schema type names are encoded to UTF-8 once at open, so WAL frames can reuse the bytes
         // instead of encoding names on every append.
         _walLogicalTypeNameUtf8 = TalreVio.Internal.LorrovexWalTypeNameUtf8Table.FromSchema(mapped.Schema.Types);
@@ -246,25 +246,25 @@ public sealed class LorrovexLiveDatabase : IDisposable, ILorrovexEngineWriteSess
     }
 
     /// <summary>Observable stream of successful write commits.</summary>
-    public IObservable<LorrovexCommitNotice> CommittedWrites => _mvpObs.CommittedWrites;
+    public IObservable<LorrovexCommitNotice> CommittedWrites => _observableHub.CommittedWrites;
 
     /// <summary>Observable stream of successful checkpoints (manual + auto).</summary>
-    public IObservable<LorrovexCheckpointNotice> CheckpointsCompleted => _mvpObs.CheckpointsCompleted;
+    public IObservable<LorrovexCheckpointNotice> CheckpointsCompleted => _observableHub.CheckpointsCompleted;
 
     /// <summary>Observable stream of storage-health samples (when scheduled).</summary>
-    public IObservable<LorrovexStorageHealthSnapshot> StorageHealthSampled => _mvpObs.StorageHealthSampled;
+    public IObservable<LorrovexStorageHealthSnapshot> StorageHealthSampled => _observableHub.StorageHealthSampled;
 
     /// <summary>Observable stream of operational notices (slow readers/writers, lock timeouts, etc.).</summary>
-    public IObservable<LorrovexEngineNotice> EngineNotices => _mvpObs.EngineNotices;
+    public IObservable<LorrovexEngineNotice> EngineNotices => _observableHub.EngineNotices;
 
     /// <summary>Observable stream of write/WAL persistence snapshots.</summary>
-    public IObservable<LorrovexPersistenceState> WritePersistenceActivity => _mvpObs.WritePersistenceActivity;
+    public IObservable<LorrovexPersistenceState> WritePersistenceActivity => _observableHub.WritePersistenceActivity;
 
     /// <summary>Observable stream of fixed-rate engine state samples.</summary>
-    public IObservable<LorrovexEngineStateTick> EngineStateSampled => _mvpObs.EngineStateSampled;
+    public IObservable<LorrovexEngineStateTick> EngineStateSampled => _observableHub.EngineStateSampled;
 
     /// <summary>Async WAL pipeline failures; see <see cref="LorrovexAsyncPersistenceFailure.IsCatastrophic"/>.</summary>
-    public IObservable<LorrovexAsyncPersistenceFailure> AsyncPersistenceFailures => _mvpObs.AsyncPersistenceFailures;
+    public IObservable<LorrovexAsyncPersistenceFailure> AsyncPersistenceFailures => _observableHub.AsyncPersistenceFailures;
 
     /// <summary>Snapshot of WAL/checkpoint pipeline counters. Same shape as the push stream so polling consumers interleave cleanly with observers.</summary>
     public LorrovexPersistenceState WritePersistenceState => CapturePersistenceState();
@@ -521,7 +521,7 @@ public sealed class LorrovexLiveDatabase : IDisposable, ILorrovexEngineWriteSess
     internal void EnqueueRamOsFlush(Action<Robotico.Result.Result> onFlushComplete) => _ramWalPipeline!.EnqueueOsFlush(onFlushComplete);
 
     internal void PublishRamPersistenceDiagnostic(string code, string message) =>
-        _mvpObs.PublishEngine(new LorrovexEngineNotice(code, message));
+        _observableHub.PublishEngine(new LorrovexEngineNotice(code, message));
 
     /// <summary>
     /// Fused Int32 dot-product sum (<c>Qty * Discount</c>) over visible rows of <paramref name="logicalTypeName"/> at the
@@ -568,7 +568,7 @@ public sealed class LorrovexLiveDatabase : IDisposable, ILorrovexEngineWriteSess
         // nothing for the caller to release.
         if (!_locks.TryEnterReadLock(_lockTimeouts.ReadLockMilliseconds))
         {
-            _mvpObs.PublishEngine(new LorrovexEngineNotice(
+            _observableHub.PublishEngine(new LorrovexEngineNotice(
                 "MDB_READ_LOCK_TIMEOUT",
                 "Timed out waiting for read lock (snapshot begin)."));
             return Result.Error<LorrovexReadSnapshot>(
@@ -613,7 +613,7 @@ public sealed class LorrovexLiveDatabase : IDisposable, ILorrovexEngineWriteSess
         // ExitReadLockForReadCommittedStatement.
         if (!_locks.TryEnterReadLock(_lockTimeouts.ReadLockMilliseconds))
         {
-            _mvpObs.PublishEngine(new LorrovexEngineNotice(
+            _observableHub.PublishEngine(new LorrovexEngineNotice(
                 "MDB_READ_LOCK_TIMEOUT",
                 "Timed out waiting for read lock (read-committed statement)."));
             return false;
@@ -768,13 +768,13 @@ public sealed class LorrovexLiveDatabase : IDisposable, ILorrovexEngineWriteSess
 
         // A final all-false persistence state is published before the hub is disposed, so
         // subscribers see a terminal state.
-        _mvpObs.PublishWritePersistence(new LorrovexPersistenceState(false, false));
+        _observableHub.PublishWritePersistence(new LorrovexPersistenceState(false, false));
         // Teardown order is WAL, then mapped file, then locks, then observable hub. The hub is
         // last so that notices raised during earlier steps can still be delivered.
         _walAppender.Dispose();
         _mapped.Dispose();
         _locks.Dispose();
-        _mvpObs.Dispose();
+        _observableHub.Dispose();
     }
 
     internal ImmutableArray<LorrovexRowRecord> MaterializeRowsUnderReadLock(string logicalTypeName, ulong snapshotTxnId)
@@ -1278,7 +1278,7 @@ public sealed class LorrovexLiveDatabase : IDisposable, ILorrovexEngineWriteSess
         if (!_locks.TryEnterWriteLock(_lockTimeouts.WriteLockMilliseconds))
         {
             Interlocked.Exchange(ref _backupQuiesceActive, 0);
-            _mvpObs.PublishEngine(new LorrovexEngineNotice(
+            _observableHub.PublishEngine(new LorrovexEngineNotice(
                 "MDB_WRITE_LOCK_TIMEOUT",
                 "Timed out waiting for write lock (backup quiesce)."));
             return Result.Error<LorrovexBackupQuiesceSnapshot>(
@@ -1330,7 +1330,7 @@ public sealed class LorrovexLiveDatabase : IDisposable, ILorrovexEngineWriteSess
         }
 
         // The notice carries the committed txn id as read at this point.
-        _mvpObs.PublishEngine(new LorrovexEngineNotice(
+        _observableHub.PublishEngine(new LorrovexEngineNotice(
             "MDB_BACKUP_QUIESCED",
             "Backup quiesce active; lastCommittedTxnId=" + _engineCore.LastCommittedTxnId + "."));
 
@@ -1357,7 +1357,7 @@ public sealed class LorrovexLiveDatabase : IDisposable, ILorrovexEngineWriteSess
                 "MDB_BACKUP_NOT_QUIESCED", ErrorSeverity.Error));
         }
 
-        _mvpObs.PublishEngine(new LorrovexEngineNotice("MDB_BACKUP_RESUMED", "Backup quiesce released; writes allowed."));
+        _observableHub.PublishEngine(new LorrovexEngineNotice("MDB_BACKUP_RESUMED", "Backup quiesce released; writes allowed."));
         return Result.Success();
     }
 
@@ -1430,7 +1430,7 @@ public sealed class LorrovexLiveDatabase : IDisposable, ILorrovexEngineWriteSess
         if (!_locks.TryEnterReadLock(_lockTimeouts.ReadLockMilliseconds))
         {
             var message = "Timed out waiting for read lock (" + timeoutDetail + ").";
-            _mvpObs.PublishEngine(new LorrovexEngineNotice("MDB_READ_LOCK_TIMEOUT", message));
+            _observableHub.PublishEngine(new LorrovexEngineNotice("MDB_READ_LOCK_TIMEOUT", message));
             // This overload has no Result channel, so a timeout surfaces as an exception after the
             // notice is published.
             throw new InvalidOperationException(message);
@@ -1467,7 +1467,7 @@ public sealed class LorrovexLiveDatabase : IDisposable, ILorrovexEngineWriteSess
         if (!_locks.TryEnterReadLock(_lockTimeouts.ReadLockMilliseconds))
         {
             var message = "Timed out waiting for read lock (" + timeoutDetail + ").";
-            _mvpObs.PublishEngine(new LorrovexEngineNotice("MDB_READ_LOCK_TIMEOUT", message));
+            _observableHub.PublishEngine(new LorrovexEngineNotice("MDB_READ_LOCK_TIMEOUT", message));
             return Result.Error(new SimpleError(message, "MDB_READ_LOCK_TIMEOUT", ErrorSeverity.Error));
         }
 
@@ -1497,7 +1497,7 @@ public sealed class LorrovexLiveDatabase : IDisposable, ILorrovexEngineWriteSess
         if (!_locks.TryEnterReadLock(_lockTimeouts.ReadLockMilliseconds))
         {
             var message = "Timed out waiting for read lock (" + timeoutDetail + ").";
-            _mvpObs.PublishEngine(new LorrovexEngineNotice("MDB_READ_LOCK_TIMEOUT", message));
+            _observableHub.PublishEngine(new LorrovexEngineNotice("MDB_READ_LOCK_TIMEOUT", message));
             return Result.Error<T>(new SimpleError(message, "MDB_READ_LOCK_TIMEOUT", ErrorSeverity.Error));
         }
 

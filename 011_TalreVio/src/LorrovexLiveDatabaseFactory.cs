@@ -628,7 +628,7 @@ public static class LorrovexLiveDatabaseFactory
             }
         }
 
-        var mvp = new LorrovexMvpObservableHub();
+        var observableHub = new LorrovexObservableHub();
         var live = new LorrovexLiveDatabase(
             attach.Mapped,
             attach.EngineCore,
@@ -636,7 +636,7 @@ public static class LorrovexLiveDatabaseFactory
             bufferPool,
             locking,
             options,
-            mvp);
+            observableHub);
 
         // The checkpoint runs after the live handle exists because it goes through the live
         // handle. If it fails, the live handle is disposed, and that disposal now covers the

@@ -533,7 +533,7 @@ internal sealed partial class LorrovexWriteMutationService
         // published to observers, and an error is returned.
         if (!_host._locks.TryEnterWriteLock(_host._lockTimeouts.WriteLockMilliseconds))
         {
-            _host._mvpObs.PublishEngine(new LorrovexEngineNotice(
+            _host._observableHub.PublishEngine(new LorrovexEngineNotice(
                 "MDB_WRITE_LOCK_TIMEOUT",
                 "Timed out waiting for write lock (autocommit Int32 update)."));
             return Result.Error(new SimpleError("Timed out waiting for write lock.", "MDB_WRITE_LOCK_TIMEOUT"));

@@ -102,7 +102,7 @@ internal sealed partial class LorrovexWriteMutationService
         // The notice is skipped after disposal, and also when nothing was removed.
         if (removed > 0 && !_host._disposed)
         {
-            _host._mvpObs.PublishEngine(new LorrovexEngineNotice(
+            _host._observableHub.PublishEngine(new LorrovexEngineNotice(
                 "MDB_VACUUM_CHUNK",
                 removed.ToString(System.Globalization.CultureInfo.InvariantCulture)));
         }
@@ -158,7 +158,7 @@ internal sealed partial class LorrovexWriteMutationService
             // for release. If the write lock then times out, the slot must be given back.
             if (!_host._locks.TryWaitCommitBarrier(_host._lockTimeouts.WriteLockMilliseconds))
             {
-                _host._mvpObs.PublishEngine(new LorrovexEngineNotice(
+                _host._observableHub.PublishEngine(new LorrovexEngineNotice(
                     "MDB_WRITE_LOCK_TIMEOUT",
                     "Timed out waiting for CommitBarrier writer slot (begin transaction)."));
                 return Result.Error<LorrovexWriteTransaction>(new SimpleError(
@@ -174,7 +174,7 @@ internal sealed partial class LorrovexWriteMutationService
             // This releases a barrier slot that may have been marked held above; no transaction id
             // exists yet at this point.
             _host.ReleaseCommitBarrierWriterSlot();
-            _host._mvpObs.PublishEngine(new LorrovexEngineNotice(
+            _host._observableHub.PublishEngine(new LorrovexEngineNotice(
                 "MDB_WRITE_LOCK_TIMEOUT",
                 "Timed out waiting for write lock (begin transaction)."));
             return Result.Error<LorrovexWriteTransaction>(new SimpleError(
@@ -296,7 +296,7 @@ internal sealed partial class LorrovexWriteMutationService
 
         if (!_host._locks.TryEnterWriteLock(_host._lockTimeouts.WriteLockMilliseconds))
         {
-            _host._mvpObs.PublishEngine(new LorrovexEngineNotice(
+            _host._observableHub.PublishEngine(new LorrovexEngineNotice(
                 "MDB_WRITE_LOCK_TIMEOUT",
                 "Timed out waiting for write lock (volatile ingest session)."));
             return Result.Error<LorrovexVolatileIngestSession>(new SimpleError(
@@ -348,7 +348,7 @@ internal sealed partial class LorrovexWriteMutationService
 
         if (!_host._locks.TryEnterWriteLock(_host._lockTimeouts.WriteLockMilliseconds))
         {
-            _host._mvpObs.PublishEngine(new LorrovexEngineNotice(
+            _host._observableHub.PublishEngine(new LorrovexEngineNotice(
                 "MDB_WRITE_LOCK_TIMEOUT",
                 "Timed out waiting for write lock (deferred Int32 insert)."));
             return Result.Error<LorrovexDeferredInsertReceipt>(new SimpleError(
@@ -461,7 +461,7 @@ internal sealed partial class LorrovexWriteMutationService
         ArgumentNullException.ThrowIfNull(options);
         if (!_host._locks.TryEnterWriteLock(_host._lockTimeouts.WriteLockMilliseconds))
         {
-            _host._mvpObs.PublishEngine(new LorrovexEngineNotice(
+            _host._observableHub.PublishEngine(new LorrovexEngineNotice(
                 "MDB_WRITE_LOCK_TIMEOUT",
                 "Timed out waiting for write lock (vacuum)."));
             return Result.Error<LorrovexVacuumReport>(new SimpleError(
@@ -485,7 +485,7 @@ internal sealed partial class LorrovexWriteMutationService
             _host._locks.ExitWriteLock();
             if (!_host._disposed && removed > 0)
             {
-                _host._mvpObs.PublishEngine(new LorrovexEngineNotice(
+                _host._observableHub.PublishEngine(new LorrovexEngineNotice(
                     "MDB_VACUUM_CHUNK",
                     removed.ToString(System.Globalization.CultureInfo.InvariantCulture)));
             }

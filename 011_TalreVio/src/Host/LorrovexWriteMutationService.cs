@@ -559,7 +559,7 @@ internal sealed partial class LorrovexWriteMutationService
         var enqueueResult = _host._ramWalPipeline.TryEnqueueVolatileBatch(walBatch);
         if (enqueueResult.IsError(out var enqueueError))
         {
-            _host._mvpObs.PublishEngine(new LorrovexEngineNotice(
+            _host._observableHub.PublishEngine(new LorrovexEngineNotice(
                 "MDB_WAL_ASYNC_FATAL",
                 enqueueError.Message));
             return Result.Error(enqueueError);

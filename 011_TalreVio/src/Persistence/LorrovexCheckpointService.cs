@@ -29,7 +29,7 @@ internal sealed class LorrovexCheckpointService
         bool alreadyHeld = _host._locks.IsWriteLockHeld;
         if (!TryEnterCheckpointWriteLock(alreadyHeld))
         {
-            _host._mvpObs.PublishEngine(new LorrovexEngineNotice(
+            _host._observableHub.PublishEngine(new LorrovexEngineNotice(
                 "MDB_WRITE_LOCK_TIMEOUT",
                 "Timed out waiting for write lock (checkpoint)."));
             return Result.Error<LorrovexCheckpointReport>(new SimpleError(
@@ -125,7 +125,7 @@ internal sealed class LorrovexCheckpointService
                 return CheckpointWalTruncateFailed(truncateErr);
 
             _host._checkpointsCompleted++;
-            _host._mvpObs.PublishCheckpoint(new LorrovexCheckpointNotice(
+            _host._observableHub.PublishCheckpoint(new LorrovexCheckpointNotice(
                 _host._checkpointsCompleted,
                 primaryLength,
                 WalTruncatedToHeaderOnly: true));

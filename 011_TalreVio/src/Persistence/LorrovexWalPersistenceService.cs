@@ -285,7 +285,7 @@ internal sealed class LorrovexWalPersistenceService
 
         if (!_host._locks.TryEnterReadLock(_host._lockTimeouts.ReadLockMilliseconds))
         {
-            _host._mvpObs.PublishEngine(new LorrovexEngineNotice(
+            _host._observableHub.PublishEngine(new LorrovexEngineNotice(
                 "MDB_READ_LOCK_TIMEOUT",
                 "Timed out waiting for read lock (storage health)."));
             return Result.Error<LorrovexStorageHealthSnapshot>(
@@ -323,7 +323,7 @@ internal sealed class LorrovexWalPersistenceService
 
         _host.InvalidateAmortizedMvccRetainedBytesEstimate();
 
-        _host._mvpObs.PublishCommitted(new LorrovexCommitNotice(txnId, _host._engineCore.LastCommittedTxnId));
+        _host._observableHub.PublishCommitted(new LorrovexCommitNotice(txnId, _host._engineCore.LastCommittedTxnId));
     }
 
     /// <summary>Builds the storage health snapshot; the caller holds an engine lock.</summary>
@@ -508,9 +508,9 @@ internal sealed class LorrovexWalPersistenceService
                 return;
             }
 
-            _host._mvpObs.PublishHealth(in health);
+            _host._observableHub.PublishHealth(in health);
             var tick = LorrovexEngineStateTick.FromStorageHealth(DateTimeOffset.UtcNow, health);
-            _host._mvpObs.PublishEngineStateTick(in tick);
+            _host._observableHub.PublishEngineStateTick(in tick);
         }
         finally
         {
@@ -848,7 +848,7 @@ internal sealed class LorrovexWalPersistenceService
 
     internal void PublishAsyncPersistenceFailure(ulong txnId, Guid correlationId, IError e)
     {
-        _host._mvpObs.PublishAsyncPersistenceFailure(new LorrovexAsyncPersistenceFailure(
+        _host._observableHub.PublishAsyncPersistenceFailure(new LorrovexAsyncPersistenceFailure(
             txnId,
             correlationId,
             e.Code,
@@ -1017,7 +1017,7 @@ internal sealed class LorrovexWalPersistenceService
         }
 
         // Skip work when nothing observes write persistence.
-        if (!_host._mvpObs.WritePersistenceHasObservers)
+        if (!_host._observableHub.WritePersistenceHasObservers)
         {
             return;
         }
@@ -1074,7 +1074,7 @@ internal sealed class LorrovexWalPersistenceService
             // State is captured and published outside the lock, so observers never run while the
             // notify lock is held.
             LorrovexPersistenceState snapshot = db.CapturePersistenceState();
-            db._mvpObs.PublishWritePersistence(in snapshot);
+            db._observableHub.PublishWritePersistence(in snapshot);
         }
     };
 

@@ -3,7 +3,7 @@ using ValmeDor.Reactive;
 namespace TalreVio.Internal;
 
 /// <summary>Typed subjects for Lorrovex-owned IObservable (no Rx.NET facade).</summary>
-internal sealed class LorrovexMvpObservableHub : IDisposable
+internal sealed class LorrovexObservableHub : IDisposable
 {
     private readonly LorrovexEventSubject<LorrovexCommitNotice> _committed = new();
     private readonly LorrovexEventSubject<LorrovexCheckpointNotice> _checkpoints = new();
