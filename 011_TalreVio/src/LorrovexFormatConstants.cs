@@ -12,7 +12,7 @@ public static class LorrovexFormatConstants
     /// <summary>Primary file format identifier stored inside <see cref="LorrovexFileHeader"/>.</summary>
     public const uint CurrentFormatId = LorrovexFormatIds.TalreVioPrimary;
 
-    public const uint LegacyMvpFormatRevision = 1;
+    public const uint LegacyFormatRevision = 1;
 
     /// <summary>
     /// Minimum and maximum are both 5, so only revision 5 loads directly. A v1 image must go
