@@ -1651,23 +1651,23 @@ public sealed class LorrovexLiveDatabase : IDisposable, ILorrovexEngineWriteSess
     internal Result ProcessDeferredMemoryFirstWalBacklog() => _persist.ProcessDeferredMemoryFirstWalBacklog();
 
     /// <summary>
-    /// Begin the per-txn Ram+ Model B cache used by the volatile budget assert before each WAL frame,
+    /// Begin the per-txn cache used by the RAM volatile budget assert before each WAL frame,
     /// so loop-invariant terms are computed once per transaction.
     /// </summary>
     /// <param name="needsBudgetAssert">Whether the transaction needs the budget assert at all.</param>
-    internal void BeginWriteTxnRamModelBCache(bool needsBudgetAssert = true) =>
-        _persist.BeginWriteTxnRamModelBCache(needsBudgetAssert);
+    internal void BeginWriteTxnRamVolatileBudgetCache(bool needsBudgetAssert = true) =>
+        _persist.BeginWriteTxnRamVolatileBudgetCache(needsBudgetAssert);
 
-    internal void ClearWriteTxnRamModelBCache() => _persist.ClearWriteTxnRamModelBCache();
+    internal void ClearWriteTxnRamVolatileBudgetCache() => _persist.ClearWriteTxnRamVolatileBudgetCache();
 
     /// <summary>
     /// Ram+ / ephemeral admission gate checked before a WAL frame is appended.
     /// </summary>
-    internal Result TryAssertRamModelBVolatileBudgetBeforeWalFrame(ReadOnlySpan<byte> payload) =>
-        _persist.TryAssertRamModelBVolatileBudgetBeforeWalFrame(payload);
+    internal Result TryAssertRamVolatileBudgetBeforeWalFrame(ReadOnlySpan<byte> payload) =>
+        _persist.TryAssertRamVolatileBudgetBeforeWalFrame(payload);
 
-    internal Result TryAssertRamModelBVolatileBudgetBeforeWalFrame(int payloadBytes) =>
-        _persist.TryAssertRamModelBVolatileBudgetBeforeWalFrame(payloadBytes);
+    internal Result TryAssertRamVolatileBudgetBeforeWalFrame(int payloadBytes) =>
+        _persist.TryAssertRamVolatileBudgetBeforeWalFrame(payloadBytes);
 
     internal void RecordPostWalAppend(bool flushed) => _persist.RecordPostWalAppend(flushed);
 
@@ -1684,7 +1684,7 @@ public sealed class LorrovexLiveDatabase : IDisposable, ILorrovexEngineWriteSess
 
     internal long EstimateMvccRetainedPayloadBytesAmortizedUnderEngineLock() => _persist.EstimateMvccRetainedPayloadBytesAmortizedUnderEngineLock();
 
-    internal long EstimateRamModelBAuxiliaryPayloadBytesUnderCurrentLock() => _persist.EstimateRamModelBAuxiliaryPayloadBytesUnderCurrentLock();
+    internal long EstimateRamAuxiliaryPayloadBytesUnderCurrentLock() => _persist.EstimateRamAuxiliaryPayloadBytesUnderCurrentLock();
 
     internal Result TryVolatileStageInsertInt32RowUnderWriteLock(ulong txnId, string logicalTypeName, ImmutableArray<int> cells,
         List<(LorrovexWalPayloadKind Kind, byte[] Payload)> sink) => _writes.TryVolatileStageInsertInt32RowUnderWriteLock(txnId, logicalTypeName, cells, sink);

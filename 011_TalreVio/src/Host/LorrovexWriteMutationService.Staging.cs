@@ -212,7 +212,7 @@ internal sealed partial class LorrovexWriteMutationService
         _ = Interlocked.Decrement(ref _host._activeWriteTxnDepth);
         if (_host._locks.IsWriteLockHeld)
         {
-            _host.ClearWriteTxnRamModelBCache();
+            _host.ClearWriteTxnRamVolatileBudgetCache();
             _host._activeWriteTxnHoldsWriteLock = false;
             // The active id is cleared only if it still names this transaction, so a different
             // active transaction is not reset.
@@ -227,7 +227,7 @@ internal sealed partial class LorrovexWriteMutationService
         }
         else if (_host._activeWriteTxnId == txnId)
         {
-            _host.ClearWriteTxnRamModelBCache();
+            _host.ClearWriteTxnRamVolatileBudgetCache();
             _host._activeWriteTxnHoldsWriteLock = false;
             _host._activeWriteTxnId = 0;
         }

@@ -214,13 +214,13 @@ internal sealed partial class LorrovexWriteMutationService
                 // CommitBarrier and for disk-acknowledged or disk-queued commits. Null leaves them
                 // unchained.
                 _host._walStaging.DeferredDataPlaneFrames = chainEagerForDurability ? [] : null;
-                _host.BeginWriteTxnRamModelBCache();
+                _host.BeginWriteTxnRamVolatileBudgetCache();
             }
             else
             {
                 _host._walStaging.ActiveWriteTxnDefersDataPlaneWal = false;
                 _host._walStaging.DeferredDataPlaneFrames = null;
-                _host.BeginWriteTxnRamModelBCache();
+                _host.BeginWriteTxnRamVolatileBudgetCache();
                 // On the eager path the BeginTxn frame is written before any row frames. Deferred
                 // transactions write no BeginTxn here.
                 var begin = LorrovexWalFrameMarshaller.BuildBeginTxnPayload(txnId);
@@ -318,7 +318,7 @@ internal sealed partial class LorrovexWriteMutationService
         var txnId = _host._engineCore.AllocateTxnId();
         // No BeginTxn WAL frame is written for an ingest session. The write lock stays held by the
         // returned session.
-        _host.BeginWriteTxnRamModelBCache();
+        _host.BeginWriteTxnRamVolatileBudgetCache();
         _host._engineCore.BeginWriteTxn(txnId);
         Interlocked.Increment(ref _host._activeWriteTxnDepth);
         _host._activeWriteTxnId = txnId;

@@ -67,7 +67,7 @@ internal sealed partial class LorrovexWriteMutationService
         // The budget is checked frame by frame for begin, each insert and commit before anything
         // is queued, so a failure aborts the transaction with nothing enqueued and no snapshot
         // published.
-        var budgetBegin = _host.TryAssertRamModelBVolatileBudgetBeforeWalFrame(8);
+        var budgetBegin = _host.TryAssertRamVolatileBudgetBeforeWalFrame(8);
         if (budgetBegin.IsError(out var budgetBeginError))
         {
             _host._engineCore.AbortWriteTxn(txnId);
@@ -77,7 +77,7 @@ internal sealed partial class LorrovexWriteMutationService
         for (var i = 0; i < queuedInserts.Count; i++)
         {
             var item = queuedInserts[i].Item2;
-            var budgetInsert = _host.TryAssertRamModelBVolatileBudgetBeforeWalFrame(item.Length);
+            var budgetInsert = _host.TryAssertRamVolatileBudgetBeforeWalFrame(item.Length);
             if (budgetInsert.IsError(out var budgetInsertError))
             {
                 _host._engineCore.AbortWriteTxn(txnId);
@@ -85,7 +85,7 @@ internal sealed partial class LorrovexWriteMutationService
             }
         }
 
-        var budgetCommit = _host.TryAssertRamModelBVolatileBudgetBeforeWalFrame(8);
+        var budgetCommit = _host.TryAssertRamVolatileBudgetBeforeWalFrame(8);
         if (budgetCommit.IsError(out var budgetCommitError))
         {
             _host._engineCore.AbortWriteTxn(txnId);
@@ -192,7 +192,7 @@ internal sealed partial class LorrovexWriteMutationService
             + (ulong)staged.Count
             + 1UL;
 
-        var budgetBegin = _host.TryAssertRamModelBVolatileBudgetBeforeWalFrame(8);
+        var budgetBegin = _host.TryAssertRamVolatileBudgetBeforeWalFrame(8);
         if (budgetBegin.IsError(out var budgetBeginError))
         {
             _host._engineCore.AbortWriteTxn(txnId);
@@ -201,7 +201,7 @@ internal sealed partial class LorrovexWriteMutationService
 
         for (var i = 0; i < staged.Count; i++)
         {
-            var budgetCol = _host.TryAssertRamModelBVolatileBudgetBeforeWalFrame(staged[i].PayloadBytes);
+            var budgetCol = _host.TryAssertRamVolatileBudgetBeforeWalFrame(staged[i].PayloadBytes);
             if (budgetCol.IsError(out var budgetColError))
             {
                 _host._engineCore.AbortWriteTxn(txnId);
@@ -209,7 +209,7 @@ internal sealed partial class LorrovexWriteMutationService
             }
         }
 
-        var budgetCommit = _host.TryAssertRamModelBVolatileBudgetBeforeWalFrame(8);
+        var budgetCommit = _host.TryAssertRamVolatileBudgetBeforeWalFrame(8);
         if (budgetCommit.IsError(out var budgetCommitError))
         {
             _host._engineCore.AbortWriteTxn(txnId);
@@ -506,7 +506,7 @@ internal sealed partial class LorrovexWriteMutationService
         var beginPayload = LorrovexWalFrameMarshaller.BuildBeginTxnPayload(txnId);
         // Budget failures here return without aborting, since the transaction is already committed
         // in memory.
-        var budgetBegin = _host.TryAssertRamModelBVolatileBudgetBeforeWalFrame(beginPayload);
+        var budgetBegin = _host.TryAssertRamVolatileBudgetBeforeWalFrame(beginPayload);
         if (budgetBegin.IsError(out var budgetBeginError))
         {
             return Result.Error(budgetBeginError);
@@ -514,7 +514,7 @@ internal sealed partial class LorrovexWriteMutationService
 
         for (var i = 0; i < dataFrames.Count; i++)
         {
-            var budgetData = _host.TryAssertRamModelBVolatileBudgetBeforeWalFrame(dataFrames[i].Payload);
+            var budgetData = _host.TryAssertRamVolatileBudgetBeforeWalFrame(dataFrames[i].Payload);
             if (budgetData.IsError(out var budgetDataError))
             {
                 return Result.Error(budgetDataError);
@@ -522,7 +522,7 @@ internal sealed partial class LorrovexWriteMutationService
         }
 
         var commitPayload = LorrovexWalFrameMarshaller.BuildTxnIdPayload(txnId);
-        var budgetCommit = _host.TryAssertRamModelBVolatileBudgetBeforeWalFrame(commitPayload);
+        var budgetCommit = _host.TryAssertRamVolatileBudgetBeforeWalFrame(commitPayload);
         if (budgetCommit.IsError(out var budgetCommitError))
         {
             return Result.Error(budgetCommitError);

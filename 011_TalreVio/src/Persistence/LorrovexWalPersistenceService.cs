@@ -440,7 +440,7 @@ internal sealed class LorrovexWalPersistenceService
             return walEffectiveLengthBytes;
         }
 
-        long aux = _host.EstimateRamModelBAuxiliaryPayloadBytesUnderCurrentLock();
+        long aux = _host.EstimateRamAuxiliaryPayloadBytesUnderCurrentLock();
         // Caches the estimate for RamPersistenceCoordinatorPolicyPressureBytesLockFree to use when
         // no lock is held.
         Volatile.Write(ref _host._writeAdmission.LastAuxiliaryPayloadBytes, aux);
@@ -786,7 +786,7 @@ internal sealed class LorrovexWalPersistenceService
         byte[] begin = LorrovexWalFrameMarshaller.BuildBeginTxnPayload(txnId);
         // Every frame's budget is asserted before anything is enqueued, so a budget failure leaves
         // the pipeline untouched and the transaction stays at the head of the backlog.
-        ResultUnit prefixBegin = TryAssertRamModelBVolatileBudgetBeforeWalFrame(begin);
+        ResultUnit prefixBegin = TryAssertRamVolatileBudgetBeforeWalFrame(begin);
         if (prefixBegin.IsError(out IError? eb))
         {
             PublishAsyncPersistenceFailure(txnId, correlationId, eb);
@@ -796,7 +796,7 @@ internal sealed class LorrovexWalPersistenceService
         for (int i = 0; i < inserts.Count; i++)
         {
             byte[] insPld = inserts[i].Item2;
-            ResultUnit prefixIns = TryAssertRamModelBVolatileBudgetBeforeWalFrame(insPld);
+            ResultUnit prefixIns = TryAssertRamVolatileBudgetBeforeWalFrame(insPld);
             if (prefixIns.IsError(out IError? ei))
             {
                 PublishAsyncPersistenceFailure(txnId, correlationId, ei);
@@ -805,7 +805,7 @@ internal sealed class LorrovexWalPersistenceService
         }
 
         byte[] commit = LorrovexWalFrameMarshaller.BuildTxnIdPayload(txnId);
-        ResultUnit prefixCommit = TryAssertRamModelBVolatileBudgetBeforeWalFrame(commit);
+        ResultUnit prefixCommit = TryAssertRamVolatileBudgetBeforeWalFrame(commit);
         if (prefixCommit.IsError(out IError? ec))
         {
             PublishAsyncPersistenceFailure(txnId, correlationId, ec);
@@ -859,7 +859,7 @@ internal sealed class LorrovexWalPersistenceService
     /// Auxiliary RAM (not counting raw WAL file length ceiling): MVCC retained payload estimate (the per-write-transaction cached value
     /// when present and the write lock is held) plus the sum of volatile staging buffers on active write transactions.
     /// </summary>
-    internal long EstimateRamModelBAuxiliaryPayloadBytesUnderCurrentLock()
+    internal long EstimateRamAuxiliaryPayloadBytesUnderCurrentLock()
     {
         // The per-transaction cached MVCC value is used only under the write lock and when set; -1
         // means it was not computed.
@@ -883,7 +883,7 @@ internal sealed class LorrovexWalPersistenceService
         }
     }
 
-    internal void BeginWriteTxnRamModelBCache(bool needsBudgetAssert = true)
+    internal void BeginWriteTxnRamVolatileBudgetCache(bool needsBudgetAssert = true)
     {
         if (!needsBudgetAssert || _host._options.RamPersistence is null)
         {
@@ -918,18 +918,18 @@ internal sealed class LorrovexWalPersistenceService
         _amortizedMvccEstimateTxnCounter = 0;
     }
 
-    internal void ClearWriteTxnRamModelBCache()
+    internal void ClearWriteTxnRamVolatileBudgetCache()
     {
         // Sentinel uses negative ("not computed") rather than reusing zero for both empty-state and admission-failure cache.
         _host._writeAdmission.MvccRetainedBytes = -1L;
     }
 
-    internal ResultUnit TryAssertRamModelBVolatileBudgetBeforeWalFrame(ReadOnlySpan<byte> payload)
+    internal ResultUnit TryAssertRamVolatileBudgetBeforeWalFrame(ReadOnlySpan<byte> payload)
     {
-        return TryAssertRamModelBVolatileBudgetBeforeWalFrame(payload.Length);
+        return TryAssertRamVolatileBudgetBeforeWalFrame(payload.Length);
     }
 
-    internal ResultUnit TryAssertRamModelBVolatileBudgetBeforeWalFrame(int payloadBytes)
+    internal ResultUnit TryAssertRamVolatileBudgetBeforeWalFrame(int payloadBytes)
     {
         if (_host._options.RamPersistence is null)
         {
@@ -955,7 +955,7 @@ internal sealed class LorrovexWalPersistenceService
                     "MDB_RAM_VOLATILE_BUDGET"));
         }
 
-        long auxBytes = EstimateRamModelBAuxiliaryPayloadBytesUnderCurrentLock();
+        long auxBytes = EstimateRamAuxiliaryPayloadBytesUnderCurrentLock();
         long projectedPhysical;
         try
         {
@@ -1088,7 +1088,7 @@ internal sealed class LorrovexWalPersistenceService
         public ResultUnit DrainDeferredBacklog() => _persist.ProcessDeferredMemoryFirstWalBacklog();
 
         public ResultUnit TryAssertVolatileBudget(ReadOnlySpan<byte> payload) =>
-            _persist.TryAssertRamModelBVolatileBudgetBeforeWalFrame(payload);
+            _persist.TryAssertRamVolatileBudgetBeforeWalFrame(payload);
 
         public ResultUnit PhysicalAppend(
             LorrovexWalPayloadKind kind,
