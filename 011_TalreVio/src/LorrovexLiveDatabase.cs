@@ -147,7 +147,7 @@ public sealed class LorrovexLiveDatabase : IDisposable, ILorrovexEngineWriteSess
         try
         {
             TryAutoVacuumUnderWriteLockIfNeeded();
-            TryEvictCleanDecodedWorkingSetForR2();
+            TryEvictCleanDecodedWorkingSetUnderTieredDiskFallback();
         }
         finally
         {
@@ -681,7 +681,7 @@ public sealed class LorrovexLiveDatabase : IDisposable, ILorrovexEngineWriteSess
 
     internal void TryAutoVacuumUnderWriteLockIfNeeded() => _writes.TryAutoVacuumUnderWriteLockIfNeeded();
 
-    internal void TryEvictCleanDecodedWorkingSetForR2() => _writes.TryEvictCleanDecodedWorkingSetForR2();
+    internal void TryEvictCleanDecodedWorkingSetUnderTieredDiskFallback() => _writes.TryEvictCleanDecodedWorkingSetUnderTieredDiskFallback();
 
     public Result<LorrovexStorageHealthSnapshot> TryGetStorageHealth() => _persist.TryGetStorageHealth();
 

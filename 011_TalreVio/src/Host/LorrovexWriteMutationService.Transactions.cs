@@ -108,7 +108,7 @@ internal sealed partial class LorrovexWriteMutationService
         }
     }
 
-    internal void TryEvictCleanDecodedWorkingSetForR2()
+    internal void TryEvictCleanDecodedWorkingSetUnderTieredDiskFallback()
     {
         var profile = _host._options.RamPersistence?.ReadRetentionPolicy;
         // Eviction runs only under the TieredDiskFallback read policy. A missing RAM persistence
