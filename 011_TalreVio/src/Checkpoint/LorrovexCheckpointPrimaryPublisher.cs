@@ -265,7 +265,7 @@ internal static class LorrovexCheckpointPrimaryPublisher {
             // The payload length sits at byte 12 of the 20-byte section header, and the next
             // section starts right after that payload.
             int payloadLength = checked((int)BinaryPrimitives.ReadUInt32LittleEndian(probe.AsSpan(12)));
-            cursor = checked(cursor + 20 + payloadLength);
+            cursor = checked(cursor + trailerProbeBytes + payloadLength);
         }
 
         return Result.Success(firstTrailer);
