@@ -39,7 +39,7 @@ internal static class LorrovexWalOpenAutorecovery
                 return Truncate(stream, 0L, length);
             }
 
-            Span<byte> header = stackalloc byte[24];
+            Span<byte> header = stackalloc byte[LorrovexWalFormatConstants.FrameHeaderByteLength];
             stream.ReadExactly(header[..headerLength]);
             if (!header[..LorrovexWalFrameMarshaller.MagicByteLength].SequenceEqual(LorrovexWalFrameMarshaller.MagicBytes))
             {
@@ -49,12 +49,12 @@ internal static class LorrovexWalOpenAutorecovery
             long position = headerLength;
             long keepLength = headerLength;
             var transactionOpen = false;
-            while (length - position >= 24)
+            while (length - position >= LorrovexWalFormatConstants.FrameHeaderByteLength)
             {
                 stream.Position = position;
                 stream.ReadExactly(header);
                 var payloadLength = BinaryPrimitives.ReadUInt32LittleEndian(header[20..]);
-                if (payloadLength > int.MaxValue || payloadLength > length - position - 24)
+                if (payloadLength > int.MaxValue || payloadLength > length - position - LorrovexWalFormatConstants.FrameHeaderByteLength)
                 {
                     break;
                 }
@@ -67,7 +67,7 @@ internal static class LorrovexWalOpenAutorecovery
                     break;
                 }
 
-                position += 24 + payloadLength;
+                position += LorrovexWalFormatConstants.FrameHeaderByteLength + payloadLength;
                 if (frame.Kind == LorrovexWalPayloadKind.BeginTxn)
                 {
                     transactionOpen = true;

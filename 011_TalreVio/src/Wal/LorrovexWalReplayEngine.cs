@@ -15,8 +15,6 @@ namespace TalreVio.Wal;
 /// </summary>
 internal static class LorrovexWalReplayEngine
 {
-    private const int FrameHeaderByteLength = 24;
-
     internal static Result<LorrovexWalReplayStats> TryReplay(
         Stream walStream,
         LorrovexLiveEngineCore core,
@@ -29,7 +27,7 @@ internal static class LorrovexWalReplayEngine
 
         var encrypted = IsPayloadEncrypted(walStream);
         var length = walStream.Length;
-        var header = new byte[FrameHeaderByteLength];
+        var header = new byte[LorrovexWalFormatConstants.FrameHeaderByteLength];
         var applied = 0;
         var postingDeltas = 0;
         var skipped = 0;
@@ -87,7 +85,7 @@ internal static class LorrovexWalReplayEngine
 
         var encrypted = IsPayloadEncrypted(walStream);
         var length = walStream.Length;
-        var header = new byte[FrameHeaderByteLength];
+        var header = new byte[LorrovexWalFormatConstants.FrameHeaderByteLength];
         var applied = 0;
         var postingDeltas = 0;
         var skipped = 0;
@@ -175,7 +173,7 @@ internal static class LorrovexWalReplayEngine
             return Result.Error<int>(new SimpleError("WAL payload too large.", "MDB_WAL_SIZE"));
         }
 
-        if (frameStart + FrameHeaderByteLength + plen > length)
+        if (frameStart + LorrovexWalFormatConstants.FrameHeaderByteLength + plen > length)
         {
             return Result.Error<int>(new SimpleError(
                 $"WAL frame at offset {frameStart} extends past file end.",

@@ -33,12 +33,12 @@ public static class LorrovexWalReplicationReader
         using var fs = new FileStream(walFilePath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
         long fileLen = fs.Length;
         // The first 16 bytes are a file header, so a file of 16 bytes or less holds no frames.
-        if (fileLen <= 16)
+        if (fileLen <= LorrovexWalFormatConstants.FileHeaderByteLength)
         {
             return Result.Success<LorrovexReplicationFrameBatch>(EmptyBatch(fromFrameSequenceInclusive));
         }
 
-        fs.Position = 16;
+        fs.Position = LorrovexWalFormatConstants.FileHeaderByteLength;
         var blob = new List<byte>();
         ulong firstSeq = 0;
         ulong lastSeq = fromFrameSequenceInclusive;
@@ -49,14 +49,14 @@ public static class LorrovexWalReplicationReader
         while (fs.Position < fileLen && blob.Count < maxBytes)
         {
             long recordStart = fs.Position;
-            byte[] hdr = new byte[24];
+            byte[] hdr = new byte[LorrovexWalFormatConstants.FrameHeaderByteLength];
             if (fs.ReadAtLeast(hdr, hdr.Length, throwOnEndOfStream: false) < hdr.Length)
             {
                 // A torn frame header at the tail ends the batch quietly instead of failing.
                 break;
             }
 
-            if (BinaryPrimitives.ReadUInt32LittleEndian(hdr) != 843335245u)
+            if (BinaryPrimitives.ReadUInt32LittleEndian(hdr) != LorrovexWalMagicConstants.FrameMarkerLe)
             {
                 return Result.Error<LorrovexReplicationFrameBatch>(
                     new SimpleError("Invalid WAL frame marker during replication read.", "MDB_WAL_FRAME", ErrorSeverity.Recoverable));
@@ -70,7 +70,7 @@ public static class LorrovexWalReplicationReader
                     new SimpleError("WAL payload too large.", "MDB_WAL_SIZE", ErrorSeverity.Recoverable));
             }
 
-            int recordTotal = 24 + (int)len;
+            int recordTotal = LorrovexWalFormatConstants.FrameHeaderByteLength + (int)len;
             if (recordStart + recordTotal > fileLen)
             {
                 // A frame running past the file end is treated as still being written and stops
@@ -103,7 +103,7 @@ public static class LorrovexWalReplicationReader
             hdr.CopyTo(recordBytes, 0);
             if (len > 0)
             {
-                payload.CopyTo(recordBytes, 24);
+                payload.CopyTo(recordBytes, LorrovexWalFormatConstants.FrameHeaderByteLength);
             }
 
             // The frame is fully re-decoded so replicas never receive bytes that fail local

@@ -19,14 +19,14 @@ public static class LorrovexWalSequenceScanner
 
         long length = walStream.Length;
         // Shorter than the 16-byte file header means no frames, so the result is 0, not an error.
-        if (length < 16)
+        if (length < LorrovexWalFormatConstants.FileHeaderByteLength)
         {
             return Result.Success<ulong>(0UL);
         }
 
-        walStream.Position = 16;
+        walStream.Position = LorrovexWalFormatConstants.FileHeaderByteLength;
         ulong max = 0;
-        Span<byte> hdr = stackalloc byte[24];
+        Span<byte> hdr = stackalloc byte[LorrovexWalFormatConstants.FrameHeaderByteLength];
 
         // Unlike the replication reader, any truncation here is an error rather than a quiet stop.
         while (walStream.Position < length)
@@ -37,7 +37,7 @@ public static class LorrovexWalSequenceScanner
                 return Result.Error<ulong>(new SimpleError("Truncated WAL frame header.", "MDB_WAL_TRUNC", ErrorSeverity.Recoverable));
             }
 
-            if (BinaryPrimitives.ReadUInt32LittleEndian(hdr) != 843335245u)
+            if (BinaryPrimitives.ReadUInt32LittleEndian(hdr) != LorrovexWalMagicConstants.FrameMarkerLe)
             {
                 return Result.Error<ulong>(new SimpleError("Invalid WAL frame marker during scan.", "MDB_WAL_FRAME", ErrorSeverity.Recoverable));
             }
@@ -50,7 +50,7 @@ public static class LorrovexWalSequenceScanner
             }
 
             // len is at most int.MaxValue, so the sum fits in a long.
-            long recordEnd = recordStart + 24 + len;
+            long recordEnd = recordStart + LorrovexWalFormatConstants.FrameHeaderByteLength + len;
             if (recordEnd > length)
             {
                 return Result.Error<ulong>(new SimpleError("WAL frame extends past file end.", "MDB_WAL_TRUNC", ErrorSeverity.Recoverable));
