@@ -531,7 +531,7 @@ internal sealed class LorrovexWalPersistenceService
 
                 // The 50 ms write lock try gives up silently; the backlog stays queued for a later
                 // drain.
-                if (!db._locks.TryEnterWriteLock(50))
+                if (!db._locks.TryEnterWriteLock(LorrovexLockTimeoutConversion.BackgroundLockTimeoutMilliseconds))
                 {
                     return;
                 }
