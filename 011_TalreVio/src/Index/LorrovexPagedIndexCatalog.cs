@@ -148,7 +148,7 @@ internal sealed class LorrovexPagedIndexCatalog : IDisposable
     /// The default leaf fan-out is 254 entries.
     /// </summary>
     internal static Result<LorrovexPagedIndexCatalog> TryParse(ReadOnlyMemory<byte> ownedPayload)
-        => TryParse(ownedPayload, 254, ReadOnlyMemory<byte>.Empty);
+        => TryParse(ownedPayload, LorrovexIndexBPlusTree.DefaultMaxEntriesPerLeaf, ReadOnlyMemory<byte>.Empty);
 
     /// <summary>
     /// Parses with an explicit leaf fan-out.
@@ -161,7 +161,7 @@ internal sealed class LorrovexPagedIndexCatalog : IDisposable
     internal static Result<LorrovexPagedIndexCatalog> TryParse(
         ReadOnlyMemory<byte> ownedPayload,
         ReadOnlyMemory<byte> persistedTreeSection)
-        => TryParse(ownedPayload, 254, persistedTreeSection);
+        => TryParse(ownedPayload, LorrovexIndexBPlusTree.DefaultMaxEntriesPerLeaf, persistedTreeSection);
 
     internal static Result<LorrovexPagedIndexCatalog> TryParse(
         ReadOnlyMemory<byte> ownedPayload,
