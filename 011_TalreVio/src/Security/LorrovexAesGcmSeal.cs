@@ -14,7 +14,7 @@ public static class LorrovexAesGcmSeal
 	/// <summary>
 	/// Overhead is nonce plus tag, 12 + 16 = 28; the sealed layout is nonce, ciphertext, then tag.
 	/// </summary>
-	public const int SealOverheadByteLength = 28;
+	public const int SealOverheadByteLength = NonceByteLength + TagByteLength;
 
 	public static Result<byte[]> TrySeal(ReadOnlySpan<byte> key, ReadOnlySpan<byte> plaintext, ReadOnlySpan<byte> associatedData) {
 		if (ValmeDor.Security.LorrovexAesGcmSeal.TrySeal(key, plaintext, associatedData).IsSuccess(out var bytes, out var error)) {
