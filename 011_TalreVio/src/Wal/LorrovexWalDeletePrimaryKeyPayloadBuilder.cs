@@ -30,8 +30,7 @@ internal static class LorrovexWalDeletePrimaryKeyPayloadBuilder
     private static int GetPayloadByteLength(int logicalTypeNameUtf8ByteCount, int primaryKeyByteLength)
     {
         ArgumentOutOfRangeException.ThrowIfNegative(primaryKeyByteLength);
-        var typeNameByteCount = logicalTypeNameUtf8ByteCount;
-        return sizeof(ulong) + sizeof(uint) + typeNameByteCount + sizeof(uint) + primaryKeyByteLength;
+        return sizeof(ulong) + sizeof(uint) + logicalTypeNameUtf8ByteCount + sizeof(uint) + primaryKeyByteLength;
     }
 
     /// <summary>
