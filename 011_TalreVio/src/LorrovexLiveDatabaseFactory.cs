@@ -14,7 +14,7 @@ using System.IO;
 namespace TalreVio;
 
 /// <summary>
-/// Opens an existing database with sidecar WAL attachment, hydration, and global reader-writer policy (DPG §10.4).
+/// Opens an existing database with sidecar WAL attachment, hydration, and global reader-writer policy.
 /// </summary>
 public static class LorrovexLiveDatabaseFactory
 {
@@ -628,7 +628,7 @@ public static class LorrovexLiveDatabaseFactory
             }
         }
 
-        var mvp = new LorrovexMvpObservableHub();
+        var observableHub = new LorrovexObservableHub();
         var live = new LorrovexLiveDatabase(
             attach.Mapped,
             attach.EngineCore,
@@ -636,7 +636,7 @@ public static class LorrovexLiveDatabaseFactory
             bufferPool,
             locking,
             options,
-            mvp);
+            observableHub);
 
         // The checkpoint runs after the live handle exists because it goes through the live
         // handle. If it fails, the live handle is disposed, and that disposal now covers the

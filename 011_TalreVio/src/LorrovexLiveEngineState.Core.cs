@@ -214,8 +214,7 @@ internal sealed partial class LorrovexLiveEngineState
     /// </summary>
     internal ulong AllocateTxnId()
     {
-        ulong id = _nextTxnId++;
-        return id;
+        return _nextTxnId++;
     }
 
     internal void TrackTxnIdSeen(ulong txn)
@@ -256,7 +255,7 @@ internal sealed partial class LorrovexLiveEngineState
     /// <summary>
     /// Approximates MVCC payload bytes retained in committed row version arrays and tail stores.
     /// Primary execution uses this with <see cref="EstimatePendingTxnStagingPayloadBytes"/> when
-    /// post-commit materialized admission detects cap regressions without automatic checkpoint (§14.10).
+    /// post-commit materialized admission detects cap regressions without automatic checkpoint.
     /// </summary>
     internal long EstimateMvccRetainedPayloadBytes()
     {

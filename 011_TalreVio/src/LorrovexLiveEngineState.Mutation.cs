@@ -103,7 +103,7 @@ internal sealed class LorrovexMutationService
                 {
                     if (update.NewInt32Dense is { } dense)
                     {
-                        // P4.7 – reuse the existing dense buffer in place when its
+                        // Reuse the existing dense buffer in place when its
                         // width matches the update width; otherwise adopt the update's buffer.
                         int[] denseTarget;
                         if (existing.Int32DenseCells is { Length: > 0 } reuseCand
@@ -272,10 +272,9 @@ internal sealed class LorrovexMutationService
                 {
                     _s.Indexes.RecordIndexPostingWalRemovesForSupersededRow(supersededRowIndex, oldCells);
                 }
-                var cells2 = cells;
                 var newIx = _s.NextGlobalRowIndex();
-                _s.LiveMutationStore.Add(LorrovexCommittedInsertRow.FromCells(batch.LogicalTypeName, txn, cells2));
-                _s.RegisterCommittedRowIndex(batch.LogicalTypeName, newIx, cells2);
+                _s.LiveMutationStore.Add(LorrovexCommittedInsertRow.FromCells(batch.LogicalTypeName, txn, cells));
+                _s.RegisterCommittedRowIndex(batch.LogicalTypeName, newIx, cells);
                 if (isIndexed)
                 {
                     _s.Indexes.RecordIndexPostingWalAddForRow(newIx);
@@ -321,7 +320,7 @@ internal sealed class LorrovexMutationService
                 && existingRow.Xmax == 0
                     )
             {
-                // P4.7 – overwrite the existing dense buffer in place when its
+                // Overwrite the existing dense buffer in place when its
                 // width matches; otherwise allocate a fresh one.
                 int[] denseTargetInt32;
                 var existingDense = existingRow.Int32DenseCells;
@@ -470,7 +469,7 @@ internal sealed class LorrovexMutationService
     {
         if (existing.HasInt32DenseCells)
         {
-            // Mutate the existing 2-cell dense buffer in place (P4.3 zero-allocation
+            // Mutate the existing 2-cell dense buffer in place (zero-allocation
             // update).
             if (existing.Int32DenseCells is { Length: 2 } dense)
             {
@@ -485,7 +484,7 @@ internal sealed class LorrovexMutationService
             }
         }
 
-        // P4.4 – zero-alloc path. Store the new val in the row's inline
+        // Zero-alloc path. Store the new val in the row's inline
         // overlay instead of rebuilding its cells.
         if (!existing.IsDeferredSlabShell
             && !existing.Cells.IsDefault
@@ -3138,19 +3137,19 @@ internal sealed class LorrovexMutationService
         ReadOnlySpan<byte> primaryKeyBytes,
         ulong snapshotTxnId)
     {
-        var int32TypeTake = _s.FindType(logicalTypeName);
-        if (int32TypeTake is not null
-            && LorrovexTypeDescriptorExtensions.IsLeadingNonNullableInt32PrimaryKey(int32TypeTake)
+        var typeDescriptor = _s.FindType(logicalTypeName);
+        if (typeDescriptor is not null
+            && LorrovexTypeDescriptorExtensions.IsLeadingNonNullableInt32PrimaryKey(typeDescriptor)
             && primaryKeyBytes.Length == 4
             && _s.TryGetPrimaryKeyRowIndex(logicalTypeName, primaryKeyBytes, out var directInt32Row)
             && LorrovexLiveEngineState.IsVisibleAtSnapshot(_s.GetVersionedRow(directInt32Row), snapshotTxnId))
         {
             // A single-column Int32 table's only cell is its key, so it is rebuilt from the key
             // bytes without reading the row.
-            if (int32TypeTake.Fields.Length == 1)
+            if (typeDescriptor.Fields.Length == 1)
             {
-                var rawTake = LorrovexInt32PrimaryKeyBytes.Read(primaryKeyBytes);
-                var cells = ImmutableCollectionsMarshal.AsImmutableArray<LorrovexCellValue>([LorrovexCellValue.Int32(rawTake)]);
+                var primaryKey = LorrovexInt32PrimaryKeyBytes.Read(primaryKeyBytes);
+                var cells = ImmutableCollectionsMarshal.AsImmutableArray<LorrovexCellValue>([LorrovexCellValue.Int32(primaryKey)]);
                 return Robotico.Result.Result.Success(new LorrovexRowRecord(logicalTypeName, cells));
             }
 

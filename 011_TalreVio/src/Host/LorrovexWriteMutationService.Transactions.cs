@@ -102,13 +102,13 @@ internal sealed partial class LorrovexWriteMutationService
         // The notice is skipped after disposal, and also when nothing was removed.
         if (removed > 0 && !_host._disposed)
         {
-            _host._mvpObs.PublishEngine(new LorrovexEngineNotice(
+            _host._observableHub.PublishEngine(new LorrovexEngineNotice(
                 "MDB_VACUUM_CHUNK",
                 removed.ToString(System.Globalization.CultureInfo.InvariantCulture)));
         }
     }
 
-    internal void TryEvictCleanDecodedWorkingSetForR2()
+    internal void TryEvictCleanDecodedWorkingSetUnderTieredDiskFallback()
     {
         var profile = _host._options.RamPersistence?.ReadRetentionPolicy;
         // Eviction runs only under the TieredDiskFallback read policy. A missing RAM persistence
@@ -158,7 +158,7 @@ internal sealed partial class LorrovexWriteMutationService
             // for release. If the write lock then times out, the slot must be given back.
             if (!_host._locks.TryWaitCommitBarrier(_host._lockTimeouts.WriteLockMilliseconds))
             {
-                _host._mvpObs.PublishEngine(new LorrovexEngineNotice(
+                _host._observableHub.PublishEngine(new LorrovexEngineNotice(
                     "MDB_WRITE_LOCK_TIMEOUT",
                     "Timed out waiting for CommitBarrier writer slot (begin transaction)."));
                 return Result.Error<LorrovexWriteTransaction>(new SimpleError(
@@ -174,7 +174,7 @@ internal sealed partial class LorrovexWriteMutationService
             // This releases a barrier slot that may have been marked held above; no transaction id
             // exists yet at this point.
             _host.ReleaseCommitBarrierWriterSlot();
-            _host._mvpObs.PublishEngine(new LorrovexEngineNotice(
+            _host._observableHub.PublishEngine(new LorrovexEngineNotice(
                 "MDB_WRITE_LOCK_TIMEOUT",
                 "Timed out waiting for write lock (begin transaction)."));
             return Result.Error<LorrovexWriteTransaction>(new SimpleError(
@@ -214,13 +214,13 @@ internal sealed partial class LorrovexWriteMutationService
                 // CommitBarrier and for disk-acknowledged or disk-queued commits. Null leaves them
                 // unchained.
                 _host._walStaging.DeferredDataPlaneFrames = chainEagerForDurability ? [] : null;
-                _host.BeginWriteTxnRamModelBCache();
+                _host.BeginWriteTxnRamVolatileBudgetCache();
             }
             else
             {
                 _host._walStaging.ActiveWriteTxnDefersDataPlaneWal = false;
                 _host._walStaging.DeferredDataPlaneFrames = null;
-                _host.BeginWriteTxnRamModelBCache();
+                _host.BeginWriteTxnRamVolatileBudgetCache();
                 // On the eager path the BeginTxn frame is written before any row frames. Deferred
                 // transactions write no BeginTxn here.
                 var begin = LorrovexWalFrameMarshaller.BuildBeginTxnPayload(txnId);
@@ -296,7 +296,7 @@ internal sealed partial class LorrovexWriteMutationService
 
         if (!_host._locks.TryEnterWriteLock(_host._lockTimeouts.WriteLockMilliseconds))
         {
-            _host._mvpObs.PublishEngine(new LorrovexEngineNotice(
+            _host._observableHub.PublishEngine(new LorrovexEngineNotice(
                 "MDB_WRITE_LOCK_TIMEOUT",
                 "Timed out waiting for write lock (volatile ingest session)."));
             return Result.Error<LorrovexVolatileIngestSession>(new SimpleError(
@@ -318,7 +318,7 @@ internal sealed partial class LorrovexWriteMutationService
         var txnId = _host._engineCore.AllocateTxnId();
         // No BeginTxn WAL frame is written for an ingest session. The write lock stays held by the
         // returned session.
-        _host.BeginWriteTxnRamModelBCache();
+        _host.BeginWriteTxnRamVolatileBudgetCache();
         _host._engineCore.BeginWriteTxn(txnId);
         Interlocked.Increment(ref _host._activeWriteTxnDepth);
         _host._activeWriteTxnId = txnId;
@@ -348,7 +348,7 @@ internal sealed partial class LorrovexWriteMutationService
 
         if (!_host._locks.TryEnterWriteLock(_host._lockTimeouts.WriteLockMilliseconds))
         {
-            _host._mvpObs.PublishEngine(new LorrovexEngineNotice(
+            _host._observableHub.PublishEngine(new LorrovexEngineNotice(
                 "MDB_WRITE_LOCK_TIMEOUT",
                 "Timed out waiting for write lock (deferred Int32 insert)."));
             return Result.Error<LorrovexDeferredInsertReceipt>(new SimpleError(
@@ -411,8 +411,8 @@ internal sealed partial class LorrovexWriteMutationService
             // The WAL payload is built from the raw Int32 cells before staging. It is enqueued
             // only after the commit succeeds.
             var insertPayload = LorrovexWalFrameMarshaller.BuildInsertInt32RowPayload(txnId, typeUtf8, cells.AsSpan());
-            var impInt32Immutable = LorrovexInt32RowCellMaterializer.ToImmutableCells(cells.AsSpan());
-            var staged = _host._engineCore.StageInsert(txnId, logicalTypeName, impInt32Immutable);
+            var immutableCells = LorrovexInt32RowCellMaterializer.ToImmutableCells(cells.AsSpan());
+            var staged = _host._engineCore.StageInsert(txnId, logicalTypeName, immutableCells);
             if (staged.IsError(out var stageErr))
             {
                 return Result.Error<LorrovexDeferredInsertReceipt>(stageErr);
@@ -461,7 +461,7 @@ internal sealed partial class LorrovexWriteMutationService
         ArgumentNullException.ThrowIfNull(options);
         if (!_host._locks.TryEnterWriteLock(_host._lockTimeouts.WriteLockMilliseconds))
         {
-            _host._mvpObs.PublishEngine(new LorrovexEngineNotice(
+            _host._observableHub.PublishEngine(new LorrovexEngineNotice(
                 "MDB_WRITE_LOCK_TIMEOUT",
                 "Timed out waiting for write lock (vacuum)."));
             return Result.Error<LorrovexVacuumReport>(new SimpleError(
@@ -485,7 +485,7 @@ internal sealed partial class LorrovexWriteMutationService
             _host._locks.ExitWriteLock();
             if (!_host._disposed && removed > 0)
             {
-                _host._mvpObs.PublishEngine(new LorrovexEngineNotice(
+                _host._observableHub.PublishEngine(new LorrovexEngineNotice(
                     "MDB_VACUUM_CHUNK",
                     removed.ToString(System.Globalization.CultureInfo.InvariantCulture)));
             }
