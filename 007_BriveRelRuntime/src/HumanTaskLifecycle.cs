@@ -7,6 +7,6 @@ public sealed record EngineNotices(string Code, string Message, DateTimeOffset N
 
 /// <summary>
 /// Phase is compared ordinally; the escalation service arms a deadline only when it is exactly
-/// "Created".
+/// "Created". TaskName is set on "Created" only, where it picks the task's node for its SLA.
 /// </summary>
-public sealed record HumanTaskLifecycle(WorkflowInstanceId InstanceId, string Phase, string TaskId);
+public sealed record HumanTaskLifecycle(WorkflowInstanceId InstanceId, string Phase, string TaskId, string? TaskName = null);

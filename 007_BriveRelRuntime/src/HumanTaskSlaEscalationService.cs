@@ -166,7 +166,7 @@ public sealed class HumanTaskSlaEscalationService : IHostedService, IDisposable 
             return;
         }
 
-        Result armResult = ArmSlaFromDefinitionAsync(lifecycle.InstanceId, lifecycle.TaskId)
+        Result armResult = ArmSlaFromDefinitionAsync(lifecycle.InstanceId, lifecycle.TaskId, lifecycle.TaskName)
             .GetAwaiter()
             .GetResult();
 
@@ -182,7 +182,7 @@ public sealed class HumanTaskSlaEscalationService : IHostedService, IDisposable 
     /// <summary>
     /// Uses CancellationToken.None because the lifecycle callback has no token to pass.
     /// </summary>
-    private async Task<Result> ArmSlaFromDefinitionAsync(WorkflowInstanceId instanceId, string taskId) {
+    private async Task<Result> ArmSlaFromDefinitionAsync(WorkflowInstanceId instanceId, string taskId, string? taskName) {
         Result<TenantId> tenantResult = await _instanceStore.TryResolveTenantAsync(
             instanceId,
             CancellationToken.None).ConfigureAwait(false);
@@ -215,11 +215,11 @@ public sealed class HumanTaskSlaEscalationService : IHostedService, IDisposable 
         }
 
         WorkflowDefinition definition = definitionResult.GetValue();
-        // Takes the first SLA found in breadth-first order, not the SLA of the task that was
-        // created, so every human task in the definition gets the same deadline.
-        TimeSpan? sla = FindFirstHumanTaskSla(definition.Root);
+        // Takes the SLA of the first human task, in breadth-first order, named like the task that
+        // was created.
+        TimeSpan? sla = FindFirstHumanTaskSla(definition.Root, taskName);
 
-        // A definition with no SLA on any human task arms nothing and is not an error.
+        // A created task whose node has no SLA arms nothing and is not an error.
         if (sla is null) {
             return Result.Success();
         }
@@ -228,14 +228,14 @@ public sealed class HumanTaskSlaEscalationService : IHostedService, IDisposable 
         return Result.Success();
     }
 
-    private static TimeSpan? FindFirstHumanTaskSla(ControlFlowNode root) {
+    private static TimeSpan? FindFirstHumanTaskSla(ControlFlowNode root, string? taskName) {
         var queue = new Queue<ControlFlowNode>();
         queue.Enqueue(root);
 
         while (queue.Count > 0) {
             ControlFlowNode node = queue.Dequeue();
-            if (node is HumanTaskNode humanTask && humanTask.Sla is TimeSpan sla) {
-                return sla;
+            if (node is HumanTaskNode humanTask && string.Equals(humanTask.TaskName, taskName, StringComparison.Ordinal)) {
+                return humanTask.Sla;
             }
 
             EnqueueChildren(node, queue);

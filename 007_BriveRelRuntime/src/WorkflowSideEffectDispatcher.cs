@@ -71,7 +71,7 @@ internal sealed class WorkflowSideEffectDispatcher
             cancellationToken).ConfigureAwait(false);
         if (written.IsSuccess())
         {
-            _observables.RaiseHumanTaskLifecycle(new HumanTaskLifecycle(instanceId, "Created", created.TaskId));
+            _observables.RaiseHumanTaskLifecycle(new HumanTaskLifecycle(instanceId, "Created", created.TaskId, created.TaskName));
         }
 
         return written;

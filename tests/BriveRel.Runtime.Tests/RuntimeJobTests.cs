@@ -136,6 +136,21 @@ public class RuntimeJobTests
     }
 
     [Fact]
+    public async Task The_sla_service_arms_a_created_task_with_its_own_sla_only()
+    {
+        var clock = new MovedClock();
+        var host = new RuntimeHost(clock: clock);
+        using var sla = new HumanTaskSlaEscalationService(host.Engine, host.Instances, host.Definitions, clock);
+        var id = await host.StartAsync(Workflow.Define("approval", 1)
+            .Sequence(s => s.HumanTask("review").HumanTask("approve", sla: TimeSpan.FromMinutes(5))).Build());
+
+        clock.UtcNow += TimeSpan.FromMinutes(5);
+        Ok(await sla.ProcessDueEscalationsAsync(Tenant, clock.UtcNow));
+
+        Assert.DoesNotContain(await host.HistoryAsync(id), e => e is HumanTaskEscalatedEvent);
+    }
+
+    [Fact]
     public async Task A_signal_releases_the_wait_and_the_next_activity_is_scheduled()
     {
         var host = new RuntimeHost();
