@@ -15,18 +15,19 @@ public sealed class OpenTelemetryWorkflowInstrumentation : IDisposable
     public static readonly ActivitySource ActivitySource = new ActivitySource("BriveRel");
 
     private readonly Meter _meter;
-    private readonly Counter<long> _instancesByStatus;
+    private readonly UpDownCounter<long> _instancesByStatus;
     private readonly Histogram<double> _tickDurationMs;
     private readonly List<IDisposable> _subscriptions = new();
+    private long _reportedActiveInstances;
     private bool _disposed;
 
     public OpenTelemetryWorkflowInstrumentation(IWorkflowRuntimeObservables observables)
     {
         ArgumentNullException.ThrowIfNull(observables);
         _meter = new Meter("BriveRel");
-        // Counts notifications, not live instances: every state change and every health report
-        // adds to it, so it only ever grows.
-        _instancesByStatus = _meter.CreateCounter<long>("briverel.instances");
+        // Every state change adds one to its status; health reports move the "active" series to
+        // the reported active count.
+        _instancesByStatus = _meter.CreateUpDownCounter<long>("briverel.instances");
         _tickDurationMs = _meter.CreateHistogram<double>("briverel.tick.duration_ms");
 
         // Each subscription is kept so Dispose can detach it; without that the observables would
@@ -88,8 +89,8 @@ public sealed class OpenTelemetryWorkflowInstrumentation : IDisposable
 
     private void OnEngineHealth(EngineHealth health)
     {
-        // Adds the whole active count on every health report, tagged "active", so repeated reports
-        // add up rather than replace.
-        _instancesByStatus.Add(health.ActiveInstanceCount, new KeyValuePair<string, object?>("status", "active"));
+        // Adds the change since the last report, tagged "active", so the series shows the latest
+        // active count rather than the sum of all reports.
+        _instancesByStatus.Add(health.ActiveInstanceCount - Interlocked.Exchange(ref _reportedActiveInstances, health.ActiveInstanceCount), new KeyValuePair<string, object?>("status", "active"));
     }
 }

@@ -47,4 +47,26 @@ public class ObservationTests
         lock (statuses)
             Assert.Contains("Completed", statuses);
     }
+
+    [Fact]
+    public async Task The_active_instance_count_stays_at_the_count_however_often_health_is_reported()
+    {
+        var host = new RuntimeHost();
+        long active = 0;
+        using var meterListener = new MeterListener
+        {
+            InstrumentPublished = (instrument, listener) =>
+            {
+                if (instrument.Meter.Name == "BriveRel") listener.EnableMeasurementEvents(instrument);
+            },
+        };
+        meterListener.SetMeasurementEventCallback<long>((_, value, tags, _) => { if (tags[0].Value as string == "active") Interlocked.Add(ref active, value); });
+        meterListener.Start();
+        using var instrumentation = new OpenTelemetryWorkflowInstrumentation(host.Engine.Observables);
+
+        var id = await host.StartAsync(Workflow.Define("pair", 1).Sequence(s => s.Activity<Charge>().Activity<Ship>()).Build());
+        Ok(await host.Engine.CompleteActivityAsync(Tenant, id, host.NextDispatch().InvocationId, "{}"));
+
+        Assert.Equal(1L, Interlocked.Read(ref active));
+    }
 }
