@@ -1279,6 +1279,26 @@ internal sealed class LorrovexMutationService
         {
             _s.MarkLogicalTypeDirty(int32Batch.LogicalTypeName);
         }
+
+        if (buffer.Int32ValColumnBatch is { } valBatch)
+        {
+            _s.MarkLogicalTypeDirty(valBatch.LogicalTypeName);
+        }
+
+        if (buffer.Int32ValColumnDelta is { } valDelta)
+        {
+            _s.MarkLogicalTypeDirty(valDelta.LogicalTypeName);
+        }
+
+        if (buffer.TelemetryPayloadBatch is { } telemetryBatch)
+        {
+            _s.MarkLogicalTypeDirty(telemetryBatch.LogicalTypeName);
+        }
+
+        foreach (var range in buffer.Int32PrimaryKeyHalfOpenDeletes ?? [])
+        {
+            _s.MarkLogicalTypeDirty(range.LogicalTypeName);
+        }
     }
 
     /// <summary>
