@@ -3023,7 +3023,7 @@ internal sealed class LorrovexMutationService
         for (var rowOffset = 0; rowOffset < payloadCount; rowOffset++)
         {
             var rowIndex = batch.RangeStart + rowOffset;
-            if (!_s.TryGetVersionedRowIfAddressable(rowIndex, out var existingVersioned))
+            if (!_s.TryGetVersionedRowIfAddressable(rowIndex, out var existingVersioned) || existingVersioned.Xmax != 0)
             {
                 continue;
             }

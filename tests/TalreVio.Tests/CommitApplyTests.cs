@@ -104,4 +104,27 @@ public sealed class CommitApplyTests : IDisposable
         using var reopened = Open();
         Assert.Equal([0, 1], ReadNums(reopened).Keys);
     }
+
+    [Fact]
+    public void A_row_deleted_after_an_in_place_session_replace_stays_deleted()
+    {
+        using var db = Ok(LorrovexLiveDatabaseFactory.TryCreateLive(
+            new LorrovexCreateLiveOptions(PrimaryPath, Schema(), LorrovexDataLayoutKind.SlabV2)));
+        using (var tx = Ok(db.TryBeginWriteTransaction()))
+        {
+            for (var id = 0; id < 3; id++)
+                Ok(tx.TryInsertRow(Telemetry, [LorrovexCellValue.Int32(id), LorrovexCellValue.Int32(7), LorrovexCellValue.Int64(id), LorrovexCellValue.Utf8String("old")]));
+            Ok(tx.Commit());
+        }
+
+        using (var tx = Ok(db.TryBeginWriteTransaction()))
+        {
+            Assert.Equal((3, 3), Ok(tx.TryReplaceTelemetrySession(7, 0, 3)));
+            Ok(tx.TryDeleteRow(Telemetry, LorrovexCellValue.Int32(1)));
+            Ok(tx.Commit());
+        }
+
+        using var snapshot = Ok(db.TryBeginReadSnapshot());
+        Assert.Equal([0, 2], snapshot.MaterializeRows(Telemetry).Select(r => r.Cells[0].GetInt32()).Order());
+    }
 }
