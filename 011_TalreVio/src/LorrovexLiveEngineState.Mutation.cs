@@ -1594,9 +1594,20 @@ internal sealed class LorrovexMutationService
         }
 
         // With no active readers, the old row slots are overwritten in place and no new rows are
-        // appended.
+        // appended. The caller counts the N rows as inserted, so the live rows they overwrite are
+        // counted out here.
         if (!_s._commitMinActiveSnapshot.HasValue)
         {
+            var liveOverwritten = 0;
+            for (var i = 0; i < rowCount; i++)
+            {
+                if (_s.LoadAddressableRow(list[i]).Xmax == 0)
+                {
+                    liveOverwritten++;
+                }
+            }
+
+            _s.RecordCommittedPhysicalCountDelta(logicalTypeName, -liveOverwritten);
             return TryApplyFusedContiguousInt32TableReplaceInPlaceGenerationReuse(txn, dense, list, rowCount);
         }
 

@@ -76,6 +76,21 @@ public sealed class CommitApplyTests : IDisposable
     }
 
     [Fact]
+    public void A_whole_table_replace_keeps_the_committed_row_count()
+    {
+        using var db = CheckpointedNums();
+        using (var tx = Ok(db.TryBeginWriteTransaction()))
+        {
+            Assert.Equal(3, Ok(tx.TryDeleteInt32PrimaryKeyHalfOpenRange(Nums, 0, 3)));
+            Assert.Equal(3, Ok(tx.TryInsertInt32RowsFlat(Nums, [0, 20, 1, 21, 2, 22], 2, 3)));
+            Ok(tx.Commit());
+        }
+
+        Assert.Equal([20, 21, 22], ReadNums(db).Values);
+        Assert.Equal(3L, Ok(((ILorrovexEngineReadSession)db).TryGetCommittedPhysicalRowCountUnderReadLock(Nums)));
+    }
+
+    [Fact]
     public void A_val_column_delta_and_a_range_delete_survive_the_next_checkpoint()
     {
         using (var db = CheckpointedNums(LorrovexPrimaryHydrationMode.Eager))
