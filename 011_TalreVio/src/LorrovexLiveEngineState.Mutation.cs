@@ -1279,6 +1279,26 @@ internal sealed class LorrovexMutationService
         {
             _s.MarkLogicalTypeDirty(int32Batch.LogicalTypeName);
         }
+
+        if (buffer.Int32ValColumnBatch is { } valBatch)
+        {
+            _s.MarkLogicalTypeDirty(valBatch.LogicalTypeName);
+        }
+
+        if (buffer.Int32ValColumnDelta is { } valDelta)
+        {
+            _s.MarkLogicalTypeDirty(valDelta.LogicalTypeName);
+        }
+
+        if (buffer.TelemetryPayloadBatch is { } telemetryBatch)
+        {
+            _s.MarkLogicalTypeDirty(telemetryBatch.LogicalTypeName);
+        }
+
+        foreach (var range in buffer.Int32PrimaryKeyHalfOpenDeletes ?? [])
+        {
+            _s.MarkLogicalTypeDirty(range.LogicalTypeName);
+        }
     }
 
     /// <summary>
@@ -1574,9 +1594,20 @@ internal sealed class LorrovexMutationService
         }
 
         // With no active readers, the old row slots are overwritten in place and no new rows are
-        // appended.
+        // appended. The caller counts the N rows as inserted, so the live rows they overwrite are
+        // counted out here.
         if (!_s._commitMinActiveSnapshot.HasValue)
         {
+            var liveOverwritten = 0;
+            for (var i = 0; i < rowCount; i++)
+            {
+                if (_s.LoadAddressableRow(list[i]).Xmax == 0)
+                {
+                    liveOverwritten++;
+                }
+            }
+
+            _s.RecordCommittedPhysicalCountDelta(logicalTypeName, -liveOverwritten);
             return TryApplyFusedContiguousInt32TableReplaceInPlaceGenerationReuse(txn, dense, list, rowCount);
         }
 
@@ -3003,7 +3034,7 @@ internal sealed class LorrovexMutationService
         for (var rowOffset = 0; rowOffset < payloadCount; rowOffset++)
         {
             var rowIndex = batch.RangeStart + rowOffset;
-            if (!_s.TryGetVersionedRowIfAddressable(rowIndex, out var existingVersioned))
+            if (!_s.TryGetVersionedRowIfAddressable(rowIndex, out var existingVersioned) || existingVersioned.Xmax != 0)
             {
                 continue;
             }
