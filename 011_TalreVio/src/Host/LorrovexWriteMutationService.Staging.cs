@@ -330,7 +330,6 @@ internal sealed partial class LorrovexWriteMutationService
         }
 
         byte[] payload = LorrovexWalFrameMarshaller.BuildInsertInt32RowBatchPayload(txnId, p.TypeNameUtf8, (ushort)p.ColCount, p.RowCount, p.Wire);
-        sink.Add((LorrovexWalPayloadKind.InsertInt32RowBatch, payload));
         // This capacity request comes right before the dense batch is staged in the engine.
         _host._engineCore.EnsurePendingInsertCapacity(txnId, 1);
         Result engineApply = _host._engineCore.StageInt32DenseInsert(txnId, logicalTypeName, p.Wire, p.ColCount, p.RowCount);
@@ -340,6 +339,7 @@ internal sealed partial class LorrovexWriteMutationService
             return Result.Error<int>(e!);
         }
 
+        sink.Add((LorrovexWalPayloadKind.InsertInt32RowBatch, payload));
         return Result.Success(p.RowCount);
     }
 
