@@ -197,17 +197,17 @@ internal sealed partial class LorrovexWriteMutationService
 
         if (_host._walStaging.ActiveWriteTxnDefersDataPlaneWal)
         {
+            // On the deferred path the frame is queued only after staging succeeds, so a staging
+            // error leaves no queued frame for rows that were never staged.
+            var stagedDef = _host._engineCore.StageInsertRowBatch(txnId, logicalTypeName, rowsArr);
+            if (stagedDef.IsError(out var stageErr))
+                return Result.Error<int>(stageErr);
+
             if (_host._walStaging.DeferredDataPlaneFrames != null)
             {
                 var payloadDef = LorrovexWalFrameMarshaller.BuildInsertRowBatchPayload(txnId, tp, bodies);
                 _host._walStaging.DeferredDataPlaneFrames.Add((LorrovexWalPayloadKind.InsertRowBatch, payloadDef));
             }
-
-            // On the deferred path staging runs after the deferred frame is queued, so a staging
-            // error can leave a queued frame for rows that were never staged.
-            var stagedDef = _host._engineCore.StageInsertRowBatch(txnId, logicalTypeName, rowsArr);
-            if (stagedDef.IsError(out var stageErr))
-                return Result.Error<int>(stageErr);
 
             return Result.Success(rows.Length);
         }
@@ -367,15 +367,6 @@ internal sealed partial class LorrovexWriteMutationService
         // and a later batch would overwrite the scratch.
         if (_host._walStaging.ActiveWriteTxnDefersDataPlaneWal)
         {
-            if (_host._walStaging.DeferredDataPlaneFrames != null)
-            {
-                var defPayload = new byte[LorrovexWalFrameMarshaller.GetInsertInt32RowBatchPayloadByteLength(tp.Length, rowCount, colCount)];
-                // colCount is written as ushort in the payload, so only widths up to 65535
-                // round-trip.
-                LorrovexWalFrameMarshaller.WriteInsertInt32RowBatchPayload(defPayload, txnId, tp, (ushort)colCount, rowCount, flat);
-                _host._walStaging.DeferredDataPlaneFrames.Add((LorrovexWalPayloadKind.InsertInt32RowBatch, defPayload));
-            }
-
             // Room is reserved for a single pending insert entry, since the dense stage holds the
             // whole batch as one entry.
             _host._engineCore.EnsurePendingInsertCapacity(txnId, 1);
@@ -390,6 +381,16 @@ internal sealed partial class LorrovexWriteMutationService
                 rowCount);
             if (stagedDef.IsError(out var stageErr))
                 return Result.Error<int>(stageErr);
+
+            // The frame is queued only once the rows are staged, so a rejected batch leaves none.
+            if (_host._walStaging.DeferredDataPlaneFrames != null)
+            {
+                var defPayload = new byte[LorrovexWalFrameMarshaller.GetInsertInt32RowBatchPayloadByteLength(tp.Length, rowCount, colCount)];
+                // colCount is written as ushort in the payload, so only widths up to 65535
+                // round-trip.
+                LorrovexWalFrameMarshaller.WriteInsertInt32RowBatchPayload(defPayload, txnId, tp, (ushort)colCount, rowCount, flat);
+                _host._walStaging.DeferredDataPlaneFrames.Add((LorrovexWalPayloadKind.InsertInt32RowBatch, defPayload));
+            }
 
             return Result.Success(rowCount);
         }
