@@ -61,6 +61,7 @@ public sealed class WriteMutationServiceTests : IDisposable
 
     [Theory]
     [InlineData(LorrovexWalDurabilityMode.CommitBarrier)]
+    [InlineData(LorrovexWalDurabilityMode.Strict)]
     public void A_batch_that_staging_rejects_leaves_no_frame_for_the_commit_to_log(LorrovexWalDurabilityMode durability)
     {
         using (var db = Create(durability, maxLiveRows: 2))

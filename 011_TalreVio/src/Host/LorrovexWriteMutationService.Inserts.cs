@@ -223,17 +223,16 @@ internal sealed partial class LorrovexWriteMutationService
         if (justOpenedLegacy)
             _host.NotifyWalStreamFullyFlushed();
 
-        // On the non-deferred path the WAL frame is appended before the rows are staged, so a WAL
-        // failure leaves nothing staged; if staging fails after this, the frame is already in the
-        // log.
+        // On the non-deferred path the rows are staged before the WAL frame is appended, as for
+        // single rows, so a staging failure leaves no frame in the log for rows never staged.
+        var staged = _host._engineCore.StageInsertRowBatch(txnId, logicalTypeName, rowsArr);
+        if (staged.IsError(out var e0))
+            return Result.Error<int>(e0);
+
         var payload = LorrovexWalFrameMarshaller.BuildInsertRowBatchPayload(txnId, tp, bodies);
         var wal = _host.AppendWalFrame(LorrovexWalPayloadKind.InsertRowBatch, payload, 0, false);
         if (wal.IsError(out var eWal))
             return Result.Error<int>(eWal);
-
-        var staged = _host._engineCore.StageInsertRowBatch(txnId, logicalTypeName, rowsArr);
-        if (staged.IsError(out var e0))
-            return Result.Error<int>(e0);
 
         return Result.Success(rows.Length);
     }
@@ -402,15 +401,6 @@ internal sealed partial class LorrovexWriteMutationService
         if (justOpenedLegacy)
             _host.NotifyWalStreamFullyFlushed();
 
-        var payloadByteLength = LorrovexWalFrameMarshaller.GetInsertInt32RowBatchPayloadByteLength(tp.Length, rowCount, colCount);
-        // The scratch buffer is reused across calls and is only valid until the next batch on this
-        // service; AppendWalFrame must consume it before that happens.
-        var wholePayload = EnsureWalInt32InsertBatchPayloadScratch(payloadByteLength);
-        LorrovexWalFrameMarshaller.WriteInsertInt32RowBatchPayload(wholePayload, txnId, tp, (ushort)colCount, rowCount, flat);
-        var wal = _host.AppendWalFrame(LorrovexWalPayloadKind.InsertInt32RowBatch, wholePayload, 0, false);
-        if (wal.IsError(out var eWal))
-            return Result.Error<int>(eWal);
-
         _host._engineCore.EnsurePendingInsertCapacity(txnId, 1);
         // Without ownership transfer the engine gets its own copy, so the caller can reuse or
         // change flat after return without touching staged rows.
@@ -423,6 +413,15 @@ internal sealed partial class LorrovexWriteMutationService
             rowCount);
         if (staged.IsError(out var e0))
             return Result.Error<int>(e0);
+
+        var payloadByteLength = LorrovexWalFrameMarshaller.GetInsertInt32RowBatchPayloadByteLength(tp.Length, rowCount, colCount);
+        // The scratch buffer is reused across calls and is only valid until the next batch on this
+        // service; AppendWalFrame must consume it before that happens.
+        var wholePayload = EnsureWalInt32InsertBatchPayloadScratch(payloadByteLength);
+        LorrovexWalFrameMarshaller.WriteInsertInt32RowBatchPayload(wholePayload, txnId, tp, (ushort)colCount, rowCount, flat);
+        var wal = _host.AppendWalFrame(LorrovexWalPayloadKind.InsertInt32RowBatch, wholePayload, 0, false);
+        if (wal.IsError(out var eWal))
+            return Result.Error<int>(eWal);
 
         return Result.Success(rowCount);
     }
