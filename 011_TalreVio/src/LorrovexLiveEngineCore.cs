@@ -399,7 +399,7 @@ internal sealed class LorrovexLiveEngineCore
         ulong committedSnapshotTxnId)
         => _state.TryStageBulkDeleteByIndexPrefix(txnId, table, predicate, committedSnapshotTxnId);
 
-    internal System.Collections.Generic.IEnumerable<(LorrovexRowRecord Row, bool CommittedLiveOrEmpty)> EnumerateRowsForBulkDeletePredicateScan(
+    internal System.Collections.Generic.IEnumerable<(LorrovexRowRecord Row, bool FromPending)> EnumerateRowsForBulkDeletePredicateScan(
         ulong txnId,
         string logicalTypeName,
         ulong committedSnapshotTxnId)

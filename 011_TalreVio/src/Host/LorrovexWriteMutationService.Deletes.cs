@@ -208,7 +208,7 @@ internal sealed partial class LorrovexWriteMutationService
             return Result.Success(stagedPriorDeleted + ghostMatched);
         }
 
-        foreach ((LorrovexRowRecord row, bool countsTowardWalPreflight) in _host._engineCore.EnumerateRowsForBulkDeletePredicateScan(
+        foreach ((LorrovexRowRecord row, bool fromPending) in _host._engineCore.EnumerateRowsForBulkDeletePredicateScan(
             txnId,
             predicate.LogicalTypeName,
             baseline))
@@ -218,13 +218,13 @@ internal sealed partial class LorrovexWriteMutationService
                 continue;
             }
 
-            // A row that does not count toward the preflight is treated as crossing the baseline.
-            // The inversion has to match the flag that TryAddDeletePrimaryKeyCandidate stores.
-            bool scanCrossesBaseline = !countsTowardWalPreflight;
+            // Only committed rows count toward the preflight: deleting a row this transaction
+            // staged itself drops the staged insert and writes no WAL frame.
+            bool countsTowardWalPreflight = !fromPending;
             Result addErr = TryAddDeletePrimaryKeyCandidate(
                 table,
                 row,
-                scanCrossesBaseline,
+                countsTowardWalPreflight,
                 scanPrimaryKeys,
                 seenScanPrimaryKeys);
             if (addErr.IsError(out IError? encErr))
