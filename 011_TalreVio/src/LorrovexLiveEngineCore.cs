@@ -126,8 +126,8 @@ internal sealed class LorrovexLiveEngineCore
     }
 
     /// <summary>
-    /// Installs checkpoint-rebuilt clean state after a persist. Pending transactions remain on this core and replay over
-    /// the new materialization baseline.
+    /// Installs checkpoint-rebuilt clean state after a persist. Pending transactions live in the state that the swap
+    /// replaces, so the checkpoint runs this only when no write transaction is open or staged.
     /// </summary>
     internal Robotico.Result.Result TryRebindFromMappedAfterCheckpoint(
         LorrovexMappedDatabase database,
@@ -179,8 +179,7 @@ internal sealed class LorrovexLiveEngineCore
         }
 
         // The swap happens last. Any earlier failure returns with the previous state still
-        // installed and untouched, and pending transactions on this core then keep running against
-        // it.
+        // installed and untouched.
         ReplaceStateAfterCheckpoint(rebuilt);
         return Robotico.Result.Result.Success();
     }
