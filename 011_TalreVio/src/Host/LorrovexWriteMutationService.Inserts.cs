@@ -197,17 +197,17 @@ internal sealed partial class LorrovexWriteMutationService
 
         if (_host._walStaging.ActiveWriteTxnDefersDataPlaneWal)
         {
+            // On the deferred path the frame is queued only after staging succeeds, so a staging
+            // error leaves no queued frame for rows that were never staged.
+            var stagedDef = _host._engineCore.StageInsertRowBatch(txnId, logicalTypeName, rowsArr);
+            if (stagedDef.IsError(out var stageErr))
+                return Result.Error<int>(stageErr);
+
             if (_host._walStaging.DeferredDataPlaneFrames != null)
             {
                 var payloadDef = LorrovexWalFrameMarshaller.BuildInsertRowBatchPayload(txnId, tp, bodies);
                 _host._walStaging.DeferredDataPlaneFrames.Add((LorrovexWalPayloadKind.InsertRowBatch, payloadDef));
             }
-
-            // On the deferred path staging runs after the deferred frame is queued, so a staging
-            // error can leave a queued frame for rows that were never staged.
-            var stagedDef = _host._engineCore.StageInsertRowBatch(txnId, logicalTypeName, rowsArr);
-            if (stagedDef.IsError(out var stageErr))
-                return Result.Error<int>(stageErr);
 
             return Result.Success(rows.Length);
         }
@@ -223,17 +223,16 @@ internal sealed partial class LorrovexWriteMutationService
         if (justOpenedLegacy)
             _host.NotifyWalStreamFullyFlushed();
 
-        // On the non-deferred path the WAL frame is appended before the rows are staged, so a WAL
-        // failure leaves nothing staged; if staging fails after this, the frame is already in the
-        // log.
+        // On the non-deferred path the rows are staged before the WAL frame is appended, as for
+        // single rows, so a staging failure leaves no frame in the log for rows never staged.
+        var staged = _host._engineCore.StageInsertRowBatch(txnId, logicalTypeName, rowsArr);
+        if (staged.IsError(out var e0))
+            return Result.Error<int>(e0);
+
         var payload = LorrovexWalFrameMarshaller.BuildInsertRowBatchPayload(txnId, tp, bodies);
         var wal = _host.AppendWalFrame(LorrovexWalPayloadKind.InsertRowBatch, payload, 0, false);
         if (wal.IsError(out var eWal))
             return Result.Error<int>(eWal);
-
-        var staged = _host._engineCore.StageInsertRowBatch(txnId, logicalTypeName, rowsArr);
-        if (staged.IsError(out var e0))
-            return Result.Error<int>(e0);
 
         return Result.Success(rows.Length);
     }
@@ -367,15 +366,6 @@ internal sealed partial class LorrovexWriteMutationService
         // and a later batch would overwrite the scratch.
         if (_host._walStaging.ActiveWriteTxnDefersDataPlaneWal)
         {
-            if (_host._walStaging.DeferredDataPlaneFrames != null)
-            {
-                var defPayload = new byte[LorrovexWalFrameMarshaller.GetInsertInt32RowBatchPayloadByteLength(tp.Length, rowCount, colCount)];
-                // colCount is written as ushort in the payload, so only widths up to 65535
-                // round-trip.
-                LorrovexWalFrameMarshaller.WriteInsertInt32RowBatchPayload(defPayload, txnId, tp, (ushort)colCount, rowCount, flat);
-                _host._walStaging.DeferredDataPlaneFrames.Add((LorrovexWalPayloadKind.InsertInt32RowBatch, defPayload));
-            }
-
             // Room is reserved for a single pending insert entry, since the dense stage holds the
             // whole batch as one entry.
             _host._engineCore.EnsurePendingInsertCapacity(txnId, 1);
@@ -391,6 +381,16 @@ internal sealed partial class LorrovexWriteMutationService
             if (stagedDef.IsError(out var stageErr))
                 return Result.Error<int>(stageErr);
 
+            // The frame is queued only once the rows are staged, so a rejected batch leaves none.
+            if (_host._walStaging.DeferredDataPlaneFrames != null)
+            {
+                var defPayload = new byte[LorrovexWalFrameMarshaller.GetInsertInt32RowBatchPayloadByteLength(tp.Length, rowCount, colCount)];
+                // colCount is written as ushort in the payload, so only widths up to 65535
+                // round-trip.
+                LorrovexWalFrameMarshaller.WriteInsertInt32RowBatchPayload(defPayload, txnId, tp, (ushort)colCount, rowCount, flat);
+                _host._walStaging.DeferredDataPlaneFrames.Add((LorrovexWalPayloadKind.InsertInt32RowBatch, defPayload));
+            }
+
             return Result.Success(rowCount);
         }
 
@@ -400,15 +400,6 @@ internal sealed partial class LorrovexWriteMutationService
 
         if (justOpenedLegacy)
             _host.NotifyWalStreamFullyFlushed();
-
-        var payloadByteLength = LorrovexWalFrameMarshaller.GetInsertInt32RowBatchPayloadByteLength(tp.Length, rowCount, colCount);
-        // The scratch buffer is reused across calls and is only valid until the next batch on this
-        // service; AppendWalFrame must consume it before that happens.
-        var wholePayload = EnsureWalInt32InsertBatchPayloadScratch(payloadByteLength);
-        LorrovexWalFrameMarshaller.WriteInsertInt32RowBatchPayload(wholePayload, txnId, tp, (ushort)colCount, rowCount, flat);
-        var wal = _host.AppendWalFrame(LorrovexWalPayloadKind.InsertInt32RowBatch, wholePayload, 0, false);
-        if (wal.IsError(out var eWal))
-            return Result.Error<int>(eWal);
 
         _host._engineCore.EnsurePendingInsertCapacity(txnId, 1);
         // Without ownership transfer the engine gets its own copy, so the caller can reuse or
@@ -422,6 +413,15 @@ internal sealed partial class LorrovexWriteMutationService
             rowCount);
         if (staged.IsError(out var e0))
             return Result.Error<int>(e0);
+
+        var payloadByteLength = LorrovexWalFrameMarshaller.GetInsertInt32RowBatchPayloadByteLength(tp.Length, rowCount, colCount);
+        // The scratch buffer is reused across calls and is only valid until the next batch on this
+        // service; AppendWalFrame must consume it before that happens.
+        var wholePayload = EnsureWalInt32InsertBatchPayloadScratch(payloadByteLength);
+        LorrovexWalFrameMarshaller.WriteInsertInt32RowBatchPayload(wholePayload, txnId, tp, (ushort)colCount, rowCount, flat);
+        var wal = _host.AppendWalFrame(LorrovexWalPayloadKind.InsertInt32RowBatch, wholePayload, 0, false);
+        if (wal.IsError(out var eWal))
+            return Result.Error<int>(eWal);
 
         return Result.Success(rowCount);
     }
