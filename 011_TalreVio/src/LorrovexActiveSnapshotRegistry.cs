@@ -3,22 +3,27 @@ namespace TalreVio;
 internal sealed class LorrovexActiveSnapshotRegistry
 {
     private readonly System.Threading.Lock _lock = new();
-    private readonly System.Collections.Generic.HashSet<ulong> _active = [];
+    private readonly System.Collections.Generic.Dictionary<ulong, int> _active = [];
 
     /// <summary>
-    /// Ids are kept in a set, so registering the same id twice needs only one Unregister to drop
-    /// it.
+    /// Ids are counted, so an id registered twice stays active until both registrations are
+    /// dropped.
     /// </summary>
     public void Register(ulong snapshotTxnId)
     {
         lock (_lock)
-            _active.Add(snapshotTxnId);
+            _active[snapshotTxnId] = _active.GetValueOrDefault(snapshotTxnId) + 1;
     }
 
     public void Unregister(ulong snapshotTxnId)
     {
         lock (_lock)
-            _active.Remove(snapshotTxnId);
+        {
+            if (_active.TryGetValue(snapshotTxnId, out var count) && count > 1)
+                _active[snapshotTxnId] = count - 1;
+            else
+                _active.Remove(snapshotTxnId);
+        }
     }
 
     public ulong? TryGetMinimumActiveSnapshot()
@@ -30,7 +35,7 @@ internal sealed class LorrovexActiveSnapshotRegistry
             if (_active.Count == 0)
                 return null;
             ulong min = ulong.MaxValue;
-            foreach (var id in _active)
+            foreach (var id in _active.Keys)
             {
                 if (id < min)
                     min = id;

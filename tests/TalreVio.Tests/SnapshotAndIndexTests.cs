@@ -1,0 +1,63 @@
+using System.Collections.Immutable;
+using TalreVio;
+using ValmeDor;
+
+namespace TalreVio.Tests;
+
+/// <summary>Read snapshots, primary-key order and secondary index lookups on a temporary store.</summary>
+public sealed class SnapshotAndIndexTests : IDisposable
+{
+    private const string Item = "Item";
+    private readonly string _dir = Directory.CreateTempSubdirectory("talrevio-tests-").FullName;
+
+    public void Dispose() => Directory.Delete(_dir, recursive: true);
+
+    private LorrovexLiveDatabase Create(params LorrovexTypeDescriptor[] extra)
+    {
+        ImmutableArray<LorrovexTypeDescriptor> schema =
+        [
+            new LorrovexTypeDescriptor(
+                Item,
+                1,
+                [
+                    new LorrovexFieldDescriptor("Id", ValmeDorType.Utf8String, LorrovexFieldFlags.PrimaryKey, 0),
+                    new LorrovexFieldDescriptor("Group", ValmeDorType.Utf8String, LorrovexFieldFlags.None, 1),
+                ]),
+            .. extra,
+        ];
+        var created = LorrovexLiveDatabaseFactory.TryCreateLive(new LorrovexCreateLiveOptions(
+            Path.Combine(_dir, "store.mdb"), schema, LorrovexDataLayoutKind.SlabV2));
+        Assert.False(created.IsError(out var error), $"{error?.Code}: {error?.Message}");
+        return created.GetValue();
+    }
+
+    private static void Commit(LorrovexLiveDatabase db, string type, params ImmutableArray<LorrovexCellValue>[] rows)
+    {
+        using var tx = db.TryBeginWriteTransaction().GetValue();
+        foreach (var row in rows)
+            Assert.False(tx.TryInsertRow(type, row).IsError(out var error), $"{error?.Code}: {error?.Message}");
+        Assert.False(tx.Commit().IsError(out var commitError), $"{commitError?.Code}: {commitError?.Message}");
+    }
+
+    [Fact]
+    public void A_snapshot_keeps_its_rows_after_another_snapshot_at_the_same_point_is_released()
+    {
+        using var db = Create();
+        Commit(db, Item, [LorrovexCellValue.Utf8String("a"), LorrovexCellValue.Utf8String("g1")]);
+        var first = db.TryBeginReadSnapshot().GetValue();
+        using var second = db.TryBeginReadSnapshot().GetValue();
+        Assert.Equal(first.SnapshotTxnId, second.SnapshotTxnId);
+        first.Dispose();
+
+        using (var tx = db.TryBeginWriteTransaction().GetValue())
+        {
+            Assert.True(tx.TryDeleteRow(Item, LorrovexCellValue.Utf8String("a")).IsSuccess());
+            Assert.True(tx.Commit().IsSuccess());
+        }
+
+        Assert.True(db.TryRunIncrementalVacuum(new LorrovexIncrementalVacuumOptions()).IsSuccess());
+        Assert.Equal("a", Assert.Single(second.MaterializeRows(Item)).Cells[0].GetUtf8String());
+        Assert.Equal("MDB_CHECKPOINT_ACTIVE_READERS",
+            db.TryCheckpoint(new LorrovexCheckpointOptions()).IsError(out var error) ? error.Code : null);
+    }
+}
