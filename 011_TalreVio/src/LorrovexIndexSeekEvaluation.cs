@@ -538,13 +538,38 @@ internal static class LorrovexIndexSeekEvaluation
             return 1;
 
         Result<int> cmp = LorrovexCellSort.TryCompareNonNullKey(wireType, in a, in b);
-        // If the comparison fails, for example because the two values have mismatched wire types,
-        // the pair is treated as equal instead of reporting an error. Ordering and range checks
-        // then fall through to the next segment or pass.
+        // The comparison fails only when the two values have mismatched wire types, as keys taken
+        // from one JSON path may; such a pair is ordered by CompareMismatchedWires.
         if (!cmp.IsSuccess(out int v, out _))
-            return 0;
+            return CompareMismatchedWires(in a, in b);
 
         return v;
+    }
+
+    /// <summary>
+    /// Orders two non-null values of different wire types, as a JSON path yields Int32, Int64 or
+    /// Double keys row by row: numbers by value, anything else by wire type with every number
+    /// ranked as Int32, so the order stays total.
+    /// </summary>
+    internal static int CompareMismatchedWires(in LorrovexCellValue a, in LorrovexCellValue b)
+    {
+        bool aNumber = TryGetNumber(in a, out double x);
+        bool bNumber = TryGetNumber(in b, out double y);
+        if (aNumber && bNumber)
+            return x.CompareTo(y);
+        return (aNumber ? ValmeDorType.Int32 : a.WireType).CompareTo(bNumber ? ValmeDorType.Int32 : b.WireType);
+    }
+
+    private static bool TryGetNumber(in LorrovexCellValue cell, out double value)
+    {
+        value = cell.WireType switch
+        {
+            ValmeDorType.Int32 => cell.GetInt32(),
+            ValmeDorType.Int64 => cell.GetInt64(),
+            ValmeDorType.Double => cell.GetDouble(),
+            _ => 0,
+        };
+        return cell.WireType is ValmeDorType.Int32 or ValmeDorType.Int64 or ValmeDorType.Double;
     }
 
     /// <summary>

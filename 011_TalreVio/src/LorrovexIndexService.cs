@@ -2179,7 +2179,8 @@ internal sealed partial class LorrovexIndexService
     [ExcludeFromCodeCoverage]
     internal static int CompareNullableSegment(ValmeDorType wireType, in LorrovexCellValue left, in LorrovexCellValue right)
     {
-        // Nulls sort first. An incomparable pair compares equal, so the ordering never fails.
+        // Nulls sort first. A pair of mismatched wire types is ordered as the seek evaluation
+        // orders it, so the ordering never fails.
         if (left.IsNull && right.IsNull)
             return 0;
         if (left.IsNull)
@@ -2188,7 +2189,7 @@ internal sealed partial class LorrovexIndexService
             return 1;
 
         if (!LorrovexCellSort.TryCompareNonNullKey(wireType, in left, in right).IsSuccess(out var cmp, out _))
-            return 0;
+            return LorrovexIndexSeekEvaluation.CompareMismatchedWires(in left, in right);
 
         return cmp;
     }

@@ -60,4 +60,36 @@ public sealed class SnapshotAndIndexTests : IDisposable
         Assert.Equal("MDB_CHECKPOINT_ACTIVE_READERS",
             db.TryCheckpoint(new LorrovexCheckpointOptions()).IsError(out var error) ? error.Code : null);
     }
+
+    [Fact]
+    public void A_json_path_range_compares_numbers_of_different_widths_by_value()
+    {
+        using var db = Create(new LorrovexTypeDescriptor(
+            "Doc",
+            1,
+            [
+                new LorrovexFieldDescriptor("Id", ValmeDorType.Utf8String, LorrovexFieldFlags.PrimaryKey, 0),
+                new LorrovexFieldDescriptor("Group", ValmeDorType.Utf8String, LorrovexFieldFlags.None, 1),
+                new LorrovexFieldDescriptor("Body", ValmeDorType.JsonUtf8, LorrovexFieldFlags.None, 2),
+            ],
+            [new LorrovexIndexDescriptor(false, [
+                new LorrovexIndexSortField(1, LorrovexIndexSortDirection.Ascending),
+                new LorrovexIndexSortField(2, LorrovexIndexSortDirection.Ascending, "$.n")])]));
+        ImmutableArray<LorrovexCellValue> Doc(string id, string n) =>
+            [LorrovexCellValue.Utf8String(id), LorrovexCellValue.Utf8String("g"), LorrovexCellValue.JsonUtf8($"{{\"n\":{n}}}")];
+        Commit(db, "Doc", Doc("a", "1"), Doc("b", "3000000000"), Doc("c", "7"));
+
+        using var snapshot = db.TryBeginReadSnapshot().GetValue();
+        string[] Seek(int? maxRows, LorrovexIndexRangeBound? range) =>
+            ((ILorrovexEngineReadSession)db).TryEnumerateRowBatchesForSnapshotWithIndexSeek(
+                    snapshot.SnapshotTxnId,
+                    "Doc",
+                    new LorrovexIndexSeekSpec([new LorrovexIndexEqualityBinding(1, LorrovexCellValue.Utf8String("g"))], maxRows, range),
+                    new LorrovexRowStreamOptions())
+                .GetValue().SelectMany(b => b.Rows).Select(r => r.Cells[0].GetUtf8String()).ToArray();
+
+        Assert.Equal(["b", "c"], Seek(null, new LorrovexIndexRangeBound(2, LorrovexCellValue.Int64(5), null)).Order());
+        // The two lowest keys are 1 and 7, ahead of 3000000000.
+        Assert.Equal(["a", "c"], Seek(2, null));
+    }
 }
