@@ -202,9 +202,11 @@ internal sealed partial class LorrovexIndexService
 
         foreach (var descriptor in orderedDescriptors)
         {
-            // Descriptors with a negative first-field cell index have no first-key bucket, so no
-            // purge op is logged for them.
-            if (descriptor.FirstFieldCellIndex < 0)
+            // Descriptors with a negative first-field cell index have no first-key bucket, and an
+            // index led by another field files other rows under the same value, so no purge op is
+            // logged for them.
+            if (descriptor.FirstFieldCellIndex < 0 ||
+                !descriptor.IndexSignature.StartsWith($"{purge.FieldOrdinal}:", StringComparison.Ordinal))
                 continue;
             RecordIndexPostingWalPurgeFirstKeyBucket(
                 purge.LogicalTypeName,
@@ -213,10 +215,12 @@ internal sealed partial class LorrovexIndexService
             LorrovexBulkDeleteIndexPrefixTelemetry.RecordFirstKeyBucketPurged();
         }
 
-        // Every signature known to the overlay or the paged catalog gets its first-key bucket
-        // hidden. This includes signatures whose descriptor was skipped above.
+        // Every signature led by the purged field and known to the overlay or the paged catalog
+        // gets its first-key bucket hidden. This includes signatures whose descriptor was skipped
+        // above for a negative first-field cell index.
         PurgeInMemoryPostingBucketsForFirstKey(
             purge.LogicalTypeName,
+            purge.FieldOrdinal,
             purge.FirstKeyValue);
     }
 
@@ -302,6 +306,7 @@ internal sealed partial class LorrovexIndexService
 
     private void PurgeInMemoryPostingBucketsForFirstKey(
         string logicalTypeName,
+        ushort fieldOrdinal,
         LorrovexCellValue firstKey)
     {
         // The ordinal set merges signatures from overlay and catalog, so each is hidden once.
@@ -318,8 +323,12 @@ internal sealed partial class LorrovexIndexService
                 signatures.Add(sig);
         }
 
+        // A signature starts with its first field's ordinal, as "3:A|5:D" does for field 3.
         foreach (var sig in signatures)
-            HideOrderedPostingBucket(logicalTypeName, sig, firstKey);
+        {
+            if (sig.StartsWith($"{fieldOrdinal}:", StringComparison.Ordinal))
+                HideOrderedPostingBucket(logicalTypeName, sig, firstKey);
+        }
     }
 
     internal LorrovexIndexService(LorrovexLiveEngineState store)

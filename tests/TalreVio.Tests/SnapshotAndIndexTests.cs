@@ -92,4 +92,37 @@ public sealed class SnapshotAndIndexTests : IDisposable
         // The two lowest keys are 1 and 7, ahead of 3000000000.
         Assert.Equal(["a", "c"], Seek(2, null));
     }
+
+    [Fact]
+    public void A_bulk_delete_by_one_index_leaves_the_same_value_findable_in_another_index()
+    {
+        using var db = Create(new LorrovexTypeDescriptor(
+            "Pair",
+            1,
+            [
+                new LorrovexFieldDescriptor("Id", ValmeDorType.Utf8String, LorrovexFieldFlags.PrimaryKey, 0),
+                new LorrovexFieldDescriptor("A", ValmeDorType.Utf8String, LorrovexFieldFlags.None, 1),
+                new LorrovexFieldDescriptor("B", ValmeDorType.Utf8String, LorrovexFieldFlags.None, 2),
+            ],
+            [
+                new LorrovexIndexDescriptor(false, [new LorrovexIndexSortField(1, LorrovexIndexSortDirection.Ascending)]),
+                new LorrovexIndexDescriptor(false, [new LorrovexIndexSortField(2, LorrovexIndexSortDirection.Ascending)]),
+            ]));
+        ImmutableArray<LorrovexCellValue> Pair(string id, string a, string b) =>
+            [LorrovexCellValue.Utf8String(id), LorrovexCellValue.Utf8String(a), LorrovexCellValue.Utf8String(b)];
+        Commit(db, "Pair", Pair("1", "x", "y"), Pair("2", "y", "z"));
+        using (var tx = db.TryBeginWriteTransaction().GetValue())
+        {
+            Assert.Equal(1, tx.TryBulkDeleteRowsWhere(new LorrovexBulkDeletePredicate("Pair", 1, LorrovexCellValue.Utf8String("y"))).GetValue());
+            Assert.True(tx.Commit().IsSuccess());
+        }
+
+        using var snapshot = db.TryBeginReadSnapshot().GetValue();
+        var found = ((ILorrovexEngineReadSession)db).TryEnumerateRowBatchesForSnapshotWithIndexSeek(
+            snapshot.SnapshotTxnId,
+            "Pair",
+            new LorrovexIndexSeekSpec([new LorrovexIndexEqualityBinding(2, LorrovexCellValue.Utf8String("y"))], null),
+            new LorrovexRowStreamOptions()).GetValue();
+        Assert.Equal("1", Assert.Single(found.SelectMany(b => b.Rows)).Cells[0].GetUtf8String());
+    }
 }
