@@ -276,16 +276,6 @@ internal sealed class LorrovexInMemoryDatabaseState
         // Change records are shared by reference; only the list itself is new.
         copy.ChangeFeed.AddRange(ChangeFeed);
 
-        // Indexes are rebuilt before Directory is assigned, so documents reachable only through
-        // the directory are not yet visible to this rebuild.
-        copy.RebuildAllIndexes();
-        // Directory is still null here on every copy, so the sorted-key index is always rebuilt
-        // from the overlay slots.
-        if (copy.Directory == null)
-        {
-            copy.SortedKeys.RebuildFromState(copy);
-        }
-
         if (Directory != null)
         {
             // The directory tree is round-tripped through its compacted form so the copy owns an
@@ -295,6 +285,15 @@ internal sealed class LorrovexInMemoryDatabaseState
                 Sequence = Directory.Sequence,
             };
             copy.Pager = Pager;
+        }
+
+        // Indexes are rebuilt after Directory is assigned, so documents reachable only through
+        // the directory are indexed too.
+        copy.RebuildAllIndexes();
+        // As on load, the sorted-key index is rebuilt only when there is no directory.
+        if (copy.Directory == null)
+        {
+            copy.SortedKeys.RebuildFromState(copy);
         }
 
         return copy;
