@@ -629,6 +629,28 @@ public sealed class EngineTests : IDisposable
     }
 
     [Fact]
+    public void Encrypted_primary_takes_an_insert_and_a_delete_after_reopen()
+    {
+        var db = Open(encryption: Key(1));
+        db.GetCollection("c").InsertMany(Enumerable.Range(0, 3000).Select(i => new LorrovexCollectionUtf8Entry($"a{i:D4}", Doc("{}"))).ToList());
+        _open.Remove(db);
+        db.Dispose();
+
+        // Each commit cuts the primary back to its catalog and regrows it; the delete regrows it
+        // over the last page that the cut dropped from memory.
+        db = Open(encryption: Key(1));
+        var c = db.GetCollection("c");
+        c.InsertUtf8("b", Doc("{}"));
+        c.Delete("a0001");
+        _open.Remove(db);
+        db.Dispose();
+
+        c = Open(encryption: Key(1)).GetCollection("c");
+        Assert.Equal(3000, c.EnumerateDocumentIds().Count);
+        Assert.NotNull(c.TryGetById("b"));
+    }
+
+    [Fact]
     public async Task Change_feed_returns_whole_commits_and_keeps_async_secure_writes()
     {
         var db = (LorrovexDatabase)Open();

@@ -162,7 +162,8 @@ internal sealed class LorrovexEncryptedPrimaryPageCache
 
     /// <summary>
     /// Changes the logical length only; pages beyond the new end are dropped from memory and from
-    /// the dirty set, and the last resident page is truncated or zero-extended.
+    /// the dirty set, and the pages whose size changes are made resident, then truncated or
+    /// zero-extended.
     /// </summary>
     internal void SetLength(IFileAccessPort inner, IRandomAccessFilePort? innerRandom, string path, LorrovexAtRestEncryptionContext context, long length)
     {
@@ -170,15 +171,26 @@ internal sealed class LorrovexEncryptedPrimaryPageCache
         // size and header byte length are defined.
         EnsureHeader(inner, innerRandom, path, context);
 
-        _length = length;
         var pageSize = _header!.Value.PageSize;
+        var pageCount = length == 0 ? 0 : (int)((length + pageSize - 1) / pageSize);
+        // The pages from the last one both lengths share up to the new end change size. They are
+        // loaded while the header still gives their sealed sizes on disk, and pages past the old
+        // end start empty rather than from stale sealed pages still in the file.
+        var firstResized = Math.Max(0, Math.Min(_header.Value.PageCount, pageCount) - 1);
+        for (var p = firstResized; p < pageCount; p++)
+        {
+            _ = p < _header.Value.PageCount
+                ? GetPage(inner, innerRandom, path, context, p)
+                : InstallPage(p, Array.Empty<byte>());
+        }
+
+        _length = length;
         _header = new LorrovexAtRestPagedPrimary.Header(
             context.KeyId,
             pageSize,
             length,
             _header.Value.HeaderBytes);
 
-        var pageCount = length == 0 ? 0 : (int)((length + pageSize - 1) / pageSize);
         var remove = new List<int>();
         foreach (var key in _pages.Keys)
         {
@@ -194,18 +206,17 @@ internal sealed class LorrovexEncryptedPrimaryPageCache
             _dirty.Remove(r);
         }
 
-        if (pageCount > 0)
+        for (var p = firstResized; p < pageCount; p++)
         {
-            var lastIndex = pageCount - 1;
-            // Size of the last page; for example length 70000 with 64 KiB pages gives 4464 bytes
-            // in page 1.
-            var expected = (int)(length - lastIndex * (long)pageSize);
-            if (_pages.TryGetValue(lastIndex, out var last) && last.Length != expected)
+            // Size of the page; for example length 70000 with 64 KiB pages gives 65536 bytes in
+            // page 0 and 4464 bytes in page 1.
+            var expected = (int)Math.Min(pageSize, length - p * (long)pageSize);
+            if (_pages.TryGetValue(p, out var last) && last.Length != expected)
             {
                 var resized = new byte[expected];
                 last.AsSpan(0, Math.Min(last.Length, expected)).CopyTo(resized);
-                _pages[lastIndex] = resized;
-                _dirty.Add(lastIndex);
+                _pages[p] = resized;
+                _dirty.Add(p);
             }
         }
     }
