@@ -232,7 +232,9 @@ internal sealed partial class LorrovexLiveEngineState
     {
         // Throws KeyNotFoundException when the transaction has no pending buffer, that is, when
         // BeginWriteTxn was not called.
-        _pending[txn].Deletes.Add((logicalTypeName, primaryKeyBytes));
+        var buffer = _pending[txn];
+        LorrovexMutationService.DropPendingUpdatesOfDeletedKey(buffer, logicalTypeName, primaryKeyBytes);
+        buffer.Deletes.Add((logicalTypeName, primaryKeyBytes));
     }
 
     /// <summary>

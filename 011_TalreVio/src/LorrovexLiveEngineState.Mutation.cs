@@ -786,7 +786,8 @@ internal sealed class LorrovexMutationService
             }
             else
             {
-                // A key that is both deleted and updated in this transaction is left to the update
+                // A key that is both deleted and updated in this transaction was updated after its
+                // delete (a later delete drops the key's staged updates), so it is left to the update
                 // path. Tombstoning it first would make the update find no visible row.
                 HashSet<(string LogicalTypeName, byte[] PrimaryKeyBytes)>? collisionUpdateKeys = null;
                 if (buffer.Updates.Count > 0)
@@ -2586,6 +2587,30 @@ internal sealed class LorrovexMutationService
         buffer.Updates.Add(entry);
     }
 
+    /// <summary>
+    /// Drops the staged updates of a key whose delete is being staged, so that the commit, which
+    /// skips the delete of a key that still has a staged update, skips it only when the update
+    /// came after the delete.
+    /// </summary>
+    internal static void DropPendingUpdatesOfDeletedKey(LorrovexLivePendingTxnBuffer buffer, string logicalTypeName, byte[] primaryKeyBytes)
+    {
+        if (buffer.Updates.Count == 0
+            || buffer.Updates.RemoveAll(u => u.LogicalTypeName == logicalTypeName && u.PrimaryKeyBytes.AsSpan().SequenceEqual(primaryKeyBytes)) == 0
+            || buffer.UpdateIndexByPrimaryKey is null)
+        {
+            return;
+        }
+
+        // The entries after a dropped one have moved down, so the key lookup is built again.
+        var kept = buffer.Updates.ToArray();
+        buffer.Updates.Clear();
+        buffer.UpdateIndexByPrimaryKey = null;
+        foreach (var update in kept)
+        {
+            UpsertPendingUpdate(buffer, update);
+        }
+    }
+
     internal void LoadBaseRows(IEnumerable<LorrovexVersionedRow> baseRows)
     {
         foreach (var row in baseRows)
@@ -3536,6 +3561,7 @@ internal sealed class LorrovexMutationService
             return Robotico.Result.Result.Error(encodeErr!);
         }
 
+        DropPendingUpdatesOfDeletedKey(buffer, model.LogicalTypeName, primaryKeyBytes);
         buffer.Deletes.Add((model.LogicalTypeName, primaryKeyBytes));
         return Robotico.Result.Result.Success();
     }
@@ -3556,6 +3582,7 @@ internal sealed class LorrovexMutationService
                 "MDB_WAL_ORDER"));
         }
 
+        DropPendingUpdatesOfDeletedKey(buffer, model.LogicalTypeName, model.PrimaryKeyBytes);
         buffer.Deletes.Add((model.LogicalTypeName, model.PrimaryKeyBytes));
         return Robotico.Result.Result.Success();
     }
@@ -3578,6 +3605,7 @@ internal sealed class LorrovexMutationService
 
         for (var i = 0; i < header.PrimaryKeys.Count; i++)
         {
+            DropPendingUpdatesOfDeletedKey(buffer, header.LogicalTypeName, header.PrimaryKeys[i]);
             buffer.Deletes.Add((header.LogicalTypeName, header.PrimaryKeys[i]));
         }
 
@@ -3812,6 +3840,7 @@ internal sealed class LorrovexMutationService
                 continue;
             }
 
+            DropPendingUpdatesOfDeletedKey(buffer, header.LogicalTypeName, primaryKeyBytes);
             buffer.Deletes.Add((header.LogicalTypeName, primaryKeyBytes));
         }
 

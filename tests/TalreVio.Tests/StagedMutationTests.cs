@@ -1,0 +1,110 @@
+using System.Collections.Immutable;
+using TalreVio;
+using ValmeDor;
+
+namespace TalreVio.Tests;
+
+/// <summary>
+/// Mutations staged together in one write transaction, committed and read back, and where it matters
+/// reopened so the WAL replay stages them again.
+/// </summary>
+public sealed class StagedMutationTests : IDisposable
+{
+    private const string Item = "Item";
+    private const string Nums = "Nums";
+    private const string Opt = "Opt";
+    private readonly string _dir = Directory.CreateTempSubdirectory("talrevio-staged-").FullName;
+
+    private string PrimaryPath => Path.Combine(_dir, "store.mdb");
+
+    public void Dispose() => Directory.Delete(_dir, recursive: true);
+
+    private static ImmutableArray<LorrovexTypeDescriptor> Schema() =>
+    [
+        new LorrovexTypeDescriptor(
+            Item,
+            1,
+            [
+                new LorrovexFieldDescriptor("Id", ValmeDorType.Utf8String, LorrovexFieldFlags.PrimaryKey, 0),
+                new LorrovexFieldDescriptor("Group", ValmeDorType.Utf8String, LorrovexFieldFlags.None, 1),
+                new LorrovexFieldDescriptor("Qty", ValmeDorType.UInt64, LorrovexFieldFlags.None, 2),
+            ],
+            ImmutableArray<LorrovexIndexDescriptor>.Empty,
+            false),
+        new LorrovexTypeDescriptor(
+            Nums,
+            1,
+            [
+                new LorrovexFieldDescriptor("Id", ValmeDorType.Int32, LorrovexFieldFlags.PrimaryKey, 0),
+                new LorrovexFieldDescriptor("Val", ValmeDorType.Int32, LorrovexFieldFlags.None, 1),
+            ]),
+        new LorrovexTypeDescriptor(
+            Opt,
+            1,
+            [
+                new LorrovexFieldDescriptor("Id", ValmeDorType.Int32, LorrovexFieldFlags.PrimaryKey, 0),
+                new LorrovexFieldDescriptor("Val", ValmeDorType.Int32, LorrovexFieldFlags.Nullable, 1),
+            ]),
+    ];
+
+    private static ImmutableArray<LorrovexCellValue> Row(string id, string group, ulong qty) =>
+        [LorrovexCellValue.Utf8String(id), LorrovexCellValue.Utf8String(group), LorrovexCellValue.UInt64(qty)];
+
+    private LorrovexLiveDatabase Create()
+    {
+        var created = LorrovexLiveDatabaseFactory.TryCreateLive(
+            new LorrovexCreateLiveOptions(PrimaryPath, Schema(), LorrovexDataLayoutKind.SlabV2));
+        Assert.False(created.IsError(out var error), $"{error?.Code}: {error?.Message}");
+        return created.GetValue();
+    }
+
+    private LorrovexLiveDatabase Open()
+    {
+        var opened = LorrovexLiveDatabaseFactory.TryOpenLive(new LorrovexLiveOpenOptions(PrimaryPath));
+        Assert.False(opened.IsError(out var error), $"{error?.Code}: {error?.Message}");
+        return opened.GetValue();
+    }
+
+    private static void Ok(Robotico.Result.Result result) =>
+        Assert.False(result.IsError(out var error), $"{error?.Code}: {error?.Message}");
+
+    private static void Commit(LorrovexLiveDatabase db, Action<LorrovexWriteTransaction> stage)
+    {
+        using var tx = db.TryBeginWriteTransaction().GetValue();
+        stage(tx);
+        Ok(tx.Commit());
+    }
+
+    private static SortedDictionary<string, ulong> ReadItems(LorrovexLiveDatabase db)
+    {
+        using var snapshot = db.TryBeginReadSnapshot().GetValue();
+        return new(snapshot.MaterializeRows(Item).ToDictionary(r => r.Cells[0].GetUtf8String(), r => r.Cells[2].GetUInt64()));
+    }
+
+    private static SortedDictionary<int, int?> ReadInts(LorrovexLiveDatabase db, string type)
+    {
+        using var snapshot = db.TryBeginReadSnapshot().GetValue();
+        return new(snapshot.MaterializeRows(type).ToDictionary(
+            r => r.Cells[0].GetInt32(),
+            r => r.Cells[1].IsNull ? (int?)null : r.Cells[1].GetInt32()));
+    }
+    [Fact]
+    public void A_row_updated_then_deleted_in_one_transaction_stays_deleted_and_one_deleted_then_updated_stays()
+    {
+        using (var db = Create())
+        {
+            Commit(db, tx => { Ok(tx.TryInsertRow(Item, Row("a", "g1", 1))); Ok(tx.TryInsertRow(Item, Row("b", "g1", 2))); });
+            Commit(db, tx =>
+            {
+                Ok(tx.TryUpdateRowInPlace(Item, Row("a", "g2", 10)));
+                Ok(tx.TryDeleteRow(Item, LorrovexCellValue.Utf8String("a")));
+                Ok(tx.TryDeleteRow(Item, LorrovexCellValue.Utf8String("b")));
+                Ok(tx.TryUpdateRowInPlace(Item, Row("b", "g2", 20)));
+            });
+            Assert.Equal([("b", 20UL)], ReadItems(db).Select(kv => (kv.Key, kv.Value)));
+        }
+
+        using var reopened = Open();
+        Assert.Equal([("b", 20UL)], ReadItems(reopened).Select(kv => (kv.Key, kv.Value)));
+    }
+}
