@@ -14,10 +14,9 @@ internal sealed class LorrovexMutationService
     private readonly LorrovexLiveEngineState _s;
 
     /// <summary>
-    /// Applies the staged updates of a committing transaction. At most one specialised batch runs:
-    /// the telemetry payload batch, the Int32 Val delta or the Int32 Val batch each return straight
-    /// away. The Int32 row batch falls through to the generic per-row updates only when
-    /// buffer.Updates is not empty.
+    /// Applies the staged updates of a committing transaction. Each specialised batch (the telemetry
+    /// payload batch, the Int32 Val delta, the Int32 Val batch or the Int32 row batch) falls through
+    /// to the generic per-row updates only when buffer.Updates is not empty.
     /// </summary>
     internal void ApplyPendingUpdatesOnCommit(ulong txn, LorrovexLivePendingTxnBuffer buffer)
     {
@@ -25,21 +24,30 @@ internal sealed class LorrovexMutationService
         if (telemetryPayloads is not null)
         {
             ApplyPendingTelemetryPayloadBatchInPlace(txn, telemetryPayloads);
-            return;
+            if (buffer.Updates.Count == 0)
+            {
+                return;
+            }
         }
 
         var int32DeltaBatch = buffer.Int32ValColumnDelta;
         if (int32DeltaBatch is not null)
         {
             ApplyPendingInt32ValColumnDeltaInPlace(txn, int32DeltaBatch);
-            return;
+            if (buffer.Updates.Count == 0)
+            {
+                return;
+            }
         }
 
         var int32ValBatch = buffer.Int32ValColumnBatch;
         if (int32ValBatch is not null)
         {
             ApplyPendingInt32ValColumnBatchInPlace(txn, int32ValBatch);
-            return;
+            if (buffer.Updates.Count == 0)
+            {
+                return;
+            }
         }
 
         var int32Batch = buffer.Int32UpdateBatch;
@@ -2920,8 +2928,7 @@ internal sealed class LorrovexMutationService
 
     /// <summary>
     /// Stages a rewrite of the Payload column (the fourth field) for rows rangeStart ..
-    /// rangeStart+N-1. It is refused if any other mutation is staged, because at commit it takes
-    /// the place of all updates.
+    /// rangeStart+N-1. It is refused if another batch, a bulk purge or an insert is already staged.
     /// </summary>
     internal Robotico.Result.Result<int> TryStageTelemetryPayloadBatchForTxn(
         ulong txn,

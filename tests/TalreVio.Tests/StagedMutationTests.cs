@@ -107,4 +107,23 @@ public sealed class StagedMutationTests : IDisposable
         using var reopened = Open();
         Assert.Equal([("b", 20UL)], ReadItems(reopened).Select(kv => (kv.Key, kv.Value)));
     }
+
+    [Fact]
+    public void Row_updates_staged_beside_a_val_column_batch_are_committed_too()
+    {
+        using var db = Create();
+        Commit(db, tx =>
+        {
+            Ok(tx.TryInsertRow(Item, Row("a", "g1", 1)));
+            Assert.Equal(2, tx.TryInsertInt32Rows(Nums, [[0, 0], [1, 10]]).GetValue());
+        });
+        Commit(db, tx =>
+        {
+            Assert.Equal(2, tx.TryUpdateInt32ValColumnInPlace(Nums, [5, 15]).GetValue());
+            Ok(tx.TryUpdateRowInPlace(Item, Row("a", "g1", 9)));
+        });
+
+        Assert.Equal([(0, (int?)5), (1, 15)], ReadInts(db, Nums).Select(kv => (kv.Key, kv.Value)));
+        Assert.Equal(9UL, ReadItems(db)["a"]);
+    }
 }
