@@ -2108,9 +2108,12 @@ internal sealed class LorrovexMutationService
                     "MDB_UPDATE_NOT_FOUND"));
             }
 
+            // The shared batch commits before the keyed updates, so it takes rows only while no
+            // keyed update is staged; a later row must not be overwritten by an earlier update.
             if (buffer.Int32ValColumnBatch is null
                 && buffer.Int32ValColumnDelta is null
-                && buffer.Int32UpdateBatch is null)
+                && buffer.Int32UpdateBatch is null
+                && buffer.Updates.Count == 0)
             {
                 buffer.Int32UpdateBatch = new PendingInt32UpdateBatch(
                     logicalTypeName,
@@ -2124,6 +2127,7 @@ internal sealed class LorrovexMutationService
             // width; otherwise the update falls to the keyed dictionary below.
             if (buffer.Int32ValColumnBatch is null
                 && buffer.Int32ValColumnDelta is null
+                && buffer.Updates.Count == 0
                 && buffer.Int32UpdateBatch is { } int32BatchAppend
                 && int32BatchAppend.LogicalTypeName == logicalTypeName
                 && int32BatchAppend.ColCount == denseCells.Length)

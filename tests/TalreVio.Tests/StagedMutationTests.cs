@@ -126,4 +126,18 @@ public sealed class StagedMutationTests : IDisposable
         Assert.Equal([(0, (int?)5), (1, 15)], ReadInts(db, Nums).Select(kv => (kv.Key, kv.Value)));
         Assert.Equal(9UL, ReadItems(db)["a"]);
     }
+
+    [Fact]
+    public void An_int32_row_update_after_a_full_row_update_of_the_same_key_wins()
+    {
+        using var db = Create();
+        Commit(db, tx => Assert.Equal(1, tx.TryInsertInt32Rows(Nums, [[1, 10]]).GetValue()));
+        Commit(db, tx =>
+        {
+            Ok(tx.TryUpdateRowInPlace(Nums, [LorrovexCellValue.Int32(1), LorrovexCellValue.Int32(20)]));
+            Ok(tx.TryUpdateInt32RowInPlace(Nums, (ReadOnlySpan<int>)[1, 30]));
+        });
+
+        Assert.Equal(30, ReadInts(db, Nums)[1]);
+    }
 }
