@@ -2020,9 +2020,10 @@ internal sealed class LorrovexMutationService
                     }
                     else
                     {
-                        // Values that cannot be copied as Int32 turn the insert entry into a cells
-                        // insert. The other rows of a multi-row batch would then be dropped.
-                        buffer.Inserts[i] = new PendingInsertCells(logicalTypeName, newCells);
+                        // Values that cannot be copied as Int32 take the row out of the batch as a
+                        // cells insert in its place; the other rows of the batch stay staged.
+                        ReplaceDenseInsertWithSplit(buffer, i, logicalTypeName, flat, colCount, rowCount, batchRowIndex);
+                        buffer.Inserts.Insert(batchRowIndex > 0 ? i + 1 : i, new PendingInsertCells(logicalTypeName, newCells));
                     }
 
                     return Robotico.Result.Result.Success();

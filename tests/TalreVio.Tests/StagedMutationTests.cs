@@ -140,4 +140,17 @@ public sealed class StagedMutationTests : IDisposable
 
         Assert.Equal(30, ReadInts(db, Nums)[1]);
     }
+
+    [Fact]
+    public void Nulling_one_row_of_a_staged_int32_batch_insert_keeps_the_other_rows()
+    {
+        using var db = Create();
+        Commit(db, tx =>
+        {
+            Assert.Equal(3, tx.TryInsertInt32Rows(Opt, [[1, 10], [2, 20], [3, 30]]).GetValue());
+            Ok(tx.TryUpdateRowInPlace(Opt, [LorrovexCellValue.Int32(2), LorrovexCellValue.NullOf(ValmeDorType.Int32)]));
+        });
+
+        Assert.Equal([(1, (int?)10), (2, null), (3, 30)], ReadInts(db, Opt).Select(kv => (kv.Key, kv.Value)));
+    }
 }
