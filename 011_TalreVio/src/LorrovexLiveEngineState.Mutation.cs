@@ -792,7 +792,8 @@ internal sealed class LorrovexMutationService
             {
                 ApplyAllPendingInt32PrimaryKeyHalfOpenDeletesOnCommit(txn, buffer);
             }
-            else
+
+            if (buffer.Deletes.Count > 0)
             {
                 // A key that is both deleted and updated in this transaction was updated after its
                 // delete (a later delete drops the key's staged updates), so it is left to the update
@@ -1531,7 +1532,8 @@ internal sealed class LorrovexMutationService
     /// </summary>
     internal bool TryApplyFusedContiguousInt32TableReplaceOnCommit(ulong txn, LorrovexLivePendingTxnBuffer buffer)
     {
-        if (buffer.BulkIndexPrefixPurge is not null)
+        // Staged key deletes are applied only on the unfused path.
+        if (buffer.BulkIndexPrefixPurge is not null || buffer.Deletes.Count > 0)
         {
             return false;
         }

@@ -153,4 +153,38 @@ public sealed class StagedMutationTests : IDisposable
 
         Assert.Equal([(1, (int?)10), (2, null), (3, 30)], ReadInts(db, Opt).Select(kv => (kv.Key, kv.Value)));
     }
+
+    [Fact]
+    public void A_key_delete_staged_beside_a_half_open_range_delete_is_committed_too()
+    {
+        using var db = Create();
+        Commit(db, tx => Assert.Equal(5, tx.TryInsertInt32Rows(Nums, [[0, 0], [1, 10], [2, 20], [3, 30], [4, 40]]).GetValue()));
+        Commit(db, tx =>
+        {
+            Assert.Equal(2, tx.TryDeleteInt32PrimaryKeyHalfOpenRange(Nums, 0, 2).GetValue());
+            Ok(tx.TryDeleteRow(Nums, LorrovexCellValue.Int32(3)));
+        });
+
+        Assert.Equal([2, 4], ReadInts(db, Nums).Keys);
+    }
+
+    [Fact]
+    public void A_key_delete_staged_beside_a_whole_int32_table_replace_is_committed_too()
+    {
+        using var db = Create();
+        Commit(db, tx =>
+        {
+            Ok(tx.TryInsertRow(Item, Row("a", "g1", 1)));
+            Assert.Equal(2, tx.TryInsertInt32Rows(Nums, [[0, 0], [1, 10]]).GetValue());
+        });
+        Commit(db, tx =>
+        {
+            Assert.Equal(2, tx.TryDeleteInt32PrimaryKeyHalfOpenRange(Nums, 0, 2).GetValue());
+            Assert.Equal(2, tx.TryInsertInt32Rows(Nums, [[0, 5], [1, 15]]).GetValue());
+            Ok(tx.TryDeleteRow(Item, LorrovexCellValue.Utf8String("a")));
+        });
+
+        Assert.Equal([(0, (int?)5), (1, 15)], ReadInts(db, Nums).Select(kv => (kv.Key, kv.Value)));
+        Assert.Empty(ReadItems(db));
+    }
 }
