@@ -2318,6 +2318,20 @@ internal sealed class LorrovexMutationService
             }
         }
 
+        // The shared batch commits before the keyed updates, so after a keyed update the rows join
+        // the keyed updates instead; an earlier update must not overwrite them.
+        if (buffer.Updates.Count > 0)
+        {
+            for (var batchRowIndex = 0; batchRowIndex < rowCount; batchRowIndex++)
+            {
+                var row = flat.AsSpan(batchRowIndex * colCount, colCount).ToArray();
+                TryEncodeInt32RowPrimaryKey(table, row, out var rowPk);
+                UpsertPendingUpdate(buffer, new PendingUpdateEntry(logicalTypeName, rowPk, row));
+            }
+
+            return Robotico.Result.Result.Success(rowCount);
+        }
+
         // The caller's flat array is kept without copying, so changing it before commit changes
         // what gets committed.
         buffer.Int32UpdateBatch = new PendingInt32UpdateBatch(logicalTypeName, flat, colCount, rowCount);
@@ -3721,11 +3735,24 @@ internal sealed class LorrovexMutationService
                 "MDB_WAL_ORDER"));
         }
 
-        if (_s.FindType(header.LogicalTypeName) is null)
+        if (_s.FindType(header.LogicalTypeName) is not { } type)
         {
             return Robotico.Result.Result.Error(new Robotico.Result.Errors.SimpleError(
                 "Unknown logical type.",
                 "MDB_UNKNOWN_TYPE"));
+        }
+
+        // As in live staging, rows that follow a keyed update join the keyed updates.
+        if (buffer.Updates.Count > 0)
+        {
+            for (var batchRowIndex = 0; batchRowIndex < header.RowCount; batchRowIndex++)
+            {
+                var row = header.FlatCells.AsSpan(batchRowIndex * header.ColCount, header.ColCount).ToArray();
+                TryEncodeInt32RowPrimaryKey(type, row, out var rowPk);
+                buffer.Updates.Add(new PendingUpdateEntry(header.LogicalTypeName, rowPk, row));
+            }
+
+            return Robotico.Result.Result.Success();
         }
 
         // The replayed batch replaces any batch already staged for the txn.

@@ -142,6 +142,24 @@ public sealed class StagedMutationTests : IDisposable
     }
 
     [Fact]
+    public void An_int32_rows_batch_update_after_a_full_row_update_of_the_same_key_wins_also_after_reopen()
+    {
+        using (var db = Create())
+        {
+            Commit(db, tx => Assert.Equal(2, tx.TryInsertInt32Rows(Nums, [[1, 10], [2, 20]]).GetValue()));
+            Commit(db, tx =>
+            {
+                Ok(tx.TryUpdateRowInPlace(Nums, [LorrovexCellValue.Int32(1), LorrovexCellValue.Int32(11)]));
+                Assert.Equal(2, tx.TryUpdateInt32RowsInPlace(Nums, [[1, 12], [2, 22]]).GetValue());
+            });
+            Assert.Equal([(1, (int?)12), (2, 22)], ReadInts(db, Nums).Select(kv => (kv.Key, kv.Value)));
+        }
+
+        using var reopened = Open();
+        Assert.Equal([(1, (int?)12), (2, 22)], ReadInts(reopened, Nums).Select(kv => (kv.Key, kv.Value)));
+    }
+
+    [Fact]
     public void Nulling_one_row_of_a_staged_int32_batch_insert_keeps_the_other_rows()
     {
         using var db = Create();
