@@ -2400,6 +2400,7 @@ internal sealed class LorrovexMutationService
             }
         }
 
+        DropPendingUpdatesOfValBatchRows(buffer, logicalTypeName, vals.Length);
         buffer.Int32ValColumnBatch = new PendingInt32ValColumnBatch(logicalTypeName, vals);
         return Robotico.Result.Result.Success(vals.Length);
     }
@@ -2621,10 +2622,21 @@ internal sealed class LorrovexMutationService
     /// skips the delete of a key that still has a staged update, skips it only when the update
     /// came after the delete.
     /// </summary>
-    internal static void DropPendingUpdatesOfDeletedKey(LorrovexLivePendingTxnBuffer buffer, string logicalTypeName, byte[] primaryKeyBytes)
+    internal static void DropPendingUpdatesOfDeletedKey(LorrovexLivePendingTxnBuffer buffer, string logicalTypeName, byte[] primaryKeyBytes) =>
+        DropPendingUpdates(buffer, u => u.LogicalTypeName == logicalTypeName && u.PrimaryKeyBytes.AsSpan().SequenceEqual(primaryKeyBytes));
+
+    /// <summary>
+    /// Drops the staged updates of the rows a Val batch staged after them sets whole: the batch
+    /// commits before the keyed updates, which would otherwise overwrite it.
+    /// </summary>
+    private static void DropPendingUpdatesOfValBatchRows(LorrovexLivePendingTxnBuffer buffer, string logicalTypeName, int rowCount) =>
+        DropPendingUpdates(buffer, u => u.LogicalTypeName == logicalTypeName
+            && (uint)(u.NewInt32Dense is { } dense ? dense[0] : u.NewCells[0].GetInt32()) < (uint)rowCount);
+
+    private static void DropPendingUpdates(LorrovexLivePendingTxnBuffer buffer, Predicate<PendingUpdateEntry> match)
     {
         if (buffer.Updates.Count == 0
-            || buffer.Updates.RemoveAll(u => u.LogicalTypeName == logicalTypeName && u.PrimaryKeyBytes.AsSpan().SequenceEqual(primaryKeyBytes)) == 0
+            || buffer.Updates.RemoveAll(match) == 0
             || buffer.UpdateIndexByPrimaryKey is null)
         {
             return;
@@ -3787,6 +3799,7 @@ internal sealed class LorrovexMutationService
                 "MDB_UNKNOWN_TYPE"));
         }
 
+        DropPendingUpdatesOfValBatchRows(buffer, header.LogicalTypeName, header.Vals.Length);
         buffer.Int32ValColumnBatch = new PendingInt32ValColumnBatch(header.LogicalTypeName, header.Vals);
         return Robotico.Result.Result.Success();
     }

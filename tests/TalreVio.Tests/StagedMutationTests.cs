@@ -125,6 +125,14 @@ public sealed class StagedMutationTests : IDisposable
 
         Assert.Equal([(0, (int?)5), (1, 15)], ReadInts(db, Nums).Select(kv => (kv.Key, kv.Value)));
         Assert.Equal(9UL, ReadItems(db)["a"]);
+
+        // A row update staged before the Val batch is overwritten by it.
+        Commit(db, tx =>
+        {
+            Ok(tx.TryUpdateRowInPlace(Nums, [LorrovexCellValue.Int32(1), LorrovexCellValue.Int32(99)]));
+            Assert.Equal(2, tx.TryUpdateInt32ValColumnInPlace(Nums, [6, 16]).GetValue());
+        });
+        Assert.Equal([(0, (int?)6), (1, 16)], ReadInts(db, Nums).Select(kv => (kv.Key, kv.Value)));
     }
 
     [Fact]
