@@ -2112,11 +2112,13 @@ internal sealed class LorrovexMutationService
             }
 
             // The shared batch commits before the keyed updates, so it takes rows only while no
-            // keyed update is staged; a later row must not be overwritten by an earlier update.
+            // keyed update is staged; a later row must not be overwritten by an earlier update. Nor
+            // does it take rows after a delete, which only a keyed update of its key outlives.
             if (buffer.Int32ValColumnBatch is null
                 && buffer.Int32ValColumnDelta is null
                 && buffer.Int32UpdateBatch is null
-                && buffer.Updates.Count == 0)
+                && buffer.Updates.Count == 0
+                && buffer.Deletes.Count == 0)
             {
                 buffer.Int32UpdateBatch = new PendingInt32UpdateBatch(
                     logicalTypeName,
@@ -2131,6 +2133,7 @@ internal sealed class LorrovexMutationService
             if (buffer.Int32ValColumnBatch is null
                 && buffer.Int32ValColumnDelta is null
                 && buffer.Updates.Count == 0
+                && buffer.Deletes.Count == 0
                 && buffer.Int32UpdateBatch is { } int32BatchAppend
                 && int32BatchAppend.LogicalTypeName == logicalTypeName
                 && int32BatchAppend.ColCount == denseCells.Length)

@@ -213,4 +213,22 @@ public sealed class StagedMutationTests : IDisposable
         Assert.Equal([(0, (int?)5), (1, 15)], ReadInts(db, Nums).Select(kv => (kv.Key, kv.Value)));
         Assert.Empty(ReadItems(db));
     }
+
+    [Fact]
+    public void An_int32_row_update_after_a_delete_of_the_same_key_is_kept_as_after_reopen()
+    {
+        using (var db = Create())
+        {
+            Commit(db, tx => Assert.Equal(1, tx.TryInsertInt32Rows(Nums, [[1, 10]]).GetValue()));
+            Commit(db, tx =>
+            {
+                Ok(tx.TryDeleteRow(Nums, LorrovexCellValue.Int32(1)));
+                Ok(tx.TryUpdateInt32RowInPlace(Nums, (ReadOnlySpan<int>)[1, 5]));
+            });
+            Assert.Equal([(1, (int?)5)], ReadInts(db, Nums).Select(kv => (kv.Key, kv.Value)));
+        }
+
+        using var reopened = Open();
+        Assert.Equal([(1, (int?)5)], ReadInts(reopened, Nums).Select(kv => (kv.Key, kv.Value)));
+    }
 }
