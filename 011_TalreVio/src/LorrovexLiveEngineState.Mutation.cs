@@ -14,10 +14,9 @@ internal sealed class LorrovexMutationService
     private readonly LorrovexLiveEngineState _s;
 
     /// <summary>
-    /// Applies the staged updates of a committing transaction. At most one specialised batch runs:
-    /// the telemetry payload batch, the Int32 Val delta or the Int32 Val batch each return straight
-    /// away. The Int32 row batch falls through to the generic per-row updates only when
-    /// buffer.Updates is not empty.
+    /// Applies the staged updates of a committing transaction. Each specialised batch (the telemetry
+    /// payload batch, the Int32 Val delta, the Int32 Val batch or the Int32 row batch) falls through
+    /// to the generic per-row updates only when buffer.Updates is not empty.
     /// </summary>
     internal void ApplyPendingUpdatesOnCommit(ulong txn, LorrovexLivePendingTxnBuffer buffer)
     {
@@ -25,21 +24,30 @@ internal sealed class LorrovexMutationService
         if (telemetryPayloads is not null)
         {
             ApplyPendingTelemetryPayloadBatchInPlace(txn, telemetryPayloads);
-            return;
+            if (buffer.Updates.Count == 0)
+            {
+                return;
+            }
         }
 
         var int32DeltaBatch = buffer.Int32ValColumnDelta;
         if (int32DeltaBatch is not null)
         {
             ApplyPendingInt32ValColumnDeltaInPlace(txn, int32DeltaBatch);
-            return;
+            if (buffer.Updates.Count == 0)
+            {
+                return;
+            }
         }
 
         var int32ValBatch = buffer.Int32ValColumnBatch;
         if (int32ValBatch is not null)
         {
             ApplyPendingInt32ValColumnBatchInPlace(txn, int32ValBatch);
-            return;
+            if (buffer.Updates.Count == 0)
+            {
+                return;
+            }
         }
 
         var int32Batch = buffer.Int32UpdateBatch;
@@ -784,9 +792,11 @@ internal sealed class LorrovexMutationService
             {
                 ApplyAllPendingInt32PrimaryKeyHalfOpenDeletesOnCommit(txn, buffer);
             }
-            else
+
+            if (buffer.Deletes.Count > 0)
             {
-                // A key that is both deleted and updated in this transaction is left to the update
+                // A key that is both deleted and updated in this transaction was updated after its
+                // delete (a later delete drops the key's staged updates), so it is left to the update
                 // path. Tombstoning it first would make the update find no visible row.
                 HashSet<(string LogicalTypeName, byte[] PrimaryKeyBytes)>? collisionUpdateKeys = null;
                 if (buffer.Updates.Count > 0)
@@ -1542,7 +1552,8 @@ internal sealed class LorrovexMutationService
     /// </summary>
     internal bool TryApplyFusedContiguousInt32TableReplaceOnCommit(ulong txn, LorrovexLivePendingTxnBuffer buffer)
     {
-        if (buffer.BulkIndexPrefixPurge is not null)
+        // Staged key deletes are applied only on the unfused path.
+        if (buffer.BulkIndexPrefixPurge is not null || buffer.Deletes.Count > 0)
         {
             return false;
         }
@@ -2042,9 +2053,10 @@ internal sealed class LorrovexMutationService
                     }
                     else
                     {
-                        // Values that cannot be copied as Int32 turn the insert entry into a cells
-                        // insert. The other rows of a multi-row batch would then be dropped.
-                        buffer.Inserts[i] = new PendingInsertCells(logicalTypeName, newCells);
+                        // Values that cannot be copied as Int32 take the row out of the batch as a
+                        // cells insert in its place; the other rows of the batch stay staged.
+                        ReplaceDenseInsertWithSplit(buffer, i, logicalTypeName, flat, colCount, rowCount, batchRowIndex);
+                        buffer.Inserts.Insert(batchRowIndex > 0 ? i + 1 : i, new PendingInsertCells(logicalTypeName, newCells));
                     }
 
                     return Robotico.Result.Result.Success();
@@ -2130,9 +2142,14 @@ internal sealed class LorrovexMutationService
                     "MDB_UPDATE_NOT_FOUND"));
             }
 
+            // The shared batch commits before the keyed updates, so it takes rows only while no
+            // keyed update is staged; a later row must not be overwritten by an earlier update. Nor
+            // does it take rows after a delete, which only a keyed update of its key outlives.
             if (buffer.Int32ValColumnBatch is null
                 && buffer.Int32ValColumnDelta is null
-                && buffer.Int32UpdateBatch is null)
+                && buffer.Int32UpdateBatch is null
+                && buffer.Updates.Count == 0
+                && buffer.Deletes.Count == 0)
             {
                 buffer.Int32UpdateBatch = new PendingInt32UpdateBatch(
                     logicalTypeName,
@@ -2146,6 +2163,8 @@ internal sealed class LorrovexMutationService
             // width; otherwise the update falls to the keyed dictionary below.
             if (buffer.Int32ValColumnBatch is null
                 && buffer.Int32ValColumnDelta is null
+                && buffer.Updates.Count == 0
+                && buffer.Deletes.Count == 0
                 && buffer.Int32UpdateBatch is { } int32BatchAppend
                 && int32BatchAppend.LogicalTypeName == logicalTypeName
                 && int32BatchAppend.ColCount == denseCells.Length)
@@ -2333,6 +2352,20 @@ internal sealed class LorrovexMutationService
             }
         }
 
+        // The shared batch commits before the keyed updates, so after a keyed update the rows join
+        // the keyed updates instead; an earlier update must not overwrite them.
+        if (buffer.Updates.Count > 0)
+        {
+            for (var batchRowIndex = 0; batchRowIndex < rowCount; batchRowIndex++)
+            {
+                var row = flat.AsSpan(batchRowIndex * colCount, colCount).ToArray();
+                TryEncodeInt32RowPrimaryKey(table, row, out var rowPk);
+                UpsertPendingUpdate(buffer, new PendingUpdateEntry(logicalTypeName, rowPk, row));
+            }
+
+            return Robotico.Result.Result.Success(rowCount);
+        }
+
         // The caller's flat array is kept without copying, so changing it before commit changes
         // what gets committed.
         buffer.Int32UpdateBatch = new PendingInt32UpdateBatch(logicalTypeName, flat, colCount, rowCount);
@@ -2401,6 +2434,7 @@ internal sealed class LorrovexMutationService
             }
         }
 
+        DropPendingUpdatesOfValBatchRows(buffer, logicalTypeName, vals.Length);
         buffer.Int32ValColumnBatch = new PendingInt32ValColumnBatch(logicalTypeName, vals);
         return Robotico.Result.Result.Success(vals.Length);
     }
@@ -2615,6 +2649,41 @@ internal sealed class LorrovexMutationService
 
         pkMap[entry.PrimaryKeyBytes] = buffer.Updates.Count;
         buffer.Updates.Add(entry);
+    }
+
+    /// <summary>
+    /// Drops the staged updates of a key whose delete is being staged, so that the commit, which
+    /// skips the delete of a key that still has a staged update, skips it only when the update
+    /// came after the delete.
+    /// </summary>
+    internal static void DropPendingUpdatesOfDeletedKey(LorrovexLivePendingTxnBuffer buffer, string logicalTypeName, byte[] primaryKeyBytes) =>
+        DropPendingUpdates(buffer, u => u.LogicalTypeName == logicalTypeName && u.PrimaryKeyBytes.AsSpan().SequenceEqual(primaryKeyBytes));
+
+    /// <summary>
+    /// Drops the staged updates of the rows a Val batch staged after them sets whole: the batch
+    /// commits before the keyed updates, which would otherwise overwrite it.
+    /// </summary>
+    private static void DropPendingUpdatesOfValBatchRows(LorrovexLivePendingTxnBuffer buffer, string logicalTypeName, int rowCount) =>
+        DropPendingUpdates(buffer, u => u.LogicalTypeName == logicalTypeName
+            && (uint)(u.NewInt32Dense is { } dense ? dense[0] : u.NewCells[0].GetInt32()) < (uint)rowCount);
+
+    private static void DropPendingUpdates(LorrovexLivePendingTxnBuffer buffer, Predicate<PendingUpdateEntry> match)
+    {
+        if (buffer.Updates.Count == 0
+            || buffer.Updates.RemoveAll(match) == 0
+            || buffer.UpdateIndexByPrimaryKey is null)
+        {
+            return;
+        }
+
+        // The entries after a dropped one have moved down, so the key lookup is built again.
+        var kept = buffer.Updates.ToArray();
+        buffer.Updates.Clear();
+        buffer.UpdateIndexByPrimaryKey = null;
+        foreach (var update in kept)
+        {
+            UpsertPendingUpdate(buffer, update);
+        }
     }
 
     internal void LoadBaseRows(IEnumerable<LorrovexVersionedRow> baseRows)
@@ -2926,8 +2995,7 @@ internal sealed class LorrovexMutationService
 
     /// <summary>
     /// Stages a rewrite of the Payload column (the fourth field) for rows rangeStart ..
-    /// rangeStart+N-1. It is refused if any other mutation is staged, because at commit it takes
-    /// the place of all updates.
+    /// rangeStart+N-1. It is refused if another batch, a bulk purge or an insert is already staged.
     /// </summary>
     internal Robotico.Result.Result<int> TryStageTelemetryPayloadBatchForTxn(
         ulong txn,
@@ -3567,6 +3635,7 @@ internal sealed class LorrovexMutationService
             return Robotico.Result.Result.Error(encodeErr!);
         }
 
+        DropPendingUpdatesOfDeletedKey(buffer, model.LogicalTypeName, primaryKeyBytes);
         buffer.Deletes.Add((model.LogicalTypeName, primaryKeyBytes));
         return Robotico.Result.Result.Success();
     }
@@ -3587,6 +3656,7 @@ internal sealed class LorrovexMutationService
                 "MDB_WAL_ORDER"));
         }
 
+        DropPendingUpdatesOfDeletedKey(buffer, model.LogicalTypeName, model.PrimaryKeyBytes);
         buffer.Deletes.Add((model.LogicalTypeName, model.PrimaryKeyBytes));
         return Robotico.Result.Result.Success();
     }
@@ -3609,6 +3679,7 @@ internal sealed class LorrovexMutationService
 
         for (var i = 0; i < header.PrimaryKeys.Count; i++)
         {
+            DropPendingUpdatesOfDeletedKey(buffer, header.LogicalTypeName, header.PrimaryKeys[i]);
             buffer.Deletes.Add((header.LogicalTypeName, header.PrimaryKeys[i]));
         }
 
@@ -3710,11 +3781,24 @@ internal sealed class LorrovexMutationService
                 "MDB_WAL_ORDER"));
         }
 
-        if (_s.FindType(header.LogicalTypeName) is null)
+        if (_s.FindType(header.LogicalTypeName) is not { } type)
         {
             return Robotico.Result.Result.Error(new Robotico.Result.Errors.SimpleError(
                 "Unknown logical type.",
                 "MDB_UNKNOWN_TYPE"));
+        }
+
+        // As in live staging, rows that follow a keyed update join the keyed updates.
+        if (buffer.Updates.Count > 0)
+        {
+            for (var batchRowIndex = 0; batchRowIndex < header.RowCount; batchRowIndex++)
+            {
+                var row = header.FlatCells.AsSpan(batchRowIndex * header.ColCount, header.ColCount).ToArray();
+                TryEncodeInt32RowPrimaryKey(type, row, out var rowPk);
+                buffer.Updates.Add(new PendingUpdateEntry(header.LogicalTypeName, rowPk, row));
+            }
+
+            return Robotico.Result.Result.Success();
         }
 
         // The replayed batch replaces any batch already staged for the txn.
@@ -3749,6 +3833,7 @@ internal sealed class LorrovexMutationService
                 "MDB_UNKNOWN_TYPE"));
         }
 
+        DropPendingUpdatesOfValBatchRows(buffer, header.LogicalTypeName, header.Vals.Length);
         buffer.Int32ValColumnBatch = new PendingInt32ValColumnBatch(header.LogicalTypeName, header.Vals);
         return Robotico.Result.Result.Success();
     }
@@ -3843,6 +3928,7 @@ internal sealed class LorrovexMutationService
                 continue;
             }
 
+            DropPendingUpdatesOfDeletedKey(buffer, header.LogicalTypeName, primaryKeyBytes);
             buffer.Deletes.Add((header.LogicalTypeName, primaryKeyBytes));
         }
 
