@@ -2656,8 +2656,18 @@ internal sealed class LorrovexMutationService
     /// skips the delete of a key that still has a staged update, skips it only when the update
     /// came after the delete.
     /// </summary>
-    internal static void DropPendingUpdatesOfDeletedKey(LorrovexLivePendingTxnBuffer buffer, string logicalTypeName, byte[] primaryKeyBytes) =>
+    internal static void DropPendingUpdatesOfDeletedKey(LorrovexLivePendingTxnBuffer buffer, string logicalTypeName, byte[] primaryKeyBytes)
+    {
+        // Live updates are all in the key lookup, so a key it lacks has none to drop and the
+        // scan is skipped; replayed updates have no lookup and are scanned.
+        if (buffer.UpdateIndexByPrimaryKey is { } index
+            && !(index.TryGetValue(logicalTypeName, out var pkMap) && pkMap.ContainsKey(primaryKeyBytes)))
+        {
+            return;
+        }
+
         DropPendingUpdates(buffer, u => u.LogicalTypeName == logicalTypeName && u.PrimaryKeyBytes.AsSpan().SequenceEqual(primaryKeyBytes));
+    }
 
     /// <summary>
     /// Drops the staged updates of the rows a Val batch staged after them sets whole: the batch
