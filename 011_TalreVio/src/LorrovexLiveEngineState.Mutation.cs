@@ -369,6 +369,26 @@ internal sealed class LorrovexMutationService
             return;
         }
 
+        // An older reader snapshot still needs the current images, so each live row gets a new
+        // version through the Int32 row batch instead of a patch in place.
+        if (_s._commitMinActiveSnapshot.HasValue)
+        {
+            var idVals = new List<int>(indices.Count * 2);
+            foreach (var loadIndex in indices)
+            {
+                _s.EnsureRowCellsMaterialized(loadIndex);
+                var row = _s.LoadAddressableRow(loadIndex);
+                if (row.Xmax == 0 && LorrovexLiveEngineState.TryReadVisibleInt32Cell(in row, 0, out var id))
+                {
+                    idVals.Add(id);
+                    idVals.Add(ReadVisibleInt32ValColumn(in row) + batch.Delta);
+                }
+            }
+
+            ApplyPendingInt32UpdateBatchOnCommit(txn, new PendingInt32UpdateBatch(batch.LogicalTypeName, idVals.ToArray(), 2, idVals.Count / 2));
+            return;
+        }
+
         // Hot path: a block whose index list starts at 0 and ends at N-1.
         // Skip the per-row PK lookup, load rows by list position directly, and
         // write Val via the flat-dense buffer or the inline overlay.
@@ -527,11 +547,26 @@ internal sealed class LorrovexMutationService
     private void ApplyContiguousZeroBasedInt32ValColumnBatchInPlace(ulong txn, PendingInt32ValColumnBatch batch)
     {
         var rowCount = batch.Vals.Length;
+        // An older reader snapshot still needs the current images, so each row gets a new version
+        // through the Int32 row batch instead of a patch in place.
+        if (_s._commitMinActiveSnapshot.HasValue)
+        {
+            var idVals = new int[rowCount * 2];
+            for (var id = 0; id < rowCount; id++)
+            {
+                idVals[id * 2] = id;
+                idVals[id * 2 + 1] = batch.Vals[id];
+            }
+
+            ApplyPendingInt32UpdateBatchOnCommit(txn, new PendingInt32UpdateBatch(batch.LogicalTypeName, idVals, 2, rowCount));
+            return;
+        }
+
         var hasIndexList = _s._logicalTypeToCommittedRowIndices.TryGetValue(batch.LogicalTypeName, out var indices);
-        // When the committed index list has exactly one entry per value, the position in the list
-        // stands for the Id and no key lookup is done. Any other length falls back to a per-Id
-        // primary key lookup.
-        if (hasIndexList && indices!.Count == rowCount)
+        // When the committed index list has exactly one entry per value and holds the rows of Ids
+        // 0..N-1 in order, the position in the list stands for the Id. Any other list falls back to
+        // a per-Id primary key lookup.
+        if (hasIndexList && indices!.Count == rowCount && IsPkIndexedContiguousRowBlock(batch.LogicalTypeName, indices, rowCount))
         {
             var valSpan = batch.Vals.AsSpan();
             for (var position = 0; position < rowCount; position++)
@@ -1599,7 +1634,7 @@ internal sealed class LorrovexMutationService
         var logicalTypeName = dense.Type;
         if (!_s._logicalTypeToCommittedRowIndices.TryGetValue(logicalTypeName, out var list)
             || list.Count < rowCount
-            || !IsPkIndexedContiguousRowBlock(list, rowCount))
+            || !IsPkIndexedContiguousRowBlock(logicalTypeName, list, rowCount))
         {
             return false;
         }
@@ -1804,10 +1839,11 @@ internal sealed class LorrovexMutationService
     }
 
     /// <summary>
-    /// Reports whether list[lo..hi) is a run of consecutive row indices. For example, [10, 11, 12]
-    /// is and [10, 12] is not. An empty range returns false.
+    /// Reports whether list[lo..hi) is a run of consecutive row indices that holds the rows of keys
+    /// lo..hi-1 in order, so key k sits at position k. For example, [10, 11, 12] is a run and
+    /// [10, 12] is not. An empty range returns false.
     /// </summary>
-    private static bool IsPkIndexedContiguousRowBlock(List<int> list, int hiExclusive, int loInclusive = 0)
+    private bool IsPkIndexedContiguousRowBlock(string logicalTypeName, List<int> list, int hiExclusive, int loInclusive = 0)
     {
         if (hiExclusive - loInclusive <= 0 || list.Count < hiExclusive)
         {
@@ -1823,13 +1859,20 @@ internal sealed class LorrovexMutationService
             }
         }
 
+        for (var key = loInclusive; key < hiExclusive; key++)
+        {
+            if (!_s.TryGetPrimaryKeyRowIndexFromInt32(logicalTypeName, key, out var rowIndex) || rowIndex != list[key])
+            {
+                return false;
+            }
+        }
+
         return true;
     }
 
     /// <summary>
     /// Closes the visible rows for keys in [lo, hi) and returns how many were closed. The
-    /// contiguous path treats key k as list position k. This holds only when key k sits at position
-    /// k, which the contiguity check on the list supports.
+    /// contiguous path treats key k as list position k, which its check on the list confirms.
     /// </summary>
     private int ApplyInt32PrimaryKeyHalfOpenDeleteRangeOnCommit(
         ulong txn,
@@ -1841,8 +1884,9 @@ internal sealed class LorrovexMutationService
         if (rowCount > 0
             && _s._logicalTypeToCommittedRowIndices.TryGetValue(range.LogicalTypeName, out var list)
             && list.Count >= range.HiExclusive
-            && IsPkIndexedContiguousRowBlock(list, range.HiExclusive, range.LoInclusive))
+            && IsPkIndexedContiguousRowBlock(range.LogicalTypeName, list, range.HiExclusive, range.LoInclusive))
         {
+            var firstRowIndex = list[range.LoInclusive];
             var removed = 0;
             for (var i = range.LoInclusive; i < range.HiExclusive; i++)
             {
@@ -1864,7 +1908,7 @@ internal sealed class LorrovexMutationService
 
                 if (_s._primaryKeyRowIndexByType.TryGetValue(range.LogicalTypeName, out var fastMap))
                 {
-                    fastMap.RemoveByContiguousRowIndexRange(range.LoInclusive, rowCount);
+                    fastMap.RemoveByContiguousRowIndexRange(firstRowIndex, rowCount);
                 }
             }
 
@@ -1873,6 +1917,7 @@ internal sealed class LorrovexMutationService
 
         // Fallback: a primary key lookup for each key. Keys that are not present are skipped.
         var removedScan = 0;
+        var closedRowIndices = new HashSet<int>();
         for (var pk = range.LoInclusive; pk < range.HiExclusive; pk++)
         {
             if (!_s.TryGetPrimaryKeyRowIndexFromInt32(range.LogicalTypeName, pk, out var globalIdx))
@@ -1883,6 +1928,7 @@ internal sealed class LorrovexMutationService
             if (_s.TrySupersedeRowByGlobalIndex(txn, globalIdx, visibilitySnapshotTxnId))
             {
                 removedScan++;
+                closedRowIndices.Add(globalIdx);
             }
         }
 
@@ -1895,7 +1941,7 @@ internal sealed class LorrovexMutationService
 
             if (_s._primaryKeyRowIndexByType.TryGetValue(range.LogicalTypeName, out var fastScan))
             {
-                fastScan.RemoveByContiguousRowIndexRange(range.LoInclusive, range.HiExclusive - range.LoInclusive);
+                fastScan.RemoveByRowIndices(closedRowIndices);
             }
         }
 
@@ -1903,8 +1949,8 @@ internal sealed class LorrovexMutationService
     }
 
     /// <summary>
-    /// Removes entries for [lo, hi). On a contiguous block the range is removed by position;
-    /// otherwise entries whose stored row index lies in [lo, hi) are removed.
+    /// Removes entries for keys [lo, hi). On a contiguous block the range is removed by position;
+    /// otherwise the entries holding the rows that the keys look up to are removed.
     /// </summary>
     private void RemoveCommittedRowIndicesHalfOpen(string logicalTypeName, int loInclusive, int hiExclusive)
     {
@@ -1914,16 +1960,25 @@ internal sealed class LorrovexMutationService
         }
 
         var rowCount = hiExclusive - loInclusive;
-        if (rowCount > 0 && hiExclusive <= list.Count && IsPkIndexedContiguousRowBlock(list, hiExclusive, loInclusive))
+        if (rowCount > 0 && hiExclusive <= list.Count && IsPkIndexedContiguousRowBlock(logicalTypeName, list, hiExclusive, loInclusive))
         {
             list.RemoveRange(loInclusive, rowCount);
             return;
         }
 
+        var rowIndicesOfKeys = new HashSet<int>();
+        for (var key = loInclusive; key < hiExclusive; key++)
+        {
+            if (_s.TryGetPrimaryKeyRowIndexFromInt32(logicalTypeName, key, out var rowIndex))
+            {
+                rowIndicesOfKeys.Add(rowIndex);
+            }
+        }
+
         for (var i = list.Count - 1; i >= 0; i--)
         {
             var idx = list[i];
-            if (idx >= loInclusive && idx < hiExclusive)
+            if (rowIndicesOfKeys.Contains(idx))
             {
                 list.RemoveAt(i);
             }
@@ -3143,6 +3198,19 @@ internal sealed class LorrovexMutationService
             else
             {
                 newCells = PatchSingleCell(oldCells, 3, newPayloadCell);
+            }
+
+            // An older reader snapshot still needs the current image, so the row is closed and its
+            // new image is appended as a new version, as the per-row update path does.
+            if (_s._commitMinActiveSnapshot.HasValue)
+            {
+                _s.SetVersionedRow(rowIndex, existingVersioned with { Xmax = txn });
+                _s.Indexes.RecordIndexPostingWalRemovesForSupersededRow(rowIndex, oldCells);
+                var newIx = _s.NextGlobalRowIndex();
+                _s.LiveMutationStore.Add(LorrovexCommittedInsertRow.FromCells(batch.LogicalTypeName, txn, newCells));
+                _s.RegisterCommittedRowIndex(batch.LogicalTypeName, newIx, newCells);
+                _s.Indexes.RecordIndexPostingWalAddForRow(newIx);
+                continue;
             }
 
             _s.SetVersionedRow(rowIndex, new LorrovexVersionedRow(

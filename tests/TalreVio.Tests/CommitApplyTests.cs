@@ -142,4 +142,44 @@ public sealed class CommitApplyTests : IDisposable
         using var snapshot = Ok(db.TryBeginReadSnapshot());
         Assert.Equal([0, 2], snapshot.MaterializeRows(Telemetry).Select(r => r.Cells[0].GetInt32()).Order());
     }
+
+    [Fact]
+    public void An_older_snapshot_keeps_its_rows_across_val_column_and_telemetry_batches()
+    {
+        using var db = Ok(LorrovexLiveDatabaseFactory.TryCreateLive(
+            new LorrovexCreateLiveOptions(PrimaryPath, Schema(), LorrovexDataLayoutKind.SlabV2)));
+        using (var tx = Ok(db.TryBeginWriteTransaction()))
+        {
+            Assert.Equal(2, Ok(tx.TryInsertInt32Rows(Nums, [[0, 10], [1, 11]])));
+            for (var id = 0; id < 3; id++)
+                Ok(tx.TryInsertRow(Telemetry, [LorrovexCellValue.Int32(id), LorrovexCellValue.Int32(7), LorrovexCellValue.Int64(id), LorrovexCellValue.Utf8String("old")]));
+            Ok(tx.Commit());
+        }
+
+        using var older = Ok(db.TryBeginReadSnapshot());
+        using (var tx = Ok(db.TryBeginWriteTransaction()))
+        {
+            Assert.Equal(2, Ok(tx.TryAddInt32ValColumnDeltaInPlace(Nums, 5)));
+            Ok(tx.Commit());
+        }
+
+        Assert.Equal([15, 16], ReadNums(db).Values);
+        using (var tx = Ok(db.TryBeginWriteTransaction()))
+        {
+            Assert.Equal(2, Ok(tx.TryUpdateInt32ValColumnInPlace(Nums, [7, 17])));
+            Ok(tx.Commit());
+        }
+
+        using (var tx = Ok(db.TryBeginWriteTransaction()))
+        {
+            Assert.Equal((3, 3), Ok(tx.TryReplaceTelemetrySession(7, 0, 3)));
+            Ok(tx.Commit());
+        }
+
+        Assert.Equal([7, 17], ReadNums(db).Values);
+        Assert.Equal([(0, 10), (1, 11)], older.MaterializeRows(Nums).Select(r => (r.Cells[0].GetInt32(), r.Cells[1].GetInt32())).Order());
+        Assert.Equal(["old", "old", "old"], older.MaterializeRows(Telemetry).Select(r => r.Cells[3].GetUtf8String()));
+        using var latest = Ok(db.TryBeginReadSnapshot());
+        Assert.Equal([0, 1, 2], latest.MaterializeRows(Telemetry).Select(r => r.Cells[0].GetInt32()).Order());
+    }
 }

@@ -195,6 +195,43 @@ public sealed class StagedMutationTests : IDisposable
     }
 
     [Fact]
+    public void A_half_open_delete_closes_the_rows_of_its_keys_wherever_they_sit_in_the_list()
+    {
+        using var db = Create();
+        Commit(db, tx => Assert.Equal(1, tx.TryInsertInt32Rows(Opt, [[5, 50]]).GetValue()));
+        Commit(db, tx => Assert.Equal(10, tx.TryInsertInt32Rows(Nums, [.. Enumerable.Range(0, 10).Select(k => ImmutableArray.Create(k, k))]).GetValue()));
+        Commit(db, tx => Assert.Equal(2, tx.TryInsertInt32Rows(Opt, [[0, 0], [1, 10]]).GetValue()));
+        Commit(db, tx =>
+        {
+            Assert.Equal(3, tx.TryDeleteInt32PrimaryKeyHalfOpenRange(Nums, 0, 3).GetValue());
+            Assert.Equal(2, tx.TryDeleteInt32PrimaryKeyHalfOpenRange(Opt, 0, 2).GetValue());
+        });
+
+        // Key 5 of Opt has a row index below 2; keys 3..5 of Nums no longer sit at list positions 3..5.
+        Commit(db, tx => Assert.Equal(3, tx.TryDeleteInt32PrimaryKeyHalfOpenRange(Nums, 3, 6).GetValue()));
+        Assert.Equal([6, 7, 8, 9], ReadInts(db, Nums).Keys);
+        Assert.Equal([5], ReadInts(db, Opt).Keys);
+    }
+
+    [Fact]
+    public void Int32_batches_over_rows_inserted_out_of_key_order_write_each_key()
+    {
+        using var db = Create();
+        Commit(db, tx => Assert.Equal(1, tx.TryInsertInt32Rows(Nums, [[1, 1]]).GetValue()));
+        Commit(db, tx => Assert.Equal(1, tx.TryInsertInt32Rows(Nums, [[0, 0]]).GetValue()));
+        Commit(db, tx => Assert.Equal(2, tx.TryUpdateInt32ValColumnInPlace(Nums, [5, 15]).GetValue()));
+        Assert.Equal([(0, (int?)5), (1, 15)], ReadInts(db, Nums).Select(kv => (kv.Key, kv.Value)));
+
+        Commit(db, tx =>
+        {
+            Assert.Equal(2, tx.TryDeleteInt32PrimaryKeyHalfOpenRange(Nums, 0, 2).GetValue());
+            Assert.Equal(2, tx.TryInsertInt32Rows(Nums, [[0, 100], [1, 101]]).GetValue());
+        });
+        Commit(db, tx => Ok(tx.TryDeleteRow(Nums, LorrovexCellValue.Int32(1))));
+        Assert.Equal([(0, (int?)100)], ReadInts(db, Nums).Select(kv => (kv.Key, kv.Value)));
+    }
+
+    [Fact]
     public void A_key_delete_staged_beside_a_whole_int32_table_replace_is_committed_too()
     {
         using var db = Create();
